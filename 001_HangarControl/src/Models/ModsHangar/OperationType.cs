@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace HangarControl.Models.ModsHangar;
+
+public enum OperationType
+{
+    /// <summary>
+    /// Auto is zero and matches ContainerItem's default OperationOverride.
+    /// </summary>
+    Auto,
+    Copy,
+    Link
+}

@@ -1,0 +1,516 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using DCSExportManager.Models;
+
+namespace DCSExportManager.Services;
+
+/// <summary>
+/// Writes three artefacts from a MasterExportProfile and patches options.lua:
+///
+///   1. Config/MonitorSetup/{Profile}.lua       — viewports relative to main view
+///   2. Scripts/DCSExportManager_Viewports.lua  — per-aircraft summary of each exported display
+///   3. Scripts/Export.lua                      — single dofile() call to our viewports script
+/// </summary>
+public class LuaGenerator
+{
+    private const string MonitorSetupFolder = @"Config\MonitorSetup";
+    private const string ScriptsFolder      = "Scripts";
+    private const string ExportLuaFile      = "Export.lua";
+    private const string OurTag             = "-- DCSExportManager";
+    private const string OurBlockStart      = "-- [DCSExportManager:START]";
+    private const string OurBlockEnd        = "-- [DCSExportManager:END]";
+    private const string ViewportsScriptName = "DCSExportManager_Viewports.lua";
+
+    private readonly string _dcsSavedGamesPath;
+
+    public LuaGenerator(string dcsSavedGamesPath)
+    {
+        _dcsSavedGamesPath = dcsSavedGamesPath;
+    }
+
+    /// <summary>
+    /// Writes MonitorSetup .lua, viewports script, Export.lua dofile reference, and patches options.lua.
+    /// </summary>
+    public string Generate(MasterExportProfile profile)
+    {
+        var log = new StringBuilder();
+
+        // ── Collect all viewports ────────────────────────────────────────
+        var allExports = new List<ExportEntry>();
+        foreach (var ac in profile.AircraftConfigs)
+            allExports.AddRange(ac.Exports);
+
+        // ── 1. MonitorSetup ────────────────────────────────────────────────
+        var setupFile = WriteMonitorSetupLua(profile, allExports);
+        log.AppendLine($"MonitorSetup: {Path.GetFileName(setupFile)}");
+
+        if (allExports.Count > 0)
+        {
+            // ── 2. Viewports script ─────────────────────────────────────
+            var viewportsScript = WriteViewportsScript(profile, allExports);
+            log.AppendLine($"Viewports script: {ViewportsScriptName}");
+
+            // ── 3. Single dofile in Export.lua ──────────────────────────
+            var exportResult = InjectIntoExportLua(viewportsScript);
+            log.AppendLine($"Export.lua: {exportResult}");
+
+            var aircraftCount = profile.AircraftConfigs.Count(ac => ac.Exports.Count > 0);
+            log.AppendLine();
+            log.AppendLine($"Total: {allExports.Count} viewport(s) across {aircraftCount} aircraft.");
+        }
+        else
+        {
+            log.AppendLine("Display control only — no MFD viewports configured.");
+        }
+
+        var dcsResult = PatchDcsOptions(profile, allExports);
+        log.AppendLine($"DCS Options: {dcsResult}");
+
+        return log.ToString();
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  RESET — removes all DCSExportManager entries from game files
+    // ══════════════════════════════════════════════════════════════════════
+
+    /// <summary>
+    /// Removes all DCSExportManager content from game files, restoring defaults:
+    ///   1. Deletes our MonitorSetup .lua file(s) (identified by tag)
+    ///   2. Deletes DCSExportManager_Viewports.lua
+    ///   3. Cleans Export.lua (removes our tagged lines)
+    /// Does NOT touch SavedLayout.lua — that's the in-game layout designer's file.
+    /// </summary>
+    public string ResetToDefault()
+    {
+        var log = new StringBuilder();
+
+        // --- 1. Delete our MonitorSetup files ---
+        var setupFolder = Path.Combine(_dcsSavedGamesPath, MonitorSetupFolder);
+        if (Directory.Exists(setupFolder))
+        {
+            var ours = Directory.GetFiles(setupFolder, "*.lua")
+                               .Where(f => FileContainsOurTag(f))
+                               .ToList();
+            foreach (var f in ours)
+            {
+                try
+                {
+                    File.Delete(f);
+                    log.AppendLine($"Deleted: Config/MonitorSetup/{Path.GetFileName(f)}");
+                }
+                catch (Exception ex)
+                {
+                    log.AppendLine($"Could not delete {Path.GetFileName(f)}: {ex.Message}");
+                }
+            }
+            if (ours.Count == 0)
+                log.AppendLine("No MonitorSetup files to remove.");
+        }
+        else
+        {
+            log.AppendLine("No MonitorSetup folder found.");
+        }
+
+        // --- 2. Delete our viewports script ---
+        var scriptsFolder = Path.Combine(_dcsSavedGamesPath, ScriptsFolder);
+        var viewportsPath = Path.Combine(scriptsFolder, ViewportsScriptName);
+        if (File.Exists(viewportsPath))
+        {
+            try
+            {
+                File.Delete(viewportsPath);
+                log.AppendLine($"Deleted: Scripts/{ViewportsScriptName}");
+            }
+            catch (Exception ex)
+            {
+                log.AppendLine($"Could not delete {ViewportsScriptName}: {ex.Message}");
+            }
+        }
+        else
+        {
+            log.AppendLine("No viewports script to remove.");
+        }
+
+        // --- 3. Clean Export.lua ---
+        var exportPath = Path.Combine(scriptsFolder, ExportLuaFile);
+        if (File.Exists(exportPath))
+        {
+            var lines = File.ReadAllLines(exportPath).ToList();
+            int removed = 0;
+
+            removed += lines.RemoveAll(l => l.Contains(OurTag));
+
+            var startIdx = lines.FindIndex(l => l.Contains(OurBlockStart));
+            var endIdx   = lines.FindIndex(l => l.Contains(OurBlockEnd));
+            if (startIdx >= 0 && endIdx >= startIdx)
+            {
+                lines.RemoveRange(startIdx, endIdx - startIdx + 1);
+                removed += (endIdx - startIdx + 1);
+            }
+
+            if (removed > 0)
+            {
+                while (lines.Count > 0 && string.IsNullOrWhiteSpace(lines[lines.Count - 1]))
+                    lines.RemoveAt(lines.Count - 1);
+
+                File.WriteAllLines(exportPath, lines);
+                log.AppendLine($"Cleaned Export.lua ({removed} line(s) removed).");
+            }
+            else
+            {
+                log.AppendLine("Export.lua had no DCS Export Manager entries.");
+            }
+
+            if (lines.Count == 0)
+            {
+                File.Delete(exportPath);
+                log.AppendLine("Export.lua was empty after cleanup — deleted.");
+            }
+        }
+        else
+        {
+            log.AppendLine("No Export.lua found.");
+        }
+
+        log.AppendLine();
+        log.AppendLine("DCS is now back to default configuration.");
+        return log.ToString();
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  Step 1: MonitorSetup .lua
+    // ══════════════════════════════════════════════════════════════════════
+
+    private string WriteMonitorSetupLua(MasterExportProfile profile,
+                                         List<ExportEntry> allExports)
+    {
+        var profileName = profile.ProfileName;
+        var setupDir = Path.Combine(_dcsSavedGamesPath, MonitorSetupFolder);
+        if (!Directory.Exists(setupDir))
+            Directory.CreateDirectory(setupDir);
+
+        // ── Calculate absolute bounding box ──────────────────────────────
+        // Start with DCS main view
+        int absMinX = profile.MainViewX;
+        int absMinY = profile.MainViewY;
+        int absMaxX = profile.MainViewX + profile.MainViewWidth;
+        int absMaxY = profile.MainViewY + profile.MainViewHeight;
+
+        foreach (var export in allExports)
+        {
+            if (export.X < absMinX) absMinX = export.X;
+            if (export.Y < absMinY) absMinY = export.Y;
+            if (export.X + export.Width > absMaxX) absMaxX = export.X + export.Width;
+            if (export.Y + export.Height > absMaxY) absMaxY = export.Y + export.Height;
+        }
+
+        // VR mode: if VrKeepMainView is off, skip the main desktop/VR area.
+        // Recalculate bounds and main viewport size from MFD exports only.
+        int vrMainWidth = profile.MainViewWidth;
+        int vrMainHeight = profile.MainViewHeight;
+        int vrMainX = profile.MainViewX;
+        int vrMainY = profile.MainViewY;
+
+        if (profile.IsVrMode && !profile.VrKeepMainView && allExports.Count > 0)
+        {
+            int mfdMinX = allExports[0].X, mfdMinY = allExports[0].Y;
+            int mfdMaxX = allExports[0].X + allExports[0].Width;
+            int mfdMaxY = allExports[0].Y + allExports[0].Height;
+            foreach (var e in allExports)
+            {
+                if (e.X < mfdMinX) mfdMinX = e.X;
+                if (e.Y < mfdMinY) mfdMinY = e.Y;
+                if (e.X + e.Width > mfdMaxX) mfdMaxX = e.X + e.Width;
+                if (e.Y + e.Height > mfdMaxY) mfdMaxY = e.Y + e.Height;
+            }
+            absMinX = mfdMinX; absMinY = mfdMinY;
+            absMaxX = mfdMaxX; absMaxY = mfdMaxY;
+
+            // The "main viewport" in MonitorSetup is required by DCS;
+            // here it covers the bounding box of all MFD exports.
+            vrMainX = mfdMinX;
+            vrMainY = mfdMinY;
+            vrMainWidth = mfdMaxX - mfdMinX;
+            vrMainHeight = mfdMaxY - mfdMinY;
+        }
+
+        // Offset so everything is relative to the main viewport origin
+        int offsetX = vrMainX - absMinX;
+        int offsetY = vrMainY - absMinY;
+        int totalWidth = absMaxX - absMinX;
+        int totalHeight = absMaxY - absMinY;
+
+        // ── Build Lua content ─────────────────────────────────────────────
+        var safeName = SanitizeFileName(profileName);
+        var fileName = safeName + ".lua";
+        var filePath = Path.Combine(setupDir, fileName);
+
+        var sb = new StringBuilder();
+        sb.AppendLine($"{OurTag} - MonitorSetup generated {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+        sb.AppendLine($"-- Profile: {profileName}");
+        sb.AppendLine("-- DO NOT EDIT — regenerate from DCS Export Manager");
+        sb.AppendLine();
+        sb.AppendLine("_  = function(p) return p; end;");
+        sb.AppendLine();
+        sb.AppendLine($"name = _(\"{EscapeLua(profileName)}\")");
+        sb.AppendLine($"description = _(\"Generated by DCS Export Manager\")");
+        sb.AppendLine();
+        sb.AppendLine($"-- DCS Resolution needed: {totalWidth} x {totalHeight}");
+        sb.AppendLine();
+        sb.AppendLine("Viewports = {");
+        sb.AppendLine("  Center = {");
+        sb.AppendLine($"    x = {offsetX},");
+        sb.AppendLine($"    y = {offsetY},");
+        sb.AppendLine($"    width = {vrMainWidth},");
+        sb.AppendLine($"    height = {vrMainHeight},");
+        sb.AppendLine("    viewDx = 0,");
+        sb.AppendLine("    viewDy = 0,");
+        sb.AppendLine($"    aspect = {vrMainWidth} / {vrMainHeight},");
+        sb.AppendLine("  }");
+        sb.AppendLine("}");
+        sb.AppendLine();
+
+        // Cockpit MFD viewports — deduplicate by viewport name so repeated
+        // exports don't produce duplicate Lua keys.
+        var seen = new Dictionary<string, ExportEntry>();
+        foreach (var export in allExports)
+            seen[export.ViewportName] = export;
+        foreach (var kvp in seen)
+        {
+            var export = kvp.Value;
+            sb.AppendLine($"{export.ViewportName} = {{");
+            sb.AppendLine($"  x = {export.X - absMinX},");
+            sb.AppendLine($"  y = {export.Y - absMinY},");
+            sb.AppendLine($"  width = {export.Width},");
+            sb.AppendLine($"  height = {export.Height},");
+            sb.AppendLine("}");
+            sb.AppendLine();
+        }
+
+        // Post-cockpit overrides
+        sb.AppendLine("UIMainView = Viewports.Center");
+        sb.AppendLine("GU_MAIN_VIEWPORT = Viewports.Center");
+
+        File.WriteAllText(filePath, sb.ToString());
+        return filePath;
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  Step 2: Viewports script (Scripts/DCSExportManager_Viewports.lua)
+    // ══════════════════════════════════════════════════════════════════════
+
+    private string WriteViewportsScript(MasterExportProfile profile,
+                                         List<ExportEntry> allExports)
+    {
+        var scriptsDir = Path.Combine(_dcsSavedGamesPath, ScriptsFolder);
+        if (!Directory.Exists(scriptsDir))
+            Directory.CreateDirectory(scriptsDir);
+
+        var scriptPath = Path.Combine(scriptsDir, ViewportsScriptName);
+
+        var sb = new StringBuilder();
+        sb.AppendLine($"{OurTag} - Viewports script generated {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+        sb.AppendLine($"-- Profile: {profile.ProfileName}");
+        sb.AppendLine("-- DO NOT EDIT — regenerate from DCS Export Manager");
+        sb.AppendLine();
+
+        // Per-aircraft sections with display IDs and metadata
+        foreach (var ac in profile.AircraftConfigs)
+        {
+            if (ac.Exports.Count == 0) continue;
+
+            sb.AppendLine($"-- Aircraft: {ac.AircraftId}");
+
+            foreach (var export in ac.Exports)
+            {
+                sb.AppendLine($"--   {export.DisplayId} ({export.ViewportName}): " +
+                              $"({export.X}, {export.Y}) {export.Width}x{export.Height} → Monitor {export.MonitorIndex + 1}");
+            }
+            sb.AppendLine();
+        }
+
+        File.WriteAllText(scriptPath, sb.ToString());
+        return scriptPath;
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  Step 3: Inject dofile() into Export.lua
+    // ══════════════════════════════════════════════════════════════════════
+
+    /// <summary>
+    /// Export.lua references the absolute Saved-Games path of our viewports script.
+    /// An existing tagged line or old START/END block is replaced; otherwise the
+    /// line is appended.
+    /// </summary>
+    private string InjectIntoExportLua(string viewportsScriptPath)
+    {
+        var scriptsDir = Path.Combine(_dcsSavedGamesPath, ScriptsFolder);
+        if (!Directory.Exists(scriptsDir))
+            Directory.CreateDirectory(scriptsDir);
+
+        var exportPath = Path.Combine(scriptsDir, ExportLuaFile);
+
+        // DCS Lua wants forward slashes even on Windows.
+        var scriptPathFwd = viewportsScriptPath.Replace("\\", "/");
+
+        var dofileLine = $"dofile(\"{scriptPathFwd}\") -- DCSExportManager";
+
+        if (!File.Exists(exportPath))
+        {
+            File.WriteAllText(exportPath, dofileLine + Environment.NewLine);
+            return "Created with our entry.";
+        }
+
+        var lines = File.ReadAllLines(exportPath).ToList();
+
+        var tagIdx = lines.FindIndex(l => l.Contains(OurTag));
+        if (tagIdx >= 0)
+        {
+            lines[tagIdx] = dofileLine;
+            File.WriteAllLines(exportPath, lines);
+            return $"Updated existing entry (line {tagIdx + 1}).";
+        }
+
+        var startIdx = lines.FindIndex(l => l.Contains(OurBlockStart));
+        var endIdx   = lines.FindIndex(l => l.Contains(OurBlockEnd));
+        if (startIdx >= 0 && endIdx >= startIdx)
+        {
+            lines.RemoveRange(startIdx, endIdx - startIdx + 1);
+            lines.Insert(startIdx, dofileLine);
+            File.WriteAllLines(exportPath, lines);
+            return $"Replaced old block (line {startIdx + 1}).";
+        }
+
+        if (lines.Count > 0 && !string.IsNullOrWhiteSpace(lines[lines.Count - 1]))
+            lines.Add("");
+        lines.Add(dofileLine);
+        File.WriteAllLines(exportPath, lines);
+        return $"Added at end (line {lines.Count}).";
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  Step 4: DCS Options — resolution + mirror crop
+    // ══════════════════════════════════════════════════════════════════════
+
+    /// <summary>
+    /// Patches options.lua: resolution = bounding box of all viewports, windowed mode,
+    /// and the MonitorSetup name. In VR mode the mirror settings are patched as well.
+    /// </summary>
+    public string PatchDcsOptions(MasterExportProfile profile, List<ExportEntry> allExports)
+    {
+        var optionsPath = Path.Combine(Path.Combine(_dcsSavedGamesPath, "Config"), "options.lua");
+        if (!File.Exists(optionsPath))
+            return "options.lua not found — set resolution manually in DCS.";
+
+        // Calculate required resolution
+        int absMinX = profile.MainViewX;
+        int absMinY = profile.MainViewY;
+        int absMaxX = profile.MainViewX + profile.MainViewWidth;
+        int absMaxY = profile.MainViewY + profile.MainViewHeight;
+        foreach (var export in allExports)
+        {
+            if (export.X < absMinX) absMinX = export.X;
+            if (export.Y < absMinY) absMinY = export.Y;
+            if (export.X + export.Width > absMaxX) absMaxX = export.X + export.Width;
+            if (export.Y + export.Height > absMaxY) absMaxY = export.Y + export.Height;
+        }
+        var totalW = absMaxX - absMinX;
+        var totalH = absMaxY - absMinY;
+
+        // VR mode: if not keeping main view, size refers only to MFD viewports
+        int refW = totalW;
+        int refH = totalH;
+        if (profile.IsVrMode && !profile.VrKeepMainView && allExports.Count > 0)
+        {
+            int mfdMinX = allExports[0].X, mfdMinY = allExports[0].Y;
+            int mfdMaxX = allExports[0].X + allExports[0].Width;
+            int mfdMaxY = allExports[0].Y + allExports[0].Height;
+            foreach (var e in allExports)
+            {
+                if (e.X < mfdMinX) mfdMinX = e.X;
+                if (e.Y < mfdMinY) mfdMinY = e.Y;
+                if (e.X + e.Width > mfdMaxX) mfdMaxX = e.X + e.Width;
+                if (e.Y + e.Height > mfdMaxY) mfdMaxY = e.Y + e.Height;
+            }
+            refW = mfdMaxX - mfdMinX;
+            refH = mfdMaxY - mfdMinY;
+        }
+
+        var safeName = SanitizeFileName(profile.ProfileName);
+
+        var content = File.ReadAllText(optionsPath);
+        var origContent = content;
+
+        // Patch Video settings — resolution and window mode
+        // Patches: ["width"], ["height"], ["fullScreen"]
+        content = PatchLuaValue(content, "width", refW.ToString());
+        content = PatchLuaValue(content, "height", refH.ToString());
+
+        // Windowed mode — always windowed
+        content = PatchLuaValue(content, "fullScreen", "false");
+
+        // VR mode: let DCS size its own mirror buffer and enable mirror cropping.
+        if (profile.IsVrMode)
+        {
+            content = PatchLuaValue(content, "mirror_use_DCS_resolution", "true");
+            content = PatchLuaValue(content, "mirror_crop", "true");
+        }
+
+        // Associate the MonitorSetup .lua (sans extension) in options
+        content = PatchLuaValue(content, "multiMonitorSetup", "\"" + safeName + "\"");
+
+        if (content != origContent)
+        {
+            File.WriteAllText(optionsPath, content);
+            return $"Set resolution {refW}x{refH}, windowed, monitor setup '{safeName}'.";
+        }
+        return "options.lua unchanged.";
+    }
+
+    /// <summary>
+    /// Patches a Lua value in options.lua content.
+    /// Matches patterns like: ["width"] = 3840,   or   ["fullScreen"] = true,
+    /// Preserves the key name and trailing comma.
+    /// </summary>
+    private string PatchLuaValue(string content, string key, string newValue)
+    {
+        // Match: ["key"] = value,
+        var pattern = $@"(\[""{key}""\]\s*=\s*)([^,\n]+)(,?)";
+        var regex = new Regex(pattern);
+        if (regex.IsMatch(content))
+        {
+            content = regex.Replace(content, $"${{1}}{newValue.Replace("$", "$$")}${{3}}");
+        }
+        return content;
+    }
+
+    // ══════════════════════════════════════════════════════════════════════
+    //  Helpers
+    // ══════════════════════════════════════════════════════════════════════
+
+    private bool FileContainsOurTag(string filePath)
+    {
+        try
+        {
+            var firstLine = File.ReadLines(filePath).FirstOrDefault() ?? "";
+            return firstLine.Contains(OurTag);
+        }
+        catch { return false; }
+    }
+
+    private static string SanitizeFileName(string name)
+    {
+        foreach (var c in Path.GetInvalidFileNameChars())
+            name = name.Replace(c, '_');
+        return name;
+    }
+
+    private static string EscapeLua(string text)
+    {
+        return text.Replace("\\", "\\\\").Replace("\"", "\\\"");
+    }
+}
