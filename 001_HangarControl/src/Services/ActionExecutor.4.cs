@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Windows.Threading;
-using HangarControl.Config;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Features.CoPilot;
-using HangarControl.Helicopters;
 using HangarControl.Input;
-using HangarControl.Output;
-using HangarControl.Simulator;
 
 namespace HangarControl.Services
 {

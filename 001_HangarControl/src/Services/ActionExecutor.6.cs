@@ -5,12 +5,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Services.BIP;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
 using HangarControl.Services.DCS.AircraftLibrary;
 using HangarControl.Services.XPlane;
-using HangarControl.Services.Macros;
 
 namespace HangarControl.Services
 {

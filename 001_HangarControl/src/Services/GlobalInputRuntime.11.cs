@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.ControlBindings.Json;
-using HangarControl.Services.HidInput;
 using static HangarControl.Services.ControlBindings.ButtonBindingStore;
 
 namespace HangarControl.Services;

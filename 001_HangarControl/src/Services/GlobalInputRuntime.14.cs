@@ -6,8 +6,6 @@ using System.Windows;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Input;
 using System.Diagnostics;
-using HangarControl.Services.RemoteIntegration;
-using HangarControl.Services.ElectricalOverhead;
 using HangarControl.Services.WinWing;
 using HangarControl.Diagnostics.Services;
 using Whisper.net;

@@ -10,14 +10,7 @@ using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.FsSdk;
 using HangarControl.Services.Hardware;
-using HangarControl.Services.Hardware.GoFlight;
-using HangarControl.Services.Hardware.HapticPulse;
-using HangarControl.Services.Hardware.Haptics;
-using HangarControl.Services.Hardware.LeoNav;
-using HangarControl.Services.HID;
-using HangarControl.Services.Hardware.StreamDeck;
 using HangarControl.Services.Input;
 
 namespace HangarControl.Services

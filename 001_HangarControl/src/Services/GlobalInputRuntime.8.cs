@@ -12,7 +12,6 @@ using HangarControl.Diagnostics.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.Throttle;
 
 using SharpDX.DirectInput;
 

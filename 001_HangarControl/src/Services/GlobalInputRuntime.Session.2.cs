@@ -2,9 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Settings;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.SimConnect.Config;
 using HangarControl.Services.Input;
 
 namespace HangarControl.Services

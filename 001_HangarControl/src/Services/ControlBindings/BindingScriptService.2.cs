@@ -5,11 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using HangarControl.Diagnostics.Extensions;
 using HangarControl.Services.DCS;
-using HangarControl.Services.MSFS;
 using HangarControl.Services.TouchPanel;
-using HangarControl.Services.VoiceControl;
 using HangarControl.Services.XPlane;
 
 namespace HangarControl.Services.ControlBindings

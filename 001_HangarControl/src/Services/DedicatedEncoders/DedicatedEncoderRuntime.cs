@@ -2,11 +2,9 @@ using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services;
-using HangarControl.Services.Bridges;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.SimConnect.Dispatch;
 
 namespace HangarControl.Services.DedicatedEncoders;
 

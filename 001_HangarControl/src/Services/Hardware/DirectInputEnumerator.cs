@@ -1,4 +1,3 @@
-using HangarControl.Diagnostics.Helpers;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using SharpDX.DirectInput;

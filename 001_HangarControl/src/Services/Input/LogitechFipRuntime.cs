@@ -9,7 +9,6 @@ using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.LogitechFip;
 using HangarControl.Services.LogitechSwitchPanel;
-using HangarControl.Services.ProfileManagement;
 
 namespace HangarControl.Services.Input;
 

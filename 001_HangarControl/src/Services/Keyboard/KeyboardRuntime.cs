@@ -5,7 +5,6 @@ using System.Linq;
 using HangarControl.Devices.Abstractions;
 using HangarControl.Devices.Keyboard;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Platform;
 using HangarControl.Diagnostics.Interfaces;
 using ButtonBinding = HangarControl.Services.ControlBindings.ButtonBindingStore.ButtonBinding;
 using ActionKind = HangarControl.Services.ControlBindings.ButtonBindingStore.ActionKind;

@@ -1,9 +1,7 @@
-using HangarControl.Diagnostics.Helpers;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Helpers;
-using HangarControl.Services.Dynamic;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;

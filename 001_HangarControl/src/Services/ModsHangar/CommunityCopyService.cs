@@ -1,4 +1,3 @@
-using HangarControl.Diagnostics.Extensions;
 using HangarControl.Diagnostics.Models;
 
 namespace HangarControl.Services.ModsHangar;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Text.Json;
 using HangarControl.Models.ModsHangar;
-using HangarControl.Services.ModsHangar.Interfaces;
 
 namespace HangarControl.Services.ModsHangar
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using SkiaSharp;
-using HangarControl.Services.Buttons;
 
 namespace HangarControl.Services.StreamDeck
 {

@@ -9,7 +9,6 @@ using System.Windows;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.DCS;
 using HangarControl.Services.DCS.AircraftLibrary;
-using HangarControl.Services.Settings;
 using HangarControl.Services.SimConnect;
 
 using NAudio.Wave;

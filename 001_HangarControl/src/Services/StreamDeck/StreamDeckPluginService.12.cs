@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.IO;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Diagnostics.Events;
 using HangarControl.Services.DCS;
 using HangarControl.Services.SimConnect;
 

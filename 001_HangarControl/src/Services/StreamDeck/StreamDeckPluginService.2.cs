@@ -12,7 +12,6 @@ using System.Windows;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
-using HangarControl.Services.Icons;
 using HangarControl.Services.SimConnect;
 
 namespace HangarControl.Services.StreamDeck

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Services.Profiles;
 
 namespace HangarControl.Services.StreamDeck;
 

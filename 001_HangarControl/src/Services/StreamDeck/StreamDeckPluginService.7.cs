@@ -4,10 +4,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
-using HangarControl.Services.Configuration;
 using HangarControl.Services.DCS;
 using HangarControl.Services.DCS.AircraftLibrary;
-using HangarControl.Services.HC;
 using HangarControl.Services.VJoy;
 
 namespace HangarControl.Services.StreamDeck;

@@ -9,18 +9,8 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using HangarControl.AppLinkClient;
-using HangarControl.Auth;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Services.Audio;
-using HangarControl.Services.CommandCatalog;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Pages;
-using HangarControl.Services.SimConnection;
-using HangarControl.Services.StreamDeck.Actions;
-using HangarControl.Services.StreamDeck.CommandExecution;
-using HangarControl.Services.StreamDeck.Interfaces;
-using HangarControl.Services.StreamDeck.Models;
 
 
 namespace HangarControl.Services.StreamDeck;

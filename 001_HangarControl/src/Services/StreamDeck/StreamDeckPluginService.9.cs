@@ -14,7 +14,6 @@ using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
-using HangarControl.Services.MobiFlight;
 using HangarControl.Services.SimConnect;
 
 namespace HangarControl.Services.StreamDeck

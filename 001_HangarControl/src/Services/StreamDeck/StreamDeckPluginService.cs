@@ -16,7 +16,6 @@ using HangarControl.Diagnostics.Models;
 using HangarControl.Services.DCS;
 using HangarControl.Services.Caching;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.vJoy;
 
 namespace HangarControl.Services.StreamDeck
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using HangarControl.Services;
-using HangarControl.Services.MobiFlight;
 
 namespace HangarControl.Services.TouchPanel
 {

@@ -1,6 +1,3 @@
-using HangarControl.Services.Fcu;
-using HangarControl.Services.Overhead;
-using HangarControl.Services.Simconnect;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
 using ModernWpf;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.TouchPanel.Models;
 using ButtonBindingStore = HangarControl.Services.ControlBindings.ButtonBindingStore;
 using HangarControl.Diagnostics;
 using HangarControl.Diagnostics.Interfaces;

@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using HangarControl.Hardware;
 using HangarControl.Diagnostics.Models;
 
 namespace HangarControl.Services.TouchPanel;

@@ -8,9 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using HangarControl.Services;
-using HangarControl.Services.Boxes;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Profiles;
 using HangarControl.Services.StreamDeck;
 using HangarControl.Views;
 

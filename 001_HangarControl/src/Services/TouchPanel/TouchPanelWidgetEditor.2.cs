@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using HangarControl.Services.FlagRemap;
 using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using HangarControl.Models;
 using HangarControl.Services.Remote;
-using HangarControl.Services.Webview;
 using IOPath = System.IO.Path;
 
 namespace HangarControl.Services.TouchPanel;

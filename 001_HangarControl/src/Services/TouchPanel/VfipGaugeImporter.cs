@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Diagnostics.Extensions;
 
 namespace HangarControl.Services.TouchPanel;
 

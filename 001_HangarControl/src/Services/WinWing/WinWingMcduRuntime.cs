@@ -4,8 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Xml.Linq;
-using HangarControl.Data.Databases;
-using HangarControl.Data.Repositories;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services.WinWing.Providers;

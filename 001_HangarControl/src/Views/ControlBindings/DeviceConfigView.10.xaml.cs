@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Threading;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.ControlBindings.Services;
 
 namespace HangarControl.Views.ControlBindings
 {

@@ -9,7 +9,6 @@ using HangarControl.Devices.Abstractions;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;
-using HangarControl.Services.Profiles;
 
 namespace HangarControl.Views.ControlBindings
 {

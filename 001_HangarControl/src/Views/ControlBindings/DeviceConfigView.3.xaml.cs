@@ -15,8 +15,6 @@ using System.Windows.Threading;
 using HangarControl.Services;
 using Microsoft.Win32;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Outputs;
-using HangarControl.Services.Sequencer;
 using HangarControl.Services.Input;
 using HangarControl.Services.Remote;
 using HangarControl.Diagnostics.Services;

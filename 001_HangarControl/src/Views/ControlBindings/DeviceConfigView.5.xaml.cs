@@ -10,9 +10,6 @@ using System.Windows;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.XPlane;
-using HangarControl.Services.InputHooks;
-using HangarControl.Services.DcsBios;
-using HangarControl.Services.Logging;
 using HangarControl.Services.SimConnect;
 using HangarControl.Models;
 

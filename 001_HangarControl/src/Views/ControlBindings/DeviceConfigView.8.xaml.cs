@@ -9,7 +9,6 @@ using System.Windows.Input;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Input;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.Monitoring;
 using Microsoft.Win32;
 
 namespace HangarControl.Views.ControlBindings

@@ -14,21 +14,15 @@ using System.Windows.Media;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Devices.Abstractions;
-using HangarControl.Helpers.Common;
 using HangarControl.Models;
 using HangarControl.Services;
-using HangarControl.Services.Configuration;
-using HangarControl.Services.Coordination;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.Input;
-using HangarControl.Services.JoystickMonitor;
 
 using HangarControl.Services.ControlBindings;
-using HangarControl.Views.Builders;
 using HangarControl.Views.ControlBindings;
 
 using HangarControl.Services.Keyboard;
-using HangarControl.Helpers.Logging;
 
 namespace HangarControl.Views.ControlBindings
 {

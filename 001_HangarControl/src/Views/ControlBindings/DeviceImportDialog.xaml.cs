@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.ControlBindings.Models;
 using static HangarControl.Services.ControlBindings.DeviceExportService;
 
 namespace HangarControl.Views.ControlBindings

@@ -30,7 +30,6 @@ using HangarControl.Services.DedicatedEncoders;
 using HangarControl.Services.Input;
 using HangarControl.Services.Keyboard;
 using HangarControl.Services.Knobster;
-using HangarControl.Services.MacroExecution;
 using HangarControl.Services.Midi;
 using HangarControl.Services.HoneycombBravo;
 using HangarControl.Services.WinWing;

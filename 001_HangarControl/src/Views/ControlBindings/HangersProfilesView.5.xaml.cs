@@ -9,7 +9,6 @@ using HangarControl.Devices;
 using HangarControl.Devices.Abstractions;
 using HangarControl.Services;
 using HangarControl.Models;
-using HangarControl.Services.DcsHookSetup;
 using HangarControl.Views.ControlBindings;
 
 // *** StyleCop full-file suppression ***

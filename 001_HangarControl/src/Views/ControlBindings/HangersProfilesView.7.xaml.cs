@@ -1,4 +1,3 @@
-using HangarControl.Views.Dialogs;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -13,18 +12,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using HangarControl.Controls;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Helpers;
 using HangarControl.Models;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.CrossConnectBackend;
-using HangarControl.Services.CrossConnectBackend.Modules;
-using HangarControl.Services.Engine;
 using HangarControl.Services.SimConnect;
-using HangarControl.Services.VAM;
-using HangarControl.ViewModels;
 
 namespace HangarControl.Views.ControlBindings
 {

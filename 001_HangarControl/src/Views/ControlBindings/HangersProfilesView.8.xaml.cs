@@ -8,7 +8,6 @@ using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.Midi;
-using HangarControl.Services.ProfileStore;
 using Microsoft.Win32;
 using System.IO.Pipes;
 

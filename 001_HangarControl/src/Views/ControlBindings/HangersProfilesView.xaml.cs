@@ -12,7 +12,6 @@ using HangarControl.Diagnostics.Services;
 using HangarControl.Helpers;
 using HangarControl.Services;
 using HangarControl.Services.Caching;
-using HangarControl.Services.Core;
 using HangarControl.Services.DCS;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.ControlBindings;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using HangarControl.Models;
 using HangarControl.Services;
-using HangarControl.Views.SimConnect;
 using HangarControl.Services.SimConnect;
 
 namespace HangarControl.Views.ControlBindings

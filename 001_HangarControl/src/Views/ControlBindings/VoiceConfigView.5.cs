@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Services;
-using HangarControl.Services.AppSettings;
 using HangarControl.Services.Input;
 using HangarControl.Services.Voice;
 using Microsoft.Win32;

@@ -1,7 +1,6 @@
 using HangarControl.Helpers;
 using HangarControl.Services;
 using HangarControl.Services.Voice;
-using HangarControl.Views.BookBank;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
 using System;

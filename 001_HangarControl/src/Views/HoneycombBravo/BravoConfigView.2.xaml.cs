@@ -13,7 +13,6 @@ using HangarControl.Diagnostics.Services;
 using HangarControl.Services;
 using HangarControl.Services.Input;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.DeviceConfig;
 using HangarControl.Services.Remote;
 using HangarControl.Services.HoneycombBravo;
 using HangarControl.Views.ControlBindings;

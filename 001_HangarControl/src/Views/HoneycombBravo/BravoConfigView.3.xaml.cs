@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using HangarControl.Services.ControlBindings;
-using HangarControl.Services.Profiles;
 using HangarControl.Views.ControlBindings;
 using System.Windows.Input;
 using System.Windows.Controls.Primitives;
@@ -16,9 +15,6 @@ using WpfTabItem = System.Windows.Controls.TabItem;
 using WpfPanel = System.Windows.Controls.Panel;
 using System.Windows.Threading;
 using SharpDX.DirectInput;
-using HangarControl.Services.Joystick;
-using HangarControl.Services.HoneycombBravo.Bridge.IPC;
-using HangarControl.Services.HoneycombBravo.Bridge.Queue;
 using HangarControl.Services.SimConnect;
 using HangarControl.Services.Backup;
 namespace HangarControl.Views.HoneycombBravo

@@ -3,11 +3,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using HangarControl.Services.Hardware.Controllers;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.SimConnect;
 using HangarControl.Services.XPlane;
-using HangarControl.Services.FlightSim;
 using HangarControl.Services.TacPad;
 using HangarControl.Views.ControlBindings;
 

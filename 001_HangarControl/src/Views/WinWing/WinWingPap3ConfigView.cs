@@ -13,7 +13,6 @@ namespace HangarControl.Views.WinWing
     using HangarControl.Services.ControlBindings;
     using HangarControl.Services.WinWing;
     using HangarControl.Views.ControlBindings;
-    using HangarControl.Views.Dialogs;
     using Microsoft.Win32;
 
     public partial class WinWingPap3ConfigView : Window

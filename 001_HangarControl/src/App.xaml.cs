@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace HangarControl
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SimMonitor
+{
+    public partial class App : Application
+    {
+    }
+}
