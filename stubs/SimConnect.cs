@@ -18,6 +18,7 @@ namespace Microsoft.FlightSimulator.SimConnect
     [Flags] public enum SIMCONNECT_EVENT_FLAG { DEFAULT = 0, GROUPID_IS_PRIORITY = 0x10 }
     public enum SIMCONNECT_SIMOBJECT_TYPE { USER = 0 }
     public enum SIMCONNECT_EXCEPTION : uint { UNRECOGNIZED_ID = 3 }
+    public enum SIMCONNECT_INPUT_EVENT_TYPE : uint { DOUBLE = 1 }
 
     public class SIMCONNECT_RECV { }
     public class SIMCONNECT_RECV_OPEN : SIMCONNECT_RECV { }
@@ -34,6 +35,11 @@ namespace Microsoft.FlightSimulator.SimConnect
         public object[] rgData = Array.Empty<object>();
     }
 
+    public class SIMCONNECT_RECV_GET_INPUT_EVENT : SIMCONNECT_RECV
+    {
+        public uint dwRequestID; public SIMCONNECT_INPUT_EVENT_TYPE eType; public object[] Value = Array.Empty<object>();
+    }
+
     public struct SIMCONNECT_INPUT_EVENT_DESCRIPTOR { public string Name; public ulong Hash; }
 
     /// <summary>The simulator end shared by every link opened in this process.</summary>
@@ -45,6 +51,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         static readonly Dictionary<string, byte[]> _areas = new(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, (uint Integer, string Text)> _states = new(StringComparer.OrdinalIgnoreCase);
         internal static readonly List<SIMCONNECT_INPUT_EVENT_DESCRIPTOR> InputEvents = new();
+        static readonly Dictionary<ulong, double> _inputEventValues = new();
 
         /// <summary>Raised when a link writes a client data area: area name and the whole area.</summary>
         public static event Action<string, byte[]>? ClientDataWritten;
@@ -67,16 +74,23 @@ namespace Microsoft.FlightSimulator.SimConnect
             lock (Gate) return _states.TryGetValue(name, out var s) ? s : (0u, "");
         }
 
-        public static void AddInputEvent(string name)
+        /// <summary>Adds an input event of the loaded aircraft, or sets the value of one.</summary>
+        public static void SetInputEvent(string name, double value)
         {
             lock (Gate)
             {
-                if (InputEvents.Any(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase))) return;
                 // FNV-1a of the name gives each input event a stable hash.
                 ulong hash = 14695981039346656037UL;
                 foreach (var ch in name.ToUpperInvariant()) { hash ^= ch; hash *= 1099511628211UL; }
-                InputEvents.Add(new SIMCONNECT_INPUT_EVENT_DESCRIPTOR { Name = name, Hash = hash });
+                if (!_inputEventValues.ContainsKey(hash))
+                    InputEvents.Add(new SIMCONNECT_INPUT_EVENT_DESCRIPTOR { Name = name, Hash = hash });
+                _inputEventValues[hash] = value;
             }
+        }
+
+        internal static double? GetInputEvent(ulong hash)
+        {
+            lock (Gate) return _inputEventValues.TryGetValue(hash, out var v) ? v : null;
         }
 
         /// <summary>The in-sim side writes a client data area; every link subscribed to it is answered.</summary>
@@ -115,6 +129,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 _areas.Clear();
                 _states.Clear();
                 InputEvents.Clear();
+                _inputEventValues.Clear();
             }
             ClientDataWritten = null;
         }
@@ -134,6 +149,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         public delegate void RecvSimobjectDataBytypeEventHandler(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data);
         public delegate void RecvClientDataEventHandler(SimConnect sender, SIMCONNECT_RECV_CLIENT_DATA data);
         public delegate void RecvEnumerateInputEventsEventHandler(SimConnect sender, SIMCONNECT_RECV_ENUMERATE_INPUT_EVENTS data);
+        public delegate void RecvGetInputEventEventHandler(SimConnect sender, SIMCONNECT_RECV_GET_INPUT_EVENT data);
 
         public event RecvOpenEventHandler? OnRecvOpen;
         public event RecvQuitEventHandler? OnRecvQuit;
@@ -145,11 +161,14 @@ namespace Microsoft.FlightSimulator.SimConnect
         public event RecvSimobjectDataBytypeEventHandler? OnRecvSimobjectDataBytype;
         public event RecvClientDataEventHandler? OnRecvClientData;
         public event RecvEnumerateInputEventsEventHandler? OnRecvEnumerateInputEvents;
+        public event RecvGetInputEventEventHandler? OnRecvGetInputEvent;
 
         public sealed record Datum(string Name, string? Units, SIMCONNECT_DATATYPE Type);
         sealed record ClientRequest(uint RequestId, uint DefineId, string Area, bool ChangedOnly) { public byte[]? Last; }
 
         readonly WaitHandle? _signal;
+        readonly IntPtr _hWnd;
+        readonly uint _userEvent;
         readonly Queue<Action> _inbox = new();
         readonly object _lock = new();
         bool _disposed;
@@ -175,6 +194,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         public SimConnect(string szName, IntPtr hWnd, uint UserEventWin32, WaitHandle? hEventHandle, uint ConfigIndex)
         {
             _signal = hEventHandle;
+            _hWnd = hWnd;
+            _userEvent = UserEventWin32;
             lock (Simulator.Gate) Simulator.Links.Add(this);
             Post(() => OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN()));
         }
@@ -183,7 +204,12 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
             lock (_lock) _inbox.Enqueue(message);
             (_signal as EventWaitHandle)?.Set();
+            // With a window handle, the window is told by its user message that messages wait.
+            if (_hWnd != IntPtr.Zero) PostMessage(_hWnd, _userEvent, IntPtr.Zero, IntPtr.Zero);
         }
+
+        [DllImport("user32.dll")]
+        static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         uint Sent()
         {
@@ -458,6 +484,15 @@ namespace Microsoft.FlightSimulator.SimConnect
                 dwRequestID = Id(RequestID), dwArraySize = (uint)items.Length, dwEntryNumber = 0, dwOutOf = 1, rgData = items,
             };
             Post(() => OnRecvEnumerateInputEvents?.Invoke(this, reply));
+        }
+
+        public void GetInputEvent(Enum RequestID, ulong Hash)
+        {
+            var sendId = Sent();
+            var value = Simulator.GetInputEvent(Hash);
+            if (value is null) { Exception(sendId, SIMCONNECT_EXCEPTION.UNRECOGNIZED_ID); return; }
+            var reply = new SIMCONNECT_RECV_GET_INPUT_EVENT { dwRequestID = Id(RequestID), eType = SIMCONNECT_INPUT_EVENT_TYPE.DOUBLE, Value = new object[] { value.Value } };
+            Post(() => OnRecvGetInputEvent?.Invoke(this, reply));
         }
     }
 }

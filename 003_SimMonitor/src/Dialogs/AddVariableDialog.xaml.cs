@@ -12,7 +12,7 @@ namespace SimMonitor.Dialogs
         /// Filled by Add Selected or a double-click; TypedVariable is set only by Add Typed Name.
         /// </summary>
         public List<SimVarCatalog.SimVarDefinition> SelectedSimVars { get; private set; } = new List<SimVarCatalog.SimVarDefinition>();
-        public (VariableType type, string name)? TypedVariable { get; private set; }
+        public (VariableType Type, string Name)? TypedVariable { get; private set; }
 
         private SimVarCatalog.SimVarDefinition[] _allSimVars;
 
