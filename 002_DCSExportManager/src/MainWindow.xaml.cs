@@ -59,6 +59,7 @@ namespace DCSExportManager
         [DllImport("user32.dll", EntryPoint = "SetWindowPos")]
         private static extern bool DCSSetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
+        [StructLayout(LayoutKind.Sequential)]
         private struct DCSRECT { public int Left; public int Top; public int Right; public int Bottom; }
 
         // What the DCS pull found and did on one pass.

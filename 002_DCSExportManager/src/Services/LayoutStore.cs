@@ -1,3 +1,4 @@
+using System.IO;
 using DCSExportManager.Models;
 
 namespace DCSExportManager.Services;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -69,6 +70,13 @@ public class LuaGenerator
 
         var dcsResult = PatchDcsOptions(profile, allExports);
         log.AppendLine($"DCS Options: {dcsResult}");
+
+        // The window the files were written for; the DCS window pull puts DCS there.
+        var bounds = GetWindowBounds(profile, allExports);
+        profile.GeneratedX = bounds.MinX;
+        profile.GeneratedY = bounds.MinY;
+        profile.GeneratedWidth = bounds.Width;
+        profile.GeneratedHeight = bounds.Height;
 
         return log.ToString();
     }
@@ -207,6 +215,7 @@ public class LuaGenerator
             if (export.X + export.Width > absMaxX) absMaxX = export.X + export.Width;
             if (export.Y + export.Height > absMaxY) absMaxY = export.Y + export.Height;
         }
+        IncludeTripleSides(profile, ref absMinX, ref absMinY, ref absMaxX, ref absMaxY);
 
         // VR mode: if VrKeepMainView is off, skip the main desktop/VR area.
         // Recalculate bounds and main viewport size from MFD exports only.
@@ -262,6 +271,13 @@ public class LuaGenerator
         sb.AppendLine($"-- DCS Resolution needed: {totalWidth} x {totalHeight}");
         sb.AppendLine();
         sb.AppendLine("Viewports = {");
+        bool triple = profile.IsTriple && !profile.IsVrMode;
+        if (triple)
+        {
+            // The side screens look one screen width (plus the bezel between) to each side.
+            AppendSide(sb, "Left", profile.TripleLeft, -1, profile.BezelGap, absMinX, absMinY);
+            AppendSide(sb, "Right", profile.TripleRight, 1, profile.BezelGap, absMinX, absMinY);
+        }
         sb.AppendLine("  Center = {");
         sb.AppendLine($"    x = {offsetX},");
         sb.AppendLine($"    y = {offsetY},");
@@ -278,7 +294,8 @@ public class LuaGenerator
         // exports don't produce duplicate Lua keys.
         var seen = new Dictionary<string, ExportEntry>();
         foreach (var export in allExports)
-            seen[export.ViewportName] = export;
+            if (IsValidViewportName(export.ViewportName))
+                seen[export.ViewportName] = export;
         foreach (var kvp in seen)
         {
             var export = kvp.Value;
@@ -292,8 +309,9 @@ public class LuaGenerator
         }
 
         // Post-cockpit overrides
-        sb.AppendLine("UIMainView = Viewports.Center");
-        sb.AppendLine("GU_MAIN_VIEWPORT = Viewports.Center");
+        var ui = triple && (profile.UiViewport is "Left" or "Right") ? profile.UiViewport : "Center";
+        sb.AppendLine($"UIMainView = Viewports.{ui}");
+        sb.AppendLine($"GU_MAIN_VIEWPORT = Viewports.{ui}");
 
         File.WriteAllText(filePath, sb.ToString());
         return filePath;
@@ -418,6 +436,7 @@ public class LuaGenerator
             if (export.X + export.Width > absMaxX) absMaxX = export.X + export.Width;
             if (export.Y + export.Height > absMaxY) absMaxY = export.Y + export.Height;
         }
+        IncludeTripleSides(profile, ref absMinX, ref absMinY, ref absMaxX, ref absMaxY);
         var totalW = absMaxX - absMinX;
         var totalH = absMaxY - absMinY;
 
@@ -491,6 +510,80 @@ public class LuaGenerator
     // ══════════════════════════════════════════════════════════════════════
     //  Helpers
     // ══════════════════════════════════════════════════════════════════════
+
+    /// <summary>The DCS window in desktop coordinates: MinX/MinY its top-left, Width x Height its size.</summary>
+    public readonly record struct WindowBounds(int MinX, int MinY, int MaxX, int MaxY)
+    {
+        public int Width => MaxX - MinX;
+        public int Height => MaxY - MinY;
+    }
+
+    /// <summary>
+    /// The box the generated files put the DCS window in: the main view (and the triple side
+    /// screens) plus every export, or the exports alone for VR without the main view. The same box
+    /// Generate writes into MonitorSetup and options.lua.
+    /// </summary>
+    public static WindowBounds GetWindowBounds(MasterExportProfile profile, List<ExportEntry> exports)
+    {
+        bool vrOnly = profile.IsVrMode && !profile.VrKeepMainView && exports.Count > 0;
+        int minX = vrOnly ? exports[0].X : profile.MainViewX, minY = vrOnly ? exports[0].Y : profile.MainViewY;
+        int maxX = vrOnly ? minX : profile.MainViewX + profile.MainViewWidth;
+        int maxY = vrOnly ? minY : profile.MainViewY + profile.MainViewHeight;
+        foreach (var e in exports)
+        {
+            minX = Math.Min(minX, e.X); minY = Math.Min(minY, e.Y);
+            maxX = Math.Max(maxX, e.X + e.Width); maxY = Math.Max(maxY, e.Y + e.Height);
+        }
+        if (!vrOnly) IncludeTripleSides(profile, ref minX, ref minY, ref maxX, ref maxY);
+        return new WindowBounds(minX, minY, maxX, maxY);
+    }
+
+    private static readonly HashSet<string> ReservedNames = new(StringComparer.Ordinal)
+    {
+        "and", "break", "do", "else", "elseif", "end", "false", "for", "function", "goto", "if", "in",
+        "local", "nil", "not", "or", "repeat", "return", "then", "true", "until", "while",
+        // Names the MonitorSetup file itself sets.
+        "_", "name", "description", "Viewports", "UIMainView", "GU_MAIN_VIEWPORT",
+    };
+
+    /// <summary>A viewport name becomes a Lua global in the MonitorSetup file, so it must be a Lua
+    /// name that isn't a keyword or one of the file's own names.</summary>
+    public static bool IsValidViewportName(string? name) =>
+        !string.IsNullOrEmpty(name) && Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_]*$") && !ReservedNames.Contains(name);
+
+    /// <summary>True when Config/MonitorSetup already holds a file under this profile's name that
+    /// this app didn't write.</summary>
+    public bool IsForeignMonitorSetup(string profileName)
+    {
+        var path = Path.Combine(_dcsSavedGamesPath, MonitorSetupFolder, SanitizeFileName(profileName) + ".lua");
+        return File.Exists(path) && !FileContainsOurTag(path);
+    }
+
+    private static void IncludeTripleSides(MasterExportProfile profile, ref int minX, ref int minY, ref int maxX, ref int maxY)
+    {
+        if (!profile.IsTriple || profile.IsVrMode) return;
+        foreach (var side in new[] { profile.TripleLeft, profile.TripleRight })
+        {
+            if (side == null || side.Width <= 0 || side.Height <= 0) continue;
+            minX = Math.Min(minX, side.X); minY = Math.Min(minY, side.Y);
+            maxX = Math.Max(maxX, side.X + side.Width); maxY = Math.Max(maxY, side.Y + side.Height);
+        }
+    }
+
+    private static void AppendSide(StringBuilder sb, string key, MainViewSide side, int direction, int bezelGap, int absMinX, int absMinY)
+    {
+        // viewDx counts in screen widths, so a bezel of g pixels adds g / width to the turn.
+        var viewDx = direction * (1 + (side.Width > 0 ? (double)bezelGap / side.Width : 0));
+        sb.AppendLine($"  {key} = {{");
+        sb.AppendLine($"    x = {side.X - absMinX},");
+        sb.AppendLine($"    y = {side.Y - absMinY},");
+        sb.AppendLine($"    width = {side.Width},");
+        sb.AppendLine($"    height = {side.Height},");
+        sb.AppendLine($"    viewDx = {viewDx.ToString("0.######", CultureInfo.InvariantCulture)},");
+        sb.AppendLine("    viewDy = 0,");
+        sb.AppendLine($"    aspect = {side.Width} / {side.Height},");
+        sb.AppendLine("  },");
+    }
 
     private bool FileContainsOurTag(string filePath)
     {
