@@ -22,38 +22,20 @@ public partial class MainWindow : Window
     /// This is the per-user Run key under HKCU, so writing it needs no elevation.
     /// </summary>
     private const string StartupKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-    private const string StartupValueName = "DCSExportManager";
 
-    private AppSettings _settings;
     private System.Windows.Forms.NotifyIcon? _trayIcon;
-    private bool _forceClose;
-    private DispatcherTimer? _dcsLaunchTimer;
-    private bool _dcsDetected;
-    private int _repositionAttempts;
     /// <summary>
     /// With the 2 s fast interval, 30 attempts cover roughly the first minute after DCS starts.
     /// </summary>
     private const int MaxRepositionAttempts = 30;
-    private DisplayGuardService? _displayGuard;
 
     // ── DCS window mover P/Invoke ──────────────────────────────────
     [DllImport("user32.dll", EntryPoint = "EnumWindows")]
     private static extern bool DCSEnumWindows(DCSEnumWindowsProc lpEnumFunc, IntPtr lParam);
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint DCSGetWindowThreadProcessId(IntPtr hWnd, out uint processId);
-
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-    private static extern bool DCSIsWindowVisible(IntPtr hWnd);
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-    private static extern bool DCSGetWindowRect(IntPtr hWnd, out DCSRECT lpRect);
-
     [DllImport("user32.dll", EntryPoint = "SetWindowPos")]
     private static extern bool DCSSetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter,
         int X, int Y, int cx, int cy, uint uFlags);
-
-    private delegate bool DCSEnumWindowsProc(IntPtr hWnd, IntPtr lParam);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct DCSRECT { public int Left, Top, Right, Bottom; }
@@ -335,11 +317,6 @@ public partial class MainWindow : Window
         if (_trayIcon is not null) _trayIcon.Visible = false;
     }
 
-    private void TrayIcon_DoubleClick(object? sender, EventArgs e)
-    {
-        RestoreFromTray();
-    }
-
     private void RestoreFromTray()
     {
         // The window is shown before setting Normal and then activated, so it comes back on screen
@@ -359,15 +336,6 @@ public partial class MainWindow : Window
         _trayIcon?.Dispose();
         _trayIcon = null;
         Close();
-    }
-
-    private void MainWindow_StateChanged(object? sender, EventArgs e)
-    {
-        if (WindowState == WindowState.Minimized && _settings.MinimizeToTray)
-        {
-            Hide();
-            ShowTrayIcon();
-        }
     }
 
     protected override void OnClosing(CancelEventArgs e)
@@ -463,13 +431,6 @@ public partial class MainWindow : Window
     #endregion
 
     #region DCS Window Mover & Repositioner
-
-    private void StartDcsLaunchWatcher()
-    {
-        _dcsLaunchTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        _dcsLaunchTimer.Tick += DcsLaunchWatcher_Tick;
-        _dcsLaunchTimer.Start();
-    }
 
     /// <summary>
     /// This is a small state machine. While idle it polls every 3 s. When DCS first appears it
@@ -723,14 +684,4 @@ public partial class MainWindow : Window
     }
 
     #endregion
-
-    private void BtnMonitorSetup_Click(object sender, RoutedEventArgs e)
-    {
-        MainFrame.Content = new MonitorSetupView();
-    }
-
-    private void BtnAircraftExports_Click(object sender, RoutedEventArgs e)
-    {
-        MainFrame.Content = new AircraftExportsView();
-    }
 }

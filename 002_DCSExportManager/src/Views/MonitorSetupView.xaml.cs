@@ -86,7 +86,6 @@ public partial class MonitorSetupView : Page
         }
         store.SaveLayout(layout);
 
-        DisplayGuardService.Instance.ChooseProfile(name);
         DisplayGuardService.Instance.LockTo(name);
         LoadLayout();
         LoadProfiles(Current?.ProfileName);
