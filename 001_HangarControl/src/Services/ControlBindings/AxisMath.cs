@@ -16,7 +16,7 @@ public static class AxisMath
         t = (t - p.FromPct) / span;
         t = Clamp01(t);
 
-        if (policy == AxisPolicy.CenteredRudderAileron)
+        if (policy == AxisPolicy.Centered)
             t = ApplyCenteredDeadzone(t, p.DzMinPct, p.DzMaxPct);
         else
             t = ApplySliderDeadzone(t, p.DzMinPct, p.DzMaxPct);

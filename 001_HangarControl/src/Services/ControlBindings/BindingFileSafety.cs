@@ -469,7 +469,7 @@ public static class BindingFileSafety
     /// A save that cannot land must be REPORTED as failed, not just logged: its caller has
     /// already replaced in-memory state and would otherwise take an old file for a saved one.
     /// </summary>
-    public static bool WriteText(string path, string text, bool rotateBackup)
+    public static bool WriteText(string path, string text, bool rotateBackup = true)
     {
         // These sibling names are fixed. A temp file left over from an earlier failed save is
         // overwritten by the next attempt.

@@ -241,7 +241,7 @@ namespace HangarControl.Services.ControlBindings
             void AddSpec(string press, ButtonBindingStore.ActionSpec spec)
             {
                 // Null specs and specs of kind None produce no row.
-                if (spec == null || spec.Kind == ButtonBindingStore.ButtonActionKind.None) return;
+                if (spec == null || spec.Kind == ButtonBindingStore.ActionKind.None) return;
                 rows.Add(new BindingRow
                 {
                     DeviceName = deviceName, DeviceCategory = category, Layer = layer,
@@ -268,7 +268,7 @@ namespace HangarControl.Services.ControlBindings
                     Description = b.Description ?? b.Category, UserDescription = b.Description,
                     Control = control, PressType = press + " (Sequence)",
                     Action = joinedSeq,
-                    Specs = steps.Where(s => s?.Action != null && s.Action.Kind != ButtonBindingStore.ButtonActionKind.None)
+                    Specs = steps.Where(s => s?.Action != null && s.Action.Kind != ButtonBindingStore.ActionKind.None)
                                  .Select(s => s.Action).ToList(),
                     SpecJoiner = " > ",
                 });
@@ -277,7 +277,7 @@ namespace HangarControl.Services.ControlBindings
             {
                 if (steps == null || steps.Count == 0) return;
                 var joinedStep = string.Join(" | ", steps
-                    .Where(s => s != null && s.Kind != ButtonBindingStore.ButtonActionKind.None)
+                    .Where(s => s != null && s.Kind != ButtonBindingStore.ActionKind.None)
                     .Select(s => s.ToDisplay()));
                 // If every step is null or of kind None, no row is added.
                 if (string.IsNullOrWhiteSpace(joinedStep)) return;
@@ -288,7 +288,7 @@ namespace HangarControl.Services.ControlBindings
                     Description = b.Description ?? b.Category, UserDescription = b.Description,
                     Control = control, PressType = press + " (Step Cycle)",
                     Action = joinedStep,
-                    Specs = steps.Where(s => s != null && s.Kind != ButtonBindingStore.ButtonActionKind.None)
+                    Specs = steps.Where(s => s != null && s.Kind != ButtonBindingStore.ActionKind.None)
                                  .ToList(),
                     SpecJoiner = " | ",
                 });

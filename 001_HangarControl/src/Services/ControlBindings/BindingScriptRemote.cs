@@ -310,7 +310,7 @@ public static class BindingScriptRemote
                     "dcs" => BindingScriptService.ExtraList.Dcs,
                     _ => BindingScriptService.ExtraList.MsfsEvents,
                 };
-                var guide = await Task.Run(() => BindingScriptService.BuildGuide(ctx, names, extra))
+                var guide = await Task.Run(() => BindingScriptService.BuildGuide(ctx, names, extra, null))
                     .ConfigureAwait(false);
                 return new Response { ExitCode = ExitOk, Report = head, Guide = guide };
             }
@@ -481,8 +481,8 @@ public static class BindingScriptRemote
                         $"Couldn't save the allow setting: {ex.Message}");
                 }
             }
-            // Only Deny refuses. Every other choice counts as approval.
-            return win.Choice != ExternalScriptConsentWindow.Answer.Deny;
+            // Only No refuses. Every other choice counts as approval.
+            return win.Choice != ExternalScriptConsentWindow.Answer.No;
         });
     }
 

@@ -129,11 +129,11 @@ namespace HangarControl.Services.ControlBindings
         /// <summary>Every action a saved binding carries, over its five slots.</summary>
         private static IEnumerable<(string slot, string what)> DescribeButton(ButtonBindingStore.ButtonBinding b)
         {
-            foreach (var x in Slot("short", b.ShortActionMode, b.Short, b.ShortSequence, b.ShortStep, b.ShortToggleOnSeq, b.ShortToggleOffSeq)) yield return x;
-            foreach (var x in Slot("long", b.LongActionMode, b.Long, b.LongSequence, b.LongStep, b.LongToggleOnSeq, b.LongToggleOffSeq)) yield return x;
-            foreach (var x in Slot("double", b.DoubleTapActionMode, b.DoubleTap, b.DoubleTapSequence, b.DoubleTapStep, b.DoubleTapToggleOnSeq, b.DoubleTapToggleOffSeq)) yield return x;
-            foreach (var x in Slot("hold", b.HoldActionMode, b.Hold, b.HoldSequence, b.HoldStep, b.HoldToggleOnSeq, b.HoldToggleOffSeq)) yield return x;
-            foreach (var x in Slot("release", b.ReleaseActionMode, b.Release, b.ReleaseSequence, b.ReleaseStep, b.ReleaseToggleOnSeq, b.ReleaseToggleOffSeq)) yield return x;
+            foreach (var x in DescribePress("short", b.ShortActionMode, b.Short, b.ShortSequence, b.ShortStep, b.ShortToggleOnSeq, b.ShortToggleOffSeq)) yield return x;
+            foreach (var x in DescribePress("long", b.LongActionMode, b.Long, b.LongSequence, b.LongStep, b.LongToggleOnSeq, b.LongToggleOffSeq)) yield return x;
+            foreach (var x in DescribePress("double", b.DoubleTapActionMode, b.DoubleTap, b.DoubleTapSequence, b.DoubleTapStep, b.DoubleTapToggleOnSeq, b.DoubleTapToggleOffSeq)) yield return x;
+            foreach (var x in DescribePress("hold", b.HoldActionMode, b.Hold, b.HoldSequence, b.HoldStep, b.HoldToggleOnSeq, b.HoldToggleOffSeq)) yield return x;
+            foreach (var x in DescribePress("release", b.ReleaseActionMode, b.Release, b.ReleaseSequence, b.ReleaseStep, b.ReleaseToggleOnSeq, b.ReleaseToggleOffSeq)) yield return x;
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace HangarControl.Services.ControlBindings
                 {
                     Id = Guid.NewGuid(), Name = name, IsDefault = false,
                     ConditionVariable = lVar, ConditionOperator = lOp, ConditionValue = lVal,
-                    Mode = buttonsOnly ? DeviceLayerStore.LayerMode.ButtonsOnly : DeviceLayerStore.LayerMode.AllBindings,
+                    Mode = buttonsOnly ? DeviceLayerStore.LayerMode.ButtonsOnly : DeviceLayerStore.LayerMode.ButtonsAndAxes,
                     Enabled = true, FallThroughToDefault = fall
                 };
                 result.Notes.Add($"New layer on {d.Name}: \"{name}\", on while {condPhrase}{(fall ? ", anything not bound on it does what it does on Default" : "")}. It's made when the script is applied.");

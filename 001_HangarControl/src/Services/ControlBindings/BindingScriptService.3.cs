@@ -88,7 +88,7 @@ namespace HangarControl.Services.ControlBindings
             {
                 // An axis on a buttons-only layer would never be read, so it is rejected rather
                 // than stored.
-                if (layer != null && layer.Mode == DeviceLayerStore.DeviceLayerMode.ButtonsOnly)
+                if (layer != null && layer.Mode == DeviceLayerStore.LayerMode.ButtonsOnly)
                 {
                     result.Rows.Add(ErrorRow(n, $"{dev.Name}{layerTag} · axis",
                         $"layer \"{layer.Name}\" only changes buttons, so an axis on it would never be used. Leave \"layer\" out for axes."));
@@ -101,13 +101,13 @@ namespace HangarControl.Services.ControlBindings
 
                 var row = new ScriptRow { EntryNumber = n, Note = note, Kind = PressKind.Axis, Device = dev,
                                           Layer = layer, StoreId = storeId, Press = "axis" };
-                if (axIdx == null || !dev.Axes.Any(a => a.Index == axIdx.Value))
+                if (axIdx == null || !dev.Axes.Any(a => a.sourceIndex == axIdx.Value))
                 {
                     row.Control = $"{dev.Name}{layerTag} · axis {axRaw}";
                     row.Status  = RowStatus.Error;
                     row.Problems.Add(dev.Axes.Count == 0
                         ? $"{dev.Name} has no axes."
-                        : $"{dev.Name} has no axis \"{axRaw}\". It has: {string.Join(", ", dev.Axes.Select(a => a.Label))}.");
+                        : $"{dev.Name} has no axis \"{axRaw}\". It has: {string.Join(", ", dev.Axes.Select(a => a.label))}.");
                     result.Rows.Add(row); return;
                 }
                 row.Index   = axIdx.Value;
@@ -199,7 +199,7 @@ namespace HangarControl.Services.ControlBindings
                 var sendsAx = new List<string>();
                 if (mapOut != null)   sendsAx.Add(mapOut.ToDisplay());
                 if (row.AxisZones != null)
-                    foreach (var z in row.AxisZones) sendsAx.Add($"{z.Action.ToDisplay()} ({ZonePct(z.From)} to {ZonePct(z.To)}%)");
+                    foreach (var z in row.AxisZones) sendsAx.Add($"{z.action.ToDisplay()} ({ZonePct(z.lo)} to {ZonePct(z.hi)}%)");
                 row.Sends = sendsAx.Count > 0 ? string.Join(", ", sendsAx) + (row.Invert == true ? " (inverted)" : "") : "";
                 if (row.AxisZones != null) row.Press = "axis zones";
 
@@ -217,8 +217,8 @@ namespace HangarControl.Services.ControlBindings
                 foreach (var a in axNotes)         row.Problems.Add(a);
                 // An axis with neither a target nor zones is Skipped, not an Error. Problems only
                 // lower an Ok to a Warning.
-                row.Status = !drives                ? RowStatus.Skipped
-                           : row.Problems.Count > 0 ? RowStatus.Warning
+                row.Status = !drives                ? RowStatus.Check
+                           : row.Problems.Count > 0 ? RowStatus.Check
                                                     : RowStatus.Ok;
                 result.Rows.Add(row); return;
             }
@@ -510,7 +510,7 @@ namespace HangarControl.Services.ControlBindings
                 // An Error set earlier is never downgraded. Otherwise, any problem makes the row a
                 // Warning.
                 if (row.Status != RowStatus.Error)
-                    row.Status = row.Problems.Count > 0 ? RowStatus.Warning : RowStatus.Ok;
+                    row.Status = row.Problems.Count > 0 ? RowStatus.Check : RowStatus.Ok;
                 result.Rows.Add(row);
             }
         }

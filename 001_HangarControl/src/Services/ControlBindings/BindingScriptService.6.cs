@@ -205,7 +205,7 @@ namespace HangarControl.Services.ControlBindings
             public bool Present { get; set; }
             public int ButtonCount { get; set; }
             public int PovCount { get; set; }
-            public List<(string name, int index)> Axes { get; } = new();
+            public List<(string label, int sourceIndex)> Axes { get; } = new();
             public List<DeviceLayerStore.DeviceLayer> Layers { get; } = new();
 
             /// <summary>The stores' key for the device its bindings are saved against.</summary>
@@ -223,8 +223,8 @@ namespace HangarControl.Services.ControlBindings
         public sealed class AircraftNames
         {
             public string AircraftTitle { get; init; } = "";
-            public List<string> LVars   { get; init; } = new();
-            public List<string> BEvents { get; init; } = new();
+            public List<string> LVars   { get; set; } = new();
+            public List<string> BEvents { get; set; } = new();
             public bool HasLVars   => LVars.Count > 0;
             public bool HasBEvents => BEvents.Count > 0;
 
@@ -263,12 +263,12 @@ namespace HangarControl.Services.ControlBindings
         public sealed class ProfileContext
         {
             public Guid ProfileId { get; init; }
-            public string ProfileName { get; init; } = "";
-            public string HangarName { get; init; } = "";
+            public string ProfileName { get; set; } = "";
+            public string HangarName { get; set; } = "";
             /// <summary>The simulator the script was written against: "msfs", "p3d".</summary>
-            public string Sim { get; init; } = "msfs";
+            public string Sim { get; set; } = "msfs";
             /// <summary>The profile chain whose stores a script's bindings may be found under.</summary>
-            public List<Guid> Chain { get; init; } = new();
+            public List<Guid> Chain { get; set; } = new();
             public List<ScriptDevice> Devices { get; } = new();
         }
 

@@ -437,7 +437,7 @@ namespace HangarControl.Services.ControlBindings
                 sb.AppendLine(dev.Axes.Count > 0 ? "* Axes: " + string.Join(", ", dev.Axes.Select(a => a.label)) : "* Axes: none");
                 if (dev.Layers.Count > 0)
                     sb.AppendLine("* Layers besides Default: " + string.Join(", ", dev.Layers.Select(l =>
-                        l.Mode == DeviceLayerStore.LayerMode.ButtonsOnlyAxisBaseBelow ? l.Name + " (buttons only, no axes)" : l.Name)));
+                        l.Mode == DeviceLayerStore.LayerMode.ButtonsOnly ? l.Name + " (buttons only, no axes)" : l.Name)));
 
                 // What is already named, so a script can be written without asking for it.
                 var named = new List<string>();

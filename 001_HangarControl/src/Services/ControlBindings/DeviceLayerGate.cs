@@ -401,14 +401,14 @@ public static class DeviceLayerGate
                     var running = result;
                     foreach (var sub in condition.SubConditions)
                     {
-                        if (sub.LogicOperator == ButtonBindingStore.ConditionSpec.Logic.And)
+                        if (sub.LogicOperator == ButtonBindingStore.ConditionSpec.LogicOp.And)
                         { if (running) running = EvaluateCondition(sub); }
                         else
                         { if (!running) running = EvaluateCondition(sub); }
                     }
                     return running;
                 }
-                if (condition.LogicOperator == ButtonBindingStore.ConditionSpec.Logic.And)
+                if (condition.LogicOperator == ButtonBindingStore.ConditionSpec.LogicOp.And)
                 {
                     if (!result) return false;
                     foreach (var sub in condition.SubConditions)

@@ -193,7 +193,7 @@ public class DeviceLayerStore
                 // The serialized text is parsed back before it goes to disk. Text that would not
                 // load again is never written and never becomes the last-good copy.
                 wroteOk = ParseRoot(text) != null
-                    && BindingFileSafety.WriteText(_path, text, backupIfDamaged: true);
+                    && BindingFileSafety.WriteText(_path, text, rotateBackup: true);
                 // The cache only advances after the write succeeds. A failed write leaves the
                 // previous good text to fall back on.
                 if (wroteOk)

@@ -97,7 +97,7 @@ public static class VoiceCommandTransfer
                 // target, then checked for whether it still reaches anything.
                 var owner = origin.TryGetValue(src.Index, out var own) ? own : sourceProfileId;
                 if (!link.Global)
-                    link.ScopeId = HangarControl.Services.ControlBindings.ScopedIds.Rebase(link.ScopeId, owner, targetProfileId);
+                    link.ScopeId = HangarControl.Services.ScopedIds.Rebase(link.ScopeId, owner, targetProfileId);
                 // Broken links count toward Result.Linked, not Skipped.
                 if (VoiceLinks.IsBroken(link)) { broken++; continue; }   // pointing at something that's gone - don't fake it
             }

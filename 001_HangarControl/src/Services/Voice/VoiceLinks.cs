@@ -77,7 +77,7 @@ namespace HangarControl.Services.Voice
             // Only non-global links defined in a different profile are rebased; global links keep
             // their scope unchanged.
             if (!r.Global && ownerProfileId != Guid.Empty && profileId != Guid.Empty && ownerProfileId != profileId)
-                r.ScopeId = ControlBindings.ScopedIds.Rebase(r.ScopeId, ownerProfileId, profileId);
+                r.ScopeId = ScopedIds.Rebase(r.ScopeId, ownerProfileId, profileId);
             return r;
         }
 
@@ -91,7 +91,7 @@ namespace HangarControl.Services.Voice
                 {
                     // The first profile in the chain holding a binding for this button wins; with
                     // none found, or on failure, the link's own scope is returned.
-                    var s = id == profileId ? link.ScopeId : ControlBindings.ScopedIds.Rebase(link.ScopeId, profileId, id);
+                    var s = id == profileId ? link.ScopeId : ScopedIds.Rebase(link.ScopeId, profileId, id);
                     if (bs.Load(s, link.ButtonIndex) != null) return s;
                 }
             }

@@ -93,7 +93,7 @@ namespace HangarControl.Views.ControlBindings
                 TxtKeyboardDisplay.Foreground = FindResource("App.TextSecondaryBrush") as System.Windows.Media.Brush;
                 ChkKeyboardHold.IsChecked = false;
                 // The keyboard hold option is shown only for the Press press type.
-                ChkKeyboardHold.Visibility = _currentPressType == PressType.Press ? Visibility.Visible : Visibility.Collapsed;
+                ChkKeyboardHold.Visibility = _currentPressType == PressType.SinglePress ? Visibility.Visible : Visibility.Collapsed;
                 TxtSimEventName.Text = "";
                 TxtSimEventData.Text = "";
                 TxtVarName.Text = "";
@@ -503,7 +503,7 @@ namespace HangarControl.Views.ControlBindings
             var lines = new List<string>();
             foreach (var c in chain)
             {
-                if (c == null || c.Kind == BindingActionKind.None) continue;
+                if (c == null || c.Kind == ButtonBindingStore.ActionKind.None) continue;
                 // Display priority is the friendly form of SimEvent, then KeyboardChord, then
                 // "HcVarName = value" ("?" when the value is null), then ProgressiveAxisEvent, and
                 // finally ToDisplay().

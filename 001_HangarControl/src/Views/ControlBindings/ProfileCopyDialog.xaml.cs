@@ -48,7 +48,7 @@ namespace HangarControl.Views.ControlBindings
                 var currentDeviceName = DeviceConfigView.GetBindingKeyForDeviceStatic(currentDeviceId, DeviceNameText.Text);
                 // The device's binding key is scoped to each profile, giving that profile's id for
                 // the same device.
-                var targetScopedDeviceId = HangarControl.Services.ControlBindings.ScopedIds.ForDevice(profile.Id, currentDeviceName);
+                var targetScopedDeviceId = HangarControl.Services.ScopedIds.ForDevice(profile.Id, currentDeviceName);
 
                 // Check if this device has bindings in this profile
                 var btnCount = buttonStore.LoadAll(targetScopedDeviceId).Count;

@@ -675,7 +675,7 @@ namespace HangarControl.Views.ControlBindings
                 Command = ""
             };
 
-            var dialog = new StepActionEditDialog(newStep, isSequenceAction: true, hasConditionalSupport: false)
+            var dialog = new StepActionEditDialog(newStep, true, false)
             {
                 Owner = this
             };
@@ -706,7 +706,7 @@ namespace HangarControl.Views.ControlBindings
 
             if (stepAction != null)
             {
-                var dialog = new StepActionEditDialog(stepAction, isSequenceAction: true, hasConditionalSupport: false)
+                var dialog = new StepActionEditDialog(stepAction, true, false)
                 {
                     Owner = this
                 };
@@ -873,7 +873,7 @@ namespace HangarControl.Views.ControlBindings
             if (choiceDialog.SelectedChoice == TogglePositionChoice.SingleAction)
             {
                 // Edit single action
-                var dialog = new StepActionEditDialog(ConvertActionSpecToStepVm(config.StepActions[positionIndex], positionIndex + 1), isSequenceAction: true, hasConditionalSupport: false)
+                var dialog = new StepActionEditDialog(ConvertActionSpecToStepVm(config.StepActions[positionIndex], positionIndex + 1), true, false)
                 {
                     Owner = this
                 };

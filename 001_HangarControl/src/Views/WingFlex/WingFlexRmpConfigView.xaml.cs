@@ -936,7 +936,7 @@ namespace HangarControl.Views.WingFlex
             // Tags not in ButtonMap open nothing.
             if (!ButtonMap.TryGetValue(targetKey, out var idx)) return;
             var label = targetKey.Replace("button:", "").Replace("_", " ").ToUpper();
-            var scopedId = Services.ControlBindings.ScopedIds.ForDevice(_profileId, _deviceGuid);
+            var scopedId = Services.ScopedIds.ForDevice(_profileId, _deviceGuid);
             // Any stored record here, even one with no actions, is shown in place of the inherited
             // binding. The highlight pass and the encoder summary fall back to the ancestors
             // whenever the own record has no action.
@@ -1261,7 +1261,7 @@ namespace HangarControl.Views.WingFlex
             {
                 try
                 {
-                    var scopedId = Services.ControlBindings.ScopedIds.ForDevice(_profileId, _deviceGuid);
+                    var scopedId = Services.ScopedIds.ForDevice(_profileId, _deviceGuid);
                     var btnBindings = _buttonStore.LoadAll(scopedId);
                     // Export writes the RmpState and this profile's button bindings under fixed
                     // keys, which Import reads back.
@@ -1322,7 +1322,7 @@ namespace HangarControl.Views.WingFlex
                         // RmpState part was read.
                         if (btnBindings != null && btnBindings.Count > 0)
                         {
-                            var scopedId = Services.ControlBindings.ScopedIds.ForDevice(_profileId, _deviceGuid);
+                            var scopedId = Services.ScopedIds.ForDevice(_profileId, _deviceGuid);
                             foreach (var b in btnBindings) _buttonStore.Save(scopedId, b);
                         }
                         LoadConfiguration();
