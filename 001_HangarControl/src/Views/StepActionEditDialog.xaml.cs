@@ -294,11 +294,11 @@ public partial class StepActionEditDialog : Window
             var ui = new SettingsStore().LoadUiSettings();
             return ui.DefaultActionType switch
             {
-                ActionTypeHelper.Keyboard => TKeyboard,
-                ActionTypeHelper.SimConnect => TSimConnect,
-                ActionTypeHelper.XPlaneCommand => TXPlaneCommand,
-                ActionTypeHelper.XPlaneDataRef => TXPlaneDataRef,
-                ActionTypeHelper.DcsCommand => TDcsCommand,
+                (int)ActionType.Keyboard => TKeyboard,
+                (int)ActionType.SimConnect => TSimConnect,
+                (int)ActionType.XPlaneCommand => TXPlaneCommand,
+                (int)ActionType.XPlaneDataRef => TXPlaneDataRef,
+                (int)ActionType.DcsCommand => TDcsCommand,
                 _ => TSimConnect
             };
         }
@@ -657,7 +657,7 @@ public partial class StepActionEditDialog : Window
         var browseBtn = new Button { Content = "Browse", Width = 70, Height = 32, Margin = new Thickness(6, 0, 0, 0), Background = System.Windows.Media.Brushes.Transparent, Foreground = accentBrush, BorderBrush = accentBrush, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
         browseBtn.Click += (s, e) =>
         {
-            var dlg = new HangarControl.Views.ControlBindings.SimConnectPickerDialog(_txtPAEvent.Text) { Owner = this };
+            var dlg = new HangarControl.Views.ControlBindings.SimConnectPickerDialog(_txtPAEvent.Text, null) { Owner = this };
             if (dlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(dlg.SelectedEventName))
                 _txtPAEvent.Text = dlg.SelectedEventName;
         };

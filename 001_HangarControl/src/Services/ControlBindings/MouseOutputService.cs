@@ -71,7 +71,7 @@ public static class MouseOutputService
     public static void FeedAxis(string key, ButtonBindingStore.MouseActionKind kind, double pct, bool invert, double deadZonePct, double speed)
     {
         long now = Stopwatch.GetTimestamp();
-        var last = Feeds.TryGetValue(key, out var f) ? f : (now, 0.0);
+        var last = Feeds.TryGetValue(key, out var f) ? f : (ticks: now, carry: 0.0);
         double seconds = Math.Min(0.25, (now - last.ticks) / (double)Stopwatch.Frequency);
         double d = Math.Clamp((pct - 50.0) / 50.0, -1, 1) * (invert ? -1 : 1);
         double dz = Math.Clamp(deadZonePct, 0, 99) / 100.0;

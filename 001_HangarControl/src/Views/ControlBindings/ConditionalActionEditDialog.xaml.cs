@@ -883,7 +883,7 @@ namespace HangarControl.Views.ControlBindings
             try
             {
                 var currentText = TxtDcsCommandTrue.Text;
-                var dialog = new Views.ControlBindings.DCS.DcsCommandPickerDialog(currentText, null, deviceCategoryOnly: true)
+                var dialog = new Views.ControlBindings.DCS.DcsCommandPickerDialog(currentText, null)
                 {
                     Owner = this
                 };
@@ -910,7 +910,7 @@ namespace HangarControl.Views.ControlBindings
             try
             {
                 var currentText = TxtDcsCommandFalse.Text;
-                var dialog = new Views.ControlBindings.DCS.DcsCommandPickerDialog(currentText, null, deviceCategoryOnly: true)
+                var dialog = new Views.ControlBindings.DCS.DcsCommandPickerDialog(currentText, null)
                 {
                     Owner = this
                 };

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
+using HangarControl.Services.SimConnect;
 
 namespace HangarControl.Views.ControlBindings;
 
