@@ -214,7 +214,7 @@ public sealed class VrShare : IDisposable
     }
 
     /// <summary>Copies one rendered frame into the slot's pixel area. The sequence number goes odd, then even around the copy, so the overlay can tell a torn write from a finished one.</summary>
-    public void WriteFrame(int slot, int width, int height, byte[] rgba, int offset)
+    public void WriteFrame(int slot, int width, int height, byte[] rgba, int offset = 0)
     {
         if (width <= 0 || height <= 0 || width > MaxSide || height > MaxSide) { return; }
         // This is at most 2048 × 2048 × 4 = 16,777,216 bytes, which fits both an int and the

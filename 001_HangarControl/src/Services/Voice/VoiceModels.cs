@@ -1,27 +1,5 @@
 namespace HangarControl.Services.Voice;
 
-/// <summary>Backend AI enrichment provider (roadmap). Local = point AI Endpoint at an Ollama/LM Studio server — no key, nothing leaves the machine.</summary>
-public enum VoiceAiProvider
-{
-    /// <summary>
-    /// Enums are saved by name (JsonStringEnumConverter), so renaming a member makes existing files
-    /// fail to deserialize, and Load then falls back to all defaults.
-    /// </summary>
-    Anthropic,
-    OpenAi,
-    Local
-}
-
-/// <summary>How the voice engine gets its audio.</summary>
-public enum VoiceListenMode
-{
-    /// <summary>Mic + trigger button gates the mic (trigger held, or pressed once when Latched).</summary>
-    PushToTalk,
-
-    /// <summary>Always-on mic; the wake word starts a command.</summary>
-    AlwaysListen
-}
-
 /// <summary>
 /// Persisted voice-control settings. Lives in its own JSON file, not AppConfig — per the cross-module
 /// rules, only the Main module may touch App.Configuration. Threading model: every member is owned and
