@@ -122,9 +122,9 @@ public sealed class FipDevice
         _reader.Start();
     }
 
-    internal void Stop(bool unplugged)
+    internal void Stop(bool removed)
     {
-        _gone = unplugged;
+        _gone = removed;
         _stopping = true;
         _wake.Set();
         try { _input.CompleteAdding(); } catch { }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 
 using HangarControl.Diagnostics.Interfaces;
@@ -48,7 +49,7 @@ public sealed class SerialEncoderStore
             d.ComPort.Equals(entry.ComPort, StringComparison.OrdinalIgnoreCase));
         _root.Devices.Add(entry);
         Save();
-        _ = _log?.LogVerbose(MODULE_ID, "SES-001", $"Added serial encoder: {entry.Name} on {entry.ComPort}");
+        _log?.LogVerbose(MODULE_ID, "SES-001", $"Added serial encoder: {entry.Name} on {entry.ComPort}");
     }
 
     public void Update(SerialEncoderEntry entry)
@@ -60,7 +61,7 @@ public sealed class SerialEncoderStore
             entry.LastUsed = DateTime.UtcNow;
             _root.Devices[idx] = entry;
             Save();
-            _ = _log?.LogVerbose(MODULE_ID, "SES-002", $"Updated serial encoder: {entry.Name}");
+            _log?.LogVerbose(MODULE_ID, "SES-002", $"Updated serial encoder: {entry.Name}");
         }
     }
 
@@ -69,7 +70,7 @@ public sealed class SerialEncoderStore
         if (_root.Devices.RemoveAll(d => d.Id == id) > 0)
         {
             Save();
-            _ = _log?.LogVerbose(MODULE_ID, "SES-003", $"Removed serial encoder: {id}");
+            _log?.LogVerbose(MODULE_ID, "SES-003", $"Removed serial encoder: {id}");
         }
     }
 
@@ -87,13 +88,13 @@ public sealed class SerialEncoderStore
             {
                 var json = File.ReadAllText(_path);
                 _root = JsonSerializer.Deserialize<StoreRoot>(json) ?? new();
-                _ = _log?.LogVerbose(MODULE_ID, "SES-010",
+                _log?.LogVerbose(MODULE_ID, "SES-010",
                     $"Loaded {_root.Devices.Count} serial encoder(s)");
             }
         }
         catch (Exception ex)
         {
-            _ = _log?.LogWarning(MODULE_ID, "SES-011", "Failed to load serial encoder store", ex);
+            _log?.LogWarning(MODULE_ID, "SES-011", "Failed to load serial encoder store", ex);
             _root = new();
         }
     }
@@ -113,7 +114,7 @@ public sealed class SerialEncoderStore
         }
         catch (Exception ex)
         {
-            _ = _log?.LogWarning(MODULE_ID, "SES-012", "Failed to save serial encoder store", ex);
+            _log?.LogWarning(MODULE_ID, "SES-012", "Failed to save serial encoder store", ex);
         }
     }
 

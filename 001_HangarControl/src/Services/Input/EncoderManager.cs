@@ -333,7 +333,7 @@ namespace HangarControl.Services.Input
             return 1;
         }
 
-        public WingFlex.EncoderClickAccel? ClickAcceleration(Guid deviceId, int buttonIndex)
+        public EncoderClickAccel? ClickAcceleration(Guid deviceId, int buttonIndex)
         {
             var id = deviceId.ToString();
             foreach (var kvp in _encoders)

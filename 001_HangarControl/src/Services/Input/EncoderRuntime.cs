@@ -362,7 +362,7 @@ namespace HangarControl.Services.Input
                     bool runningResult = result;
                     foreach (var subCond in condition.SubConditions)
                     {
-                        if (subCond.LogicOperator == ButtonBindingStore.LogicOperator.AND)
+                        if (subCond.LogicOperator == ButtonBindingStore.ConditionSpec.LogicOp.And)
                         {
                             // AND: both current result and next condition must pass
                             if (runningResult)
@@ -385,7 +385,7 @@ namespace HangarControl.Services.Input
                 else
                 {
                     // Top-level logic mode: all sub-conditions use LogicOperator
-                    if (condition.LogicOperator == ButtonBindingStore.LogicOperator.AND)
+                    if (condition.LogicOperator == ButtonBindingStore.ConditionSpec.LogicOp.And)
                     {
                         // AND logic: all sub-conditions must be true
                         if (!result) return false;

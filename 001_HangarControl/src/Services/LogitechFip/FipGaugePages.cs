@@ -168,7 +168,7 @@ public static class FipGaugePages
         {
             foreach (var (control, evt) in d)
                 page.Bindings[control] = new LogitechSwitchPanelBindingsStore.SwitchBinding
-                    { ActionType = LogitechSwitchPanelBindingsStore.SwitchActionType.SimConnectEvent, EventName = evt };
+                    { ActionType = (int)HangarControl.Views.ControlBindings.ActionType.SimConnect, EventName = evt };
         }
         else
         {
@@ -179,7 +179,7 @@ public static class FipGaugePages
             {
                 if (IsKnob(kv.Key))
                     page.Bindings[kv.Key] = new LogitechSwitchPanelBindingsStore.SwitchBinding
-                        { ActionType = LogitechSwitchPanelBindingsStore.SwitchActionType.SimConnectEvent, EventName = kv.Value };
+                        { ActionType = (int)HangarControl.Views.ControlBindings.ActionType.SimConnect, EventName = kv.Value };
             }
         }
     }
@@ -249,7 +249,7 @@ public static class FipGaugePages
             // touch controls are added here. This runs even when a DCS variant is picked.
             if (!IsKnob(kv.Key))
                 page.Bindings[kv.Key] = new LogitechSwitchPanelBindingsStore.SwitchBinding
-                    { ActionType = LogitechSwitchPanelBindingsStore.SwitchActionType.SimConnectEvent, EventName = kv.Value };
+                    { ActionType = (int)HangarControl.Views.ControlBindings.ActionType.SimConnect, EventName = kv.Value };
         }
         return page;
     }

@@ -9,7 +9,7 @@ namespace HangarControl.Services.LogitechFip;
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum FipAutoShow
 {
-    None,
+    Off,
     SwitchTo,
     Warning
 }

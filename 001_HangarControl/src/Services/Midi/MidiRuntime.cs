@@ -828,7 +828,7 @@ namespace HangarControl.Services.Midi
                     {
                         GlobalInputRuntime.RaiseZoneLearnInput(deviceId, zoneDir, zoneDisplay);
                         // A claimed input is consumed, and nothing below runs for it.
-                        if (GlobalInputRuntime.TryZoneClaimAndFire(deviceId, zoneDir))
+                        if (GlobalInputRuntime.TryZoneClaimAndFire(deviceId, zoneDir, 1))
                         {
                             // Advance encoder tracking without firing; baseline must stay current
                             // or the next unclaimed turn computes the wrong direction.

@@ -486,8 +486,8 @@ namespace HangarControl.Services.VJoy
                     info.HasAxisRX = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.RX);
                     info.HasAxisRY = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.RY);
                     info.HasAxisRZ = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.RZ);
-                    info.HasSlider = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.SL0);
-                    info.HasDial = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.DIAL);
+                    info.HasSlider = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.Slider);
+                    info.HasDial = VJoyNative.AxisExists(_vjoy, deviceId, (int)VJoyAxis.Dial);
                 }
             }
             catch (Exception ex)

@@ -1053,14 +1053,14 @@ private DedicatedEncoderBindingsStore.EncoderDeviceSettings ReadSettingsFromUi()
             if (dlg.ShowDialog() == true)
             {
                 // Yes gives ButtonsOnly; any other answer, including closing the box, gives
-                // AllInputs.
+                // ButtonsAndAxes.
                 var layerModeDlg = CustomMessageBox.Show(this,
                     "Which inputs should this layer condition gate?\n\n" +
                     "Yes = Buttons Only: Axes always pass through, only buttons and encoders are gated.\n\n" +
                     "No = All Inputs: Both buttons and axes are gated by this condition.",
                     "Layer Mode", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes
                     ? Services.ControlBindings.DeviceLayerStore.LayerMode.ButtonsOnly
-                    : Services.ControlBindings.DeviceLayerStore.LayerMode.AllInputs;
+                    : Services.ControlBindings.DeviceLayerStore.LayerMode.ButtonsAndAxes;
                 // Enabled carries over from the existing layer; a new layer starts enabled.
                 var newLayer = new Services.ControlBindings.DeviceLayerStore.DeviceLayer
                 {

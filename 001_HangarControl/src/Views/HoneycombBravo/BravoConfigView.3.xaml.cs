@@ -23,7 +23,7 @@ namespace HangarControl.Views.HoneycombBravo
     {
         /// <summary>
         /// Turns the flat stored binding into one editable config per press type. A press type
-        /// whose stored mode is None gets no entry at all.
+        /// whose stored mode is no ActionMode gets no entry at all.
         /// </summary>
         private static Dictionary<PressType, PressTypeConfig> BuildUnifiedConfigsFromStore(ButtonBindingStore.ButtonBinding b)
         {
@@ -31,7 +31,7 @@ namespace HangarControl.Views.HoneycombBravo
             static void Add(Dictionary<PressType, PressTypeConfig> d, PressType pt, int modeInt, ButtonBindingStore.ActionSpec? single, List<ButtonBindingStore.SequenceStep>? seq, List<ButtonBindingStore.ActionSpec>? step, List<ButtonBindingStore.SequenceStep>? onSeq, List<ButtonBindingStore.SequenceStep>? offSeq, Action<PressTypeConfig>? propertyInit = null)
             {
                 var m = (ActionMode)modeInt;
-                if (m == ActionMode.None) return;
+                if (!Enum.IsDefined(m)) return;
                 var cfg = new PressTypeConfig { PressType = pt, ActionMode = m };
                 switch (m)
                 {

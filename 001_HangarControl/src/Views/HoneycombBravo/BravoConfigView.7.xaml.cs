@@ -108,12 +108,6 @@ namespace HangarControl.Views.HoneycombBravo
             }
         }
 
-        /// <summary>
-        /// &amp;&amp; binds tighter than ||, so this reads "null, or Kind None with no conditional
-        /// actions". A None action with one conditional action is not empty.
-        /// </summary>
-        internal static bool IsActionEmpty(ButtonBindingStore.ActionSpec a) => a == null || a.Kind == ButtonBindingStore.ActionKind.None && (a.ConditionalActions == null || a.ConditionalActions.Count == 0);
-
         private static readonly int[] DetentButtonIndices = [23, 24, 25, 26, 27, 32];
 
         private static readonly SolidColorBrush DescOnlyBrush = new SolidColorBrush(Color.FromRgb(0xD0, 0xC0, 0x30));

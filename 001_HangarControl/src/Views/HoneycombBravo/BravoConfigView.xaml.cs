@@ -406,7 +406,7 @@ namespace HangarControl.Views.HoneycombBravo
             // Combine layer scoping with device conditions (e.g. "When LVar 0")
             // so bindings are precisely scoped to this layer + condition.
             // Because each condition gets its own scoped ID, we naturally get per-LVar/per-value layers.
-            _inheritanceScopedIds = DeviceLayerStore.BuildFallbackScopedIds(_baseScopedId, _parentBaseScopedIds, layer, isAxis: true);
+            _inheritanceScopedIds = DeviceLayerStore.BuildFallbackScopedIds(_baseScopedId, _parentBaseScopedIds, layer, true);
             if (layer == null)
             {
                 _storeDeviceId = _baseScopedId;

@@ -490,10 +490,10 @@ namespace HangarControl.Views.Knobster
                     "Yes = Buttons Only: Axes always pass through, only buttons and encoders are gated.\n\n" +
                     "No = All Inputs: Both buttons and axes are gated by this condition.",
                     "Layer Mode", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                // Any result other than Yes, including a dismissed box, selects AllInputs.
+                // Any result other than Yes, including a dismissed box, selects ButtonsAndAxes.
                 var mode = modeResult == MessageBoxResult.Yes
                     ? DeviceLayerStore.LayerMode.ButtonsOnly
-                    : DeviceLayerStore.LayerMode.AllInputs;
+                    : DeviceLayerStore.LayerMode.ButtonsAndAxes;
                 var newLayer = new DeviceLayerStore.DeviceLayer
                 {
                     DeviceKey = key,

@@ -491,8 +491,8 @@ namespace HangarControl.Views.LogitechFip
 
         private void ShowPageKind(FipPage page)
         {
-            PnlTouch.Visibility = page.Kind == FipPageKind.Touch ? Visibility.Visible : Visibility.Collapsed;
-            BtnGaugeSettings.Visibility = page.Kind == FipPageKind.Touch && FipGaugePages.HasSettings(page) ? Visibility.Visible : Visibility.Collapsed;
+            PnlTouch.Visibility = page.Kind == FipPageKind.TouchPanel ? Visibility.Visible : Visibility.Collapsed;
+            BtnGaugeSettings.Visibility = page.Kind == FipPageKind.TouchPanel && FipGaugePages.HasSettings(page) ? Visibility.Visible : Visibility.Collapsed;
             PnlRegion.Visibility = page.Kind == FipPageKind.ScreenRegion ? Visibility.Visible : Visibility.Collapsed;
             PnlImage.Visibility = page.Kind == FipPageKind.Image ? Visibility.Visible : Visibility.Collapsed;
             PnlAutoCondition.Visibility = page.AutoShow == FipAutoShow.Off ? Visibility.Collapsed : Visibility.Visible;

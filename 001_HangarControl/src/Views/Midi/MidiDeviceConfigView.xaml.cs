@@ -2586,7 +2586,7 @@ namespace HangarControl.Views.Midi
                     "Layer Mode", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // Yes means buttons and encoders only, with axes always passing. No gates every
                 // input.
-                var mode = result == MessageBoxResult.Yes ? DeviceLayerStore.LayerMode.ButtonsOnly : DeviceLayerStore.LayerMode.AllInputs;
+                var mode = result == MessageBoxResult.Yes ? DeviceLayerStore.LayerMode.ButtonsOnly : DeviceLayerStore.LayerMode.ButtonsAndAxes;
                 // The enabled flag is carried over from the existing layer, and a new layer starts
                 // enabled.
                 var layer = new DeviceLayerStore.DeviceLayer
