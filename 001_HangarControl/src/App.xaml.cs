@@ -1,8 +1,154 @@
+using System;
+using System.Linq;
+using System.Threading;
 using System.Windows;
+using HangarControl.Diagnostics.Interfaces;
+using HangarControl.Diagnostics.Models;
+using HangarControl.Diagnostics.Services;
+using HangarControl.Services;
+using HangarControl.Services.Caching;
+using ModernWpf;
 
 namespace HangarControl
 {
+    /// <summary>
+    /// The start: command-line jobs that need no window, then logging, the single-instance check,
+    /// the start-up services and the licence and trial state, then MainWindow.
+    /// </summary>
     public partial class App : Application
     {
+        private const string MODULE_ID = "App";
+
+        /// <summary>The program's log sink; null until the start has created it.</summary>
+        public static ILogService? Logger { get; private set; }
+
+        public ILogService LogService { get; private set; } = null!;
+        public LoggingSettings LoggingSettings { get; private set; } = new();
+        public ReportOutbox ReportOutbox { get; private set; } = null!;
+
+        private Mutex? _singleInstance;
+        private int _shutdownLogged;
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            var args = e.Args ?? Array.Empty<string>();
+
+
+            StartLogging();
+
+            _singleInstance = new Mutex(false, "HangarControl.SingleInstance." + Environment.UserName);
+            if (!TryOwn(_singleInstance))
+            {
+                Logger?.LogInfo(MODULE_ID, "APP-SECOND", "HangarControl is already running; this copy closes.");
+                MessageBox.Show("HangarControl is already running.", "HangarControl", MessageBoxButton.OK, MessageBoxImage.Information);
+                Shutdown(0);
+                return;
+            }
+
+            LogService.NotifyStorageReady();
+            LogMigration.RunInBackground(LogService, LoggingSettings);
+            UiStallWatch.Start(Dispatcher);
+            ApplyTheme(LoadSavedTheme());
+
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            StartupUri = new Uri("/HangarControl;component/src/MainWindow.xaml", UriKind.Relative);
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            LogShutdown("application exit");
+            try { UiStallWatch.Stop(); } catch { }
+            try { (LogService as IDisposable)?.Dispose(); } catch { }
+            try { _singleInstance?.ReleaseMutex(); } catch { }
+            base.OnExit(e);
+        }
+
+        // ---- logging ------------------------------------------------------------------------
+
+        private void StartLogging()
+        {
+            LoggingSettings = LoggingSettingsStore.Load();
+            var log = new FileLogService(LoggingSettings, LoggingSettingsStore.Save);
+            LogService = log;
+            Logger = log;
+            HcLog.Attach(log);
+            ReportOutbox = new ReportOutbox(LoggingSettings);
+            new UnhandledExceptionHandler(log).Register();
+            log.LogInfo(MODULE_ID, "APP-START", $"HangarControl starting (args: {Environment.GetCommandLineArgs().Length - 1})");
+        }
+
+        /// <summary>Persists the shared logging settings and applies them to the running log.</summary>
+        public void SaveLoggingSettings()
+        {
+            LoggingSettingsStore.Save(LoggingSettings);
+            LogService?.ApplySettings(LoggingSettings);
+        }
+
+        /// <summary>One closing line per run, flushed so it reaches the file before the process ends.</summary>
+        public static void LogShutdown(string reason)
+        {
+            var log = Logger;
+            if (log == null || Current is not App app || Interlocked.Exchange(ref app._shutdownLogged, 1) == 1) return;
+            log.LogInfo(MODULE_ID, "APP-SHUTDOWN", $"HangarControl shutting down: {reason}");
+            try { log.FlushAllAsync(TimeSpan.FromSeconds(2)).Wait(TimeSpan.FromSeconds(3)); } catch { }
+        }
+
+        // ---- command line -------------------------------------------------------------------
+
+        private static bool TryOwn(Mutex mutex)
+        {
+            try { return mutex.WaitOne(0); }
+            catch (AbandonedMutexException) { return true; }
+        }
+
+        // ---- theme --------------------------------------------------------------------------
+
+        public static ApplicationTheme CurrentTheme { get; private set; } = ApplicationTheme.Dark;
+
+        public static event Action<ApplicationTheme>? ThemeChanged;
+
+        private static ApplicationTheme LoadSavedTheme()
+        {
+            try
+            {
+                return string.Equals(SettingsCache.Instance.GetUiSettings().Theme, nameof(ApplicationTheme.Light), StringComparison.OrdinalIgnoreCase)
+                    ? ApplicationTheme.Light : ApplicationTheme.Dark;
+            }
+            catch { return ApplicationTheme.Dark; }
+        }
+
+        /// <summary>Switches the palette and remembers the choice for the next start.</summary>
+        public static void ApplyThemeAndPersist(ApplicationTheme theme)
+        {
+            ApplyTheme(theme);
+            try
+            {
+                var ui = SettingsCache.Instance.GetUiSettings();
+                ui.Theme = theme.ToString();
+                SettingsCache.Instance.SaveUiSettings(ui);
+            }
+            catch (Exception ex)
+            {
+                Logger?.LogWarning(MODULE_ID, "APP-THEME-SAVE", $"Theme choice not saved: {ex.Message}");
+            }
+        }
+
+        /// <summary>Replaces the palette dictionary; views using the App.* brushes dynamically follow.</summary>
+        private static void ApplyTheme(ApplicationTheme theme)
+        {
+            CurrentTheme = theme;
+            if (Current != null)
+            {
+                var merged = Current.Resources.MergedDictionaries;
+                var palette = new ResourceDictionary
+                {
+                    Source = new Uri($"/HangarControl;component/Resources/Palette.{theme}.xaml", UriKind.Relative)
+                };
+                if (merged.Count > 0) merged[0] = palette; else merged.Add(palette);
+            }
+            HangarControl.Helpers.ThemePalette.OnThemeChanged(theme);
+            ThemeChanged?.Invoke(theme);
+        }
     }
 }

@@ -17,9 +17,15 @@ namespace DCSExportManager.Services;
 /// </summary>
 public static class StartupTaskService
 {
+#if HANGARCONTROL
+    // HangarControl links this file; its logon task and Run entry carry its own name.
+    private const string TaskName = "HangarControl";
+    private const string RunValueName = "HangarControl";
+#else
     private const string TaskName = "DCS Export Manager";
-    private const string RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     private const string RunValueName = "DCSExportManager";
+#endif
+    private const string RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
 
     /// <summary>Handed to the launch this task starts, so a start that came from Windows can be
     /// told apart from one the user asked for.</summary>
@@ -135,8 +141,7 @@ $@"<?xml version=""1.0"" encoding=""UTF-16""?>
         // A failed query counts as no task.
         if (QueryTaskXml() is null) return true;          // already off
 
-        // This name has to stay the same as TaskName.
-        if (RunSchtasks("/Delete /TN \"DCS Export Manager\" /F", out var output) != 0)
+        if (RunSchtasks($"/Delete /TN \"{TaskName}\" /F", out var output) != 0)
         {
             error = output + "\n\nIf this task was made while running as administrator, run " +
                             "DCS Export Manager as administrator to turn it off.";

@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Compression;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;

@@ -627,7 +627,7 @@ public sealed class UnhandledExceptionHandler
 
             bool success = await HttpCrashReporter.UploadCrashReportAsync(
                 crashReportPath,
-                onProgress: msg =>
+                string.Empty, msg =>
                 {
                     // The prefix match is ordinal and case-sensitive. Only messages starting
                     // "ERROR" or "WARNING" are raised to warning level.
