@@ -163,7 +163,7 @@ internal sealed class KnobsterDevice : IInputDevice
             control: control,
             value: delta,
             kind: "relative",
-            attributes: new Dictionary<string, object> { ["delta"] = delta }
+            meta: new Dictionary<string, object> { ["delta"] = delta }
         ));
     }
     
@@ -173,7 +173,7 @@ internal sealed class KnobsterDevice : IInputDevice
             control: "button",
             value: pressed ? 1.0 : 0.0,
             kind: "digital",
-            attributes: new Dictionary<string, object> { ["pressed"] = pressed }
+            meta: new Dictionary<string, object> { ["pressed"] = pressed }
         ));
     }
     

@@ -454,10 +454,10 @@ namespace HangarControl.Devices.LogitechMultiPanel
                 _log.LogVerbose(MODULE_ID, "LMPD-050", $"Input: {controlName}");
 
             var inputEvent = new DeviceInputEvent(
-                ControlName: controlName,
-                Value: 1.0,
-                Kind: "Button",
-                Meta: null
+                control: controlName,
+                value: 1.0,
+                kind: "Button",
+                meta: null
             );
 
             Input?.Invoke(this, inputEvent);

@@ -123,10 +123,10 @@ namespace HangarControl.Devices.LogitechMultiPanel
                     // Ids carry the position i in the filtered scan, not the device path.
                     // OpenDuplex reads it back from the third colon-separated part.
                     var descriptor = new DeviceDescriptor(
-                        Provider: ProviderName,
-                        Id: $"logitech:multipanel:{i}",
-                        DisplayName: name,
-                        Capabilities: DeviceCapabilities.Duplex
+                        provider: ProviderName,
+                        id: $"logitech:multipanel:{i}",
+                        displayName: name,
+                        capabilities: DeviceCapabilities.Duplex
                     );
 
                     // Verbose: Descriptor created

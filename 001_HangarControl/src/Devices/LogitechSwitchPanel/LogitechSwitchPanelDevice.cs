@@ -319,7 +319,7 @@ public sealed class LogitechSwitchPanelDevice : IDuplexDevice
     {
         // The value is always 1.0. On/off state and position are carried in the control name.
         var evt = new DeviceInputEvent(
-            controlName: controlName,
+            control: controlName,
             value: 1.0,
             kind: "Button"
         );

@@ -81,10 +81,10 @@ public sealed class LogitechSwitchPanelProvider : IDeviceProvider
                 // ID Format: logitech:switchpanel:<device_index>
                 // NOTE: We use index instead of DevicePath because DevicePath is not stable across reboots/USB ports.
                 var descriptor = new DeviceDescriptor(
-                    Provider: ProviderName,
-                    Id: $"logitech:switchpanel:{i}",
-                    DisplayName: displayName,
-                    Capabilities: DeviceCapabilities.Duplex
+                    provider: ProviderName,
+                    id: $"logitech:switchpanel:{i}",
+                    displayName: displayName,
+                    capabilities: DeviceCapabilities.Duplex
                 );
 
                 _log?.LogVerbose(MODULE_ID, "LSPV-014", $"Created descriptor: {descriptor.DisplayName} [Index={i}]");

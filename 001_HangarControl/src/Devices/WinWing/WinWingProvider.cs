@@ -108,7 +108,7 @@ namespace HangarControl.Devices.WinWing
                         provider: ProviderName,
                         id: $"winwing:pid:{device.ProductID:X4}",  // Use PID only, not DevicePath
                         displayName: displayName,
-                        caps: DeviceCapabilities.Output);
+                        capabilities: DeviceCapabilities.Output);
 
                     _log?.LogVerbose(MODULE_ID, "WWPV-014", $"Created descriptor: {descriptor.DisplayName}");
 

@@ -107,7 +107,7 @@ namespace HangarControl.Services.XPlane
                     if (lines[i].Contains("_joy_override"))
                     {
                         // Load override setting from UiSettings
-                        var ui = new HangarControl.SettingsStore().LoadUiSettings();
+                        var ui = new HangarControl.Services.SettingsStore().LoadUiSettings();
                         // Settings are reloaded for each matching line; the value written follows
                         // XPlaneOverrideFlightControls as it is at call time.
                         lines[i] = ui.XPlaneOverrideFlightControls ? "_joy_override 1" : "_joy_override 0";
@@ -128,7 +128,7 @@ namespace HangarControl.Services.XPlane
                 if (!joystickOverrideEnabled)
                 {
                     // Load override setting from UiSettings
-                    var ui = new HangarControl.SettingsStore().LoadUiSettings();
+                    var ui = new HangarControl.Services.SettingsStore().LoadUiSettings();
                     lines.Add(ui.XPlaneOverrideFlightControls ? "_joy_override 1" : "_joy_override 0");
                 }
                 if (!eqPfcYokeEnabled)
@@ -1492,7 +1492,7 @@ namespace HangarControl.Services.XPlane
             {
                 // Settings are reloaded on every call, so a changed XPlaneOverrideFlightControls
                 // takes effect the next time this runs.
-                var store = new HangarControl.SettingsStore();
+                var store = new HangarControl.Services.SettingsStore();
                 var ui = store.LoadUiSettings();
                 var paths = store.LoadSimPaths();
                 
