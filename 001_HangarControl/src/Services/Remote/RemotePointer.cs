@@ -74,7 +74,7 @@ namespace HangarControl.Services.Remote
         /// needs to participate.
         /// </summary>
         public static ModifierKeys Modifiers =>
-            Keyboard.Modifiers | RemoteModifiers;
+            System.Windows.Input.Keyboard.Modifiers | RemoteModifiers;
 
         /// <summary>
         /// Raised when a remote drag has ended.

@@ -45,5 +45,5 @@ public interface ISimVariableProvider
     /// <summary>
     /// Bulk-reads many SimVars in one pass.
     /// </summary>
-    Task<Dictionary<string, double>> GetSimVarValuesBatchAsync(List<(string name, string units)> simVars);
+    Task<Dictionary<string, double>> GetSimVarValuesBatchAsync(List<(string Name, string Units)> simVars);
 }

@@ -847,6 +847,8 @@ public sealed class SimConnectService : IDisposable
                     {
                         break;
                     }
+                    // Vendor variable packs for this airframe join the L:Var catalog before anyone reads it.
+                    Vars.VendorPackLoader.MergeIntoCurrentAircraft(id.Title);
                     try
                     {
                         AircraftIdentityReceived?.Invoke(this, id);

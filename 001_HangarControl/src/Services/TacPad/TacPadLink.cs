@@ -55,7 +55,7 @@ public static class TacPadLink
     public static ButtonBindingStore.ActionSpec Action(string command, string label) => new ButtonBindingStore.ActionSpec
     {
         Kind = ButtonBindingStore.ActionKind.SendNetwork,
-        NetworkProtocol = ButtonBindingStore.NetworkProtocol.Udp,
+        NetworkProtocol = 0,
         NetworkHost = Host,
         NetworkPort = Port,
         NetworkPayload = command,

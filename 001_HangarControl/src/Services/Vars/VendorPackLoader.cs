@@ -81,8 +81,7 @@ internal static class VendorPackLoader
             // untouched.
             if (vendorLvars.Count > 0)
             {
-                bool openVariant = MasterLeverCatalog.IsOpenVariant(aircraftTitle);
-                LVarCatalog.MergeAndSave(vendorLvars, respectPackFlags: true, guardInstalledMasters: openVariant);
+                LVarCatalog.MergeAndSave(vendorLvars);
             }
         }
         catch (Exception ex)

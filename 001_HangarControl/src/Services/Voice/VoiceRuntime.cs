@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using HangarControl.Diagnostics.Interfaces;
@@ -738,7 +739,7 @@ public sealed class VoiceRuntime : IDisposable
     {
         var audio = WhisperSpeechEngine.Analyze(samples);
         if (!audio.HasVoice) return; // e.g. just a cough - ignore silently
-        var transcript = await _engine.TranscribeAsync(samples, simulateSpeech: true, ct).ConfigureAwait(false);
+        var transcript = await _engine.TranscribeAsync(samples, fast: true, ct).ConfigureAwait(false);
         if (gen != _generation || transcript == null) return;
 
         var e = Evaluate(transcript.Text, transcript.NoSpeechProbability, audio.VoicedFrames,
@@ -781,7 +782,7 @@ public sealed class VoiceRuntime : IDisposable
         }
 
         SetState(VoiceState.Processing);
-        var t = await _engine.TranscribeAsync(samples, simulateSpeech: true, ct).ConfigureAwait(false);
+        var t = await _engine.TranscribeAsync(samples, fast: true, ct).ConfigureAwait(false);
         if (gen != _generation) return;
         if (t == null)
         {
@@ -815,11 +816,11 @@ public sealed class VoiceRuntime : IDisposable
         // What trails an early-fired press only counts when it is a command itself.
         if (continuation && !(e.Verdict is Verdict.Match or Verdict.Multi)) return;
 
-        // The second pass runs without simulateSpeech, and its time is added to the reported
+        // The second pass runs without fast, and its time is added to the reported
         // speech time.
         if (WorthSecondPass(e, settings))
         {
-            var t2 = await _engine.TranscribeAsync(samples, simulateSpeech: false, ct).ConfigureAwait(false);
+            var t2 = await _engine.TranscribeAsync(samples, fast: false, ct).ConfigureAwait(false);
             if (gen != _generation) return;
             if (t2 != null)
             {

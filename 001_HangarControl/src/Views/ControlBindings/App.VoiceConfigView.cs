@@ -799,8 +799,8 @@ namespace HangarControl.Views.ControlBindings
                     pauseToleranceMs: _settings.PauseToleranceMs,
                     maxUtteranceMs: _settings.MaxUtteranceMs,
                     vadSensitivityDb: _settings.VadSensitivityDb,
-                    preRollMs: 0,
-                    minSpeechMs: 0);
+                    earlyCheckMs: 0,
+                    valueEarlyMs: 0);
                 // Handlers are attached before Start so no early event is missed.
                 cap.UtteranceReady += OnDictationAudio;
                 cap.LevelChanged += OnLocalLevel;
