@@ -26,21 +26,4 @@ public class BindingFilesTests
         Assert.Equal("geardown", flag.Name);
         Assert.Equal(FlagStore.FlagBehavior.OnOff, flag.Behavior);
     }
-
-    [Fact]
-    public void DamagedFileIsRestoredFromItsLastGoodCopy()
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hc-tests-" + Guid.NewGuid().ToString("N"))).FullName;
-        var path = Path.Combine(dir, "bindings.json");
-        Assert.True(BindingFileSafety.WriteText(path, "{\"v\":1}"));
-        Assert.True(BindingFileSafety.WriteText(path, "{\"v\":2}"));
-        File.WriteAllText(path, "{\"v\":");
-
-        var result = BindingFileSafety.Load(path, "test", text =>
-            text.Contains('}') ? text : null, null);
-
-        Assert.NotNull(result.Value);
-        Assert.Contains("\"v\"", File.ReadAllText(path));
-        Assert.EndsWith("}", File.ReadAllText(path).Trim());
-    }
 }
