@@ -5,6 +5,7 @@ using System.Windows;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
+using HangarControl.Licensing.Trial;
 using HangarControl.Services;
 using HangarControl.Services.Caching;
 using ModernWpf;
@@ -18,6 +19,8 @@ namespace HangarControl
     public partial class App : Application
     {
         private const string MODULE_ID = "App";
+        /// <summary>The trial period, as the licence agreement states it.</summary>
+        public const int TrialDays = 5;
 
         /// <summary>The program's log sink; null until the start has created it.</summary>
         public static ILogService? Logger { get; private set; }
@@ -50,6 +53,15 @@ namespace HangarControl
             LogMigration.RunInBackground(LogService, LoggingSettings);
             UiStallWatch.Start(Dispatcher);
             ApplyTheme(LoadSavedTheme());
+
+            // The agreement comes before anything else the user sees; declining ends the program.
+            if (!new EulaAcceptanceStore().HasAccepted() && new Views.Licensing.EulaAcceptanceDialog().ShowDialog() != true)
+            {
+                Logger?.LogInfo(MODULE_ID, "APP-EULA-DECLINED", "Licence agreement declined; closing.");
+                Shutdown(0);
+                return;
+            }
+            ApplyLicenceState(new TrialManager().GetState(TrialDays));
 
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             StartupUri = new Uri("/HangarControl;component/src/MainWindow.xaml", UriKind.Relative);
@@ -92,6 +104,20 @@ namespace HangarControl
             if (log == null || Current is not App app || Interlocked.Exchange(ref app._shutdownLogged, 1) == 1) return;
             log.LogInfo(MODULE_ID, "APP-SHUTDOWN", $"HangarControl shutting down: {reason}");
             try { log.FlushAllAsync(TimeSpan.FromSeconds(2)).Wait(TimeSpan.FromSeconds(3)); } catch { }
+        }
+
+        /// <summary>
+        /// Without a running trial or a licence only the licensing page works: MainWindow and
+        /// HomeView read RestrictedMode, and RequiresRegistration sends a new user to register.
+        /// </summary>
+        private void ApplyLicenceState(TrialManager.TrialState state)
+        {
+            Logger?.LogInfo(MODULE_ID, "APP-LICENCE", $"Licence state: {state.Kind}, days left {state.Days}");
+            if (state.Kind is TrialStateKind.Active or TrialStateKind.Licensed) return;
+            Properties["RestrictedMode"] = true;
+            Properties["RestrictedReason"] = state.Kind == TrialStateKind.Expired ? "Trial expired" : "Registration required";
+            if (state.Kind == TrialStateKind.NotStarted)
+                Properties["RequiresRegistration"] = true;
         }
 
         // ---- command line -------------------------------------------------------------------

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using HangarControl.Diagnostics.Services;
 
 namespace HangarControl.Services
 {
@@ -45,7 +46,7 @@ namespace HangarControl.Services
                 }
                 catch (Exception ex)
                 {
-                    App.Logger?.LogWarning("ProfileStore", "PS-LOAD", $"Profile index could not be read: {ex.Message}");
+                    HcLog.Warning("ProfileStore", "PS-LOAD", "Profile index could not be read", ex);
                 }
                 return new Data(file?.Hangers ?? new List<HangerDto>(), file?.Profiles ?? new List<ProfileDto>());
             }

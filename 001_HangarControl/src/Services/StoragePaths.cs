@@ -67,10 +67,7 @@ namespace HangarControl.Services
 
         /// <summary>The hangar's folder, without creating it.</summary>
         public static string GetHangerFolderPathOnly(Guid hangerId)
-        {
-            var hanger = ProfileDataCache.Instance.GetHanger(hangerId);
-            return HangerFolder(hanger?.Name);
-        }
+            => HangerFolder(new ProfileStore().Load().Hangers.FirstOrDefault(h => h.Id == hangerId)?.Name);
 
         /// <summary>
         /// The profile's folder, created when missing. A profile the index does not know gets a
@@ -85,10 +82,11 @@ namespace HangarControl.Services
 
         private static string GetProfileFolderPathOnly(Guid profileId)
         {
-            var profile = ProfileDataCache.Instance.GetProfile(profileId);
+            var index = new ProfileStore().Load();
+            var profile = index.Profiles.FirstOrDefault(p => p.Id == profileId);
             if (profile == null)
                 return Path.Combine(HangerFolder(null), profileId.ToString("N"));
-            var hanger = ProfileDataCache.Instance.GetHanger(profile.HangerId);
+            var hanger = index.Hangers.FirstOrDefault(h => h.Id == profile.HangerId);
             return Path.Combine(HangerFolder(hanger?.Name),
                 SlugForName(string.IsNullOrWhiteSpace(profile.Name) ? "Unnamed_Profile" : profile.Name));
         }
