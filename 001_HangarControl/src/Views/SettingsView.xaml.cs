@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using HangarControl.Licensing;
+using HangarControl.Licensing.Trial;
+using HangarControl.Services;
+using HangarControl.Services.Caching;
+using ModernWpf;
+
+namespace HangarControl.Views
+{
+    /// <summary>
+    /// The licensing page (register a licence key, or start the trial with an email only) and the
+    /// application settings: theme, window and start-up behaviour, data and simulator folders,
+    /// and the way to the logging settings.
+    /// </summary>
+    public partial class SettingsView : UserControl
+    {
+        private const string MODULE_ID = "SettingsView";
+
+        /// <summary>One folder row: its label, its text box, and where the value is kept.</summary>
+        private sealed record PathRow(string Label, TextBox Box);
+
+        private readonly List<PathRow> _paths = new();
+        private bool _loading = true;
+
+        public SettingsView()
+        {
+            InitializeComponent();
+            LoadLicence();
+            LoadSettings();
+            _loading = false;
+        }
+
+        // ---- licence ------------------------------------------------------------------------
+
+        private void LoadLicence()
+        {
+            var manager = new TrialManager();
+            var state = manager.GetState(App.TrialDays);
+            var data = manager.GetLicenseData();
+            TxtEmail.Text = data?.Email ?? "";
+            TxtLicenceStatus.Text = state.Kind switch
+            {
+                TrialStateKind.Licensed => "Licensed" + (data?.ExpiresAt is { } e ? $" until {e.ToLocalTime():d}." : "."),
+                TrialStateKind.Active => $"Trial: {state.Days} day(s) left.",
+                TrialStateKind.Expired => "The trial or licence has expired. Enter a licence key to continue.",
+                _ => "Not registered. Enter your email to start the 5-day trial, or your email and licence key to activate.",
+            };
+        }
+
+        private async void Register_Click(object sender, RoutedEventArgs e)
+        {
+            var email = TxtEmail.Text.Trim();
+            var key = TxtLicenceKey.Text.Trim();
+            if (email.Length == 0)
+            {
+                TxtRegisterResult.Text = "Enter your email address.";
+                return;
+            }
+
+            BtnRegister.IsEnabled = false;
+            TxtRegisterResult.Text = "Contacting the licence server…";
+            try
+            {
+                var manager = new TrialManager();
+                var deviceId = manager.GetDeviceId();
+                var response = key.Length == 0
+                    ? await SimpleLicenseClient.ActivateTrialAsync(email, deviceId)
+                    : await SimpleLicenseClient.ActivateLicenseAsync(email, key, deviceId);
+                TxtRegisterResult.Text = response.Message;
+                App.Logger?.LogInfo(MODULE_ID, "SV-REGISTER", $"Registration ({(key.Length == 0 ? "trial" : "licence")}): {response.Result}");
+                if (response.Result != SimpleLicenseClient.ActivationResult.Success) return;
+
+                manager.SaveLicenseData(new TrialManager.LicenseData
+                {
+                    IsTrial = response.IsTrial,
+                    ExpiresAt = response.ExpiresAt?.ToUniversalTime(),
+                    StartedAt = DateTime.UtcNow,
+                    Email = email,
+                    LicenseKey = response.IsTrial ? null : key,
+                });
+                if (manager.GetState(App.TrialDays).Kind is TrialStateKind.Active or TrialStateKind.Licensed)
+                {
+                    Application.Current.Properties.Remove("RestrictedMode");
+                    Application.Current.Properties.Remove("RestrictedReason");
+                }
+                (Window.GetWindow(this) as MainWindow)?.UpdateTrialStatusDisplay();
+                LoadLicence();
+            }
+            finally
+            {
+                BtnRegister.IsEnabled = true;
+            }
+        }
+
+        // ---- settings -----------------------------------------------------------------------
+
+        private void LoadSettings()
+        {
+            CmbTheme.SelectedIndex = App.CurrentTheme == ApplicationTheme.Light ? 1 : 0;
+
+            var ui = SettingsCache.Instance.GetUiSettings();
+            ChkAlwaysOnTop.IsChecked = ui.AlwaysOnTop;
+            ChkMinimizeToTray.IsChecked = ui.MinimizeToTray;
+            ChkCloseToTray.IsChecked = ui.CloseToTray;
+            ChkStartMinimized.IsChecked = ui.StartMinimized;
+            ChkStartWithWindows.IsChecked = ui.StartWithWindows;
+            ChkAutoStartService.IsChecked = ui.AutoStartService;
+
+            var main = SettingsCache.Instance.GetMainSettings();
+            var sim = SettingsCache.Instance.GetSimPaths();
+            AddPath("Profiles", main.ProfilesPath);
+            AddPath("Calibration", main.CalibrationPath);
+            AddPath("Snapshots", main.SnapshotPath);
+            AddPath("App Hangar", main.AppHangarPath);
+            AddPath("Device layouts", main.DeviceLayoutsPath);
+            AddPath("Documentation", main.DocumentationPath);
+            AddPath("Logging", main.LoggingPath);
+            AddPath("Mods Hangar", main.ModsHangarPath);
+            AddPath("MSFS config profiles", main.MsfsConfigProfilesPath);
+            AddPath("MSFS 2020 Community", sim.Msfs2020Community);
+            AddPath("MSFS 2024 Community", sim.Msfs2024Community);
+            AddPath("X-Plane 12", sim.XPlane12Path);
+            AddPath("DCS Saved Games", sim.DcsSavedGamesPath);
+        }
+
+        private void AddPath(string label, string? value)
+        {
+            int row = PathGrid.RowDefinitions.Count;
+            PathGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var text = new TextBlock { Text = label, Margin = new Thickness(0, 4, 12, 4), VerticalAlignment = VerticalAlignment.Center };
+            var box = new TextBox { Text = value ?? "", Margin = new Thickness(0, 2, 6, 2) };
+            var browse = new Button { Content = "…", Width = 32, Margin = new Thickness(0, 2, 0, 2) };
+            browse.Click += (_, _) =>
+            {
+                var dlg = new Microsoft.Win32.OpenFolderDialog { Title = label };
+                if (dlg.ShowDialog(Window.GetWindow(this)) == true) box.Text = dlg.FolderName;
+            };
+            Grid.SetRow(text, row);
+            Grid.SetRow(box, row); Grid.SetColumn(box, 1);
+            Grid.SetRow(browse, row); Grid.SetColumn(browse, 2);
+            PathGrid.Children.Add(text);
+            PathGrid.Children.Add(box);
+            PathGrid.Children.Add(browse);
+            _paths.Add(new PathRow(label, box));
+        }
+
+        private string PathText(int index) => _paths[index].Box.Text.Trim();
+
+        private void CmbTheme_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_loading) return;
+            App.ApplyThemeAndPersist((CmbTheme.SelectedItem as ComboBoxItem)?.Tag as string == "Light"
+                ? ApplicationTheme.Light : ApplicationTheme.Dark);
+        }
+
+        private void Save_Click(object sender, RoutedEventArgs e)
+        {
+            var owner = Window.GetWindow(this);
+            try
+            {
+                var cache = SettingsCache.Instance;
+                var ui = cache.GetUiSettings();
+                bool startWithWindows = ChkStartWithWindows.IsChecked == true;
+                ui.AlwaysOnTop = ChkAlwaysOnTop.IsChecked == true;
+                ui.MinimizeToTray = ChkMinimizeToTray.IsChecked == true;
+                ui.CloseToTray = ChkCloseToTray.IsChecked == true;
+                ui.StartMinimized = ChkStartMinimized.IsChecked == true;
+                ui.AutoStartService = ChkAutoStartService.IsChecked == true;
+
+                if (startWithWindows != ui.StartWithWindows)
+                {
+                    string error;
+                    bool ok = startWithWindows
+                        ? DCSExportManager.Services.StartupTaskService.Enable(out error)
+                        : DCSExportManager.Services.StartupTaskService.Disable(out error);
+                    if (ok) ui.StartWithWindows = startWithWindows;
+                    else CustomMessageBox.Show(owner, "Start with Windows could not be changed.\n\n" + error, "Settings",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                cache.SaveUiSettings(ui);
+                if (owner != null) owner.Topmost = ui.AlwaysOnTop;
+
+                cache.SaveMainSettings(PathText(0), PathText(1), PathText(2), PathText(3), PathText(4),
+                    PathText(5), PathText(6), PathText(7), PathText(8));
+                cache.SaveSimPaths(PathText(9), PathText(10), PathText(11), PathText(12));
+
+                (owner as MainWindow)?.RefreshTraySettings();
+                App.Logger?.LogInfo(MODULE_ID, "SV-SAVE", "Settings saved");
+                CustomMessageBox.Show(owner, "Settings saved.", "Settings", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                App.Logger?.LogError(MODULE_ID, "SV-SAVE-FAIL", "Saving settings failed", ex);
+                CustomMessageBox.Show(owner, "Settings could not be saved.\n\n" + ex.Message, "Settings",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void LoggingSettings_Click(object sender, RoutedEventArgs e)
+            => new LoggingSettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog();
+
+        private void Back_Click(object sender, RoutedEventArgs e)
+            => (Window.GetWindow(this) as MainWindow)?.NavigateBack();
+    }
+}
