@@ -3,8 +3,6 @@ using System.Windows;
 using HangarControl.Services;
 using System.Text.Json.Nodes;
 using System.Web;
-using static HangarControl.Services.TouchPanel.TouchPanelApi;
-using static HangarControl.Services.TouchPanel.TouchPanelBase;
 using System.Text.Json;
 using System.Windows.Media.Effects;
 

@@ -3,7 +3,7 @@ namespace HangarControl.Services.TouchPanel;
 /// <summary>
 /// Built in gauge library.
 /// </summary>
-public static class GaugeLibraryStore
+public static partial class GaugeLibraryStore
 {
     /// <summary>
     /// Garmin GNS530 (AS530).

@@ -30,8 +30,6 @@ using DragEventArgs = System.Windows.DragEventArgs;
 using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WebSocket = System.Net.WebSockets.ClientWebSocket;
-using Fcu = HangarControl.Services.Fcu;
-using Overhead = HangarControl.Services.Overhead;
 using Path = System.IO.Path;
 using System.Windows.Forms;
 using Application = System.Windows.Application;
