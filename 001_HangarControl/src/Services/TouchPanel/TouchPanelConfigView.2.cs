@@ -80,11 +80,11 @@ public partial class TouchPanelConfigView : Window
         };
         DockPanel.SetDock(groupRow, Dock.Bottom);
 
-        var newGroupBtn = MakeSmallButton("New Group"); newGroupBtn.Click += (_, _) => NewGroup(); groupRow.Children.Add(newGroupBtn);
+        var newGroupBtn = MakeSmallButton("New Group"); newGroupBtn.Click += (_, _) => CreateGroup(); groupRow.Children.Add(newGroupBtn);
         var addToGroupBtn = MakeSmallButton("To Group");
         addToGroupBtn.ToolTip = "Add selected panel to a group";
         addToGroupBtn.Click += (_, _) => AddPanelToGroup(); groupRow.Children.Add(addToGroupBtn);
-        var deleteGroupBtn = MakeSmallButton("Del Group"); deleteGroupBtn.Click += (_, _) => DeleteGroup(); groupRow.Children.Add(deleteGroupBtn);
+        var deleteGroupBtn = MakeSmallButton("Del Group"); deleteGroupBtn.Click += (_, _) => DeleteSelectedGroup(); groupRow.Children.Add(deleteGroupBtn);
         dock.Children.Add(groupRow);
 
         // import/export - a part-finished panel moves between PCs as one file
@@ -120,10 +120,9 @@ public partial class TouchPanelConfigView : Window
             if (_suppressPanelSelection) return;
             if (_panelList.SelectedItem is ListBoxItem { Tag: TouchPanelConfig panel })
             {
-                // Picking the panel already loaded, or one ScratchPanelOn reports true for, leaves
-                // the editor as it is and skips the save and reload.
-                if ((_config is not null && ReferenceEquals(panel, _config))
-                    || ScratchPanelOn(panel))
+                // Picking the panel already loaded leaves the editor as it is and skips the save
+                // and reload.
+                if (_config is not null && ReferenceEquals(panel, _config))
                     return;
                 // The edits must be written into the outgoing panel before _config is reassigned,
                 // or they land on the new panel or are lost.
@@ -131,8 +130,6 @@ public partial class TouchPanelConfigView : Window
                 _config = panel;
                 LoadConfigToUi();
                 RebuildCanvas();
-                ApplyActiveScratch();
-                if (_scriptEditor is { IsVisible: true }) ShowScriptForCurrent();
             }
         };
 
@@ -647,7 +644,7 @@ public partial class TouchPanelConfigView : Window
         TouchPanelStore.SaveProfileRefs(_profileId, _profileRefs);
 
         // Stop it listening - and drop its units - before deleting.
-        TouchPanelRuntime.Instance.StopPanel(_config.Id, removeUnits: true);
+        TouchPanelRuntime.Instance.StopPanel(_config.Id, closeLocalWindow: true);
 
         _allPanels.Remove(_config);
         TouchPanelStore.SaveAllGlobal(_allPanels);

@@ -258,7 +258,7 @@ namespace HangarControl.Services.TouchPanel
                 {
                     // Each panel's runtime is stopped before the panel is removed. A failing stop
                     // is ignored so that the remaining deletions still happen.
-                    try { global::HangarControl.Services.TouchPanel.TouchPanelRuntime.Instance.StopPanel(pid, restoreOff: true); } catch { }
+                    try { global::HangarControl.Services.TouchPanel.TouchPanelRuntime.Instance.StopPanel(pid, closeLocalWindow: true); } catch { }
                     _allPanels.RemoveAll(p => p.Id == pid);
                     _profileRefs.Remove(pid);
                 }

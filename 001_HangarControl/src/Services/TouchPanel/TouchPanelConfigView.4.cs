@@ -47,7 +47,7 @@ namespace HangarControl.Services.TouchPanel
             // Copies are shifted by 20 px only when pasted back into the same config and page they
             // came from, so they don't sit exactly on the originals. On any other page they keep
             // their coordinates.
-            double offset = (_copiedFromPage.HasValue && _copiedFromPage.Value.configId == _config.Id && _copiedFromPage.Value.pageId == page.Id) ? 20 : 0;
+            double offset = (_copiedFromPage.HasValue && _copiedFromPage.Value.panelId == _config.Id && _copiedFromPage.Value.pageId == page.Id) ? 20 : 0;
 
             _selectedWidgets.Clear();
             TouchPanelWidget lastPasted = null;
@@ -277,7 +277,7 @@ namespace HangarControl.Services.TouchPanel
 
             // Layers are drawn from lowest ZOrder upward, so higher layers cover lower ones. The
             // grid is added last and sits on top.
-            foreach (var layer in curPage.Layers.OrderBy(l => l.ZOrder).ToList())
+            foreach (var layer in curPage.Layers.OrderBy(l => l.ZIndex).ToList())
             {
                 if (!layer.Visible) continue;
 

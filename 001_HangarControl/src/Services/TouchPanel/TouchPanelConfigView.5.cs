@@ -142,28 +142,7 @@ public partial class TouchPanelConfigView : Window
             // unselected widget replaces the selection. A plain click on a selected widget keeps
             // the group selected, so the whole group can be dragged. This handler matches the one
             // on the general border and must be kept in step with it.
-            imgBorder.MouseLeftButtonDown += (s, e) =>
-            {
-                Border b = (Border)s;
-                TouchPanelWidget w = (TouchPanelWidget)b.Tag;
-                if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-                {
-                    if (_selectedWidgets.Contains(w)) _selectedWidgets.Remove(w);
-                    else _selectedWidgets.Add(w);
-                }
-                else
-                {
-                    if (!_selectedWidgets.Contains(w)) { _selectedWidgets.Clear(); _selectedWidgets.Add(w); }
-                }
-                RedrawWidgets();
-                if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
-                {
-                    DragStart = e.GetPosition(widgetCanvas);
-                    IsDragging = true;
-                    b.CaptureMouse();
-                }
-                e.Handled = true;
-            };
+            imgBorder.MouseLeftButtonDown += (s, e) => OnImageWidgetMouseDown((TouchPanelWidget)((Border)s).Tag, (Border)s, e);
             imgBorder.ContextMenu = BuildWidgetContextMenu(widget);
             double imgDesignerRot = DesignerRotationFor(widget);
             if (imgDesignerRot != 0)
@@ -417,20 +396,7 @@ public partial class TouchPanelConfigView : Window
                             // layout work on the dispatcher.
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                             {
-                                GaugeRenderHost.RenderToBitmapAsync(fullHtmlLocal, capturedW, capturedH,
-                                    (bitmap, error) =>
-                                    {
-                                    // A failed render only clears the in-flight flag and does not
-                                    // redraw. Redrawing on failure would queue the same failing
-                                    // render again on every pass. A success stores the bitmap
-                                    // first, so the redraw that follows finds it in the cache.
-                                    if (bitmap != null)
-                                    {
-                                        _gaugeBitmapCache[capturedCacheKey] = bitmap;
-                                    }
-                                    _gaugeRendersInFlight.Remove(capturedCacheKey);
-                                    if (bitmap != null) RedrawWidgets();
-                                    });
+                                RenderGaugeBitmap(fullHtmlLocal, capturedW, capturedH, capturedKeyTransparent, capturedCacheKey);
                             }));
                         }
                     }
@@ -730,28 +696,7 @@ public partial class TouchPanelConfigView : Window
         };
 
         // Same selection and drag logic as the image widget handler; changes must go into both.
-        border.MouseLeftButtonDown += (s, e) =>
-        {
-            Border b = (Border)s;
-            TouchPanelWidget w = (TouchPanelWidget)b.Tag;
-            if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-            {
-                if (_selectedWidgets.Contains(w)) _selectedWidgets.Remove(w);
-                else _selectedWidgets.Add(w);
-            }
-            else
-            {
-                if (!_selectedWidgets.Contains(w)) { _selectedWidgets.Clear(); _selectedWidgets.Add(w); }
-            }
-            RedrawWidgets();
-            if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
-            {
-                DragStart = e.GetPosition(widgetCanvas);
-                IsDragging = true;
-                b.CaptureMouse();
-            }
-            e.Handled = true;
-        };
+        border.MouseLeftButtonDown += (s, e) => OnImageWidgetMouseDown((TouchPanelWidget)((Border)s).Tag, (Border)s, e);
 
         border.ContextMenu = BuildWidgetContextMenu(widget);
         double designerRot = DesignerRotationFor(widget);

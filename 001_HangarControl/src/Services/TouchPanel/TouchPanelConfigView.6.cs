@@ -29,14 +29,14 @@ public partial class TouchPanelConfigView : Window
         // Bands and squares are centred on the border via integer halves: hit/2 = 7 and corner/2 =
         // 11. For X=100, W=200, the top band spans X 122 to 278 and the top-left square spans 89
         // to 111.
-        AddEdgeHandle(widget.X + corner, widget.Y - hit / 2, widget.W - corner * 2, hit, Cursors.SizeNS, "top");
-        AddEdgeHandle(widget.X + corner, widget.Y + widget.H - hit / 2, widget.W - corner * 2, hit, Cursors.SizeNS, "bottom");
-        AddEdgeHandle(widget.X - hit / 2, widget.Y + corner, hit, widget.H - corner * 2, Cursors.SizeWE, "left");
-        AddEdgeHandle(widget.X + widget.W - hit / 2, widget.Y + corner, hit, widget.H - corner * 2, Cursors.SizeWE, "right");
-        AddEdgeHandle(widget.X - corner / 2, widget.Y - corner / 2, corner, corner, Cursors.SizeNWSE, "topleft");
-        AddEdgeHandle(widget.X + widget.W - corner / 2, widget.Y - corner / 2, corner, corner, Cursors.SizeNESW, "topright");
-        AddEdgeHandle(widget.X - corner / 2, widget.Y + widget.H - corner / 2, corner, corner, Cursors.SizeNESW, "bottomleft");
-        AddEdgeHandle(widget.X + widget.W - corner / 2, widget.Y + widget.H - corner / 2, corner, corner, Cursors.SizeNWSE, "bottomright");
+        AddEdgeHandle(widget, border, widget.X + corner, widget.Y - hit / 2, widget.W - corner * 2, hit, Cursors.SizeNS, "top");
+        AddEdgeHandle(widget, border, widget.X + corner, widget.Y + widget.H - hit / 2, widget.W - corner * 2, hit, Cursors.SizeNS, "bottom");
+        AddEdgeHandle(widget, border, widget.X - hit / 2, widget.Y + corner, hit, widget.H - corner * 2, Cursors.SizeWE, "left");
+        AddEdgeHandle(widget, border, widget.X + widget.W - hit / 2, widget.Y + corner, hit, widget.H - corner * 2, Cursors.SizeWE, "right");
+        AddEdgeHandle(widget, border, widget.X - corner / 2, widget.Y - corner / 2, corner, corner, Cursors.SizeNWSE, "topleft");
+        AddEdgeHandle(widget, border, widget.X + widget.W - corner / 2, widget.Y - corner / 2, corner, corner, Cursors.SizeNESW, "topright");
+        AddEdgeHandle(widget, border, widget.X - corner / 2, widget.Y + widget.H - corner / 2, corner, corner, Cursors.SizeNESW, "bottomleft");
+        AddEdgeHandle(widget, border, widget.X + widget.W - corner / 2, widget.Y + widget.H - corner / 2, corner, corner, Cursors.SizeNWSE, "bottomright");
     }
 
     private void StartEdgeResize(MouseButtonEventArgs e, TouchPanelWidget widget, Border border, string edge)

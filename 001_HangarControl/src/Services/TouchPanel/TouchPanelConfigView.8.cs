@@ -416,7 +416,7 @@ public partial class TouchPanelConfigView : Window
             // Disabled panels are stopped before the running set is read, so their ports count as
             // free below.
             if (!p.Enabled)
-                TouchPanelRuntime.Instance.StopPanel(p.Id, persist: true);
+                TouchPanelRuntime.Instance.StopPanel(p.Id, closeLocalWindow: true);
         }
 
         // Snapshot who is listening right now, so a panel whose port is already
@@ -529,7 +529,7 @@ public partial class TouchPanelConfigView : Window
             {
                 foreach (var panel in _allPanels.Where(p => p.Enabled))
                 {
-                    TouchPanelRuntime.Instance.StopPanel(panel.Id, persist: false);
+                    TouchPanelRuntime.Instance.StopPanel(panel.Id, closeLocalWindow: false);
                     TouchPanelRuntime.Instance.EnsurePanelRunning(panel);
                 }
             }).Wait(5000);
