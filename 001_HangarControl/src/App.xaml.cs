@@ -63,6 +63,15 @@ namespace HangarControl
             }
             ApplyLicenceState(new TrialManager().GetState(TrialDays));
 
+            Preflight.Run();
+            ProfileDataCache.Instance.Initialize();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                DocumentationDeployService.DeployDocumentation();
+                HangarControl.Services.SimConnect.CatalogCleanupService.RunCleanupIfNeeded();
+                HangarControl.Helpers.SimMonitorExtractor.EnsureExtracted();
+            });
+
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             StartupUri = new Uri("/HangarControl;component/src/MainWindow.xaml", UriKind.Relative);
         }
