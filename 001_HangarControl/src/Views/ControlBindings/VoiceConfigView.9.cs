@@ -20,8 +20,6 @@ namespace HangarControl.Views.ControlBindings
 
         private sealed record StarterPackInfo(string Id, string Name, string ShortName, string Category, string Description);
 
-        private enum DictTarget { None, NewPhrase, Test }
-
         /// <summary>
         /// Phrases are compared as their tokens joined by single spaces, so two phrases that
         /// tokenize the same are treated as equal.
