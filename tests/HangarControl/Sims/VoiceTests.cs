@@ -1,0 +1,90 @@
+using HangarControl.Services.Voice;
+using Xunit;
+
+namespace Suite.Tests.HangarControl.Sims;
+
+[CollectionDefinition("SimsAppData", DisableParallelization = true)]
+public class SimsAppDataCollection { }
+
+/// <summary>The voice stores keep their files under the roaming app-data folder (XDG_CONFIG_HOME on Linux).</summary>
+[Collection("SimsAppData")]
+public class VoiceTests
+{
+    private static readonly string AppData = SetAppData();
+
+    private static string SetAppData()
+    {
+        var dir = Directory.CreateTempSubdirectory("sims-appdata").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        Environment.SetEnvironmentVariable("APPDATA", dir);
+        return dir;
+    }
+
+    private static VoicePhraseMatcher Matcher()
+    {
+        _ = AppData;
+        VoiceLanguage.Use("en");
+        var m = new VoicePhraseMatcher();
+        m.SetCandidates(new[]
+        {
+            new VoicePhraseMatcher.Candidate(1, "landing lights on", null),
+            new VoicePhraseMatcher.Candidate(2, "landing lights off", null),
+            new VoicePhraseMatcher.Candidate(3, "gear up", new[] { "raise the gear" }),
+            new VoicePhraseMatcher.Candidate(4, "heading #", null, IsValue: true),
+        });
+        return m;
+    }
+
+    [Fact]
+    public void PhrasesPickTheirCommandAndAValueCarriesItsNumber()
+    {
+        var m = Matcher();
+        Assert.Equal(2, m.Match("landing lights off", 0.72, null, out _)!.Index);
+        Assert.Equal(1, m.Match("landing lights on please", 0.72, null, out _)!.Index);
+        Assert.Equal(3, m.Match("raise the gear", 0.72, null, out _)!.Index);
+
+        var heading = m.Match("heading two seven zero", 0.72, null, out _)!;
+        Assert.Equal(4, heading.Index);
+        Assert.Equal("270", heading.Value);
+
+        var many = m.MatchMany("gear up and landing lights on", 0.72, null, false, out _)!;
+        Assert.Equal(new[] { 3, 1 }, many.Matched.Select(x => x.Index));
+        Assert.False(many.IsPartial);
+    }
+
+    [Fact]
+    public void SpeechThatIsNoCommandMatchesNothing()
+    {
+        var m = Matcher();
+        Assert.Equal(-1, m.Match("what a lovely day", 0.72, null, out _)!.Index);
+        // A wake word that is required and missing is reported, not matched around.
+        var r = m.Match("gear up", 0.72, "hangar", out bool wakeMissing);
+        Assert.True(wakeMissing);
+        Assert.True(r == null || r.Index == -1);
+    }
+
+    [Fact]
+    public void LanguagePackFileRules()
+    {
+        _ = AppData;
+        Directory.CreateDirectory(VoiceLanguage.Folder);
+        // The file name decides the language, not the code written inside it; lists are cleaned.
+        File.WriteAllText(VoiceLanguage.PathFor("de"),
+            "{ \"Code\": \"fr\", \"Joiners\": [\"und\", \" Und \", \"\"], \"Opposites\": [[\"an\", \"aus\"], [\"auf\"]] }");
+        var de = VoiceLanguage.LoadPack("de");
+        Assert.Equal("de", de.Code);
+        Assert.Equal(new[] { "und" }, de.Joiners);
+        Assert.Single(de.Opposites);
+
+        // A pack no different from the built-in one is not stored; the user file goes instead.
+        VoiceLanguage.SavePack(VoiceLanguage.BuiltIn("de")!);
+        Assert.False(VoiceLanguage.HasCustom("de"));
+
+        // An unreadable file falls back to the built-in pack.
+        File.WriteAllText(VoiceLanguage.PathFor("fr"), "{ not json");
+        Assert.Equal(VoiceLanguage.BuiltIn("fr")!.Numbers.Count, VoiceLanguage.LoadPack("fr").Numbers.Count);
+
+        // A starter variant for a phrase with a number slot must hold the slot too.
+        Assert.Equal(new[] { "kurs #" }, VoiceLanguage.UsableStarter("heading #", new[] { "kurs #", "kurs", " Kurs # " }));
+    }
+}
