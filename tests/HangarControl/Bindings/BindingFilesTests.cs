@@ -5,13 +5,7 @@ namespace Suite.Tests.HangarControl.Bindings;
 
 public class BindingFilesTests
 {
-    static BindingFilesTests()
-    {
-        // The binding stores live under %AppData%\HangarControl; on Linux .NET reads that from XDG_CONFIG_HOME.
-        if (!(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? "").Contains("hc-tests-"))
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-                Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hc-tests-" + Guid.NewGuid().ToString("N"))).FullName);
-    }
+    static BindingFilesTests() => TestAppData.Ensure();
 
     [Fact]
     public void FlagsAreSavedByNameReplacedAndDeleted()
@@ -25,5 +19,16 @@ public class BindingFilesTests
         var flag = Assert.Single(new FlagStore().LoadAll());
         Assert.Equal("geardown", flag.Name);
         Assert.Equal(FlagStore.FlagBehavior.OnOff, flag.Behavior);
+    }
+}
+
+/// <summary>Points %AppData% (XDG_CONFIG_HOME on Linux) at a temp folder of this test run, once.</summary>
+internal static class TestAppData
+{
+    public static void Ensure()
+    {
+        if ((Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? "").Contains("hc-tests-")) return;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hc-tests-" + Guid.NewGuid().ToString("N"))).FullName);
     }
 }
