@@ -30,6 +30,10 @@ namespace HangarControl
         public ReportOutbox ReportOutbox { get; private set; } = null!;
 
         private Mutex? _singleInstance;
+
+        /// <summary>Device presence watching (App.Devices.cs).</summary>
+        partial void StartDevices();
+        partial void StopDevices();
         private int _shutdownLogged;
 
         protected override void OnStartup(StartupEventArgs e)
@@ -65,6 +69,7 @@ namespace HangarControl
 
             Preflight.Run();
             ProfileDataCache.Instance.Initialize();
+            StartDevices();
             System.Threading.Tasks.Task.Run(() =>
             {
                 DocumentationDeployService.DeployDocumentation();
@@ -80,6 +85,7 @@ namespace HangarControl
         {
             LogShutdown("application exit");
             try { UiStallWatch.Stop(); } catch { }
+            StopDevices();
             try { (LogService as IDisposable)?.Dispose(); } catch { }
             try { _singleInstance?.ReleaseMutex(); } catch { }
             base.OnExit(e);
