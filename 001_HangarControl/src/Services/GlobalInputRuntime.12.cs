@@ -11,7 +11,6 @@ using HangarControl.Diagnostics.Services;
 using HangarControl.Models;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Input;
-using static HangarControl.Services.DeviceIoService;
 
 namespace HangarControl.Services
 {

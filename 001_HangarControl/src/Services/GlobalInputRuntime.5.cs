@@ -15,10 +15,6 @@ using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.SimConnect;
-using Device = HangarControl.Models.Device;
-using DeviceAxis = HangarControl.Models.DeviceAxis;
-using DeviceButton = HangarControl.Models.DeviceButton;
-using Profile = HangarControl.Models.Profile;
 
 namespace HangarControl.Services;
 

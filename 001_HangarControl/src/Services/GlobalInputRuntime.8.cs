@@ -15,7 +15,6 @@ using HangarControl.Services.SimConnect;
 
 using SharpDX.DirectInput;
 
-using HcControlType = HangarControl.Models.ControlType;
 
 namespace HangarControl.Services
 {

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using HangarControl.Diagnostics.Interfaces;
 using System.Runtime.InteropServices;
-using BindCfg = HangarControl.Services.ControlBindings.ControlBindingConfig;
 using HangarControl.Services.Hardware;
 using SharpDX.DirectInput;
 using HangarControl.Services.ControlBindings;

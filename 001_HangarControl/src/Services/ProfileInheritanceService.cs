@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ProfileStore;
-using DeviceStore;
 using HangarControl.Diagnostics;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.Caching;
@@ -233,12 +231,12 @@ namespace HangarControl.Services
         /// Merges device lists from profile and all ancestors.
         /// Child profile devices override parent profile devices with the same ID.
         /// </summary>
-        public List<DeviceDto> GetMergedDeviceList(Guid profileId)
+        public List<DeviceStore.DeviceDto> GetMergedDeviceList(Guid profileId)
         {
             var chain = GetInheritanceChain(profileId); // child → parent
             var seenIds = new HashSet<Guid>();
-            var merged = new List<DeviceDto>();
-            var deviceStore = new DeviceStore.DeviceStore();
+            var merged = new List<DeviceStore.DeviceDto>();
+            var deviceStore = new DeviceStore();
 
             // Walk from child to parent — child devices shadow parent devices because we skip duplicates
             foreach (var chainProfileId in chain)
@@ -327,7 +325,7 @@ namespace HangarControl.Services
             var hangers = ProfileDataCache.Instance.GetHangers().ToList();
             var updatedProfiles = profiles.Select(p => 
                 children.Contains(p.Id)
-                    ? new ProfileDto(p.Id, p.HangerId, p.Name, p.IsActive) { ParentProfileId = null }
+                    ? new ProfileStore.ProfileDto(p.Id, p.HangerId, p.Name, p.IsActive) { ParentProfileId = null }
                     : p).ToList();
 
             ProfileDataCache.Instance.Save(hangers, updatedProfiles);
