@@ -1,28 +1,16 @@
 using HangarControl.Services.Voice;
+using Suite.Tests.HangarControl.Core;
 using Xunit;
 
 namespace Suite.Tests.HangarControl.Sims;
 
-[CollectionDefinition("SimsAppData", DisableParallelization = true)]
-public class SimsAppDataCollection { }
-
-/// <summary>The voice stores keep their files under the roaming app-data folder (XDG_CONFIG_HOME on Linux).</summary>
-[Collection("SimsAppData")]
+/// <summary>The voice stores keep their files under the roaming app-data folder: a temp home each test.</summary>
+[Collection(CoreHome.Name)]
 public class VoiceTests
 {
-    private static readonly string AppData = SetAppData();
-
-    private static string SetAppData()
-    {
-        var dir = Directory.CreateTempSubdirectory("sims-appdata").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-        Environment.SetEnvironmentVariable("APPDATA", dir);
-        return dir;
-    }
-
     private static VoicePhraseMatcher Matcher()
     {
-        _ = AppData;
+        CoreHome.Create();
         VoiceLanguage.Use("en");
         var m = new VoicePhraseMatcher();
         m.SetCandidates(new[]
@@ -66,7 +54,7 @@ public class VoiceTests
     [Fact]
     public void LanguagePackFileRules()
     {
-        _ = AppData;
+        CoreHome.Create();
         Directory.CreateDirectory(VoiceLanguage.Folder);
         // The file name decides the language, not the code written inside it; lists are cleaned.
         File.WriteAllText(VoiceLanguage.PathFor("de"),
