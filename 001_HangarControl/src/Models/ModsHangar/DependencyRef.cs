@@ -11,4 +11,8 @@ public sealed class DependencyRef
     /// Defaults to true; an optional dependency must set false explicitly.
     /// </summary>
     public bool Required { get; set; } = true;
+
+    public string Id { get; set; } = "";
+    public string? DisplayName { get; set; }
+    public string? Version { get; set; }
 }

@@ -13,4 +13,7 @@ public sealed class ValidationIssue
     public string Message { get; set; } = "";
     public string? SourcePath { get; set; }
     public string? TargetPath { get; set; }
+
+    public string Code { get; set; } = "";
+    public string? ItemId { get; set; }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using HangarControl.Diagnostics.Models;
 
 namespace HangarControl.Services.ModsHangar;

@@ -77,7 +77,7 @@ namespace HangarControl.Services.ModsHangar
         /// <summary>
         /// Gets all available game adapter keys and their display names.
         /// </summary>
-        public IEnumerable<(string Key, string DisplayName)> GetAvailableGames()
+        public IEnumerable<(string gameKey, string displayName)> GetAvailableGames()
         {
             // This list is separate from the registrations in the constructor. A new adapter must
             // be added to both.

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using HangarControl.Models.ModsHangar;
+using Container = HangarControl.Models.ModsHangar.Container;
 using HangarControl.Services;
 using HangarControl.Services.ModsHangar;
 using System.Collections.ObjectModel;

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using Ookii.Dialogs.Wpf;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Models.ModsHangar;
+using Container = HangarControl.Models.ModsHangar.Container;
 using HangarControl.Services.ModsHangar;
 
 namespace HangarControl.Views.ModsHangar
