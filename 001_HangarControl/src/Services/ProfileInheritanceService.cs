@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ProfileStore;
-using DeviceStore;
+using static HangarControl.Services.ProfileStore;
+using static HangarControl.Services.DeviceStore;
 using HangarControl.Diagnostics;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.Caching;
@@ -238,7 +238,7 @@ namespace HangarControl.Services
             var chain = GetInheritanceChain(profileId); // child → parent
             var seenIds = new HashSet<Guid>();
             var merged = new List<DeviceDto>();
-            var deviceStore = new DeviceStore.DeviceStore();
+            var deviceStore = new DeviceStore();
 
             // Walk from child to parent — child devices shadow parent devices because we skip duplicates
             foreach (var chainProfileId in chain)
