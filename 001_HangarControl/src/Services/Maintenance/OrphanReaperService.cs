@@ -1,4 +1,5 @@
 using System;
+using HangarControl.Diagnostics.Services;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -386,8 +387,8 @@ namespace HangarControl.Services.Maintenance
             // A failed delete is logged, not thrown, so the sweep continues. The folder stays in
             // the report either way.
             if (FileOps.DeleteDirectoryRobust(dir, StoragePaths.DeletedParkRootPath(), out var ex))
-                App.Logger?.LogVerbose("OrphanReaper", "OR-DEL", $"Deleted orphan folder: {dir}");
-            else App.Logger?.LogWarning("OrphanReaper", "OR-DEL-ERR", $"Failed to delete {dir}: {ex?.Message}");
+                HcLog.Logger?.LogVerbose("OrphanReaper", "OR-DEL", $"Deleted orphan folder: {dir}");
+            else HcLog.Logger?.LogWarning("OrphanReaper", "OR-DEL-ERR", $"Failed to delete {dir}: {ex?.Message}");
         }
     }
 }

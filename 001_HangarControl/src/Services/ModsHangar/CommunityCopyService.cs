@@ -1,5 +1,6 @@
 using System.IO;
 using HangarControl.Diagnostics.Models;
+using HangarControl.Diagnostics.Services;
 
 namespace HangarControl.Services.ModsHangar;
 
@@ -208,7 +209,7 @@ public static class CommunityCopyService
                 catch { result.CommunityCopyLeftBehind = true; }
             }
 
-            var log = App.Logger;
+            var log = HcLog.Logger;
             if (log != null)
             {
                 log.LogInfo("ModsHangar", "MH-2401",
@@ -224,7 +225,7 @@ public static class CommunityCopyService
         catch (Exception ex)
         {
             result.Error = ex.Message;
-            App.Logger?.LogWarning("ModsHangar", "MH-2402",
+            HcLog.Logger?.LogWarning("ModsHangar", "MH-2402",
                 $"Could not update '{c.TargetRelativePath}' from the Community copy: {ex.Message}");
         }
 

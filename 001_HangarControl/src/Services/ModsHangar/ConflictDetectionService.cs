@@ -1,4 +1,5 @@
 using HangarControl.Diagnostics.Models;
+using HangarControl.Diagnostics.Services;
 using HangarControl.Models.ModsHangar;
 
 namespace HangarControl.Services.ModsHangar;
@@ -190,13 +191,13 @@ public class ConflictDetectionService
 
         if (analysis.TotalConflicts > 0)
         {
-            var log = App.Logger;
+            var log = HcLog.Logger;
             if (log != null)
                 log.LogWarning("ModsHangar", "MH-4001", $"Conflict analysis found {analysis.TotalConflicts} conflicts across {analysis.ConflictingContainerCount} containers");
         }
         else
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-4002", "Conflict analysis: no conflicts detected");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-4002", "Conflict analysis: no conflicts detected");
         }
 
         return analysis;

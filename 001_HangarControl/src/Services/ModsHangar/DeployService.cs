@@ -1,4 +1,5 @@
 using System;
+using HangarControl.Diagnostics.Services;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -56,7 +57,7 @@ namespace HangarControl.Services.ModsHangar
             IProgress<DeployProgress>? progress = null,
             CancellationToken cancellationToken = default)
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-1001", $"Starting deployment of container '{containerId}' in profile '{profileId}'");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1001", $"Starting deployment of container '{containerId}' in profile '{profileId}'");
             
             // If the token is already cancelled when Task.Run is called, the task is cancelled and
             // the await throws instead of returning a DeployResult.
@@ -255,7 +256,7 @@ namespace HangarControl.Services.ModsHangar
                                 result.Warnings++;
                                 var fallbackReason = fellBackWhy ?? "the link could not be created.";
                                 _linkFallbacks.Add($"'{step.TargetRelativePath}' was set to Link but had to be copied because {fallbackReason}");
-                                App.Logger?.LogWarning("ModsHangar", "MH-1022", $"Link downgraded to Copy for '{step.TargetRelativePath}': {fellBackWhy}");
+                                HcLog.Logger?.LogWarning("ModsHangar", "MH-1022", $"Link downgraded to Copy for '{step.TargetRelativePath}': {fellBackWhy}");
                             }
                             else
                             {
@@ -323,7 +324,7 @@ namespace HangarControl.Services.ModsHangar
                             // This deploy found the covered owner's folders already present, so
                             // its own topmostMissingParent would be empty. Taking the covered
                             // record keeps those folders removable once the last owner leaves.
-                            App.Logger?.LogInfo("ModsHangar", "MH-1015", $"'{step.TargetRelativePath}' now comes from container '{containerId}'; container '{coveredEntry.OwnerContainerId}' keeps it underneath and gets it back when this one is disabled");
+                            HcLog.Logger?.LogInfo("ModsHangar", "MH-1015", $"'{step.TargetRelativePath}' now comes from container '{containerId}'; container '{coveredEntry.OwnerContainerId}' keeps it underneath and gets it back when this one is disabled");
                         }
                         // The previous record now survives only as DisplacedEntry of the new one.
                         // Disabling this container puts it back at this key.
@@ -339,7 +340,7 @@ namespace HangarControl.Services.ModsHangar
                             {
                                 // Logged once per (container, top-level name, diagnosis) instead of on every enable
                                 if (ShouldLogManifestAdvice(containerId, step.TargetRelativePath, manifestAdvice))
-                                    App.Logger?.LogWarning("ModsHangar", "MH-1010", $"Container '{container.Name}': {manifestAdvice}");
+                                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1010", $"Container '{container.Name}': {manifestAdvice}");
                                 warnings.Add(manifestAdvice);
                             }
                         }
@@ -349,7 +350,7 @@ namespace HangarControl.Services.ModsHangar
                         result.Errors++;
                         warnings.Add($"{step.TargetRelativePath}: {ex.Message}");
                         Diagnostics.Services.HcLog.Trace("DeployService", $"Deploy error for {step.TargetRelativePath}: {ex.Message}");
-                        App.Logger?.LogError("ModsHangar", "MH-1002", $"Failed to deploy '{step.TargetRelativePath}': {ex.Message}");
+                        HcLog.Logger?.LogError("ModsHangar", "MH-1002", $"Failed to deploy '{step.TargetRelativePath}': {ex.Message}");
                     }
                 }
                 
@@ -365,7 +366,7 @@ namespace HangarControl.Services.ModsHangar
                         result.Warnings++;
                         _plannedSkipWarnings.Add(issue.Message);
                         warnings.Add(issue.Message);
-                        App.Logger?.LogWarning("ModsHangar", "MH-1023", $"Container '{container.Name}': {issue.Message}");
+                        HcLog.Logger?.LogWarning("ModsHangar", "MH-1023", $"Container '{container.Name}': {issue.Message}");
                         continue;
                     }
                     result.Errors++;
@@ -390,7 +391,7 @@ namespace HangarControl.Services.ModsHangar
                 _store.SaveContainer(hangar, profile, container);
                 _activeStateStore.Save(activeState);
 
-                if (createdCount == 0 && App.Logger is { } nothingLogger)
+                if (createdCount == 0 && HcLog.Logger is { } nothingLogger)
                     nothingLogger.LogWarning("ModsHangar", "MH-1012", $"Container '{container.Name}' deployed nothing " +
                         $"(plan steps: {plan.Steps.Count}, conflict-skipped: {result.ItemsSkipped}, errors: {result.Errors}, " +
                         $"plan issues: {plan.Issues.Count}). It stays Disabled because it owns no files." + (warnings.Count > 0 ? $" First problem: {warnings[0]}" : ""));
@@ -404,11 +405,11 @@ namespace HangarControl.Services.ModsHangar
                     result.Message = string.Join("\n", _linkFallbacks);
                 if (result.Success)
                 {
-                    App.Logger?.LogVerbose("ModsHangar", "MH-1003", $"Deployment completed successfully: {result.ItemsProcessed} items processed, {result.ItemsSkipped} skipped");
+                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1003", $"Deployment completed successfully: {result.ItemsProcessed} items processed, {result.ItemsSkipped} skipped");
                 }
                 else
                 {
-                    App.Logger?.LogError("ModsHangar", "MH-1004", $"Deployment completed with errors: {result.Errors} errors, {result.ItemsProcessed} items processed");
+                    HcLog.Logger?.LogError("ModsHangar", "MH-1004", $"Deployment completed with errors: {result.Errors} errors, {result.ItemsProcessed} items processed");
                 }
                 return result;
             }, cancellationToken);
@@ -424,7 +425,7 @@ namespace HangarControl.Services.ModsHangar
             IProgress<DeployProgress>? progress = null,
             CancellationToken cancellationToken = default)
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-1005", $"Starting disable of container '{containerId}' in profile '{profileId}'");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1005", $"Starting disable of container '{containerId}' in profile '{profileId}'");
 
             return await Task.Run(() =>
             {
@@ -514,7 +515,7 @@ namespace HangarControl.Services.ModsHangar
                                 // file is deleted directly.
                                 if (OverlapsProtectedSource(targetAbsolutePath, protectedSources))
                                 {
-                                    App.Logger?.LogWarning("ModsHangar", "MH-1011", $"Refused to delete '{targetAbsolutePath}' on disable because it is one of the container's own source folders. Your files were left untouched.");
+                                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1011", $"Refused to delete '{targetAbsolutePath}' on disable because it is one of the container's own source folders. Your files were left untouched.");
                                 }
                                 else
                                 {
@@ -552,13 +553,13 @@ namespace HangarControl.Services.ModsHangar
                                 displaced.LastAppliedUtc = DateTime.UtcNow;
                                 activeState.Files[kvp.Key] = displaced;
                                 result.ItemsProcessed++;
-                                App.Logger?.LogInfo("ModsHangar", "MH-1016", $"'{kvp.Key}' handed back to container '{displaced.OwnerContainerId}'");
+                                HcLog.Logger?.LogInfo("ModsHangar", "MH-1016", $"'{kvp.Key}' handed back to container '{displaced.OwnerContainerId}'");
                                 continue;
                             }
                             // On failure the step falls through to the own-backup restore and
                             // record removal, so the key no longer lists the covered owner.
                             result.Errors++;
-                            App.Logger?.LogError("ModsHangar", "MH-1017", $"'{kvp.Key}' was removed but the copy that container '{displaced.OwnerContainerId}' had underneath could not be put back. Disable and enable that container to restore it.");
+                            HcLog.Logger?.LogError("ModsHangar", "MH-1017", $"'{kvp.Key}' was removed but the copy that container '{displaced.OwnerContainerId}' had underneath could not be put back. Disable and enable that container to restore it.");
                         }
 
                         // A failed restore is only traced. The record is still removed and the
@@ -584,7 +585,7 @@ namespace HangarControl.Services.ModsHangar
                     catch (Exception ex)
                     {
                         result.Errors++;
-                        App.Logger?.LogError("ModsHangar", "MH-1006", $"Failed to remove '{kvp.Key}': {ex.Message}");
+                        HcLog.Logger?.LogError("ModsHangar", "MH-1006", $"Failed to remove '{kvp.Key}': {ex.Message}");
                     }
                 }
 
@@ -626,7 +627,7 @@ namespace HangarControl.Services.ModsHangar
                     }
                 }
                 if (unlinked > 0)
-                    App.Logger?.LogInfo("ModsHangar", "MH-1018", $"{unlinked} file(s) of this container were covered by another container and stay as that container has them");
+                    HcLog.Logger?.LogInfo("ModsHangar", "MH-1018", $"{unlinked} file(s) of this container were covered by another container and stay as that container has them");
 
                 // The container leaves the enabled list even when some removals failed; records
                 // that failed to remove stay in activeState.Files.
@@ -641,11 +642,11 @@ namespace HangarControl.Services.ModsHangar
                 result.Success = result.Errors == 0;
                 if (result.Success)
                 {
-                    App.Logger?.LogVerbose("ModsHangar", "MH-1007", $"Disable completed successfully: {result.ItemsProcessed} items removed");
+                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1007", $"Disable completed successfully: {result.ItemsProcessed} items removed");
                 }
                 else
                 {
-                    App.Logger?.LogError("ModsHangar", "MH-1008", $"Disable completed with errors: {result.Errors} errors");
+                    HcLog.Logger?.LogError("ModsHangar", "MH-1008", $"Disable completed with errors: {result.Errors} errors");
                 }
                 return result;
             }, cancellationToken);
@@ -670,7 +671,7 @@ namespace HangarControl.Services.ModsHangar
                 }
                 catch (Exception ex)
                 {
-                    App.Logger?.LogError("ModsHangar", "MH-1009",
+                    HcLog.Logger?.LogError("ModsHangar", "MH-1009",
                         $"Failed to copy file '{step.SourceAbsolutePath}' to '{step.TargetAbsolutePath}': {ex.Message}");
                     // Rethrown so the enable loop counts the step as an error and records no
                     // ownership for it.
@@ -758,12 +759,12 @@ namespace HangarControl.Services.ModsHangar
                 {
                     activeState.EnabledContainers.Remove(id);
                 }
-                App.Logger?.LogWarning("ModsHangar", "MH-1014", $"Cleared {orphaned.Count} stale active-state record(s) owned by container(s) that no longer exist.");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-1014", $"Cleared {orphaned.Count} stale active-state record(s) owned by container(s) that no longer exist.");
             }
             catch (Exception ex)
             {
                 // Any failure leaves the state as loaded, and the enable goes on without cleanup.
-                App.Logger?.LogWarning("ModsHangar", "MH-1013", $"Stale active-state cleanup skipped: {ex.Message}");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-1013", $"Stale active-state cleanup skipped: {ex.Message}");
             }
         }
 
@@ -866,7 +867,7 @@ namespace HangarControl.Services.ModsHangar
                     // Without a source there is nothing to link to
                     if (string.IsNullOrWhiteSpace(covered.SourcePath) || (!File.Exists(covered.SourcePath) && !Directory.Exists(covered.SourcePath)))
                     {
-                        App.Logger?.LogWarning("ModsHangar", "MH-1019", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': its source is not known or no longer exists");
+                        HcLog.Logger?.LogWarning("ModsHangar", "MH-1019", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': its source is not known or no longer exists");
                         return false;
                     }
 
@@ -910,7 +911,7 @@ namespace HangarControl.Services.ModsHangar
                 // Copy: put the covered file's backup back
                 if (!covering.HasBackup || string.IsNullOrEmpty(covering.BackupSetId))
                 {
-                    App.Logger?.LogWarning("ModsHangar", "MH-1020", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': no backup of it was kept");
+                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1020", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': no backup of it was kept");
                     return false;
                 }
                 // The covering container's backup holds the covered copy taken when it covered it.
@@ -919,7 +920,7 @@ namespace HangarControl.Services.ModsHangar
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning("ModsHangar", "MH-1021", $"Could not put '{relativePath}' back for container '{covered.OwnerContainerId}': {ex.Message}");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-1021", $"Could not put '{relativePath}' back for container '{covered.OwnerContainerId}': {ex.Message}");
                 return false;
             }
         }
@@ -1087,7 +1088,7 @@ namespace HangarControl.Services.ModsHangar
                     // succeeds and is recorded as owned.
                     _copyWarnings.Add(warning);
                     Diagnostics.Services.HcLog.Trace("DeployService", $"[DeployService] {warning}");
-                    App.Logger?.LogWarning("ModsHangar", "MH-2002", warning, ex);
+                    HcLog.Logger?.LogWarning("ModsHangar", "MH-2002", warning, ex);
                 }
             }
 

@@ -1,4 +1,5 @@
 using System;
+using HangarControl.Diagnostics.Services;
 using System.Collections.Generic;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Models.ModsHangar;
@@ -32,7 +33,7 @@ namespace HangarControl.Services.ModsHangar
                 { "xplane", () => new XPlaneAdapter() }
             };
             
-            App.Logger?.LogVerbose("ModsHangar", "MH-2001", $"GameAdapterFactory initialized with {_adapterFactories.Count} adapters");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2001", $"GameAdapterFactory initialized with {_adapterFactories.Count} adapters");
         }
         
         /// <summary>
@@ -60,11 +61,11 @@ namespace HangarControl.Services.ModsHangar
             if (_adapterFactories.TryGetValue(gameKey, out var factory))
             {
                 adapter = factory();
-                App.Logger?.LogVerbose("ModsHangar", "MH-2002", $"Created game adapter: {adapter.DisplayName} ({gameKey})");
+                HcLog.Logger?.LogVerbose("ModsHangar", "MH-2002", $"Created game adapter: {adapter.DisplayName} ({gameKey})");
             }
             else
             {
-                App.Logger?.LogWarning("ModsHangar", "MH-2003", $"Unknown game key '{gameKey}', using GenericAdapter");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-2003", $"Unknown game key '{gameKey}', using GenericAdapter");
                 adapter = new GenericAdapter();
             }
             

@@ -1,4 +1,5 @@
 using System;
+using HangarControl.Diagnostics.Services;
 using System.IO;
 
 namespace HangarControl.Services.ModsHangar
@@ -32,7 +33,7 @@ namespace HangarControl.Services.ModsHangar
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning("ModsHangar", "MH-1401", $"Could not remove link '{path}': {ex.Message}");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-1401", $"Could not remove link '{path}': {ex.Message}");
                 return false;
             }
         }

@@ -135,19 +135,19 @@ namespace HangarControl.Services.ModsHangar
                 // most likely locked by a sync tool or not reachable right now. Tell
                 // the user clearly what went wrong and where, then keep going.
                 string path = Path.Combine(RootFolder, "Hangars");
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2009",
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2009",
                     $"Failed to save hangar '{hangar.Name}' under '{path}': {ex.Message}");
 
                 try
                 {
-                    CustomMessageBox.Show(null,
+                    ShowWarning(
                         $"HangarControl couldn't save the hangar '{hangar.Name}'.\n\n" +
                         $"Folder:\n{path}\n\n" +
                         $"Windows reported:\n{ex.Message}\n\n" +
                         "This usually means the folder is managed by OneDrive or another sync tool " +
                         "and isn't available right now, or the drive it lives on isn't reachable. " +
                         "Check that the folder opens in File Explorer and try again.",
-                        "Mods Hangar", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                        "Mods Hangar");
                 }
                 catch
                 {
@@ -156,6 +156,10 @@ namespace HangarControl.Services.ModsHangar
                 }
             }
         }
+
+        // Kept apart from SaveHangar so the dialog's WPF types load only when it shows.
+        private static void ShowWarning(string text, string title)
+            => CustomMessageBox.Show(null, text, title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 
         private void SaveHangarCore(Hangar hangar)
         {
@@ -179,13 +183,13 @@ namespace HangarControl.Services.ModsHangar
                     try
                     {
                         Directory.Move(oldDir, dir);
-                        App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-01", $"Renamed hangar directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
+                        HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-01", $"Renamed hangar directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
                     }
                     catch (Exception ex)
                     {
                         // If move fails (e.g., directory doesn't exist or access issues),
                         // proceed with creating the new directory - we'll write fresh data
-                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-02", $"Failed to rename hangar directory: {ex.Message}");
+                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-02", $"Failed to rename hangar directory: {ex.Message}");
                     }
                 }
             }
@@ -261,7 +265,7 @@ namespace HangarControl.Services.ModsHangar
             // and also give null.
             if (!File.Exists(filePath))
             {
-                App.Logger?.LogWarning(nameof(ModsHangar), "MH-2006", $"Profile file not found: hangar='{hangar}', profile='{profile}'");
+                HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2006", $"Profile file not found: hangar='{hangar}', profile='{profile}'");
                 return null;
             }
 
@@ -270,12 +274,12 @@ namespace HangarControl.Services.ModsHangar
                 string json = SafeReadAllText(filePath);
                 Profile? result = JsonSerializer.Deserialize<Profile>(json, JsonOptions);
                 if (result != null)
-                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2007", $"Profile loaded: '{result.Name}'");
+                    HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2007", $"Profile loaded: '{result.Name}'");
                 return result;
             }
             catch (Exception ex)
             {
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2008", $"Failed to load profile '{profile}': {ex.Message}");
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2008", $"Failed to load profile '{profile}': {ex.Message}");
                 return null;
             }
         }
@@ -304,12 +308,12 @@ namespace HangarControl.Services.ModsHangar
                         try
                         {
                             Directory.Move(oldDir, dir);
-                            App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-03", $"Renamed profile directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
+                            HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-03", $"Renamed profile directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
                         }
                         catch (Exception ex)
                         {
                             // If move fails, proceed with creating the new directory - we'll write fresh data
-                            App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-04", $"Failed to rename profile directory: {ex.Message}");
+                            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-04", $"Failed to rename profile directory: {ex.Message}");
                         }
                     }
                 }
@@ -320,11 +324,11 @@ namespace HangarControl.Services.ModsHangar
                 string json = JsonSerializer.Serialize(profile, JsonOptions);
                 SafeWriteAllText(filePath, json);
                 
-                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2009", $"Profile saved: '{profile.Name}'");
+                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2009", $"Profile saved: '{profile.Name}'");
             }
             catch (Exception ex)
             {
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2010", $"Failed to save profile '{profile.Name}': {ex.Message}");
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2010", $"Failed to save profile '{profile.Name}': {ex.Message}");
             }
         }
 
@@ -395,7 +399,7 @@ namespace HangarControl.Services.ModsHangar
             string filePath = GetContainerFilePath(hangar, profile, container);
             if (!File.Exists(filePath))
             {
-                App.Logger?.LogWarning(nameof(ModsHangar), "MH-2001", $"Container file not found: hangar='{hangar.Name}', profile='{profile.Name}', container='{container.Name}'");
+                HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2001", $"Container file not found: hangar='{hangar.Name}', profile='{profile.Name}', container='{container.Name}'");
                 return null;
             }
 
@@ -414,14 +418,14 @@ namespace HangarControl.Services.ModsHangar
                         container.Items = itemsWrapper?.Items ?? new();
                     }
 
-                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{container.Name}' with {container.Items.Count} items");
+                    HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{container.Name}' with {container.Items.Count} items");
                 }
 
                 return container;
             }
             catch (Exception ex)
             {
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2003", $"Failed to load container '{container}': {ex.Message}");
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2003", $"Failed to load container '{container}': {ex.Message}");
                 return null;
             }
         }
@@ -463,13 +467,13 @@ namespace HangarControl.Services.ModsHangar
                                 Directory.CreateDirectory(parent);
 
                             Directory.Move(candidateDir, dir);
-                            App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-05", $"Renamed container directory from '{Path.GetFileName(candidateDir)}' to '{Path.GetFileName(dir)}'");
+                            HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-05", $"Renamed container directory from '{Path.GetFileName(candidateDir)}' to '{Path.GetFileName(dir)}'");
                         }
                         catch (Exception ex)
                         {
                             // If the rename fails, write into the existing folder instead so the
                             // save still succeeds and we at least keep all of the data.
-                            App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-06", $"Could not move container directory '{candidateDir}' to '{dir}': {ex.Message}. Writing in place.");
+                            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-06", $"Could not move container directory '{candidateDir}' to '{dir}': {ex.Message}. Writing in place.");
                             dir = candidateDir;
                         }
                     }
@@ -501,11 +505,11 @@ namespace HangarControl.Services.ModsHangar
                 string itemsJson = JsonSerializer.Serialize(itemsWrapper, JsonOptions);
                 SafeWriteAllText(itemsFile, itemsJson);
 
-                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2004", $"Container saved: '{container.Name}' with {container.Items.Count} items");
+                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2004", $"Container saved: '{container.Name}' with {container.Items.Count} items");
             }
             catch (Exception ex)
             {
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2005", $"Failed to save container '{container.Name}': {ex.Message}");
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2005", $"Failed to save container '{container.Name}': {ex.Message}");
             }
         }
 
@@ -563,7 +567,7 @@ namespace HangarControl.Services.ModsHangar
                     }
                     catch (Exception ex)
                     {
-                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-2009", $"Could not delete file '{filePath}': {ex.Message}");
+                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2009", $"Could not delete file '{filePath}': {ex.Message}");
                         // Continue trying to delete other files
                     }
                 }
@@ -585,18 +589,18 @@ namespace HangarControl.Services.ModsHangar
                     }
                     catch (Exception ex)
                     {
-                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-2010", $"Could not delete directory '{subdir}': {ex.Message}");
+                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2010", $"Could not delete directory '{subdir}': {ex.Message}");
                         // Continue trying to delete other directories
                     }
                 }
 
                 // Finally, delete the root directory itself
                 Directory.Delete(directoryPath, recursive: false);
-                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2011", $"Successfully deleted directory: '{directoryPath}'");
+                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2011", $"Successfully deleted directory: '{directoryPath}'");
             }
             catch (Exception ex)
             {
-                App.Logger?.LogError(nameof(ModsHangar), "MH-2012", $"Failed to delete directory '{directoryPath}': {ex.Message}");
+                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2012", $"Failed to delete directory '{directoryPath}': {ex.Message}");
             }
         }
 
@@ -677,7 +681,7 @@ namespace HangarControl.Services.ModsHangar
                     return;
             }
 
-            App.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-READ", message);
+            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-READ", message);
         }
 
         private static string SafeReadAllText(string path)
@@ -743,7 +747,7 @@ namespace HangarControl.Services.ModsHangar
                 }
                 catch (Exception ex)
                 {
-                    App.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-ENUM", $"Could not list '{path}' after 3 attempts, treating it as empty: {ex.Message}");
+                    HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-ENUM", $"Could not list '{path}' after 3 attempts, treating it as empty: {ex.Message}");
                     return Array.Empty<string>();
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using HangarControl.Diagnostics.Services;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -67,7 +68,7 @@ namespace HangarControl.Services.ModsHangar
                             }
                             else
                             {
-                                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Custom Community path in UserCfg.opt doesn't exist: {rawPath}");
+                                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Custom Community path in UserCfg.opt doesn't exist: {rawPath}");
                             }
                         }
                     }
@@ -77,7 +78,7 @@ namespace HangarControl.Services.ModsHangar
             {
                 // Read or access errors are logged, and the method returns null, so
                 // SuggestDefaultTarget falls back to the next location.
-                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Failed to parse UserCfg.opt at {userCfgPath}: {ex.Message}");
+                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Failed to parse UserCfg.opt at {userCfgPath}: {ex.Message}");
             }
             return null;
         }
@@ -195,7 +196,7 @@ namespace HangarControl.Services.ModsHangar
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2301", $"Failed to read manifest metadata from '{sourceAbs}': {ex.Message}");
+                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2301", $"Failed to read manifest metadata from '{sourceAbs}': {ex.Message}");
                 return (null, null, null);
             }
         }
@@ -209,7 +210,7 @@ namespace HangarControl.Services.ModsHangar
             string? customStore2024 = TryGetCustomCommunityPath(Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "UserCfg.opt"));
             if (customStore2024 != null)
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2109", $"Detected MSFS 2024 Store custom Community folder: {customStore2024}");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2109", $"Detected MSFS 2024 Store custom Community folder: {customStore2024}");
                 return customStore2024;
             }
 
@@ -217,7 +218,7 @@ namespace HangarControl.Services.ModsHangar
             string? customSteam2024 = TryGetCustomCommunityPath(Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "UserCfg.opt"));
             if (customSteam2024 != null)
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2110", $"Detected MSFS 2024 Steam custom Community folder: {customSteam2024}");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2110", $"Detected MSFS 2024 Steam custom Community folder: {customSteam2024}");
                 return customSteam2024;
             }
 
@@ -225,7 +226,7 @@ namespace HangarControl.Services.ModsHangar
             string? customStore2020 = TryGetCustomCommunityPath(Path.Combine(localAppData, "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache", "UserCfg.opt"));
             if (customStore2020 != null)
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2111", $"Detected MSFS 2020 Store custom Community folder: {customStore2020}");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2111", $"Detected MSFS 2020 Store custom Community folder: {customStore2020}");
                 return customStore2020;
             }
 
@@ -233,7 +234,7 @@ namespace HangarControl.Services.ModsHangar
             string? customSteam2020 = TryGetCustomCommunityPath(Path.Combine(roamingAppData, "Microsoft Flight Simulator", "UserCfg.opt"));
             if (customSteam2020 != null)
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2112", $"Detected MSFS 2020 Steam custom Community folder: {customSteam2020}");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2112", $"Detected MSFS 2020 Steam custom Community folder: {customSteam2020}");
                 return customSteam2020;
             }
 
@@ -243,14 +244,14 @@ namespace HangarControl.Services.ModsHangar
             string storePath2024 = Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "Packages", "Community2024");
             if (Directory.Exists(storePath2024))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community2024 folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community2024 folder");
                 return storePath2024;
             }
             
             string storePath2024Alt = Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "Packages", "Community");
             if (Directory.Exists(storePath2024Alt))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community folder");
                 return storePath2024Alt;
             }
 
@@ -258,7 +259,7 @@ namespace HangarControl.Services.ModsHangar
             string storePath2020 = Path.Combine(localAppData, "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache", "Packages", "Community");
             if (Directory.Exists(storePath2020))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2105", $"Detected MSFS 2020 Store default Community folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2105", $"Detected MSFS 2020 Store default Community folder");
                 return storePath2020;
             }
 
@@ -266,14 +267,14 @@ namespace HangarControl.Services.ModsHangar
             string steamPath2024 = Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "Packages", "Community2024");
             if (Directory.Exists(steamPath2024))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community2024 folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community2024 folder");
                 return steamPath2024;
             }
             
             string steamPath2024Alt = Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "Packages", "Community");
             if (Directory.Exists(steamPath2024Alt))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community folder");
                 return steamPath2024Alt;
             }
 
@@ -281,13 +282,13 @@ namespace HangarControl.Services.ModsHangar
             string steamPath2020 = Path.Combine(roamingAppData, "Microsoft Flight Simulator", "Packages", "Community");
             if (Directory.Exists(steamPath2020))
             {
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2107", $"Detected MSFS 2020 Steam default Community folder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2107", $"Detected MSFS 2020 Steam default Community folder");
                 return steamPath2020;
             }
 
             // Null means no known location exists, and callers must cope with having no default
             // target.
-            App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2108", $"No MSFS installation detected");
+            HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2108", $"No MSFS installation detected");
             return null;
         }
 
@@ -449,7 +450,7 @@ namespace HangarControl.Services.ModsHangar
                     string? framework = DetectFramework(sourceAbs);
                     if (!string.IsNullOrWhiteSpace(framework))
                     {
-                        App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2201", $"Detected MSFS framework: {framework}");
+                        HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2201", $"Detected MSFS framework: {framework}");
                         issues.Add(new ValidationIssue
                         {
                             Severity = IssueSeverity.Info,
@@ -501,12 +502,12 @@ namespace HangarControl.Services.ModsHangar
                     }
                 }
                 if (dependencies.Count > 0)
-                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2102", $"Found {dependencies.Count} dependencies in manifest.json");
+                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2102", $"Found {dependencies.Count} dependencies in manifest.json");
                 return dependencies;
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2103", $"Failed to parse manifest.json dependencies: {ex.Message}");
+                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2103", $"Failed to parse manifest.json dependencies: {ex.Message}");
                 return Enumerable.Empty<DependencyRef>();
             }
         }
@@ -530,7 +531,7 @@ namespace HangarControl.Services.ModsHangar
                     string packageFolder = communityDirs[0];
                     if (File.Exists(Path.Combine(packageFolder, "manifest.json")))
                     {
-                        App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2202", $"Normalized MSFS import by extracting package from Community folder");
+                        HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2202", $"Normalized MSFS import by extracting package from Community folder");
                         return new ImportResult
                         {
                             Success = true,
@@ -541,7 +542,7 @@ namespace HangarControl.Services.ModsHangar
                 }
 
                 // Otherwise use the Community subfolder itself as the import root
-                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2203", $"Normalized MSFS import by flattening Community subfolder");
+                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2203", $"Normalized MSFS import by flattening Community subfolder");
                 return new ImportResult
                 {
                     Success = true,
@@ -557,7 +558,7 @@ namespace HangarControl.Services.ModsHangar
                 string subDir = subDirs[0];
                 if (File.Exists(Path.Combine(subDir, "manifest.json")))
                 {
-                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2204", $"Normalized MSFS import by flattening nested package folder");
+                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2204", $"Normalized MSFS import by flattening nested package folder");
                     return new ImportResult
                     {
                         Success = true,
@@ -576,7 +577,7 @@ namespace HangarControl.Services.ModsHangar
                 // returns the root unchanged. The comparison is a plain string match.
                 if (manifestDir != null && manifestDir != extractedRoot)
                 {
-                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2205", $"Normalized MSFS import by locating manifest.json: {manifestDir}");
+                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2205", $"Normalized MSFS import by locating manifest.json: {manifestDir}");
                     return new ImportResult
                     {
                         Success = true,

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using HangarControl.Models.ModsHangar;
+using HangarControl.Diagnostics.Services;
 
 namespace HangarControl.Services.ModsHangar;
 
@@ -28,7 +29,7 @@ public class XPlaneAdapter : IGameAdapter
         // several installs present, only the first found is returned.
         if (Directory.Exists(xplane12))
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-2301", $"Detected X-Plane 12 installation");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2301", $"Detected X-Plane 12 installation");
             return xplane12;
         }
         
@@ -36,7 +37,7 @@ public class XPlaneAdapter : IGameAdapter
         var xplane11 = Path.Combine(programFiles, "X-Plane 11");
         if (Directory.Exists(xplane11))
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-2302", $"Detected X-Plane 11 installation");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2302", $"Detected X-Plane 11 installation");
             return xplane11;
         }
         
@@ -49,18 +50,18 @@ public class XPlaneAdapter : IGameAdapter
         var steamXp12 = Path.Combine(steamPath, "X-Plane 12");
         if (Directory.Exists(steamXp12))
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-2303", $"Detected X-Plane 12 Steam installation");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2303", $"Detected X-Plane 12 Steam installation");
             return steamXp12;
         }
         
         var steamXp11 = Path.Combine(steamPath, "X-Plane 11");
         if (Directory.Exists(steamXp11))
         {
-            App.Logger?.LogVerbose("ModsHangar", "MH-2304", $"Detected X-Plane 11 Steam installation");
+            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2304", $"Detected X-Plane 11 Steam installation");
             return steamXp11;
         }
         
-        App.Logger?.LogWarning("ModsHangar", "MH-2305", $"No X-Plane installation detected");
+        HcLog.Logger?.LogWarning("ModsHangar", "MH-2305", $"No X-Plane installation detected");
         return null;
     }
 
@@ -103,7 +104,7 @@ public class XPlaneAdapter : IGameAdapter
                     // Parsed only to prove the file is well-formed JSON; its contents are not
                     // inspected here. `using` returns the document's pooled buffers.
                     using var doc = JsonDocument.Parse(json);
-                    App.Logger?.LogVerbose("ModsHangar", "MH-2306", $"Valid acf.json found in {Path.GetFileName(sourceAbs)}");
+                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2306", $"Valid acf.json found in {Path.GetFileName(sourceAbs)}");
                 }
                 catch (Exception ex)
                 {
@@ -114,7 +115,7 @@ public class XPlaneAdapter : IGameAdapter
                         Message = "acf.json file exists but is not valid JSON",
                         ItemId = item.Id
                     });
-                    App.Logger?.LogWarning("ModsHangar", "MH-2307", $"Invalid acf.json in {Path.GetFileName(sourceAbs)}: {ex.Message}");
+                    HcLog.Logger?.LogWarning("ModsHangar", "MH-2307", $"Invalid acf.json in {Path.GetFileName(sourceAbs)}: {ex.Message}");
                 }
             }
             
@@ -197,12 +198,12 @@ public class XPlaneAdapter : IGameAdapter
                 
                 if (deps.Count > 0)
                 {
-                    App.Logger?.LogVerbose("ModsHangar", "MH-2308", $"Found {deps.Count} dependencies in acf.json");
+                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2308", $"Found {deps.Count} dependencies in acf.json");
                 }
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning("ModsHangar", "MH-2309", $"Failed to parse X-Plane acf.json: {ex.Message}");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-2309", $"Failed to parse X-Plane acf.json: {ex.Message}");
             }
         }
         
@@ -233,12 +234,12 @@ public class XPlaneAdapter : IGameAdapter
                 // file's lines.
                 if (deps.Count > 0)
                 {
-                    App.Logger?.LogVerbose("ModsHangar", "MH-2310", $"Found {deps.Count} dependencies in Dependencies.txt");
+                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2310", $"Found {deps.Count} dependencies in Dependencies.txt");
                 }
             }
             catch (Exception ex)
             {
-                App.Logger?.LogWarning("ModsHangar", "MH-2311", $"Failed to parse Dependencies.txt: {ex.Message}");
+                HcLog.Logger?.LogWarning("ModsHangar", "MH-2311", $"Failed to parse Dependencies.txt: {ex.Message}");
             }
         }
         
@@ -263,7 +264,7 @@ public class XPlaneAdapter : IGameAdapter
                 Directory.Exists(Path.Combine(onlyDir, "objects")) ||
                 Directory.Exists(Path.Combine(onlyDir, "Earth nav data")))
             {
-                App.Logger?.LogVerbose("ModsHangar", "MH-2312", $"Normalized X-Plane import by flattening: {dirName}");
+                HcLog.Logger?.LogVerbose("ModsHangar", "MH-2312", $"Normalized X-Plane import by flattening: {dirName}");
                 return new ImportResult
                 {
                     Success = true,

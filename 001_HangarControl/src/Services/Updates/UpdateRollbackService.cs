@@ -62,5 +62,5 @@ public static class UpdateRollbackService
     /// <summary>
     /// The address of the update description document, from the settings.
     /// </summary>
-    internal static string UpdateFeedUrl() => Caching.SettingsCache.Instance.GetUiSettings().UpdateFeedUrl;
+    internal static string UpdateFeedUrl() => new SettingsStore().LoadUiSettings().UpdateFeedUrl;
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -25,9 +24,12 @@ public static class UpdateService
     /// </summary>
     public static string GetCurrentVersion()
     {
+        // Read from the file's version resource: the assembly's attribute list also names WPF
+        // attribute types, which need not be loadable where this runs.
         var asm = typeof(UpdateService).Assembly;
-        return asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
-               ?? asm.GetName().Version?.ToString(3) ?? "0.0.0";
+        string? info = null;
+        try { if (!string.IsNullOrEmpty(asm.Location)) info = FileVersionInfo.GetVersionInfo(asm.Location).ProductVersion; } catch { }
+        return !string.IsNullOrWhiteSpace(info) ? info : asm.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 
     /// <summary>
