@@ -21,7 +21,7 @@ namespace HangarControl.Views.ControlBindings
     /// Per‑axis deadzone editor for one controller axis.
     /// All slider values are percentages (0..100). Saves only that axis.
     /// </summary>
-    public partial class AxisTuneDialog : Window
+    public partial class AxisBindDialog : Window
     {
         private readonly AxisBindingStore _axisStore = new AxisBindingStore();
         private readonly Guid _physicalDeviceId;
@@ -79,7 +79,7 @@ namespace HangarControl.Views.ControlBindings
         /// <param name="physicalDeviceId">Device whose axis we read via DirectInput (hardware only).</param>
         /// <param name="storeDeviceId">Key for saving the binding — DirectInput GUID for a raw‑only axis, or a virtual profile GUID when bound.</param>
         /// <param name="inheritedScopedIds">Other devices in the same action group; used for defaults when this device has no per‑axis row yet.</param>
-        public AxisTuneDialog(Guid physicalDeviceId, Guid storeDeviceId, int sourceIndex, string deviceName, string axisLabel,
+        public AxisBindDialog(Guid physicalDeviceId, Guid storeDeviceId, int sourceIndex, string axisLabel, string deviceName,
             IReadOnlyList<Guid>? inheritedScopedIds = null)
         {
             InitializeComponent();
@@ -93,16 +93,16 @@ namespace HangarControl.Views.ControlBindings
             _timer.Tick += (_, __) => PollDevice();
         }
 
-        /// <inheritdoc cref="AxisTuneDialog(Guid, Guid, int, string, string, IReadOnlyList{Guid})"/>
-        public AxisTuneDialog(Guid deviceId, int sourceIndex, string deviceName, string axisLabel)
-            : this(deviceId, deviceId, sourceIndex, deviceName, axisLabel, null) { }
+        /// <inheritdoc cref="AxisBindDialog(Guid, Guid, int, string, string, IReadOnlyList{Guid})"/>
+        public AxisBindDialog(Guid deviceId, int sourceIndex, string deviceName, string axisLabel)
+            : this(deviceId, deviceId, sourceIndex, axisLabel, deviceName, null) { }
 
         /// <summary>
         /// Uses Guid.Empty and index −1: there is no device to poll, and PollDevice returns at once
         /// because the index is negative.
         /// </summary>
-        public AxisTuneDialog(string deviceName, string axisLabel)
-            : this(Guid.Empty, Guid.Empty, -1, deviceName, axisLabel, null) { }
+        public AxisBindDialog(string deviceName, string axisLabel)
+            : this(Guid.Empty, Guid.Empty, -1, axisLabel, deviceName, null) { }
 
         private void AxisTuneDialog_Loaded(object sender, RoutedEventArgs e)
         {
@@ -258,6 +258,7 @@ namespace HangarControl.Views.ControlBindings
                 // Flats are loaded after the sliders so their rows are drawn against the final
                 // curve settings.
                 LoadFlatsFromBinding();
+                LoadAxisEvent();
             }
             catch
             {
@@ -340,6 +341,12 @@ namespace HangarControl.Views.ControlBindings
 
         private void PollDevice()
         {
+            if (_reader == null && _sourceIndex >= 0 && TryGetExternalAxisValue(_physicalDeviceId, _sourceIndex, out var ext))
+            {
+                UpdateDotFromX(ext, ApplyMapping(ext));
+                return;
+            }
+
             if (_reader == null || _sourceIndex < 0)
             {
                 return;
@@ -830,6 +837,7 @@ namespace HangarControl.Views.ControlBindings
                     _binding.Flats = null;
                 }
 
+                SaveAxisEvent();
                 _axisStore.Save(_binding);
                 // The toggle is registered with the runtime only after the save succeeds. A throw
                 // in the save skips it.

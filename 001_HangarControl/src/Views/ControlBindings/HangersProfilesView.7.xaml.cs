@@ -548,7 +548,7 @@ namespace HangarControl.Views.ControlBindings
         /// constructor needs. Hashing is case-sensitive over the UTF-8 bytes, so "Port A" and "port
         /// a" give different Guids. Null or empty input returns Guid.Empty without hashing.
         /// </summary>
-        private static Guid GenerateGuidFromString(string input)
+        internal static Guid GenerateGuidFromString(string input)
         {
             if (string.IsNullOrEmpty(input))
                 return Guid.Empty;
