@@ -11,7 +11,7 @@ namespace HangarControl.Views.ControlBindings
     {
         // ===== Device Poll Loop =====
         // Runs the background poll loop and reports how it ended
-        private async Task RunPollLoopAsync(DeviceReader? readerLocal)
+        private async Task RunPollLoopAsync(HangarControl.Services.Hardware.DirectInputReader? readerLocal)
         {
             try
             {

@@ -204,7 +204,7 @@ namespace HangarControl.Views.ControlBindings
                 var exportData = _exportService.LoadFromFile(dialog.FileName);
 
                 // Validate device type
-                if (exportData.DeviceType != Services.Hardware.HardwareDeviceType.DirectInput)
+                if (exportData.DeviceType != DeviceExportService.DeviceType.Joystick)
                 {
                     CustomMessageBox.Show(Window.GetWindow(this), "This file contains a non-DirectInput device configuration and cannot be imported to a DirectInput device.", "Invalid Device Type", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;

@@ -112,11 +112,11 @@ namespace HangarControl.Views.ControlBindings
                 // that is not chosen is set to null, so switching modes leaves no stale data
                 // behind.
                 b.Short                = (int)s.ActionMode == 0 ? ToActionSpec(s) : null;
-                b.ShortSequence        = s.ActionMode == ActionMode.Sequence ? CloneSteps(s.SequenceSteps) : null;
+                b.ShortSequence        = s.ActionMode == ActionMode.Sequence ? SequenceToStore(s.SequenceSteps) : null;
                 b.ShortStep            = (s.ActionMode == ActionMode.Step || s.ActionMode == ActionMode.Toggle)
                                              ? s.StepActions?.ToList() : null;
-                b.ShortToggleOnSeq     = s.ActionMode == ActionMode.Toggle ? CloneSteps(s.ToggleOnSequence)  : null;
-                b.ShortToggleOffSeq    = s.ActionMode == ActionMode.Toggle ? CloneSteps(s.ToggleOffSequence) : null;
+                b.ShortToggleOnSeq     = s.ActionMode == ActionMode.Toggle ? SequenceToStore(s.ToggleOnSequence)  : null;
+                b.ShortToggleOffSeq    = s.ActionMode == ActionMode.Toggle ? SequenceToStore(s.ToggleOffSequence) : null;
                 b.ShortResetStep       = s.ResetStepIndex;
             }
             else
@@ -129,11 +129,11 @@ namespace HangarControl.Views.ControlBindings
             {
                 b.LongActionMode      = (int)l.ActionMode;
                 b.Long                = (int)l.ActionMode == 0 ? ToActionSpec(l) : null;
-                b.LongSequence        = l.ActionMode == ActionMode.Sequence ? CloneSteps(l.SequenceSteps) : null;
+                b.LongSequence        = l.ActionMode == ActionMode.Sequence ? SequenceToStore(l.SequenceSteps) : null;
                 b.LongStep            = (l.ActionMode == ActionMode.Step || l.ActionMode == ActionMode.Toggle)
                                             ? l.StepActions?.ToList() : null;
-                b.LongToggleOnSeq     = l.ActionMode == ActionMode.Toggle ? CloneSteps(l.ToggleOnSequence)  : null;
-                b.LongToggleOffSeq    = l.ActionMode == ActionMode.Toggle ? CloneSteps(l.ToggleOffSequence) : null;
+                b.LongToggleOnSeq     = l.ActionMode == ActionMode.Toggle ? SequenceToStore(l.ToggleOnSequence)  : null;
+                b.LongToggleOffSeq    = l.ActionMode == ActionMode.Toggle ? SequenceToStore(l.ToggleOffSequence) : null;
                 b.LongResetStep       = l.ResetStepIndex;
             }
             else
@@ -146,11 +146,11 @@ namespace HangarControl.Views.ControlBindings
             {
                 b.DoubleTapActionMode      = (int)d.ActionMode;
                 b.DoubleTap                = (int)d.ActionMode == 0 ? ToActionSpec(d) : null;
-                b.DoubleTapSequence        = d.ActionMode == ActionMode.Sequence ? CloneSteps(d.SequenceSteps) : null;
+                b.DoubleTapSequence        = d.ActionMode == ActionMode.Sequence ? SequenceToStore(d.SequenceSteps) : null;
                 b.DoubleTapStep            = (d.ActionMode == ActionMode.Step || d.ActionMode == ActionMode.Toggle)
                                                  ? d.StepActions?.ToList() : null;
-                b.DoubleTapToggleOnSeq     = d.ActionMode == ActionMode.Toggle ? CloneSteps(d.ToggleOnSequence)  : null;
-                b.DoubleTapToggleOffSeq    = d.ActionMode == ActionMode.Toggle ? CloneSteps(d.ToggleOffSequence) : null;
+                b.DoubleTapToggleOnSeq     = d.ActionMode == ActionMode.Toggle ? SequenceToStore(d.ToggleOnSequence)  : null;
+                b.DoubleTapToggleOffSeq    = d.ActionMode == ActionMode.Toggle ? SequenceToStore(d.ToggleOffSequence) : null;
                 b.DoubleTapWindowMs        = d.DoubleTapWindowMs;
                 b.DoubleTapResetStep       = d.ResetStepIndex;
             }
@@ -164,11 +164,11 @@ namespace HangarControl.Views.ControlBindings
             {
                 b.ReleaseActionMode      = (int)r.ActionMode;
                 b.Release                = (int)r.ActionMode == 0 ? ToActionSpec(r) : null;
-                b.ReleaseSequence        = r.ActionMode == ActionMode.Sequence ? CloneSteps(r.SequenceSteps) : null;
+                b.ReleaseSequence        = r.ActionMode == ActionMode.Sequence ? SequenceToStore(r.SequenceSteps) : null;
                 b.ReleaseStep            = (r.ActionMode == ActionMode.Step || r.ActionMode == ActionMode.Toggle)
                                                ? r.StepActions?.ToList() : null;
-                b.ReleaseToggleOnSeq     = r.ActionMode == ActionMode.Toggle ? CloneSteps(r.ToggleOnSequence)  : null;
-                b.ReleaseToggleOffSeq    = r.ActionMode == ActionMode.Toggle ? CloneSteps(r.ToggleOffSequence) : null;
+                b.ReleaseToggleOnSeq     = r.ActionMode == ActionMode.Toggle ? SequenceToStore(r.ToggleOnSequence)  : null;
+                b.ReleaseToggleOffSeq    = r.ActionMode == ActionMode.Toggle ? SequenceToStore(r.ToggleOffSequence) : null;
                 b.ReleaseResetStep       = r.ResetStepIndex;
             }
             else
@@ -181,11 +181,11 @@ namespace HangarControl.Views.ControlBindings
             {
                 b.HoldActionMode      = (int)h.ActionMode;
                 b.Hold                = (int)h.ActionMode == 0 ? ToActionSpec(h) : null;
-                b.HoldSequence        = h.ActionMode == ActionMode.Sequence ? CloneSteps(h.SequenceSteps) : null;
+                b.HoldSequence        = h.ActionMode == ActionMode.Sequence ? SequenceToStore(h.SequenceSteps) : null;
                 b.HoldStep            = (h.ActionMode == ActionMode.Step || h.ActionMode == ActionMode.Toggle)
                                             ? h.StepActions?.ToList() : null;
-                b.HoldToggleOnSeq     = h.ActionMode == ActionMode.Toggle ? CloneSteps(h.ToggleOnSequence)  : null;
-                b.HoldToggleOffSeq    = h.ActionMode == ActionMode.Toggle ? CloneSteps(h.ToggleOffSequence) : null;
+                b.HoldToggleOnSeq     = h.ActionMode == ActionMode.Toggle ? SequenceToStore(h.ToggleOnSequence)  : null;
+                b.HoldToggleOffSeq    = h.ActionMode == ActionMode.Toggle ? SequenceToStore(h.ToggleOffSequence) : null;
                 b.HoldRepeatMs        = h.HoldRepeatMs;
                 // Hold bindings built here are never continuous; only the repeat interval carries
                 // over.

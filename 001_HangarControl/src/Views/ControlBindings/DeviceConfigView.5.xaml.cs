@@ -29,47 +29,14 @@ namespace HangarControl.Views.ControlBindings
             var dict = new Dictionary<PressType, PressTypeConfig>();
             var storedDescription = b.Description ?? "";
 
-            void decodeFor(PressType pt, ButtonBindingStore.ActionSpec? a, ActionMode mode,
-                List<ButtonBindingStore.ActionSpec>? sequence, string? legacyStep,
-                ToggleSequenceSpec? toggleOn, ToggleSequenceSpec? toggleOff, Action<PressTypeConfig> setterKindOnly)
-            {
-                if (a == null) return;
-                var cfg = DecodeActionJson(a);
-                if (cfg == null)
-                {
-                    // Unknown shape — still honour the mode + step/sequence data
-                    var anyCfg = new PressTypeConfig { PressType = pt, ActionMode = mode };
-                    if (mode == ActionMode.Sequence && sequence != null) anyCfg.SequenceSteps = CloneActions(sequence);
-                    if (mode == ActionMode.Step && !string.IsNullOrWhiteSpace(legacyStep))
-                    {
-                        try { anyCfg.StepActions = JsonSerializer.Deserialize<List<ButtonBindingStore.ActionSpec>>(legacyStep!); } catch { }
-                    }
-                    if (toggleOn  != null) anyCfg.ToggleOnSteps  = CloneActions(toggleOn.Steps);
-                    if (toggleOff != null) anyCfg.ToggleOffSteps = CloneActions(toggleOff.Steps);
-                    dict[pt] = anyCfg;
-                    return;
-                }
-                cfg.PressType = pt;
-                // The stored decoder only returns Immediate/Sequence/Step; the mode may have been
-                // persisted as Toggle or Conditional, which needs its own step lists — pull
-                // them from the store directly so we don't lose them.
-                cfg.ActionMode = mode;
-                if (mode == ActionMode.Sequence && sequence != null) cfg.SequenceSteps = CloneActions(sequence);
-                if (mode == ActionMode.Step && !string.IsNullOrWhiteSpace(legacyStep))
-                {
-                    try { cfg.StepActions = JsonSerializer.Deserialize<List<ButtonBindingStore.ActionSpec>>(legacyStep!); } catch { }
-                }
-                if (toggleOn  != null) cfg.ToggleOnSteps  = CloneActions(toggleOn.Steps);
-                if (toggleOff != null) cfg.ToggleOffSteps = CloneActions(toggleOff.Steps);
-
-                dict[pt] = cfg;
-            }
-
-            decodeFor(PressType.SinglePress, b.Short,       b.ShortActionMode,      b.ShortSequence,      b.ShortStep,      b.ShortToggleOnSeq,       b.ShortToggleOffSeq,       cfg => cfg.ActionMode = ActionMode.Immediate);
-            decodeFor(PressType.DoubleTap,   b.DoubleTap,   b.DoubleTapActionMode,  b.DoubleTapSequence,  b.DoubleTapStep,  b.DoubleTapToggleOnSeq,  b.DoubleTapToggleOffSeq,  cfg => cfg.ActionMode = ActionMode.Immediate);
-            decodeFor(PressType.LongPress,   b.Long,        b.LongActionMode,       b.LongSequence,       b.LongStep,       b.LongToggleOnSeq,        b.LongToggleOffSeq,        cfg => cfg.ActionMode = ActionMode.Immediate);
-            decodeFor(PressType.Release,     b.Release,     b.ReleaseActionMode,    b.ReleaseSequence,    b.ReleaseStep,    b.ReleaseToggleOnSeq,     b.ReleaseToggleOffSeq,     cfg => cfg.ActionMode = ActionMode.Immediate);
-            decodeFor(PressType.Hold,        b.Hold,        b.HoldActionMode,       b.HoldSequence,       b.HoldStep,       b.HoldToggleOnSeq,        b.HoldToggleOffSeq,        cfg => cfg.ActionMode = ActionMode.Immediate);
+            // The builder reads the stored shape: per press an int mode with its single action,
+            // sequence, step list and toggle sequences, then the press's reset/timing values.
+            var builder = new PressConfigBuilder { storedDescription = storedDescription, dict = dict, b = b };
+            builder.SetActionForPressType(PressType.SinglePress, b.Short,     b.ShortActionMode,     b.ShortSequence,     b.ShortStep,     b.ShortToggleOnSeq,     b.ShortToggleOffSeq,     builder.ApplyLongPressConfig);
+            builder.SetActionForPressType(PressType.DoubleTap,   b.DoubleTap, b.DoubleTapActionMode, b.DoubleTapSequence, b.DoubleTapStep, b.DoubleTapToggleOnSeq, b.DoubleTapToggleOffSeq, builder.ApplyDoubleTapConfig);
+            builder.SetActionForPressType(PressType.LongPress,   b.Long,      b.LongActionMode,      b.LongSequence,      b.LongStep,      b.LongToggleOnSeq,      b.LongToggleOffSeq,      builder.ApplyLongPressResetConfig);
+            builder.SetActionForPressType(PressType.Release,     b.Release,   b.ReleaseActionMode,   b.ReleaseSequence,   b.ReleaseStep,   b.ReleaseToggleOnSeq,   b.ReleaseToggleOffSeq,   builder.ApplyReleaseConfig);
+            builder.SetActionForPressType(PressType.Hold,        b.Hold,      b.HoldActionMode,      b.HoldSequence,      b.HoldStep,      b.HoldToggleOnSeq,      b.HoldToggleOffSeq,      builder.ApplyHoldConfig);
 
             // Per-press gate clauses
             foreach (var pair in new[]
@@ -81,23 +48,14 @@ namespace HangarControl.Views.ControlBindings
                 (PressType.Hold,         b.HoldGate),
             })
             {
-                var cfg = dict.TryGetValue(pair.Item1, out var c) ? c : null;
-                if (cfg == null) continue;
+                builder.ApplyConditionGateToSlot(pair.Item1, pair.Item2);
             }
 
             // Fallback (v1 legacy): if nothing bucketed into Single and the store still has a top-level Sequence/Step, use it
             if (!dict.ContainsKey(PressType.SinglePress) && b.Sequence is { Count: > 0 })
-            {
-                var cfg = new PressTypeConfig { PressType = PressType.SinglePress, ActionMode = ActionMode.Sequence };
-                cfg.SequenceSteps = CloneActions(b.Sequence);
-                if (cfg.SequenceSteps.Count > 0) dict[PressType.SinglePress] = cfg;
-            }
+                builder.SetActionForPressType(PressType.SinglePress, null, (int)ActionMode.Sequence, b.Sequence, null);
             if (!dict.ContainsKey(PressType.SinglePress) && b.Step is { Count: > 0 })
-            {
-                var cfg = new PressTypeConfig { PressType = PressType.SinglePress, ActionMode = ActionMode.Step };
-                cfg.StepActions = b.Step!.Where(a => !IsTouchPanelSetPx(a)).ToList();
-                if (cfg.StepActions.Count > 0) dict[PressType.SinglePress] = cfg;
-            }
+                builder.SetActionForPressType(PressType.SinglePress, null, (int)ActionMode.Step, null, b.Step);
 
             // Thresholds apply to any config that uses press detection
             foreach (var cfg in dict.Values)

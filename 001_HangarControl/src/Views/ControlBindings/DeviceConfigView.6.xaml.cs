@@ -251,11 +251,11 @@ namespace HangarControl.Views.ControlBindings
         internal static void ApplyGatesToStore(HangarControl.Services.ControlBindings.ButtonBindingStore.ButtonBinding b, Dictionary<PressType, PressTypeConfig> cfgs)
         {
             // Every gate is reassigned, so none keeps a value from an earlier apply.
-            b.ShortGate       = BuildConditionFromPressType(PressType.SinglePress, cfgs);
-            b.LongGate        = BuildConditionFromPressType(PressType.LongPress, cfgs);
-            b.DoubleTapGate   = BuildConditionFromPressType(PressType.DoubleTap, cfgs);
-            b.ReleaseGate     = BuildConditionFromPressType(PressType.Release, cfgs);
-            b.HoldGate        = BuildConditionFromPressType(PressType.Hold, cfgs);
+            b.ShortGate       = BuildGateSpec(PressType.SinglePress, cfgs);
+            b.LongGate        = BuildGateSpec(PressType.LongPress, cfgs);
+            b.DoubleTapGate   = BuildGateSpec(PressType.DoubleTap, cfgs);
+            b.ReleaseGate     = BuildGateSpec(PressType.Release, cfgs);
+            b.HoldGate        = BuildGateSpec(PressType.Hold, cfgs);
         }
 
         internal static void ApplyGatesToConfigs(Dictionary<PressType, PressTypeConfig> dict, HangarControl.Services.ControlBindings.ButtonBindingStore.ButtonBinding b)

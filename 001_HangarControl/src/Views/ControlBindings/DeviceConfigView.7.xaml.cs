@@ -34,7 +34,7 @@ public partial class DeviceConfigView : System.Windows.Controls.UserControl
     /// <summary>
     /// One entry per selectable tile size, smallest first; the string is the name shown for it.
     /// </summary>
-    private static readonly (double, double, double, double, double, string)[] TileSizes =
+    private static readonly (double W, double H, double BigNum, double SmallNum, double, string Label)[] TileSizes =
     {
         (54, 36, 10, 8, 11, "Compact"),
         (76, 44, 11, 8.5, 12, "Medium"),
@@ -214,8 +214,7 @@ public partial class DeviceConfigView : System.Windows.Controls.UserControl
         if (enc == null) return;
 
         var dialog = new UserEncoderConfigDialog(
-            existing: enc,
-            defaultPulsesPerDetent: 0) { Owner = Window.GetWindow(this) };
+            existing: enc) { Owner = Window.GetWindow(this) };
 
         if (dialog.ShowDialog() == true && dialog.Result != null)
         {

@@ -130,11 +130,11 @@ namespace HangarControl.Views.ControlBindings
 
         // ── conditions conversion ────────────────────────────────────────────
 
-        static ButtonBindingStore.ActionSpec? ConvPt(PressType pt, ref vc scope)
+        static ButtonBindingStore.ActionSpec? ConvPt(PressType pt, Dictionary<PressType, PressTypeConfig> cfgs)
         {
             // Only Both-mode press types convert to an action spec here; the other modes are
-            // handled by CondPoll and CondBoth.
-            if (!scope.cfgs.TryGetValue(pt, out var c)) return null;
+            // handled by BuildGateSpec.
+            if (!cfgs.TryGetValue(pt, out var c)) return null;
             if (c.ActionMode != FlowMode.Both) return null;
             return ToActionSpec(c);
         }
@@ -144,9 +144,9 @@ namespace HangarControl.Views.ControlBindings
         /// not in Both mode and has enabled, non-empty conditions, so one press type never yields
         /// both an action and a gate.
         /// </summary>
-        static ButtonBindingStore.ConditionSpec? CondPoll(PressType pt, ref vc scope)
+        internal static ButtonBindingStore.ConditionSpec? BuildGateSpec(PressType pt, Dictionary<PressType, PressTypeConfig> cfgs)
         {
-            if (!scope.cfgs.TryGetValue(pt, out var c)) return null;
+            if (!cfgs.TryGetValue(pt, out var c)) return null;
             if (c.ActionMode == FlowMode.Both) return null;
             if (!c.ConditionsEnabled || c.Conditions == null || c.Conditions.Count == 0) return null;
             return ConvertToButtonStoreCondition(c.Conditions, c.ConditionLogic, c.ConditionRetryIntervalMs, c.ConditionRetryTimeoutMs);
@@ -178,7 +178,7 @@ namespace HangarControl.Views.ControlBindings
             return true;
         }
 
-        private static void AppendSequenceLines(string label, List<ButtonBindingStore.SequenceStep>? seq, ref vg scope)
+        private static void AppendModeSummary(List<string> lines, string label, List<ButtonBindingStore.SequenceStep>? seq)
         {
             if (seq == null || seq.Count == 0) return;
             var stepLines = new List<string>();
@@ -194,12 +194,12 @@ namespace HangarControl.Views.ControlBindings
             // The header is added only when at least one step is non-empty.
             if (stepLines.Count > 0)
             {
-                scope.lines.Add(label + " (Sequence):");
-                scope.lines.AddRange(stepLines);
+                lines.Add(label + " (Sequence):");
+                lines.AddRange(stepLines);
             }
         }
 
-        private static void AppendActionStepLines(string label, List<ButtonBindingStore.ActionSpec>? steps, ref vg scope)
+        private static void AppendStepSummary(List<string> lines, string label, List<ButtonBindingStore.ActionSpec>? steps)
         {
             if (steps == null || steps.Count == 0) return;
             var stepLines = new List<string>();
@@ -214,8 +214,8 @@ namespace HangarControl.Views.ControlBindings
 
             if (stepLines.Count > 0)
             {
-                scope.lines.Add(label + " (Step cycle):");
-                scope.lines.AddRange(stepLines);
+                lines.Add(label + " (Step cycle):");
+                lines.AddRange(stepLines);
             }
         }
 
@@ -363,19 +363,11 @@ namespace HangarControl.Views.ControlBindings
 
         // ── shared helpers ───────────────────────────────────────────────────
 
-        static ButtonBindingStore.ConditionSpec? CondBoth(PressType pt, ref vi scope)
+        private static void ApplyConditionTypeToConfig(PressType pt, ButtonBindingStore.ConditionSpec? gate, Dictionary<PressType, PressTypeConfig> dict)
         {
-            if (!scope.cfgs.TryGetValue(pt, out var c)) return null;
-            if (c.ActionMode == FlowMode.Both) return null;
-            if (!c.ConditionsEnabled || c.Conditions == null || c.Conditions.Count == 0) return null;
-            return ConvertToButtonStoreCondition(c.Conditions, c.ConditionLogic, c.ConditionRetryIntervalMs, c.ConditionRetryTimeoutMs);
-        }
-
-        private static void ApplyGateToDict(PressType pt, ButtonBindingStore.ConditionSpec? gate, ref vl scope)
-        {
-            // Both-mode entries are skipped, matching CondPoll and CondBoth, which never produce a
+            // Both-mode entries are skipped, matching BuildGateSpec, which never produces a
             // gate for them. Any conditions already on the entry are replaced, not merged.
-            if (gate == null || !scope.dict.TryGetValue(pt, out var c) || c.ActionMode == FlowMode.Both) return;
+            if (gate == null || !dict.TryGetValue(pt, out var c) || c.ActionMode == FlowMode.Both) return;
             c.ConditionsEnabled = true;
             c.ConditionLogic = gate.LogicOperator == ButtonBindingStore.ConditionSpec.LogicOp.Or ? "OR" : "AND";
             c.ConditionRetryIntervalMs = gate.RetryIntervalMs;

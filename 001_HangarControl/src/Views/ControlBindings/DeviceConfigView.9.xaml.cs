@@ -30,8 +30,6 @@ namespace HangarControl.Views.ControlBindings
     {
         private sealed partial class AxisVm : INotifyPropertyChanged
         {
-            private bool _bindingInvert;
-
             public void SetBindingInfo(AxisBindingStore.AxisBinding b, CalibrationStore.AxisCal cal, bool isInherited = false, bool isBlocked = false)
             {
                 // XOR, so the two inversions cancel out. Example: Invert=true with an inverted
@@ -550,7 +548,7 @@ namespace HangarControl.Views.ControlBindings
                 var am = (ActionMode)actionMode;
                 bool hasAction = am switch
                 {
-                    ActionMode.Single   => !IsFullyEmpty(singleAction),
+                    ActionMode.Single   => !IsEmptyAction(singleAction),
                     ActionMode.Sequence => seqSteps != null && seqSteps.Count > 0,
                     ActionMode.Step     => stepActions != null && stepActions.Count > 0,
                     ActionMode.Toggle   => (stepActions != null && stepActions.Count > 0) || (toggleOnSeq != null && toggleOnSeq.Count > 0) || (toggleOffSeq != null && toggleOffSeq.Count > 0),
@@ -576,21 +574,21 @@ namespace HangarControl.Views.ControlBindings
 
                 if (am == ActionMode.Sequence)
                 {
-                    result.SequenceSteps = ConvertToSequenceStepVms(seqSteps);
+                    result.SequenceSteps = ToSequenceStepVms(seqSteps);
                 }
                 else if (am == ActionMode.Step || am == ActionMode.Toggle)
                 {
                     if (stepActions != null)
                     {
                         // Fully empty step actions are dropped, which can leave an empty list.
-                        result.StepActions = stepActions.Where(a => !IsFullyEmpty(a)).ToList();
+                        result.StepActions = stepActions.Where(a => !IsEmptyAction(a)).ToList();
                     }
                 }
 
                 if (am == ActionMode.Toggle)
                 {
-                    var onSeqVm = ConvertToSequenceStepVms(toggleOnSeq);
-                    var offSeqVm = ConvertToSequenceStepVms(toggleOffSeq);
+                    var onSeqVm = ToSequenceStepVms(toggleOnSeq);
+                    var offSeqVm = ToSequenceStepVms(toggleOffSeq);
                     // Empty sequences are stored as null, not as empty lists.
                     result.ToggleOnSequence = onSeqVm.Count > 0 ? onSeqVm : null;
                     result.ToggleOffSequence = offSeqVm.Count > 0 ? offSeqVm : null;

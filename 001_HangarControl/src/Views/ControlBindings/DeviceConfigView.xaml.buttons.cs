@@ -210,7 +210,7 @@ namespace HangarControl.Views.ControlBindings
                 {
                     // The dialog takes a 1-based button number, matching the "B{index + 1}"
                     // header.
-                    var dlg = new UserEncoderConfigDialog(existing: null, defaultTopButton: index + 1)
+                    var dlg = new UserEncoderConfigDialog(existing: null, preFillCwButtonLabel: index + 1)
                     {
                         Owner = Window.GetWindow(this)
                     };
@@ -279,41 +279,6 @@ namespace HangarControl.Views.ControlBindings
         }
 
         // --- helpers
-        private static bool IsEmptyAction(ButtonBindingStore.ActionSpec? a)
-        {
-            // A null action counts as empty. Any conditional action makes it non-empty whatever
-            // its kind.
-            if (a == null) return true;
-            if (a.ConditionalActions != null && a.ConditionalActions.Count > 0) return false;
-            // Each kind is empty when its key field is blank, and several sim kinds share
-            // SimEvent. The vJoy, mouse, touch-panel and TacPad kinds count as bound with no field
-            // check. Any kind not listed, including None, counts as empty.
-            return a.Kind switch
-            {
-                ButtonBindingStore.ActionKind.Keyboard       => string.IsNullOrWhiteSpace(a.KeyboardChord),
-                ButtonBindingStore.ActionKind.SimConnect     => string.IsNullOrWhiteSpace(a.SimEvent),
-                ButtonBindingStore.ActionKind.XPlaneCommand  => string.IsNullOrWhiteSpace(a.SimEvent),
-                ButtonBindingStore.ActionKind.XPlaneDataRef  => string.IsNullOrWhiteSpace(a.SimEvent),
-                ButtonBindingStore.ActionKind.DcsCommand     => string.IsNullOrWhiteSpace(a.SimEvent),
-                ButtonBindingStore.ActionKind.SetFlag        => string.IsNullOrWhiteSpace(a.FlagName),
-                ButtonBindingStore.ActionKind.ClearFlag      => string.IsNullOrWhiteSpace(a.FlagName),
-                ButtonBindingStore.ActionKind.ToggleFlag     => string.IsNullOrWhiteSpace(a.FlagName),
-                ButtonBindingStore.ActionKind.SetHcVar       => string.IsNullOrWhiteSpace(a.HcVarName),
-                ButtonBindingStore.ActionKind.IncrementHcVar => string.IsNullOrWhiteSpace(a.HcVarName),
-                ButtonBindingStore.ActionKind.DecrementHcVar => string.IsNullOrWhiteSpace(a.HcVarName),
-                ButtonBindingStore.ActionKind.ReverseThrust  => string.IsNullOrWhiteSpace(a.ReverseThrustProfileJson),
-                ButtonBindingStore.ActionKind.VJoyButton     => false,
-                ButtonBindingStore.ActionKind.VJoyAxis       => false,
-                ButtonBindingStore.ActionKind.Mouse          => false,
-                ButtonBindingStore.ActionKind.ProgressiveAxis => string.IsNullOrWhiteSpace(a.ProgressiveAxisEvent),
-                ButtonBindingStore.ActionKind.RunExecutable  => string.IsNullOrWhiteSpace(a.ExecutablePath),
-                ButtonBindingStore.ActionKind.SendNetwork    => string.IsNullOrWhiteSpace(a.NetworkHost),
-                ButtonBindingStore.ActionKind.TouchPanelPageNav => false,
-                ButtonBindingStore.ActionKind.TacPadControls => false,
-                _                                              => true
-            };
-        }
-
         /// <summary>
         /// True only when every gesture action, the Hold action, the top-level sequence and step
         /// lists, all per-gesture sequences, steps and toggle lists, and any conditional actions
