@@ -37,6 +37,11 @@ namespace HangarControl.Services.SimConnect
         private const uint ExceptionInvalidDataSize = 19;
         private const uint ExceptionDataError = 20;
 
+        // SimConnect takes definition and request ids as enum values; subscriptions number their
+        // own (DefId from 10000, write ids from 20000) and cast them to these.
+        private enum DEFINITION : uint { }
+        private enum REQUEST : uint { }
+
         // Guard against timer callback reentrancy
         private volatile int _tickInProgress;
 

@@ -408,7 +408,7 @@ namespace HangarControl.Views.ControlBindings
             // value phrases.
             return pack switch
             {
-                PackValues => VoiceValues.StarterPack().Select(p => p.Phrase),
+                PackValues => VoiceValues.StarterPack().Select(p => p.phrase),
                 PackAutopilot => s_autopilotPack.Select(p => p.Phrase),
                 PackTacPad => TacPadVoicePack.All.Select(p => p.Phrase),
                 PackVr => VrVoicePack.All.Select(p => p.Phrase),

@@ -115,9 +115,9 @@ public sealed partial class VoiceConfigView : UserControl
         // below. If no category has a pack, the index stays at -1.
         if (_cmbPackCategory.Items.Count > 0) _cmbPackCategory.SelectedIndex = 0;
         _packUiBusy = false;
-        // retain: false because there is no earlier pack selection to keep on first build. The
-        // handler above passes true so that a category change can keep the current pick.
-        FillPackList(retain: false);
+        // updateState: false because on first build only the description is filled in. The
+        // handler above passes true so that a category change also updates the pack buttons.
+        FillPackList(updateState: false);
 
         // ---- Copy from profile ----
         var copyRow = new WrapPanel

@@ -562,7 +562,7 @@ namespace HangarControl.Views.ControlBindings
                 parts.Add($"{label}: {(mode == 3 ? "toggle" : "step")} through {step.Count} actions");
                 return;
             }
-            if (single is { Kind: not ActionKind.None })
+            if (single is { Kind: not ButtonBindingStore.ActionKind.None })
                 parts.Add(label + ": " + (single.DisplayName ?? single.ToDisplay()));
         }
 

@@ -215,7 +215,7 @@ namespace HangarControl.Views.ControlBindings
             // AI picks are wrapped as full-score matches, with the typed text as every text field,
             // so they go through the same firing paths as typed matches. Each id is expected to be
             // an index in aiCommands, since the indexer throws on any other.
-            List<VoicePhraseMatcher.MatchResult> picks = ai.Ids.Select(id => new VoicePhraseMatcher.MatchResult(id, byIndex[id].Phrase, text, 1.0, text, text)).ToList();
+            List<VoicePhraseMatcher.MatchResult> picks = ai.Ids.Select(id => new VoicePhraseMatcher.MatchResult(id, byIndex[id].Phrase, text, 1.0, text, text, false, null, 0)).ToList();
             _testResult.Foreground = GoodGreen;
             _testResult.Text = $"AI picked {string.Join(" + ", picks.Select(p => "\"" + p.Phrase + "\""))} in {ai.Elapsed.TotalMilliseconds:0} ms.{blocked}";
             if (_chkTestRun.IsChecked != true) return;

@@ -15,11 +15,11 @@ public sealed partial class VoiceConfigView : UserControl
 {
     private VoiceValueTarget ReadValueEditor()
     {
-        // When nothing is picked, the defaults are LandingLight, radio 1, scale 1 and offset 0.
+        // When nothing is picked, the defaults are Heading, radio 1, scale 1 and offset 0.
         // Blank text fields become null.
         return new VoiceValueTarget
         {
-            Kind = (_editValueKind.SelectedItem as ComboBoxItem)?.Tag is VoiceValueKind k ? k : VoiceValueKind.LandingLight,
+            Kind = (_editValueKind.SelectedItem as ComboBoxItem)?.Tag is VoiceValueKind k ? k : VoiceValueKind.Heading,
             Radio = (_editValueRadio.SelectedItem as ComboBoxItem)?.Tag is int rd ? rd : 1,
             Negative = _editValueDown.IsChecked == true,
             Relative = _editValueRelative.IsChecked == true,
@@ -241,7 +241,7 @@ public sealed partial class VoiceConfigView : UserControl
         static string Norm(string ab) =>
             string.Join(" ", VoicePhraseMatcher.Tokenize(ab));
 
-        static string Mine(string phrase) => Norm(VoiceLanguage.Starter(phrase).Item1);
+        static string Mine(string phrase) => Norm(VoiceLanguage.Starter(phrase, Array.Empty<string>()).Item1);
 
         // These packs are not tagged here.
         if (pack == PackTacPad || pack == PackVr || pack == PackDcsComms

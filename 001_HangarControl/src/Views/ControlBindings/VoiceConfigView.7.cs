@@ -19,11 +19,11 @@ namespace HangarControl.Views.ControlBindings
         /// counts as already had when its normalised form matches any existing command's phrase or
         /// alias.
         /// </summary>
-        private static string SystemsKey(string a) => VoiceCommandStore.Normalise(a);
-        private static string TacPadKey(string a) => VoiceCommandStore.Normalise(a);
-        private static string VrKey(string a) => VoiceCommandStore.Normalise(a);
-        private static string DcsKey(string a) => VoiceCommandStore.Normalise(a);
-        private static string StarterKey(string a) => VoiceCommandStore.Normalise(a);
+        private static string SystemsKey(string a) => Norm(a);
+        private static string TacPadKey(string a) => Norm(a);
+        private static string VrKey(string a) => Norm(a);
+        private static string DcsKey(string a) => Norm(a);
+        private static string StarterKey(string a) => Norm(a);
 
         private void AddSystemsPack()
         {

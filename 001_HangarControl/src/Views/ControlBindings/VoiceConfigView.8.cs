@@ -133,9 +133,9 @@ public sealed partial class VoiceConfigView : UserControl
     private void OnLocalLevel(double db)
     {
         // The pattern applies to State only and is joined by && to IsRunning. The bar is left
-        // alone while the runtime runs and is listening, recognizing or muted; in any other state
+        // alone while the runtime runs and is listening or processing; in any other state
         // the local level is shown.
-        if (GlobalInputRuntime.Instance.IsRunning && VoiceRuntime.Instance.State is VoiceRuntime.VoiceState.Listening or VoiceRuntime.VoiceState.Recognizing or VoiceRuntime.VoiceState.Muted) return;
+        if (GlobalInputRuntime.Instance.IsRunning && VoiceRuntime.Instance.State is VoiceRuntime.VoiceState.Listening or VoiceRuntime.VoiceState.Processing) return;
         // Posted at Background priority, so level updates queue behind input and rendering on the
         // UI thread.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(() =>

@@ -24,7 +24,7 @@ namespace HangarControl.Views.ControlBindings
         /// Phrases are compared as their tokens joined by single spaces, so two phrases that
         /// tokenize the same are treated as equal.
         /// </summary>
-        internal static string NormalizePhrase(string x) { return string.Join(" ", VoicePhraseMatcher.Tokenize(x)); }
+        internal static string Norm(string x) { return string.Join(" ", VoicePhraseMatcher.Tokenize(x)); }
         internal static string NormalizeForMatch(string s)
         {
             return string.Join(" ", VoicePhraseMatcher.Tokenize(s));

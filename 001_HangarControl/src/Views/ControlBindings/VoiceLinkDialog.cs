@@ -338,7 +338,7 @@ namespace HangarControl.Views.ControlBindings
             var probe = new VoicePhraseMatcher();
             // Candidates are numbered from 1 in list order. The number only identifies the entry
             // within this probe.
-            probe.SetCandidates(others.Select((t, i) => new VoicePhraseMatcher.Candidate(i + 1, t)));
+            probe.SetCandidates(others.Select((t, i) => new VoicePhraseMatcher.Candidate(i + 1, t, null)));
             // The threshold is lowered by 0.08 with a floor of 0.6. For example, 0.75 becomes
             // 0.67, and 0.65 gives 0.6.
             var near = probe.Match(phrase, Math.Max(0.6, _settings.MatchThreshold - 0.08), null, out _);
@@ -455,7 +455,7 @@ namespace HangarControl.Views.ControlBindings
                 string text = null;
                 try
                 {
-                    text = await VoiceRuntime.Instance.DictateAsync(samples);
+                    text = await VoiceRuntime.Instance.DictateAsync(samples, Array.Empty<string>());
                 }
                 catch { }
                 FinishDictation(text);
