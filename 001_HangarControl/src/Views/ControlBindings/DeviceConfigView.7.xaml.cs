@@ -15,7 +15,6 @@ using HangarControl.Services.Input;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
 using SharpDX.DirectInput;
-using ActionInfo = HangarControl.Services.AircraftControl.AircraftStateModel.ActionInfo;
 using Device = SharpDX.DirectInput.Device;
 using DeviceType = SharpDX.DirectInput.DeviceType;
 using HangarControl.Services;

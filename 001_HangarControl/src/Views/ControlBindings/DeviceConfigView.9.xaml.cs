@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ModernWpf.Controls;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;

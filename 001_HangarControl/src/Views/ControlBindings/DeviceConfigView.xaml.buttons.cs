@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ModernWpf.Controls;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;

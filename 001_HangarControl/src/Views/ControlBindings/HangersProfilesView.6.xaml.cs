@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using HangarControl.Services;
 using HangarControl.Services.Caching;
-using HangarControl.Services.DeviceStore;
+using static HangarControl.Services.DeviceStore;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.TouchPanel;
 
