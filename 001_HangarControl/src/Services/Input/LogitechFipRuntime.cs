@@ -1078,7 +1078,7 @@ public sealed class LogitechFipRuntime
                 // A plain keyboard chord set to hold is pressed here and released when the
                 // button is let go; anything else runs as a normal binding.
                 if (binding.KeyboardHold
-                    && binding.ActionType == HangarControl.Services.LogitechSwitchPanel.ButtonActionKind.Keyboard
+                    && binding.ActionType == (int)HangarControl.Views.ControlBindings.ActionType.Keyboard
                     && !string.IsNullOrEmpty(binding.KeyboardChord)
                     && !binding.HasSequence && !binding.HasStepActions && !binding.HasConditionals)
                 {
