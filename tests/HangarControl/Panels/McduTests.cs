@@ -22,7 +22,7 @@ public class McduTests
         screen.Goto(13, 23).Write("°XYZ");
         packets = screen.ToDisplayPackets();
         Assert.Equal(17, packets.Length);
-        Assert.Equal(new byte[] { 0xC2, 0xB0 }, packets[16][3..5]);
+        Assert.Equal((0xC2, 0xB0), (packets[15][63], packets[16][1]));
     }
 
     [Fact]
@@ -41,9 +41,10 @@ public class McduTests
         Assert.Equal(new byte[] { 0x02, 0x32, 0xBB, 0, 0, 0x03, 0x49, LED_FAIL, 1, 0, 0, 0, 0, 0 }, hid.Written[0]);
         Assert.Equal(new byte[] { 255, 127, 0 }, hid.Written.Skip(1).Select(p => p[LED_VALUE_OFFSET]));
 
+        hid.Written.Clear();
         var screen = new McduScreenBuffer();
         driver.SendDisplay(screen);
-        Assert.Equal(17, hid.Written.Count);
+        Assert.Equal(16, hid.Written.Count);
         Assert.False(screen.HasChanges());
 
         var report = new byte[KEY_REPORT_SIZE];

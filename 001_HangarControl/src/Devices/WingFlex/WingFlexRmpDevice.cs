@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using HangarControl.Devices.Abstractions;
 using HidSharp;
+using HangarControl.Diagnostics.Services;
 using static HangarControl.Diagnostics.Services.HcLog;
 using HangarControl.Diagnostics.Interfaces;
 
@@ -21,7 +22,7 @@ namespace HangarControl.Devices.WingFlex
     {
         private const string MODULE_ID = "WingFlexRmp";
 
-        private static readonly ILogService _log = App.Logger;
+        private static ILogService? _log => HcLog.Logger;
 
         private readonly HidDevice _hidDevice;
         private HidStream _stream;

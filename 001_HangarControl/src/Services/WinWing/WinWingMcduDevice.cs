@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using HangarControl.Diagnostics.Interfaces;
+using HangarControl.Diagnostics.Services;
 using HidSharp;
 
 namespace HangarControl.Services.WinWing;
@@ -12,7 +13,7 @@ namespace HangarControl.Services.WinWing;
 public sealed class WinWingMcduDevice : IDisposable
 {
     private const string MODULE_ID = "WinWingMcduDevice";
-    private static readonly ILogService _log = App.Logger;
+    private static ILogService? _log => HcLog.Logger;
 
     public int ProductId { get; }
     public string SeatName { get; }
