@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static HangarControl.Services.ProfileStore;
+using static HangarControl.Services.DeviceStore;
 using HangarControl.Diagnostics;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.Caching;
@@ -231,11 +233,11 @@ namespace HangarControl.Services
         /// Merges device lists from profile and all ancestors.
         /// Child profile devices override parent profile devices with the same ID.
         /// </summary>
-        public List<DeviceStore.DeviceDto> GetMergedDeviceList(Guid profileId)
+        public List<DeviceDto> GetMergedDeviceList(Guid profileId)
         {
             var chain = GetInheritanceChain(profileId); // child → parent
             var seenIds = new HashSet<Guid>();
-            var merged = new List<DeviceStore.DeviceDto>();
+            var merged = new List<DeviceDto>();
             var deviceStore = new DeviceStore();
 
             // Walk from child to parent — child devices shadow parent devices because we skip duplicates
@@ -325,7 +327,7 @@ namespace HangarControl.Services
             var hangers = ProfileDataCache.Instance.GetHangers().ToList();
             var updatedProfiles = profiles.Select(p => 
                 children.Contains(p.Id)
-                    ? new ProfileStore.ProfileDto(p.Id, p.HangerId, p.Name, p.IsActive) { ParentProfileId = null }
+                    ? new ProfileDto(p.Id, p.HangerId, p.Name, p.IsActive) { ParentProfileId = null }
                     : p).ToList();
 
             ProfileDataCache.Instance.Save(hangers, updatedProfiles);
