@@ -581,7 +581,7 @@ public partial class HangersProfilesView : UserControl
     private void SwitchAllRuntimes(Guid switchProfileId)
     {
         ProfileSwitchService.SwitchAll(switchProfileId,
-            onDevicesChanged: () => Dispatcher.BeginInvoke(new Action(RefreshAttachedDevicesForCurrentSelection)));
+            onDone: () => Dispatcher.BeginInvoke(new Action(RefreshAttachedDevicesForCurrentSelection)));
     }
 
     private void ProfilesList_SelectionChanged(object sender, SelectionChangedEventArgs e)

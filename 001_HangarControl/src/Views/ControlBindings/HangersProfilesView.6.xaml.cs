@@ -417,7 +417,7 @@ namespace HangarControl.Views.ControlBindings
                 // step are ignored.
                 System.Threading.Tasks.Task.Run(() =>
                 {
-                    try { TouchPanelRuntime.Instance.Stop(runRemote: false); } catch { }
+                    try { TouchPanelRuntime.Instance.Stop(closeLocalWindows: false); } catch { }
                     try
                     {
                         var panels = TouchPanelStore.LoadPanelsForProfile(p.Id);
