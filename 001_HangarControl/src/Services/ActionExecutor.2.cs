@@ -507,5 +507,5 @@ public static partial class ActionExecutor
     /// <summary>
     /// A release with no flag given also releases the chained actions.
     /// </summary>
-    public static void EndHold(ButtonBindingStore.ActionSpec spec) => EndHold(spec, fireChain: true);
+    public static void EndHold(ButtonBindingStore.ActionSpec spec) => EndHold(spec, releaseDcsCommand: true);
 }

@@ -81,7 +81,7 @@ namespace HangarControl.Services
 
                 // Chained actions are released too, but HC composed actions and conditionals are
                 // not run again, so a release never repeats something like a heading sync.
-                RunChain(spec, s => EndHold(s), runHcAction: false, runConditionals: false);
+                RunChain(spec, s => EndHold(s), allowDelays: false);
             }
             catch (Exception ex)
             {
@@ -301,7 +301,7 @@ namespace HangarControl.Services
                 RunChain(spec, s =>
                 {
                     if (s != null) ExecuteStepRelease(s);
-                }, runHcAction: false, runConditionals: false);
+                }, allowDelays: false);
             }
             catch (Exception ex)
             {

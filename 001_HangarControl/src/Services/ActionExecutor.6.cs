@@ -103,7 +103,7 @@ namespace HangarControl.Services
         /// Sends a button as a LoSetCommand with the given value; without a value the code is sent
         /// as an I command instead.
         /// </summary>
-        private static void SendLoSetButton(DcsControlService dcs, int code, double? data)
+        private static void SendLoSetButton(DcsControlService dcs, int code, double? data = null)
         {
             if (data.HasValue)
             {

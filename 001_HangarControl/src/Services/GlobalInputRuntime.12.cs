@@ -152,7 +152,7 @@ namespace HangarControl.Services
                                 // A passing no-op is only a fallback candidate. A later passing
                                 // condition, or a later failed one with a non-no-op AltAction,
                                 // still wins. Only the first passing no-op is kept.
-                                if (IsNoOp(resolvedAction))
+                                if (IsNoOpInjectedAction(resolvedAction))
                                 {
                                     if (deferredNoOpAction == null && resolvedAction != null)
                                     {
@@ -174,7 +174,7 @@ namespace HangarControl.Services
                             {
                                 // A failed condition's non-no-op AltAction returns at once, so it
                                 // beats any passing condition listed after it.
-                                if (!IsNoOp(conditionalAction.Action.AltAction))
+                                if (!IsNoOpInjectedAction(conditionalAction.Action.AltAction))
                                 {
                                     HcLog.Trace(MODULE_ID, $"[EvalAction] Button {buttonIndex}: Executing AltAction for condition {conditionIndex} ({conditionalAction.Action.AltAction.Kind})");
                                     return conditionalAction.Action.AltAction;

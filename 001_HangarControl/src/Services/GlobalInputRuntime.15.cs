@@ -63,7 +63,7 @@ namespace HangarControl.Services
                     // short press is suppressed so release does not also fire it.
                     _holdPendingTicks[i]         = 0;
                     _suppressShortOnRelease[i]  = true;
-                    StartHold(i, cb, nowTicks, flagTriggered: true);
+                    StartHold(i, cb, nowTicks, hasHoldAction: true);
                 }
 
                 // DIAG: Hold state

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using HangarControl.Diagnostics.Interfaces;
 using static HangarControl.Diagnostics.Services.HcLog;
 using HangarControl.Services.ControlBindings;

@@ -439,7 +439,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
 
     private readonly ConcurrentDictionary<string, bool> _injectedHoldStarted = new(System.StringComparer.OrdinalIgnoreCase);
 
-    private readonly ConcurrentDictionary<string, (uint DevId, uint Btn, long Code)> _injectedHeldVJoy = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (uint DeviceId, uint Button, long PressedTimestamp)> _injectedHeldVJoy = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, ButtonBindingStore.MouseActionKind> _injectedHeldMouse = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, object> _injectedKeyLocks = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, ButtonBindingStore.ActionSpec> _injectedHoldSpec = new(System.StringComparer.OrdinalIgnoreCase);

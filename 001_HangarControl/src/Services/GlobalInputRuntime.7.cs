@@ -68,7 +68,7 @@ namespace HangarControl.Services
                                         $"DirectInput: retry attempt {attempt + 1} with {timeoutsMs[attempt]}ms timeout");
                                 }
 
-                                var enumerated = DirectInputEnumerator.GetRawDevices(timeoutsMs[attempt], allowWarnings: true);
+                                var enumerated = DirectInputEnumerator.GetRawDevices(timeoutsMs[attempt], canDeclareWedge: true);
                                 // An empty result counts as a failed attempt. The cache is only
                                 // replaced by a non-empty list, so a transient empty enumeration
                                 // never wipes it.

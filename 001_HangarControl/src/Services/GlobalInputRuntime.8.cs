@@ -108,7 +108,7 @@ namespace HangarControl.Services
             private bool[] _seqRunning = Array.Empty<bool>();
             private int[] _seqVersion = Array.Empty<int>();
 
-            private List<(string Chord, long DueTicks)>[] _seqReleaseQueue = Array.Empty<List<(string Chord, long DueTicks)>>();
+            private List<(string chord, long due)>[] _seqReleaseQueue = Array.Empty<List<(string chord, long due)>>();
             private readonly object _seqQueueGate = new();
             /// <summary>
             /// The throttle cache has a fixed 256 entries and is not resized with the button
@@ -139,9 +139,9 @@ namespace HangarControl.Services
             private readonly Dictionary<(int SparseIndex, string VarName), int> _lastAxisIntSent = new();
 
             private readonly CalibrationStore _calStore = new();
-            private readonly List<(string canonicalVar, long dueTicks)> _axisReleaseQueue = new();
+            private readonly List<(string chord, long dueTicks)> _axisReleaseQueue = new();
 
-            private readonly List<(string canonicalChord, long dueTicks)> _delayedPressQueue = new();
+            private readonly List<(string chord, long dueTicks)> _delayedPressQueue = new();
             private readonly List<(int idx, ButtonBindingStore.ActionSpec burstSpec, long dueTicks)> _delayedShortQueue = new();
 
             // Cached calibrations mapped by source index.
@@ -249,7 +249,7 @@ namespace HangarControl.Services
                     _baseScopedId, _inheritanceScopedIds, activeLayer, applyButtons: true);
                 // Throttle-mode layers leave axes on the plain inheritance chain. Every other case
                 // shares the button fallback list.
-                _inheritanceAxisScopedIds = activeLayer != null && activeLayer.Mode == DeviceLayerMode.Throttle
+                _inheritanceAxisScopedIds = activeLayer != null && activeLayer.Mode == DeviceLayerStore.LayerMode.ButtonsOnly
                     ? _inheritanceScopedIds
                     : _inheritanceButtonScopedIds;
             }
@@ -453,10 +453,10 @@ namespace HangarControl.Services
                 _heldChordHardReleaseTicks   = new long[n];
                 _seqRunning                  = new bool[n];
                 _seqVersion                  = new int[n];
-                _seqReleaseQueue             = new List<(string Chord, long DueTicks)>[n];
+                _seqReleaseQueue             = new List<(string chord, long due)>[n];
                 // Every slot gets its own empty list, so later code can add to the queue without a
                 // null check. Shared access goes through _seqQueueGate.
-                for (int i = 0; i < n; i++) _seqReleaseQueue[i] = new List<(string Chord, long DueTicks)>();
+                for (int i = 0; i < n; i++) _seqReleaseQueue[i] = new List<(string chord, long due)>();
             }
 
             private void CompileAllBindings(Guid activeProfileId)

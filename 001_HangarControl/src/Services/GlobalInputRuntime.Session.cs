@@ -157,7 +157,7 @@ public sealed partial class GlobalInputRuntime
                 // happens only once per poll.
                 if (currentFallThrough != _lastFallThrough && _activeButtonScopedId == _lastResolvedButtonScopedId)
                 {
-                    EndAllHolds(forceEntries: false);
+                    EndAllHolds(resetButtons: false);
                     CompileAllBindings(activeProfileId);
                 }
 
@@ -168,7 +168,7 @@ public sealed partial class GlobalInputRuntime
                     // The scope is recorded before recompiling, so a compile that throws is logged
                     // by the outer catch and not re-attempted on every later poll.
                     _lastResolvedButtonScopedId = _activeButtonScopedId;
-                    EndAllHolds(forceEntries: false);
+                    EndAllHolds(resetButtons: false);
                     CompileAllBindings(activeProfileId);
                 }
 
@@ -224,7 +224,7 @@ public sealed partial class GlobalInputRuntime
                         if (!_buttonsBlockedByLayer)
                         {
                             _buttonsBlockedByLayer = true;
-                            EndAllHolds(forceEntries: true);
+                            EndAllHolds(resetButtons: true);
                         }
                         for (int i = 0; i < _heldKeyboardChord.Length; i++)
                         {

@@ -56,7 +56,7 @@ public static class AxisMath
     /// <summary>
     /// Parametrische S-Kurve im Normalbereich [0,1].
     /// </summary>
-    private static double ParametricSigmoid01(double t, double curvePercent)
+    internal static double ParametricSigmoid01(double t, double curvePercent)
     {
         t = Math.Clamp(t, 0.0, 1.0);
 

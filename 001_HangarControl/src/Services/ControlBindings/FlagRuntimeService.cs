@@ -494,7 +494,7 @@ namespace HangarControl.Services.ControlBindings
         /// list is checked before "ALT", which also matches names containing ALTERNATOR. Example:
         /// "INDICATED ALTITUDE" gives feet, and "GEAR HANDLE POSITION" gives Bool.
         /// </summary>
-        private string DetermineUnit(string simVarName)
+        internal static string DetermineUnit(string simVarName)
         {
             var up = simVarName.ToUpperInvariant();
             if (up.Contains("MASTER") || up.Contains("SWITCH") || up.Contains("LIGHT") ||

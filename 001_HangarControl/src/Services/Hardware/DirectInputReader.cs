@@ -45,8 +45,8 @@ namespace HangarControl.Services.Hardware
         private readonly Dictionary<int, (int min, int max)> _nativeAxisRanges = new();
         private readonly Dictionary<int, (int min, int max)> _effectiveAxisRanges = new();
 
-        public IReadOnlyDictionary<int, (int min, int max)> NativeAxisRanges => _nativeAxisRanges;
-        public IReadOnlyDictionary<int, (int min, int max)> EffectiveAxisRanges => _effectiveAxisRanges;
+        public IReadOnlyDictionary<int, (int Min, int Max)> NativeAxisRanges => _nativeAxisRanges;
+        public IReadOnlyDictionary<int, (int Min, int Max)> EffectiveAxisRanges => _effectiveAxisRanges;
 
         public int ButtonCount { get; private set; }
         public int PovCount { get; private set; }
