@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using HangarControl.Devices.Abstractions;
 using HidSharp;
-using HangarControl.Diagnostics.Services;
 using static HangarControl.Diagnostics.Services.HcLog;
 using HangarControl.Diagnostics.Interfaces;
 
@@ -22,7 +21,7 @@ namespace HangarControl.Devices.WingFlex
     {
         private const string MODULE_ID = "WingFlexRmp";
 
-        private static ILogService? _log => HcLog.Logger;
+        private static readonly ILogService _log = App.Logger;
 
         private readonly HidDevice _hidDevice;
         private HidStream _stream;

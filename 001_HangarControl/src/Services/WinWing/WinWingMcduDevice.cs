@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using HangarControl.Diagnostics.Interfaces;
-using HangarControl.Diagnostics.Services;
 using HidSharp;
 
 namespace HangarControl.Services.WinWing;
@@ -13,7 +12,7 @@ namespace HangarControl.Services.WinWing;
 public sealed class WinWingMcduDevice : IDisposable
 {
     private const string MODULE_ID = "WinWingMcduDevice";
-    private static ILogService? _log => HcLog.Logger;
+    private static readonly ILogService _log = App.Logger;
 
     public int ProductId { get; }
     public string SeatName { get; }
