@@ -353,9 +353,9 @@ namespace HangarControl.Views.StreamDeck
 
             // The menus are built after both text boxes exist. Fire is passed in so that picking a
             // variable from the menu notifies the panel, just as typing does.
-            var menu = VariableBrowseMenu.Build(_txtVar, _txtUnits, null, Fire, withScript: true);
+            var menu = VariableBrowseMenu.Build(_txtVar, _txtUnits, null, Fire);
             browse.ContextMenu = menu;
-            var altMenu = VariableBrowseMenu.Build(_txtAltVar, _txtAltUnits, null, Fire, withScript: true);
+            var altMenu = VariableBrowseMenu.Build(_txtAltVar, _txtAltUnits, null, Fire);
             altBrowse.ContextMenu = altMenu;
 
             // Each selection below raises SelectionChanged, which calls UpdateSummary and reads
@@ -504,7 +504,7 @@ namespace HangarControl.Views.StreamDeck
         {
             // Changed is wired before the seed loads. Whether ReadoutRow.Load raises it depends on
             // that class; during BranchRow.Load it is suppressed anyway.
-            var row = new ReadoutRow(xy: true) { Changed = Fire };
+            var row = new ReadoutRow(isLcd: true) { Changed = Fire };
             row.RemoveRequested = r =>
             {
                 _slots.Remove(r);

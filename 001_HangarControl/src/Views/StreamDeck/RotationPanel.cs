@@ -201,7 +201,7 @@ namespace HangarControl.Views.StreamDeck
             _chkZoneOverride.Click += (_, __) => Fire();
             Children.Add(_chkZoneOverride);
 
-            browse.ContextMenu = VariableBrowseMenu.Build(_txtVar, _txtUnits, null, Fire, showEvents: false);
+            browse.ContextMenu = VariableBrowseMenu.Build(_txtVar, _txtUnits, null, Fire);
             _loading = false;
         }
 

@@ -114,7 +114,7 @@ namespace HangarControl.Views.StreamDeck
                 // set.
                 onChanged();
             }
-            catch (Exception ex) { App.Logger?.LogWarning(className: "VariableBrowseMenu", message: $"SimVar picker: {ex.Message}", errorCode: "VBM-01"); }
+            catch (Exception ex) { App.Logger?.LogWarning(moduleId: "VariableBrowseMenu", eventId: "VBM-01", message: $"SimVar picker: {ex.Message}"); }
         }
 
         // ---------------------------------------------------------------------
@@ -133,7 +133,7 @@ namespace HangarControl.Views.StreamDeck
                 target.Text = "DCS:" + dlg.SelectedKey;
                 onChanged();
             }
-            catch (Exception ex) { App.Logger?.LogWarning(className: "VariableBrowseMenu", message: $"DCS export picker: {ex.Message}", errorCode: "VBM-02"); }
+            catch (Exception ex) { App.Logger?.LogWarning(moduleId: "VariableBrowseMenu", eventId: "VBM-02", message: $"DCS export picker: {ex.Message}"); }
         }
 
         private static void BrowseDcsIndicator(TextBox target, Action onChanged)
@@ -146,7 +146,7 @@ namespace HangarControl.Views.StreamDeck
                 target.Text = "DCS:" + dlg.SelectedKey;
                 onChanged();
             }
-            catch (Exception ex) { App.Logger?.LogWarning(className: "VariableBrowseMenu", message: $"DCS indicator picker: {ex.Message}", errorCode: "VBM-03"); }
+            catch (Exception ex) { App.Logger?.LogWarning(moduleId: "VariableBrowseMenu", eventId: "VBM-03", message: $"DCS indicator picker: {ex.Message}"); }
         }
 
         private static void BrowseHcVariable(TextBox target, Action onChanged)
@@ -159,7 +159,7 @@ namespace HangarControl.Views.StreamDeck
                 target.Text = "HC:" + dlg.SelectedName;
                 onChanged();
             }
-            catch (Exception ex) { App.Logger?.LogWarning(className: "VariableBrowseMenu", message: $"HC variable picker: {ex.Message}", errorCode: "VBM-04"); }
+            catch (Exception ex) { App.Logger?.LogWarning(moduleId: "VariableBrowseMenu", eventId: "VBM-04", message: $"HC variable picker: {ex.Message}"); }
         }
 
         private static void BrowseFlag(TextBox target, Action onChanged)
@@ -171,7 +171,7 @@ namespace HangarControl.Views.StreamDeck
                 target.Text = "FLAG:" + dlg.SelectedFlagName;
                 onChanged();
             }
-            catch (Exception ex) { App.Logger?.LogWarning(className: "VariableBrowseMenu", message: $"Flag picker: {ex.Message}", errorCode: "VBM-05"); }
+            catch (Exception ex) { App.Logger?.LogWarning(moduleId: "VariableBrowseMenu", eventId: "VBM-05", message: $"Flag picker: {ex.Message}"); }
         }
 
         private static MenuItem BuildPmdgMenu(TextBox target, TextBox? units, Action onChanged)
