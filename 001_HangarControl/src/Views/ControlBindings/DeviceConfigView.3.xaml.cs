@@ -20,6 +20,8 @@ using HangarControl.Services.Remote;
 using HangarControl.Diagnostics.Services;
 using HidSharp;
 using DI = SharpDX.DirectInput;
+using ButtonBinding = HangarControl.Services.ControlBindings.ButtonBindingStore.ButtonBinding;
+using AxisCal = HangarControl.Services.CalibrationStore.AxisCal;
 
 namespace HangarControl.Views.ControlBindings
 {
