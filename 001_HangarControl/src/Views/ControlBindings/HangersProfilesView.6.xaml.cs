@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using HangarControl.Services;
 using HangarControl.Services.Caching;
-using HangarControl.Services.DeviceStore;
+using static HangarControl.Services.DeviceStore;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.TouchPanel;
 
@@ -417,7 +417,7 @@ namespace HangarControl.Views.ControlBindings
                 // step are ignored.
                 System.Threading.Tasks.Task.Run(() =>
                 {
-                    try { TouchPanelRuntime.Instance.Stop(runRemote: false); } catch { }
+                    try { TouchPanelRuntime.Instance.Stop(closeLocalWindows: false); } catch { }
                     try
                     {
                         var panels = TouchPanelStore.LoadPanelsForProfile(p.Id);
