@@ -1,19 +1,24 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Threading.Tasks;
+using HangarControl.Diagnostics.Services;
+using HangarControl.Services.Backup;
 
 namespace HangarControl.Services.Updates;
 
 /// <summary>
 /// Before an update replaces the program files, keeps a copy of the installed program (one
 /// rollback point, the latest) under %LOCALAPPDATA%\HangarControl\Rollback. Also holds the
-/// version the user chose to skip, and the update server address setting.
+/// version the user chose to skip, and the update server address setting. On the first start of
+/// the new version a backup of the settings joins it (SaveSettingsCopyAfterUpdate).
 /// </summary>
 public static class UpdateRollbackService
 {
     private static string RollbackRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HangarControl", "Rollback");
     private static string SkipFile => Path.Combine(RollbackRoot, "skipped-version.txt");
+    private static string SettingsCopy => Path.Combine(RollbackRoot, "settings-before-update.zip");
 
     public static void CreateRollbackPoint(string targetVersion, IProgress<string>? progress = null)
     {
@@ -44,7 +49,30 @@ public static class UpdateRollbackService
         // The finished copy replaces the previous rollback point only once it is complete.
         if (Directory.Exists(point)) Directory.Delete(point, true);
         Directory.Move(partial, point);
+        if (File.Exists(SettingsCopy)) File.Delete(SettingsCopy);
         progress?.Report($"Rollback point of version {current} saved.");
+    }
+
+    /// <summary>
+    /// Start-up hook: on the first start of the version a rollback point was made for, saves a
+    /// backup of the settings (still as they were before the update) beside the saved program,
+    /// while a small window says so.
+    /// </summary>
+    public static void SaveSettingsCopyAfterUpdate()
+    {
+        try
+        {
+            var info = Path.Combine(RollbackRoot, "Program", "rollback.json");
+            if (!File.Exists(info) || File.Exists(SettingsCopy)) return;
+            using var doc = JsonDocument.Parse(File.ReadAllText(info));
+            var target = UpdateService.ParseVersion(doc.RootElement.GetProperty("TargetVersion").GetString());
+            if (target == null || target != UpdateService.ParseVersion(UpdateService.GetCurrentVersion())) return;
+            StartupSnapshotWindow.ShowWhile(Task.Run(() => HcBackupService.CreateBackup(SettingsCopy)), TimeSpan.FromMinutes(3));
+        }
+        catch (Exception ex)
+        {
+            HcLog.Trace("UpdateRollback", $"[UpdateRollback] Settings copy after the update failed: {ex.Message}");
+        }
     }
 
     public static string? SkippedVersion()

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using HangarControl.Models.AppHangar;
+using Profile = HangarControl.Models.AppHangar.Profile;
 using HangarControl.Services;
 using HangarControl.Services.AppHangar;
 using HangarControl.Helpers;
