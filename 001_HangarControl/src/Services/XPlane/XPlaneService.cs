@@ -1048,7 +1048,9 @@ namespace HangarControl.Services.XPlane
                     Array.Copy(drefBytes, 0, packet, 13, nameLen);
                     packet[13 + nameLen] = (byte)'\0'; // Null terminator
 
-                    _udp.Send(packet, packet.Length);
+                    // X-Plane answers an RREF to the port it came from, so it goes out from the 49001 socket.
+                    if (_receiveUdp != null) _receiveUdp.Send(packet, packet.Length, XPLANE_HOST, XPLANE_PORT);
+                    else _udp.Send(packet, packet.Length);
                     _logger?.LogVerbose(MODULE_ID, "XPLN-500", $"RREF subscribed: index={index}, dataRef={dataRefName}, freq={frequencyHz}Hz");
                     HcLog.Trace(MODULE_ID, $"[XPlane] RREF subscribed: index={index}, dataRef={dataRefName}, freq={frequencyHz}Hz");
 
@@ -1110,7 +1112,9 @@ namespace HangarControl.Services.XPlane
 
                     // Local entries are removed only after the send succeeds; a send error leaves
                     // them in place.
-                    _udp.Send(packet, packet.Length);
+                    // X-Plane answers an RREF to the port it came from, so it goes out from the 49001 socket.
+                    if (_receiveUdp != null) _receiveUdp.Send(packet, packet.Length, XPLANE_HOST, XPLANE_PORT);
+                    else _udp.Send(packet, packet.Length);
                     
                     _subscribedDataRefs.Remove(index);
                     // Removing by name also clears the cached value for any other index still
