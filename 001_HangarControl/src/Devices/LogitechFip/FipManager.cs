@@ -253,8 +253,8 @@ public sealed class FipManager
         try { state = DirectOutputService.Query(); }
         catch { return; }
 
-        // unknown — Windows wouldn't say. Leave things as they are.
-        if (state == DirectOutputServiceState.Unknown) return;
+        // not installed, or Windows wouldn't say. Leave things as they are.
+        if (state == DirectOutputServiceState.NotInstalled) return;
 
         var running = state == DirectOutputServiceState.Running;
         lock (_gate)

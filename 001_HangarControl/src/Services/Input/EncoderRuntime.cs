@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Services.ControlBindings;
+using HangarControl.Services.SimConnect;
 using HangarControl.Services.WinWing;
 
 namespace HangarControl.Services.Input

@@ -99,6 +99,7 @@ namespace HangarControl.Services.SimConnect
         public sealed class Lease : IDisposable
         {
             public Task<double> GetAsync(string name, int timeoutMs = 1500) => BridgeService.GetAsync(name, timeoutMs);
+            public Task<double> GetBVarAsync(string name, int timeoutMs = 1500) => BridgeService.GetAsync(name, timeoutMs);
 
             public void Dispose() { }
         }

@@ -191,7 +191,7 @@ namespace HangarControl.Views.DedicatedEncoders
 
         private void BtnBrowseSimEvent_Click(object sender, RoutedEventArgs e)
         {
-            var picker = new SimConnectPickerDialog(TxtSimEvent.Text) { Owner = this };
+            var picker = new SimConnectPickerDialog(TxtSimEvent.Text, null) { Owner = this };
             if (picker.ShowDialog() == true && !string.IsNullOrEmpty(picker.SelectedEventName))
             {
                 var selected = picker.SelectedEventName;

@@ -211,7 +211,7 @@ private void BuildSettingsPanel()
             {
                 var panel = panels[i];
                 var label = i < _definition.EncoderLabels.Length ? _definition.EncoderLabels[i] : $"Encoder {i + 1}";
-                var layout = _definition.ButtonLayout[i];
+                (int outer, int outerCCW, int inner, int innerCCW, int push) layout = _definition.ButtonLayout[i];
                 
                 // Outer ring section
                 panel.Children.Add(CreateSection("OUTER ENCODER", i, "outer", false));
@@ -1189,7 +1189,7 @@ private DedicatedEncoderBindingsStore.EncoderDeviceSettings ReadSettingsFromUi()
             // long-press rows never flash.
             for (int i = 0; i < _definition.EncoderCount; i++)
             {
-                var layout = _definition.ButtonLayout[i];
+                (int outer, int outerCCW, int inner, int innerCCW, int push) layout = _definition.ButtonLayout[i];
                 
                 // Check each button type in the layout
                 if (buttonIndex == layout.outer)

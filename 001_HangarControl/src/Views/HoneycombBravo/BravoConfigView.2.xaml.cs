@@ -16,7 +16,6 @@ using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Remote;
 using HangarControl.Services.HoneycombBravo;
 using HangarControl.Views.ControlBindings;
-using HardwareDevice = HangarControl.Services.DeviceConfig.HardwareDevice;
 
 
 namespace HangarControl.Views.HoneycombBravo
@@ -132,7 +131,7 @@ namespace HangarControl.Views.HoneycombBravo
             var ledCandidates = BuildLedScopedCandidates();
             // The resolved binding may come from a parent in the candidate list. Copy therefore
             // captures the effective binding, not only this device's own one.
-            var source = ledStore.ResolveBinding(ledCandidates, ledId).Binding;
+            var source = ledStore.ResolveBinding(ledCandidates, ledId).binding;
 
             var copyItem = new MenuItem
             {
@@ -144,7 +143,7 @@ namespace HangarControl.Views.HoneycombBravo
             };
             copyItem.Click += (_, _) =>
             {
-                var src = ledStore.ResolveBinding(ledCandidates, ledId).Binding;
+                var src = ledStore.ResolveBinding(ledCandidates, ledId).binding;
                 if (src != null)
                     _copiedLedJson = JsonSerializer.Serialize(src);
             };

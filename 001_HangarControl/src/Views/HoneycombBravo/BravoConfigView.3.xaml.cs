@@ -19,7 +19,7 @@ using HangarControl.Services.SimConnect;
 using HangarControl.Services.Backup;
 namespace HangarControl.Views.HoneycombBravo
 {
-    public partial class BravoConfigView : Window, System.Windows.Markup.IComponentConnector
+    public partial class BravoConfigView : Window
     {
         /// <summary>
         /// Turns the flat stored binding into one editable config per press type. A press type
@@ -38,7 +38,7 @@ namespace HangarControl.Views.HoneycombBravo
                     case ActionMode.Single:
                         // A Single mode with no stored spec still produces a config, just without
                         // an Action.
-                        if (single != null) cfg.Action = ActionSpecToActionConfig(single); break;
+                        if (single != null) ActionSpecToActionConfig(single, cfg); break;
                     case ActionMode.Sequence:
                         if (seq != null) cfg.SequenceSteps = LoadSeqSteps(seq); break;
                     case ActionMode.Step:

@@ -54,14 +54,14 @@ namespace HangarControl.Views.HoneycombBravo
             // in any one of them makes the binding non-empty, whatever the action mode is.
             var hasMultiSteps     = hasSeq || hasShortSeq || hasLongSeq || hasDblSeq || hasRelSeq || hasHoldSeq;
             var hasMultiStepsStep = hasStep || hasShortStep || hasLongStep || hasDblStep || hasRelStep || hasHoldStep;
-            // This calls the ActionSpec overload, which decides whether placeholder slots count as
+            // IsActionEmpty decides whether placeholder slots count as
             // empty. A binding is empty only when all five slots are empty and no list holds an
             // item.
-            return  IsEmpty(b.Short) &&
-                    IsEmpty(b.Long) &&
-                    IsEmpty(b.Release) &&
-                    IsEmpty(b.DoubleTap)  &&
-                    IsEmpty(b.Hold) && 
+            return  IsActionEmpty(b.Short) &&
+                    IsActionEmpty(b.Long) &&
+                    IsActionEmpty(b.Release) &&
+                    IsActionEmpty(b.DoubleTap)  &&
+                    IsActionEmpty(b.Hold) && 
                     !hasMultiSteps && !hasMultiStepsStep && !hasToggle;
         }
 
@@ -95,7 +95,7 @@ namespace HangarControl.Views.HoneycombBravo
             {
                 // Null and empty slots add no line, so a binding with nothing but empty slots
                 // summarises to "".
-                if (spec == null || IsEmpty(spec)) return;
+                if (spec == null || IsActionEmpty(spec)) return;
                 parts.Add($"{label}: {spec.Kind}");
             }
         }

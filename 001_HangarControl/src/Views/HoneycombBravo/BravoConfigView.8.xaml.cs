@@ -11,7 +11,6 @@ using Layers = HangarControl.Services.ControlBindings.DeviceLayerStore;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using ButtonOrderingService = HangarControl.Services.ControlBindings.ButtonOrderingService;
 using KeyCaptureAnchor = HangarControl.Views.ControlBindings.KeyCaptureWindow.KeyCaptureResult.KeyCaptureAnchorOption;
 
 namespace HangarControl.Views.HoneycombBravo;
@@ -22,7 +21,7 @@ public partial class BravoConfigView : Window
     /// Converts SequenceStep list to SequenceStepVm list for UI editing.
     /// Handles both Pause actions (which set DelayMs) and other actions (which are executed with optional HoldMs).
     /// </summary>
-    internal static List<ControlBindings.SequenceStepVm> ConvertSequenceStepsToSequenceStepVms(List<ButtonStore.SequenceStep> steps)
+    internal static List<ControlBindings.SequenceStepVm> LoadSeqSteps(List<ButtonStore.SequenceStep> steps)
     {
         // Null input gives an empty list so callers can always bind the result.
         if (steps == null)
@@ -125,7 +124,7 @@ public partial class BravoConfigView : Window
     /// Converts SequenceStepVm list back to SequenceStep list for storage.
     /// Pause rows are converted to SequenceStep with DelayMs; action rows become SequenceStep with DelayMs=0.
     /// </summary>
-    internal static List<ButtonStore.SequenceStep>? ConvertSequenceStepVmsToSequenceSteps(List<ControlBindings.SequenceStepVm> steps)
+    internal static List<ButtonStore.SequenceStep>? SyncSeqSteps(List<ControlBindings.SequenceStepVm>? steps)
     {
         // An empty or null list gives null here, while the forward conversion turns null into an
         // empty list.

@@ -20,6 +20,7 @@ using HangarControl.Services.Hardware;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Views.ControlBindings;
 using Microsoft.Win32;
+using DCSExportManager.Services;
 using Microsoft.FlightSimulator.SimConnect;
 using SharpDX.DirectInput;
 

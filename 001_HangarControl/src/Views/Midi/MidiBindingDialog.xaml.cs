@@ -391,7 +391,7 @@ namespace HangarControl.Views.Midi
             else
             {
                 // "L:" prefills the picker's search so local variables are listed first.
-                var picker = new Views.ControlBindings.SimConnectPickerDialog("L:") { Owner = this };
+                var picker = new Views.ControlBindings.SimConnectPickerDialog("L:", null) { Owner = this };
                 if (picker.ShowDialog() != true || string.IsNullOrWhiteSpace(picker.SelectedEventName))
                     return;
                 name = picker.SelectedEventName;

@@ -10,6 +10,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using HangarControl.Devices.Abstractions;
 using HangarControl.Devices.Midi;
+using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Midi;
 using Microsoft.Win32;
@@ -641,7 +642,7 @@ namespace HangarControl.Views.Midi
             svUnitsBox.SetResourceReference(Control.ForegroundProperty, "App.TextBrush");
             browseBtn.Click += (_, __) =>
             {
-                var picker = new Views.ControlBindings.SimVarPickerDialog { Owner = dlg };
+                var picker = new Views.ControlBindings.SimVarPickerDialog(null, null) { Owner = dlg };
                 if (picker.ShowDialog() == true && !string.IsNullOrEmpty(picker.SelectedVariable))
                 {
                     svNameBox.Text = picker.SelectedVariable;
@@ -1664,7 +1665,7 @@ namespace HangarControl.Views.Midi
                     initial = BuildUnifiedConfigsFromStore(existing);
 
                 var dlg = new Views.ControlBindings.UnifiedBindingWindow(ownerGuid, buttonIndex, _definition.InstanceName, initial) { Owner = this };
-                dlg.UseVoiceLinkTarget(profileId: _profileId, deviceId: scopedId, isOutput: false);
+                dlg.UseVoiceLinkTarget(scopedId, _profileId, false);
 
                 if (dlg.ShowDialog() == true && dlg.WasSaved && dlg.ResultConfigs != null)
                 {
@@ -1995,7 +1996,7 @@ namespace HangarControl.Views.Midi
                 initial = BuildUnifiedConfigsFromStore(existing);
 
             var dlg = new Views.ControlBindings.UnifiedBindingWindow(ownerGuid, buttonIndex, _definition.InstanceName, initial) { Owner = this };
-            dlg.UseVoiceLinkTarget(profileId: _profileId, deviceId: scopedId, isOutput: false);
+            dlg.UseVoiceLinkTarget(scopedId, _profileId, false);
             // All three must hold. A dialog closed with a true result but without saving changes
             // nothing.
             if (dlg.ShowDialog() == true && dlg.WasSaved && dlg.ResultConfigs != null)
