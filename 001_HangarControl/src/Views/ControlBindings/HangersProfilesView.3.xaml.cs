@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CurveMapping = HangarControl.Services.Midi.MidiIn.CurveMapping;
 using System.Windows.Media;
 using System.Windows.Shell;
 using WF = System.Windows.Forms;
@@ -34,17 +33,10 @@ using HangarControl.Services.Midi;
 using HangarControl.Services.HoneycombBravo;
 using HangarControl.Services.WinWing;
 using HangarControl.Services.WingFlex;
-using LedColor = HangarControl.Services.Midi.MidiOutputService.LedColor;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Color = System.Windows.Media.Color;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using UserControl = System.Windows.Controls.UserControl;
-using LeftRightSide = HangarControl.Models.BusinessLogic.DeviceConfiguration.LeftRightSide;
-using VerticalSide = HangarControl.Models.BusinessLogic.DeviceConfiguration.VerticalSide;
-using ModifierKeys = HangarControl.Models.BusinessLogic.DeviceConfiguration.ModifierKeys;
-using DeviceTypeTag = HangarControl.Services.Caching.DeviceConfigCache.DeviceTypeTag;
-using DisplayPanelStyle = HangarControl.Services.DisplayPanels.DisplayPanelStyle;
-using ZoneData = HangarControl.Services.DisplayPanels.DisplayPanelZoneData;
 using DcsControlService = HangarControl.Services.DCS.DcsControlService;
 using System.Runtime.CompilerServices;
 using HangarControl.Diagnostics.Services;
@@ -584,7 +576,7 @@ public partial class HangersProfilesView : UserControl
     private void SwitchAllRuntimes(Guid switchProfileId)
     {
         ProfileSwitchService.SwitchAll(switchProfileId,
-            onDevicesChanged: () => Dispatcher.BeginInvoke(new Action(RefreshAttachedDevicesForCurrentSelection)));
+            onDone: () => Dispatcher.BeginInvoke(new Action(RefreshAttachedDevicesForCurrentSelection)));
     }
 
     private void ProfilesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
