@@ -1,0 +1,78 @@
+using HangarControl.Services.DedicatedEncoders;
+using HangarControl.Services.Hardware;
+using HangarControl.Services.Knobster;
+using HidSharp.Reports;
+using Suite.Tests.HangarControl.Core;
+using Xunit;
+
+namespace Suite.Tests.HangarControl.Devices;
+
+[Collection(CoreHome.Name)]
+public class DeviceRulesTests
+{
+    [Fact]
+    public void Knobster_and_RoteAir_bindings_are_stored_per_profile()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid(), copy = Guid.NewGuid();
+        var store = new KnobsterBindingsStore();
+        var cw = new KnobsterBindingsStore.KnobsterBinding { DeviceId = "knobster:1", Control = "Encoder", Direction = "CW", SimEvent = "HEADING_BUG_INC" };
+        store.Save(profile, new KnobsterBindingsStore.State(new() { "knobster:1" }, new() { cw })
+        {
+            DeviceSettings = new() { ["knobster:1"] = new() { Speed = 1 } }
+        });
+        store.DuplicateToProfile(profile, copy);
+
+        var loaded = store.Load(copy);
+        Assert.Equal("HEADING_BUG_INC", Assert.Single(loaded.Bindings).ToDisplayString());
+        Assert.Equal((3, 1), loaded.DeviceSettings!["knobster:1"].GetSpeedFactors());
+        // A SimConnect binding without an event does nothing; a vJoy button binding needs no more.
+        Assert.False(new KnobsterBindingsStore.KnobsterBinding().HasAction());
+        Assert.True(new KnobsterBindingsStore.KnobsterBinding { Kind = KnobsterBindingsStore.ActionKind.VJoyButton }.HasAction());
+
+        // RoteAir ids saved in the old four-part form load (and are saved back) in three parts.
+        var roteAir = new DedicatedEncoderBindingsStore();
+        roteAir.Save(profile, new DedicatedEncoderBindingsStore.State(new() { "ded:16d0:4751:0" },
+            new() { new DedicatedEncoderBindingsStore.EncoderBinding("ded:16d0:4751:0", 0, "outer", "cw") { SimEvent = "AP_ALT_VAR_INC" } }));
+        Assert.Equal("ded:16d0:4751", roteAir.Load(profile).Bindings[0].DeviceId);
+        Assert.Equal("ded:16d0:4751", new DedicatedEncoderBindingsStore().Load(profile).EnabledDevices[0]);
+    }
+
+    [Fact]
+    public void Replaced_controller_ids_resolve_through_chained_aliases()
+    {
+        CoreHome.Create();
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
+        DeviceIdAliases.Record(a, b);
+        DeviceIdAliases.Record(b, c);
+        Assert.Equal(c, DeviceIdAliases.Resolve(a));
+        Assert.True(DeviceIdAliases.Same(a, c));
+        Assert.False(DeviceIdAliases.Same(c, a));
+        DeviceIdAliases.Record(a, a);   // ignored
+        Assert.Equal(c, DeviceIdAliases.Resolve(a));
+    }
+
+    [Fact]
+    public void Variable_capability_boards_bind_by_what_they_report()
+    {
+        // 8 buttons, X and Y, one hat and constant padding.
+        var caps = HidCapabilitiesReader.FromDescriptor(new ReportDescriptor(new byte[]
+        {
+            0x05, 0x01, 0x09, 0x04, 0xA1, 0x01,
+            0x05, 0x09, 0x19, 0x01, 0x29, 0x08, 0x15, 0x00, 0x25, 0x01, 0x75, 0x01, 0x95, 0x08, 0x81, 0x02,
+            0x05, 0x01, 0x09, 0x30, 0x09, 0x31, 0x15, 0x00, 0x26, 0xFF, 0x00, 0x75, 0x08, 0x95, 0x02, 0x81, 0x02,
+            0x09, 0x39, 0x15, 0x00, 0x25, 0x07, 0x75, 0x04, 0x95, 0x01, 0x81, 0x42,
+            0x75, 0x04, 0x95, 0x01, 0x81, 0x01,
+            0xC0,
+        }));
+        Assert.Equal((true, 8, 2, 1), (caps.IsValid, caps.ButtonCount, caps.AxisCount, caps.HatSwitchCount));
+
+        var leonardo = new HardwareId(0x2341, 0x8036);
+        DeviceCapabilitySignature Sig(int buttons) => new() { VendorId = 0x2341, ProductId = 0x8036, ButtonCount = buttons, AxisCount = 2, HatCount = 1 };
+        Guid instance = Guid.NewGuid();
+        Assert.Equal(BindingKeyHelper.GetBindingKey(instance, leonardo, Sig(8)), BindingKeyHelper.GetBindingKey(Guid.NewGuid(), leonardo, Sig(8)));
+        Assert.NotEqual(BindingKeyHelper.GetBindingKey(instance, leonardo, Sig(8)), BindingKeyHelper.GetBindingKey(instance, leonardo, Sig(16)));
+        // Any other controller binds by its instance.
+        Assert.Equal(instance, BindingKeyHelper.GetBindingKey(instance, new HardwareId(0x044F, 0xB10A), Sig(8)));
+    }
+}
