@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using HangarControl.Services.StreamDeck;
-using ModernWpf.Controls;
 using Microsoft.Win32;
 using UserControl = System.Windows.Controls.UserControl;
 using Application = System.Windows.Application;

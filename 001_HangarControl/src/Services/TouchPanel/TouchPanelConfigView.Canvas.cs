@@ -115,7 +115,7 @@ public partial class TouchPanelConfigView
         // Ctrl + wheel zooms; the plain wheel scrolls.
         scroll.PreviewMouseWheel += (_, e) =>
         {
-            if ((Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
+            if ((System.Windows.Input.Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
             SetZoom(_zoomScale + (e.Delta > 0 ? 0.1 : -0.1));
             e.Handled = true;
         };

@@ -332,7 +332,7 @@ public partial class TouchPanelConfigView
         {
             if (e.Key == Key.Return)
             {
-                SaveUiToConfig(); PushLiveUpdate(); RefreshPanelList(); Keyboard.ClearFocus();
+                SaveUiToConfig(); PushLiveUpdate(); RefreshPanelList(); System.Windows.Input.Keyboard.ClearFocus();
             }
         };
 

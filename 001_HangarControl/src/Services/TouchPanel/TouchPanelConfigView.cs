@@ -393,7 +393,7 @@ public partial class TouchPanelConfigView : Window
         if (flyoutChromeStyle != null) Style = flyoutChromeStyle;
 
         // The dialog covers the desktop and hides the taskbar, so it has to be stopped from opening over it. Without this it filled the primary screen and the only way back was alt-tab.
-        Services.WindowWorkArea.Attach(this);
+        DCSExportManager.Services.WindowWorkArea.Attach(this);
 
         // Panel list on the left, toolbar on top, properties right, bottom status bar.
         DockPanel root = new();

@@ -224,9 +224,9 @@ namespace HangarControl.Services.TouchPanel
 
             var widget = page.Widgets.FirstOrDefault(w => w.Id.ToString() == widgetId);
             if (widget == null) return;
-            // Only NGauge and Display widgets react to presses. The release path applies the same
+            // Only Button and Display widgets react to presses. The release path applies the same
             // filter.
-            if (widget.Type != WidgetType.NGauge && widget.Type != WidgetType.Display) return;
+            if (widget.Type != WidgetType.Button && widget.Type != WidgetType.Display) return;
 
             RefreshWatchSoon(widget);
 
@@ -274,7 +274,7 @@ namespace HangarControl.Services.TouchPanel
             _log?.LogVerbose(MODULE_ID, "TPR-PRESS", $"Widget press: {widgetId}");
 
             // Pure momentary keyboard press (e.g. toggle key): key holds for exactly the press duration, no hold-after logic.
-            bool kbHoldOnly = binding.ShortActionMode == ButtonActionMode.Single
+            bool kbHoldOnly = binding.ShortActionMode == PressMode.Single
                               && binding.Short != null
                               && binding.Short.Kind == ButtonBindingStore.ActionKind.Keyboard
                               && binding.Short.KeyboardHold;
@@ -356,7 +356,7 @@ namespace HangarControl.Services.TouchPanel
                     _log?.LogVerbose(MODULE_ID, "TPR-DTAP", $"Double-tap: {widgetId}");
                     // Returning here means a double-tap press never arms hold or long timers and
                     // never fires Short on press.
-                    FireSlot(doubleTapSlot, ref state.StepIndex[(int)PressKind.DoubleTap], widget, state, isMomentary: true, panelId);
+                    FireSlot(doubleTapSlot, ref state.StepIndex[(int)PressKind.DoubleTap], widget, state, pressedCtx: true, panelId);
                     RefocusSimIfNeeded(panelId);
                     return;
                 }
@@ -365,7 +365,7 @@ namespace HangarControl.Services.TouchPanel
                 if (shortFiresOnPress)
                 {
                     _log?.LogVerbose(MODULE_ID, "TPR-PRESS-IMM", $"Short on press: {widgetId}");
-                    FireSlot(shortSlot, ref state.StepIndex[(int)PressKind.Short], widget, state, isMomentary: true, panelId);
+                    FireSlot(shortSlot, ref state.StepIndex[(int)PressKind.Short], widget, state, pressedCtx: true, panelId);
                 }
 
                 // Hold — timer at ShortPressMaxMs when a short action is also configured.
@@ -373,7 +373,7 @@ namespace HangarControl.Services.TouchPanel
                 {
                     // A guard is only checked for non-Single hold slots that have a Gate. If it
                     // evaluates false, no hold starts for this press.
-                    if (holdSlot.Mode == ButtonActionMode.Single || holdSlot.Gate == null || EvaluateGuardCondition(holdSlot.Gate))
+                    if (holdSlot.Mode == PressMode.Single || holdSlot.Gate == null || EvaluateGuardCondition(holdSlot.Gate))
                     {
                         if (holdFiresOnTimer)
                         {
@@ -488,7 +488,7 @@ namespace HangarControl.Services.TouchPanel
             if (!_panels.TryGetValue(panelId, out var panel)) return;
             var widget = FindWidgetForRelease(panel, widgetId);
             if (widget == null) return;
-            if (widget.Type != WidgetType.NGauge && widget.Type != WidgetType.Display) return;
+            if (widget.Type != WidgetType.Button && widget.Type != WidgetType.Display) return;
 
             var binding         = widget.GetEffectiveBinding();
             var shortReleaseSlot= GetSlot(binding, PressKind.Short);
@@ -512,7 +512,7 @@ namespace HangarControl.Services.TouchPanel
                     // does not fire Long a second time.
                     lock (state.Gate) state.LongFired = true;
                     _log?.LogVerbose(MODULE_ID, "TPR-LONG", $"Long press (on release): {widgetId}");
-                    FireSlot(longSlot, ref state.StepIndex[(int)PressKind.Long], widget, state, isMomentary: false, panelId);
+                    FireSlot(longSlot, ref state.StepIndex[(int)PressKind.Long], widget, state, pressedCtx: false, panelId);
                 }
 
                 // Skip short/dtap if any other press kind fired or a hold is in progress — paths are mutually exclusive.
@@ -538,7 +538,7 @@ namespace HangarControl.Services.TouchPanel
                     else if (hasShort)
                     {
                         _log?.LogVerbose(MODULE_ID, "TPR-SHORT", $"Short press: {widgetId}");
-                        FireSlot(shortReleaseSlot, ref state.StepIndex[(int)PressKind.Short], widget, state, isMomentary: false, panelId);
+                        FireSlot(shortReleaseSlot, ref state.StepIndex[(int)PressKind.Short], widget, state, pressedCtx: false, panelId);
                     }
                 }
 
@@ -547,7 +547,7 @@ namespace HangarControl.Services.TouchPanel
                 if (hasReleaseAct)
                 {
                     _log?.LogVerbose(MODULE_ID, "TPR-REL-ACT", $"Release action: {widgetId}");
-                    FireSlot(releaseSlot, ref state.StepIndex[(int)PressKind.Release], widget, state, isMomentary: false, panelId);
+                    FireSlot(releaseSlot, ref state.StepIndex[(int)PressKind.Release], widget, state, pressedCtx: false, panelId);
                 }
             }
             catch (Exception ex)
@@ -616,7 +616,7 @@ namespace HangarControl.Services.TouchPanel
 
                 _log?.LogVerbose(MODULE_ID, "TPR-LONG", $"Long press: {widget.Id}");
                 // Fired outside the lock, as momentary, like the other press-time actions.
-                FireSlot(GetSlot(binding, PressKind.Long), ref state.StepIndex[(int)PressKind.Long], widget, state, isMomentary: true, panelId);
+                FireSlot(GetSlot(binding, PressKind.Long), ref state.StepIndex[(int)PressKind.Long], widget, state, pressedCtx: true, panelId);
                 RefocusSimIfNeeded(panelId);
             }
             catch (Exception ex)

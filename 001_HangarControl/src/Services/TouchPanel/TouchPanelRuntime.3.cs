@@ -118,7 +118,7 @@ namespace HangarControl.Services.TouchPanel
                     return;
                 }
 
-                if (NeedsForeground(holdSlot.Single, steps: null, toggleSeqs: null))
+                if (NeedsForeground(holdSlot.Single, null, null))
                 {
                     RefocusSimNow(panelId);
                 }

@@ -774,11 +774,11 @@ public sealed partial class TouchPanelRuntime : IDisposable
         // The checks run in a fixed order: tap, long press, double tap, hold, release. Only the
         // first slot in toggle mode counts. The numbers 0, 1, 4, 2, 3 index StepIndex, so they
         // must stay in step with whatever fills that array.
-        if (b.ShortActionMode == (int)ActionMode.Toggle) slot = 0;
-        else if (b.LongActionMode == (int)ActionMode.Toggle) slot = 1;
-        else if (b.DoubleTapActionMode == (int)ActionMode.Toggle) slot = 4;
-        else if (b.HoldActionMode == (int)ActionMode.Toggle) slot = 2;
-        else if (b.ReleaseActionMode == (int)ActionMode.Toggle) slot = 3;
+        if (b.ShortActionMode == PressMode.Toggle) slot = 0;
+        else if (b.LongActionMode == PressMode.Toggle) slot = 1;
+        else if (b.DoubleTapActionMode == PressMode.Toggle) slot = 4;
+        else if (b.HoldActionMode == PressMode.Toggle) slot = 2;
+        else if (b.ReleaseActionMode == PressMode.Toggle) slot = 3;
 
         if (slot < 0) return null;
         // If no input state has been recorded yet, the result is 0 (off), not null. A toggle

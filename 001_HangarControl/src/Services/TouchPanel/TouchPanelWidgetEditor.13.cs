@@ -248,7 +248,7 @@ namespace HangarControl.Services.TouchPanel
             return dp;
         }
 
-        private Button MakeButton(string text, bool isPrimary)
+        private Button MakeButton(string text, bool isPrimary = false)
         {
             return new Button
             {

@@ -82,6 +82,32 @@ public partial class TouchPanelWidgetEditor : UserControl
         /// <summary>Optional value sent on release (momentary controls).</summary>
         public System.Windows.Controls.TextBox WriteValueRelease { get; set; } = new();
         public System.Windows.UIElement? WriteValueReleaseRow { get; set; }
+
+        /// <summary>
+        /// The row as the widget saves it. IsCustom tells whether it differs from the gauge's own
+        /// input for this setter (null when the gauge has none).
+        /// </summary>
+        public GaugeInputBinding ToBinding(GaugeManifest? manifest)
+        {
+            var b = new GaugeInputBinding
+            {
+                Setter = Setter,
+                VarType = (VarType.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "simvar",
+                Variable = Variable.Text.Trim(),
+                Units = Units.Text.Trim(),
+                WriteEvent = string.IsNullOrWhiteSpace(WriteEvent.Text) ? null : WriteEvent.Text.Trim(),
+                WriteValue = ParseGaugeWriteValue(WriteValue.Text),
+                WriteValueRelease = ParseGaugeWriteValue(WriteValueRelease.Text),
+            };
+            var def = manifest?.Inputs.FirstOrDefault(i => string.Equals(i.Setter, Setter, System.StringComparison.OrdinalIgnoreCase));
+            if (def != null)
+                b.IsCustom = !(string.Equals(def.VarType ?? "simvar", b.VarType, System.StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(def.Variable ?? "", b.Variable, System.StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(def.Units ?? "", b.Units, System.StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(def.WriteEvent ?? "", b.WriteEvent ?? "", System.StringComparison.OrdinalIgnoreCase)
+                    && def.WriteValue == b.WriteValue && def.WriteValueRelease == b.WriteValueRelease);
+            return b;
+        }
     }
 }
 
@@ -91,8 +117,8 @@ public sealed class VfipImportResult
     /// <summary>Number of existing widgets that were updated in place.</summary>
     public int Updated { get; set; }
 
-    /// <summary>(friendly name, entity id) for each new widget that was created.</summary>
-    public System.Collections.Generic.List<(string FriendlyName, string EntityId)> Imported { get; } = new();
+    /// <summary>(gauge id, name) for each gauge that was imported or updated.</summary>
+    public System.Collections.Generic.List<(string Id, string Name)> Imported { get; } = new();
 
     /// <summary>Display names that blocked the import.</summary>
     public System.Collections.Generic.List<string> Failed { get; } = new();

@@ -28,6 +28,16 @@ public partial class TouchPanelWidgetEditor : UserControl {
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
 
+        // One labelled edge box per column of the row.
+        void EdgeCell(string label, TextBox box, int col) {
+            var cell = new StackPanel { Margin = new Thickness(col == 0 ? 0 : 4, 0, 0, 6) };
+            cell.Children.Add(new TextBlock { Text = label, Foreground = FgDim, FontSize = 11 });
+            StyleTextBox(box);
+            cell.Children.Add(box);
+            Grid.SetColumn(cell, col);
+            row.Children.Add(cell);
+        }
+
         EdgeCell("Left", _txtCutLeft, 0);
         EdgeCell("Right", _txtCutRight, 1);
         EdgeCell("Top", _txtCutTop, 2);
@@ -445,67 +455,56 @@ public partial class TouchPanelWidgetEditor : UserControl {
         cm.Resources.Add(typeof(System.Windows.Controls.MenuItem), itemStyle);
 
         AddItem("SimConnect Event...", () => {
-            var dlg = new Views.ControlBindings.SimConnectPickerDialog();
+            var dlg = new Views.ControlBindings.SimConnectPickerDialog(null, null);
             dlg.Owner = Window.GetWindow(this);
             if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedEventName)) {
                 SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
-                    Type = ControlBindings.BindingActionTypes.SimConnect, Name = dlg.SelectedEventName,
+                    Kind = ControlBindings.ButtonBindingStore.ActionKind.SimConnect, SimEvent = dlg.SelectedEventName, SimData = dlg.SelectedData,
                 });
             }
         });
 
         AddItem("SimVar / LVar...", () => {
-            var dlg = new Views.ControlBindings.LVarPickerDialog();
+            var dlg = new Views.ControlBindings.SimVarPickerDialog(null, "lvar");
             dlg.Owner = Window.GetWindow(this);
-            if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedLVar)) {
-                SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
-                    Type = ControlBindings.BindingActionTypes.SimVar, Name = dlg.SelectedLVar,
-                });
+            if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedVariable)) {
+                var name = dlg.SelectedVariable.StartsWith("L:", StringComparison.OrdinalIgnoreCase) ? dlg.SelectedVariable : "L:" + dlg.SelectedVariable;
+                var actionDlg = new Views.ControlBindings.LVarActionDialog(name, null) { Owner = Window.GetWindow(this) };
+                if (actionDlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(actionDlg.Encoded)) {
+                    SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
+                        Kind = ControlBindings.ButtonBindingStore.ActionKind.SimConnect, SimEvent = actionDlg.Encoded,
+                    });
+                }
             }
         });
 
         AddItem("DCS Command...", () => {
-            // A successful load that returns zero commands also lands here. loadError is then
-            // null, and the text falls back to "none were found".
-            if (!DcsCommands.TryEnsureLoaded(out var loadError) || DcsCommands.Commands.Count == 0) {
-                CustomMessageBox.Show(Window.GetWindow(this),
-                    $"Could not load the DCS cockpit commands: {loadError ?? "none were found"}.\nDCS World must be installed.",
-                    "DCS Command",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            var dlg = new Views.ControlBindings.CommandPickerDialog(DcsCommands.Commands, DcsCommands.Category, DcsCommands.Description);
+            var dlg = new Views.ControlBindings.DCS.DcsCommandPickerDialog(null, null, true);
             dlg.Owner = Window.GetWindow(this);
-            if (dlg.ShowDialog() == true && dlg.SelectedCommandIdentifier != null) {
+            if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedCommandId)) {
                 SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
-                    Type = ControlBindings.BindingActionTypes.DcsCommand, Name = dlg.SelectedCommandIdentifier, Value = 1,
+                    Kind = ControlBindings.ButtonBindingStore.ActionKind.DcsCommand, SimEvent = dlg.SelectedCommandId, SimData = dlg.SelectedValue ?? 1,
+                    DcsPulse = dlg.SelectedPulse, DisplayName = dlg.SelectedDisplayName ?? dlg.SelectedCommandId,
                 });
             }
         });
 
         AddItem("X-Plane Command...", () => {
-            if (!XPlaneCommands.TryEnsureLoaded(out var loadError) || XPlaneCommands.Commands.Count == 0) {
-                CustomMessageBox.Show(Window.GetWindow(this),
-                    $"Could not load the X-Plane commands database: {loadError ?? "none were found."}",
-                    "X-Plane Command",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            var dlg = new Views.ControlBindings.CommandPickerDialog(XPlaneCommands.Commands, XPlaneCommands.Category, XPlaneCommands.Description);
+            var dlg = new Views.XPlane.XPlaneCommandPickerDialog("CMD");
             dlg.Owner = Window.GetWindow(this);
-            if (dlg.ShowDialog() == true && dlg.SelectedCommandIdentifier != null) {
+            if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedCommand)) {
                 SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
-                    Type = ControlBindings.BindingActionTypes.XPlaneCommand, Name = dlg.SelectedCommandIdentifier,
+                    Kind = ControlBindings.ButtonBindingStore.ActionKind.XPlaneCommand, SimEvent = dlg.SelectedCommand,
                 });
             }
         });
 
         AddItem("Keyboard...", () => {
-            var dlg = new Views.ControlBindings.KeyChordDialog();
+            var dlg = new Views.ControlBindings.KeyCaptureWindow();
             dlg.Owner = Window.GetWindow(this);
-            if (dlg.ShowDialog() == true && dlg.SelectedChord.HasValue) {
+            if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.ResultChord)) {
                 SetSliderAction(isInc, new ControlBindings.ButtonBindingStore.ActionSpec {
-                    Type = ControlBindings.BindingActionTypes.Keyboard, Chord = dlg.SelectedChord.Value,
+                    Kind = ControlBindings.ButtonBindingStore.ActionKind.Keyboard, KeyboardChord = dlg.ResultChord,
                 });
             }
         });

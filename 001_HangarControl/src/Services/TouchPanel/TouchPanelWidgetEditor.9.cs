@@ -338,7 +338,7 @@ namespace HangarControl.Services.TouchPanel
                 // User icons with a blank DisplayCategory are grouped as "User Icons". Distinct is
                 // case-insensitive, so "Gauges" and "gauges" give one entry.
                 var userCats = userScan
-                    .Where(i => i.IsUser)
+                    .Where(i => i.Category == IconCategory.UserIcons)
                     .Select(i => string.IsNullOrWhiteSpace(i.DisplayCategory) ? "User Icons" : i.DisplayCategory)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -356,7 +356,7 @@ namespace HangarControl.Services.TouchPanel
 
                 // Built-in categories not already listed among the user categories.
                 foreach (var displayCat in userScan
-                    .Where(i => !i.IsUser)
+                    .Where(i => i.Category != IconCategory.UserIcons)
                     .Select(i => i.DisplayCategory)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
