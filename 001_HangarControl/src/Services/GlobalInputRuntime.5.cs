@@ -15,10 +15,6 @@ using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.SimConnect;
-using Device = HangarControl.Models.Device;
-using DeviceAxis = HangarControl.Models.DeviceAxis;
-using DeviceButton = HangarControl.Models.DeviceButton;
-using Profile = HangarControl.Models.Profile;
 
 namespace HangarControl.Services;
 
@@ -443,7 +439,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
 
     private readonly ConcurrentDictionary<string, bool> _injectedHoldStarted = new(System.StringComparer.OrdinalIgnoreCase);
 
-    private readonly ConcurrentDictionary<string, (uint DevId, uint Btn, long Code)> _injectedHeldVJoy = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (uint DeviceId, uint Button, long PressedTimestamp)> _injectedHeldVJoy = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, ButtonBindingStore.MouseActionKind> _injectedHeldMouse = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, object> _injectedKeyLocks = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, ButtonBindingStore.ActionSpec> _injectedHoldSpec = new(System.StringComparer.OrdinalIgnoreCase);
