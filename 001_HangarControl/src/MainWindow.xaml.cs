@@ -24,7 +24,6 @@ using HangarControl.Services.WinWing;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Licensing.Trial;
-using ModernWpf.Controls;
 using Button = System.Windows.Controls.Button;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using MessageBox = System.Windows.MessageBox;
@@ -165,6 +164,7 @@ public partial class MainWindow : Window
         }
         catch { }
         InitializeComponent();
+        Loaded += MainWindow_CheckRegistration;
         // Settings are read once here. The captured ui object is also used later by the Loaded
         // handler, so StartMinimized and StartWithWindows reflect the values at construction time.
         var store = new SettingsStore();
@@ -189,6 +189,10 @@ public partial class MainWindow : Window
         };
         _trialUpdateTimer.Tick += (s, e) =>
         {
+            // A trial that runs out during the session restricts the app at once.
+            if (new TrialManager().GetState(5).Kind == TrialStateKind.Expired
+                && System.Windows.Application.Current.Properties["RestrictedMode"] is not true)
+                EnterRestrictedModeLive("Trial expired");
             UpdateTrialStatusDisplay();
         };
         // The banner is also updated immediately in the constructor. This timer only keeps the
@@ -296,7 +300,7 @@ public partial class MainWindow : Window
             if (ui.StartWithWindows)
             {
                 // Runs on the thread pool so the autostart check does not delay the first frame.
-                System.Threading.Tasks.Task.Run(() => HangarControl.Services.StartupTaskService.SelfHeal());
+                System.Threading.Tasks.Task.Run(() => DCSExportManager.Services.StartupTaskService.SelfHeal());
             }
 
             // Then do the heavier checks once the application is idle.
@@ -760,7 +764,7 @@ public partial class MainWindow : Window
         RestoreWindowPlacement();
 
         // Attach the work-area watcher.
-        HangarControl.Services.WindowWorkArea.Attach(this);
+        DCSExportManager.Services.WindowWorkArea.Attach(this);
 
         // The caption colour needs the native handle, which first exists at this point.
         var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
@@ -769,7 +773,7 @@ public partial class MainWindow : Window
         // Re-apply the caption colours whenever the app theme flips. The work is
         // deferred to the UI dispatcher: drop the cached pages (_nav.Clear()
         // forces a fresh build on the next navigation), then refresh the caption colours.
-        HangarControl.App.ThemeChanged += _ => _ = Dispatcher.BeginInvoke(() =>
+        HangarControl.App.ThemeChanged += _ => Dispatcher.BeginInvoke(() =>
         {
             // Cached UserControl instances would display their last-rendered
             // colours, so we drop the navigation stack.
@@ -1174,7 +1178,7 @@ public partial class MainWindow : Window
             string? exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
             {
-                trayIcon = Icon.ExtractAssociatedIcon(exePath);
+                trayIcon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
             }
 
             // If no icon found, try the process executable
@@ -1183,7 +1187,7 @@ public partial class MainWindow : Window
                 string? processPath = System.Environment.ProcessPath;
                 if (!string.IsNullOrEmpty(processPath) && File.Exists(processPath))
                 {
-                    trayIcon = Icon.ExtractAssociatedIcon(processPath);
+                    trayIcon = System.Drawing.Icon.ExtractAssociatedIcon(processPath);
                 }
             }
 

@@ -79,7 +79,7 @@ namespace HangarControl.Views.HoneycombBravo
         {
             InitializeComponent();
             ThemePalette.PinDark(this);
-            WindowWorkArea.Attach(this);
+            DCSExportManager.Services.WindowWorkArea.Attach(this);
             InitializeLedMappings();
             LoadDevices();
             LoadPresets();
