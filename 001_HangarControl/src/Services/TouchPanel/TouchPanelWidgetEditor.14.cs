@@ -110,16 +110,3 @@ public partial class TouchPanelWidgetEditor : UserControl
         }
     }
 }
-
-/// <summary>Result of a widget import.</summary>
-public sealed class VfipImportResult
-{
-    /// <summary>Number of existing widgets that were updated in place.</summary>
-    public int Updated { get; set; }
-
-    /// <summary>(gauge id, name) for each gauge that was imported or updated.</summary>
-    public System.Collections.Generic.List<(string Id, string Name)> Imported { get; } = new();
-
-    /// <summary>Display names that blocked the import.</summary>
-    public System.Collections.Generic.List<string> Failed { get; } = new();
-}

@@ -1187,3 +1187,16 @@ cv.addEventListener('wheel',function(e){var h=hit(pt(e));if(!h||!h.knob)return;e
 requestAnimationFrame(frame);
 })();";
 }
+
+/// <summary>Result of a widget import.</summary>
+public sealed class VfipImportResult
+{
+    /// <summary>Number of existing widgets that were updated in place.</summary>
+    public int Updated { get; set; }
+
+    /// <summary>(gauge id, name) for each gauge that was imported or updated.</summary>
+    public System.Collections.Generic.List<(string Id, string Name)> Imported { get; } = new();
+
+    /// <summary>Display names that blocked the import.</summary>
+    public System.Collections.Generic.List<string> Failed { get; } = new();
+}
