@@ -7,6 +7,7 @@ using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
 using HangarControl.Licensing.Trial;
 using HangarControl.Services;
+using HangarControl.Services.Backup;
 using HangarControl.Services.Caching;
 using ModernWpf;
 
@@ -19,6 +20,7 @@ namespace HangarControl
     public partial class App : Application
     {
         private const string MODULE_ID = "App";
+        private const string SafetyBackupSwitch = "--undo-safety-backup";
         /// <summary>The trial period, as the licence agreement states it.</summary>
         public const int TrialDays = 5;
 
@@ -41,11 +43,20 @@ namespace HangarControl
             base.OnStartup(e);
             var args = e.Args ?? Array.Empty<string>();
 
+            // Command-line jobs (the uninstaller's clean-up, the elevated VR layer step, the safety
+            // copy a staged restore asks for) run without a window or a log, then the process ends.
+            if (UninstallCleanup.TryRun(args) || HangarControl.Services.VR.VrLayerInstaller.SystemSetup(args))
+            {
+                Shutdown(0);
+                return;
+            }
+            if (TryRunSafetyBackup(args, out int backupExit)) { Shutdown(backupExit); return; }
 
             StartLogging();
 
             _singleInstance = new Mutex(false, "HangarControl.SingleInstance." + Environment.UserName);
-            if (!TryOwn(_singleInstance))
+            // A copy started by "restart" waits for the one that launched it to exit.
+            if (!TryOwn(_singleInstance) && !HcBackupService.TryTakeOverFromRestart(args, _singleInstance))
             {
                 Logger?.LogInfo(MODULE_ID, "APP-SECOND", "HangarControl is already running; this copy closes.");
                 MessageBox.Show("HangarControl is already running.", "HangarControl", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -53,6 +64,8 @@ namespace HangarControl
                 return;
             }
 
+            // A restore staged by the last run replaces the data before anything reads it.
+            HcBackupService.ApplyPendingRestore();
             LogService.NotifyStorageReady();
             LogMigration.RunInBackground(LogService, LoggingSettings);
             UiStallWatch.Start(Dispatcher);
@@ -67,11 +80,18 @@ namespace HangarControl
             }
             ApplyLicenceState(new TrialManager().GetState(TrialDays));
 
+            if (HcBackupService.ConsumeRestoreOutcome() is { } restored)
+                Views.CustomMessageBox.Show(null, HcBackupService.DescribeOutcome(restored), "Restore",
+                    MessageBoxButton.OK, restored.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
+
             Preflight.Run();
             ProfileDataCache.Instance.Initialize();
             StartDevices();
+            ProcessPriorityService.Instance.Start();
             System.Threading.Tasks.Task.Run(() =>
             {
+                BridgeInstaller.ProvisionOnFirstRun();
+                BridgeInstaller.AutoUpdateInstalled();
                 DocumentationDeployService.DeployDocumentation();
                 HangarControl.Services.SimConnect.CatalogCleanupService.RunCleanupIfNeeded();
                 HangarControl.Helpers.SimMonitorExtractor.EnsureExtracted();
@@ -136,6 +156,24 @@ namespace HangarControl
         }
 
         // ---- command line -------------------------------------------------------------------
+
+        /// <summary>
+        /// <c>--undo-safety-backup &lt;zip&gt;</c>: the safety copy of the current data that a staged
+        /// restore asks for before it replaces it. Exit code 0 once the zip is written.
+        /// </summary>
+        private static bool TryRunSafetyBackup(string[] args, out int exitCode)
+        {
+            exitCode = 0;
+            int i = Array.FindIndex(args, a => string.Equals(a, SafetyBackupSwitch, StringComparison.OrdinalIgnoreCase));
+            if (i < 0) return false;
+            try
+            {
+                if (i + 1 >= args.Length) { exitCode = 2; return true; }
+                HcBackupService.CreateBackup(args[i + 1]);
+            }
+            catch { exitCode = 1; }
+            return true;
+        }
 
         private static bool TryOwn(Mutex mutex)
         {
