@@ -1,6 +1,8 @@
 using HangarControl.Services.DedicatedEncoders;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.Knobster;
+using HangarControl.Services.LogitechFip;
+using HangarControl.Views.HoneycombBravo;
 using HidSharp.Reports;
 using Suite.Tests.HangarControl.Core;
 using Xunit;
@@ -74,5 +76,31 @@ public class DeviceRulesTests
         Assert.NotEqual(BindingKeyHelper.GetBindingKey(instance, leonardo, Sig(8)), BindingKeyHelper.GetBindingKey(instance, leonardo, Sig(16)));
         // Any other controller binds by its instance.
         Assert.Equal(instance, BindingKeyHelper.GetBindingKey(instance, new HardwareId(0x044F, 0xB10A), Sig(8)));
+    }
+
+    [Fact]
+    public void Fip_pages_keep_their_soft_buttons_and_bravo_leds_inherit_until_blocked()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid();
+        var setup = new FipSetup();
+        var a = new FipPage { Name = "A" };
+        var b = new FipPage { Name = "B" };
+        setup.Pages.AddRange(new[] { a, b });
+        Assert.True(setup.GiveFreeButton(a) && setup.GiveFreeButton(b));
+        setup.SetButton(b, "S1");            // taking S1 frees it on page A
+        Assert.Equal((null, "S1"), (a.Button, b.Button));
+        var store = new LogitechFipStore();
+        store.Save(profile, new LogitechFipStore.State { Panels = { ["serial"] = setup } });
+        Assert.Equal("B", store.Load(profile).Panels["serial"].PageFor("S1")!.Name);
+
+        Guid parent = Guid.NewGuid(), child = Guid.NewGuid();
+        var leds = new BravoLedBindingStore();
+        leds.SetBinding(parent, new BravoLedBinding { LedId = "GEAR_N_GREEN", SimVar = "GEAR CENTER POSITION", Condition = "=", ConditionValue = 100 });
+        Assert.True(leds.ResolveBinding(new[] { child, parent }, "GEAR_N_GREEN") is { binding: not null, inheritedFromClass: true });
+        leds.ClearWithTombstone(child, "GEAR_N_GREEN");
+        Assert.Null(new BravoLedBindingStore().ResolveBinding(new[] { child, parent }, "GEAR_N_GREEN").binding);
+        leds.Clear(child, "GEAR_N_GREEN");
+        Assert.Single(leds.ResolveAllBindings(new[] { child, parent }));
     }
 }
