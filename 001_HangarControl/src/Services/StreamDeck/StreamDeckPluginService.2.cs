@@ -107,7 +107,7 @@ namespace HangarControl.Services.StreamDeck
 
                         // Awaited inline, so one client's messages are handled in order and the
                         // next receive waits for this one.
-                        await ProcessMessage(clientId, message);
+                        await HandleMessage(clientId, message);
                     }
                 }
             }
