@@ -732,7 +732,7 @@ namespace HangarControl.Services.StreamDeck
                     Control: config.ButtonIndex.ToString(),
                     Value: 0,
                     Kind: "streamdeck.image",
-                    Options: options
+                    Meta: options
                 ));
             }
             catch (Exception)
