@@ -24,6 +24,14 @@ namespace HangarControl.Services.Caching
             public string Vendor { get; set; } = "";
             public string Units { get; set; } = "";
             public object? Payload { get; set; }
+
+            /// <summary>The row kind as the Stream Deck plugin's catalog shows it ("K:", "L:", "INP"…).</summary>
+            public string TypeTag => Kind switch
+            {
+                RowKind.INP => "INP",
+                RowKind.PMDG => "PMDG",
+                _ => Kind + ":"
+            };
         }
 
         private readonly object _gate = new();

@@ -351,14 +351,14 @@ namespace HangarControl.Services.StreamDeck
                     }
                     else
                     {
-                        var profileStore = new HangarControl.Services.ControlBindings.ProfileStore();
+                        var profileStore = new HangarControl.Services.ProfileStore();
                         var activeProfile = profileStore.GetActiveProfile();
                         // With no active profile nothing is started, nothing is broadcast and no
                         // event is raised.
                         if (activeProfile == null || activeProfile.Id == Guid.Empty) return;
 
                         var profileId = activeProfile.Id;
-                        HangarControl.Services.ControlBindings.ServiceGate.UpdateSimulatorType(profileId);
+                        HangarControl.Services.ServiceGate.UpdateSimulatorType(profileId);
                         GlobalInputRuntime.Instance.SetActiveProfile(profileId);
                         GlobalInputRuntime.Instance.Start();
                         HangarControl.Services.Midi.MidiRuntime.Instance.StartForProfile(profileId);

@@ -239,7 +239,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
             {
                 _vjoyDialDown[context] = DateTime.UtcNow;
                 _heldVJoyDials[context] = new HeldVJoyDial { ClientId = clientId, Device = vjDev, Button = vjBtn };
-                VJoyService.Instance.SetButton(vjDev, vjBtn, held: true);
+                VJoyService.Instance.SetButton(vjDev, vjBtn, pressed: true);
             }
             else
             {
@@ -252,7 +252,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
                     : VJOY_MIN_HOLD_MS;
                 int remaining = (int)(VJOY_MIN_HOLD_MS - heldMs);
                 if (remaining > 0) await Task.Delay(remaining);
-                VJoyService.Instance.SetButton(vjDev, vjBtn, held: false);
+                VJoyService.Instance.SetButton(vjDev, vjBtn, pressed: false);
             }
             if (_log != null) _log.LogVerbose(MODULE_ID, "SDPS-VJ01",
                 $"DialPress vJoy: context={context}, device={vjDev}, button={vjBtn}, pressed={pressed}");
@@ -369,11 +369,11 @@ public sealed partial class StreamDeckPluginService : IDisposable
                     }
                     else if (pressModeForDt == "vjoy")
                     {
-                        VJoyService.Instance.PulseButton(dtVJoyDev, dtVJoyBtn, minHoldMs: VJOY_MIN_HOLD_MS);
+                        VJoyService.Instance.PulseButton(dtVJoyDev, dtVJoyBtn, holdMs: VJOY_MIN_HOLD_MS);
                     }
                     else if (!string.IsNullOrEmpty(eventToFire))
                     {
-                        await RouteEventAsync(eventToFire, valueToFire, repeat: false);
+                        await RouteEventAsync(eventToFire, valueToFire);
                     }
                 }
                 catch (TaskCanceledException)
@@ -429,7 +429,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
         else if (pressaction == "vjoy")
         {
             var (vjDev, vjBtn) = ReadVJoyButton(root, "pressVJoyDevice", "pressVJoyButton");
-            VJoyService.Instance.PulseButton(vjDev, vjBtn, minHoldMs: VJOY_MIN_HOLD_MS);
+            VJoyService.Instance.PulseButton(vjDev, vjBtn, holdMs: VJOY_MIN_HOLD_MS);
         }
         else
         {
@@ -439,7 +439,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
             string? vjActiveEvent = vjAltMode && !string.IsNullOrEmpty(altPressEvent) ? altPressEvent : singlePressEvent;
             double vjActiveValue = vjAltMode && !string.IsNullOrEmpty(altPressEvent) ? altPressValue : singlePressValue;
             if (!string.IsNullOrEmpty(vjActiveEvent))
-                await RouteEventAsync(vjActiveEvent, vjActiveValue, repeat: false);
+                await RouteEventAsync(vjActiveEvent, vjActiveValue);
         }
     }
 
@@ -498,7 +498,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
         else if (touchAction == "vjoy")
         {
             var (vjDev, vjBtn) = ReadVJoyButton(root, "touchVJoyDevice", "touchVJoyButton");
-            VJoyService.Instance.PulseButton(vjDev, vjBtn, minHoldMs: VJOY_MIN_HOLD_MS);
+            VJoyService.Instance.PulseButton(vjDev, vjBtn, holdMs: VJOY_MIN_HOLD_MS);
             if (_log != null) _log.LogVerbose(MODULE_ID, "SDPS-VJ02",
                 $"TouchTap vJoy: context={context}, device={vjDev}, button={vjBtn}");
         }
@@ -509,7 +509,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
             // GetDouble throws if touchValue is present but not a number.
             double touchValue = root.TryGetProperty("touchValue", out var tv) ? tv.GetDouble() : 0;
             if (!string.IsNullOrEmpty(touchEvent))
-                await RouteEventAsync(touchEvent, touchValue, repeat: false);
+                await RouteEventAsync(touchEvent, touchValue);
         }
     }
 

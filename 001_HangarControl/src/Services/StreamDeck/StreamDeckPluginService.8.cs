@@ -177,7 +177,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
 
             // The resolved slot is the page-local position and can differ from the physical column
             // and row. Both are kept on the context.
-            var slot = StreamDeckKeySlotMap.Instance.Resolve(device, keyUid, column, row, isEncoder, freshPress: !freshDrop);
+            var slot = StreamDeckKeySlotMap.Instance.Resolve(device, keyUid, column, row, isEncoder, mayClaimPhysical: !freshDrop);
             resolvedColumn = slot.Column;
             resolvedRow    = slot.Row;
         }

@@ -529,13 +529,13 @@ namespace HangarControl.Services.WinWing
                                     // These constants map to panel-specific encoder indices after redundancy filtering
                                     EncoderManager.Instance.GetOrCreate(
                                         devId,
-                                        encoderIndexCW: EFIS_R_BARO_CW,
-                                        encoderIndexCCW: EFIS_R_BARO_CCW
+                                        cw: EFIS_R_BARO_CW,
+                                        ccw: EFIS_R_BARO_CCW
                                     );
                                     EncoderManager.Instance.GetOrCreate(
                                         devId,
-                                        encoderIndexCW: EFIS_L_BARO_CW,
-                                        encoderIndexCCW: EFIS_L_BARO_CCW
+                                        cw: EFIS_L_BARO_CW,
+                                        ccw: EFIS_L_BARO_CCW
                                     );
                                     HcLog.Trace(MODULE_ID, $"[WinWingRuntime] Registered EFIS encoders for device {devId}");
                                 }
@@ -544,8 +544,8 @@ namespace HangarControl.Services.WinWing
                                     var devId = pap3Device.DeviceId;
                                     EncoderManager.Instance.GetOrCreate(
                                         devId,
-                                        encoderIndexCW: PAP3_CRS_FO_CW,
-                                        encoderIndexCCW: PAP3_CRS_FO_CCW
+                                        cw: PAP3_CRS_FO_CW,
+                                        ccw: PAP3_CRS_FO_CCW
                                     );
                                     HcLog.Trace(MODULE_ID, $"[WinWingRuntime] Registered PAP-3 CRS_FO encoder for device {devId}");
 
@@ -1057,7 +1057,7 @@ namespace HangarControl.Services.WinWing
 
                 // Update all open devices
                 var devicesToUpdate = (_activeDevice != null && _openDevices.Contains(_activeDevice))
-                    ? new[] { _activeDevice }
+                    ? new List<IOutputDevice> { _activeDevice }
                     : _openDevices;
 
                 foreach (var device in devicesToUpdate)
@@ -1163,19 +1163,19 @@ namespace HangarControl.Services.WinWing
                         {
                             // A negative value sends 0 with the blank flag. The stored last value
                             // stays negative, so repeated blank ticks write nothing.
-                            pap3Device.SetIAS(displayIas < 0 ? 0 : (int)displayIas, isIasBlank: displayIas < 0);
+                            pap3Device.SetIAS(displayIas < 0 ? 0 : (int)displayIas, showDashes: displayIas < 0);
                             _lastPap3Ias = displayIas;
                             pap3Changed = true;
                         }
                         if (Math.Abs(displayHdg - _lastPap3Hdg) >= 1)
                         {
-                            pap3Device.SetHeading(displayHdg < 0 ? 0 : (int)displayHdg, isHdgBlank: (displayHdg < 0));
+                            pap3Device.SetHeading(displayHdg < 0 ? 0 : (int)displayHdg, showDashes: (displayHdg < 0));
                             _lastPap3Hdg = displayHdg;
                             pap3Changed = true;
                         }
                         if (Math.Abs(displayAlt - _lastPap3Alt) >= 1)
                         {
-                            pap3Device.SetAltitude(displayAlt < 0 ? 0 : (int)displayAlt, isAltBlank: (displayAlt < 0));
+                            pap3Device.SetAltitude(displayAlt < 0 ? 0 : (int)displayAlt, showDashes: (displayAlt < 0));
                             _lastPap3Alt = displayAlt;
                             pap3Changed = true;
                         }
@@ -1185,7 +1185,7 @@ namespace HangarControl.Services.WinWing
                             // because descents are negative. Only values at or below -99990, such
                             // as the -99999 marker from the PMDG branch, are blank.
                             bool vsBlank = (displayVs <= -99990); // PMDG blank marker
-                            pap3Device.SetVerticalSpeed(vsBlank ? 0 : (int)displayVs, isVsBlank: vsBlank);
+                            pap3Device.SetVerticalSpeed(vsBlank ? 0 : (int)displayVs, showDashes: vsBlank);
                             _lastPap3Vs = displayVs;
                             pap3Changed = true;
                         }

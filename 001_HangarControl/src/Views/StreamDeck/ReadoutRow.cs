@@ -272,7 +272,7 @@ namespace HangarControl.Views.StreamDeck
             _btnBrowse.ContextMenu = VariableBrowseMenu.Build(
                 _txtSimVar, _txtUnits, _txtFormat,
                 Fire,
-                loadAll: true);
+                includePmdg: true);
 
             // Edits reach Changed only from here on. Any event raised during building, including
             // each slider's first sync, was swallowed by Fire.

@@ -350,7 +350,7 @@ namespace HangarControl.Views.StreamDeck
             // click handler.
             try
             {
-                var dlg = new DcsCommandPickerDialog(Blank(cmdBox.Text), ParseDN(valBox.Text), showValue: true)
+                var dlg = new DcsCommandPickerDialog(Blank(cmdBox.Text), ParseDN(valBox.Text))
                     { Owner = Window.GetWindow(this) };
                 // Cancel or an empty selection returns before anything is touched, so the boxes,
                 // ids and names stay as they were.

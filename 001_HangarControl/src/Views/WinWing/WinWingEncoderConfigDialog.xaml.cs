@@ -321,7 +321,7 @@ public partial class WinWingEncoderConfigDialog : Window
             seed = new KeyCaptureWindow.StepActionVm { StepNumber = 1, ActionType = actionTypeString, Command = "" };
         }
 
-        var dlg = new StepActionEditDialog(seed, showUp: true, showDown: false, showDelete: false) { Owner = this };
+        var dlg = new StepActionEditDialog(seed) { Owner = this };
         if (dlg.ShowDialog() is not true || dlg.ResultAction == null) return null;
         var resultSpec = StepActionEditDialog.VmToSpec(dlg.ResultAction);
         // Don't stage an empty action.

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Diagnostics;
 using HangarControl.Helpers;
+using HangarControl.Services;
 using HangarControl.Services.WinWing;
 using HangarControl.Devices.WinWing;
 using HangarControl.Services.ControlBindings;
@@ -1294,7 +1295,7 @@ namespace HangarControl.Views.WinWing
                 // Any answer other than Yes gates all inputs.
                 var mode = modeResult == MessageBoxResult.Yes
                     ? DeviceLayerStore.LayerMode.ButtonsOnly
-                    : DeviceLayerStore.LayerMode.AllInputs;
+                    : DeviceLayerStore.LayerMode.ButtonsAndAxes;
 
                 // A new layer starts enabled; an edited one keeps its Enabled setting.
                 var layer = new DeviceLayerStore.DeviceLayer

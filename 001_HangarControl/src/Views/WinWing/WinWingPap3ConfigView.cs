@@ -10,6 +10,7 @@ namespace HangarControl.Views.WinWing
     using System.Windows.Input;
     using System.Windows.Media;
     using HangarControl.Helpers;
+    using HangarControl.Services;
     using HangarControl.Services.ControlBindings;
     using HangarControl.Services.WinWing;
     using HangarControl.Views.ControlBindings;
@@ -1157,7 +1158,7 @@ namespace HangarControl.Views.WinWing
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question) == MessageBoxResult.Yes
                         ? DeviceLayerStore.LayerMode.ButtonsOnly
-                        : DeviceLayerStore.LayerMode.AllInputs;
+                        : DeviceLayerStore.LayerMode.ButtonsAndAxes;
                 // Editing keeps the layer's earlier Enabled state; a new layer starts enabled.
                 var newLayer = new DeviceLayerStore.DeviceLayer
                 {

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using HangarControl.Services;
 using HangarControl.Services.WingFlex;
 using HangarControl.Services.WinWing;
 using HangarControl.Services.ControlBindings;
@@ -319,7 +320,7 @@ namespace HangarControl.Views.WingFlex
                 // Any answer other than Yes selects AllInputs.
                 var mode = (modeResult == MessageBoxResult.Yes)
                     ? DeviceLayerStore.LayerMode.ButtonsOnly
-                    : DeviceLayerStore.LayerMode.AllInputs;
+                    : DeviceLayerStore.LayerMode.ButtonsAndAxes;
 
                 // This replaces the stored layer as a whole. Enabled is carried over (new layers
                 // start enabled), while Mode is asked again on every edit.

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using HangarControl.Devices.Abstractions;
 using HangarControl.Devices.WingFlex;
+using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.WingFlex;
 using HangarControl.Views.ControlBindings;
@@ -400,7 +401,7 @@ namespace HangarControl.Views.WingFlex
                 var modeResult = CustomMessageBox.Show(this, "Which inputs should this layer condition gate?\n\nYes = Buttons Only\nNo = All Inputs",
                     "Layer Mode", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // Only Yes gives ButtonsOnly; No, or dismissing the box, gives All.
-                var mode = modeResult == MessageBoxResult.Yes ? Services.ControlBindings.DeviceLayerStore.LayerMode.ButtonsOnly : Services.ControlBindings.DeviceLayerStore.LayerMode.All;
+                var mode = modeResult == MessageBoxResult.Yes ? Services.ControlBindings.DeviceLayerStore.LayerMode.ButtonsOnly : Services.ControlBindings.DeviceLayerStore.LayerMode.ButtonsAndAxes;
                 var newLayer = new Services.ControlBindings.DeviceLayerStore.DeviceLayer
                 {
                     DeviceKey = devKey, ConditionVariable = editor.ResultVariable,
@@ -1567,7 +1568,7 @@ namespace HangarControl.Views.WingFlex
                 var cfg = kvp.Value;
                 // Only the fields of the chosen mode are filled and the rest stay null. Toggle
                 // fills StepActions plus both toggle sequences.
-                var spec = cfg.ActionMode == ActionMode.Simple ? ConfigToActionSpec(cfg) : null;
+                var spec = cfg.ActionMode == ActionMode.Single ? ConfigToActionSpec(cfg) : null;
                 var seq = cfg.ActionMode == ActionMode.Sequence ? SerializeFromSeqVms(cfg.SequenceSteps) : null;
                 var step = (cfg.ActionMode == ActionMode.Step || cfg.ActionMode == ActionMode.Toggle) ? cfg.StepActions?.ToList() : null;
                 var togOn = cfg.ActionMode == ActionMode.Toggle ? SerializeFromSeqVms(cfg.ToggleOnSequence) : null;
