@@ -235,7 +235,7 @@ namespace HangarControl.Services.TouchPanel
             // Otherwise the kind map decides.
             if (a != null && StepActionEditDialog.IsCanonicalStepKind(a.Kind))
             {
-                var vm = StepActionEditDialog.SpecToVm(a);
+                var vm = StepActionEditDialog.SpecToVm(a, 0);
                 var t = vm.ActionType;
                 if (!string.IsNullOrWhiteSpace(t) && t != "Unknown")
                     return t;
@@ -279,7 +279,7 @@ namespace HangarControl.Services.TouchPanel
             if (a == null) return "";
             if (StepActionEditDialog.IsCanonicalStepKind(a.Kind))
             {
-                var vm = StepActionEditDialog.SpecToVm(a);
+                var vm = StepActionEditDialog.SpecToVm(a, 0);
                 return vm.Command ?? "";
             }
             // Layout is "name|value|min|max" in invariant culture. Missing values leave empty

@@ -540,7 +540,7 @@ public partial class TouchPanelWidgetEditor : UserControl {
 
     private void PickSliderAxis() {
         // The picker opens on the current event, or on "" when none is set.
-        var dlg = new Views.ControlBindings.SimConnectPickerDialog(_sliderAxisEvent ?? "");
+        var dlg = new Views.ControlBindings.SimConnectPickerDialog(_sliderAxisEvent ?? "", null);
         dlg.Owner = Window.GetWindow(this);
         // A cancelled or empty pick keeps the previous axis.
         if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedEventName)) {
@@ -550,7 +550,7 @@ public partial class TouchPanelWidgetEditor : UserControl {
     }
 
     private void PickArmedAxis() {
-        var dlg = new Views.ControlBindings.SimConnectPickerDialog(_armedAxisEvent ?? "");
+        var dlg = new Views.ControlBindings.SimConnectPickerDialog(_armedAxisEvent ?? "", null);
         dlg.Owner = Window.GetWindow(this);
         if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedEventName)) {
             _armedAxisEvent = dlg.SelectedEventName;

@@ -22,7 +22,7 @@ namespace HangarControl.Services.TouchPanel
 
         private void BrowseSimConnect()
         {
-            var dlg = new SimConnectPickerDialog(_txtSimEvent.Text) { Owner = Window.GetWindow(this) };
+            var dlg = new SimConnectPickerDialog(_txtSimEvent.Text, null) { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true || string.IsNullOrEmpty(dlg.SelectedEventName))
                 return;
 
@@ -190,7 +190,7 @@ namespace HangarControl.Services.TouchPanel
                 case "bvar":
                 case "bevent":
                     {
-                        var dlg = new SimConnectPickerDialog(target.Text) { Owner = Window.GetWindow(this) };
+                        var dlg = new SimConnectPickerDialog(target.Text, null) { Owner = Window.GetWindow(this) };
                         if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedEventName))
                         {
                             string picked = dlg.SelectedEventName!.Trim();
