@@ -43,6 +43,7 @@ public class TouchPanelServerTests
         Assert.Contains("window.setFipAsi", await http.GetStringAsync("/gauge/fip-airspeed"));
         Assert.Equal(new byte[] { 9, 8, 7 }, await http.GetByteArrayAsync("/asset/" + asset));
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/gauge/no-such-gauge")).StatusCode);
+        Assert.Equal("image/png", (await http.GetAsync("/icon/no-such-icon?size=40&bg=000000&fg=FFFFFF")).Content.Headers.ContentType!.MediaType);
 
         using var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws"), default);

@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Services;
+using HangarControl.Services.StreamDeck;
 
 namespace HangarControl.Services.TouchPanel
 {
@@ -23,7 +24,7 @@ namespace HangarControl.Services.TouchPanel
     /// panel's websocket at /ws. Layouts and widget updates go out to every connected page; presses,
     /// releases, slider moves and gauge writes come back as events.
     /// </summary>
-    public sealed partial class TouchPanelServer : IDisposable
+    public sealed class TouchPanelServer : IDisposable
     {
         private const string MODULE_ID = "TouchPanelServer";
         private const string PAGE_RESOURCE = "HangarControl.TouchPanelPage.html";
@@ -171,10 +172,7 @@ namespace HangarControl.Services.TouchPanel
                     ServeAsset(ctx, Uri.UnescapeDataString(path.Substring(7)));
                 else if (path.StartsWith("/icon/", StringComparison.Ordinal))
                 {
-                    byte[]? png = null;
-                    RenderIcon(Uri.UnescapeDataString(path.Substring(6)), ctx.Request.QueryString, ref png);
-                    if (png != null) Reply(ctx, 200, "image/png", png);
-                    else Reply(ctx, 404, "text/plain", Encoding.UTF8.GetBytes("No icon"));
+                    Reply(ctx, 200, "image/png", RenderIcon(Uri.UnescapeDataString(path.Substring(6)), ctx.Request.QueryString));
                 }
                 else
                     Reply(ctx, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
@@ -186,8 +184,20 @@ namespace HangarControl.Services.TouchPanel
             }
         }
 
-        /// <summary>Draws an icon from the icon library; left empty where no library is built in.</summary>
-        static partial void RenderIcon(string iconId, System.Collections.Specialized.NameValueCollection query, ref byte[]? png);
+        /// <summary>/icon/{id}?size=&amp;bg=&amp;fg=[&amp;state=][&amp;pos=][&amp;on=][&amp;off=], drawn by the icon library.</summary>
+        private static byte[] RenderIcon(string iconId, System.Collections.Specialized.NameValueCollection query)
+        {
+            var options = new IconRenderOptions();
+            if (int.TryParse(query["size"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int size) && size > 0)
+                options.Size = size;
+            if (!string.IsNullOrEmpty(query["bg"])) options.BackgroundColor = "#" + query["bg"];
+            if (!string.IsNullOrEmpty(query["fg"])) options.IconColor = "#" + query["fg"];
+            if (int.TryParse(query["pos"] ?? query["state"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int position))
+                options.Position = position;
+            options.OnText = query["on"];
+            options.OffText = query["off"];
+            return IconLibrary.Instance.RenderIcon(iconId, options);
+        }
 
         private static void Reply(HttpListenerContext ctx, int status, string contentType, byte[] body)
         {
