@@ -105,7 +105,6 @@ namespace HangarControl.Services.TouchPanel
                 listener.Close();
                 listener = new HttpListener();
                 listener.Prefixes.Add($"http://localhost:{port}/");
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
                 listener.Start();
                 LanEnabled = false;
             }
