@@ -474,7 +474,7 @@ public static partial class ActionExecutor
         if (!isLVar && !isAvar && !isBvar) return false;
         if (!LVarActionCodec.TryDecode(trimmed, out var spec)) return false;
         if (!spec.UseAxis) return false;
-        if (spec.Action != LVarActionCodec.HpcAction.SetValue) return false;
+        if (spec.Action != LVarActionCodec.Mode.Set) return false;
         double n = Math.Clamp(normalized01, 0, 1);
         double value;
         if (spec.PositionCount > 0)

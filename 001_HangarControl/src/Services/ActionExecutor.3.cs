@@ -260,7 +260,7 @@ namespace HangarControl.Services
         /// <summary>
         /// Releases a held step if the action requires explicit release.
         /// </summary>
-        private static void ExecuteStepRelease(ActionSpec spec)
+        internal static void ExecuteStepRelease(ActionSpec spec)
         {
             try
             {

@@ -725,11 +725,8 @@ namespace HangarControl.Services
             // A null spec and every kind not listed, including vJoy buttons, are not repeatable.
             switch (spec.Kind)
             {
-                case ButtonBindingStore.ActionKind.SimEvent:
-                case ButtonBindingStore.ActionKind.KeyPress:
-                case ButtonBindingStore.ActionKind.LVar:
-                case ButtonBindingStore.ActionKind.HVar:
-                case ButtonBindingStore.ActionKind.BEvent:
+                case ButtonBindingStore.ActionKind.SimConnect:
+                case ButtonBindingStore.ActionKind.Keyboard:
                 case ButtonBindingStore.ActionKind.DcsCommand:
                 case ButtonBindingStore.ActionKind.XPlaneCommand:
                     return true;

@@ -246,7 +246,7 @@ namespace HangarControl.Services
                 // or with the default one, it stays false.
                 _lastFallThrough = activeLayer != null && !activeLayer.IsDefault && activeLayer.FallThroughToDefault;
                 _inheritanceButtonScopedIds = DeviceLayerStore.BuildFallbackScopedIds(
-                    _baseScopedId, _inheritanceScopedIds, activeLayer, applyButtons: true);
+                    _baseScopedId, _inheritanceScopedIds, activeLayer, includeParentBasesWhenStandalone: true);
                 // Throttle-mode layers leave axes on the plain inheritance chain. Every other case
                 // shares the button fallback list.
                 _inheritanceAxisScopedIds = activeLayer != null && activeLayer.Mode == DeviceLayerStore.LayerMode.ButtonsOnly

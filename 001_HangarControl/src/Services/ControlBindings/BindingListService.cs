@@ -400,7 +400,7 @@ namespace HangarControl.Services.ControlBindings
                 foreach (var b in bindings)
                 {
                     string bindDesc;
-                    if (b.BindingType == HangarControl.Views.HoneycombBravo.BravoLedBindingType.Button)
+                    if (b.BindingType == HangarControl.Views.HoneycombBravo.LedBindingType.Button)
                     {
                         // A numeric ButtonId is zero-based and shown one-based, so "0" becomes
                         // "B1". Non-numeric ids are shown as they are, and null as "(unset)".

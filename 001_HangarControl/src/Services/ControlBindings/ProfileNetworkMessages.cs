@@ -214,6 +214,12 @@ public static class ProfileNetworkMessages
             .Replace("{profile}", profileName, StringComparison.OrdinalIgnoreCase)
             .Replace("{hangar}", hangarName, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>The values Message.Protocol holds, as a binding's NetworkProtocol does.</summary>
+    public static class Protocol
+    {
+        public const int Udp = 0, Tcp = 1;
+    }
+
     /// <summary>One network message (same shape a binding's SendNetwork has, plus an enabled flag).</summary>
     public sealed class Message
     {

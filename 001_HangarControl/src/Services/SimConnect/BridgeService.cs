@@ -1,8 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using HangarControl.Diagnostics.Services;
+using HangarControl.Services.SimConnect;
 
-namespace HangarControl.Services.SimConnect
+namespace HangarControl.Services
 {
     /// <summary>
     /// The program-wide way into the in-sim WASM bridge: one shared HcLVarBridge, created on first

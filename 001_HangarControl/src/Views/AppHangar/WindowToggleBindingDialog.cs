@@ -8,6 +8,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using HangarControl.Models.AppHangar;
 using HangarControl.Services.Hardware;
+using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 
 namespace HangarControl.Views.AppHangar;

@@ -16,7 +16,7 @@ public class ToggleSequenceSpec
 }
 
 /// <summary>Older name of the mode in which a press type fires its action directly (no gate).</summary>
-public enum FlowMode
+public static class FlowMode
 {
-    Both
+    public const ActionMode Both = ActionMode.Single;
 }

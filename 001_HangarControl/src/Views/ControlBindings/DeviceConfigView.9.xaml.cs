@@ -370,7 +370,7 @@ namespace HangarControl.Views.ControlBindings
                                                      (spec.Action != LVarActionCodec.Mode.Pulse || spec.PulseMs == 250) &&
                                                      string.IsNullOrWhiteSpace(action.SimDataSourceVar);
 
-                                result.ActionType = fitsHomogeneous ? ActionType.LVar : ActionType.SimConnect;
+                                result.ActionType = fitsHomogeneous ? ActionType.SimVar : ActionType.SimConnect;
                                 
                                 if (!fitsHomogeneous)
                                 {

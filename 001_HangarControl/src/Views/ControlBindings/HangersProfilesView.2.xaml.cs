@@ -614,8 +614,20 @@ namespace HangarControl.Views.ControlBindings
                 return;
             }
 
-            var holder = new { Success = false };
+            var holder = new System.Runtime.CompilerServices.StrongBox<bool>(false);
             var waitHandle = new ManualResetEventSlim(false);
+            void OnAircraftIdentityReceived(object? s, XPlaneService.AircraftIdentity id)
+            {
+                XPlaneService.Instance.AircraftIdentityReceived -= OnAircraftIdentityReceived;
+                holder.Value = true;
+                waitHandle.Set();
+            }
+            void OnAircraftIdentityReceivedSC(object? s, SimConnectService.AircraftIdentity id)
+            {
+                SimConnectService.Instance.AircraftIdentityReceived -= OnAircraftIdentityReceivedSC;
+                holder.Value = true;
+                waitHandle.Set();
+            }
 
             if (ServiceGate.IsXPlaneEnabled)
                 XPlaneService.Instance.AircraftIdentityReceived += OnAircraftIdentityReceived;
@@ -644,7 +656,7 @@ namespace HangarControl.Views.ControlBindings
             }
             else
             {
-                if (holder.Success)
+                if (holder.Value)
                 {
                     CustomMessageBox.Show(
                         parentWindow,

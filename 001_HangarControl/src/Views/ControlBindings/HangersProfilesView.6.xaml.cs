@@ -445,9 +445,9 @@ namespace HangarControl.Views.ControlBindings
                     d.Id,
                     d.DisplayName,
                     d.FriendlyName,
-                    isConnected: false,
-                    vendorId:    null,
-                    productId:   null
+                    IsActive: false,
+                    VendorId:    null,
+                    ProductId:   null
                 );
                 // A failed save returns before the purge and the calibration reset, so neither
                 // runs when the device list on disk was not updated.

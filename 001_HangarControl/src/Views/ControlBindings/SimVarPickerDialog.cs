@@ -17,6 +17,7 @@ public class SimVarPickerDialog : Window
     public string? SelectedUnits { get; private set; }
     public string? SelectedFormat { get; private set; }
     public string? SelectedSimVar => SelectedVariable;
+    public bool IsLVar { get; private set; }
 
     public SimVarPickerDialog(string? current, string? variableType)
     {
@@ -37,6 +38,7 @@ public class SimVarPickerDialog : Window
             SelectedVariable = txt.Text.Trim();
             var row = _rows.FirstOrDefault(r => r.Name.Equals(SelectedVariable, StringComparison.OrdinalIgnoreCase));
             SelectedUnits = string.IsNullOrWhiteSpace(row?.Units) ? null : row!.Units;
+            IsLVar = row?.Kind == SimConnectUnifiedCatalogCache.UnifiedRow.RowKind.L || SelectedVariable.StartsWith("L:", StringComparison.OrdinalIgnoreCase);
             SelectedFormat = SelectedUnits == null ? null : "{value} " + SelectedUnits;
             return true;
         });
