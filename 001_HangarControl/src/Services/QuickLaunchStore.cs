@@ -65,14 +65,14 @@ namespace HangarControl.Services
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
                 {
-                    HcLog.Logger?.LogWarning(nameof(QuickLaunchStore), "SAVE-RETRY", $"Save attempt {attempt}/{maxAttempts} failed: {ex.Message}");
+                    App.Logger?.LogWarning(nameof(QuickLaunchStore), "SAVE-RETRY", $"Save attempt {attempt}/{maxAttempts} failed: {ex.Message}");
                     if (attempt < maxAttempts)
                         System.Threading.Thread.Sleep(150 * attempt);
                 }
             }
 
             // Returns normally after the last failure, so callers cannot tell the save was lost.
-            HcLog.Logger?.LogError(nameof(QuickLaunchStore), "SAVE-FAILED", "Save failed after all retries.");
+            App.Logger?.LogError(nameof(QuickLaunchStore), "SAVE-FAILED", "Save failed after all retries.");
         }
 
         /// <summary>

@@ -184,9 +184,9 @@ namespace HangarControl.Services.Backup
                 throw;
             }
 
-            HcLog.Logger?.LogVerbose("HcBackupService", "BKP-001", $"Backup written: {target} ({manifest.FileCount} files, {manifest.SkippedFiles.Count} skipped)", null, null);
+            App.Logger?.LogVerbose("HcBackupService", "BKP-001", $"Backup written: {target} ({manifest.FileCount} files, {manifest.SkippedFiles.Count} skipped)", null, null);
             if (leftOut.Count > 0)
-                HcLog.Logger?.LogVerbose("HcBackupService", "BKP-002", $"Left out {leftOut.Count} folders (mods, repositories, logs, backups): {string.Join(", ", leftOut.Take(5))}{(leftOut.Count > 5 ? ", ..." : "")}", null, null);
+                App.Logger?.LogVerbose("HcBackupService", "BKP-002", $"Left out {leftOut.Count} folders (mods, repositories, logs, backups): {string.Join(", ", leftOut.Take(5))}{(leftOut.Count > 5 ? ", ..." : "")}", null, null);
 
             progress?.Report($"Backed up {manifest.FileCount} files");
             return manifest;
@@ -552,7 +552,7 @@ namespace HangarControl.Services.Backup
             };
             File.WriteAllText(PendingMarker, JsonSerializer.Serialize(pending, s_json));
 
-            HcLog.Logger?.LogVerbose("HcBackupService", "BKP-002", $"Restore staged from {zipPath}; safety backup {safety}", null, null);
+            App.Logger?.LogVerbose("HcBackupService", "BKP-002", $"Restore staged from {zipPath}; safety backup {safety}", null, null);
             return safety;
         }
 
@@ -579,7 +579,7 @@ namespace HangarControl.Services.Backup
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning("HcBackupService", "BKP-W001", $"Could not relaunch: {ex.Message}", null, null);
+                App.Logger?.LogWarning("HcBackupService", "BKP-W001", $"Could not relaunch: {ex.Message}", null, null);
                 return false;
             }
         }

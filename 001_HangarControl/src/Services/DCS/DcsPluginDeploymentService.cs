@@ -15,7 +15,7 @@ public static class DcsPluginDeploymentService
     /// This is read once, when the class is first used. A logger attached to HcLog (App's logger)
     /// after that point is not picked up, and a null here silences every log call in this class.
     /// </summary>
-    private static readonly ILogService? _log = HcLog.Logger;
+    private static readonly ILogService? _log = App.Logger;
     private const string MODULE_ID = "DcsPluginDeploy";
 
     /// <summary>

@@ -387,8 +387,8 @@ namespace HangarControl.Services.Maintenance
             // A failed delete is logged, not thrown, so the sweep continues. The folder stays in
             // the report either way.
             if (FileOps.DeleteDirectoryRobust(dir, StoragePaths.DeletedParkRootPath(), out var ex))
-                HcLog.Logger?.LogVerbose("OrphanReaper", "OR-DEL", $"Deleted orphan folder: {dir}");
-            else HcLog.Logger?.LogWarning("OrphanReaper", "OR-DEL-ERR", $"Failed to delete {dir}: {ex?.Message}");
+                App.Logger?.LogVerbose("OrphanReaper", "OR-DEL", $"Deleted orphan folder: {dir}");
+            else App.Logger?.LogWarning("OrphanReaper", "OR-DEL-ERR", $"Failed to delete {dir}: {ex?.Message}");
         }
     }
 }

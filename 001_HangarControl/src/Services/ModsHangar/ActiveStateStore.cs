@@ -32,7 +32,7 @@ public class ActiveStateStore : IActiveStateStore
         var path = GetStateFilePath(hangarId);
         if (!File.Exists(path))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1701", $"No active state file found for hangar '{hangarId}', returning empty state");
+            App.Logger?.LogVerbose("ModsHangar", "MH-1701", $"No active state file found for hangar '{hangarId}', returning empty state");
             return new ActiveState { HangarId = hangarId };
         }
 
@@ -43,12 +43,12 @@ public class ActiveStateStore : IActiveStateStore
             {
                 HangarId = hangarId
             };
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1702", $"Active state loaded for hangar '{hangarId}': {state.Files.Count} files, {state.EnabledContainers.Count} containers");
+            App.Logger?.LogVerbose("ModsHangar", "MH-1702", $"Active state loaded for hangar '{hangarId}': {state.Files.Count} files, {state.EnabledContainers.Count} containers");
             return state;
         }
         catch (Exception ex)
         {
-            HcLog.Logger?.LogError("ModsHangar", "MH-1703", $"Failed to load active state for hangar '{hangarId}': {ex.Message}");
+            App.Logger?.LogError("ModsHangar", "MH-1703", $"Failed to load active state for hangar '{hangarId}': {ex.Message}");
             return new ActiveState { HangarId = hangarId };
         }
     }
@@ -64,11 +64,11 @@ public class ActiveStateStore : IActiveStateStore
             var path = GetStateFilePath(state.HangarId);
             var json = JsonSerializer.Serialize(state, JsonOptions);
             SafeWriteAllText(path, json);
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1704", $"Active state saved for hangar '{state.HangarId}': {state.Files.Count} files, {state.EnabledContainers.Count} containers");
+            App.Logger?.LogVerbose("ModsHangar", "MH-1704", $"Active state saved for hangar '{state.HangarId}': {state.Files.Count} files, {state.EnabledContainers.Count} containers");
         }
         catch (Exception ex)
         {
-            HcLog.Logger?.LogError("ModsHangar", "MH-1705", $"Failed to save active state for hangar '{state.HangarId}': {ex.Message}");
+            App.Logger?.LogError("ModsHangar", "MH-1705", $"Failed to save active state for hangar '{state.HangarId}': {ex.Message}");
         }
     }
 
@@ -81,11 +81,11 @@ public class ActiveStateStore : IActiveStateStore
             try
             {
                 File.Delete(path);
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-1706", $"Active state cleared for hangar '{hangarId}'");
+                App.Logger?.LogVerbose("ModsHangar", "MH-1706", $"Active state cleared for hangar '{hangarId}'");
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError("ModsHangar", "MH-1707", $"Failed to clear active state for hangar '{hangarId}': {ex.Message}");
+                App.Logger?.LogError("ModsHangar", "MH-1707", $"Failed to clear active state for hangar '{hangarId}': {ex.Message}");
             }
         }
     }

@@ -29,7 +29,7 @@ public class BackupService : IBackupService
         // suffix to find a container's sets. Two calls for the same container within one second
         // share a folder and manifest path.
         var backupSetId = $"{DateTime.UtcNow:yyyyMMddTHHmmssZ}_{containerId}";
-        HcLog.Logger?.LogVerbose("ModsHangar", "MH-1301",
+        App.Logger?.LogVerbose("ModsHangar", "MH-1301",
             $"Creating backup set for container '{containerName}' in profile '{profileId}'");
 
         var backupSetPath = Path.Combine(backupDir, backupSetId);
@@ -68,7 +68,7 @@ public class BackupService : IBackupService
                 }
                 catch (Exception ex)
                 {
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1302",
+                    App.Logger?.LogWarning("ModsHangar", "MH-1302",
                         $"Failed to backup file '{targetPath}': {ex.Message}");
                 }
             }
@@ -81,7 +81,7 @@ public class BackupService : IBackupService
         var manifestJson = JsonSerializer.Serialize(manifest, JsonOptions);
         File.WriteAllText(manifestPath, manifestJson);
 
-        HcLog.Logger?.LogVerbose("ModsHangar", "MH-1303",
+        App.Logger?.LogVerbose("ModsHangar", "MH-1303",
             $"Backup set '{backupSetId}' created with {manifest.Entries.Count} files");
         return backupSetId;
     }
@@ -110,7 +110,7 @@ public class BackupService : IBackupService
                 // IOException is logged and rethrown to the caller.
                 File.Copy(targetPath, backupPath, overwrite: false);
                 HcLog.Trace("BackupService", $"  Backed up file to: {backupPath}");
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-1304",
+                App.Logger?.LogVerbose("ModsHangar", "MH-1304",
                     $"Backed up file '{relativePath}' to backup set '{backupSetId}'");
             }
             else if (Directory.Exists(targetPath))
@@ -119,13 +119,13 @@ public class BackupService : IBackupService
                 // overwritten.
                 CopyDirectoryRecursive(targetPath, backupPath);
                 HcLog.Trace("BackupService", $"  Backed up folder to: {backupPath}");
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-1305",
+                App.Logger?.LogVerbose("ModsHangar", "MH-1305",
                     $"Backed up folder '{relativePath}' to backup set '{backupSetId}'");
             }
         }
         catch (Exception ex)
         {
-            HcLog.Logger?.LogError("ModsHangar", "MH-1306",
+            App.Logger?.LogError("ModsHangar", "MH-1306",
                 $"Failed to backup '{relativePath}' to set '{backupSetId}': {ex.Message}");
             throw;
         }
@@ -139,7 +139,7 @@ public class BackupService : IBackupService
         if (!Directory.Exists(backupSetPath))
         {
             HcLog.Trace("BackupService", $"Backup set doesn't exist: {backupSetPath}");
-            HcLog.Logger?.LogWarning("ModsHangar", "MH-1307",
+            App.Logger?.LogWarning("ModsHangar", "MH-1307",
                 $"Backup set '{backupSetId}' not found for restore");
             return false;
         }
@@ -164,7 +164,7 @@ public class BackupService : IBackupService
                 FileOps.ClearReadOnly(backupPath);
                 File.Delete(backupPath);
                 HcLog.Trace("BackupService", $"Restored file: {targetPath}");
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-1308",
+                App.Logger?.LogVerbose("ModsHangar", "MH-1308",
                     $"Restored file '{relativePath}' from backup set '{backupSetId}'");
                 return true;
             }
@@ -175,14 +175,14 @@ public class BackupService : IBackupService
                 CopyDirectoryRecursive(backupPath, targetPath);
                 Directory.Delete(backupPath, true);
                 HcLog.Trace("BackupService", $"Restored folder: {targetPath}");
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-1309",
+                App.Logger?.LogVerbose("ModsHangar", "MH-1309",
                     $"Restored folder '{relativePath}' from backup set '{backupSetId}'");
                 return true;
             }
             else
             {
                 HcLog.Trace("BackupService", $"Backup item not found: {backupPath}");
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-1310",
+                App.Logger?.LogWarning("ModsHangar", "MH-1310",
                     $"Backup item '{relativePath}' not found in set '{backupSetId}'");
                 return false;
             }
@@ -190,7 +190,7 @@ public class BackupService : IBackupService
         catch (Exception ex)
         {
             HcLog.Trace("BackupService", $"Restore failed: {ex.Message}");
-            HcLog.Logger?.LogError("ModsHangar", "MH-1311", $"Failed to restore '{relativePath}' from backup set '{backupSetId}': {ex.Message}");
+            App.Logger?.LogError("ModsHangar", "MH-1311", $"Failed to restore '{relativePath}' from backup set '{backupSetId}': {ex.Message}");
             return false;
         }
         finally
@@ -204,7 +204,7 @@ public class BackupService : IBackupService
                     // That is ignored so the restore result stands.
                     Directory.Delete(backupSetPath);
                     HcLog.Trace("BackupService", $"Deleted empty backup set: {backupSetId}");
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1312", $"Deleted empty backup set '{backupSetId}'");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-1312", $"Deleted empty backup set '{backupSetId}'");
                 }
                 catch { }
             }
@@ -246,7 +246,7 @@ public class BackupService : IBackupService
                 return;
             }
 
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1317",
+            App.Logger?.LogVerbose("ModsHangar", "MH-1317",
                 $"Discarded backed up item '{relativePath}' from set '{backupSetId}' (no longer needed back)");
 
             // Remove the whole set now that its last item was discarded
@@ -258,7 +258,7 @@ public class BackupService : IBackupService
         }
         catch (Exception ex)
         {
-            HcLog.Logger?.LogWarning("ModsHangar", "MH-1318",
+            App.Logger?.LogWarning("ModsHangar", "MH-1318",
                 $"Could not discard backed up item '{relativePath}' from set '{backupSetId}': {ex.Message}");
         }
     }
@@ -293,14 +293,14 @@ public class BackupService : IBackupService
 
         if (!File.Exists(manifestPath))
         {
-            HcLog.Logger?.LogWarning("ModsHangar", "MH-1313",
+            App.Logger?.LogWarning("ModsHangar", "MH-1313",
                 $"Backup manifest not found for set '{backupSetId}'");
             return false;
         }
 
         try
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1314",
+            App.Logger?.LogVerbose("ModsHangar", "MH-1314",
                 $"Starting restore of backup set '{backupSetId}'");
 
             var manifestJson = File.ReadAllText(manifestPath);
@@ -319,13 +319,13 @@ public class BackupService : IBackupService
                 File.Exists(backupFilePath);
             }
 
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1315",
+            App.Logger?.LogVerbose("ModsHangar", "MH-1315",
                 $"Backup set '{backupSetId}' restored with {manifest.Entries.Count} items");
             return true;
         }
         catch (Exception ex)
         {
-            HcLog.Logger?.LogError("ModsHangar", "MH-1316", $"Failed to restore backup set '{backupSetId}': {ex.Message}");
+            App.Logger?.LogError("ModsHangar", "MH-1316", $"Failed to restore backup set '{backupSetId}': {ex.Message}");
             return false;
         }
     }
@@ -348,7 +348,7 @@ public class BackupService : IBackupService
         if (backupSets.Count > keepCount)
         {
             var setsToDelete = backupSets.Skip(keepCount).ToList();
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1317",
+            App.Logger?.LogVerbose("ModsHangar", "MH-1317",
                 $"Pruning {setsToDelete.Count} old backups for container '{containerId}' (keeping {keepCount})");
             foreach (var set in setsToDelete)
             {
@@ -357,12 +357,12 @@ public class BackupService : IBackupService
                 try
                 {
                     Directory.Delete(set, true);
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1318",
+                    App.Logger?.LogVerbose("ModsHangar", "MH-1318",
                         $"Deleted old backup set '{Path.GetFileName(set)}'");
                 }
                 catch (Exception ex)
                 {
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1319",
+                    App.Logger?.LogWarning("ModsHangar", "MH-1319",
                         $"Failed to delete backup set '{Path.GetFileName(set)}': {ex.Message}");
                 }
             }

@@ -209,7 +209,7 @@ public static class CommunityCopyService
                 catch { result.CommunityCopyLeftBehind = true; }
             }
 
-            var log = HcLog.Logger;
+            var log = App.Logger;
             if (log != null)
             {
                 log.LogInfo("ModsHangar", "MH-2401",
@@ -225,7 +225,7 @@ public static class CommunityCopyService
         catch (Exception ex)
         {
             result.Error = ex.Message;
-            HcLog.Logger?.LogWarning("ModsHangar", "MH-2402",
+            App.Logger?.LogWarning("ModsHangar", "MH-2402",
                 $"Could not update '{c.TargetRelativePath}' from the Community copy: {ex.Message}");
         }
 

@@ -191,13 +191,13 @@ public class ConflictDetectionService
 
         if (analysis.TotalConflicts > 0)
         {
-            var log = HcLog.Logger;
+            var log = App.Logger;
             if (log != null)
                 log.LogWarning("ModsHangar", "MH-4001", $"Conflict analysis found {analysis.TotalConflicts} conflicts across {analysis.ConflictingContainerCount} containers");
         }
         else
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-4002", "Conflict analysis: no conflicts detected");
+            App.Logger?.LogVerbose("ModsHangar", "MH-4002", "Conflict analysis: no conflicts detected");
         }
 
         return analysis;

@@ -103,7 +103,7 @@ namespace HangarControl.Services.ModsHangar
             string openBetaSavedGamesPath = Path.Combine(savedGamesPath, "DCS.openbeta");
             if (Directory.Exists(openBetaSavedGamesPath))
             {
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-3001", "Detected DCS OpenBeta Saved Games location (OVGME-compatible)");
+                App.Logger?.LogVerbose("ModsHangar", "MH-3001", "Detected DCS OpenBeta Saved Games location (OVGME-compatible)");
                 return openBetaSavedGamesPath;
             }
             
@@ -111,7 +111,7 @@ namespace HangarControl.Services.ModsHangar
             string stableSavedGamesPath = Path.Combine(savedGamesPath, "DCS");
             if (Directory.Exists(stableSavedGamesPath))
             {
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-3002", "Detected DCS Stable Saved Games location (OVGME-compatible)");
+                App.Logger?.LogVerbose("ModsHangar", "MH-3002", "Detected DCS Stable Saved Games location (OVGME-compatible)");
                 return stableSavedGamesPath;
             }
             
@@ -119,7 +119,7 @@ namespace HangarControl.Services.ModsHangar
             string openBetaMods = Path.Combine(programFilesPath, "Eagle Dynamics", "DCS World OpenBeta", "Mods");
             if (Directory.Exists(openBetaMods))
             {
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-3003", "Detected DCS OpenBeta installation Mods folder");
+                App.Logger?.LogVerbose("ModsHangar", "MH-3003", "Detected DCS OpenBeta installation Mods folder");
                 return openBetaMods;
             }
 
@@ -127,11 +127,11 @@ namespace HangarControl.Services.ModsHangar
             string stableMods = Path.Combine(programFilesPath, "Eagle Dynamics", "DCS World", "Mods");
             if (Directory.Exists(stableMods))
             {
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-3004", "Detected DCS Stable installation Mods folder");
+                App.Logger?.LogVerbose("ModsHangar", "MH-3004", "Detected DCS Stable installation Mods folder");
                 return stableMods;
             }
 
-            HcLog.Logger?.LogWarning("ModsHangar", "MH-3005", "No DCS installation detected");
+            App.Logger?.LogWarning("ModsHangar", "MH-3005", "No DCS installation detected");
             return null;
         }
 
@@ -151,7 +151,7 @@ namespace HangarControl.Services.ModsHangar
                 // If the dropped folder contains `_snapshot`, treat it as an OVGME-packaged mod.
                 if (IsOvgmeMod(sourceAbs))
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-3006", $"Detected OVGME mod structure: {Path.GetFileName(sourceAbs)}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3006", $"Detected OVGME mod structure: {Path.GetFileName(sourceAbs)}");
                     issues.Add(new ValidationIssue
                     {
                         Severity = IssueSeverity.Info,
@@ -169,7 +169,7 @@ namespace HangarControl.Services.ModsHangar
                         ? $" for {aircraftType}" 
                         : "";
                     
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-3011", $"Detected DCS livery{typeInfo}: {Path.GetFileName(sourceAbs)}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3011", $"Detected DCS livery{typeInfo}: {Path.GetFileName(sourceAbs)}");
                     issues.Add(new ValidationIssue
                     {
                         Severity = IssueSeverity.Info,
@@ -313,7 +313,7 @@ namespace HangarControl.Services.ModsHangar
                 }
                 catch (Exception ex)
                 {
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-2101", $"Failed to parse DCS entry.lua: {ex.Message}");
+                    App.Logger?.LogWarning("ModsHangar", "MH-2101", $"Failed to parse DCS entry.lua: {ex.Message}");
                 }
             }
 
@@ -341,7 +341,7 @@ namespace HangarControl.Services.ModsHangar
                 // spelled the way GetDirectories returns it.
                 if (parentDir != null && parentDir != extractedRoot)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-3007", $"Normalized OVGME mod by locating _snapshot folder: {parentDir}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3007", $"Normalized OVGME mod by locating _snapshot folder: {parentDir}");
                     return new ImportResult
                     {
                         Success = true,
@@ -376,7 +376,7 @@ namespace HangarControl.Services.ModsHangar
                         string relativePath = string.Join(Path.DirectorySeparatorChar.ToString(), 
                             pathSegments.Take(liveriesIdx + 1));
                         
-                        HcLog.Logger?.LogVerbose("ModsHangar", "MH-3012", $"Normalized DCS livery structure: {relativePath}");
+                        App.Logger?.LogVerbose("ModsHangar", "MH-3012", $"Normalized DCS livery structure: {relativePath}");
                         return new ImportResult
                         {
                             Success = true,
@@ -387,7 +387,7 @@ namespace HangarControl.Services.ModsHangar
                     else
                     {
                         // Standalone livery, return the folder itself
-                        HcLog.Logger?.LogVerbose("ModsHangar", "MH-3013", $"Detected standalone DCS livery: {Path.GetFileName(liveryFolder)}");
+                        App.Logger?.LogVerbose("ModsHangar", "MH-3013", $"Detected standalone DCS livery: {Path.GetFileName(liveryFolder)}");
                         return new ImportResult
                         {
                             Success = true,
@@ -410,7 +410,7 @@ namespace HangarControl.Services.ModsHangar
                 var modRoot = Path.GetDirectoryName(entryLua);
                 if (modRoot != null && modRoot != extractedRoot)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-3008", $"Normalized DCS mod by locating entry.lua: {modRoot}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3008", $"Normalized DCS mod by locating entry.lua: {modRoot}");
                     return new ImportResult
                     {
                         Success = true,
@@ -432,7 +432,7 @@ namespace HangarControl.Services.ModsHangar
                 // normalization.
                 if (parentDir != null && parentDir != extractedRoot)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-3009", $"Normalized DCS mod by locating Mods folder: {parentDir}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3009", $"Normalized DCS mod by locating Mods folder: {parentDir}");
                     return new ImportResult
                     {
                         Success = true,
@@ -442,7 +442,7 @@ namespace HangarControl.Services.ModsHangar
                 }
             }
 
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-3010", "No normalization needed for DCS mod");
+            App.Logger?.LogVerbose("ModsHangar", "MH-3010", "No normalization needed for DCS mod");
             return new ImportResult
             {
                 Success = true,

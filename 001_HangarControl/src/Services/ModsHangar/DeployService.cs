@@ -57,7 +57,7 @@ namespace HangarControl.Services.ModsHangar
             IProgress<DeployProgress>? progress = null,
             CancellationToken cancellationToken = default)
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1001", $"Starting deployment of container '{containerId}' in profile '{profileId}'");
+            App.Logger?.LogVerbose("ModsHangar", "MH-1001", $"Starting deployment of container '{containerId}' in profile '{profileId}'");
             
             // If the token is already cancelled when Task.Run is called, the task is cancelled and
             // the await throws instead of returning a DeployResult.
@@ -256,7 +256,7 @@ namespace HangarControl.Services.ModsHangar
                                 result.Warnings++;
                                 var fallbackReason = fellBackWhy ?? "the link could not be created.";
                                 _linkFallbacks.Add($"'{step.TargetRelativePath}' was set to Link but had to be copied because {fallbackReason}");
-                                HcLog.Logger?.LogWarning("ModsHangar", "MH-1022", $"Link downgraded to Copy for '{step.TargetRelativePath}': {fellBackWhy}");
+                                App.Logger?.LogWarning("ModsHangar", "MH-1022", $"Link downgraded to Copy for '{step.TargetRelativePath}': {fellBackWhy}");
                             }
                             else
                             {
@@ -324,7 +324,7 @@ namespace HangarControl.Services.ModsHangar
                             // This deploy found the covered owner's folders already present, so
                             // its own topmostMissingParent would be empty. Taking the covered
                             // record keeps those folders removable once the last owner leaves.
-                            HcLog.Logger?.LogInfo("ModsHangar", "MH-1015", $"'{step.TargetRelativePath}' now comes from container '{containerId}'; container '{coveredEntry.OwnerContainerId}' keeps it underneath and gets it back when this one is disabled");
+                            App.Logger?.LogInfo("ModsHangar", "MH-1015", $"'{step.TargetRelativePath}' now comes from container '{containerId}'; container '{coveredEntry.OwnerContainerId}' keeps it underneath and gets it back when this one is disabled");
                         }
                         // The previous record now survives only as DisplacedEntry of the new one.
                         // Disabling this container puts it back at this key.
@@ -340,7 +340,7 @@ namespace HangarControl.Services.ModsHangar
                             {
                                 // Logged once per (container, top-level name, diagnosis) instead of on every enable
                                 if (ShouldLogManifestAdvice(containerId, step.TargetRelativePath, manifestAdvice))
-                                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1010", $"Container '{container.Name}': {manifestAdvice}");
+                                    App.Logger?.LogWarning("ModsHangar", "MH-1010", $"Container '{container.Name}': {manifestAdvice}");
                                 warnings.Add(manifestAdvice);
                             }
                         }
@@ -350,7 +350,7 @@ namespace HangarControl.Services.ModsHangar
                         result.Errors++;
                         warnings.Add($"{step.TargetRelativePath}: {ex.Message}");
                         Diagnostics.Services.HcLog.Trace("DeployService", $"Deploy error for {step.TargetRelativePath}: {ex.Message}");
-                        HcLog.Logger?.LogError("ModsHangar", "MH-1002", $"Failed to deploy '{step.TargetRelativePath}': {ex.Message}");
+                        App.Logger?.LogError("ModsHangar", "MH-1002", $"Failed to deploy '{step.TargetRelativePath}': {ex.Message}");
                     }
                 }
                 
@@ -366,7 +366,7 @@ namespace HangarControl.Services.ModsHangar
                         result.Warnings++;
                         _plannedSkipWarnings.Add(issue.Message);
                         warnings.Add(issue.Message);
-                        HcLog.Logger?.LogWarning("ModsHangar", "MH-1023", $"Container '{container.Name}': {issue.Message}");
+                        App.Logger?.LogWarning("ModsHangar", "MH-1023", $"Container '{container.Name}': {issue.Message}");
                         continue;
                     }
                     result.Errors++;
@@ -391,7 +391,7 @@ namespace HangarControl.Services.ModsHangar
                 _store.SaveContainer(hangar, profile, container);
                 _activeStateStore.Save(activeState);
 
-                if (createdCount == 0 && HcLog.Logger is { } nothingLogger)
+                if (createdCount == 0 && App.Logger is { } nothingLogger)
                     nothingLogger.LogWarning("ModsHangar", "MH-1012", $"Container '{container.Name}' deployed nothing " +
                         $"(plan steps: {plan.Steps.Count}, conflict-skipped: {result.ItemsSkipped}, errors: {result.Errors}, " +
                         $"plan issues: {plan.Issues.Count}). It stays Disabled because it owns no files." + (warnings.Count > 0 ? $" First problem: {warnings[0]}" : ""));
@@ -405,11 +405,11 @@ namespace HangarControl.Services.ModsHangar
                     result.Message = string.Join("\n", _linkFallbacks);
                 if (result.Success)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1003", $"Deployment completed successfully: {result.ItemsProcessed} items processed, {result.ItemsSkipped} skipped");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-1003", $"Deployment completed successfully: {result.ItemsProcessed} items processed, {result.ItemsSkipped} skipped");
                 }
                 else
                 {
-                    HcLog.Logger?.LogError("ModsHangar", "MH-1004", $"Deployment completed with errors: {result.Errors} errors, {result.ItemsProcessed} items processed");
+                    App.Logger?.LogError("ModsHangar", "MH-1004", $"Deployment completed with errors: {result.Errors} errors, {result.ItemsProcessed} items processed");
                 }
                 return result;
             }, cancellationToken);
@@ -425,7 +425,7 @@ namespace HangarControl.Services.ModsHangar
             IProgress<DeployProgress>? progress = null,
             CancellationToken cancellationToken = default)
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-1005", $"Starting disable of container '{containerId}' in profile '{profileId}'");
+            App.Logger?.LogVerbose("ModsHangar", "MH-1005", $"Starting disable of container '{containerId}' in profile '{profileId}'");
 
             return await Task.Run(() =>
             {
@@ -515,7 +515,7 @@ namespace HangarControl.Services.ModsHangar
                                 // file is deleted directly.
                                 if (OverlapsProtectedSource(targetAbsolutePath, protectedSources))
                                 {
-                                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1011", $"Refused to delete '{targetAbsolutePath}' on disable because it is one of the container's own source folders. Your files were left untouched.");
+                                    App.Logger?.LogWarning("ModsHangar", "MH-1011", $"Refused to delete '{targetAbsolutePath}' on disable because it is one of the container's own source folders. Your files were left untouched.");
                                 }
                                 else
                                 {
@@ -553,13 +553,13 @@ namespace HangarControl.Services.ModsHangar
                                 displaced.LastAppliedUtc = DateTime.UtcNow;
                                 activeState.Files[kvp.Key] = displaced;
                                 result.ItemsProcessed++;
-                                HcLog.Logger?.LogInfo("ModsHangar", "MH-1016", $"'{kvp.Key}' handed back to container '{displaced.OwnerContainerId}'");
+                                App.Logger?.LogInfo("ModsHangar", "MH-1016", $"'{kvp.Key}' handed back to container '{displaced.OwnerContainerId}'");
                                 continue;
                             }
                             // On failure the step falls through to the own-backup restore and
                             // record removal, so the key no longer lists the covered owner.
                             result.Errors++;
-                            HcLog.Logger?.LogError("ModsHangar", "MH-1017", $"'{kvp.Key}' was removed but the copy that container '{displaced.OwnerContainerId}' had underneath could not be put back. Disable and enable that container to restore it.");
+                            App.Logger?.LogError("ModsHangar", "MH-1017", $"'{kvp.Key}' was removed but the copy that container '{displaced.OwnerContainerId}' had underneath could not be put back. Disable and enable that container to restore it.");
                         }
 
                         // A failed restore is only traced. The record is still removed and the
@@ -585,7 +585,7 @@ namespace HangarControl.Services.ModsHangar
                     catch (Exception ex)
                     {
                         result.Errors++;
-                        HcLog.Logger?.LogError("ModsHangar", "MH-1006", $"Failed to remove '{kvp.Key}': {ex.Message}");
+                        App.Logger?.LogError("ModsHangar", "MH-1006", $"Failed to remove '{kvp.Key}': {ex.Message}");
                     }
                 }
 
@@ -627,7 +627,7 @@ namespace HangarControl.Services.ModsHangar
                     }
                 }
                 if (unlinked > 0)
-                    HcLog.Logger?.LogInfo("ModsHangar", "MH-1018", $"{unlinked} file(s) of this container were covered by another container and stay as that container has them");
+                    App.Logger?.LogInfo("ModsHangar", "MH-1018", $"{unlinked} file(s) of this container were covered by another container and stay as that container has them");
 
                 // The container leaves the enabled list even when some removals failed; records
                 // that failed to remove stay in activeState.Files.
@@ -642,11 +642,11 @@ namespace HangarControl.Services.ModsHangar
                 result.Success = result.Errors == 0;
                 if (result.Success)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-1007", $"Disable completed successfully: {result.ItemsProcessed} items removed");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-1007", $"Disable completed successfully: {result.ItemsProcessed} items removed");
                 }
                 else
                 {
-                    HcLog.Logger?.LogError("ModsHangar", "MH-1008", $"Disable completed with errors: {result.Errors} errors");
+                    App.Logger?.LogError("ModsHangar", "MH-1008", $"Disable completed with errors: {result.Errors} errors");
                 }
                 return result;
             }, cancellationToken);
@@ -671,7 +671,7 @@ namespace HangarControl.Services.ModsHangar
                 }
                 catch (Exception ex)
                 {
-                    HcLog.Logger?.LogError("ModsHangar", "MH-1009",
+                    App.Logger?.LogError("ModsHangar", "MH-1009",
                         $"Failed to copy file '{step.SourceAbsolutePath}' to '{step.TargetAbsolutePath}': {ex.Message}");
                     // Rethrown so the enable loop counts the step as an error and records no
                     // ownership for it.
@@ -759,12 +759,12 @@ namespace HangarControl.Services.ModsHangar
                 {
                     activeState.EnabledContainers.Remove(id);
                 }
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-1014", $"Cleared {orphaned.Count} stale active-state record(s) owned by container(s) that no longer exist.");
+                App.Logger?.LogWarning("ModsHangar", "MH-1014", $"Cleared {orphaned.Count} stale active-state record(s) owned by container(s) that no longer exist.");
             }
             catch (Exception ex)
             {
                 // Any failure leaves the state as loaded, and the enable goes on without cleanup.
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-1013", $"Stale active-state cleanup skipped: {ex.Message}");
+                App.Logger?.LogWarning("ModsHangar", "MH-1013", $"Stale active-state cleanup skipped: {ex.Message}");
             }
         }
 
@@ -867,7 +867,7 @@ namespace HangarControl.Services.ModsHangar
                     // Without a source there is nothing to link to
                     if (string.IsNullOrWhiteSpace(covered.SourcePath) || (!File.Exists(covered.SourcePath) && !Directory.Exists(covered.SourcePath)))
                     {
-                        HcLog.Logger?.LogWarning("ModsHangar", "MH-1019", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': its source is not known or no longer exists");
+                        App.Logger?.LogWarning("ModsHangar", "MH-1019", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': its source is not known or no longer exists");
                         return false;
                     }
 
@@ -911,7 +911,7 @@ namespace HangarControl.Services.ModsHangar
                 // Copy: put the covered file's backup back
                 if (!covering.HasBackup || string.IsNullOrEmpty(covering.BackupSetId))
                 {
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-1020", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': no backup of it was kept");
+                    App.Logger?.LogWarning("ModsHangar", "MH-1020", $"Cannot put '{relativePath}' back for container '{covered.OwnerContainerId}': no backup of it was kept");
                     return false;
                 }
                 // The covering container's backup holds the covered copy taken when it covered it.
@@ -920,7 +920,7 @@ namespace HangarControl.Services.ModsHangar
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-1021", $"Could not put '{relativePath}' back for container '{covered.OwnerContainerId}': {ex.Message}");
+                App.Logger?.LogWarning("ModsHangar", "MH-1021", $"Could not put '{relativePath}' back for container '{covered.OwnerContainerId}': {ex.Message}");
                 return false;
             }
         }
@@ -1088,7 +1088,7 @@ namespace HangarControl.Services.ModsHangar
                     // succeeds and is recorded as owned.
                     _copyWarnings.Add(warning);
                     Diagnostics.Services.HcLog.Trace("DeployService", $"[DeployService] {warning}");
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-2002", warning, ex);
+                    App.Logger?.LogWarning("ModsHangar", "MH-2002", warning, ex);
                 }
             }
 

@@ -33,7 +33,7 @@ namespace HangarControl.Services.ModsHangar
                 { "xplane", () => new XPlaneAdapter() }
             };
             
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2001", $"GameAdapterFactory initialized with {_adapterFactories.Count} adapters");
+            App.Logger?.LogVerbose("ModsHangar", "MH-2001", $"GameAdapterFactory initialized with {_adapterFactories.Count} adapters");
         }
         
         /// <summary>
@@ -61,11 +61,11 @@ namespace HangarControl.Services.ModsHangar
             if (_adapterFactories.TryGetValue(gameKey, out var factory))
             {
                 adapter = factory();
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-2002", $"Created game adapter: {adapter.DisplayName} ({gameKey})");
+                App.Logger?.LogVerbose("ModsHangar", "MH-2002", $"Created game adapter: {adapter.DisplayName} ({gameKey})");
             }
             else
             {
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-2003", $"Unknown game key '{gameKey}', using GenericAdapter");
+                App.Logger?.LogWarning("ModsHangar", "MH-2003", $"Unknown game key '{gameKey}', using GenericAdapter");
                 adapter = new GenericAdapter();
             }
             

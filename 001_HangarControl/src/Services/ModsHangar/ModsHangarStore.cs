@@ -135,7 +135,7 @@ namespace HangarControl.Services.ModsHangar
                 // most likely locked by a sync tool or not reachable right now. Tell
                 // the user clearly what went wrong and where, then keep going.
                 string path = Path.Combine(RootFolder, "Hangars");
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2009",
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2009",
                     $"Failed to save hangar '{hangar.Name}' under '{path}': {ex.Message}");
 
                 try
@@ -183,13 +183,13 @@ namespace HangarControl.Services.ModsHangar
                     try
                     {
                         Directory.Move(oldDir, dir);
-                        HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-01", $"Renamed hangar directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
+                        App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-01", $"Renamed hangar directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
                     }
                     catch (Exception ex)
                     {
                         // If move fails (e.g., directory doesn't exist or access issues),
                         // proceed with creating the new directory - we'll write fresh data
-                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-02", $"Failed to rename hangar directory: {ex.Message}");
+                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-02", $"Failed to rename hangar directory: {ex.Message}");
                     }
                 }
             }
@@ -265,7 +265,7 @@ namespace HangarControl.Services.ModsHangar
             // and also give null.
             if (!File.Exists(filePath))
             {
-                HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2006", $"Profile file not found: hangar='{hangar}', profile='{profile}'");
+                App.Logger?.LogWarning(nameof(ModsHangar), "MH-2006", $"Profile file not found: hangar='{hangar}', profile='{profile}'");
                 return null;
             }
 
@@ -274,12 +274,12 @@ namespace HangarControl.Services.ModsHangar
                 string json = SafeReadAllText(filePath);
                 Profile? result = JsonSerializer.Deserialize<Profile>(json, JsonOptions);
                 if (result != null)
-                    HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2007", $"Profile loaded: '{result.Name}'");
+                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2007", $"Profile loaded: '{result.Name}'");
                 return result;
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2008", $"Failed to load profile '{profile}': {ex.Message}");
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2008", $"Failed to load profile '{profile}': {ex.Message}");
                 return null;
             }
         }
@@ -308,12 +308,12 @@ namespace HangarControl.Services.ModsHangar
                         try
                         {
                             Directory.Move(oldDir, dir);
-                            HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-03", $"Renamed profile directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
+                            App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-03", $"Renamed profile directory from '{Path.GetFileName(oldDir)}' to '{Path.GetFileName(dir)}'");
                         }
                         catch (Exception ex)
                         {
                             // If move fails, proceed with creating the new directory - we'll write fresh data
-                            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-04", $"Failed to rename profile directory: {ex.Message}");
+                            App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-04", $"Failed to rename profile directory: {ex.Message}");
                         }
                     }
                 }
@@ -324,11 +324,11 @@ namespace HangarControl.Services.ModsHangar
                 string json = JsonSerializer.Serialize(profile, JsonOptions);
                 SafeWriteAllText(filePath, json);
                 
-                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2009", $"Profile saved: '{profile.Name}'");
+                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2009", $"Profile saved: '{profile.Name}'");
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2010", $"Failed to save profile '{profile.Name}': {ex.Message}");
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2010", $"Failed to save profile '{profile.Name}': {ex.Message}");
             }
         }
 
@@ -399,7 +399,7 @@ namespace HangarControl.Services.ModsHangar
             string filePath = GetContainerFilePath(hangar, profile, container);
             if (!File.Exists(filePath))
             {
-                HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2001", $"Container file not found: hangar='{hangar.Name}', profile='{profile.Name}', container='{container.Name}'");
+                App.Logger?.LogWarning(nameof(ModsHangar), "MH-2001", $"Container file not found: hangar='{hangar.Name}', profile='{profile.Name}', container='{container.Name}'");
                 return null;
             }
 
@@ -418,14 +418,14 @@ namespace HangarControl.Services.ModsHangar
                         container.Items = itemsWrapper?.Items ?? new();
                     }
 
-                    HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{container.Name}' with {container.Items.Count} items");
+                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{container.Name}' with {container.Items.Count} items");
                 }
 
                 return container;
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2003", $"Failed to load container '{container}': {ex.Message}");
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2003", $"Failed to load container '{container}': {ex.Message}");
                 return null;
             }
         }
@@ -467,13 +467,13 @@ namespace HangarControl.Services.ModsHangar
                                 Directory.CreateDirectory(parent);
 
                             Directory.Move(candidateDir, dir);
-                            HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-05", $"Renamed container directory from '{Path.GetFileName(candidateDir)}' to '{Path.GetFileName(dir)}'");
+                            App.Logger?.LogVerbose(nameof(ModsHangar), "MH-RENAME-05", $"Renamed container directory from '{Path.GetFileName(candidateDir)}' to '{Path.GetFileName(dir)}'");
                         }
                         catch (Exception ex)
                         {
                             // If the rename fails, write into the existing folder instead so the
                             // save still succeeds and we at least keep all of the data.
-                            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-06", $"Could not move container directory '{candidateDir}' to '{dir}': {ex.Message}. Writing in place.");
+                            App.Logger?.LogWarning(nameof(ModsHangar), "MH-RENAME-06", $"Could not move container directory '{candidateDir}' to '{dir}': {ex.Message}. Writing in place.");
                             dir = candidateDir;
                         }
                     }
@@ -505,11 +505,11 @@ namespace HangarControl.Services.ModsHangar
                 string itemsJson = JsonSerializer.Serialize(itemsWrapper, JsonOptions);
                 SafeWriteAllText(itemsFile, itemsJson);
 
-                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2004", $"Container saved: '{container.Name}' with {container.Items.Count} items");
+                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2004", $"Container saved: '{container.Name}' with {container.Items.Count} items");
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2005", $"Failed to save container '{container.Name}': {ex.Message}");
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2005", $"Failed to save container '{container.Name}': {ex.Message}");
             }
         }
 
@@ -567,7 +567,7 @@ namespace HangarControl.Services.ModsHangar
                     }
                     catch (Exception ex)
                     {
-                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2009", $"Could not delete file '{filePath}': {ex.Message}");
+                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-2009", $"Could not delete file '{filePath}': {ex.Message}");
                         // Continue trying to delete other files
                     }
                 }
@@ -589,18 +589,18 @@ namespace HangarControl.Services.ModsHangar
                     }
                     catch (Exception ex)
                     {
-                        HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-2010", $"Could not delete directory '{subdir}': {ex.Message}");
+                        App.Logger?.LogWarning(nameof(ModsHangar), "MH-2010", $"Could not delete directory '{subdir}': {ex.Message}");
                         // Continue trying to delete other directories
                     }
                 }
 
                 // Finally, delete the root directory itself
                 Directory.Delete(directoryPath, recursive: false);
-                HcLog.Logger?.LogVerbose(nameof(ModsHangar), "MH-2011", $"Successfully deleted directory: '{directoryPath}'");
+                App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2011", $"Successfully deleted directory: '{directoryPath}'");
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogError(nameof(ModsHangar), "MH-2012", $"Failed to delete directory '{directoryPath}': {ex.Message}");
+                App.Logger?.LogError(nameof(ModsHangar), "MH-2012", $"Failed to delete directory '{directoryPath}': {ex.Message}");
             }
         }
 
@@ -681,7 +681,7 @@ namespace HangarControl.Services.ModsHangar
                     return;
             }
 
-            HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-READ", message);
+            App.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-READ", message);
         }
 
         private static string SafeReadAllText(string path)
@@ -747,7 +747,7 @@ namespace HangarControl.Services.ModsHangar
                 }
                 catch (Exception ex)
                 {
-                    HcLog.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-ENUM", $"Could not list '{path}' after 3 attempts, treating it as empty: {ex.Message}");
+                    App.Logger?.LogWarning(nameof(ModsHangar), "MH-IO-ENUM", $"Could not list '{path}' after 3 attempts, treating it as empty: {ex.Message}");
                     return Array.Empty<string>();
                 }
             }

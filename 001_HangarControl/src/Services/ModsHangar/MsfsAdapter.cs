@@ -68,7 +68,7 @@ namespace HangarControl.Services.ModsHangar
                             }
                             else
                             {
-                                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Custom Community path in UserCfg.opt doesn't exist: {rawPath}");
+                                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Custom Community path in UserCfg.opt doesn't exist: {rawPath}");
                             }
                         }
                     }
@@ -78,7 +78,7 @@ namespace HangarControl.Services.ModsHangar
             {
                 // Read or access errors are logged, and the method returns null, so
                 // SuggestDefaultTarget falls back to the next location.
-                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Failed to parse UserCfg.opt at {userCfgPath}: {ex.Message}");
+                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2113", $"Failed to parse UserCfg.opt at {userCfgPath}: {ex.Message}");
             }
             return null;
         }
@@ -196,7 +196,7 @@ namespace HangarControl.Services.ModsHangar
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2301", $"Failed to read manifest metadata from '{sourceAbs}': {ex.Message}");
+                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2301", $"Failed to read manifest metadata from '{sourceAbs}': {ex.Message}");
                 return (null, null, null);
             }
         }
@@ -210,7 +210,7 @@ namespace HangarControl.Services.ModsHangar
             string? customStore2024 = TryGetCustomCommunityPath(Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "UserCfg.opt"));
             if (customStore2024 != null)
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2109", $"Detected MSFS 2024 Store custom Community folder: {customStore2024}");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2109", $"Detected MSFS 2024 Store custom Community folder: {customStore2024}");
                 return customStore2024;
             }
 
@@ -218,7 +218,7 @@ namespace HangarControl.Services.ModsHangar
             string? customSteam2024 = TryGetCustomCommunityPath(Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "UserCfg.opt"));
             if (customSteam2024 != null)
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2110", $"Detected MSFS 2024 Steam custom Community folder: {customSteam2024}");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2110", $"Detected MSFS 2024 Steam custom Community folder: {customSteam2024}");
                 return customSteam2024;
             }
 
@@ -226,7 +226,7 @@ namespace HangarControl.Services.ModsHangar
             string? customStore2020 = TryGetCustomCommunityPath(Path.Combine(localAppData, "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache", "UserCfg.opt"));
             if (customStore2020 != null)
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2111", $"Detected MSFS 2020 Store custom Community folder: {customStore2020}");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2111", $"Detected MSFS 2020 Store custom Community folder: {customStore2020}");
                 return customStore2020;
             }
 
@@ -234,7 +234,7 @@ namespace HangarControl.Services.ModsHangar
             string? customSteam2020 = TryGetCustomCommunityPath(Path.Combine(roamingAppData, "Microsoft Flight Simulator", "UserCfg.opt"));
             if (customSteam2020 != null)
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2112", $"Detected MSFS 2020 Steam custom Community folder: {customSteam2020}");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2112", $"Detected MSFS 2020 Steam custom Community folder: {customSteam2020}");
                 return customSteam2020;
             }
 
@@ -244,14 +244,14 @@ namespace HangarControl.Services.ModsHangar
             string storePath2024 = Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "Packages", "Community2024");
             if (Directory.Exists(storePath2024))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community2024 folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community2024 folder");
                 return storePath2024;
             }
             
             string storePath2024Alt = Path.Combine(localAppData, "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache", "Packages", "Community");
             if (Directory.Exists(storePath2024Alt))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2104", $"Detected MSFS 2024 Store default Community folder");
                 return storePath2024Alt;
             }
 
@@ -259,7 +259,7 @@ namespace HangarControl.Services.ModsHangar
             string storePath2020 = Path.Combine(localAppData, "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache", "Packages", "Community");
             if (Directory.Exists(storePath2020))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2105", $"Detected MSFS 2020 Store default Community folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2105", $"Detected MSFS 2020 Store default Community folder");
                 return storePath2020;
             }
 
@@ -267,14 +267,14 @@ namespace HangarControl.Services.ModsHangar
             string steamPath2024 = Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "Packages", "Community2024");
             if (Directory.Exists(steamPath2024))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community2024 folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community2024 folder");
                 return steamPath2024;
             }
             
             string steamPath2024Alt = Path.Combine(roamingAppData, "Microsoft Flight Simulator 2024", "Packages", "Community");
             if (Directory.Exists(steamPath2024Alt))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2106", $"Detected MSFS 2024 Steam default Community folder");
                 return steamPath2024Alt;
             }
 
@@ -282,13 +282,13 @@ namespace HangarControl.Services.ModsHangar
             string steamPath2020 = Path.Combine(roamingAppData, "Microsoft Flight Simulator", "Packages", "Community");
             if (Directory.Exists(steamPath2020))
             {
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2107", $"Detected MSFS 2020 Steam default Community folder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2107", $"Detected MSFS 2020 Steam default Community folder");
                 return steamPath2020;
             }
 
             // Null means no known location exists, and callers must cope with having no default
             // target.
-            HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2108", $"No MSFS installation detected");
+            App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2108", $"No MSFS installation detected");
             return null;
         }
 
@@ -450,7 +450,7 @@ namespace HangarControl.Services.ModsHangar
                     string? framework = DetectFramework(sourceAbs);
                     if (!string.IsNullOrWhiteSpace(framework))
                     {
-                        HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2201", $"Detected MSFS framework: {framework}");
+                        App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2201", $"Detected MSFS framework: {framework}");
                         issues.Add(new ValidationIssue
                         {
                             Severity = IssueSeverity.Info,
@@ -502,12 +502,12 @@ namespace HangarControl.Services.ModsHangar
                     }
                 }
                 if (dependencies.Count > 0)
-                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2102", $"Found {dependencies.Count} dependencies in manifest.json");
+                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2102", $"Found {dependencies.Count} dependencies in manifest.json");
                 return dependencies;
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2103", $"Failed to parse manifest.json dependencies: {ex.Message}");
+                App.Logger?.LogWarning(LogCategories.ModsHangar, "MH-2103", $"Failed to parse manifest.json dependencies: {ex.Message}");
                 return Enumerable.Empty<DependencyRef>();
             }
         }
@@ -531,7 +531,7 @@ namespace HangarControl.Services.ModsHangar
                     string packageFolder = communityDirs[0];
                     if (File.Exists(Path.Combine(packageFolder, "manifest.json")))
                     {
-                        HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2202", $"Normalized MSFS import by extracting package from Community folder");
+                        App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2202", $"Normalized MSFS import by extracting package from Community folder");
                         return new ImportResult
                         {
                             Success = true,
@@ -542,7 +542,7 @@ namespace HangarControl.Services.ModsHangar
                 }
 
                 // Otherwise use the Community subfolder itself as the import root
-                HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2203", $"Normalized MSFS import by flattening Community subfolder");
+                App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2203", $"Normalized MSFS import by flattening Community subfolder");
                 return new ImportResult
                 {
                     Success = true,
@@ -558,7 +558,7 @@ namespace HangarControl.Services.ModsHangar
                 string subDir = subDirs[0];
                 if (File.Exists(Path.Combine(subDir, "manifest.json")))
                 {
-                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2204", $"Normalized MSFS import by flattening nested package folder");
+                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2204", $"Normalized MSFS import by flattening nested package folder");
                     return new ImportResult
                     {
                         Success = true,
@@ -577,7 +577,7 @@ namespace HangarControl.Services.ModsHangar
                 // returns the root unchanged. The comparison is a plain string match.
                 if (manifestDir != null && manifestDir != extractedRoot)
                 {
-                    HcLog.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2205", $"Normalized MSFS import by locating manifest.json: {manifestDir}");
+                    App.Logger?.LogVerbose(LogCategories.ModsHangar, "MH-2205", $"Normalized MSFS import by locating manifest.json: {manifestDir}");
                     return new ImportResult
                     {
                         Success = true,

@@ -29,7 +29,7 @@ public class XPlaneAdapter : IGameAdapter
         // several installs present, only the first found is returned.
         if (Directory.Exists(xplane12))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2301", $"Detected X-Plane 12 installation");
+            App.Logger?.LogVerbose("ModsHangar", "MH-2301", $"Detected X-Plane 12 installation");
             return xplane12;
         }
         
@@ -37,7 +37,7 @@ public class XPlaneAdapter : IGameAdapter
         var xplane11 = Path.Combine(programFiles, "X-Plane 11");
         if (Directory.Exists(xplane11))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2302", $"Detected X-Plane 11 installation");
+            App.Logger?.LogVerbose("ModsHangar", "MH-2302", $"Detected X-Plane 11 installation");
             return xplane11;
         }
         
@@ -50,18 +50,18 @@ public class XPlaneAdapter : IGameAdapter
         var steamXp12 = Path.Combine(steamPath, "X-Plane 12");
         if (Directory.Exists(steamXp12))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2303", $"Detected X-Plane 12 Steam installation");
+            App.Logger?.LogVerbose("ModsHangar", "MH-2303", $"Detected X-Plane 12 Steam installation");
             return steamXp12;
         }
         
         var steamXp11 = Path.Combine(steamPath, "X-Plane 11");
         if (Directory.Exists(steamXp11))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2304", $"Detected X-Plane 11 Steam installation");
+            App.Logger?.LogVerbose("ModsHangar", "MH-2304", $"Detected X-Plane 11 Steam installation");
             return steamXp11;
         }
         
-        HcLog.Logger?.LogWarning("ModsHangar", "MH-2305", $"No X-Plane installation detected");
+        App.Logger?.LogWarning("ModsHangar", "MH-2305", $"No X-Plane installation detected");
         return null;
     }
 
@@ -104,7 +104,7 @@ public class XPlaneAdapter : IGameAdapter
                     // Parsed only to prove the file is well-formed JSON; its contents are not
                     // inspected here. `using` returns the document's pooled buffers.
                     using var doc = JsonDocument.Parse(json);
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2306", $"Valid acf.json found in {Path.GetFileName(sourceAbs)}");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-2306", $"Valid acf.json found in {Path.GetFileName(sourceAbs)}");
                 }
                 catch (Exception ex)
                 {
@@ -115,7 +115,7 @@ public class XPlaneAdapter : IGameAdapter
                         Message = "acf.json file exists but is not valid JSON",
                         ItemId = item.Id
                     });
-                    HcLog.Logger?.LogWarning("ModsHangar", "MH-2307", $"Invalid acf.json in {Path.GetFileName(sourceAbs)}: {ex.Message}");
+                    App.Logger?.LogWarning("ModsHangar", "MH-2307", $"Invalid acf.json in {Path.GetFileName(sourceAbs)}: {ex.Message}");
                 }
             }
             
@@ -198,12 +198,12 @@ public class XPlaneAdapter : IGameAdapter
                 
                 if (deps.Count > 0)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2308", $"Found {deps.Count} dependencies in acf.json");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-2308", $"Found {deps.Count} dependencies in acf.json");
                 }
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-2309", $"Failed to parse X-Plane acf.json: {ex.Message}");
+                App.Logger?.LogWarning("ModsHangar", "MH-2309", $"Failed to parse X-Plane acf.json: {ex.Message}");
             }
         }
         
@@ -234,12 +234,12 @@ public class XPlaneAdapter : IGameAdapter
                 // file's lines.
                 if (deps.Count > 0)
                 {
-                    HcLog.Logger?.LogVerbose("ModsHangar", "MH-2310", $"Found {deps.Count} dependencies in Dependencies.txt");
+                    App.Logger?.LogVerbose("ModsHangar", "MH-2310", $"Found {deps.Count} dependencies in Dependencies.txt");
                 }
             }
             catch (Exception ex)
             {
-                HcLog.Logger?.LogWarning("ModsHangar", "MH-2311", $"Failed to parse Dependencies.txt: {ex.Message}");
+                App.Logger?.LogWarning("ModsHangar", "MH-2311", $"Failed to parse Dependencies.txt: {ex.Message}");
             }
         }
         
@@ -264,7 +264,7 @@ public class XPlaneAdapter : IGameAdapter
                 Directory.Exists(Path.Combine(onlyDir, "objects")) ||
                 Directory.Exists(Path.Combine(onlyDir, "Earth nav data")))
             {
-                HcLog.Logger?.LogVerbose("ModsHangar", "MH-2312", $"Normalized X-Plane import by flattening: {dirName}");
+                App.Logger?.LogVerbose("ModsHangar", "MH-2312", $"Normalized X-Plane import by flattening: {dirName}");
                 return new ImportResult
                 {
                     Success = true,
