@@ -347,9 +347,9 @@ namespace HangarControl.Views.ControlBindings
 
             var v = vm.Variable.Trim();
 
-            // Only L: and A: names become variable tests. Any other prefix not handled below
+            // L:, A: and HC: names become variable tests. Any other prefix not handled below
             // returns null.
-            if (v.StartsWith("L:", StringComparison.OrdinalIgnoreCase) || v.StartsWith("A:", StringComparison.OrdinalIgnoreCase))
+            if (v.StartsWith("L:", StringComparison.OrdinalIgnoreCase) || v.StartsWith("A:", StringComparison.OrdinalIgnoreCase) || v.StartsWith("HC:", StringComparison.OrdinalIgnoreCase))
             {
                 string varName = v;
                 var op = vm.Operator switch
