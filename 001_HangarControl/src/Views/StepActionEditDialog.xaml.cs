@@ -294,11 +294,11 @@ public partial class StepActionEditDialog : Window
             var ui = new SettingsStore().LoadUiSettings();
             return ui.DefaultActionType switch
             {
-                (int)ActionType.Keyboard => TKeyboard,
-                (int)ActionType.SimConnect => TSimConnect,
-                (int)ActionType.XPlaneCommand => TXPlaneCommand,
-                (int)ActionType.XPlaneDataRef => TXPlaneDataRef,
-                (int)ActionType.DcsCommand => TDcsCommand,
+                ActionTypeHelper.Keyboard => TKeyboard,
+                ActionTypeHelper.SimConnect => TSimConnect,
+                ActionTypeHelper.XPlaneCommand => TXPlaneCommand,
+                ActionTypeHelper.XPlaneDataRef => TXPlaneDataRef,
+                ActionTypeHelper.DcsCommand => TDcsCommand,
                 _ => TSimConnect
             };
         }

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.SimConnect;
+using HangarControl.Services.Voice;
 
 namespace HangarControl.Views.ControlBindings;
 
@@ -137,17 +138,78 @@ public partial class UnifiedBindingWindow : Window, INotifyPropertyChanged
     {
         _voiceStoreId = storeDeviceId;
         _voiceProfileId = profileId;
+        UpdateVoiceLinkButton();
     }
+
+    /// <summary>Voice phrases added or taken off per press type in this editor; written on Save.</summary>
+    private readonly Dictionary<PressType, (List<string> Pending, List<int> Removed)> _voiceEdits = new();
+
+    /// <summary>The binding slot a voice phrase fires for a press type (Hold has none).</summary>
+    private static string? VoiceSlot(PressType pressType) => pressType switch
+    {
+        PressType.SinglePress => VoiceLinks.Short,
+        PressType.LongPress => VoiceLinks.Long,
+        PressType.DoubleTap => VoiceLinks.DoubleTap,
+        PressType.Release => VoiceLinks.Release,
+        _ => null
+    };
 
     private void UpdateVoiceLinkButton()
     {
-        TxtVoiceLinkTarget.Visibility = _voiceProfileId != Guid.Empty ? Visibility.Visible : Visibility.Collapsed;
+        var slot = VoiceSlot(_currentPressType);
+        BtnVoiceLink.Visibility = _voiceProfileId != Guid.Empty && slot != null ? Visibility.Visible : Visibility.Collapsed;
+        if (BtnVoiceLink.Visibility != Visibility.Visible) return;
+        _voiceEdits.TryGetValue(_currentPressType, out var edit);
+        int count = VoiceLinks.Linked(_voiceProfileId, _voiceStoreId, _buttonIndex, slot!)
+            .Count(l => edit.Removed?.Contains(l.Cmd.Index) != true) + (edit.Pending?.Count ?? 0);
+        BtnVoiceLink.Content = count == 0 ? "Voice commands..." : $"Voice commands ({count})...";
     }
 
+    private void BtnVoiceLink_Click(object sender, RoutedEventArgs e)
+    {
+        var slot = VoiceSlot(_currentPressType);
+        if (slot == null || _voiceProfileId == Guid.Empty) return;
+        _voiceEdits.TryGetValue(_currentPressType, out var edit);
+        var existing = VoiceLinks.Linked(_voiceProfileId, _voiceStoreId, _buttonIndex, slot);
+        var own = existing.Select(x => x.Cmd.Index).ToHashSet();
+        var taken = VoiceCommandStore.ResolveEffective(_voiceProfileId, VoiceRuntime.DeviceGuid)
+            .Where(c => !c.Cleared && !own.Contains(c.Index))
+            .Select(c => (c.Phrase, c.Link?.Label ?? "Voice command \"" + c.Phrase + "\"")).ToList();
+        var dialog = new VoiceLinkDialog(_voiceProfileId, GetPressTypeDisplayName(_currentPressType), TxtHeaderDevice.Text,
+            existing, edit.Pending ?? new List<string>(), taken) { Owner = this };
+        dialog.RemovedIndexes.AddRange(edit.Removed ?? new List<int>());
+        if (dialog.ShowDialog() != true) return;
+        _voiceEdits[_currentPressType] = (dialog.PendingPhrases, dialog.RemovedIndexes);
+        UpdateVoiceLinkButton();
+    }
+
+    /// <summary>Writes the voice phrases edited here: new ones linked to this button's press type, removed ones
+    /// deleted (or turned off for this profile when a parent profile has them).</summary>
     private void CommitVoiceLinks()
     {
-        // Voice phrases are linked to a press type from the Voice Commands screen; the editor
-        // keeps them as they are, so nothing is written here.
+        if (_voiceProfileId == Guid.Empty || _voiceEdits.Count == 0) return;
+        var scope = ScopedIds.ForDevice(_voiceProfileId, VoiceRuntime.DeviceGuid);
+        foreach (var (pressType, edit) in _voiceEdits)
+        {
+            foreach (var index in edit.Removed)
+            {
+                if (VoiceLinks.ParentHasPhrase(_voiceProfileId, index)) VoiceCommandStore.Tombstone(scope, index);
+                else VoiceCommandStore.Delete(scope, index);
+            }
+            foreach (var phrase in edit.Pending)
+                VoiceCommandStore.Upsert(scope, new VoiceCommandStore.VoiceCommand
+                {
+                    Index = VoiceCommandStore.AllocateIndex(_voiceProfileId, VoiceRuntime.DeviceGuid),
+                    Phrase = phrase,
+                    Link = new VoiceCommandStore.VoiceLink
+                    {
+                        ScopeId = _voiceStoreId, ButtonIndex = _buttonIndex, Slot = VoiceSlot(pressType)!,
+                        Label = $"{TxtHeaderDevice.Text} ({GetPressTypeDisplayName(pressType)})"
+                    }
+                });
+        }
+        VoiceLinks.EnsureVoiceDeviceActive(_voiceProfileId);
+        VoiceLinks.ReloadIfActive(_voiceProfileId);
     }
 
     /// <summary>New press types and steps default to the profile's simulator ("msfs", "xplane" or "dcs").</summary>
