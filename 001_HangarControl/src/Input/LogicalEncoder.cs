@@ -125,7 +125,7 @@ public sealed class LogicalEncoder
         // One timestamp is shared by all three buttons, so a press on any of them within
         // MinPulseSpacing of the last accepted press is dropped. Dropped presses don't move the
         // timestamp, so a bounce train can't extend the window.
-        if (timestampTicks - lastTicks < MinPulseSpacing.Ticks) return;
+        if (timestampTicks - lastTicks < MinPulseSpacing.TotalSeconds * Stopwatch.Frequency) return;
         Interlocked.Exchange(ref _lastPulseTicks, timestampTicks);
 
         if (buttonIndex == CwButton)

@@ -416,6 +416,7 @@ namespace HangarControl.Services.Knobster
                         if (!_bindings.ContainsKey(longPressKey))
                         {
                             // No long press binding - execute press immediately
+                            _longFired[buttonKey] = true;   // so the release doesn't run the press again
                             var pressKey = MakeBindingKey(deviceId, e.Control, "press");
                             if (_bindings.TryGetValue(pressKey, out var pressBinding) && ServiceGate.IsRunning)
                             {
