@@ -12,9 +12,9 @@ public sealed class CoreHome
 {
     public const string Name = "Core storage";
 
-    public static string Create()
+    public static string Create(string? home = null)
     {
-        var home = Directory.CreateTempSubdirectory("hc-core").FullName;
+        home ??= Directory.CreateTempSubdirectory("hc-core").FullName;
         foreach (var (name, sub) in new[]
                  {
                      ("HOME", ""), ("USERPROFILE", ""), ("XDG_CONFIG_HOME", ".config"), ("APPDATA", ".config"),

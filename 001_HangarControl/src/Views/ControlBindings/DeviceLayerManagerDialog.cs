@@ -32,16 +32,7 @@ namespace HangarControl.Views.ControlBindings
             _key = layerDeviceKey;
             _config = _store.LoadConfig(layerDeviceKey) ?? new DeviceLayerStore.DeviceLayerConfig { DeviceKey = layerDeviceKey };
 
-            Title = "Layers — " + deviceName;
-            Width = 560;
-            SizeToContent = SizeToContent.Height;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
-            ResizeMode = ResizeMode.NoResize;
-            Background = ThemePalette.Bg(0x14, 0x14, 0x14);
-            Foreground = ThemePalette.Fg(0xFF);
-
-            var panel = new StackPanel { Margin = new Thickness(12) };
+            var panel = DialogKit.Init(this, "Layers — " + deviceName, 560);
             panel.Children.Add(_list);
             var flags = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 8) };
             flags.Children.Add(_enabled);
@@ -61,7 +52,6 @@ namespace HangarControl.Views.ControlBindings
             }
             panel.Children.Add(buttons);
             panel.Children.Add(new Button { Content = "Close", Width = 80, IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right });
-            Content = panel;
 
             _list.SelectionChanged += (_, __) => ShowFlags();
             _enabled.Click += (_, __) => EditSelected(l => l.Enabled = _enabled.IsChecked == true);

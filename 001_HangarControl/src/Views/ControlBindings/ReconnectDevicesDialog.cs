@@ -83,16 +83,7 @@ namespace HangarControl.Views.ControlBindings
 
         private ReconnectDevicesDialog(List<Missing> missing, List<Candidate> candidates)
         {
-            Title = "Reconnect Missing Devices";
-            Width = 560;
-            SizeToContent = SizeToContent.Height;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
-            ResizeMode = ResizeMode.NoResize;
-            Background = ThemePalette.Bg(0x14, 0x14, 0x14);
-            Foreground = ThemePalette.Fg(0xFF);
-
-            var panel = new StackPanel { Margin = new Thickness(12) };
+            var panel = DialogKit.Init(this, "Reconnect Missing Devices", 560);
             panel.Children.Add(new TextBlock
             {
                 Text = "Pick the connected controller each missing one has become. Its buttons, axes, layers and settings move across.",
@@ -118,13 +109,7 @@ namespace HangarControl.Views.ControlBindings
                 _rows.Add((m, combo));
             }
 
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-            var ok = new Button { Content = "Reconnect", Width = 90, Margin = new Thickness(0, 0, 6, 0), IsDefault = true };
-            ok.Click += (_, __) => DialogResult = true;
-            buttons.Children.Add(ok);
-            buttons.Children.Add(new Button { Content = "Cancel", Width = 80, IsCancel = true });
-            panel.Children.Add(buttons);
-            Content = panel;
+            DialogKit.OkCancel(this, panel, () => true, "Reconnect");
         }
     }
 }
