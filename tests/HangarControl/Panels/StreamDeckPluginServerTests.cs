@@ -1,6 +1,7 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using HangarControl.Services;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.StreamDeck;
 using Suite.Tests.HangarControl.Core;
@@ -50,6 +51,21 @@ public class StreamDeckPluginServerTests
             Assert.True(FlagRuntimeService.Instance.GetFlagState("SD_TEST"));
             var d = Assert.Single(batch.GetProperty("displays").EnumerateArray());
             Assert.Equal(("k1", 1.0), (d.GetProperty("context").GetString(), d.GetProperty("value").GetDouble()));
+
+            // An HC Binding key goes into the binding engine as its device's button (column + row × 32).
+            var edges = new List<(Guid, int, bool)>();
+            Action<Guid, int, bool> onEdge = (d, i, down) => { lock (edges) edges.Add((d, i, down)); };
+            GlobalInputRuntime.Instance.ButtonEdge += onEdge;
+            try
+            {
+                await Send(ws, new { type = "keyDown", action = "hcbinding", context = "k2", device = "SER1", column = 2, row = 1 });
+                await Send(ws, new { type = "keyUp", action = "hcbinding", context = "k2", device = "SER1", column = 2, row = 1 });
+                await Send(ws, new { type = "ping" });
+                await Receive(ws, "pong");
+            }
+            finally { GlobalInputRuntime.Instance.ButtonEdge -= onEdge; }
+            var dev = StreamDeckBindingRegistry.Instance.DeviceGuidForSerial("SER1");
+            Assert.Equal(new[] { (dev, 34, true), (dev, 34, false) }, edges);
 
             await Send(ws, "not json at all");   // logged and dropped; the connection stays
             await Send(ws, new { type = "ping" });
