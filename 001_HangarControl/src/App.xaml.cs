@@ -9,6 +9,11 @@ using HangarControl.Licensing.Trial;
 using HangarControl.Services;
 using HangarControl.Services.Backup;
 using HangarControl.Services.Caching;
+using HangarControl.Services.ControlBindings;
+using HangarControl.Services.SimConnect;
+using HangarControl.Services.TacPad;
+using HangarControl.Services.Updates;
+using HangarControl.Services.VR;
 using ModernWpf;
 
 namespace HangarControl
@@ -51,6 +56,8 @@ namespace HangarControl
                 return;
             }
             if (TryRunSafetyBackup(args, out int backupExit)) { Shutdown(backupExit); return; }
+            // --script-*: hands a binding script to the running copy and ends with its answer.
+            if (BindingScriptRemote.TryRunClient(args, out int scriptExit)) { Shutdown(scriptExit); return; }
 
             StartLogging();
 
@@ -84,6 +91,7 @@ namespace HangarControl
                 Views.CustomMessageBox.Show(null, HcBackupService.DescribeOutcome(restored), "Restore",
                     MessageBoxButton.OK, restored.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
 
+            UpdateRollbackService.SaveSettingsCopyAfterUpdate();
             Preflight.Run();
             ProfileDataCache.Instance.Initialize();
             StartDevices();
@@ -97,6 +105,14 @@ namespace HangarControl
                 HangarControl.Helpers.SimMonitorExtractor.EnsureExtracted();
             });
 
+            if (Properties["RestrictedMode"] is not true)
+            {
+                BindingScriptRemote.StartServer();
+                TacPadBridge.Instance.Start();
+                VrOverlayService.Instance.Start();
+                CommunityFolderWatcher.Instance.Start();
+            }
+
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             StartupUri = new Uri("/HangarControl;component/src/MainWindow.xaml", UriKind.Relative);
         }
@@ -106,6 +122,9 @@ namespace HangarControl
             LogShutdown("application exit");
             try { UiStallWatch.Stop(); } catch { }
             StopDevices();
+            BindingScriptRemote.StopServer();
+            try { VrOverlayService.Instance.Dispose(); } catch { }
+            try { TacPadBridge.Instance.Dispose(); } catch { }
             try { (LogService as IDisposable)?.Dispose(); } catch { }
             try { _singleInstance?.ReleaseMutex(); } catch { }
             base.OnExit(e);
