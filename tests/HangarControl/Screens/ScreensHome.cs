@@ -6,8 +6,8 @@ using static HangarControl.Services.ControlBindings.ButtonBindingStore;
 namespace Suite.Tests.HangarControl.Screens;
 
 /// <summary>
-/// One home for the Control Bindings tests: some stores (the layer gate's, the names) fix their
-/// file the first time they are used, so every test here runs in the same folders and keeps apart
+/// One home for the Control Bindings tests: the layer gate fixes its file, and the names store
+/// keeps what it read, the first time they are used, so every test here runs in the same folders and keeps apart
 /// through fresh ids and names. Hangars and profiles are saved the way the page saves its lists.
 /// </summary>
 internal static class ScreensHome
