@@ -1326,13 +1326,13 @@ namespace HangarControl.Services.XPlane
         {
             try
             {
-                // RREF format: Header (4) + [Index (4) + Value (4)] repeated for each dataref
+                // RREF format: Header (5, "RREF,") + [Index (4) + Value (4)] repeated for each dataref
                 if (data.Length < 8) return;
 
-                // Pairs start after the 4-byte header
-                for (int offset = 4; offset + 8 <= data.Length; offset += 8)
+                // Pairs start after the 5-byte header
+                for (int offset = 5; offset + 8 <= data.Length; offset += 8)
                 {
-                    // Pairs are read at offsets 4, 12, 20 and so on; a 21-byte packet yields two
+                    // Pairs are read at offsets 5, 13, 21 and so on; a 22-byte packet yields two
                     // pairs and its last byte is ignored. BitConverter reads in the machine's byte
                     // order.
                     int index = BitConverter.ToInt32(data, offset);

@@ -1,0 +1,119 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using HangarControl.Services;
+using HangarControl.Services.SimConnect;
+using HangarControl.Services.XPlane;
+using Microsoft.FlightSimulator.SimConnect;
+using Suite.Tests.HangarControl.Core;
+using Xunit;
+
+namespace Suite.Tests.HangarControl.Sims;
+
+/// <summary>
+/// The X-Plane link against a loopback listener on X-Plane's own port, and the MSFS link through
+/// the SimConnect stand-in. Both run as the active simulator with the service gate open.
+/// </summary>
+[Collection(CoreHome.Name)]
+public class SimLinkTests
+{
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    // Reads X-Plane's port until a packet with this header and name arrives (the link also sends
+    // its connection test and the joystick override datarefs).
+    private static byte[] Next(UdpClient xplane, string header, string name, int nameAt, out IPEndPoint from)
+    {
+        while (true)
+        {
+            from = new IPEndPoint(IPAddress.Any, 0);
+            var packet = xplane.Receive(ref from);
+            if (packet.Length > nameAt && Encoding.ASCII.GetString(packet, 0, 5) == header + "\0"
+                && Encoding.ASCII.GetString(packet, nameAt, packet.Length - nameAt).TrimEnd('\0') == name)
+                return packet;
+        }
+    }
+
+    [Fact]
+    public async Task XPlaneCommandsDatarefsAndIdentityGoOverUdp()
+    {
+        CoreHome.Create();
+        using var xplane = new UdpClient(new IPEndPoint(IPAddress.Loopback, 49000));
+        xplane.Client.ReceiveTimeout = 5000;
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("xplane");
+        var service = XPlaneService.Instance;
+        XPlaneService.AircraftIdentity? identity = null;
+        EventHandler<XPlaneService.AircraftIdentity> onIdentity = (_, a) => identity = a;
+        service.AircraftIdentityReceived += onIdentity;
+        try
+        {
+            XPlaneService.SendCommand("sim/lights/landing_lights_toggle");
+            Next(xplane, "CMND", "sim/lights/landing_lights_toggle", 5, out _);
+            Assert.True(service.IsConnected);
+
+            XPlaneService.SendDataRef("sim/cockpit/electrical/beacon_lights_on", 1f);
+            var dref = Next(xplane, "DREF", "sim/cockpit/electrical/beacon_lights_on", 9, out _);
+            Assert.Equal(509, dref.Length);
+            Assert.Equal(1f, BitConverter.ToSingle(dref, 5));
+
+            int index = service.SubscribeDataRef("sim/flightmodel/position/indicated_airspeed", 5);
+            var rref = Next(xplane, "RREF", "sim/flightmodel/position/indicated_airspeed", 13, out var replyTo);
+            Assert.Equal((413, 5, index), (rref.Length, BitConverter.ToInt32(rref, 5), BitConverter.ToInt32(rref, 9)));
+
+            // X-Plane answers to the port the request came from: "RREF," then index/value pairs.
+            // A pair for an index nobody asked for is passed over.
+            var reply = Encoding.ASCII.GetBytes("RREF,").Concat(BitConverter.GetBytes(index + 99)).Concat(BitConverter.GetBytes(7f))
+                .Concat(BitConverter.GetBytes(index)).Concat(BitConverter.GetBytes(123.5f)).ToArray();
+            xplane.Send(reply, reply.Length, replyTo);
+            await Until(() => service.GetDataRefValue("sim/flightmodel/position/indicated_airspeed") == 123.5f);
+
+            // The HangarControl plugin in X-Plane names the loaded aircraft.
+            var hcac = Encoding.ASCII.GetBytes("HCAC|Cessna 172 SP|C172|");
+            xplane.Send(hcac, hcac.Length, new IPEndPoint(IPAddress.Loopback, 49001));
+            await Until(() => identity != null);
+            Assert.Equal(("Cessna 172 SP", "C172", "Generic"), (identity!.Title, identity.AtcType, identity.AtcModel));
+        }
+        finally
+        {
+            service.AircraftIdentityReceived -= onIdentity;
+            ServiceGate.SetSimulatorTypeOverride("msfs");
+            ServiceGate.SetOverride(false);
+        }
+    }
+
+    [Fact]
+    public async Task MsfsEventsReachTheSimAndSimVarsAreRead()
+    {
+        CoreHome.Create();
+        Simulator.SetSimVar("PLANE ALTITUDE", 4500.0);
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("msfs");
+        var service = SimConnectService.Instance;
+        try
+        {
+            SimConnectService.WarmUp();
+            await Until(() => service.IsConnected);
+
+            SimConnectService.SendEvent("GEAR_TOGGLE");
+            SimConnectService.SendEvent("HEADING_BUG_SET", 270);
+            var link = service.GetRawSimConnect()!;
+            await Until(() => link.TransmittedEvents.Count >= 2);
+            Assert.Equal(new[] { ("GEAR_TOGGLE", 0u), ("HEADING_BUG_SET", 270u) }, link.TransmittedEvents.Take(2));
+
+            var reader = service.SimVarReader;
+            Assert.False(reader.TryGetValue("PLANE ALTITUDE", "feet", out _));
+            Assert.True(await reader.SubscribeAsync("PLANE ALTITUDE", "feet"));
+            reader.TriggerImmediateUpdate();
+            await Until(() => reader.TryGetValue("plane altitude", "Feet", out var feet) && feet == 4500);
+            Assert.False(await reader.SubscribeAsync(" ", "feet"));
+        }
+        finally
+        {
+            ServiceGate.SetOverride(false);
+        }
+    }
+}
