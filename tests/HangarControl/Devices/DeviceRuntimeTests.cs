@@ -10,13 +10,15 @@ using HangarControl.Services.Input;
 using HangarControl.Services.Knobster;
 using HangarControl.Services.Midi;
 using Suite.Tests.HangarControl.Core;
+using Suite.Tests.HangarControl.Screens;
 using Xunit;
 using MidiKind = HangarControl.Services.Midi.MidiDeviceBindingsStore.ActionKind;
 
 namespace Suite.Tests.HangarControl.Devices;
 
 /// <summary>
-/// The runtimes as MainWindow's auto-start runs them: StartForProfile reads the profile's files, then input
+/// The runtimes as MainWindow's auto-start runs them, in the shared home (the layer gate and the runtimes' stores
+/// fix their folders on first use): StartForProfile reads the profile's files, then input
 /// reaches the runtime's own handler. No Knobster or MIDI port is attached here, so the test hands the event to
 /// the handler the runtime hooks to an opened device (MIDI: after the port's token lookup, which MidiTests covers;
 /// a MIDI button finds its index through MidiDeviceConfigView, a WPF control this host cannot load, so knobs bound
@@ -42,7 +44,7 @@ public class DeviceRuntimeTests
     [Fact]
     public void A_knobster_turn_runs_its_binding_at_the_profiles_speed()
     {
-        CoreHome.Create();
+        ScreensHome.Enter();
         Guid profile = Guid.NewGuid();
         string turned = "turned-" + profile, pressed = "pressed-" + profile;
         new KnobsterBindingsStore().Save(profile, new KnobsterBindingsStore.State(new() { "knobster:0" }, new()
@@ -81,7 +83,7 @@ public class DeviceRuntimeTests
     [Fact]
     public void Midi_bank_actions_switch_which_binding_a_knob_runs()
     {
-        CoreHome.Create();
+        ScreensHome.Enter();
         Guid profile = Guid.NewGuid();
         const string dev = "midi:in:X-TOUCH MINI";
         string Bank(int n) => $"bank{n}-{profile}";
@@ -119,7 +121,7 @@ public class DeviceRuntimeTests
     [Fact]
     public void A_button_pair_becomes_an_encoder_whose_detents_run_the_cw_binding()
     {
-        CoreHome.Create();
+        ScreensHome.Enter();
         Guid profile = Guid.NewGuid(), stick = Guid.NewGuid();
         string heading = "hdg-" + profile;
         new ButtonBindingStore().Save(ScopedIds.ForDevice(profile, stick), new ButtonBindingStore.ButtonBinding
@@ -158,13 +160,13 @@ public class DeviceRuntimeTests
     [Fact]
     public void A_controller_is_found_in_the_profiles_that_use_it()
     {
-        CoreHome.Create();
-        Guid profile = Guid.NewGuid(), other = Guid.NewGuid(), hangar = Guid.NewGuid(), stick = Guid.NewGuid();
-        new ProfileStore().Save(new[] { new ProfileStore.HangerDto(hangar, "GA", "msfs", true) },
-            new[] { new ProfileStore.ProfileDto(profile, hangar, "C172", true), new ProfileStore.ProfileDto(other, hangar, "PA28", false) });
-        new DeviceStore().Save(profile, new[] { new DeviceStore.DeviceDto(stick, "Stick", "My stick", true) });
+        ScreensHome.Enter();
+        var hangar = ScreensHome.NewHangar();
+        var stick = ScreensHome.Stick("Stick", 0xB10A);
+        Guid profile = ScreensHome.NewProfile(hangar, "C172", null, stick);
+        ScreensHome.NewProfile(hangar, "PA28");
 
-        Assert.Equal(new[] { profile }, DeviceIdentityService.FindProfilesUsingDevice(stick));
+        Assert.Equal(new[] { profile }, DeviceIdentityService.FindProfilesUsingDevice(stick.Id));
         Assert.Empty(DeviceIdentityService.FindProfilesUsingDevice(Guid.Empty));   // a controller with no id matches none
         // ReplaceDevice keys bindings through DeviceConfigView (a WPF control), which this test host cannot load.
     }
