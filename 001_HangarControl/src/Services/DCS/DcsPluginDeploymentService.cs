@@ -12,8 +12,8 @@ namespace HangarControl.Services.DCS;
 public static class DcsPluginDeploymentService
 {
     /// <summary>
-    /// This is read once, when the class is first used. A logger attached to HcLog (App's logger)
-    /// after that point is not picked up, and a null here silences every log call in this class.
+    /// This is read once, when the class is first used. A logger assigned to App.Logger after that
+    /// point is not picked up, and a null here silences every log call in this class.
     /// </summary>
     private static readonly ILogService? _log = App.Logger;
     private const string MODULE_ID = "DcsPluginDeploy";

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HangarControl.Models.ModsHangar;
-using HangarControl.Diagnostics.Services;
 
 namespace HangarControl.Services.ModsHangar;
 
@@ -45,14 +44,14 @@ public class AtsAdapter : IGameAdapter
         // libraries are not looked at.
         if (Directory.Exists(atsWorkshop))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2201", $"Found ATS Steam Workshop mods at {atsWorkshop} (read-only)");
+            HangarControl.App.Logger?.LogVerbose("ModsHangar", "MH-2201", $"Found ATS Steam Workshop mods at {atsWorkshop} (read-only)");
         }
         
         // ETS2 Steam Workshop ID: 227300
         var ets2Workshop = Path.Combine(steamPath, "227300");
         if (Directory.Exists(ets2Workshop))
         {
-            HcLog.Logger?.LogVerbose("ModsHangar", "MH-2202", $"Found ETS2 Steam Workshop mods at {ets2Workshop} (read-only)");
+            HangarControl.App.Logger?.LogVerbose("ModsHangar", "MH-2202", $"Found ETS2 Steam Workshop mods at {ets2Workshop} (read-only)");
         }
         
         return null;

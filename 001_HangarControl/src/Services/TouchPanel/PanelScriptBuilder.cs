@@ -66,7 +66,7 @@ namespace HangarControl.Services.TouchPanel
         /// </summary>
         private const long MaxImageBytes = 25L * 1024 * 1024;
 
-        private static readonly ILogService _log = HangarControl.Diagnostics.Services.HcLog.Logger;
+        private static readonly ILogService _log = App.Logger;
 
         /// <summary>
         /// Compared with the lowered extension before the caller is asked for the file.

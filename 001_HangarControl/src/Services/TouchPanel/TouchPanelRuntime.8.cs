@@ -21,7 +21,7 @@ namespace HangarControl.Services.TouchPanel;
 
 public sealed partial class TouchPanelRuntime : IDisposable
 {
-    private static readonly ILogService _log = HangarControl.Diagnostics.Services.HcLog.Logger;
+    private static readonly ILogService _log = App.Logger;
 
     public static TouchPanelRuntime Instance { get; } = new();
 

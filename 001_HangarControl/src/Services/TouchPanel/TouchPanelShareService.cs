@@ -17,7 +17,7 @@ public static class TouchPanelShareService
     public const string FileExtension = ".hcpanel";
     public const string FileFilter = "HangarControl Touch Panel (*.hcpanel)|*.hcpanel";
 
-    private static readonly ILogService? _log = HangarControl.Diagnostics.Services.HcLog.Logger;
+    private static readonly ILogService? _log = App.Logger;
     private const string MODULE_ID = "TouchPanelShare";
     /// <summary>
     /// Import refuses files whose manifest carries a higher number than this.

@@ -51,7 +51,7 @@ public static class VfipGaugeImporter
     /// </summary>
     const long MaxEntryBytes = 67108864L;
 
-    static readonly ILogService _log = HangarControl.Diagnostics.Services.HcLog.Logger;
+    static readonly ILogService _log = App.Logger;
 
     /// <summary>The controls every converted gauge carries, in FIP terms: the six S buttons
     /// and both knobs' turns.</summary>

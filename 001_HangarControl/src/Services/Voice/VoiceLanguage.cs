@@ -18,7 +18,7 @@ namespace HangarControl.Services.Voice
         /// <summary>
         /// The logger may be null, so every log call goes through ?.
         /// </summary>
-        private static readonly ILogService? _log = HangarControl.Diagnostics.Services.HcLog.Logger;
+        private static readonly ILogService? _log = App.Logger;
 
         /// <summary>
         /// These are the choices besides English. "en" and "auto" are handled separately and are
