@@ -143,6 +143,7 @@ public class EditorBindingTests
     /// <summary>Runs an action the way the input runtime does once the editor has saved it.</summary>
     private static void Run(PressTypeConfig cfg) => ActionExecutor.Execute(DeviceConfigView.ToActionSpec(cfg)!);
 
+    /// <summary>The store a runtime singleton reads definitions from: its folder was fixed when an earlier test made it.</summary>
     private static T StoreOf<T>(object runtime) =>
         (T)runtime.GetType().GetField("_store", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(runtime)!;
 
