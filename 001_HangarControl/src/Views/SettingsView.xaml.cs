@@ -108,6 +108,7 @@ namespace HangarControl.Views
             ChkStartMinimized.IsChecked = ui.StartMinimized;
             ChkStartWithWindows.IsChecked = ui.StartWithWindows;
             ChkAutoStartService.IsChecked = ui.AutoStartService;
+            ChkVrHeadset.IsChecked = HangarControl.Services.VR.VrOverlayService.Instance.Enabled;
 
             var main = SettingsCache.Instance.GetMainSettings();
             var sim = SettingsCache.Instance.GetSimPaths();
@@ -198,6 +199,53 @@ namespace HangarControl.Views
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+
+        // ---- simulators ---------------------------------------------------------------------
+
+        private void DetectMsfs_Click(object sender, RoutedEventArgs e)
+        {
+            if (MsfsPathDetector.DetectMsfs2020Community() is { } c2020) _paths[9].Box.Text = c2020;
+            if (MsfsPathDetector.DetectMsfs2024Community() is { } c2024) _paths[10].Box.Text = c2024;
+        }
+
+        private void InstallBridge_Click(object sender, RoutedEventArgs e) => RunInstall("MSFS bridge", () =>
+        {
+            if (PathText(9).Length == 0 && PathText(10).Length == 0) throw new InvalidOperationException("Set a Community folder first.");
+            if (PathText(9).Length > 0) BridgeInstaller.InstallOrUpdate(PathText(9), BridgeInstaller.SimVersion.MSFS2020);
+            if (PathText(10).Length > 0) BridgeInstaller.InstallOrUpdate(PathText(10), BridgeInstaller.SimVersion.MSFS2024);
+            return "The bridge is installed. Restart the simulator to load it.";
+        });
+
+        private void DeployDcs_Click(object sender, RoutedEventArgs e) => RunInstall("DCS plugin", () =>
+        {
+            var result = HangarControl.Services.DCS.DcsPluginDeploymentService.Deploy(PathText(12));
+            if (!result.Success) throw new InvalidOperationException(result.Message);
+            return result.Message;
+        });
+
+        private void InstallXPlane_Click(object sender, RoutedEventArgs e) => RunInstall("X-Plane plugin", () =>
+        {
+            HangarControl.Services.XPlane.XPlanePluginInstaller.InstallOrUpdate(PathText(11));
+            return "The plugin is installed. Restart X-Plane to load it.";
+        });
+
+        private void RunInstall(string what, Func<string> install)
+        {
+            var owner = Window.GetWindow(this);
+            try
+            {
+                CustomMessageBox.Show(owner, install(), what, MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                App.Logger?.LogWarning(MODULE_ID, "SV-INSTALL-FAIL", $"{what} install failed: {ex.Message}");
+                CustomMessageBox.Show(owner, $"The {what} could not be installed.\n\n{ex.Message}", what,
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+        private void ChkVrHeadset_Click(object sender, RoutedEventArgs e)
+            => HangarControl.Services.VR.VrOverlayService.Instance.SetEnabled(ChkVrHeadset.IsChecked == true);
 
         private void LoggingSettings_Click(object sender, RoutedEventArgs e)
             => new LoggingSettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog();
