@@ -16,6 +16,9 @@ namespace HangarControl
         {
             Presence = new DevicePresenceWatcher();
             Presence.Start();
+            // A controller that comes back under a new id is put back into the profiles that use it.
+            HangarControl.Services.Caching.DevicePresenceCache.Instance.DataChanged +=
+                (_, _) => System.Threading.Tasks.Task.Run(DeviceIdentityService.AutoReconnect);
         }
 
         partial void StopDevices()
