@@ -114,7 +114,7 @@ namespace HangarControl
             }
 
             ShutdownMode = ShutdownMode.OnMainWindowClose;
-            StartupUri = new Uri("/HangarControl;component/src/MainWindow.xaml", UriKind.Relative);
+            StartupUri = new Uri("/HangarControl;component/MainWindow.xaml", UriKind.Relative);
         }
 
         protected override void OnExit(ExitEventArgs e)
