@@ -11,11 +11,16 @@ public class CatalogAndSettingsTests : IDisposable
 
     public CatalogAndSettingsTests()
     {
-        SettingsManager.SettingsPath = Path.Combine(_dir, "settings.json");
+        global::Suite.Tests.HangarControl.Core.CoreHome.Create(_dir);
+        ForgetLoadedSettings();
         SettingsManager.Current.HangarControlAppFolderOverride = _dir;
     }
 
     public void Dispose() => Directory.Delete(_dir, true);
+
+    // SettingsManager loads once per run, as the program does; the next read here loads the file again.
+    private static void ForgetLoadedSettings() =>
+        typeof(SettingsManager).GetField("_current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
 
     private static void WriteBEvents(string path, string name)
     {
@@ -73,7 +78,7 @@ public class CatalogAndSettingsTests : IDisposable
         settings.SimEventsCatalogPathOverride = Path.Combine(_dir, "events.json");
         SettingsManager.Save();
 
-        SettingsManager.SettingsPath = SettingsManager.SettingsPath;
+        ForgetLoadedSettings();
         var back = SettingsManager.Current;
         Assert.NotSame(settings, back);
         Assert.Equal(Path.Combine(_dir, "h"), back.HEventsPath);

@@ -42,16 +42,11 @@ namespace SimMonitor.Services
     /// </summary>
     public static class SettingsManager
     {
-        private static string _settingsPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SimMonitor", "settings.json");
         private static SimMonitorSettings? _current;
 
-        /// <summary>Where the settings are kept. Setting it makes the next read of Current load from there.</summary>
-        public static string SettingsPath
-        {
-            get => _settingsPath;
-            set { _settingsPath = value; _current = null; }
-        }
+        /// <summary>Where the settings are kept: %LOCALAPPDATA%\SimMonitor\settings.json.</summary>
+        private static string SettingsPath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SimMonitor", "settings.json");
 
         public static SimMonitorSettings Current => _current ??= Load();
 
@@ -60,8 +55,8 @@ namespace SimMonitor.Services
             // A missing or unreadable file gives the defaults.
             try
             {
-                if (File.Exists(_settingsPath))
-                    return JsonSerializer.Deserialize<SimMonitorSettings>(File.ReadAllText(_settingsPath)) ?? new SimMonitorSettings();
+                if (File.Exists(SettingsPath))
+                    return JsonSerializer.Deserialize<SimMonitorSettings>(File.ReadAllText(SettingsPath)) ?? new SimMonitorSettings();
             }
             catch (Exception) { }
             return new SimMonitorSettings();
@@ -69,8 +64,8 @@ namespace SimMonitor.Services
 
         public static void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-            File.WriteAllText(_settingsPath, JsonSerializer.Serialize(Current, new JsonSerializerOptions { WriteIndented = true }));
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(Current, new JsonSerializerOptions { WriteIndented = true }));
         }
     }
 }
