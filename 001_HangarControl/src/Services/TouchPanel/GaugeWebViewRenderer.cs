@@ -74,21 +74,7 @@ namespace HangarControl.Services.TouchPanel
                 Directory.CreateDirectory(data);
                 var env = await CoreWebView2Environment.CreateAsync(null, data);
                 var web = new WebView2();
-                _host = new Window
-                {
-                    Title = "HangarControl gauge renderer",
-                    WindowStyle = WindowStyle.None,
-                    ResizeMode = ResizeMode.NoResize,
-                    ShowInTaskbar = false,
-                    ShowActivated = false,
-                    Focusable = false,
-                    WindowStartupLocation = WindowStartupLocation.Manual,
-                    SizeToContent = SizeToContent.WidthAndHeight,
-                    Left = SystemParameters.VirtualScreenLeft - 30000,
-                    Top = SystemParameters.VirtualScreenTop - 5000,
-                    Content = web
-                };
-                _host.Show();
+                _host = HangarControl.Helpers.OffscreenHostWindow.Show("HangarControl gauge renderer", web);
                 await web.EnsureCoreWebView2Async(env);
                 _web = web;
                 return web;

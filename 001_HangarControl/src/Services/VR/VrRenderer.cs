@@ -131,21 +131,7 @@ public sealed class VrRenderer : IDisposable
             if (_host == null)
             {
                 _stack = new StackPanel { Orientation = Orientation.Horizontal };
-                _host = new Window
-                {
-                    Title = "HangarControl VR renderer",
-                    WindowStyle = WindowStyle.None,
-                    ResizeMode = ResizeMode.NoResize,
-                    ShowInTaskbar = false,
-                    ShowActivated = false,
-                    Focusable = false,
-                    WindowStartupLocation = WindowStartupLocation.Manual,
-                    SizeToContent = SizeToContent.WidthAndHeight,
-                    Left = SystemParameters.VirtualScreenLeft - 30000,
-                    Top = SystemParameters.VirtualScreenTop - 5000,
-                    Content = _stack
-                };
-                _host.Show();
+                _host = HangarControl.Helpers.OffscreenHostWindow.Show("HangarControl VR renderer", _stack);
             }
             Problem = "";
             return true;
