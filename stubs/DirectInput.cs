@@ -1,6 +1,9 @@
 // Stand-in for SharpDX.DirectInput (SharpDX's DirectInput game-controller binding), which no package
-// registry here serves. No joystick is attached: enumeration returns none, and opening a device fails
-// the way DirectInput does for a device that is not there. Only the members the suite calls are here.
+// registry here serves. The machine's game controllers are the ones code attaches through the static
+// Controllers class (name, instance and product guid, axes, buttons, hats and their current state):
+// enumeration lists them, a Joystick opens one of them, and Poll, the state and the buffered data read what
+// was last set on it. Opening a controller that is not attached fails the way DirectInput does for a device
+// that is not there. Only the members the suite calls are here.
 namespace SharpDX
 {
     public class SharpDXException : Exception
@@ -64,7 +67,12 @@ namespace SharpDX.DirectInput
         public int UsagePage { get; init; }
     }
 
-    public readonly struct DeviceObjectId { }
+    public readonly struct DeviceObjectId
+    {
+        internal DeviceObjectId(int index) => Index = index;
+        internal int Index { get; }
+        public override string ToString() => Index.ToString();
+    }
 
     public class DeviceObjectInstance
     {
@@ -83,7 +91,19 @@ namespace SharpDX.DirectInput
         public int Maximum { get; set; }
     }
 
-    public class ObjectProperties { public InputRange Range { get; set; } }
+    /// <summary>The properties of one object of an opened device; its range is the one that device reports in.</summary>
+    public class ObjectProperties
+    {
+        readonly Joystick _device;
+        readonly int _index;
+        internal ObjectProperties(Joystick device, int index) { _device = device; _index = index; }
+
+        public InputRange Range
+        {
+            get => _device.RangeOf(_index);
+            set => _device.SetRange(_index, value);
+        }
+    }
 
     public class DeviceProperties
     {
@@ -117,37 +137,250 @@ namespace SharpDX.DirectInput
         public bool[] Buttons { get; } = new bool[128];
     }
 
+    /// <summary>One game controller attached to the machine. Setting its buttons, axes and hats is what the user does with it.</summary>
+    public sealed class AttachedController
+    {
+        internal readonly object Gate = new();
+        readonly int[] _axes;
+        readonly bool[] _buttons;
+        readonly int[] _povs;
+        internal readonly List<Joystick> Opened = new();
+
+        /// <param name="axes">The axes it has, as DirectInput names them (ObjectGuid.XAxis ... ObjectGuid.Slider).</param>
+        public AttachedController(string name, Guid instanceGuid, Guid productGuid, Guid[] axes, int buttons, int povs = 0)
+        {
+            Name = name;
+            InstanceGuid = instanceGuid;
+            ProductGuid = productGuid;
+            Axes = axes;
+            _axes = new int[axes.Length];
+            _buttons = new bool[buttons];
+            _povs = Enumerable.Repeat(-1, povs).ToArray();
+        }
+
+        public string Name { get; }
+        public Guid InstanceGuid { get; }
+        public Guid ProductGuid { get; }
+        public Guid[] Axes { get; }
+        public string InterfacePath { get; init; } = "";
+        /// <summary>The range the axes report in until an opened device sets another.</summary>
+        public InputRange AxisRange { get; init; } = new(0, 65535);
+        public int ButtonCount => _buttons.Length;
+        public int PovCount => _povs.Length;
+
+        internal DeviceInstance Instance => new()
+        {
+            InstanceGuid = InstanceGuid, ProductGuid = ProductGuid, InstanceName = Name, ProductName = Name,
+            Type = DeviceType.Joystick, UsagePage = 0x01, Usage = 0x04,
+        };
+
+        /// <summary>Moves axis <paramref name="index"/> (its place in <see cref="Axes"/>) to a value in <see cref="AxisRange"/>.</summary>
+        public void SetAxis(int index, int value)
+        {
+            lock (Gate) _axes[index] = value;
+        }
+
+        /// <summary>Presses or releases a button; every opened device finds the change in its buffered data.</summary>
+        public void SetButton(int index, bool down)
+        {
+            lock (Gate)
+            {
+                if (_buttons[index] == down) return;
+                _buttons[index] = down;
+                foreach (var device in Opened)
+                    device.Buffer(new JoystickUpdate { Offset = JoystickOffset.Buttons0 + index, Value = down ? 128 : 0 });
+            }
+        }
+
+        /// <summary>Points hat <paramref name="index"/> (hundredths of a degree, -1 centred).</summary>
+        public void SetPov(int index, int value)
+        {
+            lock (Gate) _povs[index] = value;
+        }
+
+        internal JoystickState Read(Func<int, int> scale)
+        {
+            lock (Gate)
+            {
+                var state = new JoystickState();
+                int slider = 0;
+                for (int i = 0; i < _axes.Length; i++)
+                {
+                    var value = scale(i);
+                    var axis = Axes[i];
+                    if (axis == ObjectGuid.XAxis) state.X = value;
+                    else if (axis == ObjectGuid.YAxis) state.Y = value;
+                    else if (axis == ObjectGuid.ZAxis) state.Z = value;
+                    else if (axis == ObjectGuid.RxAxis) state.RotationX = value;
+                    else if (axis == ObjectGuid.RyAxis) state.RotationY = value;
+                    else if (axis == ObjectGuid.RzAxis) state.RotationZ = value;
+                    else if (axis == ObjectGuid.Slider && slider < state.Sliders.Length) state.Sliders[slider++] = value;
+                }
+                Array.Copy(_buttons, state.Buttons, Math.Min(_buttons.Length, state.Buttons.Length));
+                for (int i = 0; i < state.PointOfViewControllers.Length; i++)
+                    state.PointOfViewControllers[i] = i < _povs.Length ? _povs[i] : -1;
+                return state;
+            }
+        }
+
+        internal int RawAxis(int index) { lock (Gate) return _axes[index]; }
+    }
+
+    /// <summary>The game controllers attached to this machine.</summary>
+    public static class Controllers
+    {
+        static readonly List<AttachedController> _attached = new();
+
+        public static void Attach(AttachedController controller)
+        {
+            lock (_attached) if (!_attached.Contains(controller)) _attached.Add(controller);
+        }
+
+        /// <summary>Unplugs a controller: it leaves the enumeration, and devices opened on it lose their input.</summary>
+        public static void Detach(AttachedController controller)
+        {
+            lock (_attached) _attached.Remove(controller);
+            lock (controller.Gate) foreach (var device in controller.Opened) device.Lose();
+        }
+
+        internal static AttachedController? Find(Guid instanceGuid)
+        {
+            lock (_attached) return _attached.FirstOrDefault(c => c.InstanceGuid == instanceGuid);
+        }
+
+        internal static List<DeviceInstance> List()
+        {
+            lock (_attached) return _attached.Select(c => c.Instance).ToList();
+        }
+    }
+
     public class DirectInput : IDisposable
     {
-        /// <summary>No game controller is attached, so every enumeration is empty.</summary>
-        public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
+        /// <summary>The game controllers attached right now.</summary>
+        public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags) => Controllers.List();
 
         public void Dispose() { }
     }
 
     public class Joystick : Device
     {
-        /// <summary>No device with this instance id is attached, so opening it fails.</summary>
-        public Joystick(DirectInput directInput, Guid deviceGuid) =>
-            throw new SharpDXException(ResultCode.DeviceNotRegistered, $"DirectInput device {deviceGuid:D} is not attached.");
+        /// <summary>Opens an attached controller; one that is not attached fails.</summary>
+        public Joystick(DirectInput directInput, Guid deviceGuid)
+            : base(Controllers.Find(deviceGuid) ?? throw new SharpDXException(ResultCode.DeviceNotRegistered, $"DirectInput device {deviceGuid:D} is not attached."))
+        {
+        }
     }
 
     public abstract class Device : IDisposable
     {
+        readonly AttachedController _controller;
+        readonly InputRange[] _ranges;
+        readonly Queue<JoystickUpdate> _buffer = new();
+        bool _acquired, _lost, _disposed;
 
-        public DeviceInstance Information => throw NotAttached();
-        public DeviceProperties Properties => throw NotAttached();
-        public Capabilities Capabilities => throw NotAttached();
-        public void SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel level) => throw NotAttached();
-        public void Acquire() => throw NotAttached();
-        public void Unacquire() => throw NotAttached();
-        public void Poll() => throw NotAttached();
-        public JoystickState GetCurrentState() => throw NotAttached();
-        public JoystickUpdate[] GetBufferedData() => throw NotAttached();
-        public IList<DeviceObjectInstance> GetObjects(DeviceObjectTypeFlags flags) => throw NotAttached();
-        public ObjectProperties GetObjectPropertiesById(DeviceObjectId objectId) => throw NotAttached();
-        public void Dispose() { }
+        private protected Device(AttachedController controller)
+        {
+            _controller = controller;
+            _ranges = Enumerable.Repeat(controller.AxisRange, controller.Axes.Length).ToArray();
+            Properties = new DeviceProperties { InterfacePath = controller.InterfacePath };
+            lock (controller.Gate) controller.Opened.Add((Joystick)this);
+        }
 
-        static SharpDXException NotAttached() => new(ResultCode.DeviceNotRegistered, "DirectInput device is not attached.");
+        public DeviceInstance Information => _controller.Instance;
+        public DeviceProperties Properties { get; }
+        public Capabilities Capabilities => new() { AxeCount = _controller.Axes.Length, ButtonCount = _controller.ButtonCount, PovCount = _controller.PovCount };
+        public void SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel level) => Check(needAcquired: false);
+
+        public void Acquire()
+        {
+            Check(needAcquired: false);
+            if (_lost) throw new SharpDXException(ResultCode.InputLost, "The controller is no longer attached.");
+            _acquired = true;
+        }
+
+        public void Unacquire() => _acquired = false;
+        public void Poll() => Check(needAcquired: true);
+
+        /// <summary>What the controller holds now, axes in the ranges set on this device.</summary>
+        public JoystickState GetCurrentState()
+        {
+            Check(needAcquired: true);
+            return _controller.Read(i =>
+            {
+                var (from, to) = (_controller.AxisRange, _ranges[i]);
+                var span = (long)from.Maximum - from.Minimum;
+                return span <= 0 ? to.Minimum : (int)(to.Minimum + ((long)_controller.RawAxis(i) - from.Minimum) * ((long)to.Maximum - to.Minimum) / span);
+            });
+        }
+
+        /// <summary>The button changes since the last call, at most BufferSize of them (none without a buffer).</summary>
+        public JoystickUpdate[] GetBufferedData()
+        {
+            Check(needAcquired: true);
+            lock (_controller.Gate)
+            {
+                var updates = _buffer.ToArray();
+                _buffer.Clear();
+                return updates;
+            }
+        }
+
+        public IList<DeviceObjectInstance> GetObjects(DeviceObjectTypeFlags flags)
+        {
+            Check(needAcquired: false);
+            var objects = new List<DeviceObjectInstance>();
+            if (flags.HasFlag(DeviceObjectTypeFlags.Axis))
+            {
+                for (int i = 0; i < _controller.Axes.Length; i++)
+                {
+                    var axis = _controller.Axes[i];
+                    // HID Generic Desktop usages: X..Rz are 0x30..0x35, a slider 0x36.
+                    int usage = axis == ObjectGuid.Slider ? 0x36 : 0x30 + Array.IndexOf(new[] { ObjectGuid.XAxis, ObjectGuid.YAxis, ObjectGuid.ZAxis, ObjectGuid.RxAxis, ObjectGuid.RyAxis, ObjectGuid.RzAxis }, axis);
+                    objects.Add(new DeviceObjectInstance { ObjectId = new DeviceObjectId(i), ObjectType = axis, Name = $"Axis {i}", Offset = i * 4, UsagePage = 0x01, Usage = usage });
+                }
+            }
+            if (flags.HasFlag(DeviceObjectTypeFlags.Button))
+            {
+                for (int i = 0; i < _controller.ButtonCount; i++)
+                    objects.Add(new DeviceObjectInstance { ObjectId = new DeviceObjectId(1000 + i), Name = $"Button {i}", Offset = (int)JoystickOffset.Buttons0 + i, UsagePage = 0x09, Usage = i + 1 });
+            }
+            return objects;
+        }
+
+        public ObjectProperties GetObjectPropertiesById(DeviceObjectId objectId)
+        {
+            Check(needAcquired: false);
+            return new ObjectProperties((Joystick)this, objectId.Index);
+        }
+
+        // A button's range is 0..1; an axis reports in the range set on it.
+        internal InputRange RangeOf(int index) => index >= 1000 ? new InputRange(0, 1) : _ranges[index];
+
+        internal void SetRange(int index, InputRange range)
+        {
+            if (index < 1000 && range.Maximum > range.Minimum) _ranges[index] = range;
+        }
+
+        internal void Buffer(JoystickUpdate update)
+        {
+            if (!_acquired || Properties.BufferSize <= 0) return;
+            if (_buffer.Count < Properties.BufferSize) _buffer.Enqueue(update);
+        }
+
+        internal void Lose() => _lost = true;
+
+        void Check(bool needAcquired)
+        {
+            if (_disposed) throw new ObjectDisposedException(nameof(Joystick));
+            if (needAcquired && _lost) throw new SharpDXException(ResultCode.InputLost, "The controller is no longer attached.");
+            if (needAcquired && !_acquired) throw new SharpDXException(ResultCode.NotAcquired, "The device is not acquired.");
+        }
+
+        public void Dispose()
+        {
+            _disposed = true;
+            _acquired = false;
+            lock (_controller.Gate) _controller.Opened.Remove((Joystick)this);
+        }
     }
 }

@@ -79,18 +79,38 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
             lock (Gate)
             {
-                // FNV-1a of the name gives each input event a stable hash.
-                ulong hash = 14695981039346656037UL;
-                foreach (var ch in name.ToUpperInvariant()) { hash ^= ch; hash *= 1099511628211UL; }
+                var hash = Hash(name);
                 if (!_inputEventValues.ContainsKey(hash))
                     InputEvents.Add(new SIMCONNECT_INPUT_EVENT_DESCRIPTOR { Name = name, Hash = hash });
                 _inputEventValues[hash] = value;
             }
         }
 
+        /// <summary>The value of an input event of the loaded aircraft; null when it has none of that name.</summary>
+        public static double? GetInputEvent(string name) => GetInputEvent(Hash(name));
+
+        // FNV-1a of the name gives each input event a stable hash.
+        static ulong Hash(string name)
+        {
+            ulong hash = 14695981039346656037UL;
+            foreach (var ch in name.ToUpperInvariant()) { hash ^= ch; hash *= 1099511628211UL; }
+            return hash;
+        }
+
         internal static double? GetInputEvent(ulong hash)
         {
             lock (Gate) return _inputEventValues.TryGetValue(hash, out var v) ? v : null;
+        }
+
+        /// <summary>A link sets an input event by its hash; false when the aircraft has no such event.</summary>
+        internal static bool SetInputEvent(ulong hash, double value)
+        {
+            lock (Gate)
+            {
+                if (!_inputEventValues.ContainsKey(hash)) return false;
+                _inputEventValues[hash] = value;
+                return true;
+            }
         }
 
         /// <summary>The in-sim side writes a client data area; every link subscribed to it is answered.</summary>
@@ -493,6 +513,12 @@ namespace Microsoft.FlightSimulator.SimConnect
             if (value is null) { Exception(sendId, SIMCONNECT_EXCEPTION.UNRECOGNIZED_ID); return; }
             var reply = new SIMCONNECT_RECV_GET_INPUT_EVENT { dwRequestID = Id(RequestID), eType = SIMCONNECT_INPUT_EVENT_TYPE.DOUBLE, Value = new object[] { value.Value } };
             Post(() => OnRecvGetInputEvent?.Invoke(this, reply));
+        }
+
+        public void SetInputEvent(ulong Hash, double Value)
+        {
+            var sendId = Sent();
+            if (!Simulator.SetInputEvent(Hash, Value)) Exception(sendId, SIMCONNECT_EXCEPTION.UNRECOGNIZED_ID);
         }
     }
 }

@@ -176,14 +176,7 @@ namespace HangarControl.Services
                 // The scratch buffer covers only the physical buttons, not the POV slots.
                 _burstsScratch = new int[buttonCount];
 
-                // This must run after InitializeArrays, because it compiles one binding per slot
-                // of _compiledBindings.
-                CompileAllBindings(activeProfileId);
-                PreSubscribeConditionSimVars();
                 LoadCalibrations();
-                // The sim variable refresh is waited on for at most ActiveBurstMs. A timeout or
-                // failure does not stop session creation.
-                try { SimConnectService.Instance.SimVarReader.RequestUpdateAllAsync().Wait(ActiveBurstMs); } catch { }
 
                 _baseScopedId = ScopedIds.ForDevice(_activeProfileId, _bindingKey);
                 // Skip(1) drops the chain's first entry, because the base scoped ID is built
@@ -205,6 +198,13 @@ namespace HangarControl.Services
                 _lastResolvedAxisScopedId = _activeAxisScopedId;
                 // This depends on _layerDeviceKey and _inheritanceScopedIds, both set just above.
                 RebuildLayerAwareInheritance();
+                // This must run after InitializeArrays, because it compiles one binding per slot
+                // of _compiledBindings, and after the scopes above, which it resolves bindings in.
+                CompileAllBindings(activeProfileId);
+                PreSubscribeConditionSimVars();
+                // The sim variable refresh is waited on for at most ActiveBurstMs. A timeout or
+                // failure does not stop session creation.
+                try { SimConnectService.Instance.SimVarReader.RequestUpdateAllAsync().Wait(ActiveBurstMs); } catch { }
             }
 
             /// <summary>

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using HangarControl.Services;
+using HangarControl.Services.ControlBindings;
 using HangarControl.Services.SimConnect;
 using HangarControl.Services.XPlane;
 using Microsoft.FlightSimulator.SimConnect;
@@ -98,11 +99,13 @@ public class SimLinkTests
             SimConnectService.WarmUp();
             await Until(() => service.IsConnected);
 
+            // The link may already carry what earlier tests sent on it.
+            var link = service.GetRawSimConnect()!;
+            int before = link.TransmittedEvents.Count;
             SimConnectService.SendEvent("GEAR_TOGGLE");
             SimConnectService.SendEvent("HEADING_BUG_SET", 270);
-            var link = service.GetRawSimConnect()!;
-            await Until(() => link.TransmittedEvents.Count >= 2);
-            Assert.Equal(new[] { ("GEAR_TOGGLE", 0u), ("HEADING_BUG_SET", 270u) }, link.TransmittedEvents.Take(2));
+            await Until(() => link.TransmittedEvents.Count >= before + 2);
+            Assert.Equal(new[] { ("GEAR_TOGGLE", 0u), ("HEADING_BUG_SET", 270u) }, link.TransmittedEvents.Skip(before).Take(2));
 
             var reader = service.SimVarReader;
             Assert.False(reader.TryGetValue("PLANE ALTITUDE", "feet", out _));
@@ -110,6 +113,27 @@ public class SimLinkTests
             reader.TriggerImmediateUpdate();
             await Until(() => reader.TryGetValue("plane altitude", "Feet", out var feet) && feet == 4500);
             Assert.False(await reader.SubscribeAsync(" ", "feet"));
+        }
+        finally
+        {
+            ServiceGate.SetOverride(false);
+        }
+    }
+
+    [Fact]
+    public async Task A_B_input_event_is_set_on_the_aircraft_through_SimConnect()
+    {
+        CoreHome.Create();
+        Simulator.SetInputEvent("LANDING_GEAR_LEVER", 0);
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("msfs");
+        try
+        {
+            SimConnectService.WarmUp();
+            await Until(() => SimConnectService.Instance.IsConnected);
+
+            ActionExecutor.Execute(new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "B:LANDING_GEAR_LEVER", SimData = 1 });
+            await Until(() => Simulator.GetInputEvent("LANDING_GEAR_LEVER") == 1);
         }
         finally
         {

@@ -32,12 +32,13 @@ namespace HangarControl.Devices.SerialEncoder
         {
             var list = new List<DeviceDescriptor>();
             // Port names are compared case-insensitively, so "com3" matches "COM3". Entries on
-            // missing ports are left out.
+            // missing ports are left out. Where a port is a device file (not Windows), the port
+            // list names only some kinds of serial device, so an existing device file counts too.
             var availablePorts = new HashSet<string>(SerialPort.GetPortNames(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var entry in _store.GetAll())
             {
-                if (availablePorts.Contains(entry.ComPort))
+                if (availablePorts.Contains(entry.ComPort) || (!OperatingSystem.IsWindows() && System.IO.File.Exists(entry.ComPort)))
                 {
                     var descriptor = new DeviceDescriptor(
                         ProviderName,

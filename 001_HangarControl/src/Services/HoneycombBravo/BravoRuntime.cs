@@ -209,6 +209,16 @@ namespace HangarControl.Services.HoneycombBravo
                 _profileId = profileId;
 
                 try {
+                    // Load the alternate LED layout and mode popup settings (before the device
+                    // opens, so the saved popup setting holds from the start).
+                    try {
+                        var storeSettings = new SettingsStore();
+                        var uiSettings = storeSettings.LoadUiSettings();
+                        // If loading fails, the current settings stay in effect.
+                        _alternateLedLayout = uiSettings.BravoAlternateLedLayout;
+                        BravoModePopup.IsEnabled = uiSettings.BravoModePopupEnabled;
+                    } catch { }
+
                     OpenDevice();
                     // Retry opening the device with a short delay — the HID stream may not
                     // be available yet right after USB re-enumeration
@@ -233,14 +243,6 @@ namespace HangarControl.Services.HoneycombBravo
                         return; // No device found - silently skip
                     }
                     _bravoNotFoundLogged = false;
-
-                    // Load alternate LED layout setting
-                    try {
-                        var storeSettings = new SettingsStore();
-                        var uiSettings = storeSettings.LoadUiSettings();
-                        // If loading fails, the current layout setting stays in effect.
-                        _alternateLedLayout = uiSettings.BravoAlternateLedLayout;
-                    } catch { }
 
                     LoadBindings();
                     SubscribeSimVars();
