@@ -140,7 +140,9 @@ namespace HangarControl
             Logger = log;
             HcLog.Attach(log);
             ReportOutbox = new ReportOutbox(LoggingSettings);
-            new UnhandledExceptionHandler(log).Register();
+            var faults = new UnhandledExceptionHandler(log);
+            faults.Register();
+            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => faults.ReportUnobservedFault(e.Exception);
             log.LogInfo(MODULE_ID, "APP-START", $"HangarControl starting (args: {Environment.GetCommandLineArgs().Length - 1})");
         }
 

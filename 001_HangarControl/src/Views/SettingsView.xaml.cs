@@ -229,6 +229,19 @@ namespace HangarControl.Views
             return "The plugin is installed. Restart X-Plane to load it.";
         });
 
+        private void PmdgSdkBroadcast_Click(object sender, RoutedEventArgs e) => RunInstall("PMDG SDK Broadcast", () =>
+        {
+            var result = HangarControl.Services.Pmdg.PmdgIniTool.ApplySdkBroadcast();
+            App.Logger?.LogInfo(MODULE_ID, "SV-PMDG-SDK", $"PMDG SDK Broadcast: {result.FoundIniFiles.Count} found, " +
+                $"{result.UpdatedIniFiles.Count} updated, {result.SkippedIniFiles.Count} already on, {result.Errors.Count} failed");
+            if (result.FoundIniFiles.Count == 0 && result.Errors.Count == 0)
+                throw new InvalidOperationException("No PMDG aircraft options were found. Load the aircraft in the simulator once, then try again.");
+            var text = $"PMDG aircraft options found: {result.FoundIniFiles.Count}\nTurned on: {result.UpdatedIniFiles.Count}\n" +
+                $"Already on: {result.SkippedIniFiles.Count}";
+            if (result.Errors.Count > 0) text += "\n\nNot changed:\n" + string.Join("\n", result.Errors);
+            return text + (result.UpdatedIniFiles.Count > 0 ? "\n\nReload the aircraft in the simulator to apply it." : "");
+        });
+
         private void RunInstall(string what, Func<string> install)
         {
             var owner = Window.GetWindow(this);
@@ -242,6 +255,117 @@ namespace HangarControl.Views
                 CustomMessageBox.Show(owner, $"The {what} could not be installed.\n\n{ex.Message}", what,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+        }
+
+        // ---- backup and restore -------------------------------------------------------------
+
+        private async void Backup_Click(object sender, RoutedEventArgs e)
+        {
+            var owner = Window.GetWindow(this);
+            SetBackupBusy(true, "Measuring your setup…");
+            long estimate = await Task.Run(HangarControl.Services.Backup.HcBackupService.EstimateBackupBytes);
+            SetBackupBusy(false, $"A backup holds about {FormatBytes(estimate)} before compression.");
+
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Title = $"Back up HangarControl (about {FormatBytes(estimate)})",
+                Filter = "HangarControl backup (*.zip)|*.zip",
+                FileName = $"HangarControl-Backup-{DateTime.Now:yyyy-MM-dd}.zip",
+            };
+            if (dlg.ShowDialog(owner) != true) return;
+
+            SetBackupBusy(true, "Backing up...");
+            try
+            {
+                var progress = new Progress<string>(m => TxtBackupStatus.Text = m);
+                var manifest = await Task.Run(() => HangarControl.Services.Backup.HcBackupService.CreateBackup(dlg.FileName, progress));
+                App.Logger?.LogInfo(MODULE_ID, "SV-BACKUP", $"Backup written: {dlg.FileName}");
+                CustomMessageBox.Show(owner, $"Backed up {manifest.FileCount} files to\n{dlg.FileName}" +
+                    (manifest.SkippedFiles.Count > 0 ? $"\n\n{manifest.SkippedFiles.Count} file(s) were in use and left out." : ""),
+                    "Back up", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                App.Logger?.LogError(MODULE_ID, "SV-BACKUP-FAIL", "Backup failed", ex);
+                TxtBackupStatus.Text = "The backup failed.";
+                CustomMessageBox.Show(owner, "The backup could not be written.\n\n" + ex.Message, "Back up",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                SetBackupBusy(false, null);
+            }
+        }
+
+        /// <summary>
+        /// Stages the chosen backup (with a safety copy of the current setup), then starts a
+        /// replacement copy and closes this one: the replacement applies the restore at its start.
+        /// </summary>
+        private async void Restore_Click(object sender, RoutedEventArgs e)
+        {
+            var owner = Window.GetWindow(this);
+            var dlg = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Restore a HangarControl backup",
+                Filter = "HangarControl backup (*.zip)|*.zip",
+            };
+            if (dlg.ShowDialog(owner) != true) return;
+
+            HangarControl.Services.Backup.HcBackupService.BackupManifest manifest;
+            try { manifest = HangarControl.Services.Backup.HcBackupService.ReadManifest(dlg.FileName); }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show(owner, ex.Message, "Restore", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var question = $"Restore this backup?\n\nMade {manifest.CreatedUtc.ToLocalTime():g} on {manifest.MachineName}" +
+                $" by HangarControl {manifest.AppVersion}\n{manifest.FileCount} files, {FormatBytes(manifest.TotalBytes)}\n\n" +
+                (HangarControl.Services.Backup.HcBackupService.IsFromNewerVersion(manifest) ? "It was made by a newer HangarControl than this one.\n\n" : "") +
+                "Your current setup is saved first. HangarControl then restarts and replaces your profiles, devices and settings with the backup.";
+            if (CustomMessageBox.Show(owner, question, "Restore", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+
+            SetBackupBusy(true, "Preparing restore...");
+            try
+            {
+                var progress = new Progress<string>(m => TxtBackupStatus.Text = m);
+                string safety = await Task.Run(() => HangarControl.Services.Backup.HcBackupService.StageRestore(dlg.FileName, progress));
+                App.Logger?.LogInfo(MODULE_ID, "SV-RESTORE", $"Restore staged from {dlg.FileName}");
+                if (HangarControl.Services.Backup.HcBackupService.LaunchReplacementInstance())
+                {
+                    Application.Current.Shutdown();
+                    return;
+                }
+                CustomMessageBox.Show(owner, "The restore is ready. Close HangarControl and start it again to apply it.\n\n" +
+                    $"Your current setup was saved to:\n{safety}", "Restore", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                App.Logger?.LogError(MODULE_ID, "SV-RESTORE-FAIL", "Staging the restore failed", ex);
+                CustomMessageBox.Show(owner, "The restore could not be prepared.\n\n" + ex.Message, "Restore",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                SetBackupBusy(false, "");
+            }
+        }
+
+        /// <summary>A null status leaves the text as it is.</summary>
+        private void SetBackupBusy(bool busy, string? status)
+        {
+            BtnBackup.IsEnabled = BtnRestore.IsEnabled = !busy;
+            if (status != null) TxtBackupStatus.Text = status;
+        }
+
+        private static string FormatBytes(long bytes)
+        {
+            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            double size = bytes;
+            int unit = 0;
+            while (size >= 1024 && unit < units.Length - 1) { size /= 1024; unit++; }
+            return $"{size:0.#} {units[unit]}";
         }
 
         private void ChkVrHeadset_Click(object sender, RoutedEventArgs e)

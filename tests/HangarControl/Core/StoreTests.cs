@@ -1,4 +1,5 @@
 using HangarControl.Services;
+using HangarControl.Services.Caching;
 using Xunit;
 
 namespace Suite.Tests.HangarControl.Core;
@@ -29,6 +30,19 @@ public class StoreTests
         Assert.Equal(300, again.LoadUiSettings().WindowBounds!["Tools"].Width);
         Assert.True(again.ProfileBindings.ContainsKey("CESSNA 172"));
         Assert.False(again.AutoSwitchProfiles);
+    }
+
+    [Fact]
+    public void AUiSettingSavedThroughTheStoreIsWhatTheSettingsPageReads()
+    {
+        // The Settings page reads the cache, which has loaded before a view saves through the store.
+        bool before = SettingsCache.Instance.GetUiSettings().AlwaysOnTop;
+        var store = new SettingsStore();
+        var ui = store.LoadUiSettings();
+        ui.AlwaysOnTop = !before;
+        store.SaveUiSettings(ui);
+
+        Assert.Equal(!before, SettingsCache.Instance.GetUiSettings().AlwaysOnTop);
     }
 
     [Fact]
