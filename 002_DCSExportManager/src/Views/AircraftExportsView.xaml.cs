@@ -241,7 +241,9 @@ public partial class AircraftExportsView : Page
         var d = Display;
         if (a == null || d == null || !d.IsCustom) return;
         var all = CustomViewportStore.LoadAll();
-        all.RemoveAll(c => c.DisplayId == d.Id && (c.AircraftId == a.Id || a.Id == AircraftDatabase.OtherModulesId));
+        // Other Modules shows the customs whose aircraft is in no catalogue entry; only those go from there.
+        var known = AircraftDatabase.GetAll().Select(x => x.Id).ToHashSet();
+        all.RemoveAll(c => c.DisplayId == d.Id && (c.AircraftId == a.Id || a.Id == AircraftDatabase.OtherModulesId && !known.Contains(c.AircraftId)));
         CustomViewportStore.SaveAll(all);
         LoadAircraft(a.Id);
         TxtLog.Text = $"Deleted {d.ViewportName} from {a.DisplayName}.";

@@ -6,7 +6,8 @@ using HangarControl.Services.ControlBindings;
 
 namespace HangarControl.Views
 {
-    /// <summary>Every binding of a profile in one searchable table (from the profile menu and Tools).</summary>
+    /// <summary>Every binding of a profile in one searchable table (from the profile menu and Tools), with an
+    /// always-on-top option; Export hands on to the kneeboard export for the same profile.</summary>
     public class BindingListWindow : Window
     {
         private readonly Guid _profileId;
@@ -33,6 +34,12 @@ namespace HangarControl.Views
             _search.TextChanged += (_, __) => ApplyFilter();
             top.Children.Add(_search);
             top.Children.Add(_count);
+            var onTop = new CheckBox { Content = "Always on top", IsChecked = topmost, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            onTop.Click += (_, __) => Topmost = onTop.IsChecked == true;
+            top.Children.Add(onTop);
+            var export = new Button { Content = "Export…", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(12, 0, 0, 0) };
+            export.Click += (_, __) => new Tools.KneeboardExportWindow(_profileId, profileName) { Owner = this }.ShowDialog();
+            top.Children.Add(export);
             DockPanel.SetDock(top, Dock.Top);
             root.Children.Add(top);
 
