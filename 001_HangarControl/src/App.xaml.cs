@@ -85,7 +85,9 @@ namespace HangarControl
                 Shutdown(0);
                 return;
             }
-            ApplyLicenceState(new TrialManager().GetState(TrialDays));
+            // The stored grant counts only as the licence server confirms it; the start waits for the
+            // answer (off the UI thread, so the client's awaits can finish).
+            ApplyLicenceState(System.Threading.Tasks.Task.Run(() => new TrialManager().VerifyWithServerAsync(TrialDays)).GetAwaiter().GetResult());
 
             if (HcBackupService.ConsumeRestoreOutcome() is { } restored)
                 Views.CustomMessageBox.Show(null, HcBackupService.DescribeOutcome(restored), "Restore",
@@ -94,8 +96,6 @@ namespace HangarControl
             UpdateRollbackService.SaveSettingsCopyAfterUpdate();
             Preflight.Run();
             ProfileDataCache.Instance.Initialize();
-            StartDevices();
-            ProcessPriorityService.Instance.Start();
             System.Threading.Tasks.Task.Run(() =>
             {
                 BridgeInstaller.ProvisionOnFirstRun();
@@ -105,13 +105,7 @@ namespace HangarControl
                 HangarControl.Helpers.SimMonitorExtractor.EnsureExtracted();
             });
 
-            if (Properties["RestrictedMode"] is not true)
-            {
-                BindingScriptRemote.StartServer();
-                TacPadBridge.Instance.Start();
-                VrOverlayService.Instance.Start();
-                CommunityFolderWatcher.Instance.Start();
-            }
+            StartLicensedServices();
 
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             StartupUri = new Uri("/HangarControl;component/MainWindow.xaml", UriKind.Relative);
@@ -172,6 +166,24 @@ namespace HangarControl
             Properties["RestrictedReason"] = state.Kind == TrialStateKind.Expired ? "Trial expired" : "Registration required";
             if (state.Kind == TrialStateKind.NotStarted)
                 Properties["RequiresRegistration"] = true;
+        }
+
+        private bool _licensedServicesStarted;
+
+        /// <summary>
+        /// What runs only while a trial or licence is in force. The start calls it, and so does a
+        /// registration that lifts restricted mode, so the program works without a restart.
+        /// </summary>
+        public void StartLicensedServices()
+        {
+            if (Properties["RestrictedMode"] is true || _licensedServicesStarted) return;
+            _licensedServicesStarted = true;
+            StartDevices();
+            ProcessPriorityService.Instance.Start();
+            BindingScriptRemote.StartServer();
+            TacPadBridge.Instance.Start();
+            VrOverlayService.Instance.Start();
+            CommunityFolderWatcher.Instance.Start();
         }
 
         // ---- command line -------------------------------------------------------------------

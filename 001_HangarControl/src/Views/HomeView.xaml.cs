@@ -90,6 +90,9 @@ namespace HangarControl.Views
                 BtnModsHangar.IsEnabled = false;
                 // Settings stays enabled, so registration can still be reached.
                 BtnTools.IsEnabled = false;
+                // Quick Launch starts every input runtime; disabling its group keeps its buttons off
+                // whatever the profile selection enables.
+                GrpQuickLaunch.IsEnabled = false;
                 
                 // Show restriction notice
                 CustomMessageBox.Show(
@@ -109,6 +112,7 @@ namespace HangarControl.Views
                 BtnAppHangar.IsEnabled = true;
                 BtnModsHangar.IsEnabled = true;
                 BtnTools.IsEnabled = true;
+                GrpQuickLaunch.IsEnabled = true;
             }
         }
 

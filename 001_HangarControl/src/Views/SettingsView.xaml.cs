@@ -85,6 +85,7 @@ namespace HangarControl.Views
                 {
                     Application.Current.Properties.Remove("RestrictedMode");
                     Application.Current.Properties.Remove("RestrictedReason");
+                    (Application.Current as App)?.StartLicensedServices();
                 }
                 (Window.GetWindow(this) as MainWindow)?.UpdateTrialStatusDisplay();
                 LoadLicence();

@@ -1,14 +1,16 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Threading.Tasks;
+using HangarControl.Diagnostics.Services;
 
 namespace HangarControl.Licensing.Trial
 {
     /// <summary>
     /// The single source of truth for the licence and trial state. The record in
     /// %LOCALAPPDATA%\HangarControl\license.json is written only from the licence server's answer
-    /// to a trial start or a licence activation (SimpleLicenseClient); this class reads it and
-    /// decides the state by the clock.
+    /// (SimpleLicenseClient); this class reads it and decides the state by the clock. At start the
+    /// record opens the program only as the server confirms it (VerifyWithServerAsync).
     /// </summary>
     public sealed class TrialManager
     {
@@ -74,6 +76,41 @@ namespace HangarControl.Licensing.Trial
             if (!data.IsTrial)
                 return new TrialState(TrialStateKind.Licensed, started, 0);
             return new TrialState(TrialStateKind.Active, started, (int)Math.Ceiling((expires!.Value - now).TotalDays));
+        }
+
+        /// <summary>
+        /// The state the start opens the program by: the stored grant as the licence server answers
+        /// for it now (a licence by its key and this device, a trial by this device).
+        /// </summary>
+        public async Task<TrialState> VerifyWithServerAsync(int trialDays)
+        {
+            var data = GetLicenseData();
+            SimpleLicenseClient.ActivationResponse? answer = null;
+            try
+            {
+                if (data?.IsTrial == true)
+                    answer = await SimpleLicenseClient.VerifyTrialAsync(GetDeviceId());
+                else if (!string.IsNullOrWhiteSpace(data?.LicenseKey))
+                    answer = await SimpleLicenseClient.VerifyActivationAsync(data.LicenseKey, GetDeviceId());
+            }
+            catch (Exception ex) { HcLog.Warning("Licensing", "LIC-VERIFY", $"Licence server not reached: {ex.Message}"); }
+            if (answer != null) HcLog.Info("Licensing", "LIC-VERIFY", $"Licence server: {answer.Result} ({answer.Message})");
+            return FromServerAnswer(answer, trialDays);
+        }
+
+        /// <summary>
+        /// Only a Success answer opens the program, and the record then keeps the server's expiry (a
+        /// trial the server gave only days for ends that many days from now). Any other answer, or
+        /// none, is restricted: Expired when the record has run out, NotStarted otherwise.
+        /// </summary>
+        public TrialState FromServerAnswer(SimpleLicenseClient.ActivationResponse? answer, int trialDays)
+        {
+            var data = GetLicenseData();
+            if (answer?.Result != SimpleLicenseClient.ActivationResult.Success || data == null)
+                return new TrialState(GetState(trialDays).Kind == TrialStateKind.Expired ? TrialStateKind.Expired : TrialStateKind.NotStarted, null, 0);
+            data.ExpiresAt = answer.ExpiresAt?.ToUniversalTime() ?? (data.IsTrial ? DateTime.UtcNow.AddDays(answer.TrialDaysRemaining ?? 0) : null);
+            SaveLicenseData(data);
+            return GetState(trialDays);
         }
 
         /// <summary>This installation's id for the licence server, made once and kept beside the record.</summary>
