@@ -2,15 +2,21 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using HangarControl.Services;
+using HangarControl.Services.ControlBindings;
 using HangarControl.Services.DCS;
+using HangarControl.Services.DCS.AircraftLibrary;
+using Suite.Tests.HangarControl.Core;
 using Xunit;
 
 namespace Suite.Tests.HangarControl.Sims;
 
 /// <summary>
 /// Plays the DCS export plugin's side of the link on loopback: the plugin listens, HangarControl
-/// dials in, and both speak 4-byte little-endian length + JSON frames.
+/// dials in, and both speak 4-byte little-endian length + JSON frames. The service gate and the user's
+/// folders are shared, so these run with the other tests that set them.
 /// </summary>
+[Collection(CoreHome.Name)]
 public class DcsLinkTests
 {
     private static async Task Write(NetworkStream s, string json)
@@ -96,5 +102,61 @@ public class DcsLinkTests
         }
         await Until(() => !dcs.IsConnected);
         Assert.Null(dcs.CurrentAircraft);
+    }
+
+    [Fact]
+    public async Task ABindingToALibraryCommandReachesThePlugin()
+    {
+        CoreHome.Create();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var dcs = DcsControlService.Instance;
+        ServiceGate.SetOverride(true);
+        try
+        {
+            // The picker lists the bundled aircraft with their own commands.
+            var library = AircraftLibraryService.Instance;
+            Assert.Subset(library.GetAllAircraft().Select(a => a.AircraftId).ToHashSet(),
+                new HashSet<string> { "F-16C_50", "FA-18C_hornet", "A-10C_2" });
+
+            dcs.Start(((IPEndPoint)listener.LocalEndpoint).Port);
+            using var plugin = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            var s = plugin.GetStream();
+            await Write(s, "{\"type\":\"connect\",\"aircraft\":\"FA-18C_hornet\",\"plugin_version\":\"1.7.4\"}");
+            await Until(() => dcs.CurrentAircraft == "FA-18C_hornet");
+
+            // What the picker saves for a library command: its id, with no value of its own.
+            ActionExecutor.Execute(new ButtonBindingStore.ActionSpec
+            {
+                Kind = ButtonBindingStore.ActionKind.DcsCommand, SimEvent = "MASTER_ARM_SW",
+            });
+            var sent = library.GetCommand("FA-18C_hornet", "MASTER_ARM_SW")!;
+            var cmd = await ReadNonPing(s);
+            Assert.Equal("command", cmd.GetProperty("type").GetString());
+            Assert.Equal(sent.DeviceId, cmd.GetProperty("device").GetInt32());
+            Assert.Equal(sent.CommandCode, cmd.GetProperty("code").GetInt32());
+            Assert.Equal(sent.PressValue, cmd.GetProperty("value").GetSingle());
+        }
+        finally
+        {
+            ServiceGate.SetOverride(false);
+            dcs.Stop();
+            listener.Stop();
+        }
+        await Until(() => !dcs.IsConnected);
+    }
+
+    [Fact]
+    public void AnAircraftWithOnlyCustomCommandsIsListedWithThem()
+    {
+        CoreHome.Create();
+        CustomDcsCommandStore.AddOrUpdate("Mod-Jet", new()
+        {
+            Id = "CANOPY", DisplayName = "Canopy", DeviceId = 10, CommandCode = 3002,
+        });
+        var library = AircraftLibraryService.Instance;
+        library.Reload();
+        Assert.Equal(3002, library.GetCommand("Mod-Jet", "CANOPY")!.CommandCode);
+        Assert.Equal("Canopy", Assert.Single(library.GetAircraft("Mod-Jet")!.Commands).DisplayName);
     }
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using HangarControl.Services.Voice;
 using Suite.Tests.HangarControl.Core;
 using Xunit;
@@ -74,5 +75,13 @@ public class VoiceTests
 
         // A starter variant for a phrase with a number slot must hold the slot too.
         Assert.Equal(new[] { "kurs #" }, VoiceLanguage.UsableStarter("heading #", new[] { "kurs #", "kurs", " Kurs # " }));
+    }
+
+    [Fact]
+    public void TheSpeechEngineIsWhereTheVoiceRuntimeLooks()
+    {
+        // The check the runtime makes before loading the engine, on the build output (runtimes\win-x64\whisper.dll).
+        var missing = typeof(VoiceRuntime).GetMethod("MissingSpeechEngineFiles", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Null(missing.Invoke(null, null));
     }
 }

@@ -177,8 +177,7 @@ namespace HangarControl.Services.DCS.AircraftLibrary
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             try
             {
-                if (!Directory.Exists(LibraryFolder)) return result;
-                foreach (var file in Directory.GetFiles(LibraryFolder, "*.json"))
+                foreach (var file in Directory.Exists(LibraryFolder) ? Directory.GetFiles(LibraryFolder, "*.json") : Array.Empty<string>())
                 {
                     try
                     {
@@ -199,6 +198,13 @@ namespace HangarControl.Services.DCS.AircraftLibrary
                     {
                         HcLog.Trace(MODULE_ID, $"[DcsAircraftLib] Skipped {Path.GetFileName(file)}: {ex.Message}");
                     }
+                }
+                // An aircraft the user saved custom commands for, with no library file, appears with those alone.
+                foreach (var id in CustomDcsCommandStore.GetAllAircraftWithCustomCommands().Where(id => !result.ContainsKey(id)))
+                {
+                    var def = new AircraftDefinition { AircraftId = id, DisplayName = id };
+                    MergeCustomCommands(def);
+                    result[id] = def;
                 }
             }
             catch (Exception ex)
