@@ -98,8 +98,6 @@ namespace HangarControl
             ProfileDataCache.Instance.Initialize();
             System.Threading.Tasks.Task.Run(() =>
             {
-                BridgeInstaller.ProvisionOnFirstRun();
-                BridgeInstaller.AutoUpdateInstalled();
                 DocumentationDeployService.DeployDocumentation();
                 HangarControl.Services.SimConnect.CatalogCleanupService.RunCleanupIfNeeded();
                 HangarControl.Helpers.SimMonitorExtractor.EnsureExtracted();
@@ -186,6 +184,11 @@ namespace HangarControl
             TacPadBridge.Instance.Start();
             VrOverlayService.Instance.Start();
             CommunityFolderWatcher.Instance.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                BridgeInstaller.ProvisionOnFirstRun();
+                BridgeInstaller.AutoUpdateInstalled();
+            });
         }
 
         // ---- command line -------------------------------------------------------------------

@@ -260,6 +260,10 @@ namespace HangarControl.Views
 
         // ---- backup and restore -------------------------------------------------------------
 
+        // A restore on a new PC, or a controller Windows gave a new id, is followed by this.
+        private void ReconnectDevices_Click(object sender, RoutedEventArgs e) =>
+            ControlBindings.ReconnectDevicesDialog.ShowFor(Window.GetWindow(this) ?? Application.Current.MainWindow);
+
         private async void Backup_Click(object sender, RoutedEventArgs e)
         {
             var owner = Window.GetWindow(this);
