@@ -269,11 +269,11 @@ namespace HangarControl.Views
             var owner = Window.GetWindow(this);
             SetBackupBusy(true, "Measuring your setup…");
             long estimate = await Task.Run(HangarControl.Services.Backup.HcBackupService.EstimateBackupBytes);
-            SetBackupBusy(false, $"A backup holds about {FormatBytes(estimate)} before compression.");
+            SetBackupBusy(false, $"A backup holds about {Tools.SnapshotManagerView.FormatBytes(estimate)} before compression.");
 
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
-                Title = $"Back up HangarControl (about {FormatBytes(estimate)})",
+                Title = $"Back up HangarControl (about {Tools.SnapshotManagerView.FormatBytes(estimate)})",
                 Filter = "HangarControl backup (*.zip)|*.zip",
                 FileName = $"HangarControl-Backup-{DateTime.Now:yyyy-MM-dd}.zip",
             };
@@ -325,7 +325,7 @@ namespace HangarControl.Views
             }
 
             var question = $"Restore this backup?\n\nMade {manifest.CreatedUtc.ToLocalTime():g} on {manifest.MachineName}" +
-                $" by HangarControl {manifest.AppVersion}\n{manifest.FileCount} files, {FormatBytes(manifest.TotalBytes)}\n\n" +
+                $" by HangarControl {manifest.AppVersion}\n{manifest.FileCount} files, {Tools.SnapshotManagerView.FormatBytes(manifest.TotalBytes)}\n\n" +
                 (HangarControl.Services.Backup.HcBackupService.IsFromNewerVersion(manifest) ? "It was made by a newer HangarControl than this one.\n\n" : "") +
                 "Your current setup is saved first. HangarControl then restarts and replaces your profiles, devices and settings with the backup.";
             if (CustomMessageBox.Show(owner, question, "Restore", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -362,15 +362,6 @@ namespace HangarControl.Views
         {
             BtnBackup.IsEnabled = BtnRestore.IsEnabled = !busy;
             if (status != null) TxtBackupStatus.Text = status;
-        }
-
-        private static string FormatBytes(long bytes)
-        {
-            string[] units = { "B", "KB", "MB", "GB", "TB" };
-            double size = bytes;
-            int unit = 0;
-            while (size >= 1024 && unit < units.Length - 1) { size /= 1024; unit++; }
-            return $"{size:0.#} {units[unit]}";
         }
 
         private void ChkVrHeadset_Click(object sender, RoutedEventArgs e)

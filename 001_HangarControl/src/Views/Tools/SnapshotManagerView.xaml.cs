@@ -122,7 +122,7 @@ namespace HangarControl.Views.Tools
                 Refresh();
         }
 
-        private static string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             string[] units = { "B", "KB", "MB", "GB", "TB" };
             double size = bytes;
