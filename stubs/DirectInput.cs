@@ -3,7 +3,8 @@
 // Controllers class (name, instance and product guid, axes, buttons, hats and their current state):
 // enumeration lists them, a Joystick opens one of them, and Poll, the state and the buffered data read what
 // was last set on it. Opening a controller that is not attached fails the way DirectInput does for a device
-// that is not there. Only the members the suite calls are here.
+// that is not there; a device whose controller is unplugged loses its input until the controller is attached
+// again and the device acquired again. Only the members the suite calls are here.
 namespace SharpDX
 {
     public class SharpDXException : Exception
@@ -294,7 +295,10 @@ namespace SharpDX.DirectInput
         public void Acquire()
         {
             Check(needAcquired: false);
-            if (_lost) throw new SharpDXException(ResultCode.InputLost, "The controller is no longer attached.");
+            // A device whose controller was plugged back in acquires again and reads its current state.
+            if (_lost && Controllers.Find(_controller.InstanceGuid) != _controller)
+                throw new SharpDXException(ResultCode.InputLost, "The controller is no longer attached.");
+            _lost = false;
             _acquired = true;
         }
 

@@ -5,6 +5,7 @@ using HangarControl.Services.Caching;
 using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Hardware;
 using HangarControl.Services.SimConnect;
+using HangarControl.Views.ControlBindings;
 using SharpDX.DirectInput;
 using Suite.Tests.HangarControl.Core;
 using Suite.Tests.HangarControl.Screens;
@@ -26,7 +27,7 @@ public class GameControllerTests
     }
 
     [Fact]
-    public async Task A_button_runs_its_sim_event_and_an_axis_drives_its_sim_axis_through_its_calibration()
+    public async Task A_button_runs_its_sim_event_an_axis_drives_its_sim_axis_through_its_calibration_and_a_replugged_controller_comes_back()
     {
         ScreensHome.Enter();
         var stick = ScreensHome.Stick("Test Throttle Quadrant", 0xB10A);
@@ -51,8 +52,12 @@ public class GameControllerTests
             DeviceId = scope, SourceIndex = 2,
             Segments = { new() { UseAxisValue = true, Action = new() { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AXIS_THROTTLE_SET" } } },
         });
-        // The lever was calibrated to travel 10000..50000 of 0..65535.
-        new CalibrationStore().Save(stick.Id, new[] { new CalibrationStore.AxisCal(2, 10000, 50000, false, 65535) });
+        // The lever was moved between 10000 and 50000 of 0..65535 on the Calibrate Axes screen, which saves it by its rule.
+        using (var calibrating = new DirectInputReader(stick.Id))
+        {
+            Assert.True(calibrating.TryOpen(IntPtr.Zero, out _));
+            new CalibrationStore().Save(stick.Id, new[] { CalibrateAxisView.SavedCalibration(calibrating, 2, 10000, 50000, false) });
+        }
 
         ServiceGate.SetOverride(true);
         ServiceGate.SetSimulatorTypeOverride("msfs");
@@ -78,6 +83,16 @@ public class GameControllerTests
             throttle.SetAxis(2, 30000);
             await Until(() => Sent("AXIS_THROTTLE_SET").Any());
             Assert.Equal(ActionExecutor.ScaleForSimEvent("AXIS_THROTTLE_SET", 0.5), unchecked((int)Sent("AXIS_THROTTLE_SET").Last().Data));
+
+            // Unplugged and plugged back mid-run, its button reaches its binding again without a restart.
+            Controllers.Detach(throttle);
+            await Task.Delay(300);
+            Controllers.Attach(throttle);
+            await Task.Delay(300);
+            throttle.SetButton(3, true);
+            await Task.Delay(200);
+            throttle.SetButton(3, false);
+            await Until(() => Sent("GEAR_TOGGLE").Length == 2);
         }
         finally
         {

@@ -141,14 +141,21 @@ namespace HangarControl.Views.ControlBindings
             var cals = _store.Load(_deviceId).ToDictionary(c => c.SourceIndex);
             foreach (var r in _axisRows)
             {
-                if (r.Max > r.Min)
-                    cals[r.SourceIndex] = new CalibrationStore.AxisCal(r.SourceIndex, r.Min, r.Max, r.Invert.IsChecked == true, r.Max);
+                if (r.Max > r.Min && _reader != null)
+                    cals[r.SourceIndex] = SavedCalibration(_reader, r.SourceIndex, r.Min, r.Max, r.Invert.IsChecked == true);
                 else if (cals.TryGetValue(r.SourceIndex, out var c))
                     cals[r.SourceIndex] = c with { Invert = r.Invert.IsChecked == true };
             }
             _store.Save(_deviceId, cals.Values.OrderBy(c => c.SourceIndex));
             _status.Text = "Calibration saved.";
         }
+
+        /// <summary>
+        /// An axis seen between <paramref name="min"/> and <paramref name="max"/>. Its CapturedMax is the top of
+        /// the reader's effective range for that axis, the range the runtime compares it with, so it loads unchanged.
+        /// </summary>
+        internal static CalibrationStore.AxisCal SavedCalibration(DirectInputReader reader, int sourceIndex, int min, int max, bool invert)
+            => new(sourceIndex, min, max, invert, reader.EffectiveAxisRanges.TryGetValue(sourceIndex, out var eff) ? eff.Max : 0);
 
         private void StopReader()
         {
