@@ -20,17 +20,21 @@ public sealed class DeviceBus
 
     public void Attach(IInputDevice dev)
     {
+        if (_inputs.TryGetValue(dev.Descriptor.Id, out var old)) old.Input -= OnDeviceInput;
         _inputs[dev.Descriptor.Id] = dev;
         // The original sender is passed through, so bus subscribers can tell which device raised
         // the event.
-        dev.Input += (s, e) => Input?.Invoke(s, e);
+        dev.Input -= OnDeviceInput;
+        dev.Input += OnDeviceInput;
     }
+
+    private void OnDeviceInput(object? s, DeviceInputEvent e) => Input?.Invoke(s, e);
 
     public void Attach(IOutputDevice dev) => _outputs[dev.Descriptor.Id] = dev;
 
     public void Detach(string id)
     {
-        _inputs.TryRemove(id, out _);
+        if (_inputs.TryRemove(id, out var dev)) dev.Input -= OnDeviceInput;
         _outputs.TryRemove(id, out _);
     }
 
