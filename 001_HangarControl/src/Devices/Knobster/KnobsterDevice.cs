@@ -63,7 +63,7 @@ internal sealed class KnobsterDevice : IInputDevice
     
     public void Stop()
     {
-        if (!_running) return;
+        if (!_running && !_connected) return;
         _running = false;
         
         // Waits at most one second for the loop to observe _running = false before the handle is
@@ -146,8 +146,9 @@ internal sealed class KnobsterDevice : IInputDevice
                 _running = false;
                 break;
             }
-            catch (Exception) when (_running)
+            catch (Exception)
             {
+                if (!_running) break;
                 Thread.Sleep(50);
             }
         }

@@ -128,8 +128,9 @@ internal sealed class KnobsterDirectInputDevice : IInputDevice
 
                 Thread.Sleep(2);
             }
-            catch (Exception ex) when (_running)
+            catch (Exception ex)
             {
+                if (!_running) break;
                 _log?.LogError(MODULE_ID, "KBDI-011", "Knobster poll error", ex);
                 // A 50 ms back-off keeps a repeating failure from spinning and flooding the log.
                 Thread.Sleep(50);

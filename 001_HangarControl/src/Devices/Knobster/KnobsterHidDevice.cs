@@ -105,8 +105,9 @@ internal sealed class KnobsterHidDevice : IInputDevice
             {
                 // Expected during polling — not an error
             }
-            catch (Exception ex) when (_running)
+            catch (Exception ex)
             {
+                if (!_running) break;
                 if (_log != null)
                 {
                     _log.LogWarning(MODULE_ID, "KBHD-010", $"HID read error: {ex.Message}");
