@@ -81,6 +81,30 @@ public class DeviceRuntimeTests
     }
 
     [Fact]
+    public async Task A_knobster_detent_read_through_DirectInput_turns_one_step()
+    {
+        ScreensHome.Enter();
+        var id = Guid.NewGuid();
+        var knob = new SharpDX.DirectInput.AttachedController("Knobster", id, new Guid("0e8a16d0-0000-0000-0000-504944564944"), Array.Empty<Guid>(), buttons: 5);
+        SharpDX.DirectInput.Controllers.Attach(knob);
+        using var dev = new global::HangarControl.Devices.Knobster.KnobsterDirectInputDevice(new DeviceDescriptor("Knobster", $"knobster_di:{id}", "Knobster", DeviceCapabilities.Input), id);
+        var steps = new List<double>();
+        dev.Input += (_, e) => { lock (steps) if (e.Control == "encoder_inner") steps.Add(e.Value); };
+        try
+        {
+            dev.Start();
+            await Task.Delay(100);
+            // One clockwise detent holds its bit across many 2 ms polls.
+            knob.SetButton(0, true);
+            await Task.Delay(100);
+            knob.SetButton(0, false);
+            await Task.Delay(100);
+            lock (steps) Assert.Equal(new double[] { 1 }, steps);
+        }
+        finally { SharpDX.DirectInput.Controllers.Detach(knob); }
+    }
+
+    [Fact]
     public void Midi_bank_actions_switch_which_binding_a_knob_runs()
     {
         ScreensHome.Enter();

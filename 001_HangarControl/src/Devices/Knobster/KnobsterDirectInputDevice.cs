@@ -31,6 +31,7 @@ internal sealed class KnobsterDirectInputDevice : IInputDevice
 
     // Encoder button state tracking
     private bool _lastButtonState;
+    private readonly bool[] _lastRotationState = new bool[4];
 
     // Button indices
     private const int BTN_INNER_CW = 0;
@@ -144,18 +145,18 @@ internal sealed class KnobsterDirectInputDevice : IInputDevice
     {
         var buttons = snapshot.Buttons;
         // Snapshots with fewer than 5 buttons are dropped whole, push button included. Each
-        // rotation bit fires one step on every snapshot where it reads pressed, so a bit held
-        // across polls repeats about every 2 ms.
+        // rotation bit fires one step only when it changes from released to pressed, so a bit
+        // held across polls fires once.
         if (buttons == null || buttons.Length < 5) return;
 
         // Encoder rotation buttons
-        if (buttons.Length > BTN_INNER_CW && buttons[BTN_INNER_CW])
+        if (buttons.Length > BTN_INNER_CW && IsNewPress(BTN_INNER_CW, buttons[BTN_INNER_CW]))
             FireEncoderEvent("encoder_inner", 1);
-        if (buttons.Length > BTN_INNER_CCW && buttons[BTN_INNER_CCW])
+        if (buttons.Length > BTN_INNER_CCW && IsNewPress(BTN_INNER_CCW, buttons[BTN_INNER_CCW]))
             FireEncoderEvent("encoder_inner", -1);
-        if (buttons.Length > BTN_OUTER_CW && buttons[BTN_OUTER_CW])
+        if (buttons.Length > BTN_OUTER_CW && IsNewPress(BTN_OUTER_CW, buttons[BTN_OUTER_CW]))
             FireEncoderEvent("encoder_outer", 1);
-        if (buttons.Length > BTN_OUTER_CCW && buttons[BTN_OUTER_CCW])
+        if (buttons.Length > BTN_OUTER_CCW && IsNewPress(BTN_OUTER_CCW, buttons[BTN_OUTER_CCW]))
             FireEncoderEvent("encoder_outer", -1);
 
         // Push button (press and release)
@@ -178,6 +179,13 @@ internal sealed class KnobsterDirectInputDevice : IInputDevice
                 }
             }
         }
+    }
+
+    private bool IsNewPress(int index, bool pressed)
+    {
+        bool wasPressed = _lastRotationState[index];
+        _lastRotationState[index] = pressed;
+        return pressed && !wasPressed;
     }
 
     private void FireEncoderEvent(string control, int delta)
