@@ -65,6 +65,7 @@ public sealed class KnobsterProvider : IDeviceProvider
                         catch (Exception ex)
                         {
                             // Transient failure — allow retry on next call
+                            _dllAvailable = false;
                             _log?.LogWarning(MODULE_ID, "KBPV-W002", $"Knobster DLL check transient failure: {ex.Message}");
                         }
                     }
@@ -269,8 +270,9 @@ public sealed class KnobsterProvider : IDeviceProvider
                 }
                 // Find the matching HidSharp device
                 var hidDevice = HangarControl.Services.Hardware.SafeHidDeviceList.GetHidDevices()
-                    .FirstOrDefault(h => h.VendorID == 0x16D0 && h.ProductID == 0x0E8A);
-                // The hash part of the id is not compared. The first device with the VID/PID is
+                    .FirstOrDefault(h => h.VendorID == 0x16D0 && h.ProductID == 0x0E8A
+                        && $"knobster_hid:{h.DevicePath.GetHashCode():X8}" == descriptor.Id);
+                // The hash part of the id is compared, so the device with the matching path is
                 // used.
                 if (hidDevice != null)
                     return new KnobsterHidDevice(descriptor, hidDevice);
