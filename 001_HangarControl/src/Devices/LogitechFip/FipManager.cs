@@ -73,9 +73,11 @@ public sealed class FipManager
         {
             // A second caller skips creating the thread but still waits below. The wait returns at
             // once after the first start.
-            if (_thread is not null) return;
-            _thread = new Thread(WorkLoop) { IsBackground = true, Name = "FIP manager" };
-            _thread.Start();
+            if (_thread is null)
+            {
+                _thread = new Thread(WorkLoop) { IsBackground = true, Name = "FIP manager" };
+                _thread.Start();
+            }
         }
 
         // The wait happens outside the lock. AddDevice takes _gate during start-up, so holding it
