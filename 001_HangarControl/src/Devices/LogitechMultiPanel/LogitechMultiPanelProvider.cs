@@ -233,10 +233,10 @@ namespace HangarControl.Devices.LogitechMultiPanel
                 }
                 else
                 {
-                    // A third part that is not an integer is taken as a HID device path. This
-                    // lookup matches by path across all HID devices, not only Multi Panels.
+                    // A third part that is not an integer is taken as a HID device path of a
+                    // Multi Panel.
                     string devicePath = split[2];
-                    targetHid = DeviceList.Local.GetHidDevices().FirstOrDefault(d => d.DevicePath == devicePath);
+                    targetHid = DeviceList.Local.GetHidDevices().FirstOrDefault(d => d.DevicePath == devicePath && d.VendorID == LOGITECH_VID && d.ProductID == MULTI_PANEL_PID);
                     if (targetHid == null)
                     {
                         _log?.LogVerbose(

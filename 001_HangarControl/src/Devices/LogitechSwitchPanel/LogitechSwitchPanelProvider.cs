@@ -161,7 +161,7 @@ public sealed class LogitechSwitchPanelProvider : IDeviceProvider
                 // Legacy fallback (in case some profiles used the old path-based ID)
                 var devicePath = idParts[2];
                 targetDevice = DeviceList.Local.GetHidDevices()
-                    .FirstOrDefault(d => d.DevicePath == devicePath);
+                    .FirstOrDefault(d => d.DevicePath == devicePath && d.VendorID == LOGITECH_VID && d.ProductID == SWITCH_PANEL_PID);
                 
                 if (targetDevice is null)
                 {

@@ -212,11 +212,11 @@ if (parts[1] == "pid" && int.TryParse(parts[2], System.Globalization.NumberStyle
                     // Fallback for old ID format (backward compatibility)
                     HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[WinWingProvider] Legacy path lookup");
                     var devicePath = parts[2];
-                    // The legacy lookup matches the path on any vendor. Its fallback takes the
-                    // largest-output interface across all WinWing PIDs, so the opened product can
-                    // differ from the one the id named. In both cases no input interface is
-                    // chosen.
-                    hidDevice = DeviceList.Local.GetHidDevices().FirstOrDefault(d => d.DevicePath == devicePath);
+                    // The legacy lookup matches the path on WinWing devices only. Its fallback
+                    // takes the largest-output interface across all WinWing PIDs, so the opened
+                    // product can differ from the one the id named. In both cases no input
+                    // interface is chosen.
+                    hidDevice = DeviceList.Local.GetHidDevices().FirstOrDefault(d => d.DevicePath == devicePath && d.VendorID == WINWING_VID);
                     
                     // If not found by exact path, try first WinWing device
                     if (hidDevice == null)
