@@ -392,9 +392,9 @@ namespace HangarControl.Devices.WinWing
 
                     case WinWingDisplayAddress.DisplayType.Brightness:
                         if (displayPart == "display")
-                            SetBrightness((int)command.Value, -1);
+                            SetBrightness((int)command.Value, _lastButtonBrightnessPct);
                         else if (displayPart == "buttons")
-                            SetBrightness(-1, (int)command.Value);
+                            SetBrightness(_lastDisplayBrightnessPct, (int)command.Value);
                         break;
 
                     // Legacy names are matched on Kind, not on the address used above.
@@ -435,7 +435,7 @@ namespace HangarControl.Devices.WinWing
                 case "spd":
                     _spdMode = value;
                     _machMode = !value;
-                    _machComma = _machComma && value;
+                    _machComma = !value;
                     _needsUpdate = true;
                     break;
                 case "spd_managed":
@@ -646,6 +646,9 @@ namespace HangarControl.Devices.WinWing
             }
         }
 
+        private int _lastDisplayBrightnessPct;
+        private int _lastButtonBrightnessPct;
+
         /// <summary>
         /// Set FCU brightness and button backlight brightness.
         /// </summary>
@@ -658,6 +661,8 @@ namespace HangarControl.Devices.WinWing
             {
                 displayBrightness = Math.Clamp(displayBrightness, 0, 100);
                 buttonBrightness = Math.Clamp(buttonBrightness, 0, 100);
+                _lastDisplayBrightnessPct = displayBrightness;
+                _lastButtonBrightnessPct = buttonBrightness;
 
                 // Converts percent to 0..255, truncated. Example: 100 gives 255, 50 gives 127, 1
                 // gives 2.
