@@ -731,9 +731,9 @@ public sealed class WinWingPap3Device
             _displayEnabled = false;
             UpdateDisplays();
             ClearAllLeds();
-            SendLedCommand(0x00, 0);
-            SendLedCommand(0x01, 0);
-            SendLedCommand(0x02, 0);
+            SendLedCommand(0x00, _backlightBrightness = 0);
+            SendLedCommand(0x01, _lcdBrightness = 0);
+            SendLedCommand(0x02, _overallLedBrightness = 0);
             SetAtSolenoid(false);
             HcLog.Trace(nameof(WinWingPap3Device), "[PAP3] Device turned off");
         }
@@ -762,6 +762,7 @@ public sealed class WinWingPap3Device
         if (OpenStreams())
         {
             InitializeDisplays();
+            _backlightBrightness = _lcdBrightness = _overallLedBrightness = 0;
             SetBrightness(100, 100, 100);
             ClearAllLeds();
             HcLog.Trace(nameof(WinWingPap3Device), "[PAP3] Device reset complete");
