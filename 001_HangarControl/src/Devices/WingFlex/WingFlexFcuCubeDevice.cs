@@ -200,6 +200,12 @@ namespace HangarControl.Devices.WingFlex
                 _log?.LogWarning(MODULE_ID, "WFFC-031", $"Read thread did not terminate gracefully: {Descriptor.DisplayName}");
                 }
 
+                // Reopen so output reports and a later Start use a live stream.
+                if (!_disposed)
+                {
+                    try { _stream = _hidDevice.TryOpen(out var reopened) ? reopened : null; } catch { _stream = null; }
+                }
+
             _log?.LogVerbose(MODULE_ID, "WFFC-032", $"WingFlex FCU CUBE input stopped: {Descriptor.DisplayName}");
             }
             catch (Exception ex)

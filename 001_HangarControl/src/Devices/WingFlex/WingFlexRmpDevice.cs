@@ -109,6 +109,11 @@ namespace HangarControl.Devices.WingFlex
             try { _stream?.Close(); } catch { }
             if (_readThread != null && !_readThread.Join(2000))
                 _log?.LogWarning(MODULE_ID, "WFRM-031", $"Read thread did not terminate gracefully: {Descriptor.DisplayName}");
+            // Reopen so output reports and a later Start use a live stream.
+            if (!_disposed)
+            {
+                try { _stream = _hidDevice.TryOpen(out var reopened) ? reopened : null; } catch { _stream = null; }
+            }
         }
 
         private void ReadLoop()
