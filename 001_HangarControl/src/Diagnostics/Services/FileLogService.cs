@@ -382,6 +382,16 @@ namespace HangarControl.Diagnostics.Services
                     // buffered tail out so it is never stranded in memory while the app idles.
                     if (Environment.TickCount64 - _lastFlushTick >= IdleFlushMs)
                         await FlushWriterAsync().ConfigureAwait(false);
+                    else
+                    {
+                        using var idle = CancellationTokenSource.CreateLinkedTokenSource(_shutdownCts.Token);
+                        idle.CancelAfter(IdleFlushMs);
+                        try { await reader.WaitToReadAsync(idle.Token).ConfigureAwait(false); }
+                        catch (OperationCanceledException) when (!_shutdownCts.IsCancellationRequested)
+                        {
+                            await FlushWriterAsync().ConfigureAwait(false);
+                        }
+                    }
                 }
             }
             catch (OperationCanceledException) { /* Dispose requested shutdown. */ }
@@ -404,7 +414,7 @@ namespace HangarControl.Diagnostics.Services
                         else
                             try { await WriteEntryAsync(leftover).ConfigureAwait(false); } catch { }
                     }
-                    await FlushWriterAsync().ConfigureAwait(false);
+                    await CloseWriterAsync().ConfigureAwait(false);
                 }
                 catch { }
             }
@@ -686,6 +696,9 @@ namespace HangarControl.Diagnostics.Services
 
         #region Crash records
 
+        // Serialises appends to the crash file so concurrent records do not collide.
+        private readonly SemaphoreSlim _crashFileGate = new(1, 1);
+
         private async Task AppendCrashRecordAsync(LogEntry entry)
         {
             // No crash record once disposal has finished.
@@ -721,7 +734,15 @@ namespace HangarControl.Diagnostics.Services
                 };
                 var path = Path.Combine(LogDirectory, CrashFileName);
                 // One JSON object per line, appended. A failed write drops only that record.
-                await File.AppendAllTextAsync(path, JsonSerializer.Serialize(record) + Environment.NewLine).ConfigureAwait(false);
+                await _crashFileGate.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    await File.AppendAllTextAsync(path, JsonSerializer.Serialize(record) + Environment.NewLine).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _crashFileGate.Release();
+                }
             }
             catch (Exception)
             {
