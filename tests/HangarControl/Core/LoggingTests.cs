@@ -34,6 +34,22 @@ public class LoggingTests
     }
 
     [Fact]
+    public void RecentOldLogsStayWhileTheLoggingFolderIsMissing()
+    {
+        var settings = new LoggingSettings();
+        using var log = new FileLogService(settings);
+        var standalone = Directory.CreateDirectory(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NortaLin", "HangarControl", "logs")).FullName;
+        var recent = Path.Combine(standalone, "app.log");
+        File.WriteAllText(recent, "yesterday's log");
+        Assert.False(Directory.Exists(log.LogDirectory));
+
+        // With no logging folder there is nowhere to archive it, so the old folder stays.
+        LogMigration.Run(log, settings);
+        Assert.True(File.Exists(recent));
+    }
+
+    [Fact]
     public void TroubleshootRunsOutAndSettingsStayInRange()
     {
         var s = new LoggingSettings { Mode = LogMode.Troubleshoot, TroubleshootUntilUtc = DateTime.UtcNow.AddHours(1), RetentionDays = 90, MaxTotalSizeMB = 1 };

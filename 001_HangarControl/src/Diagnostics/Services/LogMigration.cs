@@ -354,8 +354,9 @@ public static class LogMigration
                     {
                         try
                         {
-                            freedBytes += fi.Length;
+                            var length = fi.Length;
                             fi.Delete();
+                            freedBytes += length;
                             deletedFiles++;
                         }
                         catch
@@ -391,8 +392,9 @@ public static class LogMigration
                     }
                     try
                     {
-                        freedBytes += fi.Length;
+                        var length = fi.Length;
                         fi.Delete();
+                        freedBytes += length;
                         deletedFiles++;
                     }
                     catch
@@ -408,7 +410,7 @@ public static class LogMigration
         }
 
         // The old standalone folder goes too; its recent files are in the archive.
-        if (standaloneLogsDir != null)
+        if (standaloneLogsDir != null && (keepers.Count == 0 || Directory.Exists(loggingRoot)))
         {
             try
             {
@@ -417,8 +419,9 @@ public static class LogMigration
                 {
                     try
                     {
-                        freedBytes += fi.Length;
+                        var length = fi.Length;
                         fi.Delete();
+                        freedBytes += length;
                         deletedFiles++;
                     }
                     catch
