@@ -203,7 +203,7 @@ public sealed class ReportOutbox : IReportOutbox
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", envelope.ApiKey);
             }
 
-            var response = await _httpClient.SendAsync(request, ct);
+            using var response = await _httpClient.SendAsync(request, ct);
             // Any status outside 2xx counts as a failure and uses up an attempt.
             return response.IsSuccessStatusCode;
         }
