@@ -677,7 +677,7 @@ public sealed class UnhandledExceptionHandler
                 "HangarControl", "Logs", "CrashReports");
             Directory.CreateDirectory(logDir);
 
-            string bundlePath = Path.Combine(logDir, $"crash_{timestamp}.json");
+            string bundlePath = Path.Combine(logDir, $"crash_{timestamp}_{Guid.NewGuid().ToString("N")[..8]}.json");
             var (workingSetMB, privateMB, totalMemoryMB,
                  threadCount, handleCount) = CollectProcessStats();
 
