@@ -19,6 +19,8 @@ namespace HangarControl.Diagnostics.Services
         private const int WINHTTP_FLAG_SECURE_PROTOCOL_TLS1 = 0x00000080;
         private const int WINHTTP_FLAG_SECURE_PROTOCOL_TLS1_1 = 0x00000200;
         private const int WINHTTP_FLAG_SECURE_PROTOCOL_TLS1_2 = 0x00000800;
+        private const int WINHTTP_QUERY_STATUS_CODE = 19;
+        private const int WINHTTP_QUERY_FLAG_NUMBER = 0x20000000;
 
         [DllImport("winhttp.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr WinHttpOpen(string userAgent, int accessType, string? proxyName, string? proxyBypass, int flags);
@@ -37,6 +39,9 @@ namespace HangarControl.Diagnostics.Services
 
         [DllImport("winhttp.dll", SetLastError = true)]
         private static extern bool WinHttpReceiveResponse(IntPtr request, IntPtr reserved);
+
+        [DllImport("winhttp.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool WinHttpQueryHeaders(IntPtr request, int infoLevel, string? name, ref int buffer, ref int bufferLength, IntPtr index);
 
         [DllImport("winhttp.dll", SetLastError = true)]
         private static extern bool WinHttpQueryDataAvailable(IntPtr request, out int bytesAvailable);
@@ -176,8 +181,7 @@ namespace HangarControl.Diagnostics.Services
                     // Receive response
                     log("WinHTTP: Receiving response...");
                     // This call must follow the write: it completes the request and waits for the
-                    // status line and headers. The status code is not read, so any response that
-                    // arrives leads to a true result.
+                    // status line and headers. Only a 2xx status code leads to a true result.
                     if (!WinHttpReceiveResponse(request, IntPtr.Zero))
                     {
                         int error = Marshal.GetLastWin32Error();
@@ -185,6 +189,15 @@ namespace HangarControl.Diagnostics.Services
                         return false;
                     }
                     log("WinHTTP: Response received");
+
+                    int statusCode = 0;
+                    int statusSize = sizeof(int);
+                    if (!WinHttpQueryHeaders(request, WINHTTP_QUERY_STATUS_CODE | WINHTTP_QUERY_FLAG_NUMBER, null, ref statusCode, ref statusSize, IntPtr.Zero))
+                    {
+                        int error = Marshal.GetLastWin32Error();
+                        log($"ERROR: WinHttpQueryHeaders failed: {error} (0x{error:X})");
+                        return false;
+                    }
 
                     // Read response body
                     var responseBodyBuilder = new StringBuilder();
@@ -207,6 +220,11 @@ namespace HangarControl.Diagnostics.Services
                     // At most 200 characters are logged. A shorter body is logged whole, and an
                     // empty one leaves nothing after the colon.
                     log($"WinHTTP: Response: {responseBody.Substring(0, Math.Min(200, responseBody.Length))}");
+                    if (statusCode < 200 || statusCode >= 300)
+                    {
+                        log($"ERROR: Server returned status {statusCode}");
+                        return false;
+                    }
                     log($"✅ SUCCESS: Crash report sent via WinHTTP!");
 
                     return true;
