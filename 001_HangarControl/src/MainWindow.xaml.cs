@@ -717,6 +717,8 @@ public partial class MainWindow : Window
                 try { HangarControl.Services.WingFlex.WingFlexFcuCubeRuntime.Instance.Stop(); } catch { }
                 try { HangarControl.Services.WingFlex.WingFlexRmpRuntime.Instance.Stop(); } catch { }
                 try { HangarControl.Services.WingFlex.WingFlexDap500Runtime.Instance.Stop(); } catch { }
+                try { HangarControl.Services.DedicatedEncoders.DedicatedEncoderRuntime.Instance.Stop(); } catch { }
+                try { HangarControl.Services.TouchPanel.TouchPanelRuntime.Instance.Stop(false); } catch { }
                 try { HangarControl.Services.DCS.DcsControlService.Instance.Dispose(); } catch { }
             });
 
@@ -1637,10 +1639,11 @@ public partial class MainWindow : Window
             Show();
             Activate();
             // Force to foreground: pulse Topmost so the window comes to the front.
+            var wasTopmost = Topmost;
             Topmost = true;
-            // Turning Topmost on and then off brings the window to the front without leaving it
-            // always on top. This overrides the AlwaysOnTop setting applied in the constructor.
-            Topmost = false;
+            // Turning Topmost on and then back to its previous value brings the window to the front
+            // while keeping the AlwaysOnTop setting applied in the constructor.
+            Topmost = wasTopmost;
             // Give keyboard focus to the restored window.
             this.Focus();
             if (_trayIcon != null)
