@@ -287,9 +287,14 @@ namespace HangarControl.Services
                         MouseOutputService.Release(spec.MouseAction);
                         break;
 
+                    case ActionKind.SimConnect:
+                        // Mirrors EndHold: a digital brake event needs the brakes set back to zero.
+                        if (IsDigitalBrakeEvent(spec.SimEvent))
+                            FanoutZeroBrakes();
+                        break;
+
                     // These kinds have no release of their own; only their chained actions are
                     // released below.
-                    case ActionKind.SimConnect:
                     case ActionKind.StreamDeckPageNav:
                     case ActionKind.XPlaneCommand:
                     case ActionKind.XPlaneDataRef:
