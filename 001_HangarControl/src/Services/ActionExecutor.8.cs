@@ -239,13 +239,13 @@ public static partial class ActionExecutor
     }
 
     /// <summary>
-    /// Sends -16383 to the left, right and combined brake axes.
+    /// Sends 16383 to the left, right and combined brake axes.
     /// </summary>
     internal static void ApplyFullBrakes()
     {
-        TrySendSimEvent("AXIS_LEFT_BRAKE_SET", -16383);
-        TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", -16383);
-        TrySendSimEvent("AXIS_BRAKES_SET", -16383);
+        TrySendSimEvent("AXIS_LEFT_BRAKE_SET", 16383);
+        TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", 16383);
+        TrySendSimEvent("AXIS_BRAKES_SET", 16383);
     }
 
     private enum AxisGroup
