@@ -244,21 +244,21 @@ namespace HangarControl.Services
             {
                 // Zero every known brake axis
                 _logger?.LogVerbose(MODULE_ID, "ACTEX-100", "Fanning out brake zero commands");
-                TrySendSimEvent("AXIS_LEFT_BRAKE_SET", 0);
-                TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", 0);
-                TrySendSimEvent("AXIS_BRAKES_SET", 0);
+                TrySendSimEvent("AXIS_LEFT_BRAKE_SET", -16383);
+                TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", -16383);
+                TrySendSimEvent("AXIS_BRAKES_SET", -16383);
 
                 // Re-send after short delays to overcome transports that require per-frame setting
                 _ = Task.Run(async () =>
                 {
                     await Task.Delay(25).ConfigureAwait(false);
-                    TrySendSimEvent("AXIS_LEFT_BRAKE_SET", 0);
-                    TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", 0);
-                    TrySendSimEvent("AXIS_BRAKES_SET", 0);
+                    TrySendSimEvent("AXIS_LEFT_BRAKE_SET", -16383);
+                    TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", -16383);
+                    TrySendSimEvent("AXIS_BRAKES_SET", -16383);
                     await Task.Delay(50).ConfigureAwait(false);
-                    TrySendSimEvent("AXIS_LEFT_BRAKE_SET", 0);
-                    TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", 0);
-                    TrySendSimEvent("AXIS_BRAKES_SET", 0);
+                    TrySendSimEvent("AXIS_LEFT_BRAKE_SET", -16383);
+                    TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", -16383);
+                    TrySendSimEvent("AXIS_BRAKES_SET", -16383);
                 });
             }
             catch (Exception ex)
@@ -280,8 +280,8 @@ namespace HangarControl.Services
         public static void ReleaseBrakes()
         {
             _logger?.LogVerbose(MODULE_ID, "ACTEX-103", "Auto-releasing brakes on button-up");
-            // -16383 is the bottom of the bipolar range that brake policies scale to. This differs
-            // from the 0 sent by FanoutZeroBrakes. Unlike the fanout, this path does not check
+            // -16383 is the bottom of the bipolar range that brake policies scale to. This matches
+            // the value sent by FanoutZeroBrakes. Unlike the fanout, this path does not check
             // ServiceGate.
             TrySendSimEvent("AXIS_LEFT_BRAKE_SET", -16383);
             TrySendSimEvent("AXIS_RIGHT_BRAKE_SET", -16383);

@@ -121,6 +121,37 @@ public class SimLinkTests
     }
 
     [Fact]
+    public async Task ReleasingADigitalBrakeButtonSetsTheBrakeAxesToReleased()
+    {
+        CoreHome.Create();
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("msfs");
+        try
+        {
+            SimConnectService.WarmUp();
+            await Until(() => SimConnectService.Instance.IsConnected);
+            var link = SimConnectService.Instance.GetRawSimConnect()!;
+            var brakes = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "BRAKES" };
+
+            ActionExecutor.BeginHold(brakes);
+            int before = link.TransmittedEvents.Count;
+            ActionExecutor.EndHold(brakes, false);
+            // The release is sent at once and again after short delays (the link may coalesce
+            // repeats of a value event).
+            await Until(() => link.TransmittedEvents.Skip(before).Any(e => e.Name == "AXIS_BRAKES_SET"));
+            await Task.Delay(300);
+
+            // -16383 is the bottom of the brake axis (released); 0 is its middle.
+            Assert.All(link.TransmittedEvents.Skip(before).Where(e => e.Name.Contains("BRAKE")).ToList(),
+                e => Assert.Equal(unchecked((uint)-16383), e.Data));
+        }
+        finally
+        {
+            ServiceGate.SetOverride(false);
+        }
+    }
+
+    [Fact]
     public async Task A_B_input_event_is_set_on_the_aircraft_through_SimConnect()
     {
         CoreHome.Create();
