@@ -39,6 +39,23 @@ public class AppHangarAndToolsTests
     }
 
     [Fact]
+    public void ARenamedAppIsLoadedOnceUnderItsNewName()
+    {
+        var store = new AppHangarStore();
+        var hangar = new Hangar { Name = "Renames" };
+        var profile = new Profile { Name = "Main" };
+        var app = new LaunchableApp { Name = "Tracker", Path = "tracker.exe" };
+        profile.Applications.Add(app);
+        hangar.Profiles.Add(profile);
+        store.SaveHangar(hangar);
+        app.Name = "Tracker Pro";
+        store.SaveHangar(hangar);
+
+        var loaded = store.LoadAllHangars().Single(h => h.Id == hangar.Id).Profiles.Single();
+        Assert.Equal("Tracker Pro", Assert.Single(loaded.Applications).Name);
+    }
+
+    [Fact]
     public void QuickLaunchConfigRoundTrips()
     {
         var store = new QuickLaunchStore();

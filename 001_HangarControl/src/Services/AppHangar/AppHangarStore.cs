@@ -202,10 +202,10 @@ namespace HangarControl.Services.AppHangar
 					}
 					catch (Exception ex)
 					{
-						Log.Warn($"Failed to rename hangar directory: {ex.Message}. Creating new directory instead.");
-						// When the move fails, the old folder stays on disk and the hangar and its
-						// profiles are written under the new name.
-						Directory.CreateDirectory(targetFolder);
+						Log.Warn($"Failed to rename hangar directory: {ex.Message}.");
+						// When the move fails, the save stops so that no second folder with the
+						// same ID is created.
+						throw;
 					}
 				}
 				else if (existingFolder == null)
@@ -433,8 +433,8 @@ namespace HangarControl.Services.AppHangar
 					}
 					catch (Exception ex)
 					{
-						Log.Warn($"Failed to rename profile directory: {ex.Message}. Creating new directory instead.");
-						Directory.CreateDirectory(targetFolder);
+						Log.Warn($"Failed to rename profile directory: {ex.Message}.");
+						throw;
 					}
 				}
 				else if (existingFolder == null)
@@ -450,9 +450,10 @@ namespace HangarControl.Services.AppHangar
 				if (Directory.Exists(appsFolder))
 				{
 					var currentAppIds = new HashSet<string>(profile.Applications.Select(a => a.Id));
-					// Orphan removal runs before the loop below, so files for IDs still in the
-					// list are kept and then overwritten in place. A file whose ID is no longer
-					// listed is deleted.
+					var currentAppFileNames = new HashSet<string>(profile.Applications.Select(a => $"{a.Id}_{MakeSafeFileName(a.Name)}"), StringComparer.OrdinalIgnoreCase);
+					// Orphan removal runs before the loop below, so files whose names still match
+					// a listed app are kept and then overwritten in place. A file whose ID is no
+					// longer listed, or whose name no longer matches its app, is deleted.
 					var existingAppFiles = Directory.GetFiles(appsFolder, "*.json");
 					foreach (var appFile in existingAppFiles)
 					{
@@ -461,7 +462,7 @@ namespace HangarControl.Services.AppHangar
 						// yields "a1", but an ID of "a_1" would yield "a", would never match, and
 						// its file would be deleted on every save.
 						var appId = fileName.Split('_')[0]; // ID is first part before '_'
-						if (!currentAppIds.Contains(appId))
+						if (!currentAppIds.Contains(appId) || !currentAppFileNames.Contains(fileName))
 						{
 							File.Delete(appFile);
 							Log.Info($"Deleted removed application file: {Path.GetFileName(appFile)}");
