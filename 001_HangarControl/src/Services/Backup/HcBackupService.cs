@@ -777,7 +777,7 @@ namespace HangarControl.Services.Backup
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(root.SettingKey))
+                    if (string.IsNullOrEmpty(root.SettingKey) || !s_capturedPathKeys.Contains(root.SettingKey, StringComparer.Ordinal))
                         continue;
 
                     string wanted = GetJsonString(backupSettings, root.SettingKey);
