@@ -31,8 +31,8 @@ internal sealed class SettingsCache : CacheManager
     private SettingsStore.DiagnosticsSettings _diagnosticsSettings = new();
     private SettingsStore.UiSettings _uiSettings = new();
     /// <summary>
-    /// Set on the first load attempt, whether it succeeds or not, so EnsureLoaded does not retry
-    /// until ClearCache resets it.
+    /// Set on a load attempt; a failed load or ClearCache resets it, so the next getter loads
+    /// again.
     /// </summary>
     private bool _loadAttempted;
 
@@ -238,7 +238,7 @@ internal sealed class SettingsCache : CacheManager
     {
         // Every caller holds SyncLock, which makes this check and the flag set below atomic.
         if (_loadAttempted || IsLoaded) return;
-        // Set before loading, so a failing load is not retried on every read.
+        // Set before loading; a failing load clears it again so the next read retries.
         _loadAttempted = true;
         try
         {
@@ -247,9 +247,11 @@ internal sealed class SettingsCache : CacheManager
             IsLoaded = true;
             LastRefreshTime = DateTime.UtcNow;
         }
-        catch
+        catch (Exception ex)
         {
             // Keep defaults on load failure.
+            _log?.LogVerbose(MODULE_ID, "SC-LOAD-FAIL", $"Settings load failed, defaults kept: {ex.Message}");
+            ClearCache();
         }
     }
 
