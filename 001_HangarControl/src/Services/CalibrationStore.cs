@@ -81,7 +81,11 @@ public sealed class CalibrationStore
             var json = JsonSerializer.Serialize(_root, s_opts);
             SafeWriteAllText(_path, json);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Diagnostics.Services.HcLog.Trace("CalibrationStore", $"[CalibrationStore] Failed to save calibration: {ex.Message}");
+            throw;
+        }
     }
 
     private static void SafeWriteAllText(string path, string contents)

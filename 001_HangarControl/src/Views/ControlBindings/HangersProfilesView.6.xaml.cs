@@ -478,8 +478,9 @@ namespace HangarControl.Views.ControlBindings
                 HangarControl.Services.ControlBindings.ProfileLifecycleService.PurgeDevice(p.Id, ds.Id, ds.Name);
 
                 var cal = new CalibrationStore();
-                // Saving an empty axis array replaces the stored calibration for this device id.
-                cal.Save(ds.Id, Array.Empty<CalibrationStore.AxisCal>());
+                // Saving an empty axis array replaces the stored calibration for this device id. A
+                // failed save (now reported by the store) does not stop the removal's restart below.
+                try { cal.Save(ds.Id, Array.Empty<CalibrationStore.AxisCal>()); } catch { }
 
                 if (HangarControl.Services.GlobalInputRuntime.Instance.IsRunning)
                 {
