@@ -545,7 +545,8 @@ namespace HangarControl.Services.ControlBindings
             foreach (var key in keysToRemove)
             {
                 _state.Map.Remove(key);
-                _state.NameMap.Remove(key);
+                if (string.IsNullOrWhiteSpace(CleanBindingKey(key)))
+                    _state.NameMap.Remove(key);
             }
 
             foreach (var kvp in sanitizedMap)
