@@ -30,6 +30,8 @@ public sealed class AxisBindingStore
 
     private static readonly object _ioLock = new object();
 
+    private static readonly object _itemsLock = new object();
+
     private static readonly JsonSerializerOptions s_json = new JsonSerializerOptions
     {
         WriteIndented = true,
@@ -651,7 +653,11 @@ public sealed class AxisBindingStore
         {
             // Read returns the cached root itself, so the binding handed out and the names
             // normalised below live in the shared cache, and caller edits change it too.
-            AxisBinding axisBinding = Read().Items.FirstOrDefault((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex);
+            AxisBinding axisBinding;
+            lock (_itemsLock)
+            {
+                axisBinding = Read().Items.FirstOrDefault((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex);
+            }
             if (axisBinding != null)
             {
                 if (!string.IsNullOrWhiteSpace(axisBinding.SimEvent))
@@ -701,20 +707,23 @@ public sealed class AxisBindingStore
             Sanitize(b);
             // Saving over a tombstone revives the binding.
             b.Cleared = false;
-            Root root = Read();
-            // Only the first entry with the same device and axis is replaced.
-            int num = root.Items.FindIndex((AxisBinding i) => i.DeviceId == b.DeviceId && i.SourceIndex == b.SourceIndex);
-            if (num >= 0)
+            lock (_itemsLock)
             {
-                root.Items[num] = b;
-                App.Logger?.LogVerbose("ControlBindings", "CB-1703", $"Axis binding updated for device '{b.DeviceId}' axis {b.SourceIndex}");
+                Root root = Read();
+                // Only the first entry with the same device and axis is replaced.
+                int num = root.Items.FindIndex((AxisBinding i) => i.DeviceId == b.DeviceId && i.SourceIndex == b.SourceIndex);
+                if (num >= 0)
+                {
+                    root.Items[num] = b;
+                    App.Logger?.LogVerbose("ControlBindings", "CB-1703", $"Axis binding updated for device '{b.DeviceId}' axis {b.SourceIndex}");
+                }
+                else
+                {
+                    root.Items.Add(b);
+                    App.Logger?.LogVerbose("ControlBindings", "CB-1704", $"Axis binding created for device '{b.DeviceId}' axis {b.SourceIndex}");
+                }
+                Write(root);
             }
-            else
-            {
-                root.Items.Add(b);
-                App.Logger?.LogVerbose("ControlBindings", "CB-1704", $"Axis binding created for device '{b.DeviceId}' axis {b.SourceIndex}");
-            }
-            Write(root);
         }
         catch (Exception arg)
         {
@@ -729,15 +738,18 @@ public sealed class AxisBindingStore
     {
         try
         {
-            Root root = Read();
-            root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex);
-            root.Items.Add(new AxisBinding
+            lock (_itemsLock)
             {
-                DeviceId = deviceId,
-                SourceIndex = sourceIndex,
-                Cleared = true
-            });
-            Write(root);
+                Root root = Read();
+                root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex);
+                root.Items.Add(new AxisBinding
+                {
+                    DeviceId = deviceId,
+                    SourceIndex = sourceIndex,
+                    Cleared = true
+                });
+                Write(root);
+            }
             App.Logger?.LogVerbose("ControlBindings", "CB-1707", $"Axis binding tombstoned for device '{deviceId}' axis {sourceIndex}");
         }
         catch (Exception arg)
@@ -750,12 +762,15 @@ public sealed class AxisBindingStore
     {
         try
         {
-            Root root = Read();
-            // The file is written only when something was removed.
-            if (root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex) > 0)
+            lock (_itemsLock)
             {
-                Write(root);
-                App.Logger?.LogVerbose("ControlBindings", "CB-1706", $"Axis binding cleared for device '{deviceId}' axis {sourceIndex}");
+                Root root = Read();
+                // The file is written only when something was removed.
+                if (root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId && i.SourceIndex == sourceIndex) > 0)
+                {
+                    Write(root);
+                    App.Logger?.LogVerbose("ControlBindings", "CB-1706", $"Axis binding cleared for device '{deviceId}' axis {sourceIndex}");
+                }
             }
         }
         catch (Exception arg)
@@ -768,12 +783,15 @@ public sealed class AxisBindingStore
     {
         try
         {
-            Root root = Read();
-            int num = root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId);
-            if (num > 0)
+            lock (_itemsLock)
             {
-                Write(root);
-                App.Logger?.LogVerbose("ControlBindings", "CB-1708", $"Removed {num} axis binding(s) for device '{deviceId}'");
+                Root root = Read();
+                int num = root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId);
+                if (num > 0)
+                {
+                    Write(root);
+                    App.Logger?.LogVerbose("ControlBindings", "CB-1708", $"Removed {num} axis binding(s) for device '{deviceId}'");
+                }
             }
         }
         catch (Exception arg)
@@ -788,14 +806,17 @@ public sealed class AxisBindingStore
         try
         {
             // Each axis index is loaded once; with duplicate entries the first one wins.
-            foreach (int item in (from i in Read().Items
-                where i.DeviceId == deviceId
-                select i.SourceIndex).Distinct().OrderBy((int i) => i).ToList())
+            lock (_itemsLock)
             {
-                AxisBinding axisBinding = Load(deviceId, item);
-                if (axisBinding != null)
+                foreach (int item in (from i in Read().Items
+                    where i.DeviceId == deviceId
+                    select i.SourceIndex).Distinct().OrderBy((int i) => i).ToList())
                 {
-                    list.Add(axisBinding);
+                    AxisBinding axisBinding = Load(deviceId, item);
+                    if (axisBinding != null)
+                    {
+                        list.Add(axisBinding);
+                    }
                 }
             }
         }
@@ -810,7 +831,10 @@ public sealed class AxisBindingStore
     {
         try
         {
-            return Read().Items.Select((AxisBinding i) => i.DeviceId).Distinct().ToList();
+            lock (_itemsLock)
+            {
+                return Read().Items.Select((AxisBinding i) => i.DeviceId).Distinct().ToList();
+            }
         }
         catch
         {
