@@ -33,4 +33,12 @@ public class AxisMathTests
         Assert.Equal(0.5, AxisMath.ApplyFlats(0.45, flats), 6);
         Assert.Equal(0.75, AxisMath.ApplyFlats(0.8, flats), 6);
     }
+
+    [Fact]
+    public void AFlatAtTheEndOfTheTravelStretchesOnlyTheRestWithin()
+    {
+        // A detent centred on 0 covers 0..0.1; the other 0.9 of travel fills the output.
+        var flats = new List<(double, double)> { (0, 20) };
+        Assert.Equal(0.5, AxisMath.ApplyFlats(0.55, flats), 6);
+    }
 }

@@ -111,11 +111,17 @@ public static class AxisMath
         if (x01 >= 1.0) return 1.0;
 
         double totalFlatFraction = 0.0;
+        double flatEnd = 0.0;
         for (int i = 0; i < flats.Count; i++)
         {
             double w = flats[i].widthPct / 100.0;
             if (w <= 0.0) continue;
-            totalFlatFraction += w;
+            double c = flats[i].center / 100.0;
+            double s = Math.Max(flatEnd, c - (w * 0.5));
+            double e = c + (w * 0.5);
+            if (e <= s) continue;
+            totalFlatFraction += Math.Min(1.0, e) - Math.Min(1.0, s);
+            flatEnd = e;
         }
 
         if (totalFlatFraction <= 0.0) return x01;
