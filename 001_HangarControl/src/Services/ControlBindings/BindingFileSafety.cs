@@ -446,7 +446,11 @@ public static class BindingFileSafety
                 && File.Exists(existing))
                 return existing;
 
-            string aside = $"{path}.corrupt-{DateTime.Now:yyyyMMdd-HHmmss}";
+            string stamped = $"{path}.corrupt-{DateTime.Now:yyyyMMdd-HHmmss}";
+            string aside = stamped;
+            // A second damaged copy within the same second gets a numbered name of its own.
+            for (int n = 1; File.Exists(aside); n++)
+                aside = $"{stamped}-{n}";
             // Copy rather than move: the original stays in place until a restore or a delete
             // replaces it.
             File.Copy(path, aside, overwrite: true);
