@@ -53,6 +53,30 @@ public class BindingScriptTests
     }
 
     [Fact]
+    public async Task TryingAnIfRowWithAKeyInItsThenChainIsTurnedDown()
+    {
+        CoreHome.Create();
+        var profile = Guid.NewGuid();
+        var ctx = new ProfileContext { ProfileId = profile, ProfileName = "Test", Chain = new() { profile } };
+        var stick = new ScriptDevice
+        {
+            Id = Guid.NewGuid(), Name = "Stick", DisplayName = "Stick", ShortId = "5717c4a1",
+            Scriptable = true, Present = true, ButtonCount = 12,
+        };
+        stick.BaseScopedId = ScopedIds.ForDevice(profile, stick.Id);
+        ctx.Devices.Add(stick);
+        const string script = """
+            { "hcBindingScript": 1, "sim": "msfs", "bindings": [
+              { "device": "5717c4a1", "button": 3, "action": { "key": "G" }, "if": { "flag": "Gear" } },
+              { "device": "5717c4a1", "button": 4, "action": [ { "hcvar": "Mode", "op": "inc", "value": 1 }, { "key": "G" } ], "if": { "flag": "Gear" } }
+            ] }
+            """;
+
+        foreach (var row in Check(script, ctx, new AircraftNames()).Rows)
+            Assert.StartsWith("Keyboard keys can't be tried", await TryRowAsync(row, "msfs"));
+    }
+
+    [Fact]
     public void AScriptOfAnotherKindIsTurnedAwayWhole()
     {
         var ctx = new ProfileContext { ProfileId = Guid.NewGuid() };

@@ -128,6 +128,12 @@ namespace HangarControl.Services.ControlBindings
             // connected.
             var kinds = new List<ActionKind>();
             if (row.Single != null) kinds.Add(row.Single.Kind);
+            if (row.TryThen != null)
+            {
+                // The then-chain carries the rest of an "if" row's steps as chained actions.
+                kinds.Add(row.TryThen.Kind);
+                kinds.AddRange((row.TryThen.ChainedActions ?? new()).Where(a => a != null).Select(a => a.Kind));
+            }
             foreach (var list in new[] { row.Sequence, row.ToggleOn, row.ToggleOff, StepsOf(row.StepList) })
             {
                 if (list == null) continue;
