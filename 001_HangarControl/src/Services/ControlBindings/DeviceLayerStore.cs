@@ -261,12 +261,15 @@ public class DeviceLayerStore
     {
         try
         {
-            var root = ReadRoot();
-            // Keys are matched case-insensitively, so every stored spelling that differs only in
-            // case is replaced by this one entry.
-            root.Devices.RemoveAll(d => string.Equals(d.DeviceKey, config.DeviceKey, StringComparison.OrdinalIgnoreCase));
-            root.Devices.Add(config);
-            WriteRoot(root);
+            lock (s_ioLock)
+            {
+                var root = ReadRoot();
+                // Keys are matched case-insensitively, so every stored spelling that differs only in
+                // case is replaced by this one entry.
+                root.Devices.RemoveAll(d => string.Equals(d.DeviceKey, config.DeviceKey, StringComparison.OrdinalIgnoreCase));
+                root.Devices.Add(config);
+                WriteRoot(root);
+            }
         }
         catch (Exception ex) { HcLog.Trace(nameof(DeviceLayerStore), $"[DeviceLayerStore] Failed to save config: {ex.Message}"); }
     }
@@ -275,9 +278,12 @@ public class DeviceLayerStore
     {
         try
         {
-            var root = ReadRoot();
-            root.Devices.RemoveAll(d => string.Equals(d.DeviceKey, deviceKey, StringComparison.OrdinalIgnoreCase));
-            WriteRoot(root);
+            lock (s_ioLock)
+            {
+                var root = ReadRoot();
+                root.Devices.RemoveAll(d => string.Equals(d.DeviceKey, deviceKey, StringComparison.OrdinalIgnoreCase));
+                WriteRoot(root);
+            }
         }
         catch (Exception ex) { HcLog.Trace(nameof(DeviceLayerStore), $"[DeviceLayerStore] Failed to delete config: {ex.Message}"); }
     }
@@ -313,18 +319,21 @@ public class DeviceLayerStore
                 config = new DeviceLayerConfig();
             }
             
-            var root = ReadRoot();
-            // Only the first device config that already holds a layer with this Id is updated. A
-            // layer found in no config is not added anywhere.
-            var existingConfig = root.Devices.Find(d => d.Layers.Any(l => l.Id == layer.Id));
-            if (existingConfig != null)
+            lock (s_ioLock)
             {
-                var idx = existingConfig.Layers.FindIndex(l => l.Id == layer.Id);
-                if (idx >= 0) existingConfig.Layers[idx] = layer;
-                else existingConfig.Layers.Add(layer);
+                var root = ReadRoot();
+                // Only the first device config that already holds a layer with this Id is updated. A
+                // layer found in no config is not added anywhere.
+                var existingConfig = root.Devices.Find(d => d.Layers.Any(l => l.Id == layer.Id));
+                if (existingConfig != null)
+                {
+                    var idx = existingConfig.Layers.FindIndex(l => l.Id == layer.Id);
+                    if (idx >= 0) existingConfig.Layers[idx] = layer;
+                    else existingConfig.Layers.Add(layer);
+                }
+
+                WriteRoot(root);
             }
-            
-            WriteRoot(root);
         }
         catch (Exception ex) { HcLog.Trace(nameof(DeviceLayerStore), $"[DeviceLayerStore] Failed to save layer: {ex.Message}"); }
     }
