@@ -296,9 +296,9 @@ namespace HangarControl.Services.ControlBindings
                     }
                 }
 
-                // This flat-field check runs whether or not the flag has triggers. Legacy Hold
+                // This flat-field check runs only when the flag has no triggers. Legacy Hold
                 // mirrors the button: ON while pressed, OFF on release.
-                if (flag.Type == FlagStore.TriggerType.Hardware &&
+                if (flag.Triggers.Count == 0 && flag.Type == FlagStore.TriggerType.Hardware &&
                     DeviceIdAliases.Same(flag.DeviceId, deviceId) &&
                     flag.ButtonIndex == buttonIndex &&
                     string.Equals(flag.PressType, pressType, StringComparison.OrdinalIgnoreCase))
