@@ -8,6 +8,7 @@ public sealed class CalibrationStore
     private static readonly JsonSerializerOptions s_opts = new() { WriteIndented = true };
     private readonly string _path;
     private Root _root = new();
+    private bool _loadFailed;
 
     public CalibrationStore()
     {
@@ -56,8 +57,9 @@ public sealed class CalibrationStore
 
     private void TryLoad()
     {
-        // An unreadable or malformed file leaves the store empty, and the next save overwrites
-        // that file.
+        // A malformed file leaves the store empty, and the next save overwrites that file. A
+        // file that can't be read leaves it empty too, but saves are then refused so they don't
+        // wipe it.
         try
         {
             if (File.Exists(_path))
@@ -71,13 +73,15 @@ public sealed class CalibrationStore
                 _root.PerInstance = new Dictionary<string, List<AxisCal>>(_root.PerInstance ?? [], StringComparer.OrdinalIgnoreCase);
             }
         }
-        catch { _root = new Root(); }
+        catch (JsonException) { _root = new Root(); }
+        catch { _root = new Root(); _loadFailed = true; }
     }
 
     private void Save()
     {
         try
         {
+            if (_loadFailed) throw new IOException("calibrations.json could not be read, so it was not written over.");
             var json = JsonSerializer.Serialize(_root, s_opts);
             SafeWriteAllText(_path, json);
         }

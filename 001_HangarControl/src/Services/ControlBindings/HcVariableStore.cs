@@ -11,6 +11,7 @@ namespace HangarControl.Services.ControlBindings
     {
         private readonly string _path;
         private static readonly JsonSerializerOptions s_json = new() { WriteIndented = true };
+        private bool _readFailed;
 
         public HcVariableStore()
         {
@@ -23,14 +24,17 @@ namespace HangarControl.Services.ControlBindings
 
         private Root ReadRoot()
         {
+            _readFailed = false;
             try
             {
-                // A missing or unreadable file is treated as having no variables.
+                // A missing or malformed file is treated as having no variables. A file that
+                // can't be read is marked, so Save and Delete don't write over it.
                 if (!File.Exists(_path)) return new Root();
                 return JsonSerializer.Deserialize<Root>(File.ReadAllText(_path), s_json)
                     ?? new Root();
             }
-            catch { return new Root(); }
+            catch (JsonException) { return new Root(); }
+            catch { _readFailed = true; return new Root(); }
         }
 
         private void WriteRoot(Root root)
@@ -104,6 +108,7 @@ namespace HangarControl.Services.ControlBindings
         public void Save(HcVariableDefinition variable)
         {
             var root = ReadRoot();
+            if (_readFailed) { HcLog.Trace("HcVariableStore", "[HcVariableStore] Read failed, save skipped"); return; }
             // Matching is case-insensitive, so saving replaces any same-named entry and moves it
             // to the end.
             root.Variables.RemoveAll(v => v.Name.Equals(variable.Name, StringComparison.OrdinalIgnoreCase));
@@ -114,6 +119,7 @@ namespace HangarControl.Services.ControlBindings
         public void Delete(string name)
         {
             var root = ReadRoot();
+            if (_readFailed) { HcLog.Trace("HcVariableStore", "[HcVariableStore] Read failed, delete skipped"); return; }
             root.Variables.RemoveAll(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             WriteRoot(root);
         }
