@@ -149,7 +149,7 @@ namespace HangarControl.Services.ControlBindings
         {
             var filePath = GetGlobalFilePath();
             // This may be the shared cached instance, so the edits below change the cache before
-            // the save. A missing or unreadable file loads as empty, and the save then writes only
+            // the save. A missing or malformed file loads as empty, and the save then writes only
             // this change.
             var data = LoadGlobalData();
 
@@ -376,7 +376,7 @@ namespace HangarControl.Services.ControlBindings
                     }
                 }
             }
-            catch
+            catch (JsonException)
             {
                 // Ignore errors
             }
@@ -430,7 +430,7 @@ namespace HangarControl.Services.ControlBindings
                     }
                 }
             }
-            catch
+            catch (JsonException)
             {
                 // Ignore errors
             }
