@@ -205,8 +205,10 @@ namespace HangarControl.Services.ControlBindings
 
                 foreach ( var srcDev in srcDevices )
                 {
-                    var srcBase     = ScopedIds.ForDevice( sourceProfileId, srcDev.Id );
-                    var targetBase  = ScopedIds.ForDevice( targetProfileId, srcDev.Id );
+                    var bindingKey  = HangarControl.Views.ControlBindings.DeviceConfigView
+                                                   .GetBindingKeyForDeviceStatic( srcDev.Id, srcDev.DisplayName );
+                    var srcBase     = ScopedIds.ForDevice( sourceProfileId, bindingKey );
+                    var targetBase  = ScopedIds.ForDevice( targetProfileId, bindingKey );
 
                     // Base bindings are copied for every device, even those without a layer config
                     // that the check below skips.
