@@ -207,9 +207,9 @@ public static class ProgressiveAxisRampService
     {
         // Only the 0→1 transition creates a timer. A due time of 0 makes the first tick run
         // immediately.
-        if (Interlocked.CompareExchange(ref _timerRunning, 1, 0) == 0)
+        lock (_timerLock)
         {
-            lock (_timerLock)
+            if (Interlocked.CompareExchange(ref _timerRunning, 1, 0) == 0)
             {
                 _tickTimer?.Dispose();
                 _tickTimer = new Timer(OnTick, null, 0, TickIntervalMs);
@@ -222,17 +222,14 @@ public static class ProgressiveAxisRampService
     /// </summary>
     private static void StopTimerIfIdle()
     {
-        if (_activeRamps.IsEmpty)
+        lock (_timerLock)
         {
             // Only the 1→0 transition disposes the timer, so a concurrent stop cannot dispose it
             // twice.
-            if (Interlocked.CompareExchange(ref _timerRunning, 0, 1) == 1)
+            if (_activeRamps.IsEmpty && Interlocked.CompareExchange(ref _timerRunning, 0, 1) == 1)
             {
-                lock (_timerLock)
-                {
-                    _tickTimer?.Dispose();
-                    _tickTimer = null;
-                }
+                _tickTimer?.Dispose();
+                _tickTimer = null;
             }
         }
     }
