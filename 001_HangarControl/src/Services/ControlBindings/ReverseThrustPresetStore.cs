@@ -62,6 +62,13 @@ namespace HangarControl.Services.ControlBindings
             }
         }
 
+        private List<ReverseThrustProfile> ReadPresetsForWrite()
+        {
+            if (!File.Exists(_path)) return new();
+            var json = File.ReadAllText(_path);
+            return JsonSerializer.Deserialize<Root>(json, s_json)?.Presets ?? new();
+        }
+
         /// <summary>Returns built-ins + user presets combined.</summary>
         public List<ReverseThrustProfile> LoadAllPresets()
         {
@@ -74,10 +81,10 @@ namespace HangarControl.Services.ControlBindings
         /// <summary>Save or overwrite a user preset by name.</summary>
         public void SaveUserPreset(ReverseThrustProfile profile)
         {
-            var presets = LoadUserPresets();
+            var presets = ReadPresetsForWrite();
             // Replaces by name, ignoring case, so saving "my preset" over "My Preset" leaves one
-            // entry, now at the end. If the file cannot be read, the list starts empty and the
-            // write keeps only this preset.
+            // entry, now at the end. If the file cannot be read, the error reaches the caller and
+            // nothing is written.
             presets.RemoveAll(p => p.PresetName.Equals(profile.PresetName, StringComparison.OrdinalIgnoreCase));
             presets.Add(profile);
             WriteRoot(new Root { Presets = presets });
@@ -86,7 +93,7 @@ namespace HangarControl.Services.ControlBindings
         /// <summary>Delete a user preset by name.</summary>
         public void DeleteUserPreset(string presetName)
         {
-            var presets = LoadUserPresets();
+            var presets = ReadPresetsForWrite();
             presets.RemoveAll(p => p.PresetName.Equals(presetName, StringComparison.OrdinalIgnoreCase));
             WriteRoot(new Root { Presets = presets });
         }
@@ -137,9 +144,10 @@ namespace HangarControl.Services.ControlBindings
             }
             catch (Exception ex)
             {
-                // Failures are only traced, not rethrown, so save and delete return normally even
-                // when nothing was written.
+                // Failures are traced and rethrown, so save and delete report when nothing was
+                // written.
                 HcLog.Trace(nameof(ReverseThrustPresetStore), $"[ReverseThrustPresetStore] Write failed: {ex.Message}");
+                throw;
             }
         }
     }
