@@ -159,4 +159,20 @@ public class DcsLinkTests
         Assert.Equal(3002, library.GetCommand("Mod-Jet", "CANOPY")!.CommandCode);
         Assert.Equal("Canopy", Assert.Single(library.GetAircraft("Mod-Jet")!.Commands).DisplayName);
     }
+
+    [Fact]
+    public void ACustomCommandFileLockedDuringALibraryLoadKeepsItsCommandsOnTheNextSave()
+    {
+        CoreHome.Create();
+        CustomDcsCommandStore.AddOrUpdate("Locked-Jet", new() { Id = "GEAR", DisplayName = "Gear" });
+        CustomDcsCommandStore.InvalidateAll();
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "HangarControl", "DCS", "CustomCommands", "Locked-Jet.json");
+        // Another program holds the file while the library loads.
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            AircraftLibraryService.Instance.Reload();
+
+        CustomDcsCommandStore.AddOrUpdate("Locked-Jet", new() { Id = "FLAPS", DisplayName = "Flaps" });
+        Assert.Equal(new[] { "GEAR", "FLAPS" }, CustomDcsCommandStore.LoadForAircraft("Locked-Jet").Select(c => c.Id));
+    }
 }

@@ -109,9 +109,14 @@ namespace HangarControl.Services.DCS.AircraftLibrary
                     _cache[aircraftId] = list;
                     return new List<CustomDcsCommandEntry>(list);
                 }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // A file that cannot be read is not cached, so a later save cannot overwrite it.
+                    throw;
+                }
                 catch
                 {
-                    // An unreadable or unparsable file is cached as empty. It is not retried until
+                    // An unparsable file is cached as empty. It is not retried until
                     // InvalidateCache or InvalidateAll.
                     var empty = new List<CustomDcsCommandEntry>();
                     _cache[aircraftId] = empty;
@@ -144,22 +149,28 @@ namespace HangarControl.Services.DCS.AircraftLibrary
 
         public static void AddOrUpdate(string aircraftId, CustomDcsCommandEntry entry)
         {
-            var list = LoadForAircraft(aircraftId);
-            // Ids match ignoring case, so "abc" replaces an existing "ABC".
-            var idx = list.FindIndex(c => string.Equals(c.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
-            if (idx >= 0) list[idx] = entry;
-            else list.Add(entry);
-            SaveForAircraft(aircraftId, list);
+            lock (_lock)
+            {
+                var list = LoadForAircraft(aircraftId);
+                // Ids match ignoring case, so "abc" replaces an existing "ABC".
+                var idx = list.FindIndex(c => string.Equals(c.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
+                if (idx >= 0) list[idx] = entry;
+                else list.Add(entry);
+                SaveForAircraft(aircraftId, list);
+            }
         }
 
         public static bool Remove(string aircraftId, string commandId)
         {
-            var list = LoadForAircraft(aircraftId);
-            // Removes every case-insensitive match, not just the first. The file is rewritten only
-            // when something was removed.
-            var removed = list.RemoveAll(c => string.Equals(c.Id, commandId, StringComparison.OrdinalIgnoreCase));
-            if (removed > 0) SaveForAircraft(aircraftId, list);
-            return removed > 0;
+            lock (_lock)
+            {
+                var list = LoadForAircraft(aircraftId);
+                // Removes every case-insensitive match, not just the first. The file is rewritten only
+                // when something was removed.
+                var removed = list.RemoveAll(c => string.Equals(c.Id, commandId, StringComparison.OrdinalIgnoreCase));
+                if (removed > 0) SaveForAircraft(aircraftId, list);
+                return removed > 0;
+            }
         }
 
         public static bool IsCustomCommand(string aircraftId, string commandId)
