@@ -31,6 +31,19 @@ public class DcsPluginDeploymentTests
     }
 
     [Fact]
+    public void AnExportLuaThatCannotBeRewrittenKeepsThePluginItLoads()
+    {
+        var savedGames = Directory.CreateTempSubdirectory("dcs-saved-games").FullName;
+        Directory.CreateDirectory(Path.Combine(savedGames, "Scripts"));
+        Assert.True(DcsPluginDeploymentService.Deploy(savedGames).Success);
+
+        // Another program holds Export.lua, so the hook line cannot be taken out.
+        using (new FileStream(Path.Combine(savedGames, "Scripts", "Export.lua"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(DcsPluginDeploymentService.Undeploy(savedGames).Success);
+        Assert.True(DcsPluginDeploymentService.IsDeployed(savedGames));
+    }
+
+    [Fact]
     public void AFolderThatIsNotThereIsRefused()
     {
         var missing = Path.Combine(Path.GetTempPath(), "dcs-" + Guid.NewGuid().ToString("N"));

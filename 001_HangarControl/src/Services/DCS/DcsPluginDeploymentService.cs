@@ -466,7 +466,7 @@ public static class DcsPluginDeploymentService
         {
             var scriptsDir = Path.Combine(dcsSavedGamesPath, "Scripts");
             // The hook line comes out of Export.lua before the folder it points at is deleted.
-            // RemoveExportHook logs its own errors instead of throwing.
+            // RemoveExportHook logs its own errors and then throws, so the folder is kept.
             RemoveExportHook(scriptsDir);
 
             var pluginDir = Path.Combine(scriptsDir, PLUGIN_FOLDER);
@@ -620,6 +620,7 @@ public static class DcsPluginDeploymentService
         catch (Exception ex)
         {
             _log?.LogWarning(MODULE_ID, "DPD-W04", $"Failed to clean Export.lua: {ex.Message}");
+            throw;
         }
     }
 
@@ -1045,7 +1046,16 @@ function HCConnection.send(msg)
             math.floor(len / 65536) % 256,
             math.floor(len / 16777216) % 256
         )
-        client:send(lenBytes .. json)
+        local data = lenBytes .. json
+        local sent = 0
+        while sent < #data do
+            local last, err, partialLast = client:send(data, sent + 1)
+            local upTo = last or partialLast or sent
+            if upTo <= sent then
+                error(err or ""send failed"")
+            end
+            sent = upTo
+        end
     end)
     
     if not success then
