@@ -41,6 +41,21 @@ public class DeviceRulesTests
     }
 
     [Fact]
+    public void A_duplicated_profile_keeps_the_RoteAir_speed_settings()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid(), copy = Guid.NewGuid();
+        var store = new DedicatedEncoderBindingsStore();
+        store.Save(profile, new DedicatedEncoderBindingsStore.State(new() { "ded:16d0:4751" }, new())
+        {
+            DeviceSettings = new() { ["ded:16d0:4751"] = new() { Speed = 5 } }
+        });
+        store.DuplicateToProfile(profile, copy);
+
+        Assert.Equal((1, 3), store.Load(copy).DeviceSettings!["ded:16d0:4751"].GetSpeedFactors());
+    }
+
+    [Fact]
     public void Replaced_controller_ids_resolve_through_chained_aliases()
     {
         CoreHome.Create();

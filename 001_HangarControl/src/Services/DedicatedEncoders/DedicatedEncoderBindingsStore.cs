@@ -251,8 +251,8 @@ public sealed class DedicatedEncoderBindingsStore
     };
 
     /// <summary>
-    /// Any exception, including one thrown by the migration Save, ends in the catch and yields an
-    /// empty state rather than propagating.
+    /// Any read or parse exception ends in the catch and yields an empty state rather than
+    /// propagating; a failed migration Save still returns the migrated state.
     /// </summary>
     public State Load(Guid profileId)
     {
@@ -294,7 +294,14 @@ public sealed class DedicatedEncoderBindingsStore
             // Writing only when an id changed keeps ordinary loads from touching the file.
             if (needsSave)
             {
-                Save(profileId, s);
+                try
+                {
+                    Save(profileId, s);
+                }
+                catch
+                {
+                    // Keep the state that was read; the rewrite is retried on a later load.
+                }
             }
             
             return s;
@@ -348,7 +355,10 @@ public sealed class DedicatedEncoderBindingsStore
         var copy = new State(
             new List<string>(s.EnabledDevices),
             s.Bindings.Select(b => b.Clone()).ToList()
-        );
+        )
+        {
+            DeviceSettings = s.DeviceSettings?.ToDictionary(kv => kv.Key, kv => kv.Value.Clone())
+        };
         // Overwrites any existing bindings file of the target profile.
         Save(targetProfileId, copy);
     }
