@@ -200,10 +200,16 @@ public sealed class DedicatedEncoderDevice : IDisposable
                 if (readFailures > 10)
                 {
                     if (_logger != null) _logger.LogError(MODULE_ID, "DED-E002", $"Too many consecutive errors for {DisplayName}, stopping", ex);
+                    try { _stream?.Close(); } catch { }
+                    _stream = null;
                     _running = false;
                     break;
                 }
                 Thread.Sleep(10);
+            }
+            catch (Exception) when (!_running)
+            {
+                break; // stream closed by Stop
             }
         }
 
