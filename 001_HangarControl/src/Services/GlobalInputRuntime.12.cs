@@ -110,6 +110,13 @@ namespace HangarControl.Services
                                     }
                                 }
                             }
+                            // A queued retry for this button is now satisfied: free it and start the cooldown.
+                            if (buttonIndex >= 0 && buttonIndex < _retryQueue!.Length && _retryQueue[buttonIndex] != null)
+                            {
+                                _retryQueue[buttonIndex] = null;
+                                if (buttonIndex < _lastRetrySuccessTicks.Length)
+                                    _lastRetrySuccessTicks[buttonIndex] = nowTicks;
+                            }
                             // Null here means the actions already ran, not that nothing matched.
                             // With no match, AllMatch falls through to the same retry and primary
                             // handling as FirstMatch.
@@ -347,6 +354,11 @@ namespace HangarControl.Services
                     {
                         HcLog.Trace(MODULE_ID, $"[Retry] Button {i}: Timeout after {elapsedMs:F0}ms (max={entry.TimeoutMs}ms)");
                         _retryQueue[i] = null;
+                        if (entry.Action != null && entry.Action.Kind != ButtonBindingStore.ActionKind.None)
+                        {
+                            HcLog.Trace(MODULE_ID, $"[Retry] Button {i}: Falling back to primary action ({entry.Action.Kind})");
+                            ActionExecutor.Execute(entry.Action);
+                        }
                         continue;
                     }
 
