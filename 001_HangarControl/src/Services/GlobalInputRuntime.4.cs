@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
@@ -108,7 +109,12 @@ namespace HangarControl.Services
             }
 
             // 🧩 Push freshly generated key mappings to Stream Deck
-            try { StreamDeckPluginService.Instance.PushAllKeyConfigsAsync(); }
+            try
+            {
+                StreamDeckPluginService.Instance.PushAllKeyConfigsAsync().ContinueWith(
+                    t => _logger?.LogWarning(MODULE_ID, "GIR-W103", $"Stream Deck key config repush failed: {t.Exception?.GetBaseException().Message}"),
+                    TaskContinuationOptions.OnlyOnFaulted);
+            }
             catch (Exception ex)
             {
                 _logger?.LogWarning(MODULE_ID, "GIR-W103", $"Stream Deck key config repush failed: {ex.Message}");

@@ -166,7 +166,13 @@ namespace HangarControl.Services
                         $"EncoderRuntime profile update after sync failed: {ex.Message}");
                 }
 
-                try { StreamDeckPluginService.Instance.PushAllKeyConfigsAsync(); }
+                try
+                {
+                    StreamDeckPluginService.Instance.PushAllKeyConfigsAsync().ContinueWith(
+                        t => _logger?.LogWarning(MODULE_ID, "GIR-W-SYNC3",
+                            $"Stream Deck key config repush after sync failed: {t.Exception?.GetBaseException().Message}"),
+                        TaskContinuationOptions.OnlyOnFaulted);
+                }
                 catch (Exception ex)
                 {
                     _logger?.LogWarning(MODULE_ID, "GIR-W-SYNC3",
