@@ -531,10 +531,10 @@ public sealed partial class GlobalInputRuntime : IDisposable
     // Re-read the hangars + repopulate _windowToggleBindings.
     public void RefreshWindowToggleBindings()
     {
-        // Both caches are cleared before the load. A failed load leaves them empty, or filled only
-        // up to the failing app, until the next refresh.
-        _windowToggleBindings.Clear();
-        _windowToggleLabels.Clear();
+        // Both caches are built into new dictionaries and swapped in after the load. A failed load
+        // leaves them empty, or filled only up to the failing app, until the next refresh.
+        var newBindings = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<(System.Guid hangarId, System.Guid profileId, string appId)>>();
+        var newLabels = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
         try
         {
             // Every assigned trigger (Short Press, Long Press, On Release,
@@ -556,10 +556,10 @@ public sealed partial class GlobalInputRuntime : IDisposable
                         // in GetWindowToggleClaims and IsButtonConsumedByWindowToggle.
                         string key = $"{deviceId}|{app.ToggleBinding.ButtonIndex}|" +
                                      $"{(int)app.ToggleBinding.Trigger}";
-                        if (!_windowToggleBindings.TryGetValue(key, out var list))
+                        if (!newBindings.TryGetValue(key, out var list))
                         {
                             list = new();
-                            _windowToggleBindings[key] = list;
+                            newBindings[key] = list;
                         }
                         // Entries are appended, so several apps on one key all fire. Guid.Parse
                         // throws on an id that is not a GUID, which ends the whole refresh at that
@@ -568,10 +568,10 @@ public sealed partial class GlobalInputRuntime : IDisposable
                             System.Guid.Parse(hangar.Id),
                             System.Guid.Parse(profile.Id),
                             app.Id));
-                        if (!_windowToggleLabels.TryGetValue(key, out var labels))
+                        if (!newLabels.TryGetValue(key, out var labels))
                         {
                             labels = new();
-                            _windowToggleLabels[key] = labels;
+                            newLabels[key] = labels;
                         }
                         // Any trigger value not listed here is labelled Short Press.
                         string trig = app.ToggleBinding.Trigger switch
@@ -591,11 +591,16 @@ public sealed partial class GlobalInputRuntime : IDisposable
                 }
             }
             // This counts keys, not apps. Two apps sharing one button and trigger count once.
-            HcLog.Trace(MODULE_ID, $"[GIR] Loaded {_windowToggleBindings.Count} window toggle bindings");
+            HcLog.Trace(MODULE_ID, $"[GIR] Loaded {newBindings.Count} window toggle bindings");
         }
         catch (System.Exception ex)
         {
             HcLog.Trace(MODULE_ID, $"[GIR] RefreshWindowToggleBindings failed: {ex.Message}");
+        }
+        finally
+        {
+            _windowToggleBindings = newBindings;
+            _windowToggleLabels = newLabels;
         }
     }
 
