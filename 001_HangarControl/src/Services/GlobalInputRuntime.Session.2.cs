@@ -142,9 +142,6 @@ namespace HangarControl.Services
                         {
                             HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[FLAG] Error evaluating DoubleTap triggers for button {i}: {ex.Message}");
                         }
-                        // Also evaluate FLAG triggers for DoubleTap event
-                        HangarControl.Services.ControlBindings.FlagRuntimeService.Instance
-                            .EvaluateHardwareTriggers(_deviceId, i, "DoubleTap");
                         // The step reset applies only when the double-tap gate passed, so a
                         // blocked double tap keeps the step position.
                         if (dtGatePass && binding.DoubleTapResetStep) _currentStepIndex[i] = 0;
