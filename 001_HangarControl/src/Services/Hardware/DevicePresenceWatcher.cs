@@ -35,6 +35,10 @@ namespace HangarControl.Services.Hardware
         /// 1 while a poll runs, 0 otherwise. It is changed only through Interlocked.
         /// </summary>
         private int _polling;
+        /// <summary>
+        /// 1 when a poll was requested that the running poll may not cover. Changed only through Interlocked.
+        /// </summary>
+        private int _pollPending;
         private bool _disposed;
 
         // SlowLoop safety net — change notifications deliver the real-time path,
@@ -78,8 +82,8 @@ namespace HangarControl.Services.Hardware
                 AutoReset = true,
                 Enabled = false
             };
-            // With AutoReset on, ticks keep coming. The _polling guard drops any tick that lands
-            // while a poll is still running.
+            // With AutoReset on, ticks keep coming. A tick that lands while a poll is still
+            // running is polled again once that poll ends.
             _timer.Elapsed += (_, __) => Poll();
         }
 
@@ -181,9 +185,11 @@ namespace HangarControl.Services.Hardware
         /// </summary>
         private void Poll()
         {
-            // One-at-a-time guard: skip if a poll is already in progress
+            // One-at-a-time guard: if a poll is already in progress, it polls again when it ends
+            Interlocked.Exchange(ref _pollPending, 1);
             if (Interlocked.Exchange(ref _polling, 1) == 1)
                 return;
+            Interlocked.Exchange(ref _pollPending, 0);
 
             try
             {
@@ -248,6 +254,8 @@ namespace HangarControl.Services.Hardware
                 // Runs on every exit, including the early returns, so later polls are not locked
                 // out.
                 Interlocked.Exchange(ref _polling, 0);
+                if (Interlocked.Exchange(ref _pollPending, 0) == 1 && !_disposed)
+                    ThreadPool.QueueUserWorkItem(_ => Poll());
             }
         }
 
