@@ -358,7 +358,7 @@ public sealed class DirectInputEnumerator : IDisposable
                     else
                     {
                         var key = $"{deviceInstance.InstanceGuid}|{displayName}";
-                        if (_hwIdFailuresLogged.Add(key))
+                        if (AddOnceLocked(_hwIdFailuresLogged, key))
                         {
                             logService?.LogWarning(nameof(DirectInputEnumerator), "DIE-004",
                                 $"  Failed to get hardware ID for {displayName}");
@@ -468,7 +468,7 @@ public sealed class DirectInputEnumerator : IDisposable
                     // Includes the GUID so each device in a duplicate group is logged once per
                     // process.
                     var dedupKey = $"{hwKey}|{d.InstanceGuid}";
-                    if (_dupWarningsLogged.Add(dedupKey))
+                    if (AddOnceLocked(_dupWarningsLogged, dedupKey))
                     {
                         dupLog?.LogWarning(nameof(DirectInputEnumerator), "DIE-007",
                             $"Multiple devices with same VID/PID detected: {d.DisplayName} ({hwKey}) GUID={d.InstanceGuid} — possible phantom duplicate");
@@ -512,6 +512,11 @@ public sealed class DirectInputEnumerator : IDisposable
         {
             return null;
         }
+    }
+
+    private static bool AddOnceLocked(HashSet<string> set, string key)
+    {
+        lock (set) return set.Add(key);
     }
 
     public HashSet<Guid> EnumerateGuidsOnly()
