@@ -275,8 +275,6 @@ namespace HangarControl.Services.Hardware
                 }
                 catch { _interfacePath = ""; }
 
-                BuildAxesOrder();
-
                 var caps = _js.Capabilities;
                 var initialState = _js.GetCurrentState();
 
@@ -289,6 +287,8 @@ namespace HangarControl.Services.Hardware
                 }
 
                 _libraryEntry = _hardwareId != null ? TryGetLibraryEntry(_hardwareId) : null;
+
+                BuildAxesOrder();
 
                 // For these devices the capability signature from HID feeds GetBindingKey, so each
                 // configuration gets its own bindings.
@@ -828,7 +828,8 @@ namespace HangarControl.Services.Hardware
         {
             try
             {
-                var s = _js?.GetCurrentState();
+                JoystickState? s;
+                lock (_jsLock) s = _js?.GetCurrentState();
                 var arr = s?.Buttons ?? Array.Empty<bool>();
                 var len = Math.Min(ButtonCount, arr.Length);
                 var copy = new bool[len];
