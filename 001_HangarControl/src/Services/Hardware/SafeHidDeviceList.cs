@@ -155,7 +155,7 @@ namespace HangarControl.Services.Hardware
                 // One enumeration at a time. Overlapping calls would otherwise queue more
                 // threads behind the hung driver.
                 if (_inFlight != null && !_inFlight.IsCompleted && ReferenceEquals(_stalledTask, _inFlight))
-                    return _lastGood;
+                    timeoutMs = 0;
 
                 // A new enumeration starts only when none is running. A caller that arrives while
                 // one is still in its first wait joins that same task.
