@@ -22,6 +22,7 @@ namespace HangarControl.Services.Hardware
 
         private static bool _changeHookInstalled;
         private static readonly object _changeHookLock = new object();
+        private static int _changeCount;
 
         /// <summary>
         /// Installs the HidSharp change handler at most once per process; the flag is set before
@@ -37,7 +38,7 @@ namespace HangarControl.Services.Hardware
                 {
                     // Expires the cache without dropping the list, so the next lookup rebuilds it
                     // instead of waiting out the 30-second expiry.
-                    HidSharp.DeviceList.Local.Changed += (_, __) => { _cacheTime = DateTime.MinValue; };
+                    HidSharp.DeviceList.Local.Changed += (_, __) => { System.Threading.Interlocked.Increment(ref _changeCount); _cacheTime = DateTime.MinValue; };
                 }
                 catch { }
             }
@@ -110,6 +111,7 @@ namespace HangarControl.Services.Hardware
                 // this one waited.
                 if (_cachedHidDevices != null && DateTime.Now - _cacheTime <= CacheExpiry) return;
 
+                var changesBefore = System.Threading.Volatile.Read(ref _changeCount);
                 var devices = new List<HidDeviceInfo>();
                 try
                 {
@@ -129,7 +131,7 @@ namespace HangarControl.Services.Hardware
                         catch (Exception ex)
                         {
                             if (_log != null)
-                                _log.LogVerbose(MODULE_ID, "USBMAP-011", $"Failed to read HID device VID:{device.VendorID:X4} PID:{device.ProductID:X4}: {ex.Message}");
+                                _log.LogVerbose(MODULE_ID, "USBMAP-011", $"Failed to read HID device: {ex.Message}");
                         }
                     }
                 }
@@ -138,7 +140,7 @@ namespace HangarControl.Services.Hardware
                 // The list is cached and timestamped even if enumeration threw partway, so a
                 // failed scan is not retried until expiry or a device change.
                 _cachedHidDevices = devices;
-                _cacheTime = DateTime.Now;
+                _cacheTime = System.Threading.Volatile.Read(ref _changeCount) == changesBefore ? DateTime.Now : DateTime.MinValue;
 
                 if (_log != null)
                     _log.LogVerbose(MODULE_ID, "USBMAP-010", $"HID device cache refreshed: {devices.Count} device(s) available for hardware ID matching");
@@ -162,14 +164,15 @@ namespace HangarControl.Services.Hardware
                 // Returns without rescanning while the cache is fresh, so this can show data up to
                 // 30 seconds old.
                 RefreshHidDeviceCache();
-                if (_cachedHidDevices == null || _cachedHidDevices.Count == 0)
+                var cached = _cachedHidDevices;
+                if (cached == null || cached.Count == 0)
                 {
                     info.Add("No HID devices detected");
                     return info;
                 }
                 
-                info.Add($"Found {_cachedHidDevices.Count} HID device(s):");
-                foreach (var device in _cachedHidDevices)
+                info.Add($"Found {cached.Count} HID device(s):");
+                foreach (var device in cached)
                 {
                     info.Add($"  - {device.ProductName} [{device.HardwareId}]");
                 }
