@@ -549,10 +549,13 @@ namespace HangarControl.Services.HoneycombBravo
         void PollLVars(object? state)
         {
             if (_disposed) return;
+            string[] names;
+            System.Threading.Timer? timer;
+            lock (_gate) { names = _lvarNames.ToArray(); timer = _lvarPollTimer; }
             try {
                 if (!SimConnectService.Instance.IsConnected) return;
                 using var lease = BridgeService.AcquireLease();
-                foreach (var lvar in _lvarNames) {
+                foreach (var lvar in names) {
                     if (_disposed) break;
                     try {
                         var valueTask = lvar.StartsWith("B:", StringComparison.OrdinalIgnoreCase)
@@ -562,7 +565,7 @@ namespace HangarControl.Services.HoneycombBravo
                         // 600 ms. On a timeout the previous cached value stays. A pass over n
                         // variables can take up to n × 600 ms.
                         if (valueTask.Wait(600)) {
-                            // Only the cache write takes _gate, so bridge waits never block the
+                            // Bridge waits run outside _gate, so they never block the
                             // LED tick or button handling.
                             lock (_gate) _lvarCache[lvar] = valueTask.Result;
                         }
@@ -570,9 +573,9 @@ namespace HangarControl.Services.HoneycombBravo
                 }
             } catch { }
             finally {
-                // Re-armed even when SimConnect is down, so polling idles every 200 ms. After Stop
-                // the timer is disposed and Change throws, which is swallowed here.
-                if (!_disposed) try { _lvarPollTimer?.Change(200, Timeout.Infinite); } catch { }
+                // Re-armed even when SimConnect is down, so polling idles every 200 ms. A timer
+                // that Stop or a layer switch has replaced is not re-armed.
+                if (!_disposed) try { lock (_gate) if (_lvarPollTimer == timer) timer?.Change(200, Timeout.Infinite); } catch { }
             }
         }
 
@@ -604,6 +607,7 @@ namespace HangarControl.Services.HoneycombBravo
                             _toggleStates.TryGetValue(buttonIndex, out var current);
                             _toggleStates[buttonIndex] = !current;
                             _lastToggleTicks[buttonIndex] = now;
+                            break;
                         }
                     }
                 }
