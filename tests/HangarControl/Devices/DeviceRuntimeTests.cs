@@ -182,6 +182,18 @@ public class DeviceRuntimeTests
     }
 
     [Fact]
+    public void Unregistering_one_encoder_keeps_a_push_button_another_encoder_shares()
+    {
+        string stick = Guid.NewGuid().ToString();
+        EncoderManager.Instance.GetOrCreate(stick, 0, 1, 4);   // outer and inner knob, one push button
+        EncoderManager.Instance.GetOrCreate(stick, 2, 3, 4);
+        EncoderManager.Instance.UnregisterEncoder(stick, 0, 1);
+        Assert.True(EncoderManager.Instance.IsEncoderButton(stick, 4));   // else the plain button path runs it too
+        Assert.False(EncoderManager.Instance.IsEncoderButton(stick, 0));
+        EncoderManager.Instance.UnregisterEncoder(stick, 2, 3);
+    }
+
+    [Fact]
     public void A_controller_is_found_in_the_profiles_that_use_it()
     {
         ScreensHome.Enter();

@@ -363,16 +363,17 @@ namespace HangarControl.Services.Input
                         // unchanged because those indices are part of the match.
                         if (kvp.Key.push != push)
                         {
-                            // Remove old push membership
-                            if (kvp.Key.push.HasValue)
+                            // Update stored key with correct push value
+                            _encoders.TryRemove(kvp.Key, out _);
+
+                            // Remove old push membership unless another encoder still uses it
+                            if (kvp.Key.push.HasValue && !IsButtonUsedByEncoder(deviceId, kvp.Key.push.Value))
                                 _buttonMembership.TryRemove((deviceId, kvp.Key.push.Value), out _);
 
                             // Add new push membership
                             if (push.HasValue)
                                 _buttonMembership.TryAdd((deviceId, push.Value), 0);
 
-                            // Update stored key with correct push value
-                            _encoders.TryRemove(kvp.Key, out _);
                             var newKey = (deviceId, cw, ccw, push);
                             _encoders.TryAdd(newKey, existing);
 
@@ -442,9 +443,11 @@ namespace HangarControl.Services.Input
                         // Only the first matching entry is removed, and the loop stops there.
                         _encoders.TryRemove(kvp.Key, out _);
                         // Remove from membership tracking
-                        _buttonMembership.TryRemove((deviceId, cwButton), out _);
-                        _buttonMembership.TryRemove((deviceId, ccwButton), out _);
-                        if (kvp.Key.push.HasValue)
+                        if (!IsButtonUsedByEncoder(deviceId, cwButton))
+                            _buttonMembership.TryRemove((deviceId, cwButton), out _);
+                        if (!IsButtonUsedByEncoder(deviceId, ccwButton))
+                            _buttonMembership.TryRemove((deviceId, ccwButton), out _);
+                        if (kvp.Key.push.HasValue && !IsButtonUsedByEncoder(deviceId, kvp.Key.push.Value))
                             _buttonMembership.TryRemove((deviceId, kvp.Key.push.Value), out _);
                         _logger?.LogVerbose(MODULE_ID, "ENCMGR-UNREG",
                             $"Unregistered encoder: device={deviceId} cw={cwButton} ccw={ccwButton}");
@@ -575,6 +578,18 @@ namespace HangarControl.Services.Input
             {
                 _logger?.LogError(MODULE_ID, "ENCMGR-E400", $"Error in OnButtonBursts: device={deviceId}", ex);
             }
+        }
+
+        private bool IsButtonUsedByEncoder(string deviceId, int buttonIndex)
+        {
+            foreach (var kvp in _encoders)
+            {
+                if (kvp.Key.deviceId != deviceId) continue;
+                if (buttonIndex == kvp.Key.cw || buttonIndex == kvp.Key.ccw ||
+                    (kvp.Key.push.HasValue && buttonIndex == kvp.Key.push.Value))
+                    return true;
+            }
+            return false;
         }
 
         private static IEnumerable<string> SafeEnumFiles(string dir, string pattern)
