@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -128,7 +129,16 @@ namespace HangarControl.Services.Input
                             // The device may raise Input on another thread right after Start.
                             // OnInput waits on _gate, which the caller holds, so by the time it
                             // looks up the sender the state has been added below.
-                            duplexDevice.Start();
+                            try
+                            {
+                                duplexDevice.Start();
+                            }
+                            catch
+                            {
+                                duplexDevice.Input -= OnInput;
+                                duplexDevice.Dispose();
+                                throw;
+                            }
 
                             _devices.Add(deviceState);
                             _logger?.LogVerbose(MODULE_ID, "LMRT-203", 
@@ -1051,7 +1061,7 @@ namespace HangarControl.Services.Input
                 {
                     var valueText = payload.Substring(0, separator);
                     var dataRef = payload.Substring(separator + 1);
-                    if (!string.IsNullOrEmpty(dataRef) && float.TryParse(valueText, out var value))
+                    if (!string.IsNullOrEmpty(dataRef) && float.TryParse(valueText, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                     {
                         _logger?.LogVerbose(MODULE_ID, "LMRT-461", $"X-Plane DataRef: {dataRef} = {value}");
                         Services.XPlane.XPlaneService.SendDataRef(dataRef, value);
@@ -1190,7 +1200,16 @@ namespace HangarControl.Services.Input
                             LoadDeviceConfigs(store, _profileId, deviceState);
 
                             duplexDevice.Input += OnInput;
-                            duplexDevice.Start();
+                            try
+                            {
+                                duplexDevice.Start();
+                            }
+                            catch
+                            {
+                                duplexDevice.Input -= OnInput;
+                                duplexDevice.Dispose();
+                                throw;
+                            }
 
                             _devices.Add(deviceState);
                             _logger?.LogVerbose(MODULE_ID, "LMRT-601", 
