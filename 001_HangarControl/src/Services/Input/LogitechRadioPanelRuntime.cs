@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HangarControl.Devices.Abstractions;
 using HangarControl.Devices.LogitechRadioPanel;
@@ -127,9 +128,11 @@ namespace HangarControl.Services.Input
                         continue;
                     }
 
+                    IDuplexDevice? opened = null;
                     try
                     {
                         var device = provider.OpenDuplex(descriptor);
+                        opened = device;
                         if (device != null)
                         {
                             var deviceState = new DeviceState(device, descriptor.Id);
@@ -153,6 +156,7 @@ namespace HangarControl.Services.Input
                     catch (Exception ex)
                     {
                         _logger?.LogError(MODULE_ID, "LRRT-E200", $"Error opening device {descriptor.DisplayName}", ex);
+                        ReleaseUntracked_NoLock(opened);
                     }
                 }
 
@@ -178,6 +182,24 @@ namespace HangarControl.Services.Input
             {
                 _logger?.LogError(MODULE_ID, "LRRT-E201", "Error during Logitech Radio Panel runtime start", ex);
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Unhook and dispose a device that was opened but never added to _devices (requires lock)
+        /// </summary>
+        private void ReleaseUntracked_NoLock(IDuplexDevice? device)
+        {
+            if (device == null || _devices.Any(d => ReferenceEquals(d.Device, device)))
+                return;
+            try
+            {
+                device.Input -= OnInput;
+                device.Dispose();
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(MODULE_ID, "LRRT-E301", "Error disposing Logitech Radio Panel device", ex);
             }
         }
 
@@ -853,7 +875,7 @@ namespace HangarControl.Services.Input
             else if (eventString.StartsWith("XPREF:", StringComparison.OrdinalIgnoreCase))
             {
                 // Example: "XPREF:1:a/b" sends the value 1 to dataref "a/b". The value must be
-                // non-empty and parse as a float in the current culture, otherwise nothing is
+                // non-empty and parse as a float in the invariant culture, otherwise nothing is
                 // sent. "XPREF:" never starts with "XP:", so the two checks don't overlap.
                 var remaining = eventString.Substring(6);
                 var colonIdx = remaining.IndexOf(':');
@@ -861,7 +883,7 @@ namespace HangarControl.Services.Input
                 {
                     var valueStr = remaining.Substring(0, colonIdx);
                     var dataref = remaining.Substring(colonIdx + 1);
-                    if (!string.IsNullOrEmpty(dataref) && float.TryParse(valueStr, out var value))
+                    if (!string.IsNullOrEmpty(dataref) && float.TryParse(valueStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                     {
                         _logger?.LogVerbose(MODULE_ID, "LRRT-441", $"X-Plane DataRef: {dataref} = {value}");
                         XPlaneService.SendDataRef(dataref, value);
@@ -911,9 +933,11 @@ namespace HangarControl.Services.Input
                     if (_devices.Any(d => string.Equals(d.DeviceId, descriptor.Id, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
+                    IDuplexDevice? opened = null;
                     try
                     {
                         var device = provider.OpenDuplex(descriptor);
+                        opened = device;
                         if (device != null)
                         {
                             var deviceState = new DeviceState(device, descriptor.Id);
@@ -929,6 +953,7 @@ namespace HangarControl.Services.Input
                     catch (Exception ex)
                     {
                         _logger?.LogError(MODULE_ID, "LRRT-E501", $"Error opening newly enabled device {descriptor.DisplayName}", ex);
+                        ReleaseUntracked_NoLock(opened);
                     }
                 }
 
