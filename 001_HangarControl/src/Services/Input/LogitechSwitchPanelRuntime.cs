@@ -128,7 +128,16 @@ namespace HangarControl.Services.Input
                         LoadDeviceConfigs(store, profileId, deviceState);
                         
                         device.Input += OnInput;
-                        device.Start();
+                        try
+                        {
+                            device.Start();
+                        }
+                        catch
+                        {
+                            device.Input -= OnInput;
+                            device.Dispose();
+                            throw;
+                        }
                         
                         _devices.Add(deviceState);
                         
@@ -182,6 +191,8 @@ namespace HangarControl.Services.Input
             {
                 Stop_NoLock();
             }
+            
+            ReleaseAllHeldChords();
         }
         
         private void Stop_NoLock()
@@ -266,9 +277,12 @@ namespace HangarControl.Services.Input
                 if (device == null) return;
                 
                 DeviceState? deviceState = null;
+                LogitechSwitchPanelBindingsStore.SwitchBinding binding = default!;
+                var hasBinding = false;
                 lock (_gate)
                 {
                     deviceState = _devices.FirstOrDefault(d => d.Device == device);
+                    hasBinding = deviceState != null && deviceState.SwitchBindings.TryGetValue(e.Control, out binding);
                 }
                 
                 if (deviceState == null) return;
@@ -296,7 +310,7 @@ namespace HangarControl.Services.Input
                     }
                 }
                 
-                if (deviceState.SwitchBindings.TryGetValue(e.Control, out var binding))
+                if (hasBinding)
                 {
                     // Hold behaviour: keep the chord pressed until the next position
                     // of the same switch arrives.
@@ -311,7 +325,13 @@ namespace HangarControl.Services.Input
                         // hold binding whose gate fails, goes to ExecuteBinding, which checks the
                         // gate again and returns.
                         KeyboardSender.PressChord(binding.KeyboardChord);
-                        _heldChords[deviceState.DeviceId + "|" + group] = binding.KeyboardChord;
+                        // Recorded under _gate only while the panel is still open; a Stop that
+                        // ran meanwhile has done its release pass, so the key is released here.
+                        lock (_gate)
+                        {
+                            if (_devices.Contains(deviceState)) _heldChords[deviceState.DeviceId + "|" + group] = binding.KeyboardChord;
+                            else KeyboardSender.ReleaseChord(binding.KeyboardChord);
+                        }
                         _logger?.LogVerbose(MODULE_ID, "LSRT-513", $"Holding key {binding.KeyboardChord} while {e.Control}");
                     }
                     else
@@ -693,9 +713,13 @@ namespace HangarControl.Services.Input
             // replacement binding object does not take over this one's position.
             var stepKey = RuntimeHelpers.GetHashCode(binding).ToString();
             
-            if (!_stepPositions.TryGetValue(stepKey, out var position))
+            int position;
+            lock (_stepPositions)
             {
-                position = 0;
+                if (!_stepPositions.TryGetValue(stepKey, out position))
+                {
+                    position = 0;
+                }
             }
             
             ActionExecutor.Execute(binding.StepActions[position]);
@@ -705,7 +729,10 @@ namespace HangarControl.Services.Input
             
             // The position advances only after Execute returns. A throwing step is retried on the
             // next press. With three steps the positions go 0, 1, 2, 0.
-            _stepPositions[stepKey] = (position + 1) % binding.StepActions.Count;
+            lock (_stepPositions)
+            {
+                _stepPositions[stepKey] = (position + 1) % binding.StepActions.Count;
+            }
         }
         
         private bool EvaluateCondition(Views.ControlBindings.ConditionalOperationVm cond)
