@@ -116,5 +116,6 @@ public sealed class UserEncoderDefinition
         AccelWindowMs         = AccelWindowMs,
         SpeedVariable         = SpeedVariable,
         IsFromLibrary         = IsFromLibrary,
+        Suppressed            = Suppressed,
     };
 }
