@@ -318,8 +318,8 @@ public static class InputNameStore
         lock (s_lock)
         {
             var all = EnsureLoaded();
-            if (!all.TryGetValue(oldKey, out var e)) return;
-            if (!all.TryGetValue(newKey, out var target))
+            if (!all.TryGetValue(oldKey, out var e)) { }
+            else if (!all.TryGetValue(newKey, out var target))
             {
                 // The same object is moved, and Key is updated so that Save writes it under the
                 // new key.
@@ -522,8 +522,9 @@ public static class InputNameStore
     };
     private static Dictionary<Guid, DeviceNames> EnsureLoaded()
     {
-        // The file is read once and then cached. After a failed load, the empty map is still
-        // cached and the read is not retried.
+        // The file is read once and then cached. After a failed read, nothing is cached and the
+        // read is retried on the next access. An unparsable file is set aside and names start
+        // afresh.
         if (s_byKey != null) return s_byKey;
         var map = new Dictionary<Guid, DeviceNames>();
         try
@@ -562,11 +563,15 @@ public static class InputNameStore
         catch (Exception ex)
         {
             App.Logger?.LogWarning(nameof(InputNameStore), "INS-LOAD-ERR", $"Failed to load input names: {ex.Message}");
+            if (ex is JsonException) { try { File.Copy(FilePath, FilePath + ".corrupt.bak", true); } catch { } }
+            else { s_byProfile.Clear(); return map; }
         }
         return (s_byKey = map);
     }
     private static void Save(Dictionary<Guid, DeviceNames> all)
     {
+        // Nothing is written until the file has been read successfully.
+        if (s_byKey == null) return;
         try
         {
             var file = new NamesFile

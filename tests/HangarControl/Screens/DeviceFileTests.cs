@@ -82,4 +82,15 @@ public class DeviceFileTests
         Assert.Equal(-1, InputNameStore.ImportIntoDevice(read, Guid.NewGuid(), "Throttle", "044F:9999"));
         Assert.Equal(-1, InputNameStore.ImportIntoDevice(InputNameStore.Deserialize("{ not json"), other, "Names Stick #2", null));
     }
+
+    [Fact]
+    public void ARemappedDeviceTakesAlongNamesSetOnlyInAProfile()
+    {
+        Guid profile = Guid.NewGuid(), oldKey = Guid.NewGuid(), newKey = Guid.NewGuid();
+        InputNameStore.SetProfileButtonName(profile, oldKey, "Profile Stick", null, 5, "Trim");
+
+        InputNameStore.RemapDevice(oldKey, newKey);
+
+        Assert.Equal("Trim", InputNameStore.GetButtonName(newKey, null, 5, profile));
+    }
 }
