@@ -43,9 +43,17 @@ public sealed class DiscoveredKeysStore
     {
         try
         {
-            // Load turns an unreadable file into an empty list, so adding to it rewrites the file
-            // with only this key.
-            var keys = Load(deviceId);
+            // The file is read here rather than through Load, so a read error is logged below and
+            // nothing is written. An unparsable file holds no keys to keep and is replaced.
+            var filePath = GetFilePath(deviceId);
+            List<int> keys;
+            try
+            {
+                keys = File.Exists(filePath)
+                    ? JsonSerializer.Deserialize<List<int>>(File.ReadAllText(filePath)) ?? new List<int>()
+                    : new List<int>();
+            }
+            catch (JsonException) { keys = new List<int>(); }
             if (keys.Contains(keyCode))
                 return;
 
