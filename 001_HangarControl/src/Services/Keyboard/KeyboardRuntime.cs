@@ -153,7 +153,7 @@ namespace HangarControl.Services.Keyboard
 
                         // Bindings are registered only after OpenInput succeeds. A device that
                         // failed to open never receives events.
-                        _bindingsByDevice[savedDevice.Id] = bindings;
+                        lock (_bindingsByDevice) { _bindingsByDevice[savedDevice.Id] = bindings; }
                         device.Input += (_, evt) => OnInput(savedDevice.Id, evt);
 
                         try
@@ -229,7 +229,7 @@ namespace HangarControl.Services.Keyboard
                 }
 
                 _open.Clear();
-                _bindingsByDevice.Clear();
+                lock (_bindingsByDevice) { _bindingsByDevice.Clear(); }
                 // Clearing here means devices opened next start with no recorded layer state, so
                 // their bound keys stay blocked.
                 _gateOpen.Clear();
@@ -365,10 +365,14 @@ namespace HangarControl.Services.Keyboard
                 }
 
                 // Look up binding for this device and key
-                if (!_bindingsByDevice.TryGetValue(deviceId, out var deviceBindings))
+                Dictionary<int, ButtonBinding>? deviceBindings;
+                lock (_bindingsByDevice)
                 {
-                    _logger?.LogWarning(MODULE_ID, "KBRT-400-NODEV", $"No bindings dictionary found for device {deviceId}. Available devices: {string.Join(", ", _bindingsByDevice.Keys)}");
-                    return;
+                    if (!_bindingsByDevice.TryGetValue(deviceId, out deviceBindings))
+                    {
+                        _logger?.LogWarning(MODULE_ID, "KBRT-400-NODEV", $"No bindings dictionary found for device {deviceId}. Available devices: {string.Join(", ", _bindingsByDevice.Keys)}");
+                        return;
+                    }
                 }
 
                 if (!deviceBindings.TryGetValue(keyCode, out var binding))
