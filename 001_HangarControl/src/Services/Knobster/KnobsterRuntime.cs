@@ -269,6 +269,8 @@ namespace HangarControl.Services.Knobster
             _bindings.Clear();
             _profileId = Guid.Empty;
 
+            lock (_longPressTimers)
+            {
             foreach (var timer in _longPressTimers.Values)
             {
                 try { timer.Stop(); timer.Dispose(); } catch { }
@@ -276,6 +278,7 @@ namespace HangarControl.Services.Knobster
             _longPressTimers.Clear();
             _buttonPressed.Clear();
             _longFired.Clear();
+            }
 
             // All per-profile state is cleared, so the runtime can be started again after Stop or
             // Dispose.
@@ -402,6 +405,7 @@ namespace HangarControl.Services.Knobster
                     // Button press/release
                     var buttonKey = $"{deviceId}|{e.Control}";
 
+                    lock (_longPressTimers)
                     if (e.Value > 0.5) // Press
                     {
                         // Repeated press reports while the button is down are ignored until a
@@ -439,10 +443,14 @@ namespace HangarControl.Services.Knobster
                             var timer = new System.Timers.Timer(500);
                             timer.Elapsed += (_, _) =>
                             {
+                              lock (_longPressTimers)
+                              {
                                 // The timer is one-shot because AutoReset is false, and it removes
                                 // itself from the map after firing.
                                 timer.Stop();
                                 timer.Dispose();
+                                if (!_longPressTimers.TryGetValue(buttonKey, out var current) || !ReferenceEquals(current, timer))
+                                    return;
                                 _longPressTimers.Remove(buttonKey);
 
                                 // The pressed flag is checked because the button may have been
@@ -458,6 +466,7 @@ namespace HangarControl.Services.Knobster
                                         ExecuteBinding(lpBinding);
                                     }
                                 }
+                              }
                             };
                             timer.AutoReset = false;
                             timer.Start();
