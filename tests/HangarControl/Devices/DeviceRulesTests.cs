@@ -118,4 +118,16 @@ public class DeviceRulesTests
         leds.Clear(child, "GEAR_N_GREEN");
         Assert.Single(leds.ResolveAllBindings(new[] { child, parent }));
     }
+
+    [Fact]
+    public void An_unreadable_fip_panel_list_is_not_overwritten_when_a_panel_is_numbered()
+    {
+        CoreHome.Create();
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HangarControl", "logitech-fip-panels.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "{\"SERIAL1\": {\"number\": 2,");
+
+        Assert.Equal(1, LogitechFipStore.PanelsFor(new[] { "SERIAL2" })["SERIAL2"].Number);
+        Assert.Equal("{\"SERIAL1\": {\"number\": 2,", File.ReadAllText(file));
+    }
 }

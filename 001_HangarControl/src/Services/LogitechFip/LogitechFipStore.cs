@@ -27,8 +27,11 @@ public sealed class LogitechFipStore
         return Path.Combine(folder, "logitech-fip-panels.json");
     }
 
-    public State Load(Guid profileId)
+    public State Load(Guid profileId) => Load(profileId, out _);
+
+    private State Load(Guid profileId, out bool failed)
     {
+        failed = false;
         try
         {
             string file = ProfilePath(profileId);
@@ -56,6 +59,7 @@ public sealed class LogitechFipStore
         }
         catch (Exception ex)
         {
+            failed = true;
             App.Logger?.LogWarning(nameof(LogitechFipStore), "FIPS-W001", $"FIP settings could not be read: {ex.Message}");
         }
 
@@ -71,10 +75,10 @@ public sealed class LogitechFipStore
 
     public void SetEnabled(Guid profileId, string deviceId, bool enabled)
     {
-        State state = Load(profileId);
-        // Nothing is written when the device is already in the wanted state, compared ignoring
-        // case.
-        if (state.EnabledDevices.Any(d => string.Equals(d, deviceId, StringComparison.OrdinalIgnoreCase)) == enabled)
+        State state = Load(profileId, out bool failed);
+        // Nothing is written when the settings could not be read, or when the device is already
+        // in the wanted state, compared ignoring case.
+        if (failed || state.EnabledDevices.Any(d => string.Equals(d, deviceId, StringComparison.OrdinalIgnoreCase)) == enabled)
         {
             return;
         }
@@ -106,7 +110,7 @@ public sealed class LogitechFipStore
 
     /// <summary>
     /// Gives any panel not yet numbered the first free number, and
-    /// writes the list back when it found one to give.
+    /// writes the list back when it found one to give and the list could be read.
     /// </summary>
     public static Dictionary<string, FipPanelInfo> PanelsFor(IEnumerable<string> serials)
     {
@@ -114,7 +118,7 @@ public sealed class LogitechFipStore
         // threads of this process.
         lock (PanelsGate)
         {
-            var panels = ReadPanels();
+            var panels = ReadPanels(out bool readFailed);
             bool changed = false;
             foreach (string serial in serials)
             {
@@ -133,7 +137,7 @@ public sealed class LogitechFipStore
                 }
             }
 
-            if (changed)
+            if (changed && !readFailed)
             {
                 WritePanels(panels);
             }
@@ -150,8 +154,11 @@ public sealed class LogitechFipStore
         }
     }
 
-    private static Dictionary<string, FipPanelInfo> ReadPanels()
+    private static Dictionary<string, FipPanelInfo> ReadPanels() => ReadPanels(out _);
+
+    private static Dictionary<string, FipPanelInfo> ReadPanels(out bool failed)
     {
+        failed = false;
         try
         {
             string file = PanelsPath();
@@ -167,6 +174,7 @@ public sealed class LogitechFipStore
         }
         catch (Exception ex)
         {
+            failed = true;
             App.Logger?.LogWarning(nameof(LogitechFipStore), "FIPS-W002", $"FIP list could not be read: {ex.Message}");
         }
 
