@@ -62,8 +62,11 @@ public sealed class LogitechMultiPanelBindingsStore
         catch
         {
             // Any exception, including malformed JSON or a failed migration save, yields an empty
-            // default state instead of propagating.
-            return CreateDefaultState();
+            // default state instead of propagating. That state is marked so Save will not write it
+            // over the existing file.
+            var failed = CreateDefaultState();
+            failed.ReadFailed = true;
+            return failed;
         }
     }
 
@@ -131,6 +134,18 @@ public sealed class LogitechMultiPanelBindingsStore
             }
         }
 
+        // Migrate ButtonBindings keys the same way
+        foreach (var oldKey in state.ButtonBindings.Keys.Where(k => IsOldPathBasedId(k.Split('|')[0])).ToList())
+        {
+            var parts = oldKey.Split('|');
+            parts[0] = "logitech:multipanel:0";
+            var newKey = string.Join("|", parts);
+            if (!state.ButtonBindings.ContainsKey(newKey))
+                state.ButtonBindings[newKey] = state.ButtonBindings[oldKey];
+            state.ButtonBindings.Remove(oldKey);
+            modified = true;
+        }
+
         return modified;
     }
 
@@ -167,6 +182,8 @@ public sealed class LogitechMultiPanelBindingsStore
     {
         try
         {
+            if (state.ReadFailed)
+                throw new IOException("The existing bindings file could not be read, so it was left unchanged.");
             Directory.CreateDirectory(ProfileDir(profileId));
             var p = FilePath(profileId);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(state, Json);
@@ -593,6 +610,10 @@ public sealed class LogitechMultiPanelBindingsStore
         // known-good enabled list/mode/preset semantics are untouched.
         [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public List<string>?                                      DisabledDevices   { get; set; }
+
+        // Set when Load could not read the file; such a state is never written back.
+        [System.Text.Json.Serialization.JsonIgnore]
+        internal bool ReadFailed { get; set; }
 
         // Parameterless constructor for JSON deserialization (CRITICAL for persistence)
         public State() : this(new List<string>(), new Dictionary<string, ModeConfiguration>(), new Dictionary<string, ButtonBinding>(), new Dictionary<string, string>())

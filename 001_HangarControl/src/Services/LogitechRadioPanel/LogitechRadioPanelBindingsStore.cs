@@ -28,7 +28,8 @@ public sealed class LogitechRadioPanelBindingsStore
         {
             var path = FilePath(profileId);
             // A missing file, a JSON "null", or any read or parse error yields a fresh empty
-            // state. A following Save then replaces whatever file was there.
+            // state. After a read or parse error it is marked so Save will not write it over the
+            // existing file.
             if (!File.Exists(path)) return CreateDefaultState();
             var json = File.ReadAllBytes(path);
             var state = JsonSerializer.Deserialize<State>(json, Json);
@@ -43,7 +44,7 @@ public sealed class LogitechRadioPanelBindingsStore
         }
         catch
         {
-            return CreateDefaultState();
+            return CreateDefaultState() with { ReadFailed = true };
         }
     }
 
@@ -121,6 +122,8 @@ public sealed class LogitechRadioPanelBindingsStore
     {
         try
         {
+            if (state.ReadFailed)
+                throw new IOException("The existing bindings file could not be read, so it was left unchanged.");
             Directory.CreateDirectory(ProfileDir(profileId));
             var path = FilePath(profileId);
             var json = JsonSerializer.SerializeToUtf8Bytes(state, Json);
@@ -329,6 +332,10 @@ public sealed class LogitechRadioPanelBindingsStore
         /// </summary>
         [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public List<string>? DisabledDevices { get; set; }
+
+        // Set when Load could not read the file; such a state is never written back.
+        [System.Text.Json.Serialization.JsonIgnore]
+        internal bool ReadFailed { get; init; }
     }
 
     public sealed class PowerSettings
