@@ -34,6 +34,9 @@ public sealed class LogitechRadioPanelBindingsStore
             var json = File.ReadAllBytes(path);
             var state = JsonSerializer.Deserialize<State>(json, Json);
             if (state is null) return CreateDefaultState();
+            var bindings = new Dictionary<string, ModeConfiguration>(StringComparer.OrdinalIgnoreCase);
+            foreach (var kvp in state.ModeBindings) bindings[kvp.Key] = kvp.Value;
+            state = state with { ModeBindings = bindings };
 
             // The migrated state is written back straight away, so later loads don't repeat the
             // migration.
