@@ -67,4 +67,18 @@ public class LauncherAndCleanupTests
         Assert.Equal(new[] { stale }, report.OrphanedProfileFolders);
         Assert.True(Directory.Exists(leftover) && Directory.Exists(stale));
     }
+
+    [Fact]
+    public void AProfileWhoseHangarIsGoneKeepsItsFolderUnderUnknownHangar()
+    {
+        Guid p = Guid.NewGuid();
+        new ProfileStore().Save(Array.Empty<ProfileStore.HangerDto>(), new[] { new ProfileStore.ProfileDto(p, Guid.NewGuid(), "A320", true) });
+        var live = StoragePaths.GetProfileFolder(p);
+
+        var report = new OrphanReaperService().DryRun();
+        Assert.False(report.FolderTierAborted);
+        Assert.Empty(report.OrphanedHangarFolders);
+        Assert.Empty(report.OrphanedProfileFolders);
+        Assert.True(Directory.Exists(live));
+    }
 }

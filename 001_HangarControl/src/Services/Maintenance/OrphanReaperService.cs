@@ -114,11 +114,13 @@ namespace HangarControl.Services.Maintenance
             var liveProfileFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in data.Profiles)
             {
-                // A profile whose HangerId matches no hanger is keyed under the slug of
-                // "Unknown_Hangar".
-                string hangerName = StoragePaths.SlugForName(data.Hangers.FirstOrDefault(x => x.Id == p.HangerId)?.Name ?? "Unknown_Hangar");
-                string profileName = StoragePaths.SlugForName(p.Name ?? "Unnamed_Profile");
+                // A profile whose HangerId matches no hanger, or whose hanger has a blank name, is
+                // keyed under the slug of "Unknown_Hangar", as StoragePaths names its folder.
+                string? hn = data.Hangers.FirstOrDefault(x => x.Id == p.HangerId)?.Name;
+                string hangerName = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(hn) ? "Unknown_Hangar" : hn);
+                string profileName = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(p.Name) ? "Unnamed_Profile" : p.Name);
                 liveProfileFolders.Add(hangerName + "/" + profileName);
+                liveHangarSlugs.Add(hangerName);
             }
 
             // The directory list is snapshotted first, so deleting folders does not disturb the
