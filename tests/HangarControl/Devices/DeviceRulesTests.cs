@@ -56,6 +56,18 @@ public class DeviceRulesTests
     }
 
     [Fact]
+    public void An_unreadable_midi_file_is_not_overwritten_by_a_mode_choice()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid();
+        string file = Path.Combine(global::HangarControl.Services.StoragePaths.GetProfileFolder(profile), "midi_device.json");
+        File.WriteAllText(file, "{\"enabledInputs\": [\"midi:1\"], \"bindings\": [");
+
+        Assert.ThrowsAny<Exception>(() => new global::HangarControl.Services.Midi.MidiDeviceBindingsStore().SetDeviceMode(profile, "midi:1", "MCU"));
+        Assert.Equal("{\"enabledInputs\": [\"midi:1\"], \"bindings\": [", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void Replaced_controller_ids_resolve_through_chained_aliases()
     {
         CoreHome.Create();

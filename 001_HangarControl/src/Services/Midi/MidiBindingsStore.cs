@@ -16,7 +16,12 @@ namespace HangarControl.Services.Midi
         };
 
         public sealed record MidiBinding(string Token, string EventName, int? Param);
-        public sealed record State(List<string> EnabledInputs, List<MidiBinding> Bindings);
+        public sealed record State(List<string> EnabledInputs, List<MidiBinding> Bindings)
+        {
+            // Set when Load could not read the file; such a state is never written back.
+            [System.Text.Json.Serialization.JsonIgnore]
+            internal bool ReadFailed { get; init; }
+        }
 
         private static string ProfileDir(Guid profileId) => StoragePaths.GetProfileFolder(profileId);
         private static string FilePath(Guid profileId) => Path.Combine(ProfileDir(profileId), "midi.json");
@@ -28,17 +33,19 @@ namespace HangarControl.Services.Midi
                 var p = FilePath(profileId);
                 if (!File.Exists(p)) return new State(new(), new());
                 var bytes = File.ReadAllBytes(p);
-                // A corrupt or unreadable file gives empty state, just like a missing one.
+                // A corrupt or unreadable file gives empty state, marked so Save leaves the file alone.
                 return JsonSerializer.Deserialize<State>(bytes, Json) ?? new State(new(), new());
             }
             catch
             {
-                return new State(new(), new());
+                return new State(new(), new()) { ReadFailed = true };
             }
         }
 
         public void Save(Guid profileId, State state)
         {
+            if (state.ReadFailed)
+                throw new IOException("The existing midi.json could not be read, so it was left unchanged.");
             var p = FilePath(profileId);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(state, Json);
             // Overwrites any existing midi.json. The profile folder must already exist.

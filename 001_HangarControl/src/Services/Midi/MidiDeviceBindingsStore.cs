@@ -93,7 +93,11 @@ public sealed class MidiDeviceBindingsStore
     /// </summary>
     public void SetDeviceMode(Guid profileId, string deviceInputId, string modeId)
     {
-        var state = Load(profileId);
+        var path = FilePath(profileId);
+        // Read directly rather than through Load, so an unreadable file throws instead of being overwritten.
+        var state = File.Exists(path)
+            ? JsonSerializer.Deserialize<State>(File.ReadAllBytes(path), Json) ?? new State([], [])
+            : new State([], []);
         // A fresh case-insensitive dictionary is made only when none was loaded. A loaded
         // dictionary is reused and changed in place.
         var deviceModes = state.DeviceModes ?? new(StringComparer.OrdinalIgnoreCase);
