@@ -50,8 +50,8 @@ namespace HangarControl.Services.Midi
         private readonly Dictionary<string, (string deviceId, string controlId, MidiDeviceDefinition.InputType type)> _tokenToControl = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Channel-free keys such as midi.cc|16. Controls that differ only by channel share one
-        /// entry.
+        /// Channel-free keys such as {deviceId}|midi.cc|16. Controls of one device that differ
+        /// only by channel share one entry.
         /// </summary>
         private readonly Dictionary<string, (string deviceId, string controlId, MidiDeviceDefinition.InputType type)> _tokenToControlNoChannel = new(StringComparer.OrdinalIgnoreCase);
 
@@ -102,6 +102,9 @@ namespace HangarControl.Services.Midi
         // Long press tracking: key = "{deviceId}|{token}", value = Timer
         private readonly Dictionary<string, System.Timers.Timer> _longPressTimers = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, bool> _buttonPressed = new(StringComparer.OrdinalIgnoreCase);
+
+        // GUID each held button's press was injected on, keyed by "{deviceId}|{controlId}".
+        private readonly Dictionary<string, Guid> _pressedButtonGuids = new(StringComparer.OrdinalIgnoreCase);
 
         // Physical press matching for device layers — see GlobalInputRuntime.cs for the full rationale
         private readonly HashSet<string> _acceptedButtonPresses = new(StringComparer.OrdinalIgnoreCase);
@@ -315,7 +318,7 @@ namespace HangarControl.Services.Midi
 
                             foreach (var ctrl in definition.GetControls())
                             {
-                                string token = MidiDeviceDefinition.MakeToken(ctrl);
+                                string token = devId + "|" + MidiDeviceDefinition.MakeToken(ctrl);
                                 // Log a warning if the same MIDI address was already registered for a different control.
                                 // First-wins: the original mapping is kept so the control remains accessible.
                                 if (_tokenToControl.TryGetValue(token, out var existingEntry)
@@ -345,10 +348,10 @@ namespace HangarControl.Services.Midi
                                 string typePrefix = ctrl.MsgType == MidiDeviceDefinition.MessageKind.CC ? "midi.cc"
                                     : ctrl.MsgType == MidiDeviceDefinition.MessageKind.Pitch ? "midi.pitch"
                                     : "midi.note";
-                                // Channel-free keys look like midi.cc|16 for a CC with MessageId
-                                // 16. Every pitch control gives midi.pitch|pitch.
+                                // Channel-free keys look like {deviceId}|midi.cc|16 for a CC with
+                                // MessageId 16. Every pitch control gives {deviceId}|midi.pitch|pitch.
                                 string idPart = ctrl.MsgType == MidiDeviceDefinition.MessageKind.Pitch ? "pitch" : ctrl.MessageId.ToString();
-                                string tokenNoCh = typePrefix + "|" + idPart;
+                                string tokenNoCh = devId + "|" + typePrefix + "|" + idPart;
                                 _tokenToControlNoChannel.TryAdd(tokenNoCh, (devId, ctrl.ControlId, ctrl.Type));
                                 _tokenEncoderMode.TryAdd(tokenNoCh, definition.EncoderMode);
                                 _tokenSourceMode.TryAdd(tokenNoCh, definition.ModeId);
@@ -371,14 +374,14 @@ namespace HangarControl.Services.Midi
 
                                 foreach (var ctrl in altDef.GetControls())
                                 {
-                                    string token = MidiDeviceDefinition.MakeToken(ctrl);
+                                    string token = devId + "|" + MidiDeviceDefinition.MakeToken(ctrl);
                                     _tokenToControl.TryAdd(token, (devId, ctrl.ControlId, ctrl.Type));
                                     _tokenEncoderMode.TryAdd(token, altDef.EncoderMode);
                                     _tokenSourceMode.TryAdd(token, altDef.ModeId);
 
                                     // This must build the same channel-free key as the active-mode
                                     // loop above.
-                                    string tokenNoCh = (ctrl.MsgType == MidiDeviceDefinition.MessageKind.CC ? "midi.cc"
+                                    string tokenNoCh = devId + "|" + (ctrl.MsgType == MidiDeviceDefinition.MessageKind.CC ? "midi.cc"
                                         : ctrl.MsgType == MidiDeviceDefinition.MessageKind.Pitch ? "midi.pitch"
                                         : "midi.note")
                                         + "|" + (ctrl.MsgType == MidiDeviceDefinition.MessageKind.Pitch ? "pitch" : ctrl.MessageId.ToString());
@@ -617,6 +620,7 @@ namespace HangarControl.Services.Midi
                 }
                 _longPressTimers.Clear();
                 _buttonPressed.Clear();
+                lock (_pressedButtonGuids) _pressedButtonGuids.Clear();
                 // This set has its own lock because OnInput uses it without holding _gate.
                 lock (_acceptedButtonPresses) _acceptedButtonPresses.Clear();
 
@@ -756,8 +760,8 @@ namespace HangarControl.Services.Midi
                 // then dispatch. Exceptions are logged and swallowed.
                 if (sender is not IInputDevice device) return;
 
-                // This token must match the keys in _tokenToControl, which come from
-                // MidiDeviceDefinition.MakeToken, or exact-channel lookups never hit.
+                // This token, prefixed with the device ID, must match the keys in _tokenToControl,
+                // which come from MidiDeviceDefinition.MakeToken, or exact-channel lookups never hit.
                 string token = MakeToken(e);
                 string deviceId = device.Descriptor.Id;
 
@@ -765,19 +769,19 @@ namespace HangarControl.Services.Midi
                 string? matchedKey = null;
 
                 // Check new structured mappings first
-                bool found = _tokenToControl.TryGetValue(token, out var controlInfo);
+                bool found = _tokenToControl.TryGetValue(deviceId + "|" + token, out var controlInfo);
 
                 if (found)
                 {
-                    matchedKey = token;
+                    matchedKey = deviceId + "|" + token;
                 }
                 else
                 {
                     // Fallback: try no-channel key (pitch|channel or note|noteNumber)
                     // Handles pitchbend from presets that don't specify Channel pattern
-                    string tokenNoCh = e.Kind + "|" + e.Control;
-                    // The channel-free fallback key is Kind|Control, e.g. midi.cc|16 for CC 16 on
-                    // any channel.
+                    string tokenNoCh = deviceId + "|" + e.Kind + "|" + e.Control;
+                    // The channel-free fallback key is deviceId|Kind|Control, e.g.
+                    // {deviceId}|midi.cc|16 for CC 16 on any channel.
                     found = _tokenToControlNoChannel.TryGetValue(tokenNoCh, out controlInfo);
                     if (found) matchedKey = tokenNoCh;
                 }
@@ -1153,7 +1157,13 @@ namespace HangarControl.Services.Midi
             if (!pressed)
             {
                 // Releases skip the bank-action check. A release is injected even for a press that
-                // switched banks, and it uses the bank that is current at release time.
+                // switched banks. It uses the GUID the press was injected on, or the current bank
+                // when no press was recorded.
+                lock (_pressedButtonGuids)
+                {
+                    if (_pressedButtonGuids.Remove(deviceId + "|" + controlId, out var pressGuid))
+                        runtimeGuid = pressGuid;
+                }
                 GlobalInputRuntime.Instance.InjectButton(runtimeGuid, buttonIndex, false, null);
                 return;
             }
@@ -1175,6 +1185,7 @@ namespace HangarControl.Services.Midi
                 }
             }
 
+            lock (_pressedButtonGuids) _pressedButtonGuids[deviceId + "|" + controlId] = runtimeGuid;
             GlobalInputRuntime.Instance.InjectButton(runtimeGuid, buttonIndex, true, null);
         }
 
@@ -1674,15 +1685,18 @@ namespace HangarControl.Services.Midi
             }
 
             // Setting the bank that is already current does nothing and sends no LED update.
-            if (newBank != current)
+            lock (_gate)
             {
-                _currentBank[deviceId] = newBank;
-                // Banks are logged 1-based and stored 0-based.
-                _logger?.LogVerbose(MODULE_ID, "MDRT-BANK",
-                    $"Bank switch: device {deviceId} → bank {newBank + 1}/{bankCount}");
+                if (newBank != current)
+                {
+                    _currentBank[deviceId] = newBank;
+                    // Banks are logged 1-based and stored 0-based.
+                    _logger?.LogVerbose(MODULE_ID, "MDRT-BANK",
+                        $"Bank switch: device {deviceId} → bank {newBank + 1}/{bankCount}");
 
-                // Update LEDs to reflect new bank
-                SendBankLedUpdate(deviceId, newBank);
+                    // Update LEDs to reflect new bank
+                    SendBankLedUpdate(deviceId, newBank);
+                }
             }
         }
 
