@@ -174,6 +174,16 @@ public class ConflictDetectionService
 
             // Find container name
             var ownerContainer = _store.FindContainerById(hangarId, profileId, ownerId);
+            if (ownerContainer == null)
+            {
+                try
+                {
+                    ownerContainer = hangarForLookup.Profiles
+                        .SelectMany(p => _store.LoadContainersForProfile(hangarForLookup, p))
+                        .FirstOrDefault(c => string.Equals(c.Id, ownerId, StringComparison.OrdinalIgnoreCase));
+                }
+                catch { /* can't list right now — name stays unknown */ }
+            }
             var ownerName = ownerContainer?.Name ?? $"Unknown ({ownerId})";
 
             analysis.Conflicts.Add(new ContainerConflict
