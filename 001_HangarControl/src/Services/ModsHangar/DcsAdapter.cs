@@ -336,8 +336,8 @@ namespace HangarControl.Services.ModsHangar
             {
                 // OVGME mod detected - return the root folder that contains _snapshot
                 var parentDir = Path.GetDirectoryName(snapshotDirs.First());
-                // A _snapshot directly under the root leaves nothing to unwrap, so the later
-                // checks still run. The test compares strings exactly, so extractedRoot must be
+                // A _snapshot directly under the root leaves nothing to unwrap, so the root is
+                // returned as-is. The test compares strings exactly, so extractedRoot must be
                 // spelled the way GetDirectories returns it.
                 if (parentDir != null && parentDir != extractedRoot)
                 {
@@ -347,6 +347,16 @@ namespace HangarControl.Services.ModsHangar
                         Success = true,
                         NormalizedPath = parentDir,
                         Message = "Normalized OVGME mod structure by locating _snapshot folder"
+                    };
+                }
+                else if (parentDir == extractedRoot)
+                {
+                    App.Logger?.LogVerbose("ModsHangar", "MH-3010", "No normalization needed for DCS mod");
+                    return new ImportResult
+                    {
+                        Success = true,
+                        NormalizedPath = extractedRoot,
+                        Message = "No normalization needed"
                     };
                 }
             }
