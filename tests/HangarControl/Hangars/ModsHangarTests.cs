@@ -114,6 +114,31 @@ public class ModsHangarTests
     }
 
     [Fact]
+    public async Task AContainerMadeAfterAnEnableStillOwnsItsFilesForTheNextEnable()
+    {
+        var (hangar, profile) = NewHangar();
+        Write(Path.Combine(profile.Paths.Repository, "a.cfg"), "A");
+        Write(Path.Combine(profile.Paths.Repository, "b", "panel.cfg"), "from B");
+        Write(Path.Combine(profile.Paths.Repository, "c", "panel.cfg"), "from C");
+        var a = NewContainer(hangar, profile, "A", Item("a.cfg", ItemType.File, OperationType.Copy));
+        var c = NewContainer(hangar, profile, "C", Item("c/panel.cfg", ItemType.File, OperationType.Copy));
+        c.Items[0].Target.RelativePath = "panel.cfg";
+        _mh.Store.SaveContainer(hangar, profile, c);
+        var deploy = _mh.CreateDeployService(hangar.Id);
+        await deploy.EnableContainerAsync(hangar.Id, profile.Id, a.Id, ConflictResolution.SkipConflicts);
+
+        var b = NewContainer(hangar, profile, "B", Item("b/panel.cfg", ItemType.File, OperationType.Copy));
+        b.Items[0].Target.RelativePath = "panel.cfg";
+        _mh.Store.SaveContainer(hangar, profile, b);
+        await deploy.EnableContainerAsync(hangar.Id, profile.Id, b.Id, ConflictResolution.SkipConflicts);
+        var skipped = await deploy.EnableContainerAsync(hangar.Id, profile.Id, c.Id, ConflictResolution.SkipConflicts);
+
+        Assert.Equal(1, skipped.ItemsSkipped);
+        Assert.Equal("from B", File.ReadAllText(Path.Combine(profile.Paths.Target, "panel.cfg")));
+        Assert.Equal(b.Id, _mh.ActiveStateStore.Load(hangar.Id).Files["panel.cfg"].OwnerContainerId);
+    }
+
+    [Fact]
     public void DependenciesComeFirstAndACycleEnds()
     {
         var runtime = new Container { Name = "Runtime" };

@@ -354,6 +354,10 @@ namespace HangarControl.Services.ModsHangar
                     }
                 }
                 
+                // Files that failed to copy inside a copied folder count as errors
+                result.Errors += _copyWarnings.Count;
+                warnings.AddRange(_copyWarnings);
+
                 // Plan issues: planned skips are warnings when something was deployed or this container owns a file; everything else is an error
                 foreach (var issue in plan.Issues.Where(i => i.Severity == IssueSeverity.Error))
                 {
@@ -719,6 +723,9 @@ namespace HangarControl.Services.ModsHangar
             try
             {
                 var known = _knownContainerIdsCache;
+                // An owner missing from the cached ids may have been created since it was filled, so the ids are loaded again
+                if (known != null && plan.Steps.Any(s => activeState.Files.TryGetValue(s.TargetRelativePath, out var e) && !string.IsNullOrWhiteSpace(e.OwnerContainerId) && !known.Contains(e.OwnerContainerId)))
+                    known = null;
                 if (known == null)
                 {
                     known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1084,8 +1091,8 @@ namespace HangarControl.Services.ModsHangar
                 catch (Exception ex)
                 {
                     var warning = $"Failed to copy '{name}': {ex.Message}";
-                    // A file that fails to copy is only warned about. The folder step still
-                    // succeeds and is recorded as owned.
+                    // A file that fails to copy is collected in _copyWarnings. The folder step
+                    // still succeeds and is recorded as owned.
                     _copyWarnings.Add(warning);
                     Diagnostics.Services.HcLog.Trace("DeployService", $"[DeployService] {warning}");
                     App.Logger?.LogWarning("ModsHangar", "MH-2002", warning, ex);
