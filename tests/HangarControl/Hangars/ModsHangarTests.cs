@@ -139,6 +139,25 @@ public class ModsHangarTests
     }
 
     [Fact]
+    public async Task AnEmptyTargetOverrideDeploysToAndRemovesFromTheProfileTarget()
+    {
+        var (hangar, profile) = NewHangar();
+        Write(Path.Combine(profile.Paths.Repository, "mod.cfg"), "mod");
+        var container = NewContainer(hangar, profile, "Pack", Item("mod.cfg", ItemType.File, OperationType.Copy));
+        container.Overrides.Repository = container.Overrides.Target = "";
+        _mh.Store.SaveContainer(hangar, profile, container);
+        var deploy = _mh.CreateDeployService(hangar.Id);
+        var deployed = Path.Combine(profile.Paths.Target, "mod.cfg");
+
+        var enabled = await deploy.EnableContainerAsync(hangar.Id, profile.Id, container.Id, ConflictResolution.SkipConflicts);
+        Assert.Equal(1, enabled.ItemsProcessed);
+        Assert.Equal("mod", File.ReadAllText(deployed));
+
+        await deploy.DisableContainerAsync(hangar.Id, profile.Id, container.Id);
+        Assert.False(File.Exists(deployed));
+    }
+
+    [Fact]
     public void DependenciesComeFirstAndACycleEnds()
     {
         var runtime = new Container { Name = "Runtime" };

@@ -24,7 +24,7 @@ namespace HangarControl.Services.ModsHangar
             if (container == null || profile == null || adapter == null)
                 return new List<DependencyRef>();
 
-            var repoPath = container.Overrides.Repository ?? profile.Paths.Repository;
+            var repoPath = string.IsNullOrWhiteSpace(container.Overrides.Repository) ? profile.Paths.Repository : container.Overrides.Repository;
             if (string.IsNullOrWhiteSpace(repoPath))
                 return new List<DependencyRef>();
 
@@ -171,7 +171,7 @@ namespace HangarControl.Services.ModsHangar
         public List<DependencyStatus> GetDependencyStatus(Container container, Profile profile, IGameAdapter adapter)
         {
             var missingDeps = FindMissingDependencies(container, profile, adapter);
-            var repoPath = container.Overrides.Repository ?? profile.Paths.Repository;
+            var repoPath = string.IsNullOrWhiteSpace(container.Overrides.Repository) ? profile.Paths.Repository : container.Overrides.Repository;
 
             if (string.IsNullOrWhiteSpace(repoPath))
             {

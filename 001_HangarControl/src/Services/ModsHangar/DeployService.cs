@@ -101,7 +101,7 @@ namespace HangarControl.Services.ModsHangar
 
                 // The container override wins over the profile target. Disable resolves the root
                 // the same way, so both work under the same root.
-                var targetPath = container.Overrides?.Target ?? profile.Paths.Target;
+                var targetPath = string.IsNullOrWhiteSpace(container.Overrides?.Target) ? profile.Paths.Target : container.Overrides.Target;
                 // Pruning runs before the conflict check, so records left by containers that no
                 // longer exist neither block nor get covered.
                 PruneOrphanedActiveState(hangar, activeState, plan);
@@ -453,7 +453,7 @@ namespace HangarControl.Services.ModsHangar
                 // A missing container does not stop the disable. Its records are still removed
                 // under the profile target, with no source folders protected.
                 var container = _store.FindContainerById(hangarId, profileId, containerId);
-                var targetPath = container?.Overrides?.Target ?? profile.Paths.Target;
+                var targetPath = string.IsNullOrWhiteSpace(container?.Overrides?.Target) ? profile.Paths.Target : container.Overrides.Target;
 
                 Diagnostics.Services.HcLog.Trace("DeployService", $"DisableContainer using target path: {targetPath}");
                 Diagnostics.Services.HcLog.Trace("DeployService", $"  Container override: {container?.Overrides?.Target ?? "none"}");
@@ -463,7 +463,7 @@ namespace HangarControl.Services.ModsHangar
                 var protectedSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 if (container != null)
                 {
-                    var repository = container.Overrides?.Repository ?? profile.Paths.Repository;
+                    var repository = string.IsNullOrWhiteSpace(container.Overrides?.Repository) ? profile.Paths.Repository : container.Overrides.Repository;
                     foreach (var item in container.Items)
                     {
                         if (item.Source != null && !string.IsNullOrWhiteSpace(item.Source.Path))

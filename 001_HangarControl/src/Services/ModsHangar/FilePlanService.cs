@@ -43,10 +43,13 @@ namespace HangarControl.Services.ModsHangar
             var plan = new FilePlan();
             
             // Determine repository and target paths
-            var repositoryPath = container.Overrides.Repository ?? profile.Paths.Repository;
-            // `??` falls back only on null, so an empty override is not replaced by the profile
-            // path and then fails as MISSING_PATHS.
-            var targetPath = container.Overrides.Target ?? profile.Paths.Target;
+            var repositoryPath = string.IsNullOrWhiteSpace(container.Overrides.Repository)
+                ? profile.Paths.Repository
+                : container.Overrides.Repository;
+            // An empty or whitespace-only override falls back to the profile path.
+            var targetPath = string.IsNullOrWhiteSpace(container.Overrides.Target)
+                ? profile.Paths.Target
+                : container.Overrides.Target;
             
             if (string.IsNullOrWhiteSpace(repositoryPath) || string.IsNullOrWhiteSpace(targetPath))
             {

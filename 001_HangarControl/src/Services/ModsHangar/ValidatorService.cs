@@ -14,8 +14,8 @@ namespace HangarControl.Services.ModsHangar
         public List<ValidationIssue> ValidateContainer(Container container, Profile profile, IGameAdapter adapter)
         {
             var issues = new List<ValidationIssue>();
-            var repositoryPath = container.Overrides.Repository ?? profile.Paths.Repository;
-            var targetPath = container.Overrides.Target ?? profile.Paths.Target;
+            var repositoryPath = string.IsNullOrWhiteSpace(container.Overrides.Repository) ? profile.Paths.Repository : container.Overrides.Repository;
+            var targetPath = string.IsNullOrWhiteSpace(container.Overrides.Target) ? profile.Paths.Target : container.Overrides.Target;
 
             if (string.IsNullOrWhiteSpace(repositoryPath) || string.IsNullOrWhiteSpace(targetPath))
             {

@@ -595,7 +595,7 @@ namespace HangarControl.Views.ModsHangar
             if (TxtCustomRepositoryDir == null)
             {
                 // TextBox not initialized yet, use container/profile values
-                return Container.Overrides.Repository ?? _profile.Paths.Repository;
+                return string.IsNullOrWhiteSpace(Container.Overrides.Repository) ? _profile.Paths.Repository : Container.Overrides.Repository;
             }
 
             // Empty text means the override was cleared, so the profile path applies rather than
@@ -619,7 +619,7 @@ namespace HangarControl.Views.ModsHangar
             if (TxtCustomDeployDir == null)
             {
                 // TextBox not initialized yet, use container/profile values
-                return Container.Overrides.Target ?? _profile.Paths.Target;
+                return string.IsNullOrWhiteSpace(Container.Overrides.Target) ? _profile.Paths.Target : Container.Overrides.Target;
             }
 
             // Same rule as EffectiveRepositoryPath: non-blank text wins, and blank falls back to
@@ -809,7 +809,7 @@ namespace HangarControl.Views.ModsHangar
                 }
 
                 // Find which ones exist in the repository.
-                var repoPath = Container.Overrides.Repository ?? _profile.Paths.Repository;
+                var repoPath = string.IsNullOrWhiteSpace(Container.Overrides.Repository) ? _profile.Paths.Repository : Container.Overrides.Repository;
                 if (string.IsNullOrWhiteSpace(repoPath))
                 {
                     CustomMessageBox.Show(this,

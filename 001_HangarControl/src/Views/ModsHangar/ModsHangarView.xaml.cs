@@ -2845,7 +2845,7 @@ Already tracked: {totalSkipped}",
                         {
                             // A container's repository override applies only to its
                             // repository-relative items.
-                            var effectiveRepo = c.Overrides.Repository ?? repo;
+                            var effectiveRepo = string.IsNullOrWhiteSpace(c.Overrides.Repository) ? repo : c.Overrides.Repository;
                             fullPath = Path.GetFullPath(Path.Combine(effectiveRepo, item.Source.Path));
                         }
                         else
