@@ -415,13 +415,13 @@ namespace HangarControl.Services.ModsHangar
                     {
                         string itemsJson = SafeReadAllText(itemsFile);
                         ItemsWrapper? itemsWrapper = JsonSerializer.Deserialize<ItemsWrapper>(itemsJson, JsonOptions);
-                        container.Items = itemsWrapper?.Items ?? new();
+                        result.Items = itemsWrapper?.Items ?? new();
                     }
 
-                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{container.Name}' with {container.Items.Count} items");
+                    App.Logger?.LogVerbose(nameof(ModsHangar), "MH-2002", $"Container loaded: '{result.Name}' with {result.Items.Count} items");
                 }
 
-                return container;
+                return result;
             }
             catch (Exception ex)
             {
