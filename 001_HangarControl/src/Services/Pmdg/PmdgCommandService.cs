@@ -648,10 +648,10 @@ namespace HangarControl.Services.Pmdg
                     }
                     // The short mcp.* aliases copy the catalog's *_selector codes when present,
                     // and otherwise take these fixed codes, replacing the Defaults values.
-                    _map!["mcp.hdg.cw"]  = _map.GetValueOrDefault("mcp.heading_selector.cw",  38407);
-                    _map["mcp.hdg.ccw"] = _map.GetValueOrDefault("mcp.heading_selector.ccw", 38408);
-                    _map["mcp.spd.cw"]  = _map.GetValueOrDefault("mcp.speed_selector.cw",    39007);
-                    _map["mcp.spd.ccw"] = _map.GetValueOrDefault("mcp.speed_selector.ccw",   39008);
+                    _map!["mcp.hdg.cw"]  = _map.GetValueOrDefault("mcp.heading_selector.cw",  39007);
+                    _map["mcp.hdg.ccw"] = _map.GetValueOrDefault("mcp.heading_selector.ccw", 39008);
+                    _map["mcp.spd.cw"]  = _map.GetValueOrDefault("mcp.speed_selector.cw",    38407);
+                    _map["mcp.spd.ccw"] = _map.GetValueOrDefault("mcp.speed_selector.ccw",   38408);
                     _map["mcp.alt.cw"]  = _map.GetValueOrDefault("mcp.altitude_selector.cw", 40008);
                     _map["mcp.alt.ccw"] = _map.GetValueOrDefault("mcp.altitude_selector.ccw",40007);
                 }
@@ -666,10 +666,10 @@ namespace HangarControl.Services.Pmdg
                             _map![kv.Key] = kv.Value;
                     }
 
-                    _map!["mcp.hdg.cw"]  = _map.GetValueOrDefault("mcp.heading_selector.cw", 38407);
-                    _map["mcp.hdg.ccw"] = _map.GetValueOrDefault("mcp.heading_selector.ccw", 38408);
-                    _map["mcp.spd.cw"]  = _map.GetValueOrDefault("mcp.speed_selector.cw",    39007);
-                    _map["mcp.spd.ccw"] = _map.GetValueOrDefault("mcp.speed_selector.ccw",   39008);
+                    _map!["mcp.hdg.cw"]  = _map.GetValueOrDefault("mcp.heading_selector.cw", 39007);
+                    _map["mcp.hdg.ccw"] = _map.GetValueOrDefault("mcp.heading_selector.ccw", 39008);
+                    _map["mcp.spd.cw"]  = _map.GetValueOrDefault("mcp.speed_selector.cw",    38407);
+                    _map["mcp.spd.ccw"] = _map.GetValueOrDefault("mcp.speed_selector.ccw",   38408);
                     _map["mcp.alt.cw"]  = _map.GetValueOrDefault("mcp.altitude_selector.cw",   40008);
                     _map["mcp.alt.ccw"] = _map.GetValueOrDefault("mcp.altitude_selector.ccw",  40007);
                 }
