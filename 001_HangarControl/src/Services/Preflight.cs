@@ -124,9 +124,9 @@ namespace HangarControl.Services
                 if (shellType == null)
                     return false;
 
-                var shell = (IWshRuntimeLibrary_WshShell)Activator.CreateInstance(shellType)!;
-                var shortcut = (IWshRuntimeLibrary_WshShortcut)shell.CreateShortcut(shortcutPath);
-                return string.Equals(shortcut.TargetPath, expectedTarget, StringComparison.OrdinalIgnoreCase);
+                dynamic shell = Activator.CreateInstance(shellType)!;
+                dynamic shortcut = shell.CreateShortcut(shortcutPath);
+                return string.Equals((string)shortcut.TargetPath, expectedTarget, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -141,9 +141,9 @@ namespace HangarControl.Services
             // EnsureStartMenuShortcut catches and traces that.
             var shellType = Type.GetTypeFromProgID("WScript.Shell")!;
 
-            var shell = (IWshRuntimeLibrary_WshShell)Activator.CreateInstance(shellType)!;
+            dynamic shell = Activator.CreateInstance(shellType)!;
             // This only opens the link in memory; nothing is written until Save.
-            var shortcut = (IWshRuntimeLibrary_WshShortcut)shell.CreateShortcut(shortcutPath);
+            dynamic shortcut = shell.CreateShortcut(shortcutPath);
             shortcut.TargetPath = targetExe;
             shortcut.WorkingDirectory = workingDir;
             shortcut.Description = "HangarControl";
