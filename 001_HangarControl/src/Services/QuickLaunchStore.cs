@@ -90,14 +90,34 @@ namespace HangarControl.Services
         }
 
         /// <summary>
-        /// Reads the file fresh before saving, so the other stored values are kept. A null id makes
+        /// Reads the file fresh before saving, so the other stored values are kept. If the existing
+        /// file cannot be read, nothing is saved. A null id makes
         /// GetSelectedProfile fall back to the first profile.
         /// </summary>
         public void SetSelectedProfile(string? profileId)
         {
-            var config = Load();
+            if (!TryLoadExisting(out var config))
+                return;
             config.SelectedProfileId = profileId;
             Save(config);
+        }
+
+        private static bool TryLoadExisting(out QuickLaunchConfig config)
+        {
+            config = new QuickLaunchConfig();
+            if (!File.Exists(QuickLaunchFile))
+                return true;
+            try
+            {
+                config = JsonSerializer.Deserialize<QuickLaunchConfig>(File.ReadAllText(QuickLaunchFile), JsonOptions)
+                         ?? new QuickLaunchConfig();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                HcLog.Trace(nameof(QuickLaunchStore), $"[QuickLaunchStore] Selection not saved, failed to load: {ex.Message}");
+                return false;
+            }
         }
     }
 }
