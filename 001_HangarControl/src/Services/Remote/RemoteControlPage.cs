@@ -227,7 +227,7 @@ html,body{margin:0;height:100%;background:#0b0c0d;color:#ddd;font-family:Segoe U
     e.preventDefault();
     pts[e.pointerId]={x:e.clientX,y:e.clientY};
     var n=Object.keys(pts).length;
-    if(n===2){cancelLp();if(dragging&&down)send({t:'up',s:down.h.s,x:down.h.x,y:down.h.y});down=null;dragging=false;
+    if(n===2){cancelLp();if(dragging&&down){var dl=down.last||{x:down.h.x,y:down.h.y};send({t:'up',s:down.h.s,x:dl.x,y:dl.y});}down=null;dragging=false;
       var ks=Object.keys(pts),a=pts[ks[0]],b=pts[ks[1]];scroll={y:(a.y+b.y)/2,x:(a.x+b.x)/2};return;}
     if(n>2)return;
     if(e.button===2){var hr=at(e.clientX,e.clientY);if(hr){flash(e.clientX,e.clientY);send({t:'rtap',s:hr.s,x:hr.x,y:hr.y});}return;}
