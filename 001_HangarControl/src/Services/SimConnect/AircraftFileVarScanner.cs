@@ -206,7 +206,7 @@ public static class AircraftFileVarScanner
         var timer = System.Diagnostics.Stopwatch.StartNew();
 
         IEnumerable<string> files;
-        try { files = Directory.EnumerateFiles(package, "*", SearchOption.AllDirectories); }
+        try { files = Directory.EnumerateFiles(package, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 }); }
         catch { files = []; }
 
         foreach (var file in files)
