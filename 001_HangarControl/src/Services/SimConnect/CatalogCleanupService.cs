@@ -369,7 +369,8 @@ namespace HangarControl.Services.SimConnect
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, WriteIndented = true };
                 
                 // Try to deserialize as list of strings
-                var root = JsonDocument.Parse(json).RootElement;
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
                 // A root that is not an array is left alone. An array containing non-string values
                 // throws on deserialize and is logged below.
                 if (root.ValueKind == JsonValueKind.Array)
