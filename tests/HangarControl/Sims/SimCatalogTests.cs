@@ -23,6 +23,20 @@ public class SimCatalogTests
     }
 
     [Fact]
+    public void CustomHEventsThatCouldNotBeReadAreNotWrittenOver()
+    {
+        CoreHome.Create();
+        string title = "Test Twin " + Guid.NewGuid().ToString("N");
+        string file = Path.Combine(global::HangarControl.Services.StoragePaths.UserDocumentsFolder("CustomHEvents"), title + ".json");
+        File.WriteAllText(file, "{\"Events\": [{\"Name\": \"AP_BTN\"},");
+
+        var events = CustomHEventStore.LoadForAircraft(title);
+        events.Add(new CustomHEventStore.CustomHEvent { Name = "NEW_BTN" });
+        Assert.ThrowsAny<IOException>(() => CustomHEventStore.SaveForAircraft(title, events));
+        Assert.Equal("{\"Events\": [{\"Name\": \"AP_BTN\"},", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void EventCatalogListsTheBundledEventsAndKeepsThemAfterAnImport()
     {
         CoreHome.Create();

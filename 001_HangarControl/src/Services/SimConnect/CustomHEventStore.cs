@@ -19,6 +19,8 @@ namespace HangarControl.Services.SimConnect
         /// file-name characters get separate entries but share one file.
         /// </summary>
         private static readonly Dictionary<string, List<CustomHEvent>> _cache = new(StringComparer.OrdinalIgnoreCase);
+        // Titles whose file could not be read at the last load; a list built from that load is not written over the file.
+        private static readonly HashSet<string> _unreadable = new(StringComparer.OrdinalIgnoreCase);
 
         public sealed class CustomHEvent
         {
@@ -93,14 +95,15 @@ namespace HangarControl.Services.SimConnect
                         WriteIndented = true
                     });
                     var events = parsed?.Events ?? new List<CustomHEvent>();
+                    _unreadable.Remove(aircraftTitle);
                     _cache[aircraftTitle] = events;
                     return new List<CustomHEvent>(events);
                 }
                 catch
                 {
-                    var empty = new List<CustomHEvent>();
-                    _cache[aircraftTitle] = empty;
-                    return new List<CustomHEvent>(empty);
+                    // Not cached, so the next load reads the file again.
+                    _unreadable.Add(aircraftTitle);
+                    return new List<CustomHEvent>();
                 }
             }
         }
@@ -112,6 +115,8 @@ namespace HangarControl.Services.SimConnect
             lock (_lock)
             {
                 var filePath = GetFilePath(aircraftTitle);
+                if (_unreadable.Contains(aircraftTitle) && File.Exists(filePath))
+                    throw new IOException("The stored custom H:Events could not be read, so they were not written over.");
                 var shape = new FileShape
                 {
                     AircraftTitle = aircraftTitle,
