@@ -433,6 +433,9 @@ namespace HangarControl.Services.SimConnect
                 int retryCount = 0;
                 while (true)
                 {
+                    if (retryCount > 0 && !EnsureOpen())
+                        return new List<string>();
+
                     // Each attempt uses a fresh id, so a late LIST_END from a timed-out attempt
                     // finds no waiter.
                     uint corr = NextCorr();
@@ -485,6 +488,9 @@ namespace HangarControl.Services.SimConnect
                 int retryCount = 0;
                 while (true)
                 {
+                    if (retryCount > 0 && !EnsureOpen())
+                        return new List<string>();
+
                     uint corr = NextCorr();
                     var tcs = new TaskCompletionSource<List<string>>(TaskCreationOptions.RunContinuationsAsynchronously);
                     _pendingLists[corr] = tcs;
@@ -1289,7 +1295,8 @@ namespace HangarControl.Services.SimConnect
                     case RspKind.LIST_START:
                         // A LIST_START for an id already collecting starts over, dropping the
                         // items received so far.
-                        _listBuckets[rsp.CorrelationId] = new List<string>();
+                        if (_pendingLists.ContainsKey(rsp.CorrelationId))
+                            _listBuckets[rsp.CorrelationId] = new List<string>();
                         _logger?.LogVerbose(MODULE_ID, "LVAR-500", $"L:Var list started (corr: {rsp.CorrelationId})");
                         break;
                     case RspKind.LIST_ITEM:
@@ -1982,8 +1989,22 @@ namespace HangarControl.Services.SimConnect
                         }
                         // The same frame goes to both command areas back to back, and the pair
                         // counts as one send for pacing.
-                        _sc!.SetClientData(CLIENT_DATA_ID.CMD_A, DATA_DEFINITION_ID.CMD_DEF_A, SIMCONNECT_CLIENT_DATA_SET_FLAG.DEFAULT, 0, cmd);
-                        _sc!.SetClientData(CLIENT_DATA_ID.CMD_B, DATA_DEFINITION_ID.CMD_DEF_B, SIMCONNECT_CLIENT_DATA_SET_FLAG.DEFAULT, 0, cmd);
+                        Microsoft.FlightSimulator.SimConnect.SimConnect? sc;
+                        lock (_sync) { sc = _sc; }
+                        if (sc == null)
+                        {
+                            // The connection closed after EnsureOpen; fail the waiting call at once
+                            if (_pendingAck.TryRemove(cmd.CorrelationId, out var lostAck))
+                                lostAck.TrySetResult(false);
+                            if (_pendingGet.TryRemove(cmd.CorrelationId, out var lostGet))
+                                lostGet.TrySetCanceled();
+                            if (_pendingLists.TryRemove(cmd.CorrelationId, out var lostList))
+                                lostList.TrySetCanceled();
+                            _listBuckets.TryRemove(cmd.CorrelationId, out _);
+                            return;
+                        }
+                        sc.SetClientData(CLIENT_DATA_ID.CMD_A, DATA_DEFINITION_ID.CMD_DEF_A, SIMCONNECT_CLIENT_DATA_SET_FLAG.DEFAULT, 0, cmd);
+                        sc.SetClientData(CLIENT_DATA_ID.CMD_B, DATA_DEFINITION_ID.CMD_DEF_B, SIMCONNECT_CLIENT_DATA_SET_FLAG.DEFAULT, 0, cmd);
                         _lastSendTicks = Stopwatch.GetTimestamp();
                         return;
                     }
