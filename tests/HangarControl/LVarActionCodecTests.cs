@@ -25,6 +25,14 @@ public class LVarActionCodecTests
     }
 
     [Fact]
+    public void ANestedWrapperKeepsTheTypeOfTheVariableItWraps()
+    {
+        Assert.True(LVarActionCodec.TryDecode("LVAR:AVAR:KOHLSMAN SETTING MB|MODE=Set|VAL=1013", out var spec));
+        Assert.Equal("A:KOHLSMAN SETTING MB", spec.Name);
+        Assert.StartsWith("AVAR:A:KOHLSMAN SETTING MB|", LVarActionCodec.Encode(spec));
+    }
+
+    [Fact]
     public void TextWithoutThePrefixIsNotASpec()
     {
         Assert.False(LVarActionCodec.TryDecode("L:SOME_VAR", out _));

@@ -236,7 +236,13 @@ namespace HangarControl.Services.SimConnect
                                          || afterType.StartsWith("BVAR:", StringComparison.OrdinalIgnoreCase));
                     if (!hasNestedPrefix) break;
                     // X:LVAR:YYY  →  YYY   (drop the type marker and the 5-char nested prefix)
-                    spec.Name = afterType.Substring(5);
+                    var innerName = afterType.Substring(5);
+                    // A bare inner name takes the marker of its nested prefix: "L:AVAR:FOO" becomes "A:FOO".
+                    if (!innerName.StartsWith("L:", StringComparison.OrdinalIgnoreCase)
+                        && !innerName.StartsWith("A:", StringComparison.OrdinalIgnoreCase)
+                        && !innerName.StartsWith("B:", StringComparison.OrdinalIgnoreCase))
+                        innerName = char.ToUpperInvariant(afterType[0]) + ":" + innerName;
+                    spec.Name = innerName;
                 }
 
                 // Keys match case-insensitively in any order; a repeated key overwrites the
