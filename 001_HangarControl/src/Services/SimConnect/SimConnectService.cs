@@ -559,6 +559,7 @@ public sealed class SimConnectService : IDisposable
     private readonly object _axisLock = new();
     private readonly Dictionary<string, int> _lastAxisValue = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, long> _lastAxisSentAt = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _axisDeferred = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Attempts to write an input event variable (B:Event) by its string name.
@@ -999,13 +1000,11 @@ public sealed class SimConnectService : IDisposable
 
             lock (_axisLock)
             {
-                // The newest value is recorded even when it is not sent or the connection is
-                // closed. The epsilon check compares against the previous value received for this
-                // name, not the last one sent.
+                // The value is recorded only when it is sent. The epsilon check compares against
+                // the last value sent for this name.
                 _lastAxisValue.TryGetValue(clean, out var lastValue);
-                _lastAxisValue[clean] = value; // we store the newest value, even if we don't send it.
 
-                // If not open, we can't send anything. Return after updating history.
+                // If not open, we can't send anything.
                 if (!_isOpen || _sc is null)
                 {
                     return;
@@ -1017,14 +1016,35 @@ public sealed class SimConnectService : IDisposable
                     return;
                 }
 
-                // A value inside the ~16.7 ms window is dropped, not deferred. The next movement
-                // carries the newest position.
+                // A value inside the ~16.7 ms window is deferred to the end of the window. The
+                // latest deferred value wins.
                 if (_lastAxisSentAt.TryGetValue(clean, out var lastSentTicks) && nowTicks - lastSentTicks < AxisMinPeriodTicks)
                 {
+                    var wasDeferred = _axisDeferred.ContainsKey(clean);
+                    _axisDeferred[clean] = value;
+                    if (!wasDeferred)
+                    {
+                        var waitMs = (int)Math.Max(1, (AxisMinPeriodTicks - (nowTicks - lastSentTicks)) * 1000 / Stopwatch.Frequency) + 1;
+                        _ = Task.Run(async () =>
+                        {
+                            await Task.Delay(waitMs).ConfigureAwait(false);
+                            int deferred;
+                            lock (_axisLock)
+                            {
+                                if (!_axisDeferred.Remove(clean, out deferred))
+                                {
+                                    return;
+                                }
+                            }
+                            SendAxisInstance(clean, deferred);
+                        });
+                    }
                     return;
                 }
 
                 _lastAxisSentAt[clean] = nowTicks;
+                _lastAxisValue[clean] = value;
+                _axisDeferred.Remove(clean);
             }
 
             // AXIS_ names are value events, so InternalSend's 25 ms coalescing also applies. Each
@@ -1067,10 +1087,10 @@ public sealed class SimConnectService : IDisposable
                 if (!_pmdg777EventIds.TryGetValue(eventId, out simEventId))
                 {
                     simEventId = _nextPmdg777EventId++;
-                    _pmdg777EventIds[eventId] = simEventId;
 
                     // Map to the PMDG 777 specific event channel ID format
                     _sc.MapClientEventToSimEvent((EID)simEventId, $"#{eventId}");
+                    _pmdg777EventIds[eventId] = simEventId;
 
                     if (_logger is not null)
                     {
@@ -2616,6 +2636,7 @@ public sealed class SimConnectService : IDisposable
                         TrySubscribePmdgClientData();
 
                         // Mark connected
+                        _reconnecting = false;
                         _isOpen = true;
                         _lastNotOpenSinceUtc = DateTime.MinValue;
 
