@@ -309,6 +309,7 @@ namespace HangarControl.Services.SimConnect
 
                     // Headings near 0 degrees are reported as 360.
                     if (string.Equals(units, "degrees", StringComparison.OrdinalIgnoreCase)
+                        && name.IndexOf("HEADING", StringComparison.OrdinalIgnoreCase) >= 0
                         && Math.Abs(value) < 0.5d)
                     {
                         value = 360.0d;
