@@ -158,7 +158,7 @@ namespace HangarControl.Services.StreamDeck
 			}
 			
 			// Horizontal centering
-			var format = new StringFormat
+			using var format = new StringFormat
 			{
 				Alignment = StringAlignment.Center,
 				LineAlignment = StringAlignment.Near,
@@ -355,7 +355,8 @@ namespace HangarControl.Services.StreamDeck
 				}
 
 				// Named color
-				return Color.FromName(colorString);
+				var named = Color.FromName(colorString);
+				return named.IsKnownColor ? named : (Color?)null;
 			}
 			catch
 			{

@@ -845,8 +845,8 @@ namespace HangarControl.Services.StreamDeck
             try
             {
                 // Only the exact "#RRGGBB" form is parsed as hex, e.g. "#FF8000" gives 255, 128,
-                // 0; every other string goes to Color.FromName, and invalid hex digits fall back
-                // to White.
+                // 0; every other string goes to Color.FromName, and unknown names and invalid hex
+                // digits fall back to White.
                 if (colorHex.StartsWith("#") && colorHex.Length == 7)
                 {
                     // #RRGGBB format
@@ -858,7 +858,8 @@ namespace HangarControl.Services.StreamDeck
                 else
                 {
                     // Název barvy (e.g., "White", "Red")
-                    return System.Drawing.Color.FromName(colorHex);
+                    var named = System.Drawing.Color.FromName(colorHex);
+                    return named.IsKnownColor ? named : System.Drawing.Color.White;
                 }
             }
             catch

@@ -1073,8 +1073,8 @@ namespace HangarControl.Views.StreamDeck
 
         /// <summary>
         /// Only "#RRGGBB" is parsed as hex, e.g. "#FF8000" gives 255, 128, 0. Other strings go to
-        /// Color.FromName: names like "Red" resolve, and unknown names yield a zero-alpha color
-        /// rather than throwing. Bad hex digits throw and give White.
+        /// Color.FromName: names like "Red" resolve, and unknown names give White, as bad hex
+        /// digits do.
         /// </summary>
         private System.Drawing.Color ParseColor(string? colorHex)
         {
@@ -1090,7 +1090,8 @@ namespace HangarControl.Views.StreamDeck
                     var b = Convert.ToInt32(colorHex.Substring(5, 2), 16);
                     return System.Drawing.Color.FromArgb(r, g, b);
                 }
-                return System.Drawing.Color.FromName(colorHex);
+                var named = System.Drawing.Color.FromName(colorHex);
+                return named.IsKnownColor ? named : System.Drawing.Color.White;
             }
             catch
             {
