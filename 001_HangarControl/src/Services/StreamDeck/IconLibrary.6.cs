@@ -464,19 +464,19 @@ namespace HangarControl.Services.StreamDeck
             using (var path = new SKPath())
             {
                 // The body starts 0.02 of the size below the pivot, so the bushing drawn
-                // afterwards hides the base. Across the base the body is hw wide, and across the
-                // tip it is tw wide.
-                path.MoveTo(-hw / 2, size * 0.02f);
-                path.LineTo(-tw / 2, -length);
-                path.LineTo(tw / 2, -length);
-                path.LineTo(hw / 2, size * 0.02f);
+                // afterwards hides the base. Across the base the body is 2 * hw wide, and across the
+                // tip it is 2 * tw wide.
+                path.MoveTo(-hw, size * 0.02f);
+                path.LineTo(-tw, -length);
+                path.LineTo(tw, -length);
+                path.LineTo(hw, size * 0.02f);
                 path.Close();
 
                 using (var metal = new SKPaint
                 {
                     IsAntialias = true,
                     Shader = SKShader.CreateLinearGradient(
-                        new SKPoint(-hw / 2, 0), new SKPoint(hw / 2, 0),
+                        new SKPoint(-hw, 0), new SKPoint(hw, 0),
                         new SKColor[] { Hx("#63696e"), Hx("#dfe4e8"), Hx("#565c61") },
                         new float[] { 0f, 0.38f, 1f },
                         SKShaderTileMode.Clamp)
