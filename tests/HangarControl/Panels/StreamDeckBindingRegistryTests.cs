@@ -35,6 +35,22 @@ public class StreamDeckBindingRegistryTests
     }
 
     [Fact]
+    public void A_deck_copied_to_another_profile_opens_on_the_copy_of_the_page_it_was_on()
+    {
+        var store = new global::HangarControl.Services.StreamDeck.StreamDeckBindingsStore();
+        Guid source = Guid.NewGuid(), target = Guid.NewGuid();
+        var pages = new List<global::HangarControl.Services.StreamDeck.StreamDeckBindingsStore.PageDefinition>
+        {
+            new() { Name = "Main" }, new() { Name = "Radios" },
+        };
+        store.Save(source, new() { Pages = pages, CurrentPageId = pages[1].Id });
+
+        store.DuplicateToProfile(source, target);
+        var copy = store.Load(target);
+        Assert.Equal("Radios", copy.Pages.Single(p => p.Id == copy.CurrentPageId).Name);
+    }
+
+    [Fact]
     public void An_older_per_profile_row_is_adopted_once_and_a_cleared_one_never()
     {
         var reg = StreamDeckBindingRegistry.Instance;

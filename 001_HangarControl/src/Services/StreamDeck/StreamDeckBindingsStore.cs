@@ -59,7 +59,7 @@ public sealed class StreamDeckBindingsStore
 	public void DuplicateToProfile(Guid sourceProfileId, Guid targetProfileId)
 	{
 		var sourceState = Load(sourceProfileId);
-		// Target settings not overwritten below are kept, CurrentPageId among them.
+		// Target settings not overwritten below are kept.
 		var targetState = Load(targetProfileId);
 		
 		// Deep copy pages with new IDs
@@ -69,6 +69,10 @@ public sealed class StreamDeckBindingsStore
 			Name = p.Name,
 			Buttons = p.Buttons.Select(b => CloneButtonConfig(b)).ToList()
 		}).ToList();
+		
+		// Point the current page at the copy of the source's current page
+		var currentIndex = sourceState.Pages.FindIndex(p => p.Id == sourceState.CurrentPageId);
+		targetState.CurrentPageId = currentIndex >= 0 ? targetState.Pages[currentIndex].Id : targetState.Pages.FirstOrDefault()?.Id;
 		
 		// Deep copy root-level buttons (for backward compatibility)
 		targetState.Buttons = sourceState.Buttons.Select(b => CloneButtonConfig(b)).ToList();
