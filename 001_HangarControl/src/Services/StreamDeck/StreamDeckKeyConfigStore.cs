@@ -22,6 +22,8 @@ public sealed class StreamDeckKeyConfigStore
     /// </summary>
     private static DateTime _cacheTime = DateTime.MinValue;
     private static readonly object _cacheLock = new();
+    // Serialises read-modify-write sequences on the shared cached Root.
+    private static readonly object _writeLock = new();
     private const int CacheExpiryMs = 2000;
 
     private readonly string _path;
@@ -183,40 +185,49 @@ public sealed class StreamDeckKeyConfigStore
         // The stored position has to agree with where the config is being filed.
         config.KeyIndex = index;
 
-        var root = ReadRoot();
-        if (!root.Devices.TryGetValue(scopedId, out var list) || list == null)
+        lock (_writeLock)
         {
-            list = new List<StreamDeckKeyConfig>();
-            root.Devices[scopedId] = list;
-        }
-        // Overwrite any existing config at this key, then keep the list ordered.
-        list.RemoveAll(k => k == null || k.KeyIndex == index);
-        list.Add(config);
-        list.Sort((a, b) => a.KeyIndex.CompareTo(b.KeyIndex));
+            var root = ReadRoot();
+            if (!root.Devices.TryGetValue(scopedId, out var list) || list == null)
+            {
+                list = new List<StreamDeckKeyConfig>();
+                root.Devices[scopedId] = list;
+            }
+            // Overwrite any existing config at this key, then keep the list ordered.
+            list.RemoveAll(k => k == null || k.KeyIndex == index);
+            list.Add(config);
+            list.Sort((a, b) => a.KeyIndex.CompareTo(b.KeyIndex));
 
-        WriteRoot(root);
+            WriteRoot(root);
+        }
     }
 
     public void Delete(Guid profileId, string? serial, int column, int row, bool isEncoder = false)
     {
         var scopedId = ScopedIdFor(profileId, serial);
         var index = IndexFor(column, row, isEncoder);
-        var root = ReadRoot();
-        if (!root.Devices.TryGetValue(scopedId, out var list) || list == null) return;
-        // Nothing is written when no entry matched.
-        if (list.RemoveAll(k => k == null || k.KeyIndex == index) == 0) return;
-        // Dropping the emptied device keeps AllScopedIds from reporting it.
-        if (list.Count == 0) root.Devices.Remove(scopedId);
-        WriteRoot(root);
+        lock (_writeLock)
+        {
+            var root = ReadRoot();
+            if (!root.Devices.TryGetValue(scopedId, out var list) || list == null) return;
+            // Nothing is written when no entry matched.
+            if (list.RemoveAll(k => k == null || k.KeyIndex == index) == 0) return;
+            // Dropping the emptied device keeps AllScopedIds from reporting it.
+            if (list.Count == 0) root.Devices.Remove(scopedId);
+            WriteRoot(root);
+        }
     }
 
     public void DeleteAllForDevice(Guid profileId, string? serial)
     {
         if (profileId == Guid.Empty) return;
         var scopedId = ScopedIdFor(profileId, serial);
-        var root = ReadRoot();
-        if (!root.Devices.Remove(scopedId)) return;
-        WriteRoot(root);
+        lock (_writeLock)
+        {
+            var root = ReadRoot();
+            if (!root.Devices.Remove(scopedId)) return;
+            WriteRoot(root);
+        }
     }
 
     // Copies every key config of a device from one profile to another, replacing the target's.
@@ -226,12 +237,15 @@ public sealed class StreamDeckKeyConfigStore
         var configs = LoadAllForDevice(fromProfileId, serial);
         if (configs.Count == 0) return;
 
-        var root = ReadRoot();
         var toScoped = ScopedIdFor(toProfileId, serial);
-        // Clones keep the two profiles from sharing instances. The target's previous list is
-        // replaced entirely.
-        root.Devices[toScoped] = configs.Select(k => k.Clone()).ToList();
-        WriteRoot(root);
+        lock (_writeLock)
+        {
+            var root = ReadRoot();
+            // Clones keep the two profiles from sharing instances. The target's previous list is
+            // replaced entirely.
+            root.Devices[toScoped] = configs.Select(k => k.Clone()).ToList();
+            WriteRoot(root);
+        }
     }
 
     // Adopts a key config from the deck mirror only when none is stored yet.
@@ -251,12 +265,15 @@ public sealed class StreamDeckKeyConfigStore
     public void PurgeProfile(Guid profileId, IEnumerable<string?> knownSerials)
     {
         if (profileId == Guid.Empty || knownSerials == null) return;
-        var root = ReadRoot();
-        var changed = false;
-        // Only the listed serials are purged, and all removals go out in one write.
-        foreach (var serial in knownSerials)
-            if (root.Devices.Remove(ScopedIdFor(profileId, serial))) changed = true;
-        if (changed) WriteRoot(root);
+        lock (_writeLock)
+        {
+            var root = ReadRoot();
+            var changed = false;
+            // Only the listed serials are purged, and all removals go out in one write.
+            foreach (var serial in knownSerials)
+                if (root.Devices.Remove(ScopedIdFor(profileId, serial))) changed = true;
+            if (changed) WriteRoot(root);
+        }
     }
 
     private sealed class Root
