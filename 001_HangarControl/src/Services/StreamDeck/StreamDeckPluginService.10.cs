@@ -328,6 +328,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
                     "B"    => combinedRows.Where(r => r.Kind == SimConnectUnifiedCatalogCache.UnifiedRow.RowKind.B),
                     "H"    => combinedRows.Where(r => r.Kind == SimConnectUnifiedCatalogCache.UnifiedRow.RowKind.H),
                     "PMDG" => combinedRows.Where(r => r.Kind == SimConnectUnifiedCatalogCache.UnifiedRow.RowKind.PMDG),
+                    "HC"   => Enumerable.Empty<SimConnectUnifiedCatalogCache.UnifiedRow>(),
                     _      => combinedRows
                 };
             }
