@@ -612,11 +612,15 @@ namespace HangarControl.Services.StreamDeck
             lock (_dcsSubscriptionLock)
             {
                 // Same reconnect rule as SimVars: after DCS comes back, all tracked argument ids
-                // are cleared and re-subscribed on demand.
+                // and LoGet names are cleared and re-subscribed on demand.
                 if (currentState && !_lastDcsConnectedState)
                 {
                     _log?.LogVerbose(MODULE_ID, "SDPS-DCS10", $"DCS reconnected - clearing {_subscribedDcsArgs.Count} stale DCS subscriptions", null, null);
                     _subscribedDcsArgs.Clear();
+                    lock (_dcsLoGetSubscriptionLock)
+                    {
+                        _subscribedDcsLoGets.Clear();
+                    }
                 }
                 _lastDcsConnectedState = currentState;
                 
