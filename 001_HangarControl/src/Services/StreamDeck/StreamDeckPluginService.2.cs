@@ -663,12 +663,13 @@ namespace HangarControl.Services.StreamDeck
 
             double targetValue = 0;
             // A missing or unparsable value compares against 0. String values are parsed with the
-            // current culture, unlike the invariant parse in TryReadPmdgReadout.
+            // invariant culture, like the parse in TryReadPmdgReadout.
             if (condition.TryGetProperty("value", out var cval))
             {
                 if (cval.ValueKind == JsonValueKind.Number)
                     targetValue = cval.GetDouble();
-                else if (cval.ValueKind == JsonValueKind.String && double.TryParse(cval.GetString(), out var parsed))
+                else if (cval.ValueKind == JsonValueKind.String && double.TryParse(cval.GetString(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out var parsed))
                     targetValue = parsed;
             }
 
