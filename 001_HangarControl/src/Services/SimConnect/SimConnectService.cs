@@ -1520,6 +1520,7 @@ public sealed class SimConnectService : IDisposable
 
                                 // Read current value through the bridge
                                 var current = await BridgeService.GetAsync(readName).ConfigureAwait(false);
+                                if (double.IsNaN(current)) return; // a failed read writes nothing
 
                                 // Compute new value
                                 var newVal = parsed.Action == LVarActionCodec.Mode.Increment ? current + parsed.Step : current - parsed.Step;
@@ -1564,6 +1565,7 @@ public sealed class SimConnectService : IDisposable
                                 }
 
                                 var current = await BridgeService.GetAsync(readName).ConfigureAwait(false);
+                                if (double.IsNaN(current)) return; // a failed read writes nothing
                                 // Example: 0.3 becomes 1.0, and 0.7 becomes 0.0.
                                 var newVal = Math.Abs(current) < 0.5 ? 1.0 : 0.0;
                                 await TriggerBEventFireAndForget(writeName, newVal).ConfigureAwait(false);
@@ -1705,6 +1707,7 @@ public sealed class SimConnectService : IDisposable
                             case LVarActionCodec.Mode.Decrement:
                                 {
                                     var current = await BridgeService.GetAsync(parsed.Name).ConfigureAwait(false);
+                                    if (double.IsNaN(current)) return; // a failed read writes nothing
                                     var newVal = parsed.Action == LVarActionCodec.Mode.Increment ? current + parsed.Step : current - parsed.Step;
                                     if (parsed.HasMinBound && newVal < parsed.MinBound)
                                     {
@@ -1720,6 +1723,7 @@ public sealed class SimConnectService : IDisposable
                             case LVarActionCodec.Mode.Cycle:
                                 {
                                     var current = await BridgeService.GetAsync(parsed.Name).ConfigureAwait(false);
+                                    if (double.IsNaN(current)) return; // a failed read writes nothing
                                     // With no max bound, max equals min, so Cycle always writes
                                     // min.
                                     var min = parsed.HasMinBound ? parsed.MinBound : 0d;
@@ -1744,6 +1748,7 @@ public sealed class SimConnectService : IDisposable
                             case LVarActionCodec.Mode.Toggle:
                                 {
                                     var current = await BridgeService.GetAsync(parsed.Name).ConfigureAwait(false);
+                                    if (double.IsNaN(current)) return; // a failed read writes nothing
                                     var newVal = Math.Abs(current) < 0.5 ? 1.0 : 0.0;
                                     await BridgeService.SetAsync(parsed.Name, newVal).ConfigureAwait(false);
                                     return;

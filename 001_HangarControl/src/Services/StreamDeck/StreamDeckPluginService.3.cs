@@ -264,6 +264,8 @@ namespace HangarControl.Services.StreamDeck;
                 // The bridge receives the name without "L:".
                 string name = simVar[2..];
                 double current = await BridgeService.GetAsync(name);
+                // A failed read (NaN) writes nothing rather than a value computed from it.
+                if (double.IsNaN(current)) return;
                 await BridgeService.SetAsync(name, dxf(current + delta, min, max, wrap));
                 return;
             }
@@ -274,6 +276,8 @@ namespace HangarControl.Services.StreamDeck;
                 // The read uses the full "B:" name, but the event is fired with the prefix
                 // removed.
                 double current = await BridgeService.GetAsync(simVar);
+                // A failed read (NaN) writes nothing rather than a value computed from it.
+                if (double.IsNaN(current)) return;
                 await BridgeService.TriggerBEventWithParamsAsync(simVar[2..], dxf(current + delta, min, max, wrap));
                 return;
             }

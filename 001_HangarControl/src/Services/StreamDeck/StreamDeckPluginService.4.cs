@@ -170,8 +170,8 @@ public sealed partial class StreamDeckPluginService : IDisposable
             double currentValue = 0;
             double newValue = varValue;
 
-            // The current value is read only for non-set actions. If the read fails it stays 0, so
-            // toggle writes 1 and increment writes the step.
+            // The current value is read only for non-set actions. If the read fails, toggle,
+            // increment and decrement are skipped rather than computed from 0.
             if (varAction != "set")
             {
                 try
@@ -181,7 +181,13 @@ public sealed partial class StreamDeckPluginService : IDisposable
                         currentValue = await BridgeService.GetAsync(varName);
                     }
                 }
-                catch { }
+                catch { currentValue = double.NaN; }
+                // A failed read comes back as NaN.
+                if (double.IsNaN(currentValue) && varAction is "toggle" or "increment" or "decrement")
+                {
+                    _log?.LogWarning(MODULE_ID, "SDPS-W213", $"L:Var {varAction} skipped, could not read {varName}");
+                    return;
+                }
             }
 
             switch (varAction)
@@ -304,6 +310,8 @@ public sealed partial class StreamDeckPluginService : IDisposable
             try
             {
                 currentValue = await BridgeService.GetAsync("B:" + readBare);
+                // The bridge reports a failed read as NaN rather than throwing.
+                if (double.IsNaN(currentValue)) throw new InvalidOperationException("no value");
             }
             catch (Exception ex)
             {

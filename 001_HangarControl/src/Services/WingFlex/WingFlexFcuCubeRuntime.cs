@@ -1194,6 +1194,7 @@ namespace HangarControl.Services.WingFlex
             try
             {
                 var current = await BridgeService.GetAsync(lvarName);
+                if (double.IsNaN(current)) return; // a failed read writes nothing
                 var newValue = current + delta;
                 await BridgeService.SetAsync(lvarName, newValue);
 
