@@ -97,6 +97,9 @@ namespace HangarControl.Services.StreamDeck
 
         private bool _windowStateHooked;
 
+        // DCS event handlers are attached once and stay attached across stop/start.
+        private bool _dcsEventsHooked;
+
         // ==================== HELD KEY + SERIAL TURN QUEUE ====================
 
         private const int VJOY_MIN_HOLD_MS = 80;
@@ -328,7 +331,7 @@ namespace HangarControl.Services.StreamDeck
             _stateMonitorTimer = new Timer(UpdateButtonStates, null, STATE_MONITOR_MS, STATE_MONITOR_MS);
 
             // Re-subscribe DCS arg and LoGet pushes when DCS starts a new mission.
-            DcsControlService.Instance.MissionStarted += (_, __) =>
+            if (!_dcsEventsHooked) DcsControlService.Instance.MissionStarted += (_, __) =>
             {
                 // The two subscription locks are taken one after the other, never nested.
                 lock (_dcsSubscriptionLock)
@@ -345,7 +348,7 @@ namespace HangarControl.Services.StreamDeck
             };
 
             // Reset stepped keys and dials when the pilot spawns a new aircraft.
-            DcsControlService.Instance.Spawned += (_, aircraft) =>
+            if (!_dcsEventsHooked) DcsControlService.Instance.Spawned += (_, aircraft) =>
             {
                 _dialStepIdx.Clear();
                 // Set so stepped keys and dials restart at their first step after a spawn.
@@ -357,7 +360,7 @@ namespace HangarControl.Services.StreamDeck
             };
 
             // Re-subscribe DCS pushes when the active aircraft changes.
-            DcsControlService.Instance.AircraftChanged += (_, aircraft) =>
+            if (!_dcsEventsHooked) DcsControlService.Instance.AircraftChanged += (_, aircraft) =>
             {
                 lock (_dcsSubscriptionLock)
                 {
@@ -367,6 +370,8 @@ namespace HangarControl.Services.StreamDeck
                 lock (_dcsLoGetSubscriptionLock) { _subscribedDcsLoGets.Clear(); }
                 _lastStateValues.Clear();
             };
+
+            _dcsEventsHooked = true;
 
             // The accept loop runs on the thread pool with the token created just above. Stop
             // cancels it.
