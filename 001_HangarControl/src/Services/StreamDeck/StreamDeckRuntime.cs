@@ -257,14 +257,30 @@ namespace HangarControl.Services.StreamDeck
                 if (hasActions || hasSimVars)
                 {
                     _refreshTimer?.Dispose();
-                    // Ticks every 250 ms from a thread pool thread and repeats automatically; each
-                    // tick runs both refreshes.
-                    _refreshTimer = new System.Timers.Timer(250); // 250ms throttle
-                    _refreshTimer.Elapsed += (_, _) => 
+                    // Ticks 250 ms after the previous tick has finished, from a thread pool thread,
+                    // so ticks never overlap; each tick runs both refreshes.
+                    var timer = new System.Timers.Timer(250); // 250ms throttle
+                    timer.AutoReset = false;
+                    timer.Elapsed += (_, _) => 
                     {
-                        RefreshConditionalDisplays();
-                        RefreshSimVarDisplays();
+                        try
+                        {
+                            RefreshConditionalDisplays();
+                            RefreshSimVarDisplays();
+                        }
+                        finally
+                        {
+                            try
+                            {
+                                timer.Start();
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                                // Timer was released by a stop
+                            }
+                        }
                     };
+                    _refreshTimer = timer;
                     _refreshTimer.Start();
                 }
             }
@@ -581,9 +597,11 @@ namespace HangarControl.Services.StreamDeck
                 {
                     ActionExecutor.Execute(config.Action);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Ignorujeme chyby při provádění akce
+                    // Chyba akce se zaloguje, stisk jinak nic neudělá
+                    _logger?.LogWarning(MODULE_ID, "SDRT-W400", 
+                        "Button action failed for " + key + ": " + ex.Message, ex);
                 }
             }
         }
@@ -805,7 +823,7 @@ namespace HangarControl.Services.StreamDeck
                 }
                 
                 // String format vodorovně na střed
-                var stringFormat = new System.Drawing.StringFormat
+                using var stringFormat = new System.Drawing.StringFormat
                 {
                     Alignment = System.Drawing.StringAlignment.Center,
                     LineAlignment = System.Drawing.StringAlignment.Near,
