@@ -348,7 +348,7 @@ namespace HangarControl.Services.TacPad
             // The fingerprint covers what changes the rules; a repeated announcement of a
             // profile that is already loaded must not bump the generation.
             var key = string.Join("\n", controls.Select(c =>
-                $"{c.Id}|{c.Path}|{c.Kind}|{c.Index}|{c.HatMask}|{c.Never}"));
+                $"{c.Id}|{c.Path}|{c.Kind}|{c.Index}|{c.HatMask}|{c.Never}|{c.Vid}|{c.Pid}|{c.Name}"));
 
             bool becameConnected, tacPadChanged = false, tacPadOwns = false;
             lock (_gate)
