@@ -72,6 +72,23 @@ public class GaugeLibraryTests
     }
 
     [Fact]
+    public void APresetFileThatCouldNotBeReadKeepsItsPresetsWhenTheNextOneIsSaved()
+    {
+        CoreHome.Create();
+        const string id = "held-presets";
+        string file = Path.Combine(GaugeLibraryStore.LibraryDir(), "presets", id + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "[{\"name\":\"Cruise\",\"inputs\":[]}]");
+
+        // Another program holds the file open while the list is read.
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Empty(GaugeLibraryStore.ListUserPresetNames(id));
+
+        Assert.True(GaugeLibraryStore.SaveUserPreset(id, "Climb", new List<GaugeInput>()));
+        Assert.Equal(new[] { "Cruise", "Climb" }, GaugeLibraryStore.ListUserPresetNames(id));
+    }
+
+    [Fact]
     public void SettingsReachThePageWithTheirDefaults()
     {
         CoreHome.Create();

@@ -18,8 +18,8 @@ public static partial class GaugeLibraryStore
 {
     /// <summary>
     /// Callers must hold _presetGate. The returned list is the cached instance, not a copy. A
-    /// missing file, or a read or parse failure, caches an empty list. The file is then not read
-    /// again until the entry is removed from the cache.
+    /// missing file caches an empty list; a read or parse failure returns an empty list without
+    /// caching it. Once cached, the file is not read again until the entry is removed from the cache.
     /// </summary>
     private static List<GaugeUserPreset> LoadPresets_NoLock(string gaugeId)
     {
@@ -36,7 +36,7 @@ public static partial class GaugeLibraryStore
         catch (Exception ex)
         {
             _log?.LogWarning(MODULE_ID, "GLS-W300", $"Could not read presets for {gaugeId}: {ex.Message}");
-            list = new List<GaugeUserPreset>();
+            return new List<GaugeUserPreset>();
         }
         _presetCache[gaugeId] = list;
         return list;
@@ -96,6 +96,8 @@ public static partial class GaugeLibraryStore
             // LoadPresets_NoLock returns the cached list itself, so the RemoveAll and Add below
             // change the cache before the file is written.
             var list = LoadPresets_NoLock(gaugeId);
+            if (_presetCache?.ContainsKey(gaugeId) != true)
+                return false;
             // Names match case-insensitively, so saving "cruise" replaces "Cruise". The replaced
             // preset moves to the end of the list.
             list.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -259,7 +261,7 @@ public static partial class GaugeLibraryStore
         // - hint divs (e.g. <div class="hint">...</div>)
         html = System.Text.RegularExpressions.Regex.Replace(
             html,
-            "<div[^>]*class=\"[^\"]*(?:ctrl|controls|ctrls|debug|slider)[^\"]*\"[^>]*>[\\s\\S]*?</div>",
+            "<div[^>]*class=\"[^\"]*(?:ctrl|controls|ctrls|debug|slider)[^\"]*\"[^>]*>(?>(?:<div\\b[^>]*>(?<d>)|</div>(?<-d>)|(?!</?div\\b)[\\s\\S])*)(?(d)(?!))</div>",
             "",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         html = System.Text.RegularExpressions.Regex.Replace(
@@ -270,7 +272,7 @@ public static partial class GaugeLibraryStore
         );
         html = System.Text.RegularExpressions.Regex.Replace(
             html,
-            "<div[^>]*class=\"[^\"]*hint[^\"]*\"[^>]*>[\\s\\S]*?</div>",
+            "<div[^>]*class=\"[^\"]*hint[^\"]*\"[^>]*>(?>(?:<div\\b[^>]*>(?<d>)|</div>(?<-d>)|(?!</?div\\b)[\\s\\S])*)(?(d)(?!))</div>",
             "",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase
         );

@@ -281,8 +281,8 @@ namespace HangarControl.Services.TouchPanel
             if (!GaugeLibraryStore.SaveUserPreset(_selectedGaugeId, name, CollectRowsAsPreset()))
             {
                 CustomMessageBox.Show(Window.GetWindow(this),
-                    $"'{name}' could not be saved. That name belongs to one of this gauge's built-in " +
-                    "presets, so pick a different one.",
+                    $"'{name}' could not be saved. Either that name belongs to one of this gauge's built-in " +
+                    "presets, so pick a different one, or the saved presets could not be read.",
                     "Save Preset", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
