@@ -60,7 +60,7 @@ var sT=txt(svg,cx,cy-4,'--',20,'#fff',{'font-family':'Consolas,Menlo,monospace'}
 glass(svg,cx,cy,R,'Wind',defs);
 var wT=readout(svg,226,4,88,'WIND','#00c8ff'),hT=readout(svg,226,49,88,'HEAD/TAIL','#fff'),xT=readout(svg,226,94,88,'CROSS','#fff'),gT=readout(svg,226,139,88,'GS','#fff'),tT=readout(svg,226,184,88,'TAS','#fff');
 var Hd=0,Wf=0,Ws=0,WX=null,WZ=null,VN=null,VE=null,UI=S('speed',0),UF=[1,KT_MPH,1.852][UI]||1;
-if(UI){kt.textContent=UI===1?'MPH':'KM/H';}
+if(UI===1||UI===2){kt.textContent=UI===1?'MPH':'KM/H';}
 var sC=smooth(function(v){aim(card,-v,cx,cy);},0,360);var sA=smooth(function(v){aim(arr,v,cx,cy);},0,360);
 function upd(){if(WX!=null&&WZ!=null){Ws=Math.sqrt(WX*WX+WZ*WZ)*MS_KT;Wf=norm(Math.atan2(-WZ,-WX)*180/Math.PI);}
   var rel=(Wf-Hd)*Math.PI/180,h=Ws*Math.cos(rel),c=Ws*Math.sin(rel);
