@@ -220,7 +220,7 @@ function renderHobbs(){
 }
 
 function hobbsTick(){
-  var speed=50;
+  var speed=1;
   // Each tick is 50ms real time. At speed=1, 1 real second = 1 sim second.
   // 1 hour = 3600 seconds. 1 tenth = 360 seconds.
   // At speed x, tenths per tick = (0.05 * speed) / 360
