@@ -241,7 +241,7 @@ function stopHobbs(){
 
 // Needle animation
 var curA=v2a(0),tarA=v2a(0),raf=null;
-function anim(){var d=tarA-curA;if(d>180)d-=360;if(d<-180)d+=360;var moved=false;if(Math.abs(d)>0.1){curA+=d*0.12;if(curA<0)curA+=360;if(curA>=360)curA-=360;moved=true}else{curA=tarA}ndl.setAttribute('transform','rotate('+curA+','+cx+','+cy+')');if(moved){raf=requestAnimationFrame(anim)}else{raf=null}}
+function anim(){var d=(tarA+150)%360-(curA+150)%360;var moved=false;if(Math.abs(d)>0.1){curA+=d*0.12;if(curA<0)curA+=360;if(curA>=360)curA-=360;moved=true}else{curA=tarA}ndl.setAttribute('transform','rotate('+curA+','+cx+','+cy+')');if(moved){raf=requestAnimationFrame(anim)}else{raf=null}}
 
 window.setTach8=function(v){
   v=Math.max(0,Math.min(3500,v));

@@ -217,7 +217,7 @@ svg.appendChild(mk('circle',{cx:cx,cy:cy,r:188,fill:'url(#glgV4)'}));svg.appendC
 // ANIMATION
 var curA=0,tarA=0,raf=null;
 function anim(){
-  var d=tarA-curA;if(d>180)d-=360;if(d<-180)d+=360;
+  var d=tarA-curA;
   var moved=false;
   if(Math.abs(d)>0.1){curA+=d*0.1;moved=true}else{curA=tarA}
   ndl.setAttribute('transform','rotate('+curA+','+cx+','+cy+')');
