@@ -310,7 +310,7 @@ window.HC_NO_LERP=true;
   function spin(c,dir,ring){
     if(c._idx){c._ang+=dir*16;c._idx.style.transform='rotate('+c._ang+'deg)';}
     var lr=(ring===2&&c._litInner)?c._litInner:c._litOuter;
-    lr.style.opacity=1;clearTimeout(c._lt);c._lt=setTimeout(function(){lr.style.opacity=0;},150);
+    lr.style.opacity=1;clearTimeout(lr._lt);lr._lt=setTimeout(function(){lr.style.opacity=0;},150);
   }
   function pressBtn(g){g.classList.add('pressed');}
   function findBtn(el){while(el&&el!==svg){if(el.classList&&el.classList.contains('gns4BtnG'))return el;el=el.parentNode;}return null;}
