@@ -234,7 +234,7 @@ window.HC_NO_LERP=true;
     function modeTarget(setter,y,ang){
       var tg=mk('g',{'class':'a10Mode',id:setter});
       tg.appendChild(mk('rect',{x:236,y:y,width:58,height:25,fill:'rgba(255,255,255,.001)'}));
-      function go(e){e.preventDefault();W(setter);capG.style.transform='rotate('+ang+'deg)';}
+      function go(e){e.preventDefault();W(setter);capG.style.transform='rotate('+ang+'deg)';for(var k=0;k<MODES.length;k++)if(MODES[k][0]===setter)modeIdx=k;}
       tg.addEventListener('mousedown',go);tg.addEventListener('touchstart',go,{passive:false});
       dyn.appendChild(tg);
     }
