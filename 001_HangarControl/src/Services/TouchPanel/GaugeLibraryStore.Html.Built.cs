@@ -324,8 +324,8 @@ function onUp(e){
     var c=magCenterClient();
     var n=drag.start.x<c.x?magPos-1:magPos+1;
     if(n>=0&&n<=4){setMag(n,true);
-      // Tap-stepping into START cranks only while the finger is down
-      if(n===4){magHeld=true;magSpring=true;drag=null;return;}}
+      // Tap-stepping into START happens on release, so the key springs straight back to BOTH
+      if(n===4){magHeld=true;magSpring=true;}}
   }
   drag=null;
   springBack();
