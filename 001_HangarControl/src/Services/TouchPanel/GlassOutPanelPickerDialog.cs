@@ -109,7 +109,7 @@ namespace HangarControl.Services.TouchPanel
             StyleTextBox(_txtAddress);
             _txtAddress.Text = InitialBase(initialUrl);
             // Enter in the address box runs the same connect path as the Connect button.
-            _txtAddress.KeyDown += (_, e) => { if (e.Key == Key.Return) ConnectAsync(); };
+            _txtAddress.KeyDown += (_, e) => { if (e.Key == Key.Return && _btnConnect.IsEnabled) ConnectAsync(); };
 
             _btnConnect = MakeButton("Connect", isPrimary: false);
             _btnConnect.Click += (_, __) => ConnectAsync();
@@ -345,9 +345,11 @@ namespace HangarControl.Services.TouchPanel
                     // the engine's own markerInjection.reason when one is present.
                     string reasonSuffix = !string.IsNullOrEmpty(markerReason)
                         ? " GlassOut says: " + markerReason
-                        : (engineActiveState == "pending" || engineActiveState == "failed")
+                        : engineActiveState == "pending"
                             ? " Panel identification is still running — try Connect again in a few seconds."
-                            : "";
+                            : engineActiveState == "failed"
+                                ? " Panel identification failed."
+                                : "";
                     // The raw state string is shown, so an unrecognized value still reaches the
                     // user.
                     _txtStatus.Text = "Connected (" + msfsConnection + "), but the engine reported 0 panels." + reasonSuffix;
