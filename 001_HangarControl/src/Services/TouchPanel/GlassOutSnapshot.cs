@@ -94,7 +94,7 @@ namespace HangarControl.Services.TouchPanel
                     // fails to decode and this returns null.
                     var snapshot = DecodeJpeg(bin, jpegOffset, bin.Length - jpegOffset);
                     // Close as soon as the first image frame has arrived.
-                    try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None).ConfigureAwait(false); }
+                    try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", cts.Token).ConfigureAwait(false); }
                     catch { /* best-effort; we already have what we came for */ }
                     return snapshot;
                 }
