@@ -78,7 +78,7 @@ namespace HangarControl.Services.TouchPanel
             // (valH 14). This gives boxH 49.6 and side 49.6, so width 82.67%, height 62%,
             // IconOffsetY -1.2 from the center, and IconSize 50 when it scales.
             double capH = caption.Length > 0 ? fs * LineHeight * captionLines + 2 : 0;
-            double valH = !string.IsNullOrEmpty(w.TopLabel) ? w.TopLabelFontSize * LineHeight + 2 : 0;
+            double valH = !string.IsNullOrEmpty(w.TopLabel) ? (w.TopLabelFontSize > 0 ? w.TopLabelFontSize : 10) * LineHeight + 2 : 0;
             double boxH = Math.Max(10, w.H - capH - valH);
             double side = Math.Max(10, Math.Min(w.W, boxH));
 
