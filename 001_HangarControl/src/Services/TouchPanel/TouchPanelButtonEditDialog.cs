@@ -38,6 +38,8 @@ public class TouchPanelButtonEditDialog : Window
             Style = chromeStyle;
 
         _editor = new TouchPanelWidgetEditor(existing, row, col, onLiveUpdate, availablePanels);
+        // Any close other than Save or Clear undoes whatever the live preview pushed while editing.
+        Closed += (_, _) => { if (DialogResult != true) _editor.RevertLiveWidget(); };
 
         var dock = new DockPanel();
         var btnBar = BuildButtonBar(row, col);
@@ -78,8 +80,8 @@ public class TouchPanelButtonEditDialog : Window
         };
 
         var cancelBtn = MakeButton("Cancel", isPrimary: false);
-        // Undoes whatever the live preview pushed while editing.
-        cancelBtn.Click += (_, _) => { _editor.RevertLiveWidget(); DialogResult = false; Close(); };
+        // The Closed handler undoes whatever the live preview pushed while editing.
+        cancelBtn.Click += (_, _) => { DialogResult = false; Close(); };
 
         bar.Children.Add(saveBtn);
         bar.Children.Add(clearBtn);
