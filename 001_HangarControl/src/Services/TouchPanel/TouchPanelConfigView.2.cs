@@ -680,6 +680,9 @@ public partial class TouchPanelConfigView : Window
                 $"Permanently delete panel '{_config.Name}'?",
                 "TouchPanel", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result != MessageBoxResult.Yes) return;
+            foreach (var g in _allGroups) g.PanelIds.Remove(_config.Id);
+            TouchPanelStore.SaveAllGroups(_allGroups);
+            TouchPanelRuntime.Instance.StopPanel(_config.Id, closeLocalWindow: true);
             _allPanels.Remove(_config);
             TouchPanelStore.SaveAllGlobal(_allPanels);
             _config = _allPanels.Count > 0 ? _allPanels[0] : CreateDefaultPanel();
