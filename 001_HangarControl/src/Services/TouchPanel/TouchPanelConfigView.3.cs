@@ -219,6 +219,15 @@ namespace HangarControl.Services.TouchPanel
             global::HangarControl.Services.TouchPanel.TouchPanelGroup? selectedGroup = null;
             if (_panelList.SelectedItem is global::System.Windows.Controls.ListBoxItem li && li.Tag is global::HangarControl.Services.TouchPanel.TouchPanelGroup directGroup)
                 selectedGroup = directGroup;
+            else if (_panelList.SelectedItem is global::System.Windows.Controls.ListBoxItem { Tag: global::HangarControl.Services.TouchPanel.TouchPanelConfig })
+            {
+                // A panel belongs to the group header it is listed under; a panel in several
+                // groups is listed under each. Ungrouped panels stop at the untagged header.
+                int hi = _panelList.SelectedIndex - 1;
+                while (hi >= 0 && _panelList.Items[hi] is global::System.Windows.Controls.ListBoxItem { Tag: global::HangarControl.Services.TouchPanel.TouchPanelConfig }) hi--;
+                if (hi >= 0 && _panelList.Items[hi] is global::System.Windows.Controls.ListBoxItem { Tag: global::HangarControl.Services.TouchPanel.TouchPanelGroup headerGroup })
+                    selectedGroup = headerGroup;
+            }
             if (selectedGroup == null)
             {
                 global::HangarControl.Views.CustomMessageBox.Show(
