@@ -232,6 +232,7 @@ namespace HangarControl.Services.TouchPanel
                         RebuildCanvas();
                 }
                 catch { }
+                finally { _gaugeRendersInFlight.Remove(cacheKey); }
             }));
         }
 
