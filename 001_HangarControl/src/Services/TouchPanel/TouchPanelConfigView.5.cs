@@ -321,7 +321,7 @@ public partial class TouchPanelConfigView : Window
                             "<script>function writeValue(){}</script>" +
                             "<style>*{margin:0;padding:0;box-sizing:border-box;}html,body{width:100%;height:100%;overflow:hidden;background:" + keyColor + ";}</style>" +
                             "</head><body>" +
-                            "<div style=\"position:absolute;left:" + offsetX.ToString("F1") + "px;top:" + offsetY.ToString("F1") + "px;transform:scale(" + fitScale.ToString("F4") + ");transform-origin:top left;\">" +
+                            "<div style=\"position:absolute;left:" + offsetX.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "px;top:" + offsetY.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "px;transform:scale(" + fitScale.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ");transform-origin:top left;\">" +
                             divPart + "</div>" + scriptPart + "</body></html>";
                     }
                     else
