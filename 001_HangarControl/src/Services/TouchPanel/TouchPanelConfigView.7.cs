@@ -502,7 +502,7 @@ namespace HangarControl.Services.TouchPanel
             if (valDlg.ShowDialog() != true) return;
             // Parsed with the invariant culture so a decimal point reads the same on every locale.
             // Text that does not parse is written as 1.
-            if (!double.TryParse(valDlg.InputText, System.Globalization.NumberStyles.Any,
+            if (!double.TryParse(valDlg.InputText?.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double v))
                 v = 1.0;
 
