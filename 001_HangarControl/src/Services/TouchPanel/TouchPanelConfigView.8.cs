@@ -109,7 +109,7 @@ public partial class TouchPanelConfigView : Window
         {
             // The chip for the current shape gets the accent background.
             bool active = w.ZoneShape == shape;
-            return new Border {
+            var chip = new Border {
                 Background = active ? Accent : ThemePalette.Bg(48, 48, 48),
                 CornerRadius = new CornerRadius(4),
                 Margin = new Thickness(0, 0, 4, 0), Padding = new Thickness(8, 3, 8, 3),
@@ -117,6 +117,15 @@ public partial class TouchPanelConfigView : Window
                 Child = new TextBlock { Text = label, FontSize = 10, Foreground = Brushes.White },
                 Tag = shape
             };
+            chip.MouseLeftButtonUp += (_, _) =>
+            {
+                if (w.ZoneShape == shape) return;
+                w.ZoneShape = shape;
+                UpdatePropsPanel();
+                RebuildCanvas();
+                PushLiveUpdate();
+            };
+            return chip;
         }
     }
 
