@@ -211,6 +211,7 @@ namespace HangarControl.Services.TouchPanel
             catch
             {
                 _gaugeRendersInFlight.Remove(capturedCacheKey);
+                _activeGaugeWebBrowsers.Remove(wb);
                 wb.Dispose();
             }
         }
