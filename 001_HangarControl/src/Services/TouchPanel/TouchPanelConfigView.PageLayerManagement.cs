@@ -154,8 +154,8 @@ public partial class TouchPanelConfigView
         {
             // A saved app that is not running now still gets its own "(not running)" entry and
             // stays selected, so opening the window does not drop the setting.
-            if ((cmbRefocus.SelectedItem as ComboBoxItem)?.Tag?.ToString()
-                != _config.RefocusProcessName)
+            if (!string.Equals((cmbRefocus.SelectedItem as ComboBoxItem)?.Tag?.ToString(),
+                _config.RefocusProcessName, StringComparison.OrdinalIgnoreCase))
             {
                 var saved = new ComboBoxItem
                 {
@@ -215,7 +215,7 @@ public partial class TouchPanelConfigView
 
             if (!string.IsNullOrEmpty(prev))
             {
-                if ((cmbRefocus.SelectedItem as ComboBoxItem)?.Tag?.ToString() != prev)
+                if (!string.Equals((cmbRefocus.SelectedItem as ComboBoxItem)?.Tag?.ToString(), prev, StringComparison.OrdinalIgnoreCase))
                 {
                     var saved = new ComboBoxItem
                     {
