@@ -152,11 +152,12 @@ namespace HangarControl.Services.TouchPanel
                 if (traceEnabled) { traceMsg.AppendLiteral("[TPR-DEBUG] LoadPanelsForProfile returned "); traceMsg.AppendFormatted(configs.Count); traceMsg.AppendLiteral(" panels"); }
                 HcLog.Trace(MODULE_ID, ref traceMsg);
 
-                // With no panels the method returns before the timer, DCS hooks and VR sync, so
+                // With no panels the method syncs VR and returns before the timer and DCS hooks, so
                 // IsRunning stays false from Stop().
                 if (configs.Count == 0)
                 {
                     _log?.LogVerbose(MODULE_ID, "TPR-001", $"No attached TouchPanels for profile {profileId}");
+                    SyncVr();
                     return;
                 }
 
@@ -227,9 +228,9 @@ namespace HangarControl.Services.TouchPanel
                         // Keyed by port, so panels sharing a port open one tab. Stop() clears this
                         // set, so every StartForProfile may open tabs again; RefreshPanel and
                         // EnsurePanelRunning never open browsers.
-                        if (!p.Config.Enabled || !p.Config.AutoOpenBrowser || _launchedPorts.Contains(p.Config.Port))
+                        if (!p.Config.Enabled || !p.Config.AutoOpenBrowser)
                             continue;
-                        _launchedPorts.Add(p.Config.Port);
+                        lock (_launchedPorts) { if (!_launchedPorts.Add(p.Config.Port)) continue; }
                         try
                         {
                             // UseShellExecute must be true for a URL to go to the default browser
@@ -288,7 +289,7 @@ namespace HangarControl.Services.TouchPanel
             lock (_subscriptionLock) { _subscribedSimVars.Clear(); }
             lock (_dcsSubscriptionLock) { _subscribedDcsArgs.Clear(); _subscribedDcsLoGets.Clear(); _lastDcsConnectedState = false; }
             _lvarCache.Clear(); _lvarPending.Clear(); _lvarNextRead.Clear();
-            _launchedPorts.Clear();
+            lock (_launchedPorts) _launchedPorts.Clear();
             // Local windows and the VR overlay sync are touched only on a full shutdown; a restart
             // leaves them for the next SyncVr.
             if (closeLocalWindows) CloseAllLocalWindows();
