@@ -150,7 +150,7 @@ namespace HangarControl.Services.TouchPanel
 
         /// <summary>
         /// Data value embedded in a <c>name|data</c> command, or <paramref name="fallback"/> when there
-        /// is none. Locale parse first, then the invariant dot.
+        /// is none. Invariant dot first, then the locale parse.
         /// </summary>
         private static double? EventDataFromCommand(string command, double? fallback)
         {
@@ -161,11 +161,11 @@ namespace HangarControl.Services.TouchPanel
             if (parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[1]))
             {
                 var v = parts[1].Trim();
-                // Current culture is tried before the invariant format. Text that neither accepts,
+                // The invariant format is tried before the current culture. Text that neither accepts,
                 // such as "abc", ends at the fallback.
-                if (double.TryParse(v, out var local)) return local;
                 if (double.TryParse(v, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var invariant)) return invariant;
+                if (double.TryParse(v, out var local)) return local;
             }
             return fallback;
         }
@@ -326,6 +326,8 @@ namespace HangarControl.Services.TouchPanel
             // An index past the last part gives null. For "Var|200", index 2 is null, and an empty
             // slot also fails to parse and gives null.
             if (parts.Length <= index) return null;
+            if (double.TryParse(parts[index], System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var inv)) return inv;
             return double.TryParse(parts[index], out var n) ? n : (double?)null;
         }
 
