@@ -238,7 +238,7 @@ namespace HangarControl.Services.TouchPanel
         // ─── Sequence ───
         private void AddSequenceStep()
         {
-            var d = _pressTypeData.ContainsKey(_activePressType) ? _pressTypeData[_activePressType] : new PressTypeData();
+            var d = _pressTypeData.TryGetValue(_activePressType, out var existing) ? existing : (_pressTypeData[_activePressType] = new PressTypeData());
             var entry = new SeqStepEntry { ActionType = "Keyboard", Command = "", DelayMs = 0 };
             d.SequenceSteps.Add(entry);
             RefreshSequenceList(d);
@@ -246,7 +246,7 @@ namespace HangarControl.Services.TouchPanel
 
         private void AddSequencePause()
         {
-            var d = _pressTypeData.ContainsKey(_activePressType) ? _pressTypeData[_activePressType] : new PressTypeData();
+            var d = _pressTypeData.TryGetValue(_activePressType, out var existing) ? existing : (_pressTypeData[_activePressType] = new PressTypeData());
             var entry = new SeqStepEntry { ActionType = "Pause", Command = "100 ms", DelayMs = 100 };
             // A new pause starts at 100 ms, and its Command text matches DelayMs.
             d.SequenceSteps.Add(entry);
@@ -258,7 +258,7 @@ namespace HangarControl.Services.TouchPanel
             // The list index equals the step index, because RefreshSequenceList adds one item per
             // step in the same order.
             if (_sequenceListBox.SelectedIndex < 0) return;
-            var d = _pressTypeData[_activePressType];
+            if (!_pressTypeData.TryGetValue(_activePressType, out var d)) return;
             var entry = d.SequenceSteps[_sequenceListBox.SelectedIndex];
 
             // A pause is edited as a plain number of milliseconds. Only positive values are
@@ -332,7 +332,7 @@ namespace HangarControl.Services.TouchPanel
         private void RemoveSequenceStep()
         {
             if (_sequenceListBox.SelectedIndex < 0) return;
-            var d = _pressTypeData[_activePressType];
+            if (!_pressTypeData.TryGetValue(_activePressType, out var d)) return;
             d.SequenceSteps.RemoveAt(_sequenceListBox.SelectedIndex);
             RefreshSequenceList(d);
         }
@@ -356,7 +356,7 @@ namespace HangarControl.Services.TouchPanel
         // ─── Step Actions ───
         private void AddStepAction()
         {
-            var d = _pressTypeData.ContainsKey(_activePressType) ? _pressTypeData[_activePressType] : new PressTypeData();
+            var d = _pressTypeData.TryGetValue(_activePressType, out var existing) ? existing : (_pressTypeData[_activePressType] = new PressTypeData());
             var entry = new StepActionEntry { ActionType = "SimConnect", Command = "" };
             d.StepActions.Add(entry);
             RefreshStepList(d);
@@ -365,7 +365,7 @@ namespace HangarControl.Services.TouchPanel
         private void EditStepAction()
         {
             if (_stepListBox.SelectedIndex < 0) return;
-            var d = _pressTypeData[_activePressType];
+            if (!_pressTypeData.TryGetValue(_activePressType, out var d)) return;
             var entry = d.StepActions[_stepListBox.SelectedIndex];
 
             var vm = new KeyCaptureWindow.StepActionVm
@@ -391,7 +391,7 @@ namespace HangarControl.Services.TouchPanel
         private void RemoveStepAction()
         {
             if (_stepListBox.SelectedIndex < 0) return;
-            var d = _pressTypeData[_activePressType];
+            if (!_pressTypeData.TryGetValue(_activePressType, out var d)) return;
             d.StepActions.RemoveAt(_stepListBox.SelectedIndex);
             RefreshStepList(d);
         }
