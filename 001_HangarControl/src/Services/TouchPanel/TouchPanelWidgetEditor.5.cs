@@ -440,6 +440,7 @@ namespace HangarControl.Services.TouchPanel
                 _displayEntries.Remove(entry);
                 _displayListPanel.Children.Remove(entryPanel);
                 RenumberDisplayEntries();
+                ApplyToLiveWidget();
             };
 
             _displayEntries.Add(entry);
