@@ -179,7 +179,7 @@ namespace HangarControl.Services.TouchPanel
                     // selected, then lowered before the preview updates. An IconId the library
                     // doesn't know leaves the icon controls untouched.
                     _suppressIconReset = true;
-                    SelectComboByTag(_cmbIconCategory, icon.DisplayCategory);
+                    SelectComboByTag(_cmbIconCategory, icon.Category == IconCategory.UserIcons && string.IsNullOrWhiteSpace(icon.DisplayCategory) ? "User Icons" : icon.DisplayCategory);
                     PopulateIconsForCategory();
                     SelectComboByTag(_cmbIcon, btn.IconId);
                     _suppressIconReset = false;

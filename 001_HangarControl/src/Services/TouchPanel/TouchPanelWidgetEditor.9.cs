@@ -398,7 +398,9 @@ namespace HangarControl.Services.TouchPanel
             {
                 // Any failure while listing leaves only "(None)" in the list.
                 var icons = IconLibrary.Instance.GetAllIcons()
-                    .Where(i => string.Equals(i.DisplayCategory, selectedCategory, StringComparison.OrdinalIgnoreCase))
+                    .Where(i => string.Equals(
+                        i.Category == IconCategory.UserIcons && string.IsNullOrWhiteSpace(i.DisplayCategory) ? "User Icons" : i.DisplayCategory,
+                        selectedCategory, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase);
 
                 foreach (var icon in icons)
