@@ -250,6 +250,7 @@ public partial class TouchPanelWidgetEditor
             w.DisplayValues = null;
             w.DisplayVariable = null;
             w.DisplayType = null;
+            w.DisplayUnits = null;
             w.DisplayFormat = null;
         }
 
