@@ -36,10 +36,13 @@ public static class UninstallCleanup
                 : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
             var voiceModels = Path.Combine(localAppData, "HangarControl", "VoiceModels");
-            // If this delete throws, the outer catch skips the VR folder and the layer removal as
-            // well.
-            if (Directory.Exists(voiceModels))
-                Directory.Delete(voiceModels, recursive: true);
+            // Kept separate so a failed delete here still lets the VR folder and layer be removed.
+            try
+            {
+                if (Directory.Exists(voiceModels))
+                    Directory.Delete(voiceModels, recursive: true);
+            }
+            catch { /* best-effort */ }
 
             // Kept separate so a failed VR folder delete still lets the layer be unregistered.
             try
