@@ -339,11 +339,12 @@ namespace HangarControl.Services.VJoy
             // NaN is ignored. Infinities clamp to 0 or 1 below.
             if (double.IsNaN(norm)) return;
             norm = Math.Clamp(norm, 0.0, 1.0);
+            // The driver is probed first so an unavailable driver's fallback range is never cached.
+            if (!IsDriverAvailable) return;
             var (min, max) = _axisRanges.GetOrAdd((deviceId, axisUsage), k =>
             {
                 var (dMin, dMax) = GetAxisRange(k.deviceId, k.axis);
-                // An empty or inverted range, including the (0, 32767) that GetAxisRange returns
-                // when the driver is unavailable, is cached as (0, 32767). Only ReleaseAll clears
+                // An empty or inverted range is cached as (0, 32767). Only ReleaseAll clears
                 // this cache.
                 if (dMax <= dMin) return (0, 32767);
                 return (dMin, dMax);
