@@ -63,6 +63,15 @@ internal sealed class SafeWasapiCapture : IDisposable
             _initialized = true;
         }
 
+        // A previous loop may still be leaving its wait after StopRecording; let it finish first
+        // so only one thread ever reads the client.
+        var previous = _thread;
+        if (previous != null && previous != Thread.CurrentThread)
+        {
+            _frameEvent.Set();
+            previous.Join();
+        }
+
         _capturing = true;
         _thread = new Thread(CaptureThread) { IsBackground = true, Name = "HC voice capture" };
         _thread.Start();
