@@ -42,6 +42,14 @@ public class VoiceTests
     }
 
     [Fact]
+    public void APhoneticSpellingSplitByATabStillReadsAsTheWord()
+    {
+        CoreHome.Create();
+        VoiceLanguage.Use("en");
+        Assert.Equal(new[] { "squawk", "xray" }, VoicePhraseMatcher.Tokenize("squawk x\tray"));
+    }
+
+    [Fact]
     public void SpeechThatIsNoCommandMatchesNothing()
     {
         var m = Matcher();

@@ -261,8 +261,8 @@ public sealed class VoicePhraseMatcher
     private static readonly Regex s_decimalWord = new(@"\b(?:decimal|dayseemal|daysemal|decimel|desimal)\b", RegexOptions.Compiled);
 
     /// <summary>
-    /// In English every text this matches is looked up in s_phoneticSpellings by indexer, so the
-    /// two lists have to agree; other languages fall back to "xray".
+    /// Every text this matches is looked up in s_phoneticSpellings; a match with no entry there
+    /// falls back to "xray".
     /// </summary>
     private static readonly Regex s_phoneticSpelling = new(@"\b(?:alfa|juliett|whisky|keelo|x[\s-]?ray|ex[\s-]?ray)\b", RegexOptions.Compiled);
 
@@ -1169,7 +1169,7 @@ public sealed class VoicePhraseMatcher
         // The minus sign is read before the digits are turned into words.
         s = s_negative.Replace(s, " minus ");
         s = s_decimalWord.Replace(s, " point ");
-        s = s_phoneticSpelling.Replace(s, match => " " + s_phoneticSpellings[match.Value] + " ");
+        s = s_phoneticSpelling.Replace(s, match => " " + (s_phoneticSpellings.TryGetValue(match.Value, out var spelled) ? spelled : "xray") + " ");
         // Thousands commas go before decimals, or "1,250" would read as 1 point 2 5 0.
         s = s_thousands.Replace(s, "");
         // The digits after a decimal point are said one by one.
