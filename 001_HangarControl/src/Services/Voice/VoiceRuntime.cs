@@ -712,7 +712,7 @@ public sealed class VoiceRuntime : IDisposable
             _log?.LogWarning(MODULE_ID, "VRT-W420", $"AI assist didn't help: {pick.Error}");
         if (pick.Ids.Count == 0) return (e, pick.Elapsed);
 
-        var byIndex = commands.ToDictionary(c => c.Index);
+        var byIndex = commands.GroupBy(c => c.Index).ToDictionary(g => g.Key, g => g.First());
         // An assist pick gets score 1.0. That score is what the "Fired (AI)" entry and the Multi
         // minimum score report.
         VoicePhraseMatcher.MatchResult Raw(int id) => new(id, byIndex[id].Phrase, heard, 1.0, e.Heard, heard, false, null, 0, null);
