@@ -107,7 +107,7 @@ public sealed class WhisperSpeechEngine : IDisposable
     /// </summary>
     public async Task SetVocabularyAsync(IEnumerable<string>? phrases, CancellationToken ct)
     {
-        var prompt = BuildPrompt(phrases!);
+        var prompt = phrases != null ? BuildPrompt(phrases) : "";
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
