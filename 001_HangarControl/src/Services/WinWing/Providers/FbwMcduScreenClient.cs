@@ -47,6 +47,7 @@ public sealed class FbwMcduScreenClient : IDisposable
     private Task? _receiveTask;
     private bool _disposed;
     private ClientWebSocket? _activeWs;
+    private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
     /// <summary>
     /// Working frame that is fully drawn before being copied into the target screen.
     /// </summary>
@@ -111,8 +112,13 @@ public sealed class FbwMcduScreenClient : IDisposable
                 return;
             }
             var bytes = Encoding.UTF8.GetBytes(command);
-            await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true,
-                _cts?.Token ?? CancellationToken.None);
+            await _sendLock.WaitAsync();
+            try
+            {
+                await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true,
+                    _cts?.Token ?? CancellationToken.None);
+            }
+            finally { _sendLock.Release(); }
             HcLog.Trace("Fbwmcduscreenclient", $"[FbwScreen] Sent key: {command}");
         }
         catch (Exception ex)
@@ -169,7 +175,9 @@ public sealed class FbwMcduScreenClient : IDisposable
                 // every 2 s for a while (the client doesn't know whether
                 // SimConnect's mcdu page is already being monitored).
                 var requestBytes = Encoding.UTF8.GetBytes("requestUpdate");
-                await ws.SendAsync(new ArraySegment<byte>(requestBytes), WebSocketMessageType.Text, true, ct);
+                await _sendLock.WaitAsync(ct);
+                try { await ws.SendAsync(new ArraySegment<byte>(requestBytes), WebSocketMessageType.Text, true, ct); }
+                finally { _sendLock.Release(); }
                 // Raised after the first request has gone out, so handlers can send keys on an
                 // open socket.
                 OnConnected?.Invoke();
@@ -186,7 +194,9 @@ public sealed class FbwMcduScreenClient : IDisposable
                             if (_screen != null)
                             {
                                 var bytes = Encoding.UTF8.GetBytes("requestUpdate");
-                                await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct);
+                                await _sendLock.WaitAsync(ct);
+                                try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct); }
+                                finally { _sendLock.Release(); }
                                 HcLog.Trace("Fbwmcduscreenclient", $"[FbwScreen] Re-sent requestUpdate (attempt {attempt + 1})");
                             }
                         }
@@ -502,7 +512,7 @@ public sealed class FbwMcduScreenClient : IDisposable
         }
 
         // Truncate/clip to 24 chars per alignment (an overflowing line is just clipped, matching MCDU behaviour)
-        if (parts.Normal.Count > 24) parts.Normal = parts.Normal.GetRange((parts.Normal.Count - 24) / 2, 24);
+        if (parts.Normal.Count > 24) parts.Normal = parts.Normal.GetRange(0, 24);
         if (parts.Left.Count > 24) parts.Left = parts.Left.GetRange(0, 24);
         if (parts.Right.Count > 24) parts.Right = parts.Right.GetRange(0, 24);
         return parts;
