@@ -375,7 +375,8 @@ namespace HangarControl.Services.StreamDeck
 
             // The accept loop runs on the thread pool with the token created just above. Stop
             // cancels it.
-            _ = Task.Run(() => AcceptClientsAsync(_cts.Token));
+            var token = _cts.Token;
+            _ = Task.Run(() => AcceptClientsAsync(token));
             _log?.LogInfo(MODULE_ID, "SDPS-001", $"WebSocket server started on port {PORT}");
         }
 

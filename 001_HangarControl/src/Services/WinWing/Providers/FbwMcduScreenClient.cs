@@ -136,7 +136,8 @@ public sealed class FbwMcduScreenClient : IDisposable
         Stop();
         _screen = screen;
         _cts = new CancellationTokenSource();
-        _receiveTask = Task.Run(() => ConnectionLoop(_cts.Token));
+        var token = _cts.Token;
+        _receiveTask = Task.Run(() => ConnectionLoop(token));
         HcLog.Trace("Fbwmcduscreenclient", $"[FbwScreen] Started for side={_side}");
     }
 

@@ -93,7 +93,8 @@ public sealed class FenixMcduScreenClient : IDisposable
 
         _screen = screen;
         _cts = new CancellationTokenSource();
-        _receiveTask = Task.Run(() => ConnectionLoop(_cts.Token));
+        var token = _cts.Token;
+        _receiveTask = Task.Run(() => ConnectionLoop(token));
         HcLog.Trace("Fenixmcduscreenclient",$"[{TAG}] Started for {_dataRefName}");
     }
 
@@ -222,8 +223,8 @@ public sealed class FenixMcduScreenClient : IDisposable
             if (msg == null) break; // connection closed
 
             var msgType = GetStringProp(msg.Value, "type");
-            // Unknown message types are ignored. An error message is only logged and receiving
-            // continues.
+            // Unknown message types are ignored. An error message ends the subscription, so it is
+            // logged and this loop returns.
             switch (msgType)
             {
                 case "next":
@@ -232,7 +233,7 @@ public sealed class FenixMcduScreenClient : IDisposable
 
                 case "error":
                     HcLog.Trace("Fenixmcduscreenclient",$"[{TAG}] GraphQL error received");
-                    break;
+                    return;
 
                 case "complete":
                     HcLog.Trace("Fenixmcduscreenclient",$"[{TAG}] Subscription completed");
@@ -410,13 +411,16 @@ public sealed class FenixMcduScreenClient : IDisposable
         // A message longer than the buffer is assembled from several receives.
         var buffer = new byte[RECEIVE_BUFFER_SIZE];
         var sb = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(RECEIVE_BUFFER_SIZE)];
         WebSocketReceiveResult result;
         do
         {
             result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
             if (result.MessageType == WebSocketMessageType.Close)
                 return null;
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            int charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+            sb.Append(chars, 0, charCount);
         } while (!result.EndOfMessage);
 
         var json = sb.ToString();
