@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using HangarControl.Diagnostics.Services;
 
@@ -21,6 +22,9 @@ public sealed class WinWingBindingsStore
         WriteIndented = true,
         PropertyNameCaseInsensitive = true
     };
+
+    /// <summary>Fallback states returned after a failed load; Save never writes these.</summary>
+    private static readonly ConditionalWeakTable<WinWingState, object> FailedLoadStates = new();
 
     /// <summary>Binding source for a WinWing display target (FCU, EFIS, PAP-3).</summary>
     public sealed class DisplayBinding
@@ -135,7 +139,7 @@ public sealed class WinWingBindingsStore
                     { TargetKey = "efis:left", SourceType = "SimVar", SourceName = "KOHLSMAN SETTING HG", Units = "inches of mercury", Multiplier = 33.8639, Offset = 0.0 };
             if (!state.DisplayBindings.ContainsKey("efis:right"))
                 state.DisplayBindings["efis:right"] = new DisplayBinding
-                    { TargetKey = "efis:right", SourceType = "SimVar", SourceName = "KOHLSMAN SETTING HG", Units = "inches of mercury", Multiplier = 33.8639, Offset = 0.0 };
+                    { TargetKey = "efis:right", SourceType = "SimVar", SourceName = "KOHLSMAN SETTING HG", Units = "inches of mercury", Multiplier = 100.0, Offset = 0.0 };
 
             HcLog.Trace(nameof(WinWingBindingsStore),
                 $"[WinWingBindingsStore] Loaded {state.EnabledDevices.Count} enabled device(s)");
@@ -145,9 +149,17 @@ public sealed class WinWingBindingsStore
         {
             HcLog.Trace(nameof(WinWingBindingsStore),
                 $"[WinWingBindingsStore] Error loading: {ex.Message}");
-            // The fallback state has no display bindings, and setters that load then save carry it
-            // forward.
-            return new WinWingState();
+            // An unparsable file is set aside and replaced by the next save. After a read error
+            // the fallback state has no display bindings, and Save refuses to write it, so the
+            // stored file is kept.
+            if (ex is JsonException)
+            {
+                try { File.Copy(filePath, filePath + ".corrupt.bak", true); } catch { }
+                return new WinWingState();
+            }
+            var fallback = new WinWingState();
+            FailedLoadStates.Add(fallback, new object());
+            return fallback;
         }
     }
 
@@ -157,6 +169,13 @@ public sealed class WinWingBindingsStore
     /// </summary>
     public void Save(Guid profileId, WinWingState state)
     {
+        if (FailedLoadStates.TryGetValue(state, out _))
+        {
+            HcLog.Trace(nameof(WinWingBindingsStore),
+                $"[WinWingBindingsStore] Not saving profile {profileId}: config could not be loaded");
+            return;
+        }
+
         var filePath = GetFilePath(profileId);
         var dir = Path.GetDirectoryName(filePath)!;
         Directory.CreateDirectory(dir);
