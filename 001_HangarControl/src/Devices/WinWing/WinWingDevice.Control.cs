@@ -563,6 +563,9 @@ namespace HangarControl.Devices.WinWing
                     _hdgMode = !(command.Value > 0);
                     _needsUpdate = true;
                     break;
+                case "winwing.mode.fpa":
+                    UpdateModeIndicator("fpa", command.Value > 0);
+                    break;
                 case "winwing.mode.lat":
                     _latMode = command.Value > 0;
                     _needsUpdate = true;

@@ -778,6 +778,7 @@ namespace HangarControl.Services.WinWing
             // Every overlay flag is sent on each call, whether or not it changed, as 1.0 or 0.0.
             SendFcuMode("winwing.mode.mach", _speedIsMach);
             SendFcuMode("winwing.mode.trk", _headingIsTrack);
+            SendFcuMode("winwing.mode.fpa", _vsIsFpa);
             SendFcuMode("winwing.managed.spd", _speedManaged);
             SendFcuMode("winwing.managed.hdg", _headingManaged);
             SendFcuMode("winwing.managed.alt", _altManaged);
