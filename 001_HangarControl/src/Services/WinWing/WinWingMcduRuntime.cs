@@ -287,6 +287,7 @@ namespace HangarControl.Services.WinWing
                 // Picks the first healthy slot in the order the devices were opened.
                 var slot = _slots.FirstOrDefault(s => s.Device.IsHealthy);
                 if (slot == null) return false;
+                _currentProviderId = null;
                 return AssignProvider(slot, provider);
             }
         }
@@ -299,6 +300,7 @@ namespace HangarControl.Services.WinWing
                 // The factory receives each healthy device's product ID.
                 foreach (var slot in _slots.Where(s => s.Device.IsHealthy))
                     AssignProvider(slot, providerFactory(slot.Device.ProductId));
+                _currentProviderId = null;
             }
         }
 
@@ -310,6 +312,7 @@ namespace HangarControl.Services.WinWing
                 // Includes unhealthy slots. Each one whose driver exists is blanked.
                 foreach (var slot in _slots)
                     AssignProvider(slot, null);
+                _currentProviderId = null;
             }
         }
 
