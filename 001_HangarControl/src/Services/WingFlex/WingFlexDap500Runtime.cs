@@ -130,8 +130,7 @@ namespace HangarControl.Services.WingFlex
         // when the runtime is not started.
         public void ReloadConfig()
         {
-            if (_profileId == Guid.Empty || !_active) return;
-            StartForProfile(_profileId);
+            lock (_gate) { if (_profileId == Guid.Empty || !_active) return; StartForProfile(_profileId); }
         }
 
         public void Stop()
@@ -337,7 +336,7 @@ namespace HangarControl.Services.WingFlex
                 var reader = SimConnect.SimConnectService.Instance.SimVarReader;
                 foreach (var b in _config.LedBindings.Values)
                 {
-                    if (!string.Equals(b.SourceType, "SimVar", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!string.Equals(b.SourceType ?? "SimVar", "SimVar", StringComparison.OrdinalIgnoreCase)) continue;
                     if (string.IsNullOrWhiteSpace(b.SourceName)) continue;
                     reader.SubscribeAsync(b.SourceName, UnitsFor(b));
                 }
