@@ -62,10 +62,15 @@ public sealed class WingFlexFcuCubeBindingsStore
     }
 
     /// <summary>
-    /// Every failure path returns defaults, so a Set call after a failed load writes those defaults
-    /// plus its one change over the unreadable file.
+    /// Every failure path returns defaults. Set calls leave the file untouched when it exists but
+    /// cannot be read.
     /// </summary>
     public FcuCubeState Load(Guid profileId)
+    {
+        return LoadState(profileId, false)!;
+    }
+
+    private FcuCubeState? LoadState(Guid profileId, bool forUpdate)
     {
         var filePath = GetFilePath(profileId);
         if (!File.Exists(filePath))
@@ -98,6 +103,8 @@ public sealed class WingFlexFcuCubeBindingsStore
             // Read and parse errors are logged and swallowed, so callers never see an exception
             // from Load.
             HcLog.Trace("WingFlexFcuCubeBindingsStore", $"[WingFlexFcuCubeBindingsStore] Error loading: {ex.Message}");
+            if (forUpdate && (ex is IOException || ex is UnauthorizedAccessException))
+                return null;
             return CreateDefaultState();
         }
     }
@@ -173,7 +180,9 @@ public sealed class WingFlexFcuCubeBindingsStore
         if (string.IsNullOrWhiteSpace(binding.TargetKey))
             throw new ArgumentException("binding.TargetKey is required");
 
-        var state = Load(profileId);
+        var state = LoadState(profileId, true);
+        if (state == null)
+            return;
         state.DisplayBindings[binding.TargetKey] = binding;
         Save(profileId, state);
     }
@@ -189,14 +198,18 @@ public sealed class WingFlexFcuCubeBindingsStore
         if (string.IsNullOrWhiteSpace(binding.TargetKey))
             throw new ArgumentException("binding.TargetKey is required");
 
-        var state = Load(profileId);
+        var state = LoadState(profileId, true);
+        if (state == null)
+            return;
         state.LedBindings[binding.TargetKey] = binding;
         Save(profileId, state);
     }
 
     public void SetBrightness(Guid profileId, int background, int lcd)
     {
-        var state = Load(profileId);
+        var state = LoadState(profileId, true);
+        if (state == null)
+            return;
         // Out-of-range values are pinned rather than rejected, for example 150 becomes 100 and -5
         // becomes 0.
         state.BackgroundBrightness = Math.Clamp(background, 0, 100);
@@ -206,14 +219,18 @@ public sealed class WingFlexFcuCubeBindingsStore
 
     public void SetEnabled(Guid profileId, bool enabled)
     {
-        var state = Load(profileId);
+        var state = LoadState(profileId, true);
+        if (state == null)
+            return;
         state.Enabled = enabled;
         Save(profileId, state);
     }
 
     public void SetAircraftPreset(Guid profileId, string? preset)
     {
-        var state = Load(profileId);
+        var state = LoadState(profileId, true);
+        if (state == null)
+            return;
         state.AircraftPreset = preset;
         Save(profileId, state);
     }
