@@ -174,7 +174,16 @@ namespace HangarControl.Services.WingFlex
                             // Subscribed before Start so input raised as soon as the device starts
                             // is not missed.
                             device.Input += OnInput;
-                            device.Start();
+                            try
+                            {
+                                device.Start();
+                            }
+                            catch
+                            {
+                                device.Input -= OnInput;
+                                device.Dispose();
+                                throw;
+                            }
                             _devices.Add(state);
 
                             _logger?.LogVerbose(MODULE_ID, "WFRT-203", $"Opened WingFlex FCU CUBE: {dev.DisplayName}");
@@ -452,10 +461,10 @@ namespace HangarControl.Services.WingFlex
                 return "degrees";
             if (name.Contains("ALTITUDE") || name.Contains("ELEVATION"))
                 return "feet";
-            if (name.Contains("AIRSPEED") || name.Contains("SPEED"))
-                return "knots";
             if (name.Contains("VERTICAL"))
                 return "feet per minute";
+            if (name.Contains("AIRSPEED") || name.Contains("SPEED"))
+                return "knots";
             return "number";
         }
 
@@ -785,10 +794,13 @@ namespace HangarControl.Services.WingFlex
                 // Long configured?
                 bool hasLong = HasAction(bindingPress.Long);
                 // Long counts as configured through its single action, a non-empty LongSequence in
-                // mode 1, or a non-empty LongStep in mode 2 or higher. A binding whose only Long
-                // data is an empty list arms no timer.
+                // mode 1, a non-empty toggle ON/OFF list in mode 3, or a non-empty LongStep in mode
+                // 2 or higher. A binding whose only Long data is an empty list arms no timer.
                 if (!hasLong && bindingPress.LongActionMode == 1)
                     hasLong = bindingPress.LongSequence != null && bindingPress.LongSequence.Count > 0;
+                if (!hasLong && bindingPress.LongActionMode == 3)
+                    hasLong = (bindingPress.LongToggleOnSeq?.Count ?? 0) > 0
+                        || (bindingPress.LongToggleOffSeq?.Count ?? 0) > 0;
                 if (!hasLong && bindingPress.LongActionMode >= 2)
                     hasLong = bindingPress.LongStep != null && bindingPress.LongStep.Count > 0;
 
@@ -1465,7 +1477,14 @@ namespace HangarControl.Services.WingFlex
                 }
 
                 // Wait for all and update cache
-                await Task.WhenAll(tasks.Select(t => t.Value)).ConfigureAwait(false);
+                try
+                {
+                    await Task.WhenAll(tasks.Select(t => t.Value)).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Trace(MODULE_ID, $"[WingFlexFcuCubeRuntime] LVar poll error: {ex.Message}");
+                }
 
                 lock (_lvarGate)
                 {
@@ -1477,7 +1496,8 @@ namespace HangarControl.Services.WingFlex
                             : "L:" + lvarName;
                         // Result does not block here, because WhenAll has already completed every
                         // task.
-                        _lvarCache[cacheKey] = valueTask.Result;
+                        if (valueTask.Status == TaskStatus.RanToCompletion)
+                            _lvarCache[cacheKey] = valueTask.Result;
                     }
                 }
             }

@@ -196,7 +196,16 @@ namespace HangarControl.Services.WingFlex
                             // The handler is attached before Start so that input arriving as the
                             // device starts is not lost.
                             device.Input += OnInput;
-                            device.Start();
+                            try
+                            {
+                                device.Start();
+                            }
+                            catch
+                            {
+                                device.Input -= OnInput;
+                                device.Dispose();
+                                throw;
+                            }
 
                             // A device is added only after it opened. A null or throwing open
                             // skips it, and the loop goes on to the next descriptor.
@@ -931,14 +940,16 @@ namespace HangarControl.Services.WingFlex
                     _pushState[pushKey] = true;
                     _longFired[pushKey] = false;
 
-                    // A long action counts if any of three things holds: a Long action has a kind
-                    // or conditional actions, mode 1 has a non-empty LongSequence, or mode 2 and
-                    // above has a non-empty LongStep. Only then is the short action delayed until
-                    // release.
+                    // A long action counts if any of four things holds: a Long action has a kind
+                    // or conditional actions, mode 1 has a non-empty LongSequence, mode 3 has a
+                    // non-empty toggle ON/OFF list, or mode 2 and above has a non-empty LongStep.
+                    // Only then is the short action delayed until release.
                     var hasLong = (binding.Long != null && (binding.Long.Kind != ButtonBindingStore.ActionKind.None
                                        || binding.Long.ConditionalActions?.Count > 0))
                                   || (binding.LongActionMode == 1
                                       && binding.LongSequence != null && binding.LongSequence.Count > 0)
+                                  || (binding.LongActionMode == 3
+                                      && (binding.LongToggleOnSeq?.Count > 0 || binding.LongToggleOffSeq?.Count > 0))
                                   || (binding.LongActionMode >= 2
                                       && binding.LongStep != null && binding.LongStep.Count > 0);
 
