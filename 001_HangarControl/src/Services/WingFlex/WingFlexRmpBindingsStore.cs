@@ -35,8 +35,9 @@ namespace HangarControl.Services.WingFlex
                 return CreateDefaultState();
             }
 
-            // Any read or parse failure falls back to defaults. The Set* methods then save that
-            // state, so an unreadable file is replaced by defaults plus the one change.
+            // Any read or parse failure falls back to defaults. The Set* methods first check that
+            // the file can be read, so only a file that cannot be parsed is replaced by defaults
+            // plus the one change.
             try
             {
                 var json = File.ReadAllText(path);
@@ -300,6 +301,17 @@ namespace HangarControl.Services.WingFlex
         }
 
         /// <summary>
+        /// Load for a read-modify-write. A file that exists but cannot be read throws instead of yielding defaults.
+        /// </summary>
+        private RmpState LoadForUpdate(Guid profileId)
+        {
+            var path = GetFilePath(profileId);
+            if (File.Exists(path))
+                File.ReadAllText(path);
+            return Load(profileId);
+        }
+
+        /// <summary>
         /// Update RMP enabled state.
         /// </summary>
         public void SetEnabled(Guid profileId, bool enabled)
@@ -307,7 +319,7 @@ namespace HangarControl.Services.WingFlex
             // Each Set* call loads the whole file, changes one field and writes everything back.
             // Merged default modes and migrated encoder events are persisted along with the
             // change.
-            var state = Load(profileId);
+            var state = LoadForUpdate(profileId);
             state.Enabled = enabled;
             Save(profileId, state);
         }
@@ -317,7 +329,7 @@ namespace HangarControl.Services.WingFlex
         /// </summary>
         public void SetAircraftPreset(Guid profileId, string? preset)
         {
-            var state = Load(profileId);
+            var state = LoadForUpdate(profileId);
             state.AircraftPreset = preset;
             Save(profileId, state);
         }
@@ -327,7 +339,7 @@ namespace HangarControl.Services.WingFlex
         /// </summary>
         public void SetBrightness(Guid profileId, int lcd, int background)
         {
-            var state = Load(profileId);
+            var state = LoadForUpdate(profileId);
             // Values are clamped into 0..100. For example, 150 becomes 100 and -5 becomes 0.
             state.LcdBrightness = Math.Clamp(lcd, 0, 100);
             state.BackgroundBrightness = Math.Clamp(background, 0, 100);
@@ -354,7 +366,7 @@ namespace HangarControl.Services.WingFlex
             // without touching the saved state.
             if (string.IsNullOrWhiteSpace(binding.TargetKey))
                 throw new ArgumentException("binding.TargetKey is required");
-            var state = Load(profileId);
+            var state = LoadForUpdate(profileId);
             // An existing binding with the same key, as the dictionary compares it, is replaced.
             state.FrequencyBindings[binding.TargetKey] = binding;
             Save(profileId, state);
@@ -376,7 +388,7 @@ namespace HangarControl.Services.WingFlex
         {
             if (string.IsNullOrWhiteSpace(binding.TargetKey))
                 throw new ArgumentException("binding.TargetKey is required");
-            var state = Load(profileId);
+            var state = LoadForUpdate(profileId);
             state.LedBindings[binding.TargetKey] = binding;
             Save(profileId, state);
         }
@@ -395,6 +407,7 @@ namespace HangarControl.Services.WingFlex
                 Enabled = sourceState.Enabled,
                 AircraftPreset = sourceState.AircraftPreset,
                 DefaultMode = sourceState.DefaultMode,
+                SuppressDefaultModes = sourceState.SuppressDefaultModes,
                 Modes = sourceState.Modes.ToDictionary(
                     kvp => kvp.Key,
                     kvp => new ModeDefinition
