@@ -466,7 +466,7 @@ namespace HangarControl.Services.WingFlex
                 var units = isActive
                     ? (!string.IsNullOrWhiteSpace(modeDef.ActiveFreqUnits) ? modeDef.ActiveFreqUnits : modeDef.FreqUnits)
                     : (!string.IsNullOrWhiteSpace(modeDef.StandbyFreqUnits) ? modeDef.StandbyFreqUnits : modeDef.FreqUnits);
-                value = GetSimValue(sourceType, varExpr, units);
+                value = GetSimValue(sourceType, varExpr, !string.IsNullOrWhiteSpace(units) ? units : "mhz");
             }
             // Zero passes this check, so a Code display can show 0000. The raw-frequency path
             // below still needs a value above zero.
@@ -626,6 +626,7 @@ namespace HangarControl.Services.WingFlex
 
         private void OnInput(object? sender, DeviceInputEvent e)
         {
+            lock (_gate)
             try
             {
                 var ds = _devices.FirstOrDefault(d => d.Device == sender);
@@ -669,6 +670,7 @@ namespace HangarControl.Services.WingFlex
                                 typedDevice.TypedDevice.SetLed("TRANSFER", _xpdrAltPage);
                                 typedDevice.TypedDevice.CommitDisplays();
                             }
+                            _longFired[$"{scopedGuid:D}|{GetButtonIndex("IDENT")}"] = true;
                             // In a Code-format mode, an IDENT push ends here, so its user binding
                             // is not dispatched for the push.
                             break;
@@ -1009,10 +1011,13 @@ namespace HangarControl.Services.WingFlex
                     // action.
                     timer.Elapsed += (s, e) =>
                     {
-                        if (_pushState.TryGetValue(pushKey, out var held) && held)
+                        lock (_gate)
                         {
-                            _longFired[pushKey] = true;
-                            DispatchLongPress(scopedGuid, buttonIndex, binding);
+                            if (_pushState.TryGetValue(pushKey, out var held) && held)
+                            {
+                                _longFired[pushKey] = true;
+                                DispatchLongPress(scopedGuid, buttonIndex, binding);
+                            }
                         }
                     };
                     _longPressTimers[pushKey] = timer;
