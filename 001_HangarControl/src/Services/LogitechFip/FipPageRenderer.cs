@@ -130,22 +130,8 @@ internal sealed class FipPageRenderer : IDisposable
             // size.
             _stack = new StackPanel { Orientation = Orientation.Horizontal };
             // The window is shown but placed far left of the whole virtual screen, so no monitor
-            // displays it.
-            _host = new Window
-            {
-                Title = "HangarControl FIP renderer",
-                WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                ShowInTaskbar = false,
-                ShowActivated = false,
-                Focusable = false,
-                WindowStartupLocation = WindowStartupLocation.Manual,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                Left = SystemParameters.VirtualScreenLeft - 30000,
-                Top = SystemParameters.VirtualScreenTop - 5000,
-                Content = _stack
-            };
-            _host.Show(); //the surface only draws what is on screen
+            // displays it; the surface only draws what is on screen.
+            _host = HangarControl.Helpers.OffscreenHostWindow.Show("HangarControl FIP renderer", _stack);
             Problem = "";
             return true;
         }
