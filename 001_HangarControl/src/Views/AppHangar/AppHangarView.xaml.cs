@@ -40,6 +40,13 @@ namespace HangarControl.Views.AppHangar
             // raises no change notifications, so without this a changed list would not be redrawn.
             HangarsList.ItemsSource = null;
             HangarsList.ItemsSource = _hangars;
+
+            // Point the selection at the reloaded objects so later saves write the current data.
+            if (_selectedHangar != null)
+                _selectedHangar = _hangars.FirstOrDefault(h => h.Id == _selectedHangar.Id) ?? _selectedHangar;
+            if (_selectedProfile != null)
+                _selectedProfile = _selectedHangar?.Profiles.FirstOrDefault(p => p.Id == _selectedProfile.Id) ?? _selectedProfile;
+            RenderApps();
         }
 
         private void SelectHangar(Hangar hangar)
@@ -50,6 +57,7 @@ namespace HangarControl.Views.AppHangar
             _selectedProfile = null;
             TxtSelectedProfile.Text = $"Hangar: {hangar.Name} — Select a Profile";
             RenderApps();
+            UpdateStatusBar();
         }
 
         private void SelectProfile(Profile profile)
@@ -415,7 +423,7 @@ namespace HangarControl.Views.AppHangar
                 _selectedHangar.Profiles.Add(profile);
                 _store.SaveHangar(_selectedHangar);
                 LoadHangars();
-                SelectProfile(profile);
+                SelectProfile(_selectedHangar?.Profiles.FirstOrDefault(p => p.Id == profile.Id) ?? profile);
             }
         }
 
