@@ -26,6 +26,7 @@ namespace HangarControl.Views.AppHangar
         private List<Hangar> _hangars = new();
         private Hangar? _selectedHangar;
         private Profile? _selectedProfile;
+        private readonly HashSet<string> _launchingProfileIds = new();
 
         public AppHangarView()
         {
@@ -709,13 +710,17 @@ namespace HangarControl.Views.AppHangar
             if (sender is Button btn && btn.Tag is Profile profile)
             {
                 // The button is disabled while the launch runs so the same profile cannot be
-                // started twice from this button. The original content is restored afterwards.
+                // started twice from this button. A reload rebuilds the cards with enabled
+                // buttons, so the running launch is also kept by profile id. The original
+                // content is restored afterwards.
+                if (!_launchingProfileIds.Add(profile.Id)) return;
                 btn.IsEnabled = false;
                 var originalContent = btn.Content;
                 btn.Content = "…";
 
                 await _launcher.LaunchProfile(profile);
 
+                _launchingProfileIds.Remove(profile.Id);
                 btn.Content = originalContent;
                 btn.IsEnabled = true;
             }

@@ -15,6 +15,7 @@ public partial class ProfilesView : UserControl
     private readonly AppHangarStore _store = new AppHangarStore();
     private readonly AppLauncher _launcher = new AppLauncher();
     private readonly Hangar _hangar;
+    private readonly HashSet<Profile> _launchingProfiles = new HashSet<Profile>();
 
     public ProfilesView(Hangar hangar)
     {
@@ -95,14 +96,17 @@ public partial class ProfilesView : UserControl
 
         var actionsPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
 
-        var btnLaunch = new Button { Content = "▶ Launch", MinWidth = 100, Margin = new Thickness(0, 0, 8, 0) };
+        var launching = _launchingProfiles.Contains(profile);
+        var btnLaunch = new Button { Content = launching ? "Launching..." : "▶ Launch", IsEnabled = !launching, MinWidth = 100, Margin = new Thickness(0, 0, 8, 0) };
         btnLaunch.Click += async (s, e) =>
         {
             // Disabled while the await runs so a second click cannot start the same profile again
             // before the first launch finishes.
             btnLaunch.IsEnabled = false;
             btnLaunch.Content = "Launching...";
+            _launchingProfiles.Add(profile);
             await _launcher.LaunchProfile(profile);
+            _launchingProfiles.Remove(profile);
             btnLaunch.Content = "▶ Launch";
             btnLaunch.IsEnabled = true;
             // Rebuilds every card from _hangar, so this button is replaced by a fresh one and the
