@@ -105,6 +105,10 @@ namespace HangarControl.Views.AppHangar
                     });
                 }
                 catch { }
+                finally
+                {
+                    process.Dispose();
+                }
             }
 
             return apps;
