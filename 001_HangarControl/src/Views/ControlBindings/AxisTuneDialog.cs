@@ -358,8 +358,9 @@ namespace HangarControl.Views.ControlBindings
                 return;
             }
 
-            // A negative reading is taken as signed 16‑bit and shifted into 0..1. Any other
-            // reading is taken as unsigned 0..65535. Example: −16384 gives 16384 / 65535 ≈ 0.25.
+            // Once any negative reading has been seen, readings are taken as signed 16‑bit and
+            // shifted into 0..1. Until then they are taken as unsigned 0..65535. Example: −16384
+            // gives 16384 / 65535 ≈ 0.25.
             int raw = snap.Axes[_sourceIndex];
             // These counters are never reset, so one negative sample during detection is enough to
             // count.
@@ -369,7 +370,7 @@ namespace HangarControl.Views.ControlBindings
             }
 
             double x01;
-            if (raw < 0)
+            if (_sawNegative > 0)
             {
                 x01 = (Math.Clamp(raw, -32768, 32767) + 32768) / 65535.0;
             }
@@ -846,10 +847,12 @@ namespace HangarControl.Views.ControlBindings
             }
             catch
             {
-                /* ignore persistence errors */
+                CustomMessageBox.Show(this, "The axis settings could not be saved.",
+                    "Axis Tune", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
             }
 
-            // The dialog closes as accepted even when saving threw.
+            // The dialog closes as accepted only when saving succeeded.
             DialogResult = true;
         }
 

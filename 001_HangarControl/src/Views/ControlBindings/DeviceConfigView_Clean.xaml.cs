@@ -431,6 +431,9 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
         TickRender();
     }
 
+    // Source indexes that have given a negative reading: such an axis is signed 16-bit.
+    private readonly HashSet<int> _signedAxes = new HashSet<int>();
+
     private void TickRender()
     {
         if (!Volatile.Read(ref _deviceResponsive))
@@ -466,10 +469,11 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
                 }
                 else
                 {
-                    // Negative values are read as signed 16-bit and shifted by 32768. For example,
-                    // -16384 gives 16384 * 100 / 65535, about 25%. Non-negative values are read as
-                    // 0-65535, so 32768 is about 50%.
-                    if (raw < 0)
+                    // Once an axis has given a negative value, its values are read as signed 16-bit
+                    // and shifted by 32768. For example, -16384 gives 16384 * 100 / 65535, about 25%.
+                    // Until then values are read as 0-65535, so 32768 is about 50%.
+                    if (raw < 0) _signedAxes.Add(s);
+                    if (_signedAxes.Contains(s))
                     {
                         var ci = Math.Clamp(raw, -32768, 32767);
                         percent = (ci + 32768) * (100.0 / 65535.0);
