@@ -394,6 +394,12 @@ namespace HangarControl.Views.ControlBindings
             PanelConditionVariable.Visibility = (selectedType == "LVar" || selectedType == "SimVar" || selectedType == "HcVar")
                 ? Visibility.Visible : Visibility.Collapsed;
             PanelConditionButton.Visibility = selectedType == "ButtonState" ? Visibility.Visible : Visibility.Collapsed;
+            if (selectedType != "HcVar" && TxtConditionValue?.Parent is Panel valuePanel)
+            {
+                TxtConditionValue.Visibility = Visibility.Visible;
+                var enumCombo = valuePanel.Children.OfType<ComboBox>().FirstOrDefault(c => c.Name == "CmbHcEnumConditionValue");
+                if (enumCombo != null) valuePanel.Children.Remove(enumCombo);
+            }
         }
 
         /// <summary>
