@@ -55,7 +55,7 @@ namespace HangarControl.Views.ControlBindings
             {
                 Name = name,
                 Description = TxtDescription.Text?.Trim() ?? "",
-                Category = TxtCategory.Text?.Trim() ?? "Custom"
+                Category = string.IsNullOrWhiteSpace(TxtCategory.Text) ? "Custom" : TxtCategory.Text.Trim()
             };
 
             DialogResult = true;
