@@ -64,9 +64,10 @@ namespace HangarControl.Views.ControlBindings.DCS
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             LoadAircraftList();
-            RestoreLastSelections();
-            // Restore tab
+            // Restore tab first, so the data load below builds that tab's categories and
+            // restores the stored category.
             MainTabs.SelectedIndex = _lastTabIndex;
+            RestoreLastSelections();
         }
 
         private void LoadAircraftList()
@@ -167,7 +168,7 @@ namespace HangarControl.Views.ControlBindings.DCS
         {
             // Clearing the items below fires CategoryFilter_SelectionChanged with no selection,
             // which briefly resets the filter to "ALL".
-            var prevCat = (CategoryFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "ALL";
+            var prevCat = (CategoryFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? _lastCategory;
             CategoryFilter.Items.Clear();
             CategoryFilter.Items.Add(new ComboBoxItem { Tag = "ALL", Content = "All categories" });
 
@@ -302,6 +303,9 @@ namespace HangarControl.Views.ControlBindings.DCS
         {
             // DataGrid SelectionChanged is a routed event and bubbles up to the TabControl.
             if (e.Source != MainTabs) return; // ignore events bubbled from child DataGrids
+            // The first tab is selected by layout before any data is loaded; rebuilding then
+            // would overwrite the stored tab and category.
+            if (_axesView == null) return;
 
             _lastTabIndex = MainTabs.SelectedIndex;
             RebuildCategoryFilter();

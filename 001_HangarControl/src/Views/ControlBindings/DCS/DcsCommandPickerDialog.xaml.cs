@@ -212,7 +212,7 @@ namespace HangarControl.Views.ControlBindings.DCS
             // The previous category is read before Clear. Clearing and reselecting both raise
             // CategoryFilter_SelectionChanged, which briefly sets _lastCategory to "ALL" and then
             // to the restored tag.
-            var prevTag = (CategoryFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "ALL";
+            var prevTag = (CategoryFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? _lastCategory;
             CategoryFilter.Items.Clear();
             CategoryFilter.Items.Add(new ComboBoxItem { Tag = "ALL", Content = "All categories" });
 
