@@ -223,6 +223,7 @@ namespace HangarControl.Views.ControlBindings
                 _exportService.ImportDirectInputDevice(exportData, _storeDeviceId, clearExisting: true);
 
                 // Refresh display
+                RefreshAllButtonBindingVisuals();
                 RefreshAllAxisBindingVisuals();
 
                 CustomMessageBox.Show(Window.GetWindow(this), "Device configuration imported successfully!", "Import Successful", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -663,6 +663,7 @@ namespace HangarControl.Views.ControlBindings
                 // that layer rather than the base device scope.
                 _exportService.CopyDirectInputDeviceFromProfileEffective(sourceChain, _storeDeviceId, false);
 
+                RefreshAllButtonBindingVisuals();
                 RefreshAllAxisBindingVisuals();
 
                 CustomMessageBox.Show(
