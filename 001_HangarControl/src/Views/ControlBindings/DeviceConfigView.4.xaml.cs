@@ -13,7 +13,7 @@ namespace HangarControl.Views.ControlBindings
     {
         /// <summary>
         /// Reads and parses the chosen file and merges its names into this device. A read or parse
-        /// failure is swallowed, so file stays null and is still passed to the import.
+        /// failure is reported to the user and nothing is imported.
         /// </summary>
         private void ImportControlNames()
         {
@@ -28,8 +28,14 @@ namespace HangarControl.Views.ControlBindings
             var result = owner != null ? dlg.ShowDialog(owner) : dlg.ShowDialog();
             if (result != true) return;
             HangarControl.Services.InputNameStore.NamesFile? file = null;
-            try { file = HangarControl.Services.InputNameStore.Deserialize(File.ReadAllText(dlg.FileName)); }
-            catch { }
+            try { file = HangarControl.Services.InputNameStore.Deserialize(File.ReadAllText(dlg.FileName)) ?? throw new InvalidDataException("It isn't a names file."); }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show(Window.GetWindow(this),
+                    $"Couldn't read that file: {ex.Message}",
+                    "HangarControl", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var imported = HangarControl.Services.InputNameStore.ImportIntoDevice(file, _nameKey, _deviceName, _nameModelKey);
             // A negative count means no names for this device. Zero is still a success and reports
             // "Imported 0 control names."
