@@ -109,6 +109,20 @@ public class EditorBindingTests
     }
 
     [Fact]
+    public void AProgressiveAxisStepWithNoEventIsSavedBackWithNoEvent()
+    {
+        var steps = new List<ButtonBindingStore.SequenceStep>
+        {
+            new() { Action = new() { Kind = Kind.ProgressiveAxis, ProgressiveAxisRampMs = 800,
+                ConditionalActions = new() { new() { Action = new() { Kind = Kind.Keyboard, KeyboardChord = "G" } } } } },
+        };
+
+        var back = DeviceConfigView.SequenceToStore(DeviceConfigView.ToSequenceStepVms(steps))!;
+
+        Assert.Null(Assert.Single(back).Action!.ProgressiveAxisEvent);
+    }
+
+    [Fact]
     public void AConditionFromTheEditorPassesOrFailsAsTheRuntimeReadsIt()
     {
         var cfg = new PressTypeConfig

@@ -352,8 +352,8 @@ namespace HangarControl.Views.ControlBindings
                     v.ProgressiveAxisMaxValue = st.Action.ProgressiveAxisMaxValue;
                     v.ProgressiveAxisReleaseMode = st.Action.ProgressiveAxisReleaseMode;
                     v.ProgressiveAxisRampDownMs = st.Action.ProgressiveAxisRampDownMs;
-                    // The Command column shows the event name, or "(not set)" when there is none.
-                    v.Command = st.Action.ProgressiveAxisEvent ?? "(not set)";
+                    // The Command column shows the event name, or "Not Set" when there is none.
+                    v.Command = st.Action.ProgressiveAxisEvent ?? "Not Set";
                 }
                 list.Add(v);
             }

@@ -100,7 +100,7 @@ public partial class BravoConfigView : Window
                             : null
                     };
                     // ProgressiveAxis replaces the generic type and command with its event name,
-                    // or "(not set)" when that is null, and copies the ramp and release settings
+                    // or "Not Set" when that is null, and copies the ramp and release settings
                     // the editor needs.
                     if (step.Action?.Kind == ButtonStore.ActionKind.ProgressiveAxis)
                     {
@@ -110,7 +110,7 @@ public partial class BravoConfigView : Window
                         actionRow.ProgressiveAxisMaxValue = step.Action.ProgressiveAxisMaxValue;
                         actionRow.ProgressiveAxisReleaseMode = step.Action.ProgressiveAxisReleaseMode;
                         actionRow.ProgressiveAxisRampDownMs = step.Action.ProgressiveAxisRampDownMs;
-                        actionRow.Command = step.Action.ProgressiveAxisEvent ?? "(not set)";
+                        actionRow.Command = step.Action.ProgressiveAxisEvent ?? "Not Set";
                     }
                     result.Add(actionRow);
                 }

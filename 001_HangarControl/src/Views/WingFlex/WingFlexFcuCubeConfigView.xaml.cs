@@ -1551,14 +1551,14 @@ namespace HangarControl.Views.WingFlex
                 if (s.Action.Kind == ButtonBindingStore.ActionKind.ProgressiveAxis)
                 {
                     // The row was added just above, so the last element is that row. Its Command
-                    // is replaced by the axis event name, or by "(not set)" when there is none.
+                    // is replaced by the axis event name, or by "Not Set" when there is none.
                     var lastVm = result[result.Count - 1];
                     lastVm.ProgressiveAxisEvent = s.Action.ProgressiveAxisEvent;
                     lastVm.ProgressiveAxisRampMs = s.Action.ProgressiveAxisRampMs;
                     lastVm.ProgressiveAxisMaxValue = s.Action.ProgressiveAxisMaxValue;
                     lastVm.ProgressiveAxisReleaseMode = s.Action.ProgressiveAxisReleaseMode;
                     lastVm.ProgressiveAxisRampDownMs = s.Action.ProgressiveAxisRampDownMs;
-                    lastVm.Command = s.Action.ProgressiveAxisEvent ?? "(not set)";
+                    lastVm.Command = s.Action.ProgressiveAxisEvent ?? "Not Set";
                 }
             }
             return result;

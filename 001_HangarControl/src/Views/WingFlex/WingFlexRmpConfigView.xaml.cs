@@ -807,8 +807,8 @@ namespace HangarControl.Views.WingFlex
                     vm2.ProgressiveAxisMaxValue = ss.Action.ProgressiveAxisMaxValue;
                     vm2.ProgressiveAxisReleaseMode = ss.Action.ProgressiveAxisReleaseMode;
                     vm2.ProgressiveAxisRampDownMs = ss.Action.ProgressiveAxisRampDownMs;
-                    // Command shows the axis event, or "(not set)" when no event is stored.
-                    vm2.Command = ss.Action.ProgressiveAxisEvent ?? "(not set)";
+                    // Command shows the axis event, or "Not Set" when no event is stored.
+                    vm2.Command = ss.Action.ProgressiveAxisEvent ?? "Not Set";
                 }
                 vms.Add(vm2);
             }
