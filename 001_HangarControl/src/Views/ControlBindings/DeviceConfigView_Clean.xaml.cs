@@ -705,7 +705,9 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
                     }
                     else
                     {
-                        _nextRepeatTicks[i] = long.MaxValue;
+                        _nextRepeatTicks[i] = (holdAction != null && holdAction.Kind != ButtonBindingStore.ActionKind.Keyboard)
+                            ? _pressStartTicks[i] + holdIntervalTicks
+                            : long.MaxValue;
                     }
                 }
                 else
@@ -753,7 +755,7 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
                 long tunow = Stopwatch.GetTimestamp();
 
                 // v7: Auto-repeat keyboard main key if scheduled
-                if (ServiceGate.IsRunning && tunow >= _nextRepeatTicks[i])
+                if (tunow >= _nextRepeatTicks[i])
                 {
                     if (_heldKeyboardChord[i] != null)
                     {
