@@ -93,13 +93,13 @@ namespace HangarControl.Views.ControlBindings
             // The same instance can only be picked once. Two entries aimed at one stick would import
             // two copies of its bindings both reading the same handle.
             var clashes = _rows
-                .Where(r => r.Selected != null && r.Selected.Id != Guid.Empty)
-                .GroupBy(r => r.Selected!.Id)
+                .Where(r => r.Effective != null && r.Effective.Id != Guid.Empty)
+                .GroupBy(r => r.Effective!.Id)
                 .Where(g => g.Count() > 1)
-                .Select(g => g.First().Selected!.Label)
+                .Select(g => g.First().Effective!.Label)
                 .ToList();
-            // Rows left on "keep" are excluded from the clash check, so any number of them may
-            // share it. Each clashing device is listed once, by its label.
+            // Rows left on "keep" are excluded from the clash check, except SameId entries, which
+            // still hold their device; the others may share it. Each clashing device is listed once, by its label.
             if (clashes.Count > 0)
             {
                 CustomMessageBox.Show(this,
@@ -146,6 +146,12 @@ namespace HangarControl.Views.ControlBindings
 
             public string SourceLabel => _match.SourceLabel;
             public List<ProfileImportMatcher.LocalDevice> Choices { get; }
+
+            /// <summary>The device this row ends up on: a kept SameId entry stays on its target.</summary>
+            public ProfileImportMatcher.LocalDevice? Effective =>
+                _selected == null || ReferenceEquals(_selected, _keep)
+                    ? (_match.Kind == ProfileImportMatcher.MatchKind.SameId ? _match.Target : null)
+                    : _selected;
 
             public ProfileImportMatcher.LocalDevice? Selected
             {
