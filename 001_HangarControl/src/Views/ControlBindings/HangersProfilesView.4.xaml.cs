@@ -144,6 +144,7 @@ namespace HangarControl.Views.ControlBindings
         {
             if (!(ProfilesList.SelectedItem is Profile profile))
             {
+                Interlocked.Increment(ref _refreshVersion);
                 _attachedDevices.Clear();
                 return;
             }
