@@ -160,6 +160,12 @@ namespace HangarControl.Views.ControlBindings
                 Services.TacPad.TacPadBridge.Instance.ConnectionChanged += OnTacPadLinkChanged;
                 Services.TacPad.TacPadBridge.Instance.OwnerChanged += OnTacPadLinkChanged;
                 RefreshTacPadBadge();
+                SimConnectService.Instance.AircraftIdentityReceived -= OnAircraftIdentityForTickerAndSwitch;
+                SimConnectService.Instance.AircraftIdentityReceived += OnAircraftIdentityForTickerAndSwitch;
+                XPlaneService.Instance.AircraftIdentityReceived -= OnXPlaneAircraftIdentity;
+                XPlaneService.Instance.AircraftIdentityReceived += OnXPlaneAircraftIdentity;
+                DcsControlService.Instance.AircraftChanged -= OnDcsAircraftChanged;
+                DcsControlService.Instance.AircraftChanged += OnDcsAircraftChanged;
             };
             Unloaded += (_, _) =>
             {
