@@ -517,6 +517,7 @@ namespace HangarControl.Views.ControlBindings
                     {
                         TxtSimEventName.Text = lvarDialog.Encoded;
                         TxtSimEventData.Text = ""; // LVar dialog handles value
+                        UpdateLVarEditButtonVisibility();
                     }
                 }
                 else if (selectedEvent.StartsWith("A:", StringComparison.OrdinalIgnoreCase))
@@ -564,6 +565,8 @@ namespace HangarControl.Views.ControlBindings
                     {
                         TxtSimEventData.Text = "";
                     }
+
+                    UpdateLVarEditButtonVisibility();
                 }
             }
             catch (Exception ex)
