@@ -290,7 +290,7 @@ namespace HangarControl.Views.ControlBindings
         {
             8 or 96 or 160 or 161 => (Style)FindResource("KeyButtonExtraWide"), // Bksp, NP0, Shift keys
             13 => (Style)FindResource("KeyButtonExtraWide"), // Enter
-            9 or 20 or 162 or 163 or 164 or 165 => (Style)FindResource("KeyButtonWide"),
+            9 or 20 or 162 or 163 or 164 or 165 or 220 => (Style)FindResource("KeyButtonWide"),
             32 => (Style)FindResource("KeyButtonSpace"),
             _ => (Style)FindResource("KeyButtonStyle")
         };
