@@ -349,7 +349,7 @@ namespace HangarControl.Views.ControlBindings
                 }
 
                 if (_initialData.HasValue)
-                    DataBox.Text = _initialData.Value.ToString();
+                    DataBox.Text = _initialData.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                 UpdateCountLabel();
             }
@@ -711,7 +711,8 @@ namespace HangarControl.Views.ControlBindings
 
                 if (live.Count == 0)
                 {
-                    ReportLVarsUnavailable(userInitiated, "The simulator returned no L:Vars.", prev);
+                    UpdateCountLabel();
+                    ReportLVarsUnavailable(userInitiated, "The simulator returned no L:Vars.", CountLabel.Text);
                     return;
                 }
 
@@ -753,9 +754,8 @@ namespace HangarControl.Views.ControlBindings
 
                 _pendingPreselectLVarBare = null;
 
-                // Restores the label text captured before "Loading L:Vars…", overwriting the count
-                // written just above.
-                CountLabel.Text = prev;
+                // Writes the count again, after the selection has been reapplied.
+                UpdateCountLabel();
             }
             catch (TaskCanceledException)
             {
@@ -786,7 +786,7 @@ namespace HangarControl.Views.ControlBindings
                             System.Windows.MessageBoxButton.OK,
                             System.Windows.MessageBoxImage.Information);
                     }
-                    CountLabel.Text = prev;
+                    UpdateCountLabel();
                 });
                 _lvarsLoadedOnce = false;
             }
@@ -883,14 +883,14 @@ namespace HangarControl.Views.ControlBindings
                 UpdateCountLabel();
                 ReapplyDesiredSelectionAsync();
 
-                CountLabel.Text = prev;
+                UpdateCountLabel();
             }
             catch (Exception ex)
             {
                 HangarControl.Diagnostics.Services.HcLog.Trace("SimConnectPickerDialog",
                     $"[SimConnectPickerDialog] B:Var scan failed: {ex.Message}");
                 _bvarsLoadedOnce = false;
-                CountLabel.Text = prev;
+                UpdateCountLabel();
             }
             finally
             {
@@ -1185,7 +1185,7 @@ namespace HangarControl.Views.ControlBindings
             // A number in Data is used as is. Blank or unparsable Data gives no value for B and A
             // names and 1 for every other kind.
             SelectedData =
-                double.TryParse(DataBox.Text, out double d)
+                double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d)
                     ? d
                     : (kind == RowKind.B || kind == RowKind.A)
                         ? (double?)null
@@ -1322,7 +1322,7 @@ namespace HangarControl.Views.ControlBindings
                             // Data left over from an earlier row is kept; the default is written
                             // only into a blank box.
                             if (string.IsNullOrWhiteSpace(DataBox.Text) && ev.DefaultData.HasValue)
-                                DataBox.Text = ev.DefaultData.Value.ToString();
+                                DataBox.Text = ev.DefaultData.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                             Hint.Text = "SimConnect Event: Leave data blank if not required.";
                         }
@@ -1548,7 +1548,8 @@ namespace HangarControl.Views.ControlBindings
                 if (chosen.Payload is SimEventCatalog.SimEvent ev)
                 {
                     SelectedEventName = ev.Name;
-                    SelectedData = double.TryParse(DataBox.Text, out var dd) ? dd : null;
+                    SelectedData = double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float,
+                                                   System.Globalization.CultureInfo.InvariantCulture, out var dd) ? dd : null;
 
                     if (string.IsNullOrWhiteSpace(SelectedEventName))
                     {
@@ -1592,7 +1593,7 @@ namespace HangarControl.Views.ControlBindings
                 // A set-position path carries its position in the name; the other
                 // modes repeat as many times as Data says.
                 SelectedData = (mode == "pos") ? 1
-                    : (double.TryParse(DataBox.Text, out var pon) ? pon : 1);
+                    : (double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pon) ? pon : 1);
 
                 DialogResult = true;
                 return;
@@ -1606,7 +1607,7 @@ namespace HangarControl.Views.ControlBindings
                     raw = raw.Substring(2);
 
                 SelectedEventName = "L:" + raw;
-                SelectedData = double.TryParse(DataBox.Text, out var dl) ? dl : 1;
+                SelectedData = double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dl) ? dl : 1;
                 DialogResult = true;
                 return;
             }
@@ -1629,7 +1630,7 @@ namespace HangarControl.Views.ControlBindings
 
                 SelectedEventName = name;
                 // Blank Data sends no value for B names, while H and L names default to 1.
-                SelectedData = double.TryParse(DataBox.Text, out var ddb) ? ddb : (double?)null;
+                SelectedData = double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var ddb) ? ddb : (double?)null;
                 DialogResult = true;
                 return;
             }
@@ -1640,7 +1641,7 @@ namespace HangarControl.Views.ControlBindings
                 var name = raw.StartsWith("H:", StringComparison.OrdinalIgnoreCase) ? raw : "H:" + raw;
 
                 SelectedEventName = name;
-                SelectedData = double.TryParse(DataBox.Text, out var ddh) ? ddh : 1;
+                SelectedData = double.TryParse(DataBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var ddh) ? ddh : 1;
                 DialogResult = true;
                 return;
             }
