@@ -697,25 +697,27 @@ namespace HangarControl.Views.ControlBindings
                 // Fetch the current value
                 var value = await lease.GetAsync(entry.Name, 200);
 
-                // Check if value changed before updating
+                // The setter runs its own comparison against the entry's previous value; the
+                // cache check below only counts a change the setter did not already count.
+                var countBefore = entry.ChangeCount;
+                entry.CurrentValue = value;
+
+                // Check if value changed against the cache
                 if (_lvarValueCache.TryGetValue(entry.Name, out var cachedValue))
                 {
                     if (Math.Abs(value - cachedValue) > 0.0001)
                     {
                         entry.PreviousValue = cachedValue;
                         entry.HasChanged = true;
-                        entry.ChangeCount++;
+                        if (entry.ChangeCount == countBefore) entry.ChangeCount++;
                     }
                 }
                 else if (Math.Abs(value) > 0.0001)
                 {
                     entry.HasChanged = true;
-                    entry.ChangeCount++;
+                    if (entry.ChangeCount == countBefore) entry.ChangeCount++;
                 }
 
-                // The setter runs its own comparison against the entry's previous value, separate
-                // from the cache check above.
-                entry.CurrentValue = value;
                 _lvarValueCache[entry.Name] = value;
             }
             catch (Exception)
@@ -741,7 +743,7 @@ namespace HangarControl.Views.ControlBindings
 
             foreach (var batch in lvarBatches)
             {
-                await Task.WhenAll(batch.Select(entry => UpdateLVarValue(entry)));
+                await await Dispatcher.InvokeAsync(() => Task.WhenAll(batch.Select(entry => UpdateLVarValue(entry))));
                 // Reads 20 L:Vars at a time with a 200 ms pause after each batch. 1,000 L:Vars
                 // make 50 batches, which is at least 10 s of pauses.
                 await Task.Delay(200);
@@ -1081,9 +1083,9 @@ namespace HangarControl.Views.ControlBindings
                     // search or checkboxes.
                     foreach (var entry in _allEntries)
                     {
-                        // Doubles and bools are formatted with the current culture; only Name is
+                        // Doubles and bools are formatted with the invariant culture; only Name is
                         // quoted.
-                        sb.AppendLine($"{entry.TypeBadge},\"{entry.Name}\",{entry.CurrentValue},{entry.PreviousValue},{entry.ChangeCount},{entry.IsWatched}");
+                        sb.AppendLine(FormattableString.Invariant($"{entry.TypeBadge},\"{entry.Name}\",{entry.CurrentValue},{entry.PreviousValue},{entry.ChangeCount},{entry.IsWatched}"));
                     }
 
                     System.IO.File.WriteAllText(saveDialog.FileName, sb.ToString());
