@@ -25,6 +25,7 @@ namespace HangarControl.Views.ControlBindings
         public string ResultValue { get; private set; } = "0";
 
         private int _keyboardVk = -1;
+        private string? _missingFlagName;
         private object? _buttonIndexDefaultToolTip;
         private bool _buttonIndexToolTipCaptured;
 
@@ -285,6 +286,7 @@ namespace HangarControl.Views.ControlBindings
                 {
                     // Flags are loaded here explicitly so the name lookup below has items even if
                     // the type selection raised no change event.
+                    _missingFlagName = parts[1];
                     LoadFlags();
                     var flagName = parts[1];
                     for (int i = 0; i < CmbFlag.Items.Count; i++)
@@ -435,6 +437,9 @@ namespace HangarControl.Views.ControlBindings
                 CmbFlag.Items.Clear();
                 foreach (var name in flags)
                     CmbFlag.Items.Add(new FlagItem { Name = name });
+                if (!string.IsNullOrEmpty(_missingFlagName) &&
+                    !flags.Any(n => string.Equals(n, _missingFlagName, StringComparison.OrdinalIgnoreCase)))
+                    CmbFlag.Items.Add(new FlagItem { Name = _missingFlagName });
 
                 // Match preserved name exactly first, then case-insensitively
                 int found = -1;
