@@ -80,6 +80,7 @@ namespace HangarControl.Views.ControlBindings
             {
                 bool ran = GlobalInputRuntime.Instance.FireBindingSlot(VoiceLinks.EffectiveScope(_profileId, index, link), link.ButtonIndex, link.Slot);
                 _testResult.Text = ran ? $"Ran \"{phrase}\" ({link.Label})." : $"\"{phrase}\" didn't run: {link.Label} has nothing bound, or its device layer is blocking it.";
+                if (!ran) _testResult.Foreground = WarnAmber;
                 return;
             }
 
@@ -239,6 +240,7 @@ namespace HangarControl.Views.ControlBindings
                 await FireMatchAsync(picks[i]);
             }
             _testResult.Text += missed.Count == 0 ? " Ran them." : " Didn't run (layer not active?): " + string.Join(", ", missed) + ".";
+            if (missed.Count > 0) _testResult.Foreground = WarnAmber;
         }
 
         /// <summary>
