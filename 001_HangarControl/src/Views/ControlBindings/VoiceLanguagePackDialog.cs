@@ -40,7 +40,7 @@ namespace HangarControl.Views.ControlBindings
         private readonly string _name;
         private readonly VoiceLanguagePack _originalOwn;
         /// <summary>
-        /// Set only after a Write succeeds, whether from Save or from Try. The Closed handler
+        /// Set once a Write has put the pack on disk, whether from Save or from Try. The Closed handler
         /// relies on it to know whether disk needs putting back.
         /// </summary>
         private bool _wrote;
@@ -608,8 +608,9 @@ namespace HangarControl.Views.ControlBindings
             try
             {
                 VoiceLanguage.SavePack(Collect());
-                // Reload runs only if SavePack did not throw, and _wrote is left as it was on
-                // failure.
+                // Reload runs only if SavePack did not throw. The file is on disk by then, so
+                // _wrote is set first and a later cancel puts it back even if Reload fails.
+                _wrote = true;
                 VoiceLanguage.Reload();
             }
             catch (Exception ex)
