@@ -792,9 +792,10 @@ namespace HangarControl.Views.ControlBindings
                 return;
             }
 
+            VoiceAudioCapture? cap = null;
             try
             {
-                var cap = new VoiceAudioCapture();
+                cap = new VoiceAudioCapture();
                 cap.Configure(latched: true,
                     pauseToleranceMs: _settings.PauseToleranceMs,
                     maxUtteranceMs: _settings.MaxUtteranceMs,
@@ -815,6 +816,12 @@ namespace HangarControl.Views.ControlBindings
             }
             catch (Exception ex)
             {
+                if (cap != null)
+                {
+                    cap.UtteranceReady -= OnDictationAudio;
+                    cap.LevelChanged -= OnLocalLevel;
+                    try { cap.Dispose(); } catch { }
+                }
                 App.Logger?.LogWarning(MODULE_ID, "VCV-W200", "Could not open the mic for dictation", ex);
             }
         }

@@ -202,6 +202,9 @@ public sealed partial class VoiceConfigView : UserControl
 
     private void OnDictationAudio(float[] samples)
     {
+        // Moved onto the UI thread, so the flags are read and set there, in step with the
+        // three second watchdog.
+        if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(new System.Action(() => OnDictationAudio(samples))); return; }
         // Read the target once. The continuation below must finish this take even though
         // FinishDictation later clears the field.
         var target = _dictTarget;

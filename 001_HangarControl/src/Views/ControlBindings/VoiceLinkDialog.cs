@@ -368,9 +368,10 @@ namespace HangarControl.Views.ControlBindings
         {
             // Safe to call repeatedly. No mic is opened without a speech model.
             if (_cap != null || !_modelPresent) return;
+            VoiceAudioCapture cap = null;
             try
             {
-                var cap = new VoiceAudioCapture();
+                cap = new VoiceAudioCapture();
                 cap.Configure(true, _settings.PauseToleranceMs, _settings.MaxUtteranceMs,
                               _settings.VadSensitivityDb, 0, 0);
                 cap.UtteranceReady += OnDictationAudio;
@@ -379,6 +380,11 @@ namespace HangarControl.Views.ControlBindings
             }
             catch (Exception ex)
             {
+                if (cap != null)
+                {
+                    cap.UtteranceReady -= OnDictationAudio;
+                    try { cap.Dispose(); } catch { }
+                }
                 App.Logger?.LogWarning(MODULE_ID, "VLD-W100", "Could not open the mic for dictation", ex);
             }
         }
@@ -446,12 +452,12 @@ namespace HangarControl.Views.ControlBindings
         {
             // Audio that arrives outside an EndDictation window is dropped, including audio that
             // arrives after the timeout has already reset.
-            if (!_busy) return;
-            _transcribing = true;
-            // Queued on the dispatcher so FinishDictation updates controls on the UI thread,
-            // whichever thread raises UtteranceReady.
+            // Queued on the dispatcher so the flags are checked and FinishDictation updates
+            // controls on the UI thread, whichever thread raises UtteranceReady.
             _ = Dispatcher.InvokeAsync(async () =>
             {
+                if (!_busy) return;
+                _transcribing = true;
                 string text = null;
                 try
                 {
