@@ -93,6 +93,8 @@ namespace HangarControl.Views.HoneycombBravo
                     dict[PressType.SinglePress] = legacyStep;
                 }
             }
+            // The stored description is copied into every config, so each press type's editor shows it.
+            foreach (var cfg in dict.Values) cfg.Description = storedDescription;
             // Gates are applied last so they also reach the legacy SinglePress config built above.
             DeviceConfigView.ApplyGatesToConfigs(dict, b);
             return dict;
@@ -113,6 +115,9 @@ namespace HangarControl.Views.HoneycombBravo
             // their press type has no config.
             var b = existing ?? new ButtonBindingStore.ButtonBinding();
             b.ButtonIndex = buttonIndex;
+            // The legacy lists are dropped only where the loader showed them as the single press (a
+            // stored single-press mode it does not know); elsewhere the editor never showed them.
+            if (!Enum.IsDefined((ActionMode)b.ShortActionMode)) { b.Sequence = null; b.Step = null; }
 
             // Reset all action slots
             b.Short = null; b.Long = null; b.Release = null; b.DoubleTap = null; b.Hold = null;
