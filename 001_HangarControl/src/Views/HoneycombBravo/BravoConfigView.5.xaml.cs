@@ -122,6 +122,7 @@ namespace HangarControl.Views.HoneycombBravo
                         ClearAllBindings();
                         SaveActivePresetTag(presetTag);
                         RefreshBindingIndicators();
+                        try { HangarControl.Services.HoneycombBravo.BravoRuntime.Instance.ReloadBindings(); } catch { }
                         CustomMessageBox.Show(this, "All bindings cleared.", "Custom Preset",
                             MessageBoxButton.OK, MessageBoxImage.Information);
                     }
