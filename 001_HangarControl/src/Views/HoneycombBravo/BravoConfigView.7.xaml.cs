@@ -76,6 +76,7 @@ namespace HangarControl.Views.HoneycombBravo
             if (hasOwnBinding)
             {
                 border.BorderBrush = isInherited ? InheritedBorderBrush : BoundBorderBrush;
+                border.ClearValue(Border.BorderThicknessProperty);
                 string summary = SummarizeButtonBinding(binding);
                 if (!string.IsNullOrWhiteSpace(binding.Description))
                     summary = $"⚙ {binding.Description}\n{summary}";
@@ -104,6 +105,7 @@ namespace HangarControl.Views.HoneycombBravo
             {
                 // Clearing the local value lets the panel style's unbound brush show again.
                 border.ClearValue(Border.BorderBrushProperty);
+                border.ClearValue(Border.BorderThicknessProperty);
                 border.ToolTip = "Click to configure";
             }
         }
