@@ -113,10 +113,9 @@ namespace HangarControl.Views.HoneycombBravo
             // nothing is inherited.
             var inheritedExists = _inheritedScopedIds.Count > 0
                 && store.ResolveBinding(_inheritedScopedIds, ledId).binding != null;
-            // A tombstone is written only when this device has no record of its own, active or
-            // cleared, and a parent scope still resolves a binding. Every other case, including an
-            // existing own record, goes through the plain Clear.
-            if (!ownExistsActive && !ownExistsCleared && inheritedExists)
+            // A tombstone is written whenever a parent scope still resolves a binding, whether or
+            // not this device has a record of its own. Every other case goes through the plain Clear.
+            if (inheritedExists)
             {
                 store.ClearWithTombstone(_storeDeviceId, ledId);
             }
