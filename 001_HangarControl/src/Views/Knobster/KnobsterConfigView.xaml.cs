@@ -381,7 +381,7 @@ namespace HangarControl.Views.Knobster
             textBox.ContextMenu = menu;
 
             // Enable/disable items based on state
-            textBox.ContextMenuOpening += (_, __) =>
+            menu.Opened += (_, __) =>
             {
                 var key = MakeKey(control, direction);
                 miCopy.IsEnabled = _bindings.ContainsKey(key) && _bindings[key].HasAction();
