@@ -41,4 +41,12 @@ public class MidiTests
         Assert.Empty(MidiDeviceDefinition.FindAllForDevice("MIDI In: Some Keyboard"));
         Assert.Null(MidiProvider.Instance.FindMatchingOutput("MIDI In: nothing attached"));
     }
+
+    [Fact]
+    public void A_button_id_without_a_numeric_tail_keeps_its_stored_index_across_sessions()
+    {
+        // The indexes such buttons were saved under in an earlier session.
+        Assert.Equal(24545, global::HangarControl.Views.Midi.MidiDeviceConfigView.ControlIdToButtonIndex("btn_play"));
+        Assert.Equal(7024, global::HangarControl.Views.Midi.MidiDeviceConfigView.ControlIdToButtonIndex("btn_a_play"));
+    }
 }

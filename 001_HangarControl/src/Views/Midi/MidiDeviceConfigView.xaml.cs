@@ -1145,9 +1145,10 @@ namespace HangarControl.Views.Midi
                     // inside the binding itself.
                     if (!int.TryParse(parts[1], out var btnIndex)) continue;
 
-                    // Each value is a nested JSON string. Deserialize throws on a malformed one,
-                    // which aborts the rest of the import.
-                    var binding = System.Text.Json.JsonSerializer.Deserialize<ButtonBindingStore.ButtonBinding>(kvp.Value, _importJson);
+                    // Each value is a nested JSON string. A malformed one is skipped.
+                    ButtonBindingStore.ButtonBinding? binding;
+                    try { binding = System.Text.Json.JsonSerializer.Deserialize<ButtonBindingStore.ButtonBinding>(kvp.Value, _importJson); }
+                    catch (System.Text.Json.JsonException) { continue; }
                     if (binding != null)
                         buttonStore.Save(targetScoped, binding);
                 }
@@ -1164,7 +1165,9 @@ namespace HangarControl.Views.Midi
                     if (!int.TryParse(parts[0], out var bank) || bank != sourceBank) continue;
                     if (!int.TryParse(parts[1], out var axisIndex)) continue;
 
-                    var axisBinding = System.Text.Json.JsonSerializer.Deserialize<AxisBindingStore.AxisBinding>(kvp.Value, _importJson);
+                    AxisBindingStore.AxisBinding? axisBinding;
+                    try { axisBinding = System.Text.Json.JsonSerializer.Deserialize<AxisBindingStore.AxisBinding>(kvp.Value, _importJson); }
+                    catch (System.Text.Json.JsonException) { continue; }
                     if (axisBinding != null)
                     {
                         // DeviceId and SourceIndex are overwritten, so the axis binding lands on
@@ -1244,7 +1247,8 @@ namespace HangarControl.Views.Midi
 
         /// <summary>
         /// Removes the current bank and shifts every later bank down by one, so bank indices stay
-        /// contiguous from 0. This covers MIDI bindings, stored button bindings and LED configs.
+        /// contiguous from 0. This covers MIDI bindings, stored button and axis bindings and LED
+        /// configs.
         /// </summary>
         private void RemoveCurrentBank()
         {
@@ -1265,6 +1269,8 @@ namespace HangarControl.Views.Midi
 
             // Clear MIDI and button bindings for the bank being removed
             var buttonStore = new ButtonBindingStore();
+            var axisStore = new AxisBindingStore();
+            var faderControls = _definition.GetControls().Where(c => c.Type == MidiDeviceDefinition.InputType.Fader).ToList();
             foreach (var k in _bindings.Keys.Where(k => k.StartsWith($"{removing}|", StringComparison.OrdinalIgnoreCase)).ToList())
                 _bindings.Remove(k);
 
@@ -1277,6 +1283,8 @@ namespace HangarControl.Views.Midi
                 var btnIndex = ControlIdToButtonIndex(kvp.Key);
                 buttonStore.Clear(srcScoped, btnIndex);
             }
+            foreach (var ctrl in faderControls)
+                axisStore.Clear(srcScoped, FaderControlIdToAxisIndex(ctrl.ControlId));
 
             // LED configs
             foreach (var k in _ledConfigs.Keys.Where(k => k.StartsWith($"{removing}|", StringComparison.OrdinalIgnoreCase)).ToList())
@@ -1313,6 +1321,19 @@ namespace HangarControl.Views.Midi
                     if (binding != null && HasAnyAction(binding))
                         buttonStore.Save(toScoped, binding);
                     buttonStore.Clear(fromScoped, btnIndex);
+                }
+
+                // Shift axis bindings
+                foreach (var ctrl in faderControls)
+                {
+                    var axisIndex = FaderControlIdToAxisIndex(ctrl.ControlId);
+                    var axisBinding = axisStore.Load(fromScoped, axisIndex);
+                    if (axisBinding != null)
+                    {
+                        axisBinding.DeviceId = toScoped;
+                        axisStore.Save(axisBinding);
+                    }
+                    axisStore.Clear(fromScoped, axisIndex);
                 }
 
                 // Shift LED configs
@@ -1841,6 +1862,7 @@ namespace HangarControl.Views.Midi
             }
 
             // Fall back to Button Studio binding display
+            btn.IsChecked = false;
             int buttonIndex = ControlIdToButtonIndex(controlId);
             var store = new ButtonBindingStore();
             // Read from the store under the current bank's scoped id, so this reflects the visible
@@ -2656,7 +2678,7 @@ namespace HangarControl.Views.Midi
         protected override void OnClosed(EventArgs e)
         {
             StopMidiListener();
-            HangarControl.Views.ControlBindings.AxisBindDialog.ClearExternalAxisValues(EffectiveDeviceGuid);
+            HangarControl.Views.ControlBindings.AxisBindDialog.ClearExternalAxisValues(_midiDeviceGuid);
             if (!_runtimeRestarted)
             {
                 try { MidiRuntime.Instance.StartForProfile(_profileId); } catch { }
@@ -2740,12 +2762,12 @@ namespace HangarControl.Views.Midi
         /// <summary>
         /// Example: "btn_a_7" → 7, "btn_b_7" → 107, "encbtn_b_3" → 303 (200 for encbtn, 100 for
         /// bank letter b). Ids with fewer than three parts, or with a non-numeric last part, use
-        /// the string hash masked to 0..32767.
+        /// a stable MD5-based hash of the string masked to 0..32767.
         /// </summary>
         internal static int ControlIdToButtonIndex(string controlId)
         {
             var parts = controlId.Split('_');
-            if (parts.Length < 3) return controlId.GetHashCode() & 0x7FFF;
+            if (parts.Length < 3) return StableHash(controlId) & 0x7FFF;
 
             int layerBit = parts[0].Equals("encbtn", StringComparison.OrdinalIgnoreCase) ? 200 : 0;
             int bankBit = parts[1].Equals("b", StringComparison.OrdinalIgnoreCase) ? 100 : 0;
@@ -2754,7 +2776,13 @@ namespace HangarControl.Views.Midi
             if (int.TryParse(numStr, out var num))
                 return layerBit + bankBit + num;
 
-            return controlId.GetHashCode() & 0x7FFF;
+            return StableHash(controlId) & 0x7FFF;
+        }
+
+        private static int StableHash(string input)
+        {
+            using var md5 = MD5.Create();
+            return BitConverter.ToInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(input)), 0);
         }
 
         /// <summary>
