@@ -2375,12 +2375,19 @@ namespace HangarControl.Views.Midi
                     // Unsubscribed before Stop and Dispose, so no message reaches the handler
                     // while the listener is torn down.
                     _listener.Input -= OnMidiInput;
-                    _listener.Stop();
-                    _listener.Dispose();
-                    _listener = null;
+                    try { _listener.Stop(); }
+                    finally
+                    {
+                        var listener = _listener;
+                        _listener = null;
+                        listener.Dispose();
+                    }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "MIDI error: " + ex.Message;
+            }
         }
 
         /// <summary>

@@ -222,12 +222,19 @@ namespace HangarControl.Views.Midi
                     // Unsubscribe first so no message reaches the UI while the device is being
                     // stopped and disposed.
                     _current.Input -= OnMidiInput;
-                    _current.Stop();
-                    _current.Dispose();
-                    _current = null;
+                    try { _current.Stop(); }
+                    finally
+                    {
+                        var device = _current;
+                        _current = null;
+                        device.Dispose();
+                    }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LastMsg.Text = $"Error stopping MIDI device: {ex.Message}";
+            }
         }
 
         // build token from a midi DeviceInputEvent
