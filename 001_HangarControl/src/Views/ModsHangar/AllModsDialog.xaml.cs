@@ -982,7 +982,8 @@ namespace HangarControl.Views.ModsHangar
             }
             else if (System.IO.Directory.Exists(destPath))
             {
-                Win32LinkHelper.SafeDeleteDirectory(destPath, targetPath);
+                if (!Win32LinkHelper.SafeDeleteDirectory(destPath, targetPath))
+                    throw new Exception($"Could not safely remove target '{destPath}'.");
             }
             else if (File.Exists(destPath))
             {
@@ -1034,13 +1035,33 @@ namespace HangarControl.Views.ModsHangar
                 var deployService = ModsHangarServiceProvider.Instance.CreateDeployService(_hangar.Id);
                 
                 // Get unique container IDs
-                var containerIds = mods.Select(m => m.ContainerId).Distinct();
+                var containerIds = mods.Where(m => m.IsInContainer).Select(m => m.ContainerId).Distinct();
                 
                 // There is one deploy call per distinct ContainerId, and the first selected mod of
                 // each group stands in for it. A failure is logged and counted, and the loop goes
                 // on with the next container.
                 int successCount = 0;
                 int errorCount = 0;
+
+                // Standalone mods have no container and are toggled one by one.
+                foreach (var directMod in mods.Where(m => !m.IsInContainer))
+                {
+                    try
+                    {
+                        if (isEnable)
+                            await EnableModDirect(directMod);
+                        else
+                            await DisableModDirect(directMod);
+
+                        successCount++;
+                    }
+                    catch (Exception ex)
+                    {
+                        App.Logger?.LogError("ModsHangar", "MH-ALLMOD-E003",
+                            $"Failed to {(isEnable ? "enable" : "disable")} mod: {ex.Message}", ex);
+                        errorCount++;
+                    }
+                }
 
                 foreach (var containerId in containerIds)
                 {
