@@ -445,6 +445,7 @@ namespace HangarControl.Views.ModsHangar
             var adapter = new MsfsAdapter();
             var subDirs = new List<ScanCandidate>();
             int skippedExisting = 0;
+            int skippedDeployed = 0;
 
             try
             {
@@ -469,9 +470,9 @@ namespace HangarControl.Views.ModsHangar
                         fullSubDir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
                     if (insideDeployTarget)
                     {
-                        // This counter covers both deployed copies and items already in the
-                        // container, and it feeds the "already in this container" messages.
-                        skippedExisting++;
+                        // Deployed copies are counted apart from items already in the
+                        // container, so the messages can report each kind correctly.
+                        skippedDeployed++;
                         continue;
                     }
 
@@ -522,7 +523,9 @@ namespace HangarControl.Views.ModsHangar
             // found outside the deploy targets and the container.
             if (subDirs.Count == 0)
             {
-                string msg = skippedExisting > 0
+                string msg = skippedDeployed > 0
+                    ? $"No new addons found. Skipped {skippedDeployed} addon(s) already in the deploy folder and {skippedExisting} already in this container."
+                    : skippedExisting > 0
                     ? $"All {skippedExisting} addon(s) found were already in this container."
                     : "No addons found. Scanned folder contained no subdirectories with manifest.json files.";
                 CustomMessageBox.Show(this, msg,
