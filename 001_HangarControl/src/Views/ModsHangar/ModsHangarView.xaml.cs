@@ -411,12 +411,22 @@ This will:
 
             // Offer newer Community copies before anything gets disabled, since the prompt
             // looks at what is currently deployed.
-            var profileContainers = _store.LoadContainers(ownerHangar, profile)
-                .Where(c => !c.ExcludedFromActivation);
-            // Runs before the try, so the activate button is still enabled while the adopt prompt
-            // and its progress are shown. Excluded containers are left out, matching the set
-            // enabled in step 2.
-            await OfferCommunityCopyUpdatesAsync(ownerHangar, profile, profileContainers);
+            try
+            {
+                var profileContainers = _store.LoadContainers(ownerHangar, profile)
+                    .Where(c => !c.ExcludedFromActivation);
+                // Runs before the main try, so the activate button is still enabled while the adopt
+                // prompt and its progress are shown. Excluded containers are left out, matching the
+                // set enabled in step 2.
+                await OfferCommunityCopyUpdatesAsync(ownerHangar, profile, profileContainers);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show(Window.GetWindow(this), $@"Failed to activate profile:
+
+{ex.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             try
             {
@@ -649,10 +659,11 @@ Failed: {failedCount} containers";
         {
             if (sender is System.Windows.Controls.Button btn && btn.Tag is Profile profile && _selectedHangar != null)
             {
-                var dialog = new ProfileEditorDialog(profile, _selectedHangar) { Owner = Window.GetWindow(this) };
+                var ownerHangar = _hangars.FirstOrDefault(h => h.Profiles.Any(p => p.Id == profile.Id)) ?? _selectedHangar;
+                var dialog = new ProfileEditorDialog(profile, ownerHangar) { Owner = Window.GetWindow(this) };
                 if (dialog.ShowDialog() == true)
                 {
-                    _store.SaveHangar(_selectedHangar);
+                    _store.SaveHangar(ownerHangar);
                     LoadData();
                 }
             }
@@ -1467,6 +1478,7 @@ Continue anyway?",
                             existing.Status = savedStatus;
                         }
                     }
+                    UpdateStatusBar();
 
                     // Yields to the dispatcher at Render priority and waits 100 ms, so the new
                     // card status is drawn before the message box opens.
@@ -1615,19 +1627,35 @@ Close the sim first.",
                 progressDialog.UpdateProgress(p.Current, p.Total, p.CurrentItem, p.Status);
             });
 
-            List<CommunityCopyService.AdoptResult> results;
+            List<CommunityCopyService.AdoptResult>? results;
             try
             {
-                // Not cancellable. If the adopt throws, the finally closes the progress dialog and
-                // the exception reaches the caller.
+                // Not cancellable. If the adopt throws, the failure is logged, the finally closes
+                // the progress dialog and the user is told before the caller carries on.
                 results = await CommunityCopyService.AdoptAsync(
                     qualifying.Select(q => q.copy).ToList(),
                     progress,
                     CancellationToken.None);
             }
+            catch (Exception ex)
+            {
+                App.Logger?.LogWarning("ModsHangar", "MH-2403",
+                    $@"Taking newer Community copies failed: {ex.Message}");
+                results = null;
+            }
             finally
             {
                 progressDialog.Close();
+            }
+
+            if (results == null)
+            {
+                CustomMessageBox.Show(Window.GetWindow(this),
+                    "The newer copies could not be taken into the repository. See the log for details.",
+                    "Newer Copies",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                return;
             }
 
             var updated = results.Where(r => r.Success).ToList();
@@ -1848,6 +1876,7 @@ This will remove deployed files and restore backups.",
                             _store.SaveContainer(_selectedHangar, _selectedProfile, existingContainer);
                         }
                     }
+                    UpdateStatusBar();
 
                     await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
                     await Task.Delay(100);
