@@ -24,6 +24,7 @@ namespace HangarControl.Views
         private List<AppHangarHangar> _appHangars = new();
         private readonly QuickLaunchProfile _profile;
         private ProfileStore.Data _controlBindingsData;
+        private bool _snapshotPresetsLoaded;
 
         public QuickLaunchProfileEditDialog(QuickLaunchProfile profile)
         {
@@ -234,7 +235,8 @@ namespace HangarControl.Views
 
                         // Save reads the app selection only through this map, so saved entries
                         // whose profile is no longer in the store are dropped.
-                        _appProfileCheckboxes[profile.Id] = checkbox;
+                        if (profile.Id != null)
+                            _appProfileCheckboxes[profile.Id] = checkbox;
 
                         var profileItem = new TreeViewItem { Header = checkbox };
                         hangarNode.Items.Add(profileItem);
@@ -266,6 +268,7 @@ namespace HangarControl.Views
                     if (_profile.SnapshotPresetName == preset.Name)
                         CboSnapshotPreset.SelectedItem = item;
                 }
+                _snapshotPresetsLoaded = true;
             }
             catch { }
 
@@ -354,7 +357,7 @@ namespace HangarControl.Views
             {
                 _profile.SnapshotPresetName = snapPreset.Name;
             }
-            else
+            else if (_snapshotPresetsLoaded)
             {
                 _profile.SnapshotPresetName = null;
             }
