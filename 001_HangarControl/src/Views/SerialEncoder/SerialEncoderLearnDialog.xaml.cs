@@ -191,8 +191,12 @@ namespace HangarControl.Views.SerialEncoder
             }
             catch { }
             // Nulled even if Close or Dispose threw. A second call, as from OnClosed after Save or
-            // Cancel, then only resets the monitor text.
+            // Cancel, then only resets the line buffer and the monitor text.
             _port = null;
+            lock (_lock)
+            {
+                _monitorBuffer.Clear();
+            }
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 TxtMonitor.Text = "Disconnected.\n";
