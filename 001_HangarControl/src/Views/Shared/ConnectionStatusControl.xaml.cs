@@ -191,11 +191,11 @@ namespace HangarControl.Views.Shared
             // Reset retrying flag after a reasonable timeout
             var retryTimeout = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
             // Each click makes its own timer, and stopping it in its first tick makes it one-shot.
-            // After 3 s the flag clears unless SimConnectService reports connected.
+            // After 3 s the flag clears if it is still set.
             retryTimeout.Tick += (s, args) =>
             {
                 retryTimeout.Stop();
-                if (!SimConnectService.Instance.IsConnected)
+                if (_isRetrying)
                 {
                     _isRetrying = false;
                     UpdateConnectionStatus();
