@@ -1507,15 +1507,15 @@ public partial class StepActionEditDialog : Window
 
     private void BtnBrowseDcsCommand_Click(object sender, RoutedEventArgs e)
     {
-        // The DCS value is parsed with the current culture. Blank or non-numeric text passes null
-        // to the picker.
-        double? valueForPicker = double.TryParse(TxtDcsValue.Text, out var vPicker) ? vPicker : (double?)null;
+        // The DCS value is parsed with invariant culture first, then the current culture. Blank or
+        // non-numeric text passes null to the picker.
+        double? valueForPicker = double.TryParse(TxtDcsValue.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var vPicker) ? vPicker : double.TryParse(TxtDcsValue.Text, out var vLocal) ? vLocal : (double?)null;
         var dlg = new DcsCommandPickerDialog(TxtDcsCommand.Text, valueForPicker, ChkDcsPulse.IsChecked == true) { Owner = this };
         if (dlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(dlg.SelectedCommandId))
         {
             TxtDcsCommand.Text = dlg.SelectedCommandId;
             if (dlg.SelectedValue.HasValue)
-                TxtDcsValue.Text = dlg.SelectedValue.Value.ToString();
+                TxtDcsValue.Text = dlg.SelectedValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The pulse setting always comes from the picker on OK, even when it returned no
             // value.
             ChkDcsPulse.IsChecked = dlg.SelectedPulse;
