@@ -357,9 +357,10 @@ namespace HangarControl.Views.StreamDeck
                 if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.SelectedCommandId)) return;
 
                 _txtDcsCommand.Text = dialog.SelectedCommandId;
-                // Only the aircraft is taken from the picker here; _dcsCommandName keeps whatever
-                // Load set.
+                // Only the aircraft is taken from the picker here; _dcsCommandName is cleared
+                // because the earlier name belongs to the previous command.
                 _dcsAircraftId = dialog.SelectedAircraftId;
+                _dcsCommandName = null;
                 // The picker's SelectedValue wins over its press value when it has one.
                 if (dialog.SelectedValue.HasValue)
                     _txtDcsValue.Text = dialog.SelectedValue.Value.ToString(CultureInfo.InvariantCulture);
