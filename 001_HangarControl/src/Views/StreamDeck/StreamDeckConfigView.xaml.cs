@@ -251,7 +251,7 @@ namespace HangarControl.Views.StreamDeck
             // untrimmed.
             if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.InputText))
             {
-                page.Name = dialog.InputText;
+                (_state.Pages.FirstOrDefault(p => p.Id == page.Id) ?? page).Name = dialog.InputText;
                 _store.Save(_profileId, _state);
                 LoadPages();
             }
@@ -1038,7 +1038,7 @@ namespace HangarControl.Views.StreamDeck
                                 break;
                         }
 
-                        var format = new System.Drawing.StringFormat
+                        using var format = new System.Drawing.StringFormat
                         {
                             Alignment = System.Drawing.StringAlignment.Center,
                             LineAlignment = System.Drawing.StringAlignment.Near,
