@@ -475,13 +475,13 @@ namespace HangarControl.Views.StreamDeck
                 string? aliasText = ResolveValueAlias(slot.ValueAliases, rawVal);
                 string liveFormatted;
                 if (!string.IsNullOrEmpty(plainText))
-                    liveFormatted = ValueTokenRegex.IsMatch(fmt) ? ValueTokenRegex.Replace(fmt, plainText) : fmt;
+                    liveFormatted = ValueTokenRegex.IsMatch(fmt) ? ReplaceFirstValueToken(fmt, plainText) : fmt;
                 else if (aliasText != null)
                     liveFormatted = ReplaceFirstValueToken(fmt, aliasText);
                 else if (!string.IsNullOrWhiteSpace(slot.SimVar))
                     liveFormatted = FormatValueWithPadding(fmt, rawVal, dec);
                 else
-                    liveFormatted = ValueTokenRegex.Replace(fmt, "");
+                    liveFormatted = NoValueTokenRegex.Replace(fmt, "");
                 if (!string.IsNullOrEmpty(slot.Prefix))
                     liveFormatted = MarkBreaks(slot.Prefix) + liveFormatted;
                 if (!string.IsNullOrEmpty(slot.Suffix))
