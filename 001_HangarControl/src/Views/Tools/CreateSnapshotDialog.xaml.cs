@@ -163,7 +163,8 @@ namespace HangarControl.Views.Tools
                     {
                         Path = dir.Path,
                         RecursionDepth = dir.RecursionDepth,
-                        DisplayName = !Directory.Exists(dir.Path) ? dir.DisplayName + " (will be created)" : dir.DisplayName
+                        IsFile = dir.IsFile,
+                        DisplayName = !(dir.IsFile ? File.Exists(dir.Path) : Directory.Exists(dir.Path)) ? dir.DisplayName + " (will be created)" : dir.DisplayName
                     });
                 }
             }
@@ -437,6 +438,7 @@ namespace HangarControl.Views.Tools
         /// </summary>
         private async void BtnCreate_Click(object sender, RoutedEventArgs e)
         {
+            SnapshotProgressDialog progressDialog = null;
             try
             {
                 var name = TxtName.Text.Trim();
@@ -444,7 +446,7 @@ namespace HangarControl.Views.Tools
                 var compress = ChkCompress.IsChecked == true;
                 
                 // Show progress dialog
-                var progressDialog = new SnapshotProgressDialog("Creating Snapshot", name);
+                progressDialog = new SnapshotProgressDialog("Creating Snapshot", name);
                 
                 progressDialog.Owner = this;
                 progressDialog.Show();
@@ -461,6 +463,7 @@ namespace HangarControl.Views.Tools
                     name, description, _selectedDirectories, compress, _selectedPresetName, progress);
                 
                 progressDialog.Close();
+                progressDialog = null;
 
                 // If a preset is selected, update it with the current directory list
                 if (_selectedPresetName != "Custom")
@@ -494,6 +497,7 @@ namespace HangarControl.Views.Tools
             }
             catch (Exception ex)
             {
+                progressDialog?.Close();
                 CustomMessageBox.Show(this, 
                     $"Failed to create snapshot:\n\n{ex.Message}",
                     "Snapshot Failed", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -551,7 +555,8 @@ namespace HangarControl.Views.Tools
                 {
                     Path = d.Path,
                     RecursionDepth = d.RecursionDepth,
-                    DisplayName = d.DisplayName?.Replace(" (will be created)", "")
+                    DisplayName = d.DisplayName?.Replace(" (will be created)", ""),
+                    IsFile = d.IsFile
                 }).ToList();
                 existing.Compress = ChkCompress.IsChecked == true;
             }
@@ -566,7 +571,8 @@ namespace HangarControl.Views.Tools
                     {
                         Path = d.Path,
                         RecursionDepth = d.RecursionDepth,
-                        DisplayName = d.DisplayName?.Replace(" (will be created)", "")
+                        DisplayName = d.DisplayName?.Replace(" (will be created)", ""),
+                        IsFile = d.IsFile
                     }).ToList(),
                     Compress = ChkCompress.IsChecked == true,
                     IsBuiltIn = false
