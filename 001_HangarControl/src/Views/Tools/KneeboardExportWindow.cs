@@ -41,6 +41,8 @@ namespace HangarControl.Views.Tools
         /// it is false.
         /// </summary>
         private bool _ready;
+        /// <summary>Message from a failed row load, shown instead of the empty-profile text.</summary>
+        private string _loadError;
 
         // remembered between exports
         private static string _lastFolder;
@@ -446,7 +448,8 @@ namespace HangarControl.Views.Tools
             catch (Exception ex)
             {
                 _rows = new List<BindingListService.BindingRow>();
-                _status.Text = "Bindings could not be read: " + ex.Message;
+                _loadError = "Bindings could not be read: " + ex.Message;
+                _status.Text = _loadError;
             }
 
             _deviceList.Items.Clear();
@@ -487,6 +490,8 @@ namespace HangarControl.Views.Tools
             if (!_ready)
                 return;
 
+            string failure = null;
+
             try
             {
                 var opts = CurrentOptions();
@@ -496,7 +501,7 @@ namespace HangarControl.Views.Tools
             {
                 _pages = new List<BindingKneeboardService.Page>();
                 HangarControl.App.Logger?.LogError(MODULE_ID, "KBX-E002", $"Kneeboard pages not built: {ex.Message}");
-                _status.Text = "Pages could not be made: " + ex.Message;
+                failure = "Pages could not be made: " + ex.Message;
             }
 
             // Stays on the same page after a rebuild when it still exists. Otherwise the last page
@@ -504,8 +509,10 @@ namespace HangarControl.Views.Tools
             ShowPage(Math.Min(_shown, Math.Max(0, _pages.Count - 1)));
 
             _btnExport.IsEnabled = _pages.Count > 0;
-            if (_pages.Count == 0)
-                _status.Text = _rows.Count == 0 ? "This profile has no bindings yet." : "Nothing to put on a page. Tick a controller.";
+            if (failure != null)
+                _status.Text = failure;
+            else if (_pages.Count == 0)
+                _status.Text = _rows.Count == 0 ? (_loadError ?? "This profile has no bindings yet.") : "Nothing to put on a page. Tick a controller.";
             else
                 _status.Text = $"{_pages.Count} page{(_pages.Count == 1 ? "" : "s")}";
         }
