@@ -249,7 +249,7 @@ namespace HangarControl.Views.WinWing
                 e.Handled = true;
             }
 
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && SelectedBinding != null)
             {
                 Accept();
                 e.Handled = true;
