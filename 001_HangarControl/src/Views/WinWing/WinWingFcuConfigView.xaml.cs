@@ -66,7 +66,7 @@ namespace HangarControl.Views.WinWing
             ["HDG"] = (14, 13, 8),   // Heading encoder
             ["ALT_INNER"] = (18, 17, 12),  // Inner altitude
             ["ALT_OUTER"] = (22, 21, 12),  // Outer altitude
-            ["VS"] = (21, 22, 16),   // VS encoder
+            ["VS"] = (22, 21, 16),   // VS encoder
             ["EFIS_L"] = (42, 41, -1), // Left EFIS baro encoder
             ["EFIS_R"] = (74, 73, -1), // Right EFIS baro encoder
         };
