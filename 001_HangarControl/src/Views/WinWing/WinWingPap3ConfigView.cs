@@ -431,8 +431,8 @@ namespace HangarControl.Views.WinWing
             SetSimEvent(scopedId, 39, "AP_VS_VAR_INC");      // V/S CW
 
             // A/T ARM and OFF
-            SetSimEvent(scopedId, 41, "AUTO_THROTTLE_ARM");
-            SetSimEvent(scopedId, 40, "AUTO_THROTTLE_DISCONNECT");
+            SetSimEvent(scopedId, 40, "AUTO_THROTTLE_ARM");
+            SetSimEvent(scopedId, 41, "AUTO_THROTTLE_DISCONNECT");
         }
 
         private void SetSimEvent(Guid scopedId, int buttonIndex, string simEvent, double? data = null)
@@ -734,6 +734,11 @@ namespace HangarControl.Views.WinWing
             this.TxtBacklight.Text = $"{(int)this.SliderBacklight.Value}%";
             this.TxtLcd.Text = $"{(int)this.SliderLcd.Value}%";
             this.TxtLed.Text = $"{(int)this.SliderLed.Value}%";
+
+            this.ChkFoBrightnessOverride.IsChecked = this._state.Pap3FoBrightnessOverride;
+            this.SliderBrightnessStep.Value = this._state.Pap3BrightnessStep;
+            this.TxtBrightnessStep.Text = $"{this._state.Pap3BrightnessStep}%";
+            this.PanelBrightnessStep.Visibility = this._state.Pap3FoBrightnessOverride ? Visibility.Visible : Visibility.Collapsed;
 
             this._isLoading = false;
         }
