@@ -713,6 +713,7 @@ namespace HangarControl.Views.WingFlex
             {
                 var name = preset.Substring(5);
                 LoadUserPreset(name);
+                LoadConfiguration();
                 return;
             }
 
