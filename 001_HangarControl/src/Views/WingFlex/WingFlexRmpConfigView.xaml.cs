@@ -1126,6 +1126,7 @@ namespace HangarControl.Views.WingFlex
             {
                 // "USER:" is five characters; the rest is the file name without ".json".
                 LoadUserPreset(preset[5..]);
+                LoadConfiguration();
                 return;
             }
 
