@@ -636,6 +636,23 @@ public partial class MainWindow : Window
             return;
         }
 
+        bool dcsHasWindow = false;
+        try
+        {
+            foreach (var proc in Process.GetProcessesByName("DCS"))
+            {
+                if (proc.MainWindowHandle != IntPtr.Zero) dcsHasWindow = true;
+                proc.Dispose();
+            }
+        }
+        catch { }
+
+        if (!dcsHasWindow)
+        {
+            TxtDcsRepoStatus.Text = "DCS window not found yet";
+            return;
+        }
+
         TryRepositionDcsWindow();
         TxtDcsRepoStatus.Text = $"Pulled to ({targetX}, {targetY})";
     }
