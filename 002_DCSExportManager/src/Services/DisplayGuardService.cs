@@ -104,6 +104,7 @@ public class DisplayGuardService : IDisposable
         _safetyNetTimer?.Stop();
         _cooldownTimer?.Stop();
         _isRunning = false;
+        _isApplying = false;
         // Reset the backoff so a later Start begins with a full attempt budget.
         _inCooldown = false;
         _recentAttempts.Clear();
