@@ -65,7 +65,9 @@ public class DisplayProfileStore
         }
         catch
         {
-            // A corrupt file must not prevent the app from launching.
+            // A corrupt file must not prevent the app from launching. Its contents are kept in a
+            // copy so that a later save does not lose them.
+            try { File.Copy(ProfileFile, ProfileFile + ".corrupt", true); } catch { }
             return [];
         }
     }
