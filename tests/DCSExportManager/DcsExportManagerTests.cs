@@ -144,6 +144,21 @@ public class DcsExportManagerTests
     }
 
     [Fact]
+    public void ADisplaySharingAFileWithAnAppliedOneReadsAsNotApplied()
+    {
+        var install = NewDir();
+        Directory.CreateDirectory(Path.Combine(install, "Mods", "aircraft", "X", "Cockpit"));
+        File.WriteAllText(Path.Combine(install, "Mods", "aircraft", "X", "Cockpit", "init.lua"), "return ind\n");
+        var first = new ExportableDisplay { DisplayName = "A", ViewportName = "X_A", PatchFiles = { "Mods/aircraft/X/Cockpit/init.lua" } };
+        var second = new ExportableDisplay { DisplayName = "B", ViewportName = "X_B", PatchFiles = { "Mods/aircraft/X/Cockpit/init.lua" } };
+
+        FilePatcher.Apply(install, first);
+
+        Assert.Equal(PatchState.Applied, FilePatcher.GetState(install, first));
+        Assert.Equal(PatchState.NotApplied, FilePatcher.GetState(install, second));
+    }
+
+    [Fact]
     public void ASharedProfileCarriesItsCustomViewportAndDropsWhatCannotArrive()
     {
         var file = Path.Combine(NewDir(), "pit.dcsem.json");

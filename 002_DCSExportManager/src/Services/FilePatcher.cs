@@ -111,9 +111,10 @@ public static class FilePatcher
 
         // A block is missing. If the records say we wrote one here, it has been wiped.
         var records = LoadRecords();
-        // One record for any of these files on this install is enough to report Wiped.
+        // One record for this view on any of these files on this install is enough to report Wiped;
+        // a record of another view sharing the file does not count.
         var ourLedgerContains = display.PatchFiles.Any(rel =>
-            records.Any(r => Matches(r, installPath, rel)));
+            records.Any(r => Matches(r, installPath, rel) && r.ViewportName == display.ViewportName));
         return ourLedgerContains ? PatchState.Wiped : PatchState.NotApplied;
     }
 
