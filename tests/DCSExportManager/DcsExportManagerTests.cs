@@ -112,6 +112,27 @@ public class DcsExportManagerTests
     }
 
     [Fact]
+    public void ResetPutsBackTheOptionsLuaValuesThatGenerateChanged()
+    {
+        var games = NewDir();
+        Directory.CreateDirectory(Path.Combine(games, "Config"));
+        var options = Path.Combine(games, "Config", "options.lua");
+        File.WriteAllText(options, "options = {\n\t[\"graphics\"] = {\n\t\t[\"fullScreen\"] = true,\n\t\t[\"height\"] = 1440,\n" +
+                                   "\t\t[\"multiMonitorSetup\"] = \"1camera\",\n\t\t[\"textures\"] = 2,\n\t\t[\"width\"] = 2560,\n\t},\n}\n");
+        var generator = new LuaGenerator(games);
+
+        generator.Generate(TwoExports());
+        // An option the user changes in DCS afterwards stays.
+        File.WriteAllText(options, File.ReadAllText(options).Replace("[\"textures\"] = 2", "[\"textures\"] = 1"));
+        var log = generator.ResetToDefault();
+
+        Assert.Equal("options = {\n\t[\"graphics\"] = {\n\t\t[\"fullScreen\"] = true,\n\t\t[\"height\"] = 1440,\n" +
+                     "\t\t[\"multiMonitorSetup\"] = \"1camera\",\n\t\t[\"textures\"] = 1,\n\t\t[\"width\"] = 2560,\n\t},\n}\n",
+                     File.ReadAllText(options));
+        Assert.Contains("DCS is now back to default configuration.", log);
+    }
+
+    [Fact]
     public void AViewportPatchIsAppliedAndRemovedLeavingTheOriginalBytes()
     {
         var install = NewDir();

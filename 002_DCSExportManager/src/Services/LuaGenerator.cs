@@ -25,6 +25,7 @@ public class LuaGenerator
     private const string OurBlockStart      = "-- [DCSExportManager:START]";
     private const string OurBlockEnd        = "-- [DCSExportManager:END]";
     private const string ViewportsScriptName = "DCSExportManager_Viewports.lua";
+    private const string OptionsBackupSuffix = ".DCSExportManager.bak";
 
     private readonly string _dcsSavedGamesPath;
 
@@ -90,6 +91,7 @@ public class LuaGenerator
     ///   1. Deletes our MonitorSetup .lua file(s) (identified by tag)
     ///   2. Deletes DCSExportManager_Viewports.lua
     ///   3. Cleans Export.lua (removes our tagged lines)
+    ///   4. Puts back the options.lua values saved before it was first patched
     /// Does NOT touch SavedLayout.lua — that's the in-game layout designer's file.
     /// </summary>
     public string ResetToDefault()
@@ -184,8 +186,42 @@ public class LuaGenerator
             log.AppendLine("No Export.lua found.");
         }
 
+        // --- 4. Restore options.lua ---
+        var optionsPath = Path.Combine(Path.Combine(_dcsSavedGamesPath, "Config"), "options.lua");
+        var optionsBackup = optionsPath + OptionsBackupSuffix;
+        bool optionsRestored = false;
+        if (File.Exists(optionsBackup))
+        {
+            try
+            {
+                // Only the values PatchDcsOptions sets are put back, so options changed in DCS
+                // since then stay as they are.
+                var saved = File.ReadAllText(optionsBackup);
+                var content = File.ReadAllText(optionsPath);
+                foreach (var key in new[] { "width", "height", "fullScreen", "mirror_use_DCS_resolution", "mirror_crop", "multiMonitorSetup" })
+                {
+                    var m = Regex.Match(saved, $@"\[""{key}""\]\s*=\s*([^,\n]+)");
+                    if (m.Success) content = PatchLuaValue(content, key, m.Groups[1].Value);
+                }
+                File.WriteAllText(optionsPath, content);
+                File.Delete(optionsBackup);
+                optionsRestored = true;
+                log.AppendLine("Restored options.lua from backup.");
+            }
+            catch (Exception ex)
+            {
+                log.AppendLine($"Could not restore options.lua: {ex.Message}");
+            }
+        }
+        else
+        {
+            log.AppendLine("No options.lua backup found — resolution and monitor setup left unchanged.");
+        }
+
         log.AppendLine();
-        log.AppendLine("DCS is now back to default configuration.");
+        log.AppendLine(optionsRestored
+            ? "DCS is now back to default configuration."
+            : "DCS Export Manager files removed; options.lua was not restored.");
         return log.ToString();
     }
 
@@ -484,6 +520,9 @@ public class LuaGenerator
 
         if (content != origContent)
         {
+            var backupPath = optionsPath + OptionsBackupSuffix;
+            if (!File.Exists(backupPath))
+                File.WriteAllText(backupPath, origContent);
             File.WriteAllText(optionsPath, content);
             return $"Set resolution {refW}x{refH}, windowed, monitor setup '{safeName}'.";
         }
