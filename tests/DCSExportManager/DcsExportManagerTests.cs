@@ -214,6 +214,20 @@ public class DcsExportManagerTests
     }
 
     [Fact]
+    public void ExportsOfAConfigWithABlankAircraftIdAreNotCounted()
+    {
+        var file = Path.Combine(NewDir(), "blank.dcsem.json");
+        var profile = TwoExports();
+        profile.AircraftConfigs.Add(new AircraftExportConfig { AircraftId = " ", Exports = { Export("LEFT_MFCD", 0, 0, 10, 10, "HW-THERE") } });
+        ProfileShare.Export(profile, file);
+
+        var result = ProfileShare.Read(file, new List<LiveMonitor>());
+
+        Assert.Equal(2, result.ExportsOnUnknownMonitors);
+        Assert.Equal(2, result.Profile.AircraftConfigs.Sum(a => a.Exports.Count));
+    }
+
+    [Fact]
     public void TheLayoutMatchPairsByHardwareIdThenGdiNameAndNamesMissingAndExtra()
     {
         var layout = new MonitorLayout { Monitors =

@@ -128,6 +128,7 @@ public static class ProfileShare
 
         foreach (var ac in p.AircraftConfigs)
         {
+            if (string.IsNullOrWhiteSpace(ac.AircraftId)) continue;
             ac.Exports ??= new List<ExportEntry>();
 
             // A viewport name that fails validation is no target at all and must not survive.
