@@ -383,8 +383,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A batch index of 0 is taken to mean a full pass of that type just ended, so this is only
-    /// called right after an index wraps. A type with no rows counts as done, and the panel is
+    /// For SimVars a batch index of 0 is taken to mean a full pass just ended; the L:Var and B:Var
+    /// readers mark their own pass before calling. A type with no rows counts as done, and the panel is
     /// hidden once every type that has rows has finished a pass.
     /// </summary>
     private void CheckScanComplete()
@@ -398,13 +398,8 @@ public partial class MainWindow : Window
         if (_currentBatchIndex == 0 && hasSimVars)
             _simVarScanComplete = true;
 
-        // Mark LVar scan complete when we've polled all LVars once
-        if (_lvarBatchIndex == 0 && hasLVars)
-            _lvarScanComplete = true;
-
-        // Mark BEvent scan complete when we've polled all BEvents once
-        if (_bvarBatchIndex == 0 && hasBEvents)
-            _bvarScanComplete = true;
+        // L:Var and B:Var passes are marked by their own readers when their index wraps, since an
+        // index of 0 here can also mean the first slice has not finished yet.
 
         // Check if all actual scans are complete
         bool allComplete = true;
@@ -600,7 +595,9 @@ public partial class MainWindow : Window
             }
             else
             {
+                // Nothing of this type is polled (e.g. none watched), so it has no pass to finish.
                 _lvarBatchIndex = 0;
+                _lvarScanComplete = true;
             }
         }
 
@@ -639,7 +636,7 @@ public partial class MainWindow : Window
             _inputEventBatchIndex = end >= simConnectPolled.Count ? 0 : end;
             // With no bridge-read B:Vars there is no bridge slice to report a finished pass, so
             // finishing a SimConnect pass is the point where the scan state is checked.
-            if (_inputEventBatchIndex == 0 && !_initialScanComplete && wasmPolled.Count == 0) CheckScanComplete();
+            if (_inputEventBatchIndex == 0 && !_initialScanComplete && wasmPolled.Count == 0) { _bvarScanComplete = true; CheckScanComplete(); }
         }
         else
         {
@@ -659,6 +656,7 @@ public partial class MainWindow : Window
             else
             {
                 _bvarBatchIndex = 0;
+                if (simConnectPolled.Count == 0) _bvarScanComplete = true;
             }
         }
 
@@ -750,6 +748,7 @@ public partial class MainWindow : Window
                     // Check if initial scan is complete (one full cycle done)
                     if (_lvarBatchIndex == 0 && totalLVars > 0)
                     {
+                        _lvarScanComplete = true;
                         CheckScanComplete();
                     }
                 }
@@ -801,6 +800,13 @@ public partial class MainWindow : Window
                 {
                     _variablesView?.Refresh();
                     UpdateFilteredCount();
+                }
+
+                // A slice that reached the end completes a full B:Var pass.
+                if (!_initialScanComplete && batchEnd >= bvars.Count)
+                {
+                    _bvarScanComplete = true;
+                    CheckScanComplete();
                 }
             });
         }
@@ -1069,6 +1075,7 @@ public partial class MainWindow : Window
                     Vendor = entry.Aircraft ?? entry.Category
                 };
                 _variables.Add(v);
+                existingNames.Add(entry.Name);
                 added++;
             }
         }
@@ -1246,6 +1253,7 @@ public partial class MainWindow : Window
                         v.PreviousValue.ToString("R", culture), CsvField(v.Units),
                         v.ChangeCount.ToString(culture), v.IsWatched ? "True" : "False"));
                 }
+                writer.Close();
                 CustomMessageBox.Show(this, $"Exported {_variables.Count} variables to:\n{dialog.FileName}",
                     "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
             }
