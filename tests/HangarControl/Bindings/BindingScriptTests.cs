@@ -9,8 +9,8 @@ namespace Suite.Tests.HangarControl.Bindings;
 [Collection(CoreHome.Name)]
 public class BindingScriptTests
 {
-    [Fact]
-    public void AScriptIsCheckedRowByRowAndApplyWritesOnlyTheGoodRows()
+    /// <summary>A fresh home with a profile holding one scriptable 12-button stick, short id 5717c4a1.</summary>
+    private static (ProfileContext, ScriptDevice) NewProfileWithStick()
     {
         CoreHome.Create();
         var profile = Guid.NewGuid();
@@ -22,6 +22,13 @@ public class BindingScriptTests
         };
         stick.BaseScopedId = ScopedIds.ForDevice(profile, stick.Id);
         ctx.Devices.Add(stick);
+        return (ctx, stick);
+    }
+
+    [Fact]
+    public void AScriptIsCheckedRowByRowAndApplyWritesOnlyTheGoodRows()
+    {
+        var (ctx, stick) = NewProfileWithStick();
         const string script = """
             { "hcBindingScript": 1, "sim": "msfs", "bindings": [
               { "device": "5717c4a1", "button": 3, "action": { "key": "Ctrl+G" }, "note": "Gear" },
@@ -55,16 +62,7 @@ public class BindingScriptTests
     [Fact]
     public async Task TryingAnIfRowWithAKeyInItsThenChainIsTurnedDown()
     {
-        CoreHome.Create();
-        var profile = Guid.NewGuid();
-        var ctx = new ProfileContext { ProfileId = profile, ProfileName = "Test", Chain = new() { profile } };
-        var stick = new ScriptDevice
-        {
-            Id = Guid.NewGuid(), Name = "Stick", DisplayName = "Stick", ShortId = "5717c4a1",
-            Scriptable = true, Present = true, ButtonCount = 12,
-        };
-        stick.BaseScopedId = ScopedIds.ForDevice(profile, stick.Id);
-        ctx.Devices.Add(stick);
+        var (ctx, stick) = NewProfileWithStick();
         const string script = """
             { "hcBindingScript": 1, "sim": "msfs", "bindings": [
               { "device": "5717c4a1", "button": 3, "action": { "key": "G" }, "if": { "flag": "Gear" } },
