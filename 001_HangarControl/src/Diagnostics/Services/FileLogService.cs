@@ -168,7 +168,7 @@ namespace HangarControl.Diagnostics.Services
         {
             // Indexed directly by (int)LogArea here and in IsEnabled, so every LogArea value must
             // stay in 0..14.
-            var floor = new LogLevel[15];
+            var floor = new LogLevel[LogAreas.Count];
             var modeFloor = s.ModeFloor;
             for (int i = 0; i < floor.Length; i++) floor[i] = modeFloor;
 
