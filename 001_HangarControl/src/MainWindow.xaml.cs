@@ -728,8 +728,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var logService = HangarControl.App.Logger;
-                    logService?.FlushAllAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult();
+                    HangarControl.App.Logger?.FlushAllAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult();
                 }
                 catch { }
                 try
@@ -848,8 +847,7 @@ public partial class MainWindow : Window
         if (sw.ElapsedMilliseconds > 100) // Log slow navigations
         {
             HangarControl.Diagnostics.Services.HcLog.Trace("MainWindow", $"⚠️ SLOW NAVIGATION: {view.GetType().Name} took {sw.ElapsedMilliseconds}ms");
-            HangarControl.Diagnostics.Interfaces.ILogService? logger = HangarControl.App.Logger;
-            logger?.LogWarning("Performance", "PERF-NAV", $"Navigation to {view.GetType().Name} took {sw.ElapsedMilliseconds}ms");
+            HangarControl.App.Logger?.LogWarning("Performance", "PERF-NAV", $"Navigation to {view.GetType().Name} took {sw.ElapsedMilliseconds}ms");
         }
     }
 
@@ -1099,13 +1097,11 @@ public partial class MainWindow : Window
             // when it does not exist yet.
             Directory.CreateDirectory(rootPath);
             System.Diagnostics.Process.Start("explorer.exe", rootPath);
-            var logService = HangarControl.App.Logger;
-            logService?.LogVerbose("MainWindow", "MW-DOC-001", $"Opened documentation folder: {rootPath}");
+            HangarControl.App.Logger?.LogVerbose("MainWindow", "MW-DOC-001", $"Opened documentation folder: {rootPath}");
         }
         catch (Exception ex)
         {
-            var logService = HangarControl.App.Logger;
-            logService?.LogWarning("MainWindow", "MW-DOC-E001", $"Failed to open documentation folder: {ex.Message}", ex);
+            HangarControl.App.Logger?.LogWarning("MainWindow", "MW-DOC-E001", $"Failed to open documentation folder: {ex.Message}", ex);
             CustomMessageBox.Show(this, $"Could not open documentation folder.\n\n{ex.Message}", "Documentation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
@@ -1121,8 +1117,7 @@ public partial class MainWindow : Window
                 Title = $"HangarControl {versionString}";
                 
                 // Log version for diagnostics
-                var logService = HangarControl.App.Logger;
-                logService?.LogVerbose("MainWindow", "MW-VER-001", $"Application version: {versionString}");
+                HangarControl.App.Logger?.LogVerbose("MainWindow", "MW-VER-001", $"Application version: {versionString}");
             }
             else
             {
@@ -1131,8 +1126,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            var logService = HangarControl.App.Logger;
-            logService?.LogWarning("MainWindow", "MW-VER-E001", $"Failed to retrieve application version: {ex.Message}");
+            HangarControl.App.Logger?.LogWarning("MainWindow", "MW-VER-E001", $"Failed to retrieve application version: {ex.Message}");
             Title = "HangarControl";
         }
     }
