@@ -253,8 +253,7 @@ namespace HangarControl.Views
                     BorderBrush = BdInput,
                     BorderThickness = new System.Windows.Thickness(1),
                 };
-                var capturedHex = hex;
-                swatch.MouseLeftButtonDown += (_, __) => SetFromHex(capturedHex);
+                swatch.MouseLeftButtonDown += (_, __) => SetFromHex(hex);
                 presets.Children.Add(swatch);
             }
 

@@ -151,10 +151,9 @@ namespace HangarControl.Views.VR
                        ("Right side", "rightSide"), ("Level", "level") })
             {
                 var b = MakeButton(label, false);
-                string spot = id;
                 // Each button passes its own spot id. The service applies the preset and raises
                 // Changed, which reloads the sliders.
-                b.Click += (_, _) => Change(p => p.Spot(spot));
+                b.Click += (_, _) => Change(p => p.Spot(id));
                 spots.Children.Add(b);
             }
             root.Children.Add(spots);
