@@ -206,8 +206,7 @@ namespace HangarControl.Views.ModsHangar
                         _ = ModsHangarServiceProvider.Instance;
                         // Each folder reads its own manifest, so load time grows with the number
                         // of folders in the repository.
-                        var msfsTmp = new MsfsAdapter();
-                        (displayTitle, creator, version) = msfsTmp.ReadManifestMetadata(entryPath);
+                        (displayTitle, creator, version) = new MsfsAdapter().ReadManifestMetadata(entryPath);
                     }
                     
                     // Non-null item fields override manifest values field by field. A null field
@@ -286,8 +285,7 @@ namespace HangarControl.Views.ModsHangar
                         if (isFolder && string.IsNullOrEmpty(title))
                         {
                             _ = ModsHangarServiceProvider.Instance;
-                            var msfsTmp = new MsfsAdapter();
-                            (title, creator, version) = msfsTmp.ReadManifestMetadata(fullSourcePath);
+                            (title, creator, version) = new MsfsAdapter().ReadManifestMetadata(fullSourcePath);
                         }
 
                         // For items outside repo, show only the file name in ModPath
