@@ -206,8 +206,8 @@ namespace HangarControl.Services.ModsHangar
                         // This check runs before AddSteps, so a foreign package folder is reported
                         // as a whole instead of being expanded child by child. A target that is a
                         // link or junction fails IsRealDirectory and is not reported here.
-                        var (_, _, community) = ((MsfsAdapter)adapter).ReadManifestMetadata(validatedTargetRel);
-                        var (_, _, container0) = ((MsfsAdapter)adapter).ReadManifestMetadata(sourceAbs);
+                        var (_, _, communityVersion) = ((MsfsAdapter)adapter).ReadManifestMetadata(validatedTargetRel);
+                        var (_, _, containerVersion) = ((MsfsAdapter)adapter).ReadManifestMetadata(sourceAbs);
 
                         // Recorded so the conflict can be acted on.
                         plan.CommunityCopies.Add(new CommunityCopy
@@ -216,8 +216,8 @@ namespace HangarControl.Services.ModsHangar
                             TargetRelativePath = targetRel,
                             SourceAbsolutePath = sourceAbs,
                             TargetAbsolutePath = validatedTargetRel,
-                            CommunityVersion = community,
-                            ContainerVersion = container0
+                            CommunityVersion = communityVersion,
+                            ContainerVersion = containerVersion
                         });
 
                         // This code is listed in IsPlannedSkip, so it counts as a deliberate skip
@@ -227,17 +227,17 @@ namespace HangarControl.Services.ModsHangar
                         {
                             Severity = IssueSeverity.Error,
                             Code = "MSFS_PACKAGE_ALREADY_INSTALLED",
-                            Message = SameVersion(community, container0)
-                                ? $"'{targetRel}' is already in your Community folder as its own copy (version {community}), " +
+                            Message = SameVersion(communityVersion, containerVersion)
+                                ? $"'{targetRel}' is already in your Community folder as its own copy (version {communityVersion}), " +
                                   "put there by its installer or updater, not by Mods Hangar. This container has the same version, " +
                                   "so nothing was copied and nothing needs doing. To stop this message, remove it from this " +
                                   "container or delete the Community copy."
                                 : $"'{targetRel}' is already in your Community folder as its own copy" +
-                                  (string.IsNullOrWhiteSpace(community)
+                                  (string.IsNullOrWhiteSpace(communityVersion)
                                       ? ", put there by its installer or updater, not by Mods Hangar. This container has" +
-                                        (string.IsNullOrWhiteSpace(container0) ? " its own copy" : $" version {container0}")
-                                      : $" (version {community}), put there by its installer or updater, not by Mods Hangar. This container has" +
-                                        (string.IsNullOrWhiteSpace(container0) ? " its own copy" : $" version {container0}")) +
+                                        (string.IsNullOrWhiteSpace(containerVersion) ? " its own copy" : $" version {containerVersion}")
+                                      : $" (version {communityVersion}), put there by its installer or updater, not by Mods Hangar. This container has" +
+                                        (string.IsNullOrWhiteSpace(containerVersion) ? " its own copy" : $" version {containerVersion}")) +
                                   ". Nothing was copied over it. Keep the newer one: move the Community copy into your " +
                                   "repository in place of the container's, or delete the Community copy, then enable again.",
                             ItemId = item.Id
