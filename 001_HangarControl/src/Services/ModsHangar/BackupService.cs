@@ -148,10 +148,10 @@ public class BackupService : IBackupService
         {
             if (File.Exists(backupPath))
             {
-                var backupDir2 = Path.GetDirectoryName(targetPath);
-                if (!string.IsNullOrEmpty(backupDir2))
+                var targetDir = Path.GetDirectoryName(targetPath);
+                if (!string.IsNullOrEmpty(targetDir))
                 {
-                    Directory.CreateDirectory(backupDir2);
+                    Directory.CreateDirectory(targetDir);
                 }
 
                 // Clear protection attributes on target before overwriting
