@@ -1295,7 +1295,7 @@ namespace HangarControl.Views.Midi
             {
                 // The shift runs upward, so each destination bank has already been emptied before
                 // anything is moved into it.
-                int targetBank2 = b - 1;
+                int targetBank = b - 1;
                 // ToList first, because the loop removes and re-adds keys in _bindings.
                 foreach (var k in _bindings.Keys.Where(k => k.StartsWith($"{b}|", StringComparison.OrdinalIgnoreCase)).ToList())
                 {
@@ -1303,13 +1303,13 @@ namespace HangarControl.Views.Midi
                     _bindings.Remove(k);
                     // The Bank field is kept in step with the new key, since Save and export read
                     // Bank from the binding.
-                    binding.Bank = targetBank2;
+                    binding.Bank = targetBank;
                     var dataPart = k.Substring(k.IndexOf('|') + 1);
-                    _bindings[$"{targetBank2}|{dataPart}"] = binding;
+                    _bindings[$"{targetBank}|{dataPart}"] = binding;
                 }
                 // Shift button bindings
                 var fromGuid = b > 0 ? GenerateGuidFromString($"{_midiInputId}|bank{b}") : _midiDeviceGuid;
-                var toGuid = targetBank2 > 0 ? GenerateGuidFromString($"{_midiInputId}|bank{targetBank2}") : _midiDeviceGuid;
+                var toGuid = targetBank > 0 ? GenerateGuidFromString($"{_midiInputId}|bank{targetBank}") : _midiDeviceGuid;
                 var fromScoped = ScopedIds.ForDevice(_profileId, fromGuid);
                 var toScoped = ScopedIds.ForDevice(_profileId, toGuid);
 
@@ -1342,7 +1342,7 @@ namespace HangarControl.Views.Midi
                     var val = _ledConfigs[k];
                     _ledConfigs.Remove(k);
                     var dataPart = k.Substring(k.IndexOf('|') + 1);
-                    _ledConfigs[$"{targetBank2}|{dataPart}"] = val;
+                    _ledConfigs[$"{targetBank}|{dataPart}"] = val;
                 }
             }
 
@@ -2141,8 +2141,8 @@ namespace HangarControl.Views.Midi
             }
 
             // A stored count of 0 or less is raised to 1.
-            if (state.BankCounts != null && state.BankCounts.TryGetValue(_midiInputId, out var yc))
-                _bankCount = Math.Max(1, yc);
+            if (state.BankCounts != null && state.BankCounts.TryGetValue(_midiInputId, out var storedBankCount))
+                _bankCount = Math.Max(1, storedBankCount);
             else
                 _bankCount = _definition.SupportsBanking ? 1 : 1;
             _currentBank = 0;
