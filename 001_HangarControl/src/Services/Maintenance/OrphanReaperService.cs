@@ -116,11 +116,11 @@ namespace HangarControl.Services.Maintenance
             {
                 // A profile whose HangerId matches no hanger, or whose hanger has a blank name, is
                 // keyed under the slug of "Unknown_Hangar", as StoragePaths names its folder.
-                string? hn = data.Hangers.FirstOrDefault(x => x.Id == p.HangerId)?.Name;
-                string hangerName = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(hn) ? "Unknown_Hangar" : hn);
-                string profileName = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(p.Name) ? "Unnamed_Profile" : p.Name);
-                liveProfileFolders.Add(hangerName + "/" + profileName);
-                liveHangarSlugs.Add(hangerName);
+                string? hangarName = data.Hangers.FirstOrDefault(x => x.Id == p.HangerId)?.Name;
+                string hangarSlug = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(hangarName) ? "Unknown_Hangar" : hangarName);
+                string profileSlug = StoragePaths.SlugForName(string.IsNullOrWhiteSpace(p.Name) ? "Unnamed_Profile" : p.Name);
+                liveProfileFolders.Add(hangarSlug + "/" + profileSlug);
+                liveHangarSlugs.Add(hangarSlug);
             }
 
             // The directory list is snapshotted first, so deleting folders does not disturb the
