@@ -51,8 +51,8 @@ namespace HangarControl.Views
         {
             base.OnSourceInitialized(e);
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            // Any theme value other than 0 asks for a dark title bar.
-            int dark = (int)App.CurrentTheme != 0 ? 1 : 0;
+            // Any theme other than Light asks for a dark title bar.
+            int dark = App.CurrentTheme != ModernWpf.ApplicationTheme.Light ? 1 : 0;
             // A non-zero HRESULT means the attribute id was not accepted, so the call is retried
             // with id 19, which older Windows 10 builds use. The size 4 is sizeof(int).
             if (DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, 4) != 0)
