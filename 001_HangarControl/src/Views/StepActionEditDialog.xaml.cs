@@ -1408,7 +1408,7 @@ public partial class StepActionEditDialog : Window
                     TxtSimEventData.Text = ((double)editor.ResultData).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }
-        else if (dlg.SelectedData is double sevd) TxtSimEventData.Text = sevd.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        else if (dlg.SelectedData is double selectedData) TxtSimEventData.Text = selectedData.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>
