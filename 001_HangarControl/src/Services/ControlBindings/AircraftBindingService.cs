@@ -728,7 +728,7 @@ namespace HangarControl.Services.ControlBindings
 
 
         // ----------------------------
-        // Key builders (NEW - from MSFS)
+        // Key builders (from MSFS)
         // ----------------------------
 
         private static string Clean(string? s)

@@ -187,7 +187,7 @@ namespace HangarControl.Views.ControlBindings
                             SimEvent = cfg.SimConnectEvent?.Trim(),
                             SimData  = double.TryParse(cfg.SimConnectData, out var d) ? d : null
                         };
-                        // Refresh-source (Phase 2 refresh indicators)
+                        // Refresh-source (refresh indicators)
                         if (!string.IsNullOrWhiteSpace(cfg.SimDataSourceVar))
                         {
                             spec.SimDataSourceVar   = cfg.SimDataSourceVar;

@@ -634,7 +634,7 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
             // access.
             var binding = (now || was) ? LoadBindingWithInheritance(i) : null;
 
-            // Hold action (v3)
+            // Hold action
             ButtonBindingStore.ActionSpec? holdAction = binding?.Hold;
             // A missing binding or a repeat under 10 ms falls back to 50 ms.
             int holdRepeatMs = binding?.HoldRepeatMs >= 10
@@ -645,12 +645,12 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
             // 10,000,000 is 500,000 ticks.
             long holdIntervalTicks = (long)(holdRepeatMs * (double)Stopwatch.Frequency / 1000.0);
 
-            // v7: Detect keyboard chord main key.
+            // Detect keyboard chord main key.
             string? heldKbChord = null;
             bool isKbShortPress = false;  // flag for keyboard short-press (no hold phase)
             if (ServiceGate.IsRunning)
             {
-                // v3: check hold action first for main key
+                // check hold action first for main key
                 if (holdAction != null && holdAction.Kind == ButtonBindingStore.ActionKind.Keyboard
                     && !string.IsNullOrWhiteSpace(holdAction.KeyboardChord))
                 {
@@ -713,7 +713,7 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
                 else
                 {
                     // FALLING EDGE: Release key/action
-                    // v7: Release keyboard chord key
+                    // Release keyboard chord key
                     if (!ServiceGate.IsRunning && _heldKeyboardChord[i] != null)
                     {
                         KeyboardSender.ReleaseChord(_heldKeyboardChord[i]);
@@ -754,7 +754,7 @@ public static Guid GetBindingKeyForDeviceStatic(Guid instanceGuid, string device
                 // HELD: Handle repeat (key auto-repeat + button action repeat) and long-press
                 long tunow = Stopwatch.GetTimestamp();
 
-                // v7: Auto-repeat keyboard main key if scheduled
+                // Auto-repeat keyboard main key if scheduled
                 if (tunow >= _nextRepeatTicks[i])
                 {
                     if (_heldKeyboardChord[i] != null)
