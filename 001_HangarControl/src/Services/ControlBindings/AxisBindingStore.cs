@@ -60,10 +60,9 @@ public sealed class AxisBindingStore
         {
             return null;
         }
-        Root root2 = root;
-        if (root2.Items == null)
+        if (root.Items == null)
         {
-            root2.Items = new List<AxisBinding>();
+            root.Items = new List<AxisBinding>();
         }
         foreach (AxisBinding item in root.Items)
         {
@@ -109,9 +108,9 @@ public sealed class AxisBindingStore
     public AxisBindingStore()
     {
         // Creates the settings folder up front so later writes do not fail on a missing directory.
-        string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HangarControl");
-        Directory.CreateDirectory(text);
-        _path = Path.Combine(text, "axis-bindings.json");
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HangarControl");
+        Directory.CreateDirectory(folder);
+        _path = Path.Combine(folder, "axis-bindings.json");
     }
 
     private Root Read()
@@ -250,12 +249,12 @@ public sealed class AxisBindingStore
         // file I/O.
         lock (_ioLock)
         {
-            long num;
-            string text;
+            long generation;
+            string lastGoodJson;
             lock (_cacheLock)
             {
-                num = _cacheGeneration;
-                text = _lastGoodJson;
+                generation = _cacheGeneration;
+                lastGoodJson = _lastGoodJson;
             }
             // During a bulk hold the cache is newer than the file, so the file is not read while a
             // cached root exists.
@@ -270,14 +269,14 @@ public sealed class AxisBindingStore
                 }
             }
             BindingFileStamp diskStamp = BindingFileStamp.Read(_path);
-            BindingFileSafety.LoadResult<Root> loadResult = BindingFileSafety.Load(_path, "axis bindings", ParseRoot, text);
+            BindingFileSafety.LoadResult<Root> loadResult = BindingFileSafety.Load(_path, "axis bindings", ParseRoot, lastGoodJson);
             Root root = loadResult.Value ?? new Root();
             lock (_cacheLock)
             {
                 // A write that ran while the disk was being read bumps the generation, so this
                 // older disk result is returned but not cached and cannot overwrite newer
                 // in-memory state.
-                if (num == _cacheGeneration)
+                if (generation == _cacheGeneration)
                 {
                     _cachedRoot = root;
                     _cacheTime = DateTime.UtcNow;
@@ -450,14 +449,14 @@ public sealed class AxisBindingStore
                     // 0..100, e.g. center 2, width 10 becomes center 5.
                     if (!(flat.WidthPercent < 0.1))
                     {
-                        double num = flat.WidthPercent * 0.5;
-                        if (flat.CenterPercent - num < 0.0)
+                        double halfWidth = flat.WidthPercent * 0.5;
+                        if (flat.CenterPercent - halfWidth < 0.0)
                         {
-                            flat.CenterPercent = num;
+                            flat.CenterPercent = halfWidth;
                         }
-                        if (flat.CenterPercent + num > 100.0)
+                        if (flat.CenterPercent + halfWidth > 100.0)
                         {
-                            flat.CenterPercent = 100.0 - num;
+                            flat.CenterPercent = 100.0 - halfWidth;
                         }
                         list.Add(flat);
                     }
@@ -465,52 +464,52 @@ public sealed class AxisBindingStore
             }
             // Merging needs flats sorted by center. One that starts within 0.01 of the previous
             // end joins it as their union, e.g. 10..20 and 20.005..30 become center 20, width 20.
-            list.Sort((AxisFlat a, AxisFlat c3) => a.CenterPercent.CompareTo(c3.CenterPercent));
-            List<AxisFlat> list2 = new List<AxisFlat>();
+            list.Sort((AxisFlat a, AxisFlat c) => a.CenterPercent.CompareTo(c.CenterPercent));
+            List<AxisFlat> merged = new List<AxisFlat>();
             foreach (AxisFlat item in list)
             {
-                double num2 = item.CenterPercent - item.WidthPercent * 0.5;
-                double num3 = item.CenterPercent + item.WidthPercent * 0.5;
-                if (list2.Count > 0)
+                double start = item.CenterPercent - item.WidthPercent * 0.5;
+                double end = item.CenterPercent + item.WidthPercent * 0.5;
+                if (merged.Count > 0)
                 {
-                    AxisFlat axisFlat = list2[list2.Count - 1];
-                    double num4 = axisFlat.CenterPercent - axisFlat.WidthPercent * 0.5;
-                    double num5 = axisFlat.CenterPercent + axisFlat.WidthPercent * 0.5;
-                    if (num2 <= num5 + 0.01)
+                    AxisFlat axisFlat = merged[merged.Count - 1];
+                    double lastStart = axisFlat.CenterPercent - axisFlat.WidthPercent * 0.5;
+                    double lastEnd = axisFlat.CenterPercent + axisFlat.WidthPercent * 0.5;
+                    if (start <= lastEnd + 0.01)
                     {
-                        double num6 = Math.Min(num4, num2);
-                        double num7 = Math.Max(num5, num3);
-                        axisFlat.WidthPercent = num7 - num6;
-                        axisFlat.CenterPercent = (num6 + num7) * 0.5;
+                        double unionStart = Math.Min(lastStart, start);
+                        double unionEnd = Math.Max(lastEnd, end);
+                        axisFlat.WidthPercent = unionEnd - unionStart;
+                        axisFlat.CenterPercent = (unionStart + unionEnd) * 0.5;
                         continue;
                     }
                 }
-                list2.Add(item);
+                merged.Add(item);
             }
-            double num8 = 0.0;
-            foreach (AxisFlat item2 in list2)
+            double totalWidth = 0.0;
+            foreach (AxisFlat mergedFlat in merged)
             {
-                num8 += item2.WidthPercent;
+                totalWidth += mergedFlat.WidthPercent;
             }
             // Total width is capped at 95 % by scaling every width by the same factor, e.g. a
             // total of 190 gives 0.5; centers stay where they are.
-            if (num8 > 95.0)
+            if (totalWidth > 95.0)
             {
-                double num9 = 95.0 / num8;
-                foreach (AxisFlat item3 in list2)
+                double scale = 95.0 / totalWidth;
+                foreach (AxisFlat mergedFlat in merged)
                 {
-                    item3.WidthPercent *= num9;
+                    mergedFlat.WidthPercent *= scale;
                 }
             }
             // No surviving flats is stored as null, not an empty list.
-            b.Flats = ((list2.Count > 0) ? list2 : null);
+            b.Flats = ((merged.Count > 0) ? merged : null);
         }
         if (b.CustomCurve != null && b.CustomCurve.Count > 0)
         {
-            foreach (CurvePoint item4 in b.CustomCurve)
+            foreach (CurvePoint point in b.CustomCurve)
             {
-                item4.InputPercent = C(item4.InputPercent);
-                item4.OutputPercent = C(item4.OutputPercent);
+                point.InputPercent = C(point.InputPercent);
+                point.OutputPercent = C(point.OutputPercent);
             }
             // ApplyCustomCurve needs points in ascending input order.
             b.CustomCurve = b.CustomCurve.OrderBy((CurvePoint p) => p.InputPercent).ToList();
@@ -533,23 +532,22 @@ public sealed class AxisBindingStore
             }
             if (segment.UseRange)
             {
-                // A missing range defaults to 0..100, and reversed bounds are swapped.
-                double num10 = C(segment.FromPercent ?? 0.0);
-                double num11 = C(segment.ToPercent ?? 100.0);
-                if (num10 > num11)
+                // A missing range defaults toPct 0..100, and reversed bounds are swapped.
+                double fromPct = C(segment.FromPercent ?? 0.0);
+                double toPct = C(segment.ToPercent ?? 100.0);
+                if (fromPct > toPct)
                 {
-                    (num10, num11) = (num11, num10);
+                    (fromPct, toPct) = (toPct, fromPct);
                 }
-                segment.FromPercent = num10;
-                segment.ToPercent = num11;
+                segment.FromPercent = fromPct;
+                segment.ToPercent = toPct;
             }
             int? holdTimeMs = segment.HoldTimeMs;
             if (holdTimeMs.HasValue)
             {
                 holdTimeMs = segment.HoldTimeMs;
-                int num12 = 0;
                 // Negative hold times and velocity thresholds become 0; null stays null.
-                if (holdTimeMs.GetValueOrDefault() < num12 && holdTimeMs.HasValue)
+                if (holdTimeMs.GetValueOrDefault() < 0 && holdTimeMs.HasValue)
                 {
                     segment.HoldTimeMs = 0;
                 }
@@ -558,8 +556,7 @@ public sealed class AxisBindingStore
             if (velocityThreshold.HasValue)
             {
                 velocityThreshold = segment.VelocityThreshold;
-                double num12 = 0.0;
-                if (velocityThreshold.GetValueOrDefault() < num12 && velocityThreshold.HasValue)
+                if (velocityThreshold.GetValueOrDefault() < 0.0 && velocityThreshold.HasValue)
                 {
                     segment.VelocityThreshold = 0.0;
                 }
@@ -585,16 +582,16 @@ public sealed class AxisBindingStore
         }
         // Matching ignores case and surrounding spaces; names that match nothing come back exactly
         // as given, untrimmed.
-        string text = simEvent.ToUpperInvariant().Trim();
-        if (text == "BRAKES_LEFT" || text == "BRAKES_LEFT_SET")
+        string upper = simEvent.ToUpperInvariant().Trim();
+        if (upper == "BRAKES_LEFT" || upper == "BRAKES_LEFT_SET")
         {
             return "AXIS_LEFT_BRAKE_SET";
         }
-        if (text == "BRAKES_RIGHT" || text == "BRAKES_RIGHT_SET")
+        if (upper == "BRAKES_RIGHT" || upper == "BRAKES_RIGHT_SET")
         {
             return "AXIS_RIGHT_BRAKE_SET";
         }
-        if (text == "BRAKES" || text == "BRAKES_APPLY")
+        if (upper == "BRAKES" || upper == "BRAKES_APPLY")
         {
             return "AXIS_BRAKES_SET";
         }
@@ -609,24 +606,24 @@ public sealed class AxisBindingStore
         }
         // Prefixed variable names and lower- or mixed-case sim/ paths keep their case. Every other
         // name is upper-cased so lookups match.
-        string text = simEvent.Trim();
-        if (text.StartsWith("L:", StringComparison.OrdinalIgnoreCase) || text.StartsWith("A:", StringComparison.OrdinalIgnoreCase))
+        string trimmed = simEvent.Trim();
+        if (trimmed.StartsWith("L:", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("A:", StringComparison.OrdinalIgnoreCase))
         {
-            return text;
+            return trimmed;
         }
-        if (text.StartsWith("LVAR:", StringComparison.OrdinalIgnoreCase) || text.StartsWith("AVAR:", StringComparison.OrdinalIgnoreCase) || text.StartsWith("BVAR:", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.StartsWith("LVAR:", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("AVAR:", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("BVAR:", StringComparison.OrdinalIgnoreCase))
         {
-            return text;
+            return trimmed;
         }
-        if (text.StartsWith("sim/", StringComparison.Ordinal) || (text.StartsWith("sim/", StringComparison.OrdinalIgnoreCase) && !text.StartsWith("SIM/")))
+        if (trimmed.StartsWith("sim/", StringComparison.Ordinal) || (trimmed.StartsWith("sim/", StringComparison.OrdinalIgnoreCase) && !trimmed.StartsWith("SIM/")))
         {
-            return text;
+            return trimmed;
         }
-        if (text.StartsWith("B:", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.StartsWith("B:", StringComparison.OrdinalIgnoreCase))
         {
-            return text;
+            return trimmed;
         }
-        return text.ToUpperInvariant();
+        return trimmed.ToUpperInvariant();
     }
 
     private static string NormalizeThrottleAnalog(string simEvent)
@@ -635,16 +632,16 @@ public sealed class AxisBindingStore
         {
             return simEvent;
         }
-        string text = CanonicalizeEventName(simEvent);
-        if (text == "THROTTLE_AXIS_SET")
+        string canonical = CanonicalizeEventName(simEvent);
+        if (canonical == "THROTTLE_AXIS_SET")
         {
-            return text;
+            return canonical;
         }
-        if (text.Contains("THROTTLE"))
+        if (canonical.Contains("THROTTLE"))
         {
-            return text;
+            return canonical;
         }
-        return text;
+        return canonical;
     }
 
     public AxisBinding Load(Guid deviceId, int sourceIndex)
@@ -664,10 +661,10 @@ public sealed class AxisBindingStore
                 {
                     // Canonicalise first so the brake mapping compares the same form that is
                     // stored.
-                    string text = CanonicalizeEventName(axisBinding.SimEvent);
-                    text = NormalizeBrakeAnalog(text);
-                    text = NormalizeThrottleAnalog(text);
-                    axisBinding.SimEvent = text;
+                    string simEvent = CanonicalizeEventName(axisBinding.SimEvent);
+                    simEvent = NormalizeBrakeAnalog(simEvent);
+                    simEvent = NormalizeThrottleAnalog(simEvent);
+                    axisBinding.SimEvent = simEvent;
                 }
                 if (axisBinding.Segments != null)
                 {
@@ -677,10 +674,10 @@ public sealed class AxisBindingStore
                         {
                             if (segment != null && segment.UseAxisValue && segment.Action?.SimEvent != null)
                             {
-                                string text2 = CanonicalizeEventName(segment.Action.SimEvent);
-                                text2 = NormalizeBrakeAnalog(text2);
-                                text2 = NormalizeThrottleAnalog(text2);
-                                segment.Action.SimEvent = text2;
+                                string segmentEvent = CanonicalizeEventName(segment.Action.SimEvent);
+                                segmentEvent = NormalizeBrakeAnalog(segmentEvent);
+                                segmentEvent = NormalizeThrottleAnalog(segmentEvent);
+                                segment.Action.SimEvent = segmentEvent;
                             }
                         }
                         catch
@@ -858,39 +855,39 @@ public sealed class AxisBindingStore
             return points[0].OutputPercent / 100.0;
         }
         double x = input01 * 100.0;
-        CurvePoint curvePoint = null;
-        CurvePoint curvePoint2 = null;
+        CurvePoint below = null;
+        CurvePoint above = null;
         for (int i = 0; i < points.Count; i++)
         {
             if (points[i].InputPercent <= x)
             {
-                curvePoint = points[i];
+                below = points[i];
             }
-            if (points[i].InputPercent >= x && curvePoint2 == null)
+            if (points[i].InputPercent >= x && above == null)
             {
-                curvePoint2 = points[i];
+                above = points[i];
             }
         }
-        if (curvePoint != null && curvePoint.InputPercent == x)
+        if (below != null && below.InputPercent == x)
         {
-            return curvePoint.OutputPercent / 100.0;
+            return below.OutputPercent / 100.0;
         }
-        if (curvePoint2 != null && curvePoint2.InputPercent == x)
+        if (above != null && above.InputPercent == x)
         {
-            return curvePoint2.OutputPercent / 100.0;
+            return above.OutputPercent / 100.0;
         }
-        if (curvePoint != null && curvePoint2 != null)
+        if (below != null && above != null)
         {
-            double num = (x - curvePoint.InputPercent) / (curvePoint2.InputPercent - curvePoint.InputPercent);
-            return (curvePoint.OutputPercent + num * (curvePoint2.OutputPercent - curvePoint.OutputPercent)) / 100.0;
+            double t = (x - below.InputPercent) / (above.InputPercent - below.InputPercent);
+            return (below.OutputPercent + t * (above.OutputPercent - below.OutputPercent)) / 100.0;
         }
-        if (curvePoint == null && curvePoint2 != null)
+        if (below == null && above != null)
         {
-            return curvePoint2.OutputPercent / 100.0;
+            return above.OutputPercent / 100.0;
         }
-        if (curvePoint2 == null && curvePoint != null)
+        if (above == null && below != null)
         {
-            return curvePoint.OutputPercent / 100.0;
+            return below.OutputPercent / 100.0;
         }
         return input01;
     }
@@ -899,13 +896,12 @@ public sealed class AxisBindingStore
     {
         // Sensitivity 50 gives a slope of 1, and 70 gives 3. The slope is kept in 0.1..10, so 0
         // becomes 0.1.
-        double num = 1.0 + (sensitivity - 50.0) / 10.0;
-        num = Math.Max(0.1, Math.Min(10.0, num));
+        double slope = 1.0 + (sensitivity - 50.0) / 10.0;
+        slope = Math.Max(0.1, Math.Min(10.0, slope));
         double x = (input01 - 0.5) * 10.0;
         // Logistic across -5..5: 0.5 maps to 0.5, but the ends do not reach 0 or 1. At slope 1,
         // input 0 gives about 0.0067.
-        double num2 = 1.0 / (1.0 + Math.Exp(0.0 - num * x));
-        return num2;
+        return 1.0 / (1.0 + Math.Exp(0.0 - slope * x));
     }
 
     public sealed class Segment
