@@ -142,32 +142,32 @@ public static class AxisMath
             if (w <= 0.0) continue;
 
             double c = flats[i].center / 100.0;
-            double a1i = c - (w * 0.5);
-            double a2i = c + (w * 0.5);
+            double bandStart = c - (w * 0.5);
+            double bandEnd = c + (w * 0.5);
 
             // A band lying wholly inside the previous one ends up empty and is skipped.
-            if (a1i < lastExEnd) a1i = lastExEnd;
-            if (a2i <= a1i) continue;
+            if (bandStart < lastExEnd) bandStart = lastExEnd;
+            if (bandEnd <= bandStart) continue;
 
-            if (x01 < a1i)
+            if (x01 < bandStart)
             {
-                double exWidth = a1i - lastExEnd;
+                double exWidth = bandStart - lastExEnd;
                 double scale = lastRemain > 0.0 ? (exWidth / lastRemain) : 0.0;
                 double t = exWidth > 0.0 ? ((x01 - lastExEnd) / exWidth) : 0.0;
                 return outMin + (t * scale);
             }
 
-            if (x01 <= a2i)
+            if (x01 <= bandEnd)
             {
-                double exWidth = a1i - lastExEnd;
+                double exWidth = bandStart - lastExEnd;
                 double scale = lastRemain > 0.0 ? (exWidth / lastRemain) : 0.0;
                 return outMin + scale;
             }
 
-            double t2 = a1i - lastExEnd;
-            double scale2 = lastRemain > 0.0 ? (t2 / lastRemain) : 0.0;
-            outMin += scale2;
-            lastExEnd = a2i;
+            double openWidth = bandStart - lastExEnd;
+            double openScale = lastRemain > 0.0 ? (openWidth / lastRemain) : 0.0;
+            outMin += openScale;
+            lastExEnd = bandEnd;
         }
 
         double lastExWidth = 1.0 - lastExEnd;
