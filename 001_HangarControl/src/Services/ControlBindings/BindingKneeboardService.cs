@@ -402,10 +402,10 @@ public static class BindingKneeboardService
                 float tx = rx;
                 if (e.Tagged)
                 {
-                    var tag2 = Ellipsize(tag.ToUpperInvariant(), ink.Tag, TagW - 12f);
+                    var badgeText = Ellipsize(tag.ToUpperInvariant(), ink.Tag, TagW - 12f);
                     // The badge is drawn 2 px above the action's baseline to sit visually level
                     // with its smaller text.
-                    c.DrawText(tag2, rx, ry - 2f, ink.Tag);
+                    c.DrawText(badgeText, rx, ry - 2f, ink.Tag);
                     tx = rx + TagW;
                 }
                 foreach (var line in lines) { c.DrawText(line, tx, ry, ink.Action); ry += LineH(ink.Action); }
@@ -526,10 +526,10 @@ public static class BindingKneeboardService
             if (string.IsNullOrWhiteSpace(p)) return;
             try
             {
-                var p2 = Path.GetFullPath(p.Trim());
+                var fullPath = Path.GetFullPath(p.Trim());
                 // Full paths are compared case-insensitively so the same folder is not listed
                 // twice.
-                if (Directory.Exists(p2) && !found.Contains(p2, StringComparer.OrdinalIgnoreCase)) found.Add(p2);
+                if (Directory.Exists(fullPath) && !found.Contains(fullPath, StringComparer.OrdinalIgnoreCase)) found.Add(fullPath);
             }
             catch { }
         }

@@ -274,9 +274,9 @@ namespace HangarControl.Services.ControlBindings
                     var others = b < 1 ? new List<string>()
                         : ctx.Devices.Where(d => d.Scriptable && !ReferenceEquals(d, dev) && d.ButtonCount >= b)
                              .Select(d => $"{d.Name} (`{d.ShortId}`)").ToList();
-                    var note2 = others.Count > 0 ? $" Wrong device id? B{b} exists on {string.Join(" and ", others)}." : "";
+                    var wrongDeviceHint = others.Count > 0 ? $" Wrong device id? B{b} exists on {string.Join(" and ", others)}." : "";
                     result.Rows.Add(ErrorRow(n, $"{dev.Name}{layerTag} · B{b}",
-                        (dev.ButtonCount == 0 ? $"{dev.Name} has no buttons." : $"{dev.Name} has buttons 1 to {dev.ButtonCount}, so B{b} doesn't exist.") + note2));
+                        (dev.ButtonCount == 0 ? $"{dev.Name} has no buttons." : $"{dev.Name} has buttons 1 to {dev.ButtonCount}, so B{b} doesn't exist.") + wrongDeviceHint));
                     return;
                 }
                 // Script buttons are 1-based, while the stored index is 0-based.
@@ -292,7 +292,7 @@ namespace HangarControl.Services.ControlBindings
             var ctrlName = SafeButtonName(ctx, dev, index);
             if (ctrlName != null) control += $" \"{ctrlName}\"";
 
-            var before2 = EffectiveButton(ctx, dev, layer, index, buttonStore, out _);
+            var beforeButton = EffectiveButton(ctx, dev, layer, index, buttonStore, out _);
             bool holdKey = PanelScriptBuilder.GetBoolShared(e, "holdKey");
 
             var presses = new List<(PressKind Kind, string Source)>();
@@ -310,10 +310,10 @@ namespace HangarControl.Services.ControlBindings
                 presses.Add((ParsePress(PanelScriptBuilder.GetStringShared(e, "press")), "step"));
             else if (PanelScriptBuilder.TryGetPropertyAnyCaseShared(e, "action", out _))
                 presses.Add((ParsePress(PanelScriptBuilder.GetStringShared(e, "press")), "action"));
-            foreach (var (key, kind2) in new[] { ("short", PressKind.Short), ("long", PressKind.Long),
+            foreach (var (key, pressKind) in new[] { ("short", PressKind.Short), ("long", PressKind.Long),
                                                   ("double", PressKind.Double), ("hold", PressKind.Hold),
                                                   ("release", PressKind.Release) })
-                if (ExactProperty(e, key, out _)) presses.Add((kind2, key));
+                if (ExactProperty(e, key, out _)) presses.Add((pressKind, key));
 
             if (presses.Count == 0)
             {
@@ -348,13 +348,13 @@ namespace HangarControl.Services.ControlBindings
                 {
                     var list = new List<ButtonBindingStore.ActionSpec>();
                     int k = 0;
-                    foreach (var stepEl2 in stepEl.EnumerateArray())
+                    foreach (var stepItem in stepEl.EnumerateArray())
                     {
                         k++;
                         // ReadSlot reads a named property, so each bare step element is wrapped as
                         // the value of "a" to reuse it. The wrapper document is disposed at the
                         // end of each iteration.
-                        using var doc = JsonDocument.Parse("{\"a\":" + stepEl2.GetRawText() + "}");
+                        using var doc = JsonDocument.Parse("{\"a\":" + stepItem.GetRawText() + "}");
                         var job = doc.RootElement;
                         if (!ReadSlot(job, "a", $"{entry} step {k}", sim, dcsAircraft, false, shared, out var a, out var sq)) continue;
                         if (a != null) { list.Add(a); continue; }
@@ -502,9 +502,9 @@ namespace HangarControl.Services.ControlBindings
                 foreach (var a in extraNotes)      row.Problems.Add(a);
 
                 // A toggle is compared with the existing short-press slot.
-                var replaced = DescribeSlot(before2, kind == PressKind.Toggle ? PressKind.Short : kind);
+                var replaced = DescribeSlot(beforeButton, kind == PressKind.Toggle ? PressKind.Short : kind);
                 row.Replaces = replaced ?? "";
-                if (kind == PressKind.Long && before2 != null && DescribeSlot(before2, PressKind.Hold) != null)
+                if (kind == PressKind.Long && beforeButton != null && DescribeSlot(beforeButton, PressKind.Hold) != null)
                     row.Problems.Add("This button also has a Hold action, which starts at half a second, before a long press counts.");
 
                 // An Error set earlier is never downgraded. Otherwise, any problem makes the row a

@@ -116,7 +116,7 @@ namespace HangarControl.Services.ControlBindings
                     foreach ( var exemplar in ExtraBindingScopes.ForProfile( profileId, 32 ) )
                     {
                         var scoped = ScopedIds.ForDevice( profileId, exemplar.RawKey );
-                        var names2 = new List<Guid> { scoped };
+                        var scopeNames = new List<Guid> { scoped };
                         // Same layer walk as PurgeDevice, keyed by the scope's raw key instead of
                         // a device guid.
                         var info   = layerStore.FindConfigKey( profileId, scoped, exemplar.RawKey );
@@ -124,10 +124,10 @@ namespace HangarControl.Services.ControlBindings
                         {
                             foreach ( var layer in info.Config.Layers )
                                 if ( !layer.IsDefault )
-                                    names2.Add( DeviceLayerStore.GetLayerScopedId( scoped, layer ) );
+                                    scopeNames.Add( DeviceLayerStore.GetLayerScopedId( scoped, layer ) );
                             layerStore.DeleteConfig( info.Key );
                         }
-                        foreach ( var name in names2 )
+                        foreach ( var name in scopeNames )
                         {
                             buttonStore.RemoveDevice( name );
                             axisStore.RemoveDevice( name );

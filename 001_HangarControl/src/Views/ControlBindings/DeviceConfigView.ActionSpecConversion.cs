@@ -582,13 +582,13 @@ namespace HangarControl.Views.ControlBindings
                         "<=" => ButtonBindingStore.ConditionSpec.CompareOp.Le,
                         _     => ButtonBindingStore.ConditionSpec.CompareOp.Eq
                     };
-                    double.TryParse(condOp.Value, out double num);
+                    double.TryParse(condOp.Value, out double compareValue);
 
                     spec.LVar = new ButtonBindingStore.ConditionSpec.LVarTest
                     {
                         Name  = varName,
                         Op    = op,
-                        Value = num
+                        Value = compareValue
                     };
                     break;
                 }

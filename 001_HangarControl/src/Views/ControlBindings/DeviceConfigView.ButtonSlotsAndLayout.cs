@@ -437,15 +437,15 @@ namespace HangarControl.Views.ControlBindings
         // Applies the size preset and the name/number content to a slot button.
         private void ApplyButtonSlotContent(ToggleButton btn, int index)
         {
-            string num = LabelForIndex(index);
+            string rawLabel = LabelForIndex(index);
             if (_encoderButtonIndices.Contains(index))
-                num = "⟳" + num; // rotary encoder step-button marker
+                rawLabel = "⟳" + rawLabel; // rotary encoder step-button marker
 
             string? name = ButtonNameFor(index);
             var sz = TileSizes[_tileSize];
 
             // Never rebuild identical content.
-            string sig = num + "\u0001" + name + "\u0001" + _tileSize;
+            string sig = rawLabel + "\u0001" + name + "\u0001" + _tileSize;
             if (_slotContentSig.TryGetValue(btn, out var prev) && prev == sig) return;
             _slotContentSig.AddOrUpdate(btn, sig);
 
@@ -454,7 +454,7 @@ namespace HangarControl.Views.ControlBindings
             btn.FontSize = sz.Item5;
             // The 6 px subtracted from the width leaves room inside the tile border for the
             // content.
-            btn.Content = InputNameVisuals.BuildSlotContent(num, name, sz.BigNum, sz.SmallNum, sz.W - 6);
+            btn.Content = InputNameVisuals.BuildSlotContent(rawLabel, name, sz.BigNum, sz.SmallNum, sz.W - 6);
         }
 
         private void ApplySavedPanelSplit()

@@ -506,11 +506,11 @@ public partial class HangersProfilesView : UserControl
         if (_syncingOsdChecks) return;
         try
         {
-            bool flag = ChkPopupsSimOnly.IsChecked == true;
-            HcStatusPopup.DataPopupsOnlyWhenSimInFront = flag;
+            bool simOnly = ChkPopupsSimOnly.IsChecked == true;
+            HcStatusPopup.DataPopupsOnlyWhenSimInFront = simOnly;
             var store    = new SettingsStore();
             var settings = store.LoadUiSettings();
-            settings.StatusPopupsOnlyWhenSimInFront = flag;
+            settings.StatusPopupsOnlyWhenSimInFront = simOnly;
             store.SaveUiSettings(settings);
         }
         catch { }

@@ -223,34 +223,34 @@ namespace HangarControl.Views.ControlBindings
                 // uses on OK, so loaded numbers parse back unchanged.
                 txtDefault.Text = value.ToString();
                 TextBox txtMin = _txtMin;
-                double? num = existing.MinValue;
-                string text;
-                if (!num.HasValue)
+                double? bound = existing.MinValue;
+                string minText;
+                if (!bound.HasValue)
                 {
-                    text = null;
+                    minText = null;
                 }
                 else
                 {
-                    value = num.GetValueOrDefault();
-                    text = value.ToString();
+                    value = bound.GetValueOrDefault();
+                    minText = value.ToString();
                 }
 
                 // A null bound shows as an empty box, and an empty box on OK means no bound.
-                txtMin.Text = (text ?? "");
+                txtMin.Text = (minText ?? "");
                 TextBox txtMax = _txtMax;
-                num = existing.MaxValue;
-                string text2;
-                if (!num.HasValue)
+                bound = existing.MaxValue;
+                string maxText;
+                if (!bound.HasValue)
                 {
-                    text2 = null;
+                    maxText = null;
                 }
                 else
                 {
-                    value = num.GetValueOrDefault();
-                    text2 = value.ToString();
+                    value = bound.GetValueOrDefault();
+                    maxText = value.ToString();
                 }
 
-                txtMax.Text = (text2 ?? "");
+                txtMax.Text = (maxText ?? "");
                 _chkWrap.IsChecked = existing.WrapAround;
                 _chkPopup.IsChecked = existing.ShowPopup;
                 _txtSource.Text = existing.SourceExpression ?? "";
