@@ -122,8 +122,8 @@ public sealed class AxisBindingStore
             {
                 if (_cachedRoot != null)
                 {
-                    TimeSpan timeSpan = DateTime.UtcNow - _cacheTime;
-                    if (timeSpan.TotalMilliseconds < 2000.0)
+                    TimeSpan age = DateTime.UtcNow - _cacheTime;
+                    if (age.TotalMilliseconds < CacheExpiryMs)
                     {
                         return _cachedRoot;
                     }
@@ -137,8 +137,7 @@ public sealed class AxisBindingStore
                 BeginBackgroundRefresh();
                 return cachedRoot;
             }
-            DateTime utcNow = DateTime.UtcNow;
-            if (utcNow.Ticks < Interlocked.Read(ref _coldReadRetryAfterTicks))
+            if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _coldReadRetryAfterTicks))
             {
                 // Within 750 ms of a failed cold read the disk is not touched again. The
                 // LoadFailed root makes any following Write refuse, so the file is not replaced
@@ -149,7 +148,7 @@ public sealed class AxisBindingStore
         }
         catch (Exception ex)
         {
-            Interlocked.Exchange(ref _coldReadRetryAfterTicks, DateTime.UtcNow.AddMilliseconds(750.0).Ticks);
+            Interlocked.Exchange(ref _coldReadRetryAfterTicks, DateTime.UtcNow.AddMilliseconds(ColdReadRetryMs).Ticks);
             BindingFileSafety.LogThrottled("CB-1720", "read|" + _path, "Could not read axis-bindings.json, treating it as unknown (not empty): " + ex.Message);
             return new Root { LoadFailed = true };
         }
