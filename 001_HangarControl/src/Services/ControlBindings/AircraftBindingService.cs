@@ -736,8 +736,8 @@ namespace HangarControl.Services.ControlBindings
             if (string.IsNullOrEmpty(s)) return string.Empty;
 
             // 1) Remove C-string terminator and everything after it (removes the ^@^ garbage).
-            var null0 = s.IndexOf('\0');
-            if (null0 >= 0) s = s.Substring(0, null0);
+            var terminatorIndex = s.IndexOf('\0');
+            if (terminatorIndex >= 0) s = s.Substring(0, terminatorIndex);
 
             // 2) Strip control characters and other non-displayable chars.
             var sb = new System.Text.StringBuilder(s.Length);

@@ -119,11 +119,11 @@ public static class BindingScriptRemote
             // file is written.
             if (command == "guide" && resp.Guide != null)
             {
-                var gpath = Path.GetFullPath(scriptPath!);
-                var dir = Path.GetDirectoryName(gpath);
+                var guidePath = Path.GetFullPath(scriptPath!);
+                var dir = Path.GetDirectoryName(guidePath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(gpath, resp.Guide, new UTF8Encoding(false));
-                resp.Report = (resp.Report.Length > 0 ? resp.Report + Environment.NewLine : "") + "Guide saved to " + gpath;
+                File.WriteAllText(guidePath, resp.Guide, new UTF8Encoding(false));
+                resp.Report = (resp.Report.Length > 0 ? resp.Report + Environment.NewLine : "") + "Guide saved to " + guidePath;
             }
             exitCode = Finish(resp.ExitCode, resp.Report, report);
         }
@@ -233,7 +233,7 @@ public static class BindingScriptRemote
     {
         while (!token.IsCancellationRequested)
         {
-            Response odpowiedź;
+            Response response;
             try
             {
                 // Only one server instance is allowed, so clients are served one at a time. If
@@ -253,7 +253,7 @@ public static class BindingScriptRemote
                         : JsonSerializer.Deserialize<Request>(body, s_json);
                     // A frame that is missing or unreadable gets ExitUsage instead of dropping the
                     // connection without a reply.
-                    odpowiedź = req == null
+                    response = req == null
                         ? new Response { ExitCode = ExitUsage, Report = "The request couldn't be read." }
                         : await HandleAsync(req).ConfigureAwait(false);
                 }
@@ -261,10 +261,10 @@ public static class BindingScriptRemote
                 {
                     App.Logger?.LogWarning(MODULE_ID, "BSR-W001",
                         $"Script command failed: {ex.Message}");
-                    odpowiedź = new Response { ExitCode = ExitProblems,
+                    response = new Response { ExitCode = ExitProblems,
                         Report = "HangarControl couldn't run that: " + ex.Message };
                 }
-                try { WriteMessage(server, JsonSerializer.SerializeToUtf8Bytes(odpowiedź, s_json)); }
+                try { WriteMessage(server, JsonSerializer.SerializeToUtf8Bytes(response, s_json)); }
                 catch { /* klient mógł się rozłączyć — nic z tym nie zrobimy */ }
             }
             catch (OperationCanceledException) { break; }
@@ -331,16 +331,16 @@ public static class BindingScriptRemote
                     .ConfigureAwait(false);
 
                 // A script passes only when the overall check is Ok and no row is an Error.
-                var okall = check.Ok && check.Rows.All(r =>
+                var allOk = check.Ok && check.Rows.All(r =>
                     r.Status != BindingScriptService.RowStatus.Error);
                 var report = FullReport(head, check);
 
                 if (cmd == "check")
-                    return new Response { ExitCode = okall ? ExitOk : ExitProblems, Report = report };
+                    return new Response { ExitCode = allOk ? ExitOk : ExitProblems, Report = report };
 
                 // Apply is all or nothing at the check stage. Any problem means nothing is
                 // written.
-                if (!okall)
+                if (!allOk)
                     return new Response { ExitCode = ExitProblems,
                         Report = report + "\n\nNothing was applied. Fix the lines above and send the whole script again." };
 

@@ -112,8 +112,8 @@ namespace HangarControl.Services.ControlBindings
                 }
                 row.Index   = axIdx.Value;
                 row.Control = $"{dev.Name}{layerTag} · axis {AxisLabel(axIdx.Value)}";
-                var axName0 = SafeAxisName(ctx, dev, axIdx.Value);
-                if (axName0 != null) row.Control += $" \"{axName0}\"";
+                var axisName = SafeAxisName(ctx, dev, axIdx.Value);
+                if (axisName != null) row.Control += $" \"{axisName}\"";
 
                 // Zone and target parsing share one SharedNotes, so every warning ends up on the
                 // single axis row.

@@ -228,28 +228,28 @@ namespace HangarControl.Services.ControlBindings
             public bool HasLVars   => LVars.Count > 0;
             public bool HasBEvents => BEvents.Count > 0;
 
-            private HashSet<string> _l, _b;
-            private Dictionary<string, string> _lCi;
+            private HashSet<string> _lVarSet, _bEventSet;
+            private Dictionary<string, string> _lVarsIgnoringCase;
             /// <summary>
             /// The set is built on first use. Names added to LVars after that are not seen.
             /// </summary>
             internal bool LVarExact(string name)
-                => (_l ??= new(LVars, StringComparer.Ordinal)).Contains(name);
+                => (_lVarSet ??= new(LVars, StringComparer.Ordinal)).Contains(name);
             internal string LVarOtherCase(string name)
             {
                 // Spellings that differ only in case collapse to the first one recorded. The
                 // result is that spelling only when it differs from the name asked for, and null
                 // when the case is exact or the name is unknown.
-                _lCi ??= LVars.GroupBy(v => v, StringComparer.OrdinalIgnoreCase)
+                _lVarsIgnoringCase ??= LVars.GroupBy(v => v, StringComparer.OrdinalIgnoreCase)
                               .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-                return _lCi.TryGetValue(name, out var v) && !string.Equals(v, name, StringComparison.Ordinal)
+                return _lVarsIgnoringCase.TryGetValue(name, out var v) && !string.Equals(v, name, StringComparison.Ordinal)
                     ? v : null;
             }
             internal bool BEventMatches(string name)
             {
-                _b ??= new(BEvents, StringComparer.OrdinalIgnoreCase);
+                _bEventSet ??= new(BEvents, StringComparer.OrdinalIgnoreCase);
                 // Events are matched ignoring case; L vars are matched exactly.
-                if (_b.Contains(name)) return true;
+                if (_bEventSet.Contains(name)) return true;
                 // a recorded event also covers its suffixed forms: NAV_OBS covers NAV_OBS_INC
                 foreach (var e in BEvents)
                     if (name.Length > e.Length + 1

@@ -301,9 +301,9 @@ namespace HangarControl.Views.ControlBindings
                 if (section != lastSection)
                 {
                     lastSection = section;
-                    var head2 = Text(section, 14, FontWeights.SemiBold);
-                    head2.Margin = new Thickness(0, 14, 0, 6);
-                    starter.Children.Add(head2);
+                    var sectionHeading = Text(section, 14, FontWeights.SemiBold);
+                    sectionHeading.Margin = new Thickness(0, 14, 0, 6);
+                    starter.Children.Add(sectionHeading);
                 }
                 var row = new Grid { Margin = new Thickness(0, 0, 0, 6) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(230) });
