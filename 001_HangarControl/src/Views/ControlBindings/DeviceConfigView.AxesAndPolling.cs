@@ -75,10 +75,7 @@ private async void StopReader()
         // then await OUTSIDE the lock.
         Task? pollTaskToAwait = null;
         CancellationTokenSource? ctsToDispose = null;
-        // Locking a local copy guarantees that entry and exit use the same object even if the
-        // field is reassigned.
-        object pollLock = _pollLock;
-        lock (pollLock)
+        lock (_pollLock)
         {
             pollTaskToAwait = _pollTask;
             ctsToDispose = _pollCts;
