@@ -20,7 +20,7 @@ namespace HangarControl.Views.HoneycombBravo
         /// A button binding is empty only when every action slot is genuinely unset.
         /// Vestigial <c>""</c> placeholders (older Loupedeck export, HC6) and the exporter's
         /// {Short,Long} tombstone are NOT real content, so they never footgun the safeguard —
-        /// critical for a fresh Bravo scope inheriting an HC6 parent. (v1.30.3)
+        /// critical for a fresh Bravo scope inheriting an HC6 parent.
         /// </summary>
         private static bool IsEmpty(ButtonBindingStore.ButtonBinding b)
         {
@@ -68,7 +68,7 @@ namespace HangarControl.Views.HoneycombBravo
         /// <summary>
         /// Builds a one-line action summary for a button row, skipping genuinely-empty
         /// action slots (real binding but no described action). Returns "" — i.e. shows the
-        /// Empty chip — when no slot has content. (v1.30.3)
+        /// Empty chip — when no slot has content.
         /// </summary>
         private static string SummarizeButtonBinding(ButtonBindingStore.ButtonBinding b)
         {
@@ -231,7 +231,7 @@ namespace HangarControl.Views.HoneycombBravo
             var ledStore = new BravoLedBindingStore();
             // Iterate the SAME family-scoped candidate set the LED UI/resolver read from —
             // otherwise "Clear All" is invisible to LEDs keyed under a parent or inheritance
-            // scope id rather than `_storeDeviceId`. (v1.31.11)
+            // scope id rather than `_storeDeviceId`.
             var ledCandidates = BuildLedScopedCandidates();
             foreach (var binding in ledStore.ResolveAllBindings(ledCandidates))
             {
