@@ -916,16 +916,16 @@ namespace DCSExportManager
 
         private void BtnRepositionDcs_Click(object sender, RoutedEventArgs e)
         {
-            bool dcsRunning2 = false;
+            bool dcsRunning = false;
             try
             {
                 var procs = Process.GetProcessesByName("DCS");
-                dcsRunning2 = procs.Length > 0;
+                dcsRunning = procs.Length > 0;
                 foreach (var p in procs) p.Dispose();
             }
             catch { }
 
-            if (!dcsRunning2)
+            if (!dcsRunning)
             {
                 TxtDcsRepoStatus.Text = "DCS is not running";
                 return;

@@ -436,9 +436,9 @@ namespace HangarControl.Services.HoneycombBravo
         /// </summary>
         string ResolveLayerDeviceKey()
         {
-            var storyKey = DeviceLayerStore.KeyFromScopedId(_storeDeviceId);
+            var ownKey = DeviceLayerStore.KeyFromScopedId(_storeDeviceId);
             if (_bravoDeviceId == Guid.Empty)
-                return storyKey;
+                return ownKey;
 
             try {
                 var layerStore = new DeviceLayerStore();
@@ -448,7 +448,7 @@ namespace HangarControl.Services.HoneycombBravo
                     // Only enabled, non-default layers count as the key "having layers".
                     return cfg?.Layers != null && cfg.Layers.Any(l => l.Enabled && !l.IsDefault);
                 }
-                if (HasLayers(storyKey)) return storyKey;
+                if (HasLayers(ownKey)) return ownKey;
 
                 var chain = ProfileInheritanceService.Instance.GetInheritanceChain(_profileId);
                 for (var i = 1; i < chain.Count; i++) {
@@ -457,7 +457,7 @@ namespace HangarControl.Services.HoneycombBravo
                     if (HasLayers(parentKey)) return parentKey;
                 }
             } catch { }
-            return storyKey;
+            return ownKey;
         }
 
         /// <summary>Id of the active non-default layer, or empty for the default layer.</summary>
