@@ -110,7 +110,7 @@ namespace HangarControl.Views.HoneycombBravo
             }
         }
 
-        private static readonly int[] DetentButtonIndices = [23, 24, 25, 26, 27, 32];
+        private static readonly int[] DetentButtonIndices = [ButtonIndex.AXIS1_DETENT, ButtonIndex.AXIS2_DETENT, ButtonIndex.AXIS3_DETENT, ButtonIndex.AXIS4_DETENT, ButtonIndex.AXIS5_DETENT, ButtonIndex.AXIS6_DETENT];
 
         private static readonly SolidColorBrush DescOnlyBrush = new SolidColorBrush(Color.FromRgb(0xD0, 0xC0, 0x30));
 

@@ -234,12 +234,12 @@ namespace HangarControl.Views.HoneycombBravo
 
         private void GearUp_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(30, "Gear Lever UP");
+            OpenUnifiedBinding(ButtonIndex.GEAR_UP, "Gear Lever UP");
         }
 
         private void GearDown_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(31, "Gear Lever DOWN");
+            OpenUnifiedBinding(ButtonIndex.GEAR_DOWN, "Gear Lever DOWN");
         }
 
         private void GearLed_Click(object sender, MouseButtonEventArgs e)
@@ -265,12 +265,12 @@ namespace HangarControl.Views.HoneycombBravo
         // ═══════════════════════════════════════════════
         private void TrimCW_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(21, "Trim Wheel CW");
+            OpenUnifiedBinding(ButtonIndex.TRIM_CW, "Trim Wheel CW");
         }
 
         private void TrimCCW_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(22, "Trim Wheel CCW");
+            OpenUnifiedBinding(ButtonIndex.TRIM_CCW, "Trim Wheel CCW");
         }
 
         // ═══════════════════════════════════════════════
@@ -279,32 +279,32 @@ namespace HangarControl.Views.HoneycombBravo
         private void ModeSelector_Click(object sender, MouseButtonEventArgs e)
         {
             // Clicking the selector body binds the same button as the ALT position.
-            OpenUnifiedBinding(20, "Mode Selector ALT");
+            OpenUnifiedBinding(ButtonIndex.MODE_ALT, "Mode Selector ALT");
         }
 
         private void ModeALT_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(20, "Mode Selector ALT");
+            OpenUnifiedBinding(ButtonIndex.MODE_ALT, "Mode Selector ALT");
         }
 
         private void ModeVS_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(19, "Mode Selector VS");
+            OpenUnifiedBinding(ButtonIndex.MODE_VS, "Mode Selector VS");
         }
 
         private void ModeHDG_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(18, "Mode Selector HDG");
+            OpenUnifiedBinding(ButtonIndex.MODE_HDG, "Mode Selector HDG");
         }
 
         private void ModeCRS_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(17, "Mode Selector CRS");
+            OpenUnifiedBinding(ButtonIndex.MODE_CRS, "Mode Selector CRS");
         }
 
         private void ModeIAS_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(16, "Mode Selector IAS");
+            OpenUnifiedBinding(ButtonIndex.MODE_IAS, "Mode Selector IAS");
         }
 
         // ═══════════════════════════════════════════════
@@ -411,13 +411,13 @@ namespace HangarControl.Views.HoneycombBravo
                 // AP button indices: 0=HDG, 1=NAV, 2=APR, 3=REV, 4=ALT, 5=VS, 6=IAS
                 int buttonIndex = tag switch
                 {
-                    "HDG" => 0,
-                    "NAV" => 1,
-                    "APR" => 2,
-                    "REV" => 3,
-                    "ALT" => 4,
-                    "VS" => 5,
-                    "IAS" => 6,
+                    "HDG" => ButtonIndex.HDG,
+                    "NAV" => ButtonIndex.NAV,
+                    "APR" => ButtonIndex.APR,
+                    "REV" => ButtonIndex.REV,
+                    "ALT" => ButtonIndex.ALT,
+                    "VS" => ButtonIndex.VS,
+                    "IAS" => ButtonIndex.IAS,
                     _ => -1
                 };
                 // Tags not in the table give -1 and open nothing.
@@ -427,17 +427,17 @@ namespace HangarControl.Views.HoneycombBravo
 
         private void EncoderCW_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(12, "AP Encoder CW");
+            OpenUnifiedBinding(ButtonIndex.AP_ENC_CW, "AP Encoder CW");
         }
 
         private void EncoderCCW_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(13, "AP Encoder CCW");
+            OpenUnifiedBinding(ButtonIndex.AP_ENC_CCW, "AP Encoder CCW");
         }
 
         private void AutoPilotMaster_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(7, "AUTO PILOT Master");
+            OpenUnifiedBinding(ButtonIndex.AP_MASTER, "AUTO PILOT Master");
         }
 
         // ═══════════════════════════════════════════════
@@ -448,7 +448,7 @@ namespace HangarControl.Views.HoneycombBravo
             if (sender is FrameworkElement fe && fe.Tag is string tag && int.TryParse(tag, out int rockerNum))
             {
                 // Rocker 1: 33-34, Rocker 2: 35-36, etc.
-                int buttonIndex = 33 + (rockerNum - 1) * 2;
+                int buttonIndex = ButtonIndex.SWITCH1_UP + (rockerNum - 1) * 2;
                 OpenUnifiedBinding(buttonIndex, $"Switch {rockerNum} UP");
             }
         }
@@ -458,7 +458,7 @@ namespace HangarControl.Views.HoneycombBravo
             if (sender is FrameworkElement fe && fe.Tag is string tag && int.TryParse(tag, out int rockerNum))
             {
                 // Rocker 1: 33-34, Rocker 2: 35-36, etc. DOWN is +1 from UP
-                int buttonIndex = 34 + (rockerNum - 1) * 2;
+                int buttonIndex = ButtonIndex.SWITCH1_DOWN + (rockerNum - 1) * 2;
                 OpenUnifiedBinding(buttonIndex, $"Switch {rockerNum} DOWN");
             }
         }
@@ -482,12 +482,12 @@ namespace HangarControl.Views.HoneycombBravo
         // ═══════════════════════════════════════════════
         private void FlapsUp_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(15, "Flaps Switch UP");
+            OpenUnifiedBinding(ButtonIndex.FLAPS_UP, "Flaps Switch UP");
         }
 
         private void FlapsDown_Click(object sender, MouseButtonEventArgs e)
         {
-            OpenUnifiedBinding(14, "Flaps Switch DOWN");
+            OpenUnifiedBinding(ButtonIndex.FLAPS_DOWN, "Flaps Switch DOWN");
         }
 
         // ═══════════════════════════════════════════════

@@ -251,14 +251,14 @@ namespace HangarControl.Views.HoneycombBravo
             // AP buttons
             var apMapping = new[]
             {
-                (0, "AP_HDG_HOLD", "Toggle Heading Hold"),
-                (1, "AP_NAV1_HOLD", "Toggle NAV1 Hold"),
-                (2, "AP_APR_HOLD", "Toggle Approach Mode"),
-                (3, "AP_BC_HOLD", "Toggle Backcourse"),
-                (4, "AP_ALT_HOLD", "Toggle Altitude Hold"),
-                (5, "AP_VS_HOLD", "Toggle Vertical Speed"),
-                (6, "FLIGHT_LEVEL_CHANGE", "Toggle FLC/IAS Mode"),
-                (7, "AP_MASTER", "Toggle Autopilot Master"),
+                (ButtonIndex.HDG, "AP_HDG_HOLD", "Toggle Heading Hold"),
+                (ButtonIndex.NAV, "AP_NAV1_HOLD", "Toggle NAV1 Hold"),
+                (ButtonIndex.APR, "AP_APR_HOLD", "Toggle Approach Mode"),
+                (ButtonIndex.REV, "AP_BC_HOLD", "Toggle Backcourse"),
+                (ButtonIndex.ALT, "AP_ALT_HOLD", "Toggle Altitude Hold"),
+                (ButtonIndex.VS, "AP_VS_HOLD", "Toggle Vertical Speed"),
+                (ButtonIndex.IAS, "FLIGHT_LEVEL_CHANGE", "Toggle FLC/IAS Mode"),
+                (ButtonIndex.AP_MASTER, "AP_MASTER", "Toggle Autopilot Master"),
             };
             foreach (var (idx, simEvent, desc) in apMapping)
             {
@@ -279,8 +279,8 @@ namespace HangarControl.Views.HoneycombBravo
             // Trim buttons
             var trimMapping = new[]
             {
-                (21, "ELEV_TRIM_DN", "Elevator Trim Down"),
-                (22, "ELEV_TRIM_UP", "Elevator Trim Up")
+                (ButtonIndex.TRIM_CW, "ELEV_TRIM_DN", "Elevator Trim Down"),
+                (ButtonIndex.TRIM_CCW, "ELEV_TRIM_UP", "Elevator Trim Up")
             };
             foreach (var (idx, simEvent, desc) in trimMapping)
             {
@@ -302,7 +302,7 @@ namespace HangarControl.Views.HoneycombBravo
             // Button 12: AP Encoder CW (Mode-Dependent)
             var encoderCw = new ButtonBindingStore.ButtonBinding
             {
-                ButtonIndex = 12,
+                ButtonIndex = ButtonIndex.AP_ENC_CW,
                 Description = "AP Encoder CW (Mode-Dependent)",
                 Category = "Autopilot",
                 Short = new ButtonBindingStore.ActionSpec
@@ -311,11 +311,11 @@ namespace HangarControl.Views.HoneycombBravo
                     SimEvent = "HEADING_BUG_INC",
                     ConditionalActions = new List<ButtonBindingStore.ConditionalAction>
                     {
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 16, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_SPD_VAR_INC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 17, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "VOR1_OBI_INC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 18, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "HEADING_BUG_INC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 19, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_VS_VAR_INC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 20, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_ALT_VAR_INC" } }
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_IAS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_SPD_VAR_INC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_CRS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "VOR1_OBI_INC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_HDG, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "HEADING_BUG_INC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_VS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_VS_VAR_INC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_ALT, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_ALT_VAR_INC" } }
                     }
                 }
             };
@@ -327,7 +327,7 @@ namespace HangarControl.Views.HoneycombBravo
             // Button 13: AP Encoder CCW (Mode-Dependent)
             var encoderCcw = new ButtonBindingStore.ButtonBinding
             {
-                ButtonIndex = 13,
+                ButtonIndex = ButtonIndex.AP_ENC_CCW,
                 Description = "AP Encoder CCW (Mode-Dependent)",
                 Category = "Autopilot",
                 Short = new ButtonBindingStore.ActionSpec
@@ -336,11 +336,11 @@ namespace HangarControl.Views.HoneycombBravo
                     SimEvent = "HEADING_BUG_DEC",
                     ConditionalActions = new List<ButtonBindingStore.ConditionalAction>
                     {
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 16, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_SPD_VAR_DEC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 17, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "VOR1_OBI_DEC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 18, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "HEADING_BUG_DEC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 19, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_VS_VAR_DEC" } },
-                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = 20, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_ALT_VAR_DEC" } }
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_IAS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_SPD_VAR_DEC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_CRS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "VOR1_OBI_DEC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_HDG, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "HEADING_BUG_DEC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_VS, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_VS_VAR_DEC" } },
+                        new() { Condition = new ButtonBindingStore.ConditionSpec { DeviceId = _deviceId, ButtonIndex = ButtonIndex.MODE_ALT, RequireHeld = true }, Action = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.SimConnect, SimEvent = "AP_ALT_VAR_DEC" } }
                     }
                 }
             };
@@ -350,8 +350,8 @@ namespace HangarControl.Views.HoneycombBravo
             // Gear
             var gearMapping = new[]
             {
-                (30, "GEAR_UP", "Landing Gear Up"),
-                (31, "GEAR_DOWN", "Landing Gear Down")
+                (ButtonIndex.GEAR_UP, "GEAR_UP", "Landing Gear Up"),
+                (ButtonIndex.GEAR_DOWN, "GEAR_DOWN", "Landing Gear Down")
             };
             foreach (var (idx, simEvent, desc) in gearMapping)
             {
@@ -372,8 +372,8 @@ namespace HangarControl.Views.HoneycombBravo
             // Flaps
             var flapsMapping = new[]
             {
-                (15, "FLAPS_DECR", "Flaps Decrease"),
-                (14, "FLAPS_INCR", "Flaps Increase")
+                (ButtonIndex.FLAPS_UP, "FLAPS_DECR", "Flaps Decrease"),
+                (ButtonIndex.FLAPS_DOWN, "FLAPS_INCR", "Flaps Increase")
             };
             // The array lists 15 before 14, but order does not matter here because each entry is
             // saved under its own index.

@@ -65,8 +65,8 @@ namespace HangarControl.Views.HoneycombBravo
             for (int i = 0; i < rockers.Length; i++)
             {
                 rockers[i].Item1.Tag = rockers[i].Item2.Tag = (i + 1).ToString();
-                _activeStateButtons[33 + i * 2] = rockers[i].Item1;
-                _activeStateButtons[34 + i * 2] = rockers[i].Item2;
+                _activeStateButtons[ButtonIndex.SWITCH1_UP + i * 2] = rockers[i].Item1;
+                _activeStateButtons[ButtonIndex.SWITCH1_DOWN + i * 2] = rockers[i].Item2;
             }
 
             var slots = new[] { Axis1Slot, Axis2Slot, Axis3Slot, Axis4Slot, Axis5Slot, Axis6Slot };
@@ -79,16 +79,16 @@ namespace HangarControl.Views.HoneycombBravo
                 _activeStateButtons[DetentButtonIndices[i]] = detents[i];
             }
 
-            foreach (var (index, border) in new[] { (28, LeverBtn28), (8, LeverBtn8), (9, LeverBtn9), (10, LeverBtn10),
-                                                    (11, LeverBtn11), (29, LeverBtn29), (47, LeverBtn47) })
+            foreach (var (index, border) in new[] { (ButtonIndex.LEVER1_TOGA, LeverBtn28), (ButtonIndex.LEVER2_TOGA, LeverBtn8), (ButtonIndex.LEVER3_TOGA, LeverBtn9), (ButtonIndex.LEVER4_TOGA, LeverBtn10),
+                                                    (ButtonIndex.LEVER5_TOGA, LeverBtn11), (ButtonIndex.LEVER3_REVERSER, LeverBtn29), (ButtonIndex.LEVER4_REVERSER, LeverBtn47) })
             {
                 border.Tag = index;
                 _leverButtons[index] = border;
                 _activeStateButtons[index] = border;
             }
 
-            foreach (var (index, border) in new[] { (7, BtnAutoPilot), (12, EncoderCW), (13, EncoderCCW), (14, FlapsDown), (15, FlapsUp),
-                                                    (21, TrimCW), (22, TrimCCW), (30, GearLeverUp), (31, GearLeverDown) })
+            foreach (var (index, border) in new[] { (ButtonIndex.AP_MASTER, BtnAutoPilot), (ButtonIndex.AP_ENC_CW, EncoderCW), (ButtonIndex.AP_ENC_CCW, EncoderCCW), (ButtonIndex.FLAPS_DOWN, FlapsDown), (ButtonIndex.FLAPS_UP, FlapsUp),
+                                                    (ButtonIndex.TRIM_CW, TrimCW), (ButtonIndex.TRIM_CCW, TrimCCW), (ButtonIndex.GEAR_UP, GearLeverUp), (ButtonIndex.GEAR_DOWN, GearLeverDown) })
                 _activeStateButtons[index] = border;
         }
 
