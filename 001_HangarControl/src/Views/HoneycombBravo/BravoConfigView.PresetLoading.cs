@@ -225,7 +225,7 @@ namespace HangarControl.Views.HoneycombBravo
 
             // Axis indices 0–5 cover the same six source indices the default set binds to
             // throttle, propeller and mixture.
-            for (int axisIdx = 0; axisIdx < 6; axisIdx++)
+            for (int axisIdx = 0; axisIdx < BravoAxisCount; axisIdx++)
                 _axisStore.ClearWithTombstone(_storeDeviceId, axisIdx);
 
             var ledStore = new BravoLedBindingStore();

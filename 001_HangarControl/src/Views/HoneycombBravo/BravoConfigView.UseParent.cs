@@ -41,7 +41,7 @@ namespace HangarControl.Views.HoneycombBravo
             {
                 // Axes are probed by slot, 0 to 5. Only slots that actually hold a binding are
                 // cleared and counted, so the returned total reflects real removals.
-                for (var i = 0; i < 6; i++)
+                for (var i = 0; i < BravoAxisCount; i++)
                 {
                     if (_axisStore.Load(_storeDeviceId, i) != null)
                     {
