@@ -267,11 +267,11 @@ namespace DCSExportManager
                 // in dark screens and the same reboot this guard exists to prevent.
                 string name = AppSettings.Load().LockedProfileName;
                 // A profile only counts if it exists and holds at least one monitor.
-                bool has = !string.IsNullOrEmpty(name)
+                bool hasLayout = !string.IsNullOrEmpty(name)
                     && new DCSExportManager.Services.LayoutStore().LoadAll()
                         .Any(l => l.ProfileName == name && l.Monitors.Count > 0);
 
-                if (!has)
+                if (!hasLayout)
                 {
                     MessageBox.Show(
                         "Capture a layout first.\n\n" +
@@ -421,9 +421,9 @@ namespace DCSExportManager
             openItem.Click += (_, _) => RestoreFromTray();
             contextMenu.Items.Add(openItem);
 
-            var repoItem = new WinForms.ToolStripMenuItem("Pull DCS Window");
-            repoItem.Click += (_, _) => TryRepositionDcsWindow();
-            contextMenu.Items.Add(repoItem);
+            var pullItem = new WinForms.ToolStripMenuItem("Pull DCS Window");
+            pullItem.Click += (_, _) => TryRepositionDcsWindow();
+            contextMenu.Items.Add(pullItem);
 
             contextMenu.Items.Add(new WinForms.ToolStripSeparator());
 
@@ -934,7 +934,7 @@ namespace DCSExportManager
             var profile = GetActiveExportProfile();
             // This resolves the same target TryRepositionDcsWindow uses, only so its coordinates
             // can go in the status text.
-            if (profile == null || !GetDcsWindowTarget(profile, out int bx, out int by, out _, out _))
+            if (profile == null || !GetDcsWindowTarget(profile, out int targetX, out int targetY, out _, out _))
             {
                 TxtDcsRepoStatus.Text = "Generate an export profile first";
                 return;
@@ -944,7 +944,7 @@ namespace DCSExportManager
             TxtDcsRepoStatus.Text = result switch
             {
                 // In place counts as a pull, not as nothingness: the window is at slot 1.
-                PullResult.Moved or PullResult.InPlace => $"Pulled to ({bx}, {by})",
+                PullResult.Moved or PullResult.InPlace => $"Pulled to ({targetX}, {targetY})",
                 PullResult.NoWindow => "DCS window not found yet (or it's minimized)",
                 _ => "Couldn't move the DCS window. Is DCS running as administrator?"
             };
