@@ -199,7 +199,7 @@ namespace HangarControl.Views.HoneycombBravo
                 // A tombstone is written only when this device has no own entry and a parent holds
                 // a binding. Clearing without it would just fall back to the parent.
                 bool tombstone = existing == null && !blocksParent &&
-                    IsLedBlockedCandidateHasParent(ledStore, ledId);
+                    HasInheritedLedBinding(ledStore, ledId);
                 if (tombstone)
                     ledStore.ClearWithTombstone(_storeDeviceId, ledId);
                 else

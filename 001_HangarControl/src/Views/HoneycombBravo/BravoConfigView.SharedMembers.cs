@@ -140,7 +140,7 @@ namespace HangarControl.Views.HoneycombBravo
         {
             var store = new BravoLedBindingStore();
             var own = store.GetOwnBinding(_storeDeviceId, ledId);
-            return ClearHeader(own?.Cleared == true, own != null, IsLedBlockedCandidateHasParent(store, ledId));
+            return ClearHeader(own?.Cleared == true, own != null, HasInheritedLedBinding(store, ledId));
         }
 
         private void ClearAxisSlotSmart(int axisIndex)

@@ -460,7 +460,7 @@ namespace HangarControl.Views.HoneycombBravo
         }
 
         /// <summary>The parent-fallback candidates decide whether a LED layer element is an empty override.</summary>
-        private bool IsLedBlockedCandidateHasParent(BravoLedBindingStore ledStore, string ledId)
+        private bool HasInheritedLedBinding(BravoLedBindingStore ledStore, string ledId)
         {
             // Index 0 is skipped, so only parent candidates count. A parent entry that is itself
             // Cleared does not count as a parent binding. The element's own binding is not
@@ -468,8 +468,8 @@ namespace HangarControl.Views.HoneycombBravo
             var candidates = BuildLedScopedCandidates();
             for (int i = 1; i < candidates.Count; i++)
             {
-                var own = ledStore.GetOwnBinding(candidates[i], ledId);
-                if (own != null && !own.Cleared) return true;
+                var parentBinding = ledStore.GetOwnBinding(candidates[i], ledId);
+                if (parentBinding != null && !parentBinding.Cleared) return true;
             }
             return false;
         }
