@@ -175,8 +175,8 @@ namespace SimMonitor.Services
         public void EnsureInputEventsEnumerated(bool namesMissing)
         {
             if (_sc == null || _inputEventTcs != null) return;
-            bool never = _inputEventsListedUtc == DateTime.MinValue;
-            if (never || (namesMissing && DateTime.UtcNow - _inputEventsListedUtc > InputEventsMaxAge))
+            bool neverListed = _inputEventsListedUtc == DateTime.MinValue;
+            if (neverListed || (namesMissing && DateTime.UtcNow - _inputEventsListedUtc > InputEventsMaxAge))
                 _ = EnumerateInputEventsAsync(5000);
         }
 
