@@ -18,7 +18,7 @@ public static class GenerateCheck
     {
         var result = new GenerateCheckResult();
 
-        var active = profile.AircraftConfigs.SelectMany(ac => ac.Exports).ToList();
+        var allExports = profile.AircraftConfigs.SelectMany(ac => ac.Exports).ToList();
 
         // A MonitorSetup file with this profile's name that DCS Export Manager didn't write would be
         // overwritten by Generate.
@@ -26,7 +26,7 @@ public static class GenerateCheck
             result.Errors.Add($"Config/MonitorSetup already has a '{profile.ProfileName}.lua' that DCS Export Manager didn't make. Generate would overwrite it. Rename this export profile first.");
 
         // The Main View chip only matters when there is a flat screen in DCS — which a VR profile may not have.
-        bool vrNoMainView = profile.IsVrMode && !profile.VrKeepMainView && active.Count > 0;
+        bool vrNoMainView = profile.IsVrMode && !profile.VrKeepMainView && allExports.Count > 0;
 
         // Only a VR profile that has exports and doesn't keep the main view skips the size and
         // connection checks; a VR profile with no exports still needs a main view.
@@ -57,7 +57,7 @@ public static class GenerateCheck
         if (profile.IsTriple && !profile.IsVrMode)
             CheckTriple(profile, result);
 
-        var window = LuaGenerator.GetWindowBounds(profile, active);
+        var window = LuaGenerator.GetWindowBounds(profile, allExports);
 
         // DCS paints whatever an excluded monitor shows inside its window black, so exports on an
         // excluded monitor overlapping the DCS window render black. This is only a Warning, because a

@@ -108,7 +108,7 @@ public partial class AircraftExportsView : Page
         var monitor = _monitors[CmbMonitor.SelectedIndex];
         var config = p.AircraftConfigs.FirstOrDefault(a => a.AircraftId == Aircraft!.Id);
         if (config == null) p.AircraftConfigs.Add(config = new AircraftExportConfig { AircraftId = Aircraft!.Id });
-        var entry = config.Exports.FirstOrDefault(x2 => x2.DisplayId == d.Id);
+        var entry = config.Exports.FirstOrDefault(export => export.DisplayId == d.Id);
         if (entry == null) config.Exports.Add(entry = new ExportEntry { DisplayId = d.Id });
 
         entry.ViewportName = d.ViewportName;
