@@ -468,8 +468,8 @@ namespace HangarControl.Views.HoneycombBravo
             var candidates = BuildLedScopedCandidates();
             for (int i = 1; i < candidates.Count; i++)
             {
-                var parentBinding = ledStore.GetOwnBinding(candidates[i], ledId);
-                if (parentBinding != null && !parentBinding.Cleared) return true;
+                var inherited = ledStore.GetOwnBinding(candidates[i], ledId);
+                if (inherited != null && !inherited.Cleared) return true;
             }
             return false;
         }
