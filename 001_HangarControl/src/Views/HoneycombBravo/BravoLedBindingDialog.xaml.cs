@@ -32,14 +32,14 @@ namespace HangarControl.Views.HoneycombBravo
             var (inherited, _) = _store.ResolveBinding(_inheritFrom, ledId);
             if (own == null && inherited != null) TxtInherited.Text = "Inherited: " + Describe(inherited);
             else if (own?.Cleared == true) TxtInherited.Text = "Cleared here (dark even where inherited).";
-            Show(own is { Cleared: false } ? own : inherited);
+            ShowBinding(own is { Cleared: false } ? own : inherited);
         }
 
         internal static string Describe(BravoLedBinding b) => b.BindingType == LedBindingType.Button
             ? $"button {(int.TryParse(b.ButtonId, out var n) ? n + 1 : 0)}{(b.ToggleMode ? " (toggle)" : "")}"
             : b.Conditions is { Count: > 0 } ? $"{b.Conditions.Count} conditions ({b.Logic})" : $"{b.SimVar} {b.Condition} {b.ConditionValue}";
 
-        private void Show(BravoLedBinding? b)
+        private void ShowBinding(BravoLedBinding? b)
         {
             CmbType.SelectedIndex = b?.BindingType == LedBindingType.Button ? 1 : 0;
             TxtSimVar.Text = b?.SimVar ?? "";
