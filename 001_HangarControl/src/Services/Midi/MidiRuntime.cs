@@ -20,7 +20,7 @@ using HangarControl.Views.Midi;
 namespace HangarControl.Services.Midi
 {
     /// <summary>
-    /// Service that manages MIDI device opening and binding execution for MIDI_System v2.
+    /// Service that manages MIDI device opening and binding execution.
     /// Integrated with new MidiDeviceBindingsStore for structured device-type bindings.
     /// </summary>
     public sealed class MidiRuntime : IDisposable

@@ -47,7 +47,7 @@ public sealed class SimConnectService : IDisposable
     public static SimConnectService Instance { get; } = new();
 
     // === Connection state ===
-    // Soft disconnect grace (Phase 2.2)
+    // Soft disconnect grace
     private DateTime _lastDisconnectTime = DateTime.MinValue;
 
     // Grace period to hide short interrupts
@@ -381,7 +381,7 @@ public sealed class SimConnectService : IDisposable
                 return true;
             }
 
-            // SIMULATE GRACE PERIOD (Phase 2.2)
+            // SIMULATE GRACE PERIOD
             if (_lastReportedConnected)
             {
                 // We WERE connected, but now we are between "open" states
@@ -2592,7 +2592,7 @@ public sealed class SimConnectService : IDisposable
                 // connection.
                 _sc.OnRecvOpen += (_, __) =>
                 {
-                    // Soft Disconnect reset (Phase 2.2)
+                    // Soft Disconnect reset
                     _lastDisconnectTime = DateTime.MinValue;
                     _hasConnectedOnce = true;
 

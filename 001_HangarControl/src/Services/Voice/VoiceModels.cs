@@ -40,7 +40,7 @@ public sealed class VoiceSettings
     /// <summary>Model inference threads. 0 = the engine's own choice (processor count, capped).</summary>
     public int Threads { get; set; }
 
-    /// <summary>Whisper language code, e.g. "en", "it", "de". Single language only (v1).</summary>
+    /// <summary>Whisper language code, e.g. "en", "it", "de". Single language only.</summary>
     public string Language { get; set; } = "en";
 
     /// <summary>Command-fit score an utterance must reach to execute (0.5–0.95).</summary>
