@@ -131,7 +131,7 @@ namespace HangarControl.Services.SimConnect
             try
             {
                 // Generate unique IDs
-                var defId = (uint)Interlocked.Increment(ref _nextDefId);
+                var defId = Interlocked.Increment(ref _nextDefId);
                 // Request and definition share one number, so either ID in an answer identifies
                 // the subscription.
                 var reqId = defId; // Use same ID for both
@@ -923,7 +923,7 @@ namespace HangarControl.Services.SimConnect
                 // Register a write-capable definition if not already done for this variable
                 if (!_writeDefinitions.TryGetValue(writeKey, out var defId))
                 {
-                    defId = (uint)Interlocked.Increment(ref _nextWriteDefId);
+                    defId = Interlocked.Increment(ref _nextWriteDefId);
                     
                     // Register the definition under the connection lock
                     var registered = false;
