@@ -113,8 +113,7 @@ namespace HangarControl.Services.SimConnect
             try
             {
                 using var bridge = new HcLVarBridge();
-                var value = await bridge.GetNumberAsync(lvarName, 2000);
-                return value;
+                return await bridge.GetNumberAsync(lvarName, 2000);
             }
             catch (Exception ex)
             {
@@ -161,8 +160,7 @@ namespace HangarControl.Services.SimConnect
             try
             {
                 using var bridge = new HcLVarBridge();
-                var value = await bridge.GetBVarAsync(bvarName, 2000);
-                return value;
+                return await bridge.GetBVarAsync(bvarName, 2000);
             }
             catch (Exception ex)
             {

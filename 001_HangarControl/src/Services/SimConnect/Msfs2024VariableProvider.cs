@@ -112,8 +112,7 @@ namespace HangarControl.Services.SimConnect
             try
             {
                 using var bridge = new HcLVarBridge();
-                var value = await bridge.GetNumberAsync(lvarName, 2000);
-                return value;
+                return await bridge.GetNumberAsync(lvarName, 2000);
             }
             catch (Exception ex)
             {
@@ -160,8 +159,7 @@ namespace HangarControl.Services.SimConnect
             try
             {
                 using var bridge = new HcLVarBridge();
-                var value = await bridge.GetBVarAsync(bvarName, 2000);
-                return value;
+                return await bridge.GetBVarAsync(bvarName, 2000);
             }
             catch (Exception ex)
             {

@@ -247,8 +247,7 @@ namespace HangarControl.Services.VJoy
             try
             {
                 VJoyNative.SetButton(_vjoy, pressed, deviceId, buttonNumber);
-                string moduleId = MODULE_ID;
-                HcLog.Trace(moduleId, $"[VJoyService] Device {deviceId} Button {buttonNumber} {(pressed ? "PRESSED" : "RELEASED")}");
+                HcLog.Trace(MODULE_ID, $"[VJoyService] Device {deviceId} Button {buttonNumber} {(pressed ? "PRESSED" : "RELEASED")}");
             }
             catch (Exception ex)
             {
@@ -369,8 +368,7 @@ namespace HangarControl.Services.VJoy
             try
             {
                 VJoyNative.SetAxis(_vjoy, value, deviceId, (int)axisUsage);
-                string moduleId = MODULE_ID;
-                HcLog.Trace(moduleId, $"[VJoyService] Device {deviceId} Axis {axisUsage} = {value}");
+                HcLog.Trace(MODULE_ID, $"[VJoyService] Device {deviceId} Axis {axisUsage} = {value}");
             }
             catch (Exception ex)
             {
@@ -493,8 +491,7 @@ namespace HangarControl.Services.VJoy
             }
             catch (Exception ex)
             {
-                string moduleId = MODULE_ID;
-                HcLog.Trace(moduleId, $"[VJoyService] Error getting device {deviceId} info: {ex.Message}");
+                HcLog.Trace(MODULE_ID, $"[VJoyService] Error getting device {deviceId} info: {ex.Message}");
             }
 
             return info;
@@ -521,13 +518,11 @@ namespace HangarControl.Services.VJoy
                 try
                 {
                     VJoyNative.Relinquish(_vjoy, deviceId);
-                    string moduleId = MODULE_ID;
-                    HcLog.Trace(moduleId, $"[VJoyService] Released vJoy device {deviceId}");
+                    HcLog.Trace(MODULE_ID, $"[VJoyService] Released vJoy device {deviceId}");
                 }
                 catch (Exception ex)
                 {
-                    string moduleId = MODULE_ID;
-                    HcLog.Trace(moduleId, $"[VJoyService] Error releasing device {deviceId}: {ex.Message}");
+                    HcLog.Trace(MODULE_ID, $"[VJoyService] Error releasing device {deviceId}: {ex.Message}");
                 }
             }
 
@@ -603,8 +598,7 @@ namespace HangarControl.Services.VJoy
             {
                 _driverAvailable = false;
                 _vjoy = null;
-                string moduleId = MODULE_ID;
-                HcLog.Trace(moduleId, $"[VJoyService] vJoy not available: {ex.Message}");
+                HcLog.Trace(MODULE_ID, $"[VJoyService] vJoy not available: {ex.Message}");
                 _logger?.LogVerbose(MODULE_ID, "VJOY-003", "vJoy DLLs not found. vJoy integration disabled.");
             }
         }
