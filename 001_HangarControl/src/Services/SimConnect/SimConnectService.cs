@@ -3730,7 +3730,7 @@ public sealed class SimConnectService : IDisposable
         /// <summary>
         /// Must equal PMDG_DATA_SIZE and the size given in AddToClientDataDefinition.
         /// </summary>
-        public fixed byte Data[916];
+        public fixed byte Data[PMDG_DATA_SIZE];
     }
 
     public sealed class Pmdg737ClientData
