@@ -1168,11 +1168,11 @@ namespace HangarControl.Services.Midi
                 return;
             }
 
-            int bankCount2 = _bankCounts.TryGetValue(deviceId, out var bc) ? bc : 1;
+            int bankCount = _bankCounts.TryGetValue(deviceId, out var bc) ? bc : 1;
 
             // Every bank is searched, not just the current one, so a bank button works from
             // whichever bank is active. The lowest bank that has a bank action wins.
-            for (int bank = 0; bank < bankCount2; bank++)
+            for (int bank = 0; bank < bankCount; bank++)
             {
                 var bankKey = $"{deviceId}|{bank}|{controlId}|press";
                 if (!_deviceBindings.TryGetValue(bankKey, out var bnd)) continue;
