@@ -120,7 +120,7 @@ namespace HangarControl.Services
                 _logger?.LogWarning(MODULE_ID, "GIR-W103", $"Stream Deck key config repush failed: {ex.Message}");
             }
 
-            // v2: resolve profile-level messages
+            // Resolve profile-level messages
             try { ProfileNetworkMessages.OnProfileActivated(profileId, false); }
             catch (Exception ex) { _logger?.LogWarning(MODULE_ID, "GIR-W105", $"Profile network messages failed: {ex.Message}"); }
             // Voice is only switched while the runtime is running. When stopped, Start later calls
@@ -190,7 +190,7 @@ namespace HangarControl.Services
                 // rely on the runtime being marked as running.
                 _running = true;
 
-                // v2: profile-level messages on start
+                // Profile-level messages on start
                 try { ProfileNetworkMessages.OnProfileActivated(_activeProfileId, true); }
                 catch (Exception ex) { _logger?.LogWarning(MODULE_ID, "GIR-W106", $"Profile network messages on start failed: {ex.Message}"); }
 
@@ -533,7 +533,7 @@ namespace HangarControl.Services
             Stop();
         }
 
-        // helper to expose active sessions (v1: GetActiveBindings)
+        // helper to expose active sessions
         public static List<(Guid deviceId, string name)> GetActiveSessions()
         {
             var list = new List<(Guid deviceId, string name)>();
