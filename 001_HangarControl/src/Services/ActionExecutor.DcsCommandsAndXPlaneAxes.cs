@@ -29,8 +29,7 @@ namespace HangarControl.Services
                 // GATE: a command must NOT reach DCS when DCS output is not allowed.
                 if (!Services.ServiceGate.IsDcsOutputAllowed)
                 {
-                    const string gateMod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(gateMod, 
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, 
                         $"[AE] DCS not enabled, skipping: {commandId}");
                     LogDcsSkip("cmd-gate", "ACTEX-W530",
                         $"DCS command '{commandId}' was ignored because DCS output is switched off. " +
@@ -44,8 +43,7 @@ namespace HangarControl.Services
                 var dcs = DcsControlService.Instance;
                 if (!dcs.IsConnected)
                 {
-                    const string gateMod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(gateMod,
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                         $"[AE] DCS not connected, skipping: {commandId}");
                     LogDcsSkip("cmd-conn", "ACTEX-W531",
                         $"DCS command '{commandId}' was ignored because HangarControl is not connected to DCS. " +
@@ -78,8 +76,7 @@ namespace HangarControl.Services
                 {
                     var iCmdName = commandId.Substring("ICMD:".Length);
                     var iCmdVal = data.HasValue ? (float)data.Value : 0f;
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod, 
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, 
                         $"[AE] DCS iCommand: name={iCmdName} val={iCmdVal}");
                     // A non-zero Data is sent as the press value. An explicit Data of 0 sends a
                     // null press value, and because Data is present the library fallback below is
@@ -114,8 +111,7 @@ namespace HangarControl.Services
                     if (univ != null)
                     {
                         var dval = data.HasValue ? data.Value.ToString() : "(none)";
-                        const string mod = MODULE_ID;
-                        HangarControl.Diagnostics.Services.HcLog.Trace(mod,
+                        HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                             $"[AE] DCS LoSetCommand (button/universal): cmd={univ.CommandCode} val={dval}");
                         SendLoSetButton(dcs, univ.CommandCode, data);
                         _logger?.LogVerbose(MODULE_ID, "ACTEX-DCS522",
@@ -151,8 +147,7 @@ namespace HangarControl.Services
                     if (int.TryParse(commandId.Substring(6), out int code) && code > 0)
                     {
                         var dval = data.HasValue ? data.Value.ToString() : "(none)";
-                        const string mod = MODULE_ID;
-                        HangarControl.Diagnostics.Services.HcLog.Trace(mod,
+                        HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                             $"[AE] DCS LoSetCommand (button): cmd={code} val={dval}");
                         SendLoSetButton(dcs, code, data);
                         _logger?.LogVerbose(MODULE_ID, "ACTEX-DCS522",
@@ -169,8 +164,7 @@ namespace HangarControl.Services
                 // require a reported aircraft. The prefixed forms above return before this check.
                 if (string.IsNullOrEmpty(acName))
                 {
-                    const string gateMod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(gateMod,
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                         $"[AE] DCS no aircraft loaded, skipping: {commandId}");
                     LogDcsSkip("cmd-noac", "ACTEX-W532",
                         $"DCS command '{commandId}' was ignored because DCS has not reported an aircraft yet. " +
@@ -184,8 +178,7 @@ namespace HangarControl.Services
                 if (cmd == null)
                 {
                     _logger?.LogWarning(MODULE_ID, "ACTEX-W520", $"DCS command not found: {commandId} for aircraft {acName}");
-                    const string gateMod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(gateMod, $"[AE] DCS command not found: {commandId} for {acName}");
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[AE] DCS command not found: {commandId} for {acName}");
                     return;
                 }
 
@@ -206,8 +199,7 @@ namespace HangarControl.Services
                     // The sign comes from PressValue and the magnitude from |Data|. For example,
                     // PressValue -1 with Data 0.5 sends -0.5. A PressValue of 0 makes Math.Sign
                     // return 0, so a non-zero Data then sends 0.
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod,
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                         $"[AE] DCS held turn (Relative ignored): {cmd.DisplayName} dev={cmd.DeviceId} " +
                         $"code={cmd.CommandCode} -> val={val}");
                 }
@@ -220,8 +212,7 @@ namespace HangarControl.Services
                     val = ApplyDcsRelative(acName, cmd.DeviceId, cmd.CommandCode, rel,
                                            spec.DcsRelativeMin, spec.DcsRelativeMax,
                                            spec.DcsRelativeWrap);
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod,
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID,
                         $"[AE] DCS relative: {cmd.DisplayName} dev={cmd.DeviceId} " +
                         $"code={cmd.CommandCode} step={rel} -> val={val}");
                 }
@@ -231,8 +222,7 @@ namespace HangarControl.Services
                     // This braced block is not part of the else above, so it runs after every
                     // branch of the if/else chain. The relative, held-turn and plain paths all
                     // send through here.
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod, $"[AE] DCS sending: {cmd.DisplayName} dev={cmd.DeviceId} code={cmd.CommandCode} val={val}");
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[AE] DCS sending: {cmd.DisplayName} dev={cmd.DeviceId} code={cmd.CommandCode} val={val}");
                     dcs.SendCommand(cmd.DeviceId, cmd.CommandCode, val);
                     _logger?.LogVerbose(MODULE_ID, "ACTEX-DCS520",
                         $"DCS command sent: {commandId} -> dev={cmd.DeviceId} code={cmd.CommandCode} val={val}");
@@ -275,14 +265,12 @@ namespace HangarControl.Services
             {
                 if (string.IsNullOrWhiteSpace(dataRefName))
                 {
-                    const string debugMod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(debugMod, "[AE] SendXPlaneAxisValue called with EMPTY dataRefName!");
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, "[AE] SendXPlaneAxisValue called with EMPTY dataRefName!");
                     return;
                 }
 
                 // Extra diagnostics for X-Plane axis sending
-                const string diag = MODULE_ID;
-                HangarControl.Diagnostics.Services.HcLog.Trace(diag, 
+                HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, 
                     $"[AE] SendXPlaneAxisValue ENTRY: dataRef={dataRefName}, value={normalized01:F4}, " +
                     $"IsXPlaneEnabled={ServiceGate.IsXPlaneEnabled}, " +
                     $"SimType={ServiceGate.ActiveSimulatorType}");
@@ -291,8 +279,7 @@ namespace HangarControl.Services
                 {
                     _logger?.LogWarning(MODULE_ID, "ACTEX-W552",
                         "X-Plane axis blocked: ServiceGate.IsXPlaneEnabled=false. Check profile simulator type!");
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod, $"[AE] ERROR: X-Plane axis BLOCKED - IsXPlaneEnabled=false, SimType={ServiceGate.ActiveSimulatorType}");
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[AE] ERROR: X-Plane axis BLOCKED - IsXPlaneEnabled=false, SimType={ServiceGate.ActiveSimulatorType}");
                     return;
                 }
 
@@ -329,8 +316,7 @@ namespace HangarControl.Services
                     _logger?.LogWarning(MODULE_ID, "ACTEX-W553",
                         "X-Plane axis (ranged) blocked: ServiceGate.IsXPlaneEnabled=false. " +
                         $"SimType={ServiceGate.ActiveSimulatorType}");
-                    const string mod = MODULE_ID;
-                    HangarControl.Diagnostics.Services.HcLog.Trace(mod, $"[AE] ERROR: X-Plane ranged axis BLOCKED - IsXPlaneEnabled=false, SimType={ServiceGate.ActiveSimulatorType}");
+                    HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[AE] ERROR: X-Plane ranged axis BLOCKED - IsXPlaneEnabled=false, SimType={ServiceGate.ActiveSimulatorType}");
                     return;
                 }
 
@@ -351,8 +337,7 @@ namespace HangarControl.Services
 
                 _logger?.LogVerbose(MODULE_ID, "ACTEX-553",
                     $"X-Plane Axis with range: {dataRefName} [{fromPercent}%-{toPercent}%] value={value01:F4}");
-                const string diag = MODULE_ID;
-                HangarControl.Diagnostics.Services.HcLog.Trace(diag, $"[AE] X-Plane axis stream (ranged): {dataRefName} = {value01:F4}");
+                HangarControl.Diagnostics.Services.HcLog.Trace(MODULE_ID, $"[AE] X-Plane axis stream (ranged): {dataRefName} = {value01:F4}");
                 XPlane.XPlaneService.SendDataRef(dataRefName, value01);
             }
             catch (Exception ex)

@@ -52,17 +52,11 @@ public sealed partial class GlobalInputRuntime : IDisposable
                     // The returned task is not awaited, so this catch sees only exceptions raised
                     // before the call returns.
                     HangarControl.Services.SimConnect.SimConnectService.Instance.SimVarReader.SubscribeAsync(simVar, unit);
-                    {
-                        var logModule = MODULE_ID;
-                        HcLog.Trace(logModule, $"[Session] Pre-subscribed to A:Var: {simVar} ({unit})");
-                    }
+                    HcLog.Trace(MODULE_ID, $"[Session] Pre-subscribed to A:Var: {simVar} ({unit})");
                 }
                 catch (Exception ex)
                 {
-                    {
-                        var logModule = MODULE_ID;
-                        HcLog.Trace(logModule, $"[Session] Failed to pre-subscribe {simVar}: {ex.Message}");
-                    }
+                    HcLog.Trace(MODULE_ID, $"[Session] Failed to pre-subscribe {simVar}: {ex.Message}");
                 }
             }
 
@@ -74,24 +68,17 @@ public sealed partial class GlobalInputRuntime : IDisposable
                     // makes Wait return false without throwing, so the trace below is written
                     // either way. Task faults arrive here as AggregateException.
                     HangarControl.Services.SimConnect.SimConnectService.Instance.SimVarReader.RequestUpdateAllAsync().Wait(HeldChordSafetyMs);
-                    {
-                        var logModule = MODULE_ID;
-                        HcLog.Trace(logModule, $"[Session] Requested immediate update for {simVars.Count} A:Vars");
-                    }
+                    HcLog.Trace(MODULE_ID, $"[Session] Requested immediate update for {simVars.Count} A:Vars");
                 }
                 catch (Exception ex)
                 {
-                    {
-                        var logModule = MODULE_ID;
-                        HcLog.Trace(logModule, $"[Session] Failed to request A:Var update: {ex.Message}");
-                    }
+                    HcLog.Trace(MODULE_ID, $"[Session] Failed to request A:Var update: {ex.Message}");
                 }
             }
 
             if (simVars.Count > 0)
             {
-                var logModule = MODULE_ID;
-                HcLog.Trace(logModule, $"[Session] Pre-subscribed to {simVars.Count} A:Vars for device {_deviceId}");
+                HcLog.Trace(MODULE_ID, $"[Session] Pre-subscribed to {simVars.Count} A:Vars for device {_deviceId}");
             }
         }
 
@@ -131,7 +118,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
             try { passes = EvaluateConditionRecursive(gate, _deviceId); }
             catch (Exception ex)
             {
-                { var logModule = MODULE_ID; HcLog.Trace(logModule, $"[GIR-GATE] Button {buttonIndex} {pressType}: evaluation error {ex.Message}"); }
+                HcLog.Trace(MODULE_ID, $"[GIR-GATE] Button {buttonIndex} {pressType}: evaluation error {ex.Message}");
                 // A condition that throws blocks the action instead of firing it.
                 passes = false;
             }
@@ -284,10 +271,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
             if (ShouldThrottle(key, nowTicks))
                 return;
 
-            {
-                var logModule = MODULE_ID;
-                HcLog.Trace(logModule, $"[EXEC] Device={_deviceId:D}, Event={spec.SimEvent}, Data={spec.SimData}, Profile={_activeProfileId:D}, Kind={spec.Kind}, Key={key}");
-            }
+            HcLog.Trace(MODULE_ID, $"[EXEC] Device={_deviceId:D}, Event={spec.SimEvent}, Data={spec.SimData}, Profile={_activeProfileId:D}, Kind={spec.Kind}, Key={key}");
 
             // When the vJoy hold takes the press, nothing is executed and no DCS release is armed.
             if (dcsTrackButton >= 0 && TryHoldVJoy(spec, dcsTrackButton))
@@ -339,12 +323,12 @@ public sealed partial class GlobalInputRuntime : IDisposable
                     if (!dcsService.IsConnected || string.IsNullOrEmpty(dcsService.CurrentAircraft))
                         return;
 
-                    { var logModule = MODULE_ID; HcLog.Trace(logModule, $"[GIR] DCS auto-release: {commandId}"); }
+                    HcLog.Trace(MODULE_ID, $"[GIR] DCS auto-release: {commandId}");
                     ActionExecutor.TrySendDcsRelease(commandId);
                 }
                 catch (Exception ex)
                 {
-                    { var logModule = MODULE_ID; HcLog.Trace(logModule, $"[GIR] DCS auto-release error: {ex.Message}"); }
+                    HcLog.Trace(MODULE_ID, $"[GIR] DCS auto-release error: {ex.Message}");
                 }
             });
         }

@@ -462,8 +462,7 @@ public sealed partial class GlobalInputRuntime
 
                 if (inRegion && !wasEngaged)
                 {
-                    var trace = MODULE_ID;
-                    HcLog.Trace(trace, $"[GIR-RT] Axis[{axisIndex}] ENTERING reverse zone at {pct:F1}%");
+                    HcLog.Trace(MODULE_ID, $"[GIR-RT] Axis[{axisIndex}] ENTERING reverse zone at {pct:F1}%");
                     // The engaged set is updated before the engage or disengage call, which is not
                     // awaited, so the next poll does not repeat the transition.
                     _reverseEngagedAxes.Add(axisIndex);
@@ -471,8 +470,7 @@ public sealed partial class GlobalInputRuntime
                 }
                 else if (!inRegion && wasEngaged)
                 {
-                    var trace2 = MODULE_ID;
-                    HcLog.Trace(trace2, $"[GIR-RT] Axis[{axisIndex}] LEAVING reverse zone at {pct:F1}%");
+                    HcLog.Trace(MODULE_ID, $"[GIR-RT] Axis[{axisIndex}] LEAVING reverse zone at {pct:F1}%");
                     _reverseEngagedAxes.Remove(axisIndex);
                     HangarControl.Services.ControlBindings.ReverseThrustRuntime.DisengageAsync(profile, reverserKey);
                 }
