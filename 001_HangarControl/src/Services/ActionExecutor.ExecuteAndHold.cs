@@ -29,12 +29,12 @@ public static partial class ActionExecutor
         if (spec?.ChainedActions == null || spec.ChainedActions.Count == 0) return;
         if (run == null) return;
 
-        if (_chainDepth.Value >= 8)
+        if (_chainDepth.Value >= MaxChainDepth)
         {
             // A cycle (A -> B -> A) must not overflow the stack. Drop the rest
             // of this chain; the parent action has already fired.
             _logger?.LogWarning(MODULE_ID, "ACTEX-451",
-                $"Chained action depth limit ({8}) reached - remaining chain skipped");
+                $"Chained action depth limit ({MaxChainDepth}) reached - remaining chain skipped");
             return;
         }
 

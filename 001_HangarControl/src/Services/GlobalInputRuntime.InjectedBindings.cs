@@ -66,9 +66,9 @@ namespace HangarControl.Services
                 bool hasHold    = holdSpec    != null || SlotHasSequence(binding, bt, "Hold");
                 bool hasRelease = releaseSpec != null || SlotHasSequence(binding, bt, "Release");
 
-                int longMin     = (bt.GetProperty("LongPressMinMs")?.GetValue(binding)  as int?) ?? 500;
+                int longMin     = (bt.GetProperty("LongPressMinMs")?.GetValue(binding)  as int?) ?? LongPressMs;
                 int dtWindow    = (bt.GetProperty("DoubleTapWindowMs")?.GetValue(binding) as int?) ?? 300;
-                int holdRepeat  = (bt.GetProperty("HoldRepeatMs")?.GetValue(binding)    as int?) ?? 50;
+                int holdRepeat  = (bt.GetProperty("HoldRepeatMs")?.GetValue(binding)    as int?) ?? ShortBurstMs;
                 bool holdContinuous = (bt.GetProperty("HoldContinuous")?.GetValue(binding) as bool?) ?? true;
 
                 // Keyboard-hold and DCS timed-pulse holds fire Short on press instead of waiting
@@ -151,7 +151,7 @@ namespace HangarControl.Services
                                 }
                                 // Continuous hold ticks every 32 ms. Otherwise holdRepeat is used,
                                 // or 50 ms when it is zero or less, and never less than 10 ms.
-                                int holdIntervalMs = holdContinuous ? 32 : (holdRepeat > 0 ? holdRepeat : 50);
+                                int holdIntervalMs = holdContinuous ? ContinuousHoldMs : (holdRepeat > 0 ? holdRepeat : ShortBurstMs);
                                 // For example, with holdAfterShort and the defaults, the first
                                 // tick comes at 500 ms and later ticks every 32 ms (continuous) or
                                 // every holdRepeat ms.

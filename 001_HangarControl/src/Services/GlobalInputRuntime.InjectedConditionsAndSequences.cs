@@ -503,7 +503,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
                         ActionExecutor.ExecuteChainOnly(action);
                         // Keyboard steps are held for HoldMs, capped at 60000 ms, or tapped for 50
                         // ms when HoldMs is 0 or less.
-                        Thread.Sleep(step.HoldMs > 0 ? Math.Min(step.HoldMs, 60000) : 50);
+                        Thread.Sleep(step.HoldMs > 0 ? Math.Min(step.HoldMs, 60000) : ShortBurstMs);
                         try { KeyboardSender.ReleaseChord(action.KeyboardChord); } catch { }
                         continue;
                     }

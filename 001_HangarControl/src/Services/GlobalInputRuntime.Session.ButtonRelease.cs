@@ -80,7 +80,7 @@ public sealed partial class GlobalInputRuntime : IDisposable
                 frt.EvaluateHardwareTriggersWithState(_deviceId, i, "Hold", false);
                 // This flag trigger uses a fixed 500 ms and does not depend on the binding's long
                 // threshold computed below.
-                if (durMs >= 500)
+                if (durMs >= LongPressMs)
                     frt.EvaluateHardwareTriggers(_deviceId, i, "LongPress");
             }
             catch (Exception ex) { HcLog.Trace(MODULE_ID, $"[FLAG] Error evaluating release triggers for button {i}: {ex.Message}"); }

@@ -378,7 +378,7 @@ namespace HangarControl.Services
 
             // This is reached only after every step has run. The repeat interval is 32 ms when
             // continuous, otherwise HoldRepeatMs, or 50 ms when that is not positive.
-            _nextRepeatTicks[i] = nowTicks + GlobalInputRuntime.MsToTicks(binding.HoldContinuous ? 32 : (binding.HoldRepeatMs > 0 ? binding.HoldRepeatMs : 50));
+            _nextRepeatTicks[i] = nowTicks + GlobalInputRuntime.MsToTicks(binding.HoldContinuous ? ContinuousHoldMs : (binding.HoldRepeatMs > 0 ? binding.HoldRepeatMs : ShortBurstMs));
         }           
         
             private void ClearIgnoredButtonState(int i)

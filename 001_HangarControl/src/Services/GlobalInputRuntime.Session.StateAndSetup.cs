@@ -115,7 +115,7 @@ namespace HangarControl.Services
             /// arrays.
             /// </summary>
             private readonly ThrottleEntry[] _throttleCache = new ThrottleEntry[256];
-            private readonly long _shortBurstTicksConst = MsToTicks(50);
+            private readonly long _shortBurstTicksConst = MsToTicks(ShortBurstMs);
             private readonly long _longBurstTicksConst = MsToTicks(180);
             private readonly long _pressDebounceTicks = MsToTicks(30);
             private readonly long _releaseDebounceTicks = MsToTicks(80);
