@@ -403,27 +403,27 @@ namespace HangarControl.Services
                 var aircraft = svc.CurrentAircraft;
                 if (string.IsNullOrEmpty(aircraft)) return;
 
-                var action2 = AircraftLibraryService.Instance.GetCommand(aircraft, commandId);
-                if (action2 == null) return;
+                var command = AircraftLibraryService.Instance.GetCommand(aircraft, commandId);
+                if (command == null) return;
                 // ReleaseValue == NaN means this command has no release event
-                if (float.IsNaN(action2.ReleaseValue))
+                if (float.IsNaN(command.ReleaseValue))
                 {
-                    HcLog.Trace(MODULE_ID, $"[AE] DCS release skipped (no release configured): {action2.DisplayName}");
+                    HcLog.Trace(MODULE_ID, $"[AE] DCS release skipped (no release configured): {command.DisplayName}");
                     return;
                 }
-                if (action2.IsRelativeKnob())
+                if (command.IsRelativeKnob())
                 {
-                    HcLog.Trace(MODULE_ID, $"[AE] DCS release skipped (relative knob): {action2.DisplayName}");
+                    HcLog.Trace(MODULE_ID, $"[AE] DCS release skipped (relative knob): {command.DisplayName}");
                     return;
                 }
 
                 // A ReleaseCommandCode of 0 means the release reuses the press code, with
                 // ReleaseValue as the only difference.
-                var releaseCode = action2.ReleaseCommandCode != 0 ? action2.ReleaseCommandCode : action2.CommandCode;
-                HcLog.Trace(MODULE_ID, $"[AE] DCS release: {action2.DisplayName} dev={action2.DeviceId} code={releaseCode} val={action2.ReleaseValue}");
-                svc.SendCommand(action2.DeviceId, releaseCode, action2.ReleaseValue);
+                var releaseCode = command.ReleaseCommandCode != 0 ? command.ReleaseCommandCode : command.CommandCode;
+                HcLog.Trace(MODULE_ID, $"[AE] DCS release: {command.DisplayName} dev={command.DeviceId} code={releaseCode} val={command.ReleaseValue}");
+                svc.SendCommand(command.DeviceId, releaseCode, command.ReleaseValue);
                 _logger?.LogVerbose(MODULE_ID, "ACTEX-DCS521",
-                    $"DCS release sent: {commandId} -> dev={action2.DeviceId} code={releaseCode} val={action2.ReleaseValue}");
+                    $"DCS release sent: {commandId} -> dev={command.DeviceId} code={releaseCode} val={command.ReleaseValue}");
             }
             catch (Exception ex)
             {

@@ -162,12 +162,12 @@ public static partial class ActionExecutor
                     var instance = pi?.GetValue(null);
                     if (instance is not null)
                     {
-                        var mi2 = type.GetMethod("SendEvent", BindingFlags.Public | BindingFlags.Instance)
+                        var instanceMethod = type.GetMethod("SendEvent", BindingFlags.Public | BindingFlags.Instance)
                                   ?? type.GetMethod("SendSimEvent", BindingFlags.Public | BindingFlags.Instance);
-                        if (mi2 is not null)
+                        if (instanceMethod is not null)
                         {
-                            s_simFallback = (name, val) => TryInvoke(mi2, instance, name, val);
-                            _logger?.LogVerbose(MODULE_ID, "ACTEX-702", $"Resolved instance sender: {type.FullName}.{mi2.Name}");
+                            s_simFallback = (name, val) => TryInvoke(instanceMethod, instance, name, val);
+                            _logger?.LogVerbose(MODULE_ID, "ACTEX-702", $"Resolved instance sender: {type.FullName}.{instanceMethod.Name}");
                             return;
                         }
                     }

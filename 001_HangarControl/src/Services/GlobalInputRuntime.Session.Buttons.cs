@@ -291,7 +291,7 @@ namespace HangarControl.Services
                             if (cb != null && (cb.Short != null || cb.ShortActionMode != ShortActionModeKind.Normal))
                             {
                                 int pulses = Math.Abs(_burstsScratch[i]);
-                                int count2 = Math.Max(1, pulses / 2);
+                                int pressCount = Math.Max(1, pulses / 2);
                                 // A single pulsed DCS command is executed directly through ActionExecutor;
                                 // everything else runs a press/release cycle per pulse.
                                 bool singleDcs = cb.ShortActionMode == ShortActionModeKind.Normal
@@ -299,11 +299,11 @@ namespace HangarControl.Services
                                     && cb.Short.Kind == ButtonBindingStore.ActionKind.DcsCommand
                                     && !string.IsNullOrWhiteSpace(cb.Short.SimEvent)
                                     && cb.Short.DcsPulse;
-                                using var _burst = ApBugBurst.Repeat(count2);
+                                using var _burst = ApBugBurst.Repeat(pressCount);
                                 bool wasRepeat = this._accelRepeat;
                                 try
                                 {
-                                for (int p = 0; p < count2; p++)
+                                for (int p = 0; p < pressCount; p++)
                                 {
                                     // Every pulse after the first counts as a repeat. The caller's
                                     // flag is restored in the finally block even if an action
@@ -546,13 +546,13 @@ namespace HangarControl.Services
                 }
                 // Other actions are re-evaluated and executed once per step; every step after the
                 // first counts as an acceleration repeat.
-                using var _burst2 = ApBugBurst.Repeat(count);
-                var wasRepeat2 = this._accelRepeat;
+                using var _burst = ApBugBurst.Repeat(count);
+                var wasRepeat = this._accelRepeat;
                 try
                 {
                 for (int p = 0; p < count; p++)
                 {
-                    this._accelRepeat = wasRepeat2 || p > 0;
+                    this._accelRepeat = wasRepeat || p > 0;
                     // Only the first step of a burst carries the click flag. Both flags are reset
                     // in the finally block.
                     this._encoderClickFire = exact1PpdClickFire && p == 0;
@@ -560,7 +560,7 @@ namespace HangarControl.Services
                     if (spec != null) ExecuteSimDebounced(spec, nowTicks);
                 }
                 }
-                finally { this._accelRepeat = wasRepeat2; this._encoderClickFire = false; }
+                finally { this._accelRepeat = wasRepeat; this._encoderClickFire = false; }
             }
             private void NoteCountedPresses(int i, int count, long nowTicks)
             {

@@ -453,8 +453,8 @@ namespace HangarControl.Services
                         }
                     }
                     // This lookup is only used for the trace line.
-                    var _profileLookup = ScopedIds.ForDevice(activeProfileId, _bindingKey);
-                    HcLog.Trace(MODULE_ID, $@"[GIR] Button {i}: NO BINDING for device={_deviceId}, bindingKey={_bindingKey}, scopedId={_profileLookup}, profile={activeProfileId}");
+                    var scopedId = ScopedIds.ForDevice(activeProfileId, _bindingKey);
+                    HcLog.Trace(MODULE_ID, $@"[GIR] Button {i}: NO BINDING for device={_deviceId}, bindingKey={_bindingKey}, scopedId={scopedId}, profile={activeProfileId}");
                     _prev[i] = now;
 
                     return;

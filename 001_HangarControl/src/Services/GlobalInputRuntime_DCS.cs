@@ -69,10 +69,10 @@ namespace HangarControl.Services
                     // The toggle phase shares this key with the ShortStep and legacy Step
                     // counters, so switching modes carries the stored value over.
                     string sKey = $"{deviceId:D}|{buttonIndex}";
-                    if (!_injectedStepIndex.TryGetValue(sKey, out int tCur)) tCur = 0;
+                    if (!_injectedStepIndex.TryGetValue(sKey, out int phase)) phase = 0;
                     // Taking the value mod 2 absorbs a counter left by stepped mode. For example,
                     // a stored 2 gives 0, so the ON side is used.
-                    int active = tCur % 2;
+                    int active = phase % 2;
                     var seq = active == 0 ? onSeq : offSeq;
 
                     if (seq != null && seq.Count > 0)
@@ -82,21 +82,21 @@ namespace HangarControl.Services
                         // The phase only advances when the sequence reports that it fired, so a
                         // failed fire retries the same side on the next press.
                         if (FireInjectedSequence(seq, $"{deviceId:D}|{buttonIndex}|Short"))
-                            _injectedStepIndex[sKey] = (tCur + 1) % 2;
+                            _injectedStepIndex[sKey] = (phase + 1) % 2;
                     }
                     else
                     {
                         // An empty side still flips the phase before the fallback runs. The
                         // fallback then uses ShortStep[0] for ON and ShortStep[1] for OFF.
-                        _injectedStepIndex[sKey] = (tCur + 1) % 2;
-                        var tAct = bt.GetProperty("ShortStep")
+                        _injectedStepIndex[sKey] = (phase + 1) % 2;
+                        var shortSteps = bt.GetProperty("ShortStep")
                                      ?.GetValue(binding)
                                      as System.Collections.Generic.List<ButtonBindingStore.ActionSpec>;
-                        if (tAct != null && active < tAct.Count && tAct[active] != null)
+                        if (shortSteps != null && active < shortSteps.Count && shortSteps[active] != null)
                         {
                             Trace(MODULE_ID, $"[GIR-INJECT] Toggle {(active == 0 ? "ON" : "OFF")} single action fallback");
                             var resolvedFallback = ResolveInjectedConditional(
-                                tAct[active], deviceId,
+                                shortSteps[active], deviceId,
                                 $"{deviceId:D}|{buttonIndex}");
                             if (resolvedFallback != null)
                             {
@@ -251,17 +251,17 @@ namespace HangarControl.Services
                 {
                     // Unlike Short, a slot toggle has no single-action fallback. An empty side
                     // only flips the phase.
-                    if (!_injectedStepIndex.TryGetValue(slotKey, out int tCur)) tCur = 0;
-                    var seq = tCur % 2 == 0 ? onSeq : offSeq;
+                    if (!_injectedStepIndex.TryGetValue(slotKey, out int phase)) phase = 0;
+                    var seq = phase % 2 == 0 ? onSeq : offSeq;
 
                     if (seq != null && seq.Count > 0)
                     {
                         if (FireInjectedSequence(seq, slotKey))
-                            _injectedStepIndex[slotKey] = (tCur + 1) % 2;
+                            _injectedStepIndex[slotKey] = (phase + 1) % 2;
                     }
                     else
                     {
-                        _injectedStepIndex[slotKey] = (tCur + 1) % 2;
+                        _injectedStepIndex[slotKey] = (phase + 1) % 2;
                     }
                     return true;
                 }
