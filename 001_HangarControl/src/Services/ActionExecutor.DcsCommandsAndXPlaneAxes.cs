@@ -81,8 +81,7 @@ namespace HangarControl.Services
                     // A non-zero Data is sent as the press value. An explicit Data of 0 sends a
                     // null press value, and because Data is present the library fallback below is
                     // skipped.
-                    float? iPressFn() => (data.HasValue && data.Value != 0) ? (float)data.Value : (float?)null;
-                    float? iPress = iPressFn();
+                    float? iPress = (data.HasValue && data.Value != 0) ? (float)data.Value : (float?)null;
                     if (!data.HasValue)
                     {
                         // No data -> use the library press value for this command, if any.
