@@ -128,15 +128,15 @@ public static class CpuCacheTopology
                     // when widened to long.
                     long cacheSize = (uint)Marshal.ReadInt32(rel, 12);
                     int cacheType = Marshal.ReadInt32(rel, 16);
-                    ushort group = (ushort)Marshal.ReadInt16(rel, 38);
+                    ushort groupCount = (ushort)Marshal.ReadInt16(rel, 38);
                     // A GroupCount of zero is treated as one, so the single mask at offset 40 is
                     // still read.
-                    if (group == 0) group = 1;
+                    if (groupCount == 0) groupCount = 1;
 
                     // L3 (3) unified or data caches only; the GroupMasks array starts at 40.
                     if (level == 3 && (cacheType == 0 || cacheType == 2))
                     {
-                        for (int g = 0; g < group; g++)
+                        for (int g = 0; g < groupCount; g++)
                         {
                             // Each GROUP_AFFINITY is 16 bytes: an 8-byte mask, then a 2-byte
                             // group. The bound check stops reading past this record.

@@ -47,7 +47,7 @@ internal static class PanelInheritance
         // Keys compare case-insensitively, so "Flaps" in a parent is shadowed by "flaps" in the
         // child.
         var eff = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
-        var res = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
+        var fallbacks = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
         foreach (var pid in Chain(profileId))
         {
             Dictionary<string, T> own;
@@ -63,7 +63,7 @@ internal static class PanelInheritance
                     if (counts is not null && !counts(kv.Value))
                     {
                         // Fails the predicate: keep it only from the profile's own map, as a fallback.
-                        if (pid == profileId) res[kv.Key] = kv.Value;
+                        if (pid == profileId) fallbacks[kv.Key] = kv.Value;
                         continue;
                     }
                     eff[kv.Key] = kv.Value;
@@ -72,7 +72,7 @@ internal static class PanelInheritance
         }
         // The profile's own fallbacks are added only after every level is read, so a passing value
         // from any level beats them.
-        foreach (var kv in res)
+        foreach (var kv in fallbacks)
             if (!eff.ContainsKey(kv.Key)) eff[kv.Key] = kv.Value;
         return eff;
     }
