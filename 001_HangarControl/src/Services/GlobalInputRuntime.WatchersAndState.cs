@@ -65,18 +65,18 @@ public sealed partial class GlobalInputRuntime : IDisposable
         bool flying = false;
         try
         {
-            var r = HangarControl.Services.SimConnect.SimConnectService.Instance.SimVarReader;
-            await r.SubscribeAsync("CAMERA STATE", "number").ConfigureAwait(false);
+            var reader = HangarControl.Services.SimConnect.SimConnectService.Instance.SimVarReader;
+            await reader.SubscribeAsync("CAMERA STATE", "number").ConfigureAwait(false);
             var start = System.DateTime.UtcNow;
             // The camera state is polled every ReloadDebounceMs for at most three minutes. Once a
             // value has been read, only a value from 2 through 9 ends the wait early.
             while (System.DateTime.UtcNow - start < System.TimeSpan.FromMinutes(3))
             {
-                double cs;
-                if (r.TryGetValue("CAMERA STATE", "number", out cs))
+                double cameraState;
+                if (reader.TryGetValue("CAMERA STATE", "number", out cameraState))
                 {
                     seen = true;
-                    if (cs >= 2 && cs <= 9) { flying = true; break; }
+                    if (cameraState >= 2 && cameraState <= 9) { flying = true; break; }
                 }
                 else if (System.DateTime.UtcNow - start > System.TimeSpan.FromSeconds(10)) break;
                 await System.Threading.Tasks.Task.Delay(ReloadDebounceMs).ConfigureAwait(false);
