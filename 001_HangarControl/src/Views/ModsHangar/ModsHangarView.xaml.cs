@@ -352,7 +352,7 @@ namespace HangarControl.Views.ModsHangar
         private void BtnDeleteHangar_Click(object sender, RoutedEventArgs e)
         {
             if (sender is System.Windows.Controls.Button btn && btn.Tag is Hangar hangar &&
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Delete hangar '{hangar.Name}' and all its profiles?", $@"{@"Confirm Delete"}",
+                CustomMessageBox.Show(Window.GetWindow(this), $@"Delete hangar '{hangar.Name}' and all its profiles?", "Confirm Delete",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 _store.DeleteHangar(hangar);
@@ -364,7 +364,7 @@ namespace HangarControl.Views.ModsHangar
         {
             if (_selectedHangar == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar first.", $@"No Hangar Selected", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar first.", "No Hangar Selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -402,7 +402,7 @@ namespace HangarControl.Views.ModsHangar
 This will:
 1. Disable all currently active mods in this hangar
 2. Enable all containers in this profile",
-                $@"{@"Activate Profile"}",
+                "Activate Profile",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -424,7 +424,7 @@ This will:
             {
                 CustomMessageBox.Show(Window.GetWindow(this), $@"Failed to activate profile:
 
-{ex.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -645,7 +645,7 @@ Failed: {failedCount} containers";
             {
                 CustomMessageBox.Show(Window.GetWindow(this), $@"Failed to activate profile:
 
-{ex.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -679,13 +679,13 @@ Failed: {failedCount} containers";
                 // id.
                 if (ownerHangar == null)
                 {
-                    CustomMessageBox.Show(Window.GetWindow(this), $@"Could not find the hangar containing this profile.", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show(Window.GetWindow(this), "Could not find the hangar containing this profile.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
                 var result = CustomMessageBox.Show(Window.GetWindow(this),
                     $@"Delete profile '{profile.Name}' and all its containers?",
-                    $@"{@"Confirm Delete"}", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    "Confirm Delete", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
                 if (result == MessageBoxResult.Yes)
                 {
@@ -703,13 +703,13 @@ Failed: {failedCount} containers";
         {
             if (_selectedProfile == null || _selectedHangar == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a profile to duplicate.",
-                    $@"{@"No Profile Selected"}", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a profile to duplicate.",
+                    "No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             var defaultName = $@"{_selectedProfile.Name} - Copy";
-            var newName = PromptForText($@"Enter name for the duplicated profile:", $@"{@"Duplicate Profile"}", defaultName);
+            var newName = PromptForText("Enter name for the duplicated profile:", "Duplicate Profile", defaultName);
 
             // Cancel returns null from PromptForText, so both cancel and a blank name abort before
             // anything is written.
@@ -818,7 +818,7 @@ Failed: {failedCount} containers";
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     $@"Profile '{newProfile.Name}' created successfully with {originalContainers.Count} containers.",
-                    $@"{@"Profile Duplicated"}",
+                    "Profile Duplicated",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
@@ -830,7 +830,7 @@ Failed: {failedCount} containers";
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     $@"Error duplicating profile: {ex.Message}",
-                    $@"Error",
+                    "Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -856,8 +856,8 @@ Failed: {failedCount} containers";
         {
             if (_selectedProfile == null || _selectedHangar == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a profile to copy.",
-                    $@"{@"No Profile Selected"}", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a profile to copy.",
+                    "No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -871,7 +871,7 @@ Failed: {failedCount} containers";
                     $@"No other hangars available.
 
 Create another hangar first using the '+ Hangar' button.",
-                    $@"No Target Hangars",
+                    "No Target Hangars",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
                 return;
@@ -899,7 +899,7 @@ Create another hangar first using the '+ Hangar' button.",
             }
 
             // Prompt for new profile name
-            var newName = PromptForText($@"Enter name for the profile in '{targetHangar.Name}':", $@"{@"Profile Name"}", suggestedName);
+            var newName = PromptForText($@"Enter name for the profile in '{targetHangar.Name}':", "Profile Name", suggestedName);
 
             if (string.IsNullOrWhiteSpace(newName))
                 return;
@@ -1009,8 +1009,8 @@ Create another hangar first using the '+ Hangar' button.",
                     $@"{originalContainers.Count} containers copied.
 
 " +
-                    $@"Note: All containers start disabled in the new location.",
-                    $@"{@"Profile Copied"}",
+                    "Note: All containers start disabled in the new location.",
+                    "Profile Copied",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
@@ -1022,7 +1022,7 @@ Create another hangar first using the '+ Hangar' button.",
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     $@"Error copying profile: {ex.Message}",
-                    $@"Error",
+                    "Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1052,7 +1052,7 @@ Create another hangar first using the '+ Hangar' button.",
         {
             if (_selectedHangar == null || _selectedProfile == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar and profile first.", $@"No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar and profile first.", "No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -1097,7 +1097,7 @@ Create another hangar first using the '+ Hangar' button.",
                             $@"'{container.Name}' is enabled. Apply your changes now?
 
 Unchecked addons are removed from the sim folder and checked ones are added.",
-                            $@"{@"Apply Changes"}",
+                            "Apply Changes",
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
@@ -1133,7 +1133,7 @@ Unchecked addons are removed from the sim folder and checked ones are added.",
                 $@"Container '{container.Name}' copied.
 
 You can now paste it into any profile.",
-                $@"{@"Container Copied"}",
+                "Container Copied",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
@@ -1144,13 +1144,13 @@ You can now paste it into any profile.",
         {
             if (_copiedContainer == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"No container has been copied yet.", $@"Nothing to Paste", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "No container has been copied yet.", "Nothing to Paste", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             if (_selectedHangar == null || _selectedProfile == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar and profile first.", $@"No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar and profile first.", "No Profile Selected", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -1203,7 +1203,7 @@ You can now paste it into any profile.",
             // only triggers it.
             CustomMessageBox.Show(Window.GetWindow(this),
                 $@"Container '{newContainer.Name}' pasted successfully with {newContainer.Items.Count} items.",
-                $@"{@"Container Pasted"}",
+                "Container Pasted",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
@@ -1241,7 +1241,7 @@ You can now paste it into any profile.",
                     $@"Delete container '{container.Name}'?
 
 This action cannot be undone.",
-                $@"{@"Confirm Delete"}",
+                "Confirm Delete",
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -1294,7 +1294,7 @@ This prevents leaving deployed files behind. Resolve the issue and try again.",
 
                     CustomMessageBox.Show(Window.GetWindow(this),
                         $@"Container '{container.Name}' deleted successfully.",
-                        $@"{@"Delete Complete"}",
+                        "Delete Complete",
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
@@ -1308,7 +1308,7 @@ This prevents leaving deployed files behind. Resolve the issue and try again.",
                     $@"Failed to delete container:
 
 {ex.Message}",
-                    $@"Delete Error",
+                    "Delete Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1336,7 +1336,7 @@ This prevents leaving deployed files behind. Resolve the issue and try again.",
 {depsList}
 
 Proceed?",
-                        $@"{@"Enable Dependencies"}",
+                        "Enable Dependencies",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Question);
 
@@ -1367,7 +1367,7 @@ Proceed?",
                 System.Windows.MessageBox.Show(Window.GetWindow(this), $@"Cannot enable container due to errors:
 
 {errorText}",
-                    $@"Validation Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    "Validation Failed", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -1381,7 +1381,7 @@ Proceed?",
 {warningText}
 
 Continue anyway?",
-                    $@"Validation Warnings", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                    "Validation Warnings", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
                 if (proceed != MessageBoxResult.Yes)
                     return;
@@ -1494,8 +1494,8 @@ Continue anyway?",
 " +
                           $@"Items skipped: {result.ItemsSkipped}
 " +
-                          $@"Every file in it is owned by another enabled container, so it was skipped and the container stays disabled. " +
-                          $@"Enable it again and choose Overwrite to put its files on top."
+                          "Every file in it is owned by another enabled container, so it was skipped and the container stays disabled. " +
+                          "Enable it again and choose Overwrite to put its files on top."
                         : $@"Container enabled successfully!
 
 " +
@@ -1528,18 +1528,18 @@ Continue anyway?",
                     // On failure the card takes whatever status the deploy service stored, which
                     // can differ from its previous status.
                     RefreshCardStatusFromStore(container.Id);
-                    CustomMessageBox.Show(Window.GetWindow(this), $@"Container enable failed: {result.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    CustomMessageBox.Show(Window.GetWindow(this), $@"Container enable failed: {result.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (OperationCanceledException)
             {
                 progressDialog.Close();
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Operation cancelled.", $@"Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Operation cancelled.", "Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
                 progressDialog.Close();
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Error enabling container: {ex.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show(Window.GetWindow(this), $@"Error enabling container: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 App.Logger?.LogError("ModsHangar", "MH-1002", $@"Failed to enable container '{container.Name}': {ex.Message}");
             }
             finally
@@ -1611,7 +1611,7 @@ Continue anyway?",
 Update the containers with the newer copy? It moves into your repository in place of the old one, and Mods Hangar links it back in like your other addons. The old copy is kept in a 'HangarControl Replaced Addons' folder on the same drive as your repository, so you can delete it once you're happy.
 
 Close the sim first.",
-                $@"{@"Newer Copies Found"}",
+                "Newer Copies Found",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -1728,7 +1728,7 @@ Close the sim first.",
                     {
                         progressDialog.UpdateProgress(index, deps.Count,
                             $@"[{index}/{deps.Count}] {dep.Name}: {p.CurrentItem}",
-                            $@"Enabling dependencies...");
+                            "Enabling dependencies...");
                     });
 
                     // Dependencies always use SkipConflicts. They never prompt, and their files
@@ -1752,7 +1752,7 @@ Close the sim first.",
 {result.Message}
 
 The original container was not enabled.",
-                            $@"Dependency Failed",
+                            "Dependency Failed",
                             MessageBoxButton.OK,
                             MessageBoxImage.Error);
                         return false;
@@ -1783,7 +1783,7 @@ The original container was not enabled.",
                 progressDialog.Close();
                 App.Logger?.LogError("ModsHangar", "MH-DEP-001",
                     $@"Failed to enable dependency chain: {ex.Message}");
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Error enabling dependencies: {ex.Message}", $@"Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                CustomMessageBox.Show(Window.GetWindow(this), $@"Error enabling dependencies: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
             finally
@@ -1818,7 +1818,7 @@ The original container was not enabled.",
 {depsList}
 
 Disabling it may break them. Disable anyway?",
-                        $@"Dependency Warning",
+                        "Dependency Warning",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Warning);
 
@@ -1831,7 +1831,7 @@ Disabling it may break them. Disable anyway?",
                 $@"Disable container '{container.Name}'?
 
 This will remove deployed files and restore backups.",
-                $@"{@"Confirm Disable"}",
+                "Confirm Disable",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -1886,7 +1886,7 @@ This will remove deployed files and restore backups.",
 
 " +
                         $@"Items removed: {result.ItemsProcessed}",
-                        $@"Success",
+                        "Success",
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
@@ -1894,7 +1894,7 @@ This will remove deployed files and restore backups.",
                 {
                     System.Windows.MessageBox.Show(Window.GetWindow(this),
                         $@"Container disable failed: {result.Message}",
-                        $@"Error",
+                        "Error",
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
                 }
@@ -1904,7 +1904,7 @@ This will remove deployed files and restore backups.",
                 progressDialog.Close();
                 System.Windows.MessageBox.Show(Window.GetWindow(this),
                     $@"Error disabling container: {ex.Message}",
-                    $@"Error",
+                    "Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
                 App.Logger?.LogError("ModsHangar", "MH-1003", $@"Failed to disable container '{container.Name}': {ex.Message}");
@@ -1998,7 +1998,7 @@ This will remove deployed files and restore backups.",
             var selected = ContainersList.SelectedItems.Cast<Container>().ToList();
             if (!selected.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"Please select one or more containers to enable.", $@"No Selection", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "Please select one or more containers to enable.", "No Selection", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2010,7 +2010,7 @@ This will remove deployed files and restore backups.",
             var selected = ContainersList.SelectedItems.Cast<Container>().ToList();
             if (!selected.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"Please select one or more containers to disable.", $@"No Selection", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "Please select one or more containers to disable.", "No Selection", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2021,7 +2021,7 @@ This will remove deployed files and restore backups.",
         {
             if (_containerCollection == null || !_containerCollection.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"No containers available to enable.", $@"No Containers", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "No containers available to enable.", "No Containers", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2030,7 +2030,7 @@ This will remove deployed files and restore backups.",
             var toProcess = _containerCollection.Where(c => c.Status == ContainerStatus.Disabled).ToList();
             if (!toProcess.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"All containers are already enabled.", $@"Nothing to Enable", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "All containers are already enabled.", "Nothing to Enable", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2041,7 +2041,7 @@ This will remove deployed files and restore backups.",
         {
             if (_containerCollection == null || !_containerCollection.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"No containers available to disable.", $@"No Containers", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "No containers available to disable.", "No Containers", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2051,7 +2051,7 @@ This will remove deployed files and restore backups.",
 
             if (!toProcess.Any())
             {
-                System.Windows.MessageBox.Show(Window.GetWindow(this), $@"All containers are already disabled.", $@"Nothing to Disable", MessageBoxButton.OK, MessageBoxImage.Information);
+                System.Windows.MessageBox.Show(Window.GetWindow(this), "All containers are already disabled.", "Nothing to Disable", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2060,8 +2060,8 @@ This will remove deployed files and restore backups.",
                 $@"Disable all {toProcess.Count} enabled containers?
 
 " +
-                $@"This will remove all deployed files and restore backups.",
-                $@"{@"Confirm Disable All"}",
+                "This will remove all deployed files and restore backups.",
+                "Confirm Disable All",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -2276,7 +2276,7 @@ Warnings:
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     resultMessage,
-                    $@"Batch Operation Complete",
+                    "Batch Operation Complete",
                     MessageBoxButton.OK,
                     failedCount > 0 || warnings.Any() ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }
@@ -2284,8 +2284,8 @@ Warnings:
             {
                 progressDialog.Close();
                 CustomMessageBox.Show(Window.GetWindow(this),
-                    $@"Batch operation cancelled.",
-                    $@"Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "Batch operation cancelled.",
+                    "Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -2301,7 +2301,7 @@ Warnings:
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     BatchFailureMessage(isEnable ? "enable" : "disable", ex),
-                    $@"Mods Hangar", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    "Mods Hangar", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
@@ -2325,8 +2325,8 @@ Warnings:
                        $@"'{_selectedHangar?.Name}' back from disk just now.
 
 " +
-                       $@"Usually antivirus or a sync tool like OneDrive was holding its files for a moment. " +
-                       $@"Close and reopen Mods Hangar and try again. Nothing was changed.";
+                       "Usually antivirus or a sync tool like OneDrive was holding its files for a moment. " +
+                       "Close and reopen Mods Hangar and try again. Nothing was changed.";
             }
 
             return $@"HangarControl couldn't {verb} those containers.
@@ -2339,8 +2339,8 @@ Warnings:
             var selected = ContainersList.SelectedItems.Cast<Container>().ToList();
             if (!selected.Any())
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select one or more containers to delete.",
-                    $@"{@"No Selection"}", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select one or more containers to delete.",
+                    "No Selection", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2351,8 +2351,8 @@ Warnings:
         {
             if (_containerCollection == null || !_containerCollection.Any())
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"No containers available to delete.",
-                    $@"{@"No Containers"}", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Window.GetWindow(this), "No containers available to delete.",
+                    "No Containers", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2364,8 +2364,8 @@ Warnings:
         {
             if (_selectedHangar == null || _selectedProfile == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar and profile first.",
-                    $@"{@"Delete Failed"}", MessageBoxButton.OK, MessageBoxImage.Warning);
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar and profile first.",
+                    "Delete Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -2374,7 +2374,7 @@ Warnings:
                 $@"Delete {containers.Count} container(s)?
 
 This action cannot be undone.",
-                $@"{@"Confirm Batch Delete"}",
+                "Confirm Batch Delete",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning);
 
@@ -2482,7 +2482,7 @@ Errors:
 
                 CustomMessageBox.Show(Window.GetWindow(this),
                     resultMessage,
-                    $@"Batch Delete Complete",
+                    "Batch Delete Complete",
                     MessageBoxButton.OK,
                     failedCount > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }
@@ -2492,8 +2492,8 @@ Errors:
                 // Reloads so the grid drops the containers deleted before the cancel.
                 LoadContainers();
                 CustomMessageBox.Show(Window.GetWindow(this),
-                    $@"Batch delete cancelled.",
-                    $@"Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "Batch delete cancelled.",
+                    "Cancelled", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -2503,7 +2503,7 @@ Errors:
                 try { LoadContainers(); } catch { }
                 CustomMessageBox.Show(Window.GetWindow(this),
                     BatchFailureMessage("delete", ex),
-                    $@"Mods Hangar", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    "Mods Hangar", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
@@ -2516,7 +2516,7 @@ Errors:
         {
             if (_selectedHangar == null || _selectedProfile == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar and profile first.", $@"No Profile Selected",
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar and profile first.", "No Profile Selected",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -2532,7 +2532,7 @@ Mods stored here are already live, so HangarControl can't deploy them and enabli
 
 You almost certainly want your repository to be a SEPARATE storage folder, with the Community folder as the deploy target.
 
-Scan anyway?", $@"{@"Repository Overlaps Deploy Folder"}",
+Scan anyway?", "Repository Overlaps Deploy Folder",
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return;
             }
@@ -2547,7 +2547,7 @@ Scan anyway?", $@"{@"Repository Overlaps Deploy Folder"}",
                     : $@"No addons found in the repository folder.
 
 Make sure the repository path is set and contains subdirectories with manifest.json files.";
-                CustomMessageBox.Show(Window.GetWindow(this), msg, $@"Scan Complete",
+                CustomMessageBox.Show(Window.GetWindow(this), msg, "Scan Complete",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -2569,7 +2569,7 @@ Make sure the repository path is set and contains subdirectories with manifest.j
                 $@"Created {selected.Count} container(s) (disabled by default).
 
 Skipped {skippedCount} already tracked.",
-                $@"Scan Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+                "Scan Complete", MessageBoxButton.OK, MessageBoxImage.Information);
 
             if (selected.Count > 0)
                 LoadContainers();
@@ -2579,14 +2579,14 @@ Skipped {skippedCount} already tracked.",
         {
             if (_selectedHangar == null)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"Please select a hangar first.", $@"No Hangar Selected",
+                CustomMessageBox.Show(Window.GetWindow(this), "Please select a hangar first.", "No Hangar Selected",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             if (_selectedHangar.Profiles.Count == 0)
             {
-                CustomMessageBox.Show(Window.GetWindow(this), $@"This hangar has no profiles to refresh.", $@"No Profiles",
+                CustomMessageBox.Show(Window.GetWindow(this), "This hangar has no profiles to refresh.", "No Profiles",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -2598,8 +2598,8 @@ Skipped {skippedCount} already tracked.",
                 $@"This will scan each profile's repository folder for addons that aren't tracked by any existing container.
 
 " +
-                $@"A new container (disabled by default) will be created for each new addon found.",
-                $@"{@"Scan Hangar for New Addons"}",
+                "A new container (disabled by default) will be created for each new addon found.",
+                "Scan Hangar for New Addons",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
@@ -2622,7 +2622,7 @@ Skipped {skippedCount} already tracked.",
 Mods stored there are already live, so they can't be deployed and will be skipped. You probably want each repository to be a SEPARATE storage folder.
 
 Continue scanning the other profiles?",
-                    $@"{@"Repository Overlaps Deploy Folder"}",
+                    "Repository Overlaps Deploy Folder",
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return;
             }
@@ -2666,7 +2666,7 @@ Continue scanning the other profiles?",
 Profiles scanned: {profileCount}
 Profiles skipped (no repository): {skippedProfiles}
 Already tracked: {totalSkipped}",
-                    $@"Hangar Scan Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "Hangar Scan Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -2698,7 +2698,7 @@ Already tracked: {totalSkipped}",
                 $@"Profiles skipped (no repository): {skippedProfiles}
 " +
                 $@"Addons already tracked: {totalSkipped}",
-                $@"Hangar Scan Complete", MessageBoxButton.OK,
+                "Hangar Scan Complete", MessageBoxButton.OK,
                 totalErrors > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
 
             if (selected.Count > 0)
