@@ -200,7 +200,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
     }
 
     /// <summary>
-    /// Memory-DB direct jump to a specific panel by Guid (mol153b). Only switches
+    /// Memory-DB direct jump to a specific panel by Guid. Only switches
     /// if targetId is already in this profile's ring — profile-local panels only.
     /// </summary>
     private void SwitchToPanel(PanelInstance panel, Guid targetId)
@@ -327,7 +327,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
             // OrderBy is stable, so layers with equal ZIndex keep their list order.
             foreach (var layer in layers.OrderBy(l => l.ZIndex))
             {
-                // Per-layer VisibleWhen overrides the stored designer flag (mol73).
+                // Per-layer VisibleWhen overrides the stored designer flag.
                 bool visible = layer.Visible;
                 // Only layers with a condition are written to LayerVisibility. The others send the
                 // stored designer flag.
@@ -355,7 +355,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
                 if (!string.IsNullOrEmpty(widget.IconId))
                 {
                     // Icons are vectors rasterised at the requested size — render large so the
-                    // phone can scale the bitmap DOWN without shimmer. mol126b.
+                    // phone can scale the bitmap DOWN without shimmer.
                     int renderSize = Math.Max(iconSize * 2, 72);
                     // The '#' is stripped because it would start a URL fragment and cut off the
                     // rest of the query.
@@ -465,7 +465,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
         // Every connected device skins its own /overlay page (its default, or — multi-device —
         // the page named by its identify token). Reconcile overlay modes BEFORE the broadcast so
         // every layout message can carry the device's resolved mode and the phone never renders
-        // the default-HUD flash in pass-through spaces (mol132). Per-device rules mean no single
+        // the default-HUD flash in pass-through spaces. Per-device rules mean no single
         // aggregate gates this.
         SyncOverlayMode(panel.Config.Id, page);
 
