@@ -279,7 +279,7 @@ namespace HangarControl.Services.TouchPanel
             if (action == null) return;
             if (_log != null) _log.LogVerbose(MODULE_ID, "TPR-SLIDE", $"Slider step: {widgetId} dir={dir}");
             int unused = 0;
-            ExecuteAction(action, 0, null, null, ref unused, null, null, panelId);
+            ExecuteAction(action, PressMode.Single, null, null, ref unused, null, null, panelId);
             RefocusSimIfNeeded(panelId);
         }
 
@@ -372,7 +372,7 @@ namespace HangarControl.Services.TouchPanel
                 if (action != null)
                 {
                     int unused = 0;
-                    ExecuteAction(action, 0, null, null, ref unused, null, null, panelId);
+                    ExecuteAction(action, PressMode.Single, null, null, ref unused, null, null, panelId);
                 }
             }
             return true;
@@ -388,7 +388,7 @@ namespace HangarControl.Services.TouchPanel
             {
                 if (!_zoneAccelHistory.TryGetValue(act.Id, out var arr))
                 {
-                    arr = new long[4];
+                    arr = new long[ZONE_ACCEL_HISTORY];
                     _zoneAccelHistory[act.Id] = arr;
                 }
                 if (!_zoneAccelIdx.TryGetValue(act.Id, out var idx))
@@ -396,7 +396,7 @@ namespace HangarControl.Services.TouchPanel
                 arr[idx] = now;
                 // Four-slot ring buffer per zone action id. After advancing, idx points at the
                 // slot about to be overwritten next.
-                idx = (idx + 1) % 4;
+                idx = (idx + 1) % ZONE_ACCEL_HISTORY;
                 _zoneAccelIdx[act.Id] = idx;
                 // arr[idx] is now the oldest of the last 4 calls.
                 oldest = arr[idx];
@@ -408,7 +408,7 @@ namespace HangarControl.Services.TouchPanel
             // give 120 / 3 = 40 ms, which is under 60, so the step count is accelerated.
             double elapsedMs = (now - oldest) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
             double avgMs = elapsedMs / 3.0;
-            if (avgMs >= 60.0) return steps;  // Key-repeat interval ≥60ms — run as configured.
+            if (avgMs >= ZONE_ACCEL_THRESHOLD_MS) return steps;  // Key-repeat interval ≥60ms — run as configured.
             // The multiplier is clamped to 2..10, so 1 becomes 2 and 25 becomes 10. The result is
             // never below the requested steps.
             return Math.Max(steps, Math.Clamp(widget.ZoneAccelMultiplier, 2, 10));

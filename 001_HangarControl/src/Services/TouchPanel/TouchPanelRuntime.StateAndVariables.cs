@@ -101,7 +101,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
         }
 
         /// Mode=Toggle carrying non-empty ON/OFF sequences.
-        public bool HasToggleSequences => Mode == 3 && ((ToggleOn?.Count ?? 0) > 0 || (ToggleOff?.Count ?? 0) > 0);
+        public bool HasToggleSequences => Mode == PressMode.Toggle && ((ToggleOn?.Count ?? 0) > 0 || (ToggleOff?.Count ?? 0) > 0);
 
         /// <summary>
         /// A slot counts as having an action if it has a single action, a sequence, steps, or
@@ -426,7 +426,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
             if (now - Interlocked.Read(ref _lvarLastPruneTicks) > stopwatchFrequency)
             {
                 Interlocked.Exchange(ref _lvarLastPruneTicks, now);
-                long threshold = now - 5000L * stopwatchFrequency / 1000L;
+                long threshold = now - LVarStaleAfterMs * stopwatchFrequency / 1000L;
                 foreach (var kv in _lvarNextRead)
                 {
                     if (kv.Value < threshold && !_lvarPending.ContainsKey(kv.Key))
@@ -437,7 +437,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
             // The interval spreads LVarReadsPerSecond across every polled name, with a floor of
             // 250 ms. If LVarReadsPerSecond is 20 and 40 names are polled, each name refreshes
             // every 2000 ms; with 3 names the floor gives 250 ms.
-            double intervalMs = Math.Max(250.0, Math.Max(1, _lvarNextRead.Count) * 1000.0 / LVarReadsPerSecond);
+            double intervalMs = Math.Max(LVarMinRefreshMs, Math.Max(1, _lvarNextRead.Count) * 1000.0 / LVarReadsPerSecond);
             // The next-read time is set before the fetch starts, so a failed fetch still waits a
             // full interval before the next try.
             _lvarNextRead[name] = now + (long)(intervalMs * Stopwatch.Frequency / 1000.0);
@@ -465,7 +465,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
     {
         var watch = widget.WatchVariable?.Trim();
         if (string.IsNullOrEmpty(watch)) return;
-        long kick = Stopwatch.GetTimestamp() + (long)(200.0 * Stopwatch.Frequency / 1000.0);
+        long kick = Stopwatch.GetTimestamp() + (long)(LVarAfterPressMs * Stopwatch.Frequency / 1000.0);
         string bare = watch.StartsWith("L:", StringComparison.OrdinalIgnoreCase)
             ? watch.Substring(2) : watch;
         // These are the three keys the read path can use: the name as typed, the name without "L:"

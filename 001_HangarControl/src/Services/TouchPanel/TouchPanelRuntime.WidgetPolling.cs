@@ -772,13 +772,12 @@ public sealed partial class TouchPanelRuntime : IDisposable
         // Whichever gesture slot runs toggle — tap, long press, double tap, hold, or release.
         int slot = -1;
         // The checks run in a fixed order: tap, long press, double tap, hold, release. Only the
-        // first slot in toggle mode counts. The numbers 0, 1, 4, 2, 3 index StepIndex, so they
-        // must stay in step with whatever fills that array.
-        if (b.ShortActionMode == PressMode.Toggle) slot = 0;
-        else if (b.LongActionMode == PressMode.Toggle) slot = 1;
-        else if (b.DoubleTapActionMode == PressMode.Toggle) slot = 4;
-        else if (b.HoldActionMode == PressMode.Toggle) slot = 2;
-        else if (b.ReleaseActionMode == PressMode.Toggle) slot = 3;
+        // first slot in toggle mode counts. The slot is the PressKind that indexes StepIndex.
+        if (b.ShortActionMode == PressMode.Toggle) slot = (int)PressKind.Short;
+        else if (b.LongActionMode == PressMode.Toggle) slot = (int)PressKind.Long;
+        else if (b.DoubleTapActionMode == PressMode.Toggle) slot = (int)PressKind.DoubleTap;
+        else if (b.HoldActionMode == PressMode.Toggle) slot = (int)PressKind.Hold;
+        else if (b.ReleaseActionMode == PressMode.Toggle) slot = (int)PressKind.Release;
 
         if (slot < 0) return null;
         // If no input state has been recorded yet, the result is 0 (off), not null. A toggle
