@@ -187,8 +187,7 @@ namespace HangarControl.Services.TouchPanel
                     // One failing widget is skipped instead of dropping the whole batch.
                     try
                     {
-                        string widgetId = widget.Id.ToString();
-                        var update = PollWidgetState(panel, widget, widgetId);
+                        var update = PollWidgetState(panel, widget, widget.Id.ToString());
                         if (update != null)
                         {
                             batch ??= new List<TouchPanelWidgetUpdate>();

@@ -638,17 +638,14 @@ public sealed partial class TouchPanelRuntime : IDisposable
                     // so a direct foreach enumerates while the designer thread adds/removes/
                     // reorders widgets mid-flight. The resulting InvalidOperationException,
                     // untreated, terminated the poll delegate — a panel going dark mid-flight.
-                    var pollBatch = (List<TouchPanelWidgetUpdate>?)null;
+                    List<TouchPanelWidgetUpdate>? pollBatch = null;
                     foreach (var widget in page.Widgets.ToArray())
                     {
                         // A per-widget catch, so one failing widget doesn't drop the other
                         // widgets' updates from this pass.
                         try
                         {
-                            var panelRef = panel;
-                            var widgetRef = widget;
-                            var widgetId = widget.Id;
-                            var update = PollWidgetState(panelRef, widgetRef, widgetId.ToString());
+                            var update = PollWidgetState(panel, widget, widget.Id.ToString());
                             if (update != null)
                             {
                                 pollBatch ??= new List<TouchPanelWidgetUpdate>();

@@ -502,7 +502,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
         if (hasState)
         {
             // Offsets are sent when non-zero or whenever a rotation is present.
-            var wu = new TouchPanelWidgetUpdate {
+            return new TouchPanelWidgetUpdate {
                 Id = w.Id.ToString(), BgColor = bgColor, TextColor = txtColor,
                 BorderColor = borderColor,
                 IsActive = isActive, DisplayValue = displayValue,
@@ -516,7 +516,6 @@ public sealed partial class TouchPanelRuntime : IDisposable
                 GaugeAngleSetters = gaugeInputValues != null ? gaugeAngleSetters : null,
                 GaugeInputTextValues = gaugeInputTextValues
             };
-            return wu;
         }
         else
         {
