@@ -891,7 +891,7 @@ namespace HangarControl.Services.TouchPanel
                                         result.Warnings.Add($"{name} has more than 20 positions; the rest were left out.");
                                         break;
                                     }
-                                    string where2 = $"{name} position {n + 1}";
+                                    string positionWhere = $"{name} position {n + 1}";
                                     ButtonBindingStore.ActionSpec? posAction = null;
                                     string? posLabel = null;
                                     double? posValue = null;
@@ -908,11 +908,11 @@ namespace HangarControl.Services.TouchPanel
                                             rotates = true;
                                         }
                                         if (pEl.TryGetProperty("action", out var pAct))
-                                            posAction = ReadAction(ctx, pAct, where2, ActionRole.Latching);
+                                            posAction = ReadAction(ctx, pAct, positionWhere, ActionRole.Latching);
                                     }
                                     else
                                     {
-                                        posAction = ReadAction(ctx, pEl, where2, ActionRole.Latching);
+                                        posAction = ReadAction(ctx, pEl, positionWhere, ActionRole.Latching);
                                     }
                                     if (posAction == null)
                                         blanks++;

@@ -137,9 +137,10 @@ public sealed partial class TouchPanelRuntime : IDisposable
         public readonly List<string> HeldChords = new();
 
         /// <summary>
-        /// ExpiresAt is stored per held vJoy button together with its device and button ids.
+        /// LatchedAt, the Stopwatch time the button went down, is stored per held vJoy button
+        /// together with its device and button ids.
         /// </summary>
-        public readonly List<(uint DeviceId, uint ButtonId, long ExpiresAt)> HeldVJoy = new();
+        public readonly List<(uint DeviceId, uint ButtonId, long LatchedAt)> HeldVJoy = new();
 
         public readonly List<string> PendingDcsRelease = new();
 
@@ -162,7 +163,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
     private sealed class HeldSnapshot
     {
         public readonly List<string> Chords = new();
-        public readonly List<(uint DeviceId, uint ButtonId, long ExpiresAt)> VJoy = new();
+        public readonly List<(uint DeviceId, uint ButtonId, long LatchedAt)> VJoy = new();
         public readonly List<string> Dcs = new();
         public readonly List<ButtonBindingStore.ActionSpec> HoldBegun = new();
     }
@@ -579,7 +580,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
     {
         // The key includes the units, so one variable read in two units is tracked and subscribed
         // twice.
-        string state = varName + "|" + units;
+        string subscriptionKey = varName + "|" + units;
         var    svc   = SimConnectService.Instance;
         bool   conn  = svc?.IsConnected ?? false;
         lock (_subscriptionLock)
@@ -593,10 +594,10 @@ public sealed partial class TouchPanelRuntime : IDisposable
             }
             _lastSimConnectState = conn;
             // Already tracked this session — no need to re-subscribe.
-            if (_subscribedSimVars.Contains(state)) return;
+            if (_subscribedSimVars.Contains(subscriptionKey)) return;
             // A name read while disconnected is still recorded but never subscribed. The clear on
             // the next connect removes it again.
-            _subscribedSimVars.Add(state);
+            _subscribedSimVars.Add(subscriptionKey);
         }
         if (!conn) return;
         // This blocks the calling thread until the subscription finishes.
@@ -605,7 +606,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
         {
             _log?.LogVerbose(MODULE_ID, "TPR-SUB-E001", $"SimVar subscribe failed ({varName}): {ex.Message}");
             // Drop from tracked set so the next read retries.
-            lock (_subscriptionLock) { _subscribedSimVars.Remove(state); }
+            lock (_subscriptionLock) { _subscribedSimVars.Remove(subscriptionKey); }
         }
     }
 }

@@ -370,12 +370,12 @@ namespace HangarControl.Services.TouchPanel
                     (Binding.DoubleTapStep != null && Binding.DoubleTapStep.Count > 0))
                     return true;
                 // A toggle mode counts only when it has toggle-on or toggle-off steps; see
-                // IsNonMomentumSet.
-                if (IsNonMomentumSet(Binding.ShortActionMode, Binding.ShortToggleOnSeq, Binding.ShortToggleOffSeq) ||
-                    IsNonMomentumSet(Binding.LongActionMode, Binding.LongToggleOnSeq, Binding.LongToggleOffSeq) ||
-                    IsNonMomentumSet(Binding.HoldActionMode, Binding.HoldToggleOnSeq, Binding.HoldToggleOffSeq) ||
-                    IsNonMomentumSet(Binding.ReleaseActionMode, Binding.ReleaseToggleOnSeq, Binding.ReleaseToggleOffSeq) ||
-                    IsNonMomentumSet(Binding.DoubleTapActionMode, Binding.DoubleTapToggleOnSeq, Binding.DoubleTapToggleOffSeq))
+                // HasToggleSequences.
+                if (HasToggleSequences(Binding.ShortActionMode, Binding.ShortToggleOnSeq, Binding.ShortToggleOffSeq) ||
+                    HasToggleSequences(Binding.LongActionMode, Binding.LongToggleOnSeq, Binding.LongToggleOffSeq) ||
+                    HasToggleSequences(Binding.HoldActionMode, Binding.HoldToggleOnSeq, Binding.HoldToggleOffSeq) ||
+                    HasToggleSequences(Binding.ReleaseActionMode, Binding.ReleaseToggleOnSeq, Binding.ReleaseToggleOffSeq) ||
+                    HasToggleSequences(Binding.DoubleTapActionMode, Binding.DoubleTapToggleOnSeq, Binding.DoubleTapToggleOffSeq))
                     return true;
             }
             // Slider fields are ignored unless Type is Slider, so a non-slider widget with a
@@ -397,7 +397,7 @@ namespace HangarControl.Services.TouchPanel
         /// True only for mode 3 with at least one step in either list. Any other mode returns false
         /// whatever the lists hold, and null lists count as empty.
         /// </summary>
-        internal static bool IsNonMomentumSet(int mode, List<ButtonBindingStore.SequenceStep> on, List<ButtonBindingStore.SequenceStep> off)
+        internal static bool HasToggleSequences(int mode, List<ButtonBindingStore.SequenceStep> on, List<ButtonBindingStore.SequenceStep> off)
             => mode == 3 && ((on != null && on.Count > 0) || (off != null && off.Count > 0));
     }
 }
