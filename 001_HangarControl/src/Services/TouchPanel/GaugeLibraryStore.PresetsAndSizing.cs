@@ -67,11 +67,11 @@ public static partial class GaugeLibraryStore
         // Built-in names are checked first, so they never count as user presets, even if the
         // preset file holds an entry with that name.
         if (string.IsNullOrEmpty(gaugeId) || string.IsNullOrWhiteSpace(name)) return false;
-        var seedG = GetBuiltInSeed(gaugeId);
-        if (seedG != null)
+        var seed = GetBuiltInSeed(gaugeId);
+        if (seed != null)
         {
-            if (string.Equals(name, DefaultSetName(seedG), StringComparison.OrdinalIgnoreCase)) return false;
-            if (seedG.Variants != null && seedG.Variants.Any(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))) return false;
+            if (string.Equals(name, DefaultSetName(seed), StringComparison.OrdinalIgnoreCase)) return false;
+            if (seed.Variants != null && seed.Variants.Any(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))) return false;
         }
         return GetUserPreset(gaugeId, name) != null;
     }
@@ -82,11 +82,11 @@ public static partial class GaugeLibraryStore
         // The name is trimmed before the built-in checks and the duplicate match, so " Cruise "
         // replaces "Cruise".
         name = name.Trim();
-        var seedG = GetBuiltInSeed(gaugeId);
-        if (seedG != null)
+        var seed = GetBuiltInSeed(gaugeId);
+        if (seed != null)
         {
-            if (string.Equals(name, DefaultSetName(seedG), StringComparison.OrdinalIgnoreCase)) return false;
-            if (seedG.Variants != null && seedG.Variants.Any(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))) return false;
+            if (string.Equals(name, DefaultSetName(seed), StringComparison.OrdinalIgnoreCase)) return false;
+            if (seed.Variants != null && seed.Variants.Any(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))) return false;
         }
 
         // Lock spans the whole read-modify-write: two saves for the same gauge used to both
