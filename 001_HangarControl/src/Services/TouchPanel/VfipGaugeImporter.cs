@@ -257,7 +257,7 @@ public static class VfipGaugeImporter
 
             try
             {
-                (string relInstance, bool isUpdate) = BuildAndSave(doc.Root, piece,
+                (string gaugeId, bool isUpdate) = BuildAndSave(doc.Root, piece,
                     loadPicture: file =>
                     {
                         if (string.IsNullOrWhiteSpace(file))
@@ -278,7 +278,7 @@ public static class VfipGaugeImporter
                         .Select(z => Path.GetFileName(z.Path))
                         .Distinct(StringComparer.OrdinalIgnoreCase));
 
-                result.Imported.Add((relInstance, piece));
+                result.Imported.Add((gaugeId, piece));
                 if (isUpdate)
                     result.Updated++;
             }
@@ -358,10 +358,10 @@ public static class VfipGaugeImporter
                 bool repeat = string.Equals((string)click.Attribute("Repeat"), "Yes", StringComparison.OrdinalIgnoreCase);
                 // "down" and "left" are checked before "up" and "right", so a cursor naming both
                 // maps to CCW. Cursors naming neither are skipped.
-                string ccw = (cursor.Contains("down") || cursor.Contains("left")) ? "CCW"
+                string turn = (cursor.Contains("down") || cursor.Contains("left")) ? "CCW"
                     : (cursor.Contains("up") || cursor.Contains("right")) ? "CW" : null;
-                if (ccw != null && !manual.ContainsKey(side + ccw))
-                    manual[side + ccw] = (evt, repeat);
+                if (turn != null && !manual.ContainsKey(side + turn))
+                    manual[side + turn] = (evt, repeat);
             }
         }
         // GaugeSettings buttons: BoundTo names the knob and direction, the event is the command.
