@@ -686,7 +686,7 @@ namespace HangarControl.Services.TouchPanel
                                 // Buttons are deduplicated by device and button number. The
                                 // timestamp is kept so ReleaseHeldVJoy can enforce a minimum press
                                 // length.
-                                if (h.Item1 == a.VJoyDeviceId && h.Item2 == a.VJoyButtonNumber)
+                                if (h.DeviceId == a.VJoyDeviceId && h.ButtonId == a.VJoyButtonNumber)
                                 {
                                     already = true;
                                     break;
@@ -1001,7 +1001,7 @@ namespace HangarControl.Services.TouchPanel
                 }
             }
 
-            foreach ((uint, uint, long) held in snap.VJoy)
+            foreach ((uint DeviceId, uint ButtonId, long LatchedAt) held in snap.VJoy)
             {
                 ReleaseHeldVJoy(held);
             }
@@ -1026,17 +1026,17 @@ namespace HangarControl.Services.TouchPanel
 
         /// <summary>Releases one held vJoy button, keeping it pressed at least 80 ms
         /// after it was latched. Fire-and-forget when the minimum has not yet passed.</summary>
-        private static void ReleaseHeldVJoy((uint, uint, long) held)
+        private static void ReleaseHeldVJoy((uint DeviceId, uint ButtonId, long LatchedAt) held)
         {
             const double minPulseMs = 80d;
 
             // Example: a button latched 30 ms ago waits ceil(80 - 30) = 50 ms. One latched 79.2 ms
             // ago waits 1 ms.
-            double elapsedMs = TicksToMs(Stopwatch.GetTimestamp() - held.Item3);
+            double elapsedMs = TicksToMs(Stopwatch.GetTimestamp() - held.LatchedAt);
 
             if (elapsedMs >= minPulseMs)
             {
-                try { VJoyService.Instance.SetButton(held.Item1, held.Item2, false); }
+                try { VJoyService.Instance.SetButton(held.DeviceId, held.ButtonId, false); }
                 catch { }
 
                 return;
@@ -1047,7 +1047,7 @@ namespace HangarControl.Services.TouchPanel
             // The delayed release runs on the thread pool, and any exception from it is swallowed.
             Task.Delay(wait).ContinueWith(_ =>
             {
-                try { VJoyService.Instance.SetButton(held.Item1, held.Item2, false); }
+                try { VJoyService.Instance.SetButton(held.DeviceId, held.ButtonId, false); }
                 catch { }
             });
         }
