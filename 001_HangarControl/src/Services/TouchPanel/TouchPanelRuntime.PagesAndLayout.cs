@@ -313,7 +313,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
             // message.
             page.EnsureDefaultLayer();
 
-            // Copy under the widget list's _syncRoot (RoundedObservableCollection.ToArray)
+            // Copy the layer and widget lists (List<T>.ToArray)
             // instead of enumerating Layers/Widgets live: the designer thread adds, removes,
             // resizes and reorders widgets while this pass runs (every 8ms local sim poll).
             // An enumeration-version InvalidOperationException here used to escape
@@ -634,7 +634,7 @@ public sealed partial class TouchPanelRuntime : IDisposable
 
                 try
                 {
-                    // Snapshot BOTH sides — page.Widgets is live RoundedObservableCollection.Items,
+                    // Snapshot BOTH sides — page.Widgets is the live List<TouchPanelWidget>,
                     // so a direct foreach enumerates while the designer thread adds/removes/
                     // reorders widgets mid-flight. The resulting InvalidOperationException,
                     // untreated, terminated the poll delegate — a panel going dark mid-flight.
