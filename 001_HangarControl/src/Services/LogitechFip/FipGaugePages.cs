@@ -8,7 +8,7 @@ using HangarControl.Services.TouchPanel;
 namespace HangarControl.Services.LogitechFip;
 
 /// <summary>The FIP gauge pages — one gauge on one touch-panel page. Creating a page builds its
-/// panel so it can be port-attached in the FIP Layout Manager (issue #123).</summary>
+/// panel so it can be port-attached in the FIP Layout Manager.</summary>
 public static class FipGaugePages
 {
     // Knob → SimConnect event defaults. Per ISA: the altimeter and
@@ -78,14 +78,14 @@ public static class FipGaugePages
     /// <summary>The FIP's knob controls.</summary>
     private static readonly string[] KnobControls = { "LeftCW", "LeftCCW", "RightCW", "RightCCW" };
 
-    /// <summary>The gauge a FIP page drives — resolved from its touch panel (#146).</summary>
+    /// <summary>The gauge a FIP page drives — resolved from its touch panel.</summary>
     public static string? GaugeOf(FipPage page) => GaugeWidgetOf(page)?.GaugeId;
 
     private static TouchPanelWidget? GaugeWidgetOf(FipPage page) =>
         GaugeTarget(page)?.Widget;
 
     /// <summary>The gauge a FIP page drives — its touch panel's first gauge widget,
-    /// resolved from the global touch-panel store (FIP panels are global, #123).</summary>
+    /// resolved from the global touch-panel store (FIP panels are global).</summary>
     public static (TouchPanelConfig Panel, TouchPanelWidget Widget)? GaugeTarget(FipPage page)
     {
         // A page without a touch panel has no gauge, so GaugeOf, IsDcs and HasSettings all see a
@@ -107,7 +107,7 @@ public static class FipGaugePages
         GaugeLibraryStore.GetSettings(GaugeOf(page)).Count > 0;
 
     /// <summary>Whether the page's gauge is the active DCS art variant (its manifest variant
-    /// "DCS", picked per panel page via the gauge's options dialog — #144). Runtime-only:
+    /// "DCS", picked per panel page via the gauge's options dialog). Runtime-only:
     /// the flag isn't stored on the page.</summary>
     public static bool IsDcs(FipPage page) => IsDcsSet(GaugeWidgetOf(page)?.GaugeVariant);
 
@@ -197,14 +197,14 @@ public static class FipGaugePages
         // NewPanel always creates exactly one page with a default layer, which this method relies
         // on.
         var tp = panel.Pages[0];
-        // The panel canvas is built at the FIP's panel's own 320×240 (#150). The gauge widget
+        // The panel canvas is built at the FIP's panel's own 320×240. The gauge widget
         // fills it with a uniform (contained) scale that preserves the gauge's aspect ratio
         // (GaugeRenderer paints with a uniform scale) — so the gauge is NEVER stretched
         // non-uniformly, whatever its artwork's shape (a wide tape, a tall reel, a square body).
         // A VFIP takes the 320×240 default (no catalog lookup): its real size is
-        // display-engine-specific and it may not be catalogued (A32NX, #147). The knob-control
-        // kind (regular vs Thrustmaster conic, #130) is chosen in Layout Manager every time a
-        // page is added (issue #132) — not here.
+        // display-engine-specific and it may not be catalogued (A32NX). The knob-control
+        // kind (regular vs Thrustmaster conic) is chosen in Layout Manager every time a
+        // page is added — not here.
         bool isVfip = IsVfip(gaugeId);
         (double w, double h) size = isVfip ? (320, 240) : GaugeLibraryStore.GetGaugeNaturalSize(gaugeId);
         // Used as-is when the natural size has a zero or negative side.
@@ -224,10 +224,10 @@ public static class FipGaugePages
             Type = WidgetType.Gauge, LayerId = tp.Layers[0].Id,
             X = (320 - nw) / 2, Y = (240 - nh) / 2, W = nw, H = nh,
             Label = gaugeName, GaugeId = gaugeId,
-            // Gauge widgets are transparent by default (#111) — only the gauge renders.
+            // Gauge widgets are transparent by default — only the gauge renders.
             BackgroundColor = "transparent", BorderColor = "transparent",
             BorderWidth = 0, CornerRadius = 0,
-            // A non-default pick carries its variant on the panel widget (#144).
+            // A non-default pick carries its variant on the panel widget.
             GaugeVariant = IsDefaultSet(gaugeId, variant) ? null : variant,
             // VFIPs: the "look" setting defaults on; the toggle stays available.
             GaugeSettings = isVfip ? new Collections.Dictionary<string, double> { ["look"] = 1 } : null,
@@ -238,7 +238,7 @@ public static class FipGaugePages
         TouchPanelStore.AttachToProfile(profileId, panel.Id);
 
         var page = new FipPage { Name = PageName(gaugeName), Kind = FipPageKind.TouchPanel, TouchPanelId = panel.Id };
-        // A selected DCS variant (#144) carries its own cockpit's assignments — seeding the
+        // A selected DCS variant carries its own cockpit's assignments — seeding the
         // built-in defaults would hand those back.
         if (!IsDcsSet(variant))
             ApplyKnobDefaults(page, gaugeId);
@@ -255,7 +255,7 @@ public static class FipGaugePages
     }
 
     /// <summary>Whether <paramref name="variant"/> is the gauge's default — no pick, no declared
-    /// variants, or its FIRST declared variant (#144).</summary>
+    /// variants, or its FIRST declared variant.</summary>
     private static bool IsDefaultSet(string gaugeId, string? variant) =>
         string.IsNullOrEmpty(variant) ||
         GaugeLibraryStore.GetManifest(gaugeId)?.Variants is not { Count: > 0 } vs
@@ -267,7 +267,7 @@ public static class FipGaugePages
         var panel = new TouchPanelConfig
         {
             Name = name, Port = TouchPanelStore.GetNextPort(),
-            Width = 320, Height = 240, CanvasMargin = 0,   // flush with the gauge (#141)
+            Width = 320, Height = 240, CanvasMargin = 0,   // flush with the gauge
             BackgroundColor = "#000000", Enabled = true,
         };
         // The layer is ensured before the page is added, because Create uses Layers[0] as the
