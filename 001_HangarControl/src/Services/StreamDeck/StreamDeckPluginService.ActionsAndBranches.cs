@@ -266,7 +266,7 @@ namespace HangarControl.Services.StreamDeck;
                 double current = await BridgeService.GetAsync(name);
                 // A failed read (NaN) writes nothing rather than a value computed from it.
                 if (double.IsNaN(current)) return;
-                await BridgeService.SetAsync(name, dxf(current + delta, min, max, wrap));
+                await BridgeService.SetAsync(name, WrapOrClamp(current + delta, min, max, wrap));
                 return;
             }
 
@@ -278,7 +278,7 @@ namespace HangarControl.Services.StreamDeck;
                 double current = await BridgeService.GetAsync(simVar);
                 // A failed read (NaN) writes nothing rather than a value computed from it.
                 if (double.IsNaN(current)) return;
-                await BridgeService.TriggerBEventWithParamsAsync(simVar[2..], dxf(current + delta, min, max, wrap));
+                await BridgeService.TriggerBEventWithParamsAsync(simVar[2..], WrapOrClamp(current + delta, min, max, wrap));
                 return;
             }
 
@@ -289,7 +289,7 @@ namespace HangarControl.Services.StreamDeck;
                 string name = simVar[3..].Trim();
                 if (name.Length == 0) return;
                 var reg = HcVariableRuntime.Instance;
-                reg.Set(name, dxf(reg.Get(name) + delta, min, max, wrap));
+                reg.Set(name, WrapOrClamp(reg.Get(name) + delta, min, max, wrap));
                 return;
             }
 
@@ -340,7 +340,7 @@ namespace HangarControl.Services.StreamDeck;
                     && now - tracked.Item2 < TimeSpan.TicksPerSecond / 2)
                     current = tracked.Item1;
 
-                double target = dxf(current + delta, min, max, wrap);
+                double target = WrapOrClamp(current + delta, min, max, wrap);
                 reader.WriteSimVar(name, target, writeUnits);
                 // The timestamp is the time of this click, so each quick click extends the window.
                 _lastAdjustWrite[pendingKey] = (target, now);

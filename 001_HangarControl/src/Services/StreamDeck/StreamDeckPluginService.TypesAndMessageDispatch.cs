@@ -17,22 +17,22 @@ namespace HangarControl.Services.StreamDeck
         private static readonly TimeSpan SdLvarScanTtl = TimeSpan.FromSeconds(5.0);
 
         /// <summary>
-        /// Both limits are needed, or the value passes through unchanged. With mn=0 and mx=10, v=11
-        /// becomes 0 when wrapping and 10 when clamping, and v=-1 becomes 10 or 0. If mn exceeds
-        /// mx, clamping always yields mn.
+        /// Both limits are needed, or the value passes through unchanged. With min=0 and max=10, value=11
+        /// becomes 0 when wrapping and 10 when clamping, and value=-1 becomes 10 or 0. If min exceeds
+        /// max, clamping always yields min.
         /// </summary>
-        internal static double dxf(double v, double? mn, double? mx, bool wr) {
-            if (!mn.HasValue || !mx.HasValue)
+        internal static double WrapOrClamp(double value, double? min, double? max, bool wrap) {
+            if (!min.HasValue || !max.HasValue)
                 // No limits to resolve against — leave the pulse as authored
-                return v;
-            if (wr) {
+                return value;
+            if (wrap) {
                 // Wrap: out-of-range snaps to the opposite end
-                if (v > mx.Value) return mn.Value;
-                if (v < mn.Value) return mx.Value;
-                return v;
+                if (value > max.Value) return min.Value;
+                if (value < min.Value) return max.Value;
+                return value;
             }
-            // Clamp: saturate within [mn, mx]
-            return Math.Max(mn.Value, Math.Min(mx.Value, v));
+            // Clamp: saturate within [min, max]
+            return Math.Max(min.Value, Math.Min(max.Value, value));
         }
 
         private sealed class HeldHcKey
