@@ -508,8 +508,7 @@ namespace HangarControl.Services.StreamDeck
                         var lvarName = variable.StartsWith("L:", StringComparison.OrdinalIgnoreCase) 
                             ? variable.Substring(2) 
                             : variable;
-                        var lvarValue = await BridgeService.GetAsync(lvarName);
-                        return lvarValue;
+                        return await BridgeService.GetAsync(lvarName);
                     }
 
                     case "flag":
