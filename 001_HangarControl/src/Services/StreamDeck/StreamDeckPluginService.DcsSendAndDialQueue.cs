@@ -101,7 +101,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
             SendUniversalLoSetPress(cmd, value);
             if (cmd.ReleaseCommandCode > 0)
             {
-                await Task.Delay(MAX_MERGED_TICKS);
+                await Task.Delay(50);
                 SendDcsRelease(aircraftId, commandId, cmd, universal: true);
             }
 
@@ -118,9 +118,9 @@ public sealed partial class StreamDeckPluginService : IDisposable
             return;
         }
 
-        // Momentary controls are pressed, held for MAX_MERGED_TICKS milliseconds, then released.
+        // Momentary controls are pressed, held for 50 milliseconds, then released.
         dcs.SendCommandById(aircraftId, commandId, value);
-        await Task.Delay(MAX_MERGED_TICKS);
+        await Task.Delay(50);
         SendDcsRelease(aircraftId, commandId, cmd, universal: false);
     }
 
@@ -276,7 +276,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
         double deltaMs = (now - prev) * 1000.0 / Stopwatch.Frequency;
         // Anything over 250 ms is a "fresh start" — the user paused, so the
         // accelerator resets and the next click applies normally.
-        if (deltaMs < 0.5 || deltaMs > 250.0)
+        if (deltaMs < 0.5 || deltaMs > ROTATE_ACCEL_RESET_MS)
             return ticks;
 
         // User-perceived click rate (clicks per second) — the actual sensing dimension.

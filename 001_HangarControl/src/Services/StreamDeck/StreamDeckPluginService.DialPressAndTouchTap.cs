@@ -96,7 +96,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
         for (int i = 0; i < iterations; i++)
         {
             SendDcsById(aircraftId, commandId, commandValue);
-            await Task.Delay(MAX_MERGED_TICKS);
+            await Task.Delay(50);
             SendDcsRelease(aircraftId, commandId, libCmd, universalCmd, releaseValue);
             if (i < iterations - 1)
                 await Task.Delay(30);

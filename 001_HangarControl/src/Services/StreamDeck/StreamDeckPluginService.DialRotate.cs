@@ -518,14 +518,14 @@ namespace HangarControl.Services.StreamDeck
                     }
 
                     // Momentary is the fallback, including when the library has no entry. Each
-                    // pulse presses, waits MAX_MERGED_TICKS ms, then releases. The release value
+                    // pulse presses, waits 50 ms, then releases. The release value
                     // defaults to 0 without a library entry.
                     int momentaryPulses = CapDcsPulses(ticks, dirCommandId);
                     float releaseValue = libCmd?.ReleaseValue ?? 0f;
                     for (int i = 0; i < momentaryPulses; i++)
                     {
                         SendDcsById(dirAircraftId, dirCommandId, commandValue);
-                        await Task.Delay(MAX_MERGED_TICKS);
+                        await Task.Delay(50);
                         SendDcsRelease(dirAircraftId, dirCommandId, libCmd, universalCmd, releaseValue);
                         if (i < momentaryPulses - 1)
                             await Task.Delay(30);
