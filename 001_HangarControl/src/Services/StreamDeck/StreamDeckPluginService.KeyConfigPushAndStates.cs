@@ -391,7 +391,7 @@ namespace HangarControl.Services.StreamDeck
                 // Branch conditions are checked every third tick, on the thread pool, and are not
                 // awaited. The Interlocked flag keeps a batch from starting while an earlier one
                 // is still running.
-                if ((++_hybridBranchTick % 3) == 0 &&
+                if ((++_hybridBranchTick % HYBRID_BRANCH_EVERY) == 0 &&
                     Interlocked.CompareExchange(ref _hybridBranchRunning, 1, 0) == 0)
                 {
                     var hybrids = contexts.Where(c => c.HybridBranches != null).ToList();

@@ -238,7 +238,7 @@ namespace HangarControl.Services.StreamDeck
                 }
                 catch (SocketException sockEx) when (sockEx.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
-                    _log?.LogWarning(MODULE_ID, "SDPS-W001", $"Port {PORT} is in use, most likely by the previous HangarControl session that is still closing. Retrying for up to {30}s.");
+                    _log?.LogWarning(MODULE_ID, "SDPS-W001", $"Port {PORT} is in use, most likely by the previous HangarControl session that is still closing. Retrying for up to {BIND_RETRY_WINDOW_MS / 1000}s.");
                     _bindRetryCts = new CancellationTokenSource();
                     // Fire-and-forget. The retry task owns this token source and clears the field
                     // when it ends.
@@ -263,7 +263,7 @@ namespace HangarControl.Services.StreamDeck
             Exception? last = null;
             try
             {
-                while (sw.ElapsedMilliseconds < 30000)
+                while (sw.ElapsedMilliseconds < BIND_RETRY_WINDOW_MS)
                 {
                     try { await Task.Delay(delayMs, retryCts.Token).ConfigureAwait(false); }
                     catch (OperationCanceledException) { break; }
