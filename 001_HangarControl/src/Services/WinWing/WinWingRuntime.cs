@@ -1384,25 +1384,25 @@ namespace HangarControl.Services.WinWing
             if (pressed)
             {
                 // Update EFIS switch positions
-                if (buttonIndex == 59) _efisLeftSwitchPosition = 1;       // EFIS_L_ADF2 (ON)
-                else if (buttonIndex == 60) _efisLeftSwitchPosition = 2;  // EFIS_L_2OFF (AUTO)
-                else if (buttonIndex == 61) _efisLeftSwitchPosition = 3;  // EFIS_L_VOR2 (OFF)
+                if (buttonIndex == EFIS_L_ADF2) _efisLeftSwitchPosition = 1;       // ON
+                else if (buttonIndex == EFIS_L_2OFF) _efisLeftSwitchPosition = 2;  // AUTO
+                else if (buttonIndex == EFIS_L_VOR2) _efisLeftSwitchPosition = 3;  // OFF
 
                 // Update PAP-3 FD 2 position
                 if (buttonIndex == PAP3_FD_FO_ON) _pap3Fd2SwitchPosition = 1;         // FD 2 ON
                 else if (buttonIndex == PAP3_FD_FO_OFF) _pap3Fd2SwitchPosition = 0;   // FD 2 OFF
 
-                if (buttonIndex == 93) _efisRightSwitchPosition = 1;  // EFIS_R_ADF2 (ON)
-                else if (buttonIndex == 92) _efisRightSwitchPosition = 2;  // EFIS_R_2OFF (AUTO)
-                else if (buttonIndex == 91) _efisRightSwitchPosition = 3;  // EFIS_R_VOR2 (OFF)
+                if (buttonIndex == EFIS_R_ADF2) _efisRightSwitchPosition = 1;  // ON
+                else if (buttonIndex == EFIS_R_2OFF) _efisRightSwitchPosition = 2;  // AUTO
+                else if (buttonIndex == EFIS_R_VOR2) _efisRightSwitchPosition = 3;  // OFF
 
                 // Handle Fenix baro units
                 if (string.Equals(_aircraftPreset, "Fenix A320", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (buttonIndex == 43) SetEfisLeftInHg();
-                    else if (buttonIndex == 44) SetEfisLeftHPa();
-                    else if (buttonIndex == 75) SetEfisRightInHg();
-                    else if (buttonIndex == 76) SetEfisRightHPa();
+                    if (buttonIndex == EFIS_L_INHG) SetEfisLeftInHg();
+                    else if (buttonIndex == EFIS_L_HPA) SetEfisLeftHPa();
+                    else if (buttonIndex == EFIS_R_INHG) SetEfisRightInHg();
+                    else if (buttonIndex == EFIS_R_HPA) SetEfisRightHPa();
                 }
             }
 
