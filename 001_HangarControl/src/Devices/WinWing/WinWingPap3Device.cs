@@ -224,8 +224,8 @@ public sealed class WinWingPap3Device
             buffer[2] = _packetNumber;
             buffer[3] = 0x12;        // Length = 18
 
-            buffer[4] = 0x0F;        // COMP1
-            buffer[5] = 0xBF;        // COMP2
+            buffer[4] = COMP1;
+            buffer[5] = COMP2;
 
             buffer[8]  = 0x04;       // Count LSB
             buffer[9]  = 0x01;       // Count MSB
@@ -650,8 +650,8 @@ public sealed class WinWingPap3Device
             var buffer = new byte[0x0E];
 
             buffer[0]  = 0x02;
-            buffer[1]  = 0x0F;      // COMP1
-            buffer[2]  = 0xBF;      // COMP2
+            buffer[1]  = COMP1;
+            buffer[2]  = COMP2;
             buffer[3]  = 0x00;
             buffer[4]  = 0x00;
 

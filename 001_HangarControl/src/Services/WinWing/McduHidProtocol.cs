@@ -426,7 +426,7 @@ public static class McduHidProtocol
     public static byte[] BuildLedPacketTemplate() =>
     [
         LED_REPORT_ID,
-        0x32,           // prefix
+        COMMAND_PREFIX,
         0xBB,           // command
         0x00,
         0x00,
