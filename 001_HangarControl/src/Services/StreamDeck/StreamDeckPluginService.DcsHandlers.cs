@@ -208,8 +208,8 @@ public sealed partial class StreamDeckPluginService : IDisposable
         if (string.IsNullOrEmpty(aircraftId)) return;
 
         // A single lookup returns both the command and whether it came from the universal catalog.
-        var found2 = LookupDcsCommand(aircraftId, commandId, out bool isUniversal);
-        if (found2 == null)
+        var command = LookupDcsCommand(aircraftId, commandId, out bool isUniversal);
+        if (command == null)
         {
             // Unknown command id (library / plugin version mismatch)
             _log?.LogWarning(MODULE_ID, "SDPS-DCS06",
@@ -220,13 +220,13 @@ public sealed partial class StreamDeckPluginService : IDisposable
         // SendDcsRelease and never get the knob skip.
         if (isUniversal)
         {
-            SendDcsRelease(aircraftId, commandId, found2, true, null);
+            SendDcsRelease(aircraftId, commandId, command, true, null);
             _log?.LogVerbose(MODULE_ID, "SDPS-DCS02",
-                $"DCS keyUp (universal): {commandId} releaseCode={found2.ReleaseCommandCode}");
+                $"DCS keyUp (universal): {commandId} releaseCode={command.ReleaseCommandCode}");
             return;
         }
         // Relative rotary knobs emit +/-1 steps per key DOWN only, so they get no release.
-        if (found2.IsRelativeKnob())
+        if (command.IsRelativeKnob())
         {
             _log?.LogVerbose(MODULE_ID, "SDPS-DCS02",
                 $"DCS keyUp: {aircraftId}/{commandId} relative knob, no release");
@@ -235,14 +235,14 @@ public sealed partial class StreamDeckPluginService : IDisposable
         // A ReleaseCommandCode of 0 means the command has no separate release code, so the release
         // value goes to the press code instead. For example, CommandCode 3001 with
         // ReleaseCommandCode 0 and ReleaseValue 0 sends (DeviceId, 3001, 0).
-        if (found2.ReleaseCommandCode != 0)
-            DcsControlService.Instance.SendCommand(found2.DeviceId, found2.ReleaseCommandCode,
-                found2.ReleaseValue);
+        if (command.ReleaseCommandCode != 0)
+            DcsControlService.Instance.SendCommand(command.DeviceId, command.ReleaseCommandCode,
+                command.ReleaseValue);
         else
-            DcsControlService.Instance.SendCommand(found2.DeviceId, found2.CommandCode,
-                found2.ReleaseValue);
+            DcsControlService.Instance.SendCommand(command.DeviceId, command.CommandCode,
+                command.ReleaseValue);
         _log?.LogVerbose(MODULE_ID, "SDPS-DCS02",
-            $"DCS keyUp: {aircraftId}/{commandId} releaseVal={found2.ReleaseValue}");
+            $"DCS keyUp: {aircraftId}/{commandId} releaseVal={command.ReleaseValue}");
     }
 
     #endregion
