@@ -658,7 +658,7 @@ namespace HangarControl.Services.StreamDeck
             // the condition is false.
             var variable = condition.TryGetProperty("variable", out var ciVar) ? ciVar.GetString() : null;
             var units = condition.TryGetProperty("units", out var cu) ? cu.GetString() ?? "number" : "number";
-            var op = condition.TryGetProperty("operator", out var cole) ? cole.GetString() ?? "eq" : "eq";
+            var op = condition.TryGetProperty("operator", out var opEl) ? opEl.GetString() ?? "eq" : "eq";
 
             double targetValue = 0;
             // A missing or unparsable value compares against 0. String values are parsed with the
