@@ -184,19 +184,19 @@ namespace HangarControl.Devices.WinWing
         /// </summary>
         private static byte[] DataFromStringEFIS(int n, string value)
         {
-            string str1 = value.PadLeft(n, '0');
-            var list1 = new byte[n];
+            string padded = value.PadLeft(n, '0');
+            var data = new byte[n];
 
             for (int i = 0; i < n; i++)
             {
-                list1[n - 1 - i] = SevenSegmentTable[str1[i]];
+                data[n - 1 - i] = SevenSegmentTable[padded[i]];
             }
 
-            var list2 = new byte[n];
+            var reordered = new byte[n];
 
             for (int i = 0; i < n; i++)
             {
-                byte b = list1[i];
+                byte b = data[i];
                 byte r = 0;
 
                 // Each input bit moves to exactly one output bit, so zero stays zero. Example:
@@ -210,10 +210,10 @@ namespace HangarControl.Devices.WinWing
                 if ((b & 0x20) != 0) r |= 0x40;
                 if ((b & 0x1) != 0) r |= 0x80;
 
-                list2[i] = r;
+                reordered[i] = r;
             }
 
-            return list2;
+            return reordered;
         }
 
         /// <summary>
