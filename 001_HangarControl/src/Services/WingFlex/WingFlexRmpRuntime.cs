@@ -218,9 +218,9 @@ namespace HangarControl.Services.WingFlex
                             {
                                 // Brightness: the device uses 0-255, we use 0-100 in settings
                                 // Scale 0-100 -> 0-255
-                                var ldu = (byte)(config.LcdBrightness * 255 / 100);
-                                var bgu = (byte)(config.BackgroundBrightness * 255 / 100);
-                                ds.TypedDevice.SetBrightness(ldu, bgu);
+                                var lcdBrightness = (byte)(config.LcdBrightness * 255 / 100);
+                                var bgBrightness = (byte)(config.BackgroundBrightness * 255 / 100);
+                                ds.TypedDevice.SetBrightness(lcdBrightness, bgBrightness);
 
                                 // Set dot positions and digit switches
                                 ds.TypedDevice.SetDotPosition(config.Display.LeftDotPosition, config.Display.RightDotPosition);
@@ -1421,9 +1421,9 @@ namespace HangarControl.Services.WingFlex
                         // These writes come after SwitchMode, so the Display settings replace the
                         // mode's dot positions, digit masks and LCD switches. They reach the
                         // device at the next commit, which the display timer issues.
-                        var lcdu = (byte)(ds.Config.LcdBrightness * 255 / 100);
-                        var bgu = (byte)(ds.Config.BackgroundBrightness * 255 / 100);
-                        ds.TypedDevice.SetBrightness(lcdu, bgu);
+                        var lcdBrightness = (byte)(ds.Config.LcdBrightness * 255 / 100);
+                        var bgBrightness = (byte)(ds.Config.BackgroundBrightness * 255 / 100);
+                        ds.TypedDevice.SetBrightness(lcdBrightness, bgBrightness);
 
                         // Set dot positions and digit switches
                         ds.TypedDevice.SetDotPosition(ds.Config.Display.LeftDotPosition, ds.Config.Display.RightDotPosition);
