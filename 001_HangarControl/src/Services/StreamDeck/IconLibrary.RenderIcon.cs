@@ -78,8 +78,8 @@ public partial class IconLibrary
             RenderBrandIcon(canvas, logoPngData, size);
             // Encode directly (do not apply border/state/label) and cache
             using var snapshot = surface.Snapshot();
-            using var encoded1 = snapshot.Encode(SKEncodedImageFormat.Png, 100);
-            var pngResult1 = encoded1.ToArray();
+            using var encoded = snapshot.Encode(SKEncodedImageFormat.Png, 100);
+            var brandPng = encoded.ToArray();
 
             lock (_cacheLock)
             {
@@ -93,11 +93,11 @@ public partial class IconLibrary
                     if (_renderCache.Count >= MaxCacheSize)
                         _renderCache.Remove(_renderCache.Keys.First());
 
-                    _renderCache[cacheKey] = pngResult1;
+                    _renderCache[cacheKey] = brandPng;
                 }
             }
 
-            return pngResult1;
+            return brandPng;
         }
 
         // Check for user-supplied custom icons
@@ -117,7 +117,7 @@ public partial class IconLibrary
             RenderUserIcon(canvas, userIconPath, size, options);
             using var snapshot = surface.Snapshot();
             using var encoded = snapshot.Encode(SKEncodedImageFormat.Png, 100);
-            var pngResult2 = encoded.ToArray();
+            var userPng = encoded.ToArray();
 
             lock (_cacheLock)
             {
@@ -127,11 +127,11 @@ public partial class IconLibrary
                     if (_renderCache.Count >= MaxCacheSize)
                         _renderCache.Remove(_renderCache.Keys.First());
 
-                    _renderCache[cacheKey] = pngResult2;
+                    _renderCache[cacheKey] = userPng;
                 }
             }
 
-            return pngResult2;
+            return userPng;
         }
 
         // Generic controls - user-customizable controls with all possible options
