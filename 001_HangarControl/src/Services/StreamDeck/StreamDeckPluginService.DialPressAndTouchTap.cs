@@ -179,7 +179,7 @@ public sealed partial class StreamDeckPluginService : IDisposable
         bool pressed = root.TryGetProperty("pressed", out var prEl) && prEl.GetBoolean();
         // An absent pressMode means "simconnect". A JSON null gives null, which the checks below
         // also treat as simconnect.
-        string? pressMode = root.TryGetProperty("pressMode", out var pm0) ? pm0.GetString() : "simconnect";
+        string? pressMode = root.TryGetProperty("pressMode", out var pressModeEl) ? pressModeEl.GetString() : "simconnect";
 
         // Binding dials forward both press and release edges to the binding handler.
         if ((root.TryGetProperty("action", out var actEl) ? actEl.GetString() : null) == "hcbinding" && !string.IsNullOrEmpty(context) &&
