@@ -1831,25 +1831,25 @@ namespace HangarControl.Services.WinWing
                 using var lease = BridgeService.AcquireLease();
 
                 // Normal LVars via Bridge
-                var task1 = lease.GetAsync("N_FCU_EFIS1_BARO_INCH", 200); // persistent
-                var task2 = lease.GetAsync("N_FCU_EFIS1_BARO_HPA", 200);
-                var task3 = lease.GetAsync("N_FCU_EFIS2_BARO_INCH", 200);
-                var task4 = lease.GetAsync("N_FCU_EFIS2_BARO_HPA", 200);
-                var task5 = lease.GetAsync("N_FCU_SPEED", 200);
-                var task6 = lease.GetAsync("N_FCU_HEADING", 200);
-                var task7 = lease.GetAsync("N_FCU_ALTITUDE", 200);
-                var task8 = lease.GetAsync("N_FCU_VS", 200);
+                var taskEfis1Inch = lease.GetAsync("N_FCU_EFIS1_BARO_INCH", 200); // persistent
+                var taskEfis1Hpa = lease.GetAsync("N_FCU_EFIS1_BARO_HPA", 200);
+                var taskEfis2Inch = lease.GetAsync("N_FCU_EFIS2_BARO_INCH", 200);
+                var taskEfis2Hpa = lease.GetAsync("N_FCU_EFIS2_BARO_HPA", 200);
+                var taskSpeed = lease.GetAsync("N_FCU_SPEED", 200);
+                var taskHeading = lease.GetAsync("N_FCU_HEADING", 200);
+                var taskAltitude = lease.GetAsync("N_FCU_ALTITUDE", 200);
+                var taskVs = lease.GetAsync("N_FCU_VS", 200);
 
                 // All reads run in parallel. If any fails, WhenAll throws and none of this tick's
                 // values are stored, so the previous values stay.
-                await Task.WhenAll(task1, task2, task3, task4, task5, task6, task7, task8).ConfigureAwait(false);
+                await Task.WhenAll(taskEfis1Inch, taskEfis1Hpa, taskEfis2Inch, taskEfis2Hpa, taskSpeed, taskHeading, taskAltitude, taskVs).ConfigureAwait(false);
 
                 lock (_fenixLVarGate)
                 {
-                    _fenixEfis1BaroInch = task1.Result;
-                    _fenixEfis1BaroHpa = task2.Result;
-                    _fenixEfis2BaroInch = task3.Result;
-                    _fenixEfis2BaroHpa = task4.Result;
+                    _fenixEfis1BaroInch = taskEfis1Inch.Result;
+                    _fenixEfis1BaroHpa = taskEfis1Hpa.Result;
+                    _fenixEfis2BaroInch = taskEfis2Inch.Result;
+                    _fenixEfis2BaroHpa = taskEfis2Hpa.Result;
                 }
 
                 // Update LVar cache for binding storage path
@@ -1857,10 +1857,10 @@ namespace HangarControl.Services.WinWing
                 {
                     // Stored with the "L:" prefix that ReadBound adds, so LVar display bindings
                     // named N_FCU_SPEED and so on can use these values.
-                    _lvarCache["L:N_FCU_SPEED"] = task5.Result;
-                    _lvarCache["L:N_FCU_HEADING"] = task6.Result;
-                    _lvarCache["L:N_FCU_ALTITUDE"] = task7.Result;
-                    _lvarCache["L:N_FCU_VS"] = task8.Result;
+                    _lvarCache["L:N_FCU_SPEED"] = taskSpeed.Result;
+                    _lvarCache["L:N_FCU_HEADING"] = taskHeading.Result;
+                    _lvarCache["L:N_FCU_ALTITUDE"] = taskAltitude.Result;
+                    _lvarCache["L:N_FCU_VS"] = taskVs.Result;
                 }
             }
             catch (Exception ex)
