@@ -786,7 +786,7 @@ namespace HangarControl.Views.WingFlex
                 }
                 // Chained actions are copied into a new list, so editing the row's list leaves the
                 // stored step's list alone. The action objects themselves are shared.
-                var vm2 = new SequenceStepVm
+                var stepVm = new SequenceStepVm
                 {
                     StepNumber = idx++,
                     ActionType = ss.Action.Kind == ButtonBindingStore.ActionKind.Keyboard ? "Keyboard" :
@@ -802,15 +802,15 @@ namespace HangarControl.Views.WingFlex
                 };
                 if (ss.Action.Kind == ButtonBindingStore.ActionKind.ProgressiveAxis)
                 {
-                    vm2.ProgressiveAxisEvent = ss.Action.ProgressiveAxisEvent;
-                    vm2.ProgressiveAxisRampMs = ss.Action.ProgressiveAxisRampMs;
-                    vm2.ProgressiveAxisMaxValue = ss.Action.ProgressiveAxisMaxValue;
-                    vm2.ProgressiveAxisReleaseMode = ss.Action.ProgressiveAxisReleaseMode;
-                    vm2.ProgressiveAxisRampDownMs = ss.Action.ProgressiveAxisRampDownMs;
+                    stepVm.ProgressiveAxisEvent = ss.Action.ProgressiveAxisEvent;
+                    stepVm.ProgressiveAxisRampMs = ss.Action.ProgressiveAxisRampMs;
+                    stepVm.ProgressiveAxisMaxValue = ss.Action.ProgressiveAxisMaxValue;
+                    stepVm.ProgressiveAxisReleaseMode = ss.Action.ProgressiveAxisReleaseMode;
+                    stepVm.ProgressiveAxisRampDownMs = ss.Action.ProgressiveAxisRampDownMs;
                     // Command shows the axis event, or "Not Set" when no event is stored.
-                    vm2.Command = ss.Action.ProgressiveAxisEvent ?? "Not Set";
+                    stepVm.Command = ss.Action.ProgressiveAxisEvent ?? "Not Set";
                 }
-                vms.Add(vm2);
+                vms.Add(stepVm);
             }
             return vms;
         }
