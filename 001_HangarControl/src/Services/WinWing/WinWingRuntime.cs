@@ -978,10 +978,10 @@ namespace HangarControl.Services.WinWing
                     // Display bindings, when present and readable, replace the autopilot values
                     // for the FCU. They are applied before rounding, so a scaled binding value is
                     // rounded too.
-                    if (ReadBound("display:spd") is double v) currentSpeed = v;
-                    if (ReadBound("display:hdg") is double v2) currentHeading = v2;
-                    if (ReadBound("display:alt") is double v3) currentAlt = v3;
-                    if (ReadBound("display:vs") is double v4) currentVs = v4;
+                    if (ReadBound("display:spd") is double boundSpeed) currentSpeed = boundSpeed;
+                    if (ReadBound("display:hdg") is double boundHeading) currentHeading = boundHeading;
+                    if (ReadBound("display:alt") is double boundAlt) currentAlt = boundAlt;
+                    if (ReadBound("display:vs") is double boundVs) currentVs = boundVs;
 
                     var overrideQnhL = ReadBound("efis:left");
                     var overrideQnhR = ReadBound("efis:right");
