@@ -416,22 +416,22 @@ namespace HangarControl.Devices.WingFlex
                         _spdValue = (int)command.Value;
                         // Dashes show only when Meta holds the boolean true; a missing key, false
                         // or any non-bool value clears them.
-                        _spdDashes = command.Meta?.TryGetValue("Dashes", out var sd) == true && sd is bool b1 && b1;
+                        _spdDashes = command.Meta?.TryGetValue("Dashes", out var sd) == true && sd is bool spdDashes && spdDashes;
                         break;
 
                     case "DISPLAY:HDG":
                         _hdgValue = (int)command.Value;
-                        _hdgDashes = command.Meta?.TryGetValue("Dashes", out var hd) == true && hd is bool b2 && b2;
+                        _hdgDashes = command.Meta?.TryGetValue("Dashes", out var hd) == true && hd is bool hdgDashes && hdgDashes;
                         break;
 
                     case "DISPLAY:ALT":
                         _altValue = (int)command.Value;
-                        _altDashes = command.Meta?.TryGetValue("Dashes", out var ad) == true && ad is bool b3 && b3;
+                        _altDashes = command.Meta?.TryGetValue("Dashes", out var ad) == true && ad is bool altDashes && altDashes;
                         break;
 
                     case "DISPLAY:VS":
                         _vsValue = (int)command.Value;
-                        _vsDashes = command.Meta?.TryGetValue("Dashes", out var vd) == true && vd is bool b4 && b4;
+                        _vsDashes = command.Meta?.TryGetValue("Dashes", out var vd) == true && vd is bool vsDashes && vsDashes;
                         break;
 
                     case "LED:LOC":
