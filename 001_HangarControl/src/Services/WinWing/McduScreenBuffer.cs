@@ -315,12 +315,11 @@ public sealed class McduScreenBuffer
 
                 packet[idx++] = style;
                 // The check follows every byte, so a cell may span two packets and no packet
-                // exceeds 64 bytes. The literals 64 and 0xF2 equal PACKET_SIZE and
-                // DISPLAY_REPORT_ID.
-                if (idx == 64) { packets.Add(packet); packet = new byte[64]; packet[0] = 0xF2; idx = 1; }
+                // exceeds 64 bytes.
+                if (idx == McduHidProtocol.PACKET_SIZE) { packets.Add(packet); packet = new byte[McduHidProtocol.PACKET_SIZE]; packet[0] = McduHidProtocol.DISPLAY_REPORT_ID; idx = 1; }
 
                 packet[idx++] = charByte;
-                if (idx == 64) { packets.Add(packet); packet = new byte[64]; packet[0] = 0xF2; idx = 1; }
+                if (idx == McduHidProtocol.PACKET_SIZE) { packets.Add(packet); packet = new byte[McduHidProtocol.PACKET_SIZE]; packet[0] = McduHidProtocol.DISPLAY_REPORT_ID; idx = 1; }
 
                 _encodeCharBuf[0] = cell.Character;
                 // '\0' encodes as a single 0x00 byte, and a lone surrogate becomes the 3-byte
@@ -329,7 +328,7 @@ public sealed class McduScreenBuffer
                 for (int i = 0; i < byteCount; i++)
                 {
                     packet[idx++] = _encodeUtf8Buf[i];
-                    if (idx == 64) { packets.Add(packet); packet = new byte[64]; packet[0] = 0xF2; idx = 1; }
+                    if (idx == McduHidProtocol.PACKET_SIZE) { packets.Add(packet); packet = new byte[McduHidProtocol.PACKET_SIZE]; packet[0] = McduHidProtocol.DISPLAY_REPORT_ID; idx = 1; }
                 }
             }
         }
@@ -338,7 +337,7 @@ public sealed class McduScreenBuffer
         // boundary, as the 1008-byte all-ASCII frame does, no extra packet is added.
         if (idx > 1)
         {
-            for (int i = idx; i < 64; i++) packet[i] = 0x00;
+            for (int i = idx; i < McduHidProtocol.PACKET_SIZE; i++) packet[i] = 0x00;
             packets.Add(packet);
         }
         return packets.ToArray();
