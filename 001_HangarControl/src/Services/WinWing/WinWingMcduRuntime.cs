@@ -77,7 +77,7 @@ namespace HangarControl.Services.WinWing
                     // A unit may show up as several HID entries with the same product ID. seen
                     // keeps one descriptor per PID, so two entries sharing a PID yield one
                     // descriptor.
-                    if (h.VendorID == 0x4098 && McduHidProtocol.IsMcduPid(h.ProductID) && seen.Add(h.ProductID))
+                    if (h.VendorID == McduHidProtocol.WINWING_VID && McduHidProtocol.IsMcduPid(h.ProductID) && seen.Add(h.ProductID))
                     {
                         results.Add(new McduDescriptor(h.ProductID));
                         _log?.LogVerbose(MODULE_ID, "MCRT-040",
@@ -104,7 +104,7 @@ namespace HangarControl.Services.WinWing
                 try
                 {
                     return DeviceList.Local.GetHidDevices().Any(d =>
-                        d.VendorID == 0x4098 && McduHidProtocol.IsMcduPid(d.ProductID));
+                        d.VendorID == McduHidProtocol.WINWING_VID && McduHidProtocol.IsMcduPid(d.ProductID));
                 }
                 catch { return false; }
             }
@@ -126,7 +126,7 @@ namespace HangarControl.Services.WinWing
                     {
                         // Diagnostic dump in its own try, so a failure here does not abort the
                         // start.
-                        foreach (var h in DeviceList.Local.GetHidDevices().Where(d => d.VendorID == 0x4098))
+                        foreach (var h in DeviceList.Local.GetHidDevices().Where(d => d.VendorID == McduHidProtocol.WINWING_VID))
                         {
                             HcLog.Trace(MODULE_ID, $"[MCDU-DIAG] WinWing HID: PID=0x{h.ProductID:X4} " +
                                 $"MaxOut={h.GetMaxOutputReportLength()} MaxIn={h.GetMaxInputReportLength()} " +

@@ -43,7 +43,7 @@ public sealed class FbwMcduProvider : IMcduContentProvider
         _driver = driver;
         // Only PID 0xBB36 counts as the captain unit. Any other product ID is driven as the
         // right-hand MCDU.
-        _captainSide = driver.ProductId == 0xBB36;
+        _captainSide = driver.ProductId == MCDU_PID_CAPTAIN;
         _side = _captainSide ? "left" : "right";
         _active = true;
 

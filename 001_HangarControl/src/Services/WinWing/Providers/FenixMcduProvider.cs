@@ -149,7 +149,7 @@ public sealed class FenixMcduProvider : IMcduContentProvider
         _ledPollCounter = 0;
 
         // Determine CDU number from PID: 0xBB3E = CDU2, anything else = CDU1
-        _cduNumber = driver.ProductId == 0xBB3E ? 2 : 1;
+        _cduNumber = driver.ProductId == McduHidProtocol.MCDU_PID_FO ? 2 : 1;
 
         // Start screen client for CDU screen content
         _screenClient = new FenixMcduScreenClient(_cduNumber);
