@@ -310,8 +310,8 @@ public partial class TouchPanelConfigView : Window
                         // Uniform fit, centred. Example: W=320, H=200, viewBox 640x200 gives
                         // scaleX 0.5 and scaleY 1.0, so scale 0.5. Content is then 320x100,
                         // offsetX (320-320)/2=0 and offsetY (200-100)/2=50.
-                        double fitScaleX = (double)widget.W / vbW;
-                        double fitScaleY = (double)widget.H / vbH;
+                        double fitScaleX = widget.W / vbW;
+                        double fitScaleY = widget.H / vbH;
                         double fitScale = System.Math.Min(fitScaleX, fitScaleY);
                         double offsetX = (widget.W - vbW * fitScale) / 2.0;
                         double offsetY = (widget.H - vbH * fitScale) / 2.0;

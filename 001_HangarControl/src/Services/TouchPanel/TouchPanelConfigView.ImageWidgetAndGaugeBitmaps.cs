@@ -260,9 +260,9 @@ namespace HangarControl.Services.TouchPanel
             // Case-insensitive, so a stored shape differing only in case still shows as active.
             bool active = string.Equals(w.ZoneShape, value, StringComparison.OrdinalIgnoreCase);
             var btn = new Button { Content = label, MinWidth = 80, Height = 26, Margin = new Thickness(0, 0, 6, 0) };
-            btn.Background = active ? (Brush)Accent : HangarControl.Helpers.ThemePalette.Bg(48, 48, 48);
-            btn.Foreground = active ? (Brush)Brushes.White : FgNormal;
-            btn.BorderBrush = active ? (Brush)Accent : BdInput;
+            btn.Background = active ? Accent : HangarControl.Helpers.ThemePalette.Bg(48, 48, 48);
+            btn.Foreground = active ? Brushes.White : FgNormal;
+            btn.BorderBrush = active ? Accent : BdInput;
             btn.BorderThickness = new Thickness(1);
             btn.Cursor = Cursors.Hand;
             btn.Padding = new Thickness(10, 2, 10, 2);

@@ -215,7 +215,7 @@ namespace HangarControl.Services.TouchPanel
                 _pressTypeData["short"] = new PressTypeData
                 {
                     ActionTag      = "PageNav",
-                    PageNavTarget  = ((int)btn.PageNavTarget.Value).ToString()
+                    PageNavTarget  = btn.PageNavTarget.Value.ToString()
                 };
             }
             else if (btn.Binding != null)
