@@ -229,9 +229,9 @@ public partial class TouchPanelConfigView : Window
             if (System.Windows.PresentationSource.FromVisual(valBox) == null) return; // detached
             // Text that does not parse under the current culture is left as typed and nothing is
             // committed.
-            if (double.TryParse(valBox.Text, out var v2))
+            if (double.TryParse(valBox.Text, out var typed))
             {
-                var clamped = Math.Clamp(v2, min, max);
+                var clamped = Math.Clamp(typed, min, max);
                 // Suppressed so ValueChanged neither rounds nor reports this change. The typed
                 // value, clamped, is reported once below.
                 suppressSync = true;

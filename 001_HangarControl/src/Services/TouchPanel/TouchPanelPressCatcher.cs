@@ -289,11 +289,11 @@ internal sealed class TouchPanelPressCatcher
                 if (!show) { if (IsVisible) Hide(); return; }
                 // Shown first, since the native handle is created by the first Show.
                 if (!IsVisible) Show();
-                var h2 = new WindowInteropHelper(this).Handle;
-                if (h2 == IntPtr.Zero) return;
+                var hwnd = new WindowInteropHelper(this).Handle;
+                if (hwnd == IntPtr.Zero) return;
                 // Sizes are physical pixels and bypass WPF layout; HWND_TOPMOST re-raises the
                 // window within the topmost band on each placement.
-                SetWindowPos(h2, HWND_TOPMOST, x, y, w, h, SWP_NOACTIVATE);
+                SetWindowPos(hwnd, HWND_TOPMOST, x, y, w, h, SWP_NOACTIVATE);
             }
             catch { }
         }
