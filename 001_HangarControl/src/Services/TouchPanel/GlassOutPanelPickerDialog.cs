@@ -30,7 +30,7 @@ namespace HangarControl.Services.TouchPanel
         private static SolidColorBrush BdInput => ThemePalette.Line(0x3A, 0x3A, 0x3A);
         private static SolidColorBrush FgNormal => ThemePalette.Fg(0xDC);
         private static SolidColorBrush FgDim => ThemePalette.Fg(0x88, 0x88, 0x88);
-        private static SolidColorBrush AccentBlue => ThemePalette.Fg(0xC0, 0x40, 0x00);
+        private static SolidColorBrush Accent => ThemePalette.Fg(0xC0, 0x40, 0x00);
 
         /// <summary>Selected GlassOut viewer URL, or null if cancelled.</summary>
         public string? SelectedUrl { get; private set; }
@@ -101,8 +101,8 @@ namespace HangarControl.Services.TouchPanel
             if (owner?.IsLoaded == true) Owner = owner;
 
             // Use the app's shared dark chrome dialog style when it is available.
-            if (Application.Current.TryFindResource("App.ChromeDialogStyle") is Style dims)
-                Style = dims;
+            if (Application.Current.TryFindResource("App.ChromeDialogStyle") is Style chromeStyle)
+                Style = chromeStyle;
 
             var root = new DockPanel { Margin = new Thickness(12) };
 
@@ -282,13 +282,13 @@ namespace HangarControl.Services.TouchPanel
 
                 // The marker-injection status and reason are only used in the final fallback
                 // message, when MSFS is connected but no panels came back.
-                string engineActiveState = "";
+                string markerStatus = "";
                 if (root.TryGetProperty("state", out var stateForActive)
                     && stateForActive.TryGetProperty("markerInjection", out var miEl)
                     && miEl.TryGetProperty("status", out var mistEl)
                     && mistEl.ValueKind == JsonValueKind.String)
                 {
-                    engineActiveState = mistEl.GetString() ?? "";
+                    markerStatus = mistEl.GetString() ?? "";
                 }
                 string markerReason = "";
                 if (root.TryGetProperty("state", out var stateForReason)
@@ -345,9 +345,9 @@ namespace HangarControl.Services.TouchPanel
                     // the engine's own markerInjection.reason when one is present.
                     string reasonSuffix = !string.IsNullOrEmpty(markerReason)
                         ? " GlassOut says: " + markerReason
-                        : engineActiveState == "pending"
+                        : markerStatus == "pending"
                             ? " Panel identification is still running — try Connect again in a few seconds."
-                            : engineActiveState == "failed"
+                            : markerStatus == "failed"
                                 ? " Panel identification failed."
                                 : "";
                     // The raw state string is shown, so an unrecognized value still reaches the
@@ -441,9 +441,9 @@ namespace HangarControl.Services.TouchPanel
             MinWidth = 80,
             Height = 28,
             Margin = new Thickness(6, 0, 0, 0),
-            Background = isPrimary ? AccentBlue : ThemePalette.Bg(0x37, 0x39, 0x3E),
+            Background = isPrimary ? Accent : ThemePalette.Bg(0x37, 0x39, 0x3E),
             Foreground = FgNormal,
-            BorderBrush = isPrimary ? AccentBlue : BdInput,
+            BorderBrush = isPrimary ? Accent : BdInput,
             BorderThickness = new Thickness(1),
             Cursor = Cursors.Hand,
             Padding = new Thickness(12, 2, 12, 2)

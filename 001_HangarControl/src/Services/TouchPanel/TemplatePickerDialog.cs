@@ -88,11 +88,11 @@ public class TemplatePickerDialog : Window
         {
             // A null category sorts first and is shown as Uncategorized.
             var cat = t.Category ?? "Uncategorized";
-            var header = lastCategory != cat ? $"[{cat}] {t.Name}" : $"    {t.Name}";
+            var rowText = lastCategory != cat ? $"[{cat}] {t.Name}" : $"    {t.Name}";
             lastCategory = cat;
             _list.Items.Add(new ListBoxItem
             {
-                Content = header,
+                Content = rowText,
                 Tag = t.Id,
                 Foreground = ThemePalette.Fg(220)
             });

@@ -20,7 +20,7 @@ public class TouchPanelButtonEditDialog : Window
     private static SolidColorBrush BgWindow => ThemePalette.Bg(13, 13, 13);
     private static SolidColorBrush BdInput => ThemePalette.Line(58, 58, 58);
     private static SolidColorBrush FgNormal => ThemePalette.Fg(220);
-    private static SolidColorBrush AccentBlue => ThemePalette.Fg(192, 64, 0);
+    private static SolidColorBrush Accent => ThemePalette.Fg(192, 64, 0);
 
     public TouchPanelButtonEditDialog(TouchPanelWidget existing, int row, int col, Window owner, Action onLiveUpdate = null, List<TouchPanelConfig> availablePanels = null)
     {
@@ -97,9 +97,9 @@ public class TouchPanelButtonEditDialog : Window
             MinWidth = 70,
             Height = 28,
             Margin = new Thickness(4, 0, 0, 0),
-            Background = isPrimary ? AccentBlue : ThemePalette.Bg(55, 57, 62),
+            Background = isPrimary ? Accent : ThemePalette.Bg(55, 57, 62),
             Foreground = FgNormal,
-            BorderBrush = isPrimary ? AccentBlue : BdInput,
+            BorderBrush = isPrimary ? Accent : BdInput,
             BorderThickness = new Thickness(1),
             Cursor = Cursors.Hand,
             Padding = new Thickness(12, 2, 12, 2)

@@ -447,7 +447,7 @@ public partial class TouchPanelWidgetEditor : UserControl {
         itemStyle.Setters.Add(new Setter(System.Windows.Controls.MenuItem.BorderThicknessProperty, new Thickness(0)));
         itemStyle.Setters.Add(new Setter(System.Windows.Controls.MenuItem.PaddingProperty, new Thickness(10, 5, 16, 5)));
         var highlight = new Trigger { Property = System.Windows.Controls.MenuItem.IsHighlightedProperty, Value = true };
-        highlight.Setters.Add(new Setter(System.Windows.Controls.MenuItem.BackgroundProperty, AccentBlue));
+        highlight.Setters.Add(new Setter(System.Windows.Controls.MenuItem.BackgroundProperty, Accent));
         highlight.Setters.Add(new Setter(System.Windows.Controls.MenuItem.ForegroundProperty, System.Windows.Media.Brushes.White));
         itemStyle.Triggers.Add(highlight);
         // Keyed by type, so the style covers every MenuItem in this menu, including those AddItem

@@ -36,9 +36,9 @@ namespace HangarControl.Services.TouchPanel
                 {
                     Content = display, IsChecked = isActive, MinWidth = 54, Height = 24,
                     Margin = new Thickness(0, 0, 2, 0), Padding = new Thickness(6, 1, 6, 1),
-                    Background = isActive ? AccentBlue : ThemePalette.Bg(48, 48, 48),
+                    Background = isActive ? Accent : ThemePalette.Bg(48, 48, 48),
                     Foreground = isActive ? Brushes.White : (hasAction ? Brushes.Gainsboro : FgDim),
-                    BorderBrush = isActive ? AccentBlue : BdInput, BorderThickness = new Thickness(1), Cursor = Cursors.Hand,
+                    BorderBrush = isActive ? Accent : BdInput, BorderThickness = new Thickness(1), Cursor = Cursors.Hand,
                     FontSize = 11, FontWeight = hasAction ? FontWeights.Bold : FontWeights.Normal
                 };
                 tb.Click += (_, _) => SwitchPressType(capturedKey);

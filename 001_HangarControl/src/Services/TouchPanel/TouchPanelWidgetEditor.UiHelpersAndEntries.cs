@@ -256,9 +256,9 @@ namespace HangarControl.Services.TouchPanel
                 MinWidth = 70,
                 Height = 28,
                 Margin = new Thickness(4, 0, 0, 0),
-                Background = isPrimary ? AccentBlue : ThemePalette.Bg(55, 57, 62),
+                Background = isPrimary ? Accent : ThemePalette.Bg(55, 57, 62),
                 Foreground = FgNormal,
-                BorderBrush = isPrimary ? AccentBlue : BdInput,
+                BorderBrush = isPrimary ? Accent : BdInput,
                 BorderThickness = new Thickness(1),
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Padding = new Thickness(12, 2, 12, 2)

@@ -44,7 +44,7 @@ public partial class TouchPanelWidgetEditor : UserControl
     private static SolidColorBrush BdInput => ThemePalette.Line(0x3A, 0x3A, 0x3A);
     private static SolidColorBrush FgNormal => ThemePalette.Fg(0xDC);
     private static SolidColorBrush FgDim => ThemePalette.Fg(0x88, 0x88, 0x88);
-    private static SolidColorBrush AccentBlue => ThemePalette.Fg(0xC0, 0x40, 0x00);
+    private static SolidColorBrush Accent => ThemePalette.Fg(0xC0, 0x40, 0x00);
 
     // ─── Gauge widget variant row fields ────────────────────────────
 
