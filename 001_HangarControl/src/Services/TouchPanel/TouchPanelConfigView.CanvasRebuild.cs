@@ -319,10 +319,10 @@ namespace HangarControl.Services.TouchPanel
                 // Unparsable grid input falls back to 4 rows and 6 columns, with a minimum of 1.
                 // For example, a width of 1200 with 6 columns gives 200 px cells and 5 interior
                 // vertical lines.
-                int rws = int.TryParse(_txtGridRows.Text, out var r) ? Math.Max(1, r) : 4;
-                int cls = int.TryParse(_txtGridCols.Text, out var c) ? Math.Max(1, c) : 6;
-                double cellW = (double)_config.Width / cls;
-                double cellH = (double)_config.Height / rws;
+                int rows = int.TryParse(_txtGridRows.Text, out var r) ? Math.Max(1, r) : 4;
+                int cols = int.TryParse(_txtGridCols.Text, out var c) ? Math.Max(1, c) : 6;
+                double cellW = (double)_config.Width / cols;
+                double cellH = (double)_config.Height / rows;
 
                 Color gridColor;
                 try
@@ -337,12 +337,12 @@ namespace HangarControl.Services.TouchPanel
                 catch { gridColor = Color.FromArgb(80, 255, 255, 255); }
 
                 var gridBrush = new System.Windows.Media.SolidColorBrush(gridColor);
-                for (int i = 1; i < cls; i++)
+                for (int i = 1; i < cols; i++)
                 {
                     var line = new System.Windows.Shapes.Line { X1 = pad + i * cellW, Y1 = pad, X2 = pad + i * cellW, Y2 = pad + _config.Height, Stroke = gridBrush, StrokeThickness = 0.5, IsHitTestVisible = false };
                     _designCanvas.Children.Add(line);
                 }
-                for (int i = 1; i < rws; i++)
+                for (int i = 1; i < rows; i++)
                 {
                     var line = new System.Windows.Shapes.Line { X1 = pad, Y1 = pad + i * cellH, X2 = pad + _config.Width, Y2 = pad + i * cellH, Stroke = gridBrush, StrokeThickness = 0.5, IsHitTestVisible = false };
                     _designCanvas.Children.Add(line);

@@ -272,9 +272,9 @@ public partial class TouchPanelConfigView : Window
         string displayLabel = widget.Label;
         if (widget.Type == WidgetType.Gauge && !string.IsNullOrEmpty(widget.GaugeId))
         {
-            var gMgr = GaugeLibraryStore.GetManifest(widget.GaugeId);
+            var manifest = GaugeLibraryStore.GetManifest(widget.GaugeId);
             if (string.IsNullOrEmpty(displayLabel))
-                displayLabel = gMgr?.Name ?? widget.GaugeId;
+                displayLabel = manifest?.Name ?? widget.GaugeId;
             try
             {
                 string gaugeTemplate = GaugeLibraryStore.GetGaugeHtml(widget.GaugeId);
