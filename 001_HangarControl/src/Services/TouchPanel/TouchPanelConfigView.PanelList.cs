@@ -326,14 +326,14 @@ public partial class TouchPanelConfigView : Window
                 // Group ids with no matching panel are skipped, but still count towards the
                 // collapsed total shown in the header.
                 if (panel is null) continue;
-                bool pIsAttached = _profileRefs.Contains(panel.Id);
+                bool isAttached = _profileRefs.Contains(panel.Id);
                 // Disabled takes precedence: a panel that is both disabled and detached reads "
                 // (disabled)" but keeps the detached colour.
-                string suffix = !panel.Enabled ? " (disabled)" : !pIsAttached ? " (detached)" : "";
+                string suffix = !panel.Enabled ? " (disabled)" : !isAttached ? " (detached)" : "";
                 var item = new ListBoxItem
                 {
                     Content    = "    " + panel.Name + suffix,
-                    Foreground = pIsAttached
+                    Foreground = isAttached
                         ? (panel.Enabled ? FgNormal : FgDim)
                         : new SolidColorBrush(Color.FromRgb(0x55, 0x44, 0x33)),
                     Background = Brushes.Transparent,
