@@ -414,8 +414,7 @@ public partial class TouchPanelConfigView : Window
         CommitPaneEditor();
         // CommitPaneEditor may just have swapped this widget for a new instance, so look it up
         // again by Id before reading its size or gauge.
-        var liveWidget = GetCurrentPage()?.Widgets.FirstOrDefault(x => x.Id == widget.Id) ?? widget;
-        widget = liveWidget;
+        widget = GetCurrentPage()?.Widgets.FirstOrDefault(x => x.Id == widget.Id) ?? widget;
 
         // Capture these before the dialog runs, so a gauge change and the original size can be
         // compared afterwards.

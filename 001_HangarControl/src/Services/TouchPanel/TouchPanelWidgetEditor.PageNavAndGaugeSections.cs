@@ -440,8 +440,7 @@ namespace HangarControl.Services.TouchPanel
                 // Variable name
                 StyleTextBox(row.Variable);
                 row.Variable.Text = input.Variable ?? "";
-                var capturedRow = row;
-                var varRow = MakeRow("Variable", MakeTextWithBrowse(row.Variable, () => BrowseGaugeInputVar(capturedRow)));
+                var varRow = MakeRow("Variable", MakeTextWithBrowse(row.Variable, () => BrowseGaugeInputVar(row)));
                 row.VariableRow = varRow; _gaugeInputsPanel.Children.Add(varRow);
 
                 // Units
@@ -496,8 +495,7 @@ namespace HangarControl.Services.TouchPanel
                 var releaseRow = MakeRow("Release Value", row.WriteValueRelease);
                 row.WriteValueReleaseRow = releaseRow; _gaugeInputsPanel.Children.Add(releaseRow);
 
-                var capturedRow2 = row;
-                row.VarType.SelectionChanged += (_, __) => UpdateGaugeInputRowForType(capturedRow2);
+                row.VarType.SelectionChanged += (_, __) => UpdateGaugeInputRowForType(row);
                 // Called once by hand because the handler is attached after the type was selected
                 // above.
                 UpdateGaugeInputRowForType(row);
