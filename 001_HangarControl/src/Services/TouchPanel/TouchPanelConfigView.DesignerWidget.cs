@@ -236,8 +236,8 @@ public partial class TouchPanelConfigView : Window
 
         // Main label alignment
         VerticalAlignment mainLabelV;
-        // Null or unrecognised alignment values centre the label. 236 and 239 read the same
-        // LabelHAlign, so the box position and the text alignment always agree.
+        // Null or unrecognised alignment values centre the label. mainLabelH and mainLabelTA read
+        // the same LabelHAlign, so the box position and the text alignment always agree.
         switch (widget.LabelVAlign) { case "top": mainLabelV = VerticalAlignment.Top; break; case "bottom": mainLabelV = VerticalAlignment.Bottom; break; default: mainLabelV = VerticalAlignment.Center; break; }
 
         HorizontalAlignment mainLabelH;
