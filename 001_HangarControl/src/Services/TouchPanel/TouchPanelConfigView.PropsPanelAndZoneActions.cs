@@ -108,7 +108,6 @@ namespace HangarControl.Services.TouchPanel
             // From here on, exactly one widget is selected.
             var w = _selectedWidget;
             var page = GetCurrentPage();
-            var layer = page?.Layers.FirstOrDefault(l => l.Id == w.LayerId);
             _propsTitle.Text = $"{w.Type}: {w.Label}";
             _propsPanel.Children.Add(_propsTitle);
 

@@ -353,7 +353,6 @@ public partial class TouchPanelConfigView : Window
                 case "toggle": return null; // interactive only -- ignore changes
                 case "lvar":
                 {
-                    var n = variable.StartsWith("L:", StringComparison.OrdinalIgnoreCase) ? variable[2..] : variable;
                     // Always null, so lvar-driven widgets preview at their saved rotation.
                     return null; // L: cache reads are async; preview can't wait -- fall back to saved
                 }
@@ -424,8 +423,7 @@ public partial class TouchPanelConfigView : Window
 
         // The callback lets the dialog refresh the canvas and live panel while it is open.
         var dialog = new TouchPanelButtonEditDialog(widget, 0, 0, this, () => { RebuildCanvas(); PushLiveUpdate(); }, _allPanels);
-        var result = dialog.ShowDialog();
-        if (result != true || dialog.Result == null)
+        if (dialog.ShowDialog() != true || dialog.Result == null)
         {
             // User cancelled -- just refresh the panel
             UpdatePropsPanel();
