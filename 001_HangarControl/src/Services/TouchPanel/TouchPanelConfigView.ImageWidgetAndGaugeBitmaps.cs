@@ -77,18 +77,18 @@ namespace HangarControl.Services.TouchPanel
 
         // ===== Gauge preview rendering =====
 
-        private async void RenderGaugeBitmap(string fullHtml, int capturedW, int capturedH, bool capturedKeyTransparent, string capturedCacheKey)
+        private async void RenderGaugeBitmap(string fullHtml, int width, int height, bool keyTransparent, string cacheKey)
         {
             try
             {
-                var png = await _gaugeRenderer.RenderPngAsync(fullHtml, capturedW, capturedH, false, TimeSpan.FromSeconds(8));
+                var png = await _gaugeRenderer.RenderPngAsync(fullHtml, width, height, false, TimeSpan.FromSeconds(8));
                 if (png != null)
                 {
-                    var bmp = PngToDesignerBitmap(png, capturedKeyTransparent);
+                    var bmp = PngToDesignerBitmap(png, keyTransparent);
                     if (bmp != null)
                     {
-                        _gaugeBitmapCache[capturedCacheKey] = bmp;
-                        _gaugeRendersInFlight.Remove(capturedCacheKey);
+                        _gaugeBitmapCache[cacheKey] = bmp;
+                        _gaugeRendersInFlight.Remove(cacheKey);
                         // Skipped once the renderer is disposed, though the bitmap stays cached.
                         if (!_gaugeRenderer.IsDisposed) RebuildCanvas();
                         return;
@@ -101,7 +101,7 @@ namespace HangarControl.Services.TouchPanel
             // is started once the renderer is disposed.
             if (_gaugeRenderer.IsDisposed)
             {
-                _gaugeRendersInFlight.Remove(capturedCacheKey);
+                _gaugeRendersInFlight.Remove(cacheKey);
                 return;
             }
 
@@ -110,7 +110,7 @@ namespace HangarControl.Services.TouchPanel
             {
                 // The browser is tracked in _activeGaugeWebBrowsers until its snapshot is taken or
                 // the attempt fails.
-                var wb = new System.Windows.Forms.WebBrowser { Width = capturedW, Height = capturedH, ScrollBarsEnabled = false, ScriptErrorsSuppressed = true };
+                var wb = new System.Windows.Forms.WebBrowser { Width = width, Height = height, ScrollBarsEnabled = false, ScriptErrorsSuppressed = true };
                 _activeGaugeWebBrowsers.Add(wb);
                 wb.DocumentCompleted += (s, ev) =>
                 {
@@ -124,7 +124,7 @@ namespace HangarControl.Services.TouchPanel
                         {
                             timer.Stop();
                             timer.Dispose();
-                            SnapshotGaugeBrowser(wb, capturedW, capturedH, capturedKeyTransparent, capturedCacheKey);
+                            SnapshotGaugeBrowser(wb, width, height, keyTransparent, cacheKey);
                         };
                         timer.Start();
                     }
@@ -132,7 +132,7 @@ namespace HangarControl.Services.TouchPanel
                     {
                         // Each failure path drops the key from _gaugeRendersInFlight, so the
                         // render does not stay marked as running.
-                        _gaugeRendersInFlight.Remove(capturedCacheKey);
+                        _gaugeRendersInFlight.Remove(cacheKey);
                         _activeGaugeWebBrowsers.Remove(wb);
                         try { wb.Dispose(); } catch { }
                     }
@@ -141,29 +141,29 @@ namespace HangarControl.Services.TouchPanel
             }
             catch
             {
-                _gaugeRendersInFlight.Remove(capturedCacheKey);
+                _gaugeRendersInFlight.Remove(cacheKey);
             }
         }
 
-        private void SnapshotGaugeBrowser(System.Windows.Forms.WebBrowser wb, int capturedW, int capturedH, bool capturedKeyTransparent, string capturedCacheKey)
+        private void SnapshotGaugeBrowser(System.Windows.Forms.WebBrowser wb, int width, int height, bool keyTransparent, string cacheKey)
         {
             try
             {
-                using (var shot = new System.Drawing.Bitmap(capturedW, capturedH))
+                using (var shot = new System.Drawing.Bitmap(width, height))
                 {
-                    wb.DrawToBitmap(shot, new System.Drawing.Rectangle(0, 0, capturedW, capturedH));
-                    if (capturedKeyTransparent)
+                    wb.DrawToBitmap(shot, new System.Drawing.Rectangle(0, 0, width, height));
+                    if (keyTransparent)
                     {
-                        using (var keyed = new System.Drawing.Bitmap(capturedW, capturedH, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+                        using (var keyed = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
                         {
-                            var srcData = shot.LockBits(new System.Drawing.Rectangle(0, 0, capturedW, capturedH), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                            var dstData = keyed.LockBits(new System.Drawing.Rectangle(0, 0, capturedW, capturedH), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                            var srcData = shot.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                            var dstData = keyed.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                             try
                             {
                                 // Format32bppArgb has 4 bytes per pixel, so rows carry no padding
                                 // and stepping by 4 always lands on a pixel start in B, G, R, A
                                 // order.
-                                int length = Math.Abs(srcData.Stride) * capturedH;
+                                int length = Math.Abs(srcData.Stride) * height;
                                 byte[] pixels = new byte[length];
                                 Marshal.Copy(srcData.Scan0, pixels, 0, length);
                                 for (int i = 0; i + 3 < length; i += 4)
@@ -192,7 +192,7 @@ namespace HangarControl.Services.TouchPanel
                                 // Invoke is synchronous, so ms2 is still open while
                                 // StoreGaugeBitmap reads it and is disposed only after the bitmap
                                 // has loaded.
-                                Dispatcher.Invoke(() => StoreGaugeBitmap(ms2, capturedCacheKey));
+                                Dispatcher.Invoke(() => StoreGaugeBitmap(ms2, cacheKey));
                                 return;
                             }
                         }
@@ -204,13 +204,13 @@ namespace HangarControl.Services.TouchPanel
                     {
                         shot.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         ms.Position = 0;
-                        Dispatcher.Invoke(() => StoreGaugeBitmap(ms, capturedCacheKey));
+                        Dispatcher.Invoke(() => StoreGaugeBitmap(ms, cacheKey));
                     }
                 }
             }
             catch
             {
-                _gaugeRendersInFlight.Remove(capturedCacheKey);
+                _gaugeRendersInFlight.Remove(cacheKey);
                 _activeGaugeWebBrowsers.Remove(wb);
                 wb.Dispose();
             }
