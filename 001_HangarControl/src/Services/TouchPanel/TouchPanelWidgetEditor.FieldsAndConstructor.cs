@@ -453,7 +453,7 @@ public partial class TouchPanelWidgetEditor : UserControl
         {
             // Enter moves to the next field (Tab does too); Shift+Enter falls
             // through to the box's own behavior and adds a line.
-            if (e.Key != System.Windows.Input.Key.Return && e.Key != System.Windows.Input.Key.Return) return;
+            if (e.Key != System.Windows.Input.Key.Return) return;
             if ((HangarControl.Services.Remote.RemotePointer.Modifiers & System.Windows.Input.ModifierKeys.Shift)
                 == System.Windows.Input.ModifierKeys.Shift)
                 return; // Shift+Enter: let the box add a line
