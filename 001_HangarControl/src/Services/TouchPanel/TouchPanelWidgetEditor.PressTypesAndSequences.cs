@@ -239,8 +239,7 @@ namespace HangarControl.Services.TouchPanel
         private void AddSequenceStep()
         {
             var d = _pressTypeData.TryGetValue(_activePressType, out var existing) ? existing : (_pressTypeData[_activePressType] = new PressTypeData());
-            var entry = new SeqStepEntry { ActionType = "Keyboard", Command = "", DelayMs = 0 };
-            d.SequenceSteps.Add(entry);
+            d.SequenceSteps.Add(new SeqStepEntry { ActionType = "Keyboard", Command = "", DelayMs = 0 });
             RefreshSequenceList(d);
         }
 
@@ -357,8 +356,7 @@ namespace HangarControl.Services.TouchPanel
         private void AddStepAction()
         {
             var d = _pressTypeData.TryGetValue(_activePressType, out var existing) ? existing : (_pressTypeData[_activePressType] = new PressTypeData());
-            var entry = new StepActionEntry { ActionType = "SimConnect", Command = "" };
-            d.StepActions.Add(entry);
+            d.StepActions.Add(new StepActionEntry { ActionType = "SimConnect", Command = "" });
             RefreshStepList(d);
         }
 
