@@ -66,10 +66,10 @@ namespace HangarControl.Services.TouchPanel
             // rotation-independent rows.
             _rowThreshold = MakeRow("Threshold", _txtWatchThreshold);
 
-            const double polPrevSize = 24;
-            var activeBgPreview  = new Border { Width = polPrevSize, Height = polPrevSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
-            var activeTextPreview = new Border { Width = polPrevSize, Height = polPrevSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
-            var activeIconPreview = new Border { Width = polPrevSize, Height = polPrevSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
+            const double activePreviewSize = 24;
+            var activeBgPreview  = new Border { Width = activePreviewSize, Height = activePreviewSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
+            var activeTextPreview = new Border { Width = activePreviewSize, Height = activePreviewSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
+            var activeIconPreview = new Border { Width = activePreviewSize, Height = activePreviewSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.Transparent };
             _rowActiveBg        = MakeRow("Active Background Color", MakeColorRow(_txtActiveBg, activeBgPreview, ""));
             _rowActiveText      = MakeRow("Active Label Color",      MakeColorRow(_txtActiveText, activeTextPreview, ""));
             _rowActiveIconColor = MakeRow("Active Icon Color",       MakeColorRow(_txtActiveIconColor, activeIconPreview, ""));
@@ -90,7 +90,7 @@ namespace HangarControl.Services.TouchPanel
             _statePanel.Children.Add(new TextBlock
             {
                 Text       = "ROTATION",
-                FontSize   = 10, Foreground = ThemePalette.Fg(0xC0,0x40,0x00),
+                FontSize   = 10, Foreground = Accent,
                 FontWeight = System.Windows.FontWeights.SemiBold,
                 Margin     = new System.Windows.Thickness(0,12,0,2),
             });
@@ -292,7 +292,7 @@ namespace HangarControl.Services.TouchPanel
             var lblIdx = new TextBlock
             {
                 Text = $"Display Value #{_displayEntries.Count + 1}",
-                Foreground = ThemePalette.Fg(0xC0,0x40,0x00), FontWeight = System.Windows.FontWeights.SemiBold,
+                Foreground = Accent, FontWeight = System.Windows.FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             var btnRemove = MakeButton("Remove", false);

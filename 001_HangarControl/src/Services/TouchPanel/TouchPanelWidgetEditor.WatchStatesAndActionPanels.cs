@@ -34,7 +34,7 @@ public partial class TouchPanelWidgetEditor : UserControl
         var lblNum = new TextBlock
         {
             Text = PositionHeaderText(_watchStateEntries.Count),
-            Foreground = ThemePalette.Fg(192, 64, 0),
+            Foreground = Accent,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
