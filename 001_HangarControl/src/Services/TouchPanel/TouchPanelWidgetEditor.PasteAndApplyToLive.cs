@@ -201,7 +201,7 @@ public partial class TouchPanelWidgetEditor : UserControl
                     LabelOffsetY = double.TryParse(entry.TxtLabelOffsetY.Text, out var dloy) ? dloy : 0,
                     FontSize = double.TryParse(entry.TxtFontSize.Text, out var dfs) ? dfs : 0,
                     Color = NullIfEmpty(entry.TxtColor.Text),
-                    FontFamily = entry.TxtFontFamily.SelectedIndex == 0 ? null : NullIfEmpty(entry.TxtFontFamily.Text),
+                    FontFamily = entry.CmbFontFamily.SelectedIndex == 0 ? null : NullIfEmpty(entry.CmbFontFamily.Text),
                     OffsetX = double.TryParse(entry.TxtOffsetX.Text, out var dox) ? dox : 0,
                     OffsetY = double.TryParse(entry.TxtOffsetY.Text, out var doy) ? doy : 0,
                     Align = (entry.CmbAlign.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "center",

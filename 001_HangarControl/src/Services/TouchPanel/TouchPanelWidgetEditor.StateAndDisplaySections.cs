@@ -363,16 +363,16 @@ namespace HangarControl.Services.TouchPanel
             var valuePreview = new Border { Width = dispPrevSize, Height = dispPrevSize, CornerRadius = new System.Windows.CornerRadius(3), BorderBrush = BdInput, BorderThickness = new System.Windows.Thickness(1), Margin = new System.Windows.Thickness(6,0,0,0), Background = System.Windows.Media.Brushes.White };
             entryPanel.Children.Add(MakeRow("Value Color", MakeColorRow(entry.TxtColor, valuePreview, "")));
 
-            entry.TxtFontFamily = new ComboBox { IsEditable = true };
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "(default monospace)" });
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Consolas" });
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Segoe UI" });
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Arial" });
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "DSEG7 Classic" });
-            entry.TxtFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "DSEG14 Classic" });
-            entry.TxtFontFamily.SelectedIndex = 0;
-            StyleCombo(entry.TxtFontFamily);
-            entryPanel.Children.Add(MakeRow("Font Family", entry.TxtFontFamily));
+            entry.CmbFontFamily = new ComboBox { IsEditable = true };
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "(default monospace)" });
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Consolas" });
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Segoe UI" });
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Arial" });
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "DSEG7 Classic" });
+            entry.CmbFontFamily.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "DSEG14 Classic" });
+            entry.CmbFontFamily.SelectedIndex = 0;
+            StyleCombo(entry.CmbFontFamily);
+            entryPanel.Children.Add(MakeRow("Font Family", entry.CmbFontFamily));
 
             entry.TxtOffsetX = new TextBox { Text = "0" };
             entryPanel.Children.Add(MakeSliderRow("Value Position X", entry.TxtOffsetX, -500, 500, 1));
@@ -412,14 +412,14 @@ namespace HangarControl.Services.TouchPanel
                 // An empty saved font selects "(default monospace)". Otherwise the name must equal
                 // an item's text exactly, case included. A name that matches no item is put into
                 // the editable text so a custom font is kept.
-                if (string.IsNullOrEmpty(f)) entry.TxtFontFamily.SelectedIndex = 0;
+                if (string.IsNullOrEmpty(f)) entry.CmbFontFamily.SelectedIndex = 0;
                 else
                 {
                     bool matched = false;
-                    for (int i = 0; i < entry.TxtFontFamily.Items.Count; i++)
-                        if ((entry.TxtFontFamily.Items[i] as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() == f)
-                        { entry.TxtFontFamily.SelectedIndex = i; matched = true; break; }
-                    if (!matched) entry.TxtFontFamily.Text = f;
+                    for (int i = 0; i < entry.CmbFontFamily.Items.Count; i++)
+                        if ((entry.CmbFontFamily.Items[i] as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() == f)
+                        { entry.CmbFontFamily.SelectedIndex = i; matched = true; break; }
+                    if (!matched) entry.CmbFontFamily.Text = f;
                 }
             }
 
@@ -432,7 +432,7 @@ namespace HangarControl.Services.TouchPanel
             entry.TxtLabel.TextChanged      += (_, __) => ApplyToLiveWidget();
             entry.CmbType.SelectionChanged  += (_, __) => ApplyToLiveWidget();
             entry.CmbAlign.SelectionChanged += (_, __) => ApplyToLiveWidget();
-            entry.TxtFontFamily.SelectionChanged += (_, __) => ApplyToLiveWidget();
+            entry.CmbFontFamily.SelectionChanged += (_, __) => ApplyToLiveWidget();
 
             // The entry is removed from both the list and the panel so their order stays in step
             // for RenumberDisplayEntries.

@@ -528,7 +528,7 @@ namespace HangarControl.Services.TouchPanel
             public TextBox? TxtLabelOffsetY { get; set; }
             public TextBox? TxtFontSize { get; set; }
             public TextBox? TxtColor { get; set; }
-            public ComboBox? TxtFontFamily { get; set; }
+            public ComboBox? CmbFontFamily { get; set; }
             public TextBox? TxtOffsetX { get; set; }
             public TextBox? TxtOffsetY { get; set; }
             public ComboBox? CmbAlign { get; set; }
