@@ -334,10 +334,10 @@ namespace HangarControl.Services.TouchPanel
                 // doesn't get lost among built-ins.
                 IconLibrary.Instance.ReloadUserIcons();
                 IconPickerItems.ClearUserThumbnails();
-                var userScan = IconLibrary.Instance.GetAllIcons();
+                var allIcons = IconLibrary.Instance.GetAllIcons();
                 // User icons with a blank DisplayCategory are grouped as "User Icons". Distinct is
                 // case-insensitive, so "Gauges" and "gauges" give one entry.
-                var userCats = userScan
+                var userCats = allIcons
                     .Where(i => i.Category == IconCategory.UserIcons)
                     .Select(i => string.IsNullOrWhiteSpace(i.DisplayCategory) ? "User Icons" : i.DisplayCategory)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
@@ -355,7 +355,7 @@ namespace HangarControl.Services.TouchPanel
                 }
 
                 // Built-in categories not already listed among the user categories.
-                foreach (var displayCat in userScan
+                foreach (var displayCat in allIcons
                     .Where(i => i.Category != IconCategory.UserIcons)
                     .Select(i => i.DisplayCategory)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
