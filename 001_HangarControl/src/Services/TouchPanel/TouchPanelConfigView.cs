@@ -376,7 +376,6 @@ public partial class TouchPanelConfigView : Window
 
         Title = "TouchPanel Designer";
         Width = 1400; Height = 900;
-        Title = "TouchPanel Designer";
         MinWidth = minWindowWidth; MinHeight = minWindowHeight;
         // The screen cap can only shrink the window. MinWidth and MinHeight still win in WPF, so
         // it never goes below 800 x 500 even on a small screen.
