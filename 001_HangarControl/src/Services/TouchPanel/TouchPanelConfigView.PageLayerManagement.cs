@@ -25,48 +25,48 @@ public partial class TouchPanelConfigView
             Padding = new Thickness(10, 6, 10, 6),
         };
 
-        var sp = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
+        var toolbar = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
 
         // Panel settings
-        sp.Children.Add(MakeTbLabel("Name:"));
-        _txtName.Width = 140; StyleTb(_txtName); sp.Children.Add(_txtName);
+        toolbar.Children.Add(MakeTbLabel("Name:"));
+        _txtName.Width = 140; StyleTb(_txtName); toolbar.Children.Add(_txtName);
 
-        sp.Children.Add(MakeTbLabel("W:"));
-        _txtWidth.Width = 50; StyleTb(_txtWidth); sp.Children.Add(_txtWidth);
+        toolbar.Children.Add(MakeTbLabel("W:"));
+        _txtWidth.Width = 50; StyleTb(_txtWidth); toolbar.Children.Add(_txtWidth);
 
-        sp.Children.Add(MakeTbLabel("H:"));
-        _txtHeight.Width = 50; StyleTb(_txtHeight); sp.Children.Add(_txtHeight);
+        toolbar.Children.Add(MakeTbLabel("H:"));
+        _txtHeight.Width = 50; StyleTb(_txtHeight); toolbar.Children.Add(_txtHeight);
 
-        sp.Children.Add(MakeTbLabel("Port:"));
-        _txtPort.Width = 55; StyleTb(_txtPort); sp.Children.Add(_txtPort);
+        toolbar.Children.Add(MakeTbLabel("Port:"));
+        _txtPort.Width = 55; StyleTb(_txtPort); toolbar.Children.Add(_txtPort);
 
-        sp.Children.Add(MakeTbLabel("BG:"));
-        _txtBgColor.Width = 70; StyleTb(_txtBgColor); sp.Children.Add(_txtBgColor);
+        toolbar.Children.Add(MakeTbLabel("BG:"));
+        _txtBgColor.Width = 70; StyleTb(_txtBgColor); toolbar.Children.Add(_txtBgColor);
 
-        sp.Children.Add(MakeTbLabel("Margin:"));
-        _txtMargin.Width = 30; StyleTb(_txtMargin); sp.Children.Add(_txtMargin);
+        toolbar.Children.Add(MakeTbLabel("Margin:"));
+        _txtMargin.Width = 30; StyleTb(_txtMargin); toolbar.Children.Add(_txtMargin);
 
-        sp.Children.Add(MakeTbLabel("Rows:"));
+        toolbar.Children.Add(MakeTbLabel("Rows:"));
         _txtGridRows.Width = 30; StyleTb(_txtGridRows);
         // Rows and Cols each have a second LostFocus handler further down. Handlers run in the
         // order they were added, so the canvas is rebuilt before the live update and
         // RememberGridSize.
         _txtGridRows.LostFocus += (_, __) => { RebuildCanvas(); };
-        sp.Children.Add(_txtGridRows);
+        toolbar.Children.Add(_txtGridRows);
 
-        sp.Children.Add(MakeTbLabel("Cols:"));
+        toolbar.Children.Add(MakeTbLabel("Cols:"));
         _txtGridCols.Width = 30; StyleTb(_txtGridCols);
         _txtGridCols.LostFocus += (_, __) => { RebuildCanvas(); };
-        sp.Children.Add(_txtGridCols);
+        toolbar.Children.Add(_txtGridCols);
 
-        sp.Children.Add(MakeTbLabel("Page var:"));
+        toolbar.Children.Add(MakeTbLabel("Page var:"));
         _txtPageVar.Width = 150; StyleTb(_txtPageVar);
         _txtPageVar.ToolTip =
             "Page follows a variable. When it changes to N, the panel shows page N (1 = first page).\n" +
             "Use L:Var, A:Var, HC:Var or DCS:arg, like layer conditions. Anything that can set the\n" +
             "variable can flip the page. Touch and page bindings still work in between. Empty = off.";
         _txtPageVar.LostFocus += (_, __) => PushLiveUpdate();
-        sp.Children.Add(_txtPageVar);
+        toolbar.Children.Add(_txtPageVar);
 
         _chkEnabled.Margin = new Thickness(10, 0, 0, 0);
         _chkShowHeader.Margin = new Thickness(6, 0, 0, 0);
@@ -82,24 +82,24 @@ public partial class TouchPanelConfigView
         _chkZoneFollow.Unchecked += (_, __) => PushLiveUpdate();
         _chkHideCorner.Checked += (_, __) => PushLiveUpdate();
         _chkHideCorner.Unchecked += (_, __) => PushLiveUpdate();
-        sp.Children.Add(_chkEnabled);
-        sp.Children.Add(_chkShowHeader);
-        sp.Children.Add(_chkShowFooter);
-        sp.Children.Add(_chkZoneFollow);
-        sp.Children.Add(_chkHideCorner);
-        sp.Children.Add(_chkShowGrid);
-        sp.Children.Add(_chkSnapToGrid);
-        sp.Children.Add(_chkLockAspect);
+        toolbar.Children.Add(_chkEnabled);
+        toolbar.Children.Add(_chkShowHeader);
+        toolbar.Children.Add(_chkShowFooter);
+        toolbar.Children.Add(_chkZoneFollow);
+        toolbar.Children.Add(_chkHideCorner);
+        toolbar.Children.Add(_chkShowGrid);
+        toolbar.Children.Add(_chkSnapToGrid);
+        toolbar.Children.Add(_chkLockAspect);
 
         _chkAutoBrowser.Margin = new Thickness(10, 0, 0, 0);
         _chkAutoWindow.Margin = new Thickness(6, 0, 0, 0);
         _chkWindowBar.Margin = new Thickness(6, 0, 0, 0);
-        sp.Children.Add(_chkAutoBrowser);
-        sp.Children.Add(_chkAutoWindow);
-        sp.Children.Add(_chkWindowBar);
+        toolbar.Children.Add(_chkAutoBrowser);
+        toolbar.Children.Add(_chkAutoWindow);
+        toolbar.Children.Add(_chkWindowBar);
 
         // ── Refocus on touch ─────────────────────────────────────────
-        sp.Children.Add(MakeTbLabel("Refocus:"));
+        toolbar.Children.Add(MakeTbLabel("Refocus:"));
         var cmbRefocus = new ComboBox
         {
             Width = 160, VerticalAlignment = VerticalAlignment.Center,
@@ -241,18 +241,18 @@ public partial class TouchPanelConfigView
             _config.RefocusProcessName = string.IsNullOrEmpty(selTag) ? null : selTag;
             PushLiveUpdate();
         };
-        sp.Children.Add(cmbRefocus);
+        toolbar.Children.Add(cmbRefocus);
 
         var btnOpen = MakeButton("Open in Browser");
         btnOpen.Margin = new Thickness(10, 0, 0, 0);
         btnOpen.Click += (_, __) => OpenInBrowser();
-        sp.Children.Add(btnOpen);
+        toolbar.Children.Add(btnOpen);
 
         var btnLan = MakeButton("Enable LAN Access");
         btnLan.Margin = new Thickness(4, 0, 0, 0);
         btnLan.ToolTip = "Lets phones and tablets on your WiFi open this panel (one Windows admin prompt)";
         btnLan.Click += (_, __) => EnableLanAccess();
-        sp.Children.Add(btnLan);
+        toolbar.Children.Add(btnLan);
 
         // Local fullscreen window monitor picker.
         _cmbWindowMonitor.Background = BgInput;
@@ -273,13 +273,13 @@ public partial class TouchPanelConfigView
             _config.LocalWindowWidth = 0; _config.LocalWindowHeight = 0; // back to fullscreen
             TouchPanelStore.SaveGlobal(_config);
         };
-        sp.Children.Add(MakeTbLabel("Screen:"));
-        sp.Children.Add(_cmbWindowMonitor);
+        toolbar.Children.Add(MakeTbLabel("Screen:"));
+        toolbar.Children.Add(_cmbWindowMonitor);
 
         var btnWin = MakeButton("Open Window");
         btnWin.Margin = new Thickness(6, 0, 0, 0);
         btnWin.Click += (_, __) => OpenLocalWindow();
-        sp.Children.Add(btnWin);
+        toolbar.Children.Add(btnWin);
 
         _chkShowInVr.Margin = new Thickness(10, 0, 0, 0);
         _chkShowInVr.Checked += (_, __) =>
@@ -294,30 +294,30 @@ public partial class TouchPanelConfigView
             if (_loadingConfig) return;
             Services.VR.VrOverlayService.Instance.ChangePanel(_config.Id, v => v.Enabled = false);
         };
-        sp.Children.Add(_chkShowInVr);
+        toolbar.Children.Add(_chkShowInVr);
         var btnVr = MakeButton("VR");
         btnVr.Margin = new Thickness(6, 0, 0, 0);
         btnVr.ToolTip = "Where this panel sits in the headset: size, distance, angle, which eye, see through. " +
                         "Start the panel and put it where you're looking, or grab it with a hand controller";
         btnVr.Click += (_, __) => OpenVrDialog();
-        sp.Children.Add(btnVr);
+        toolbar.Children.Add(btnVr);
 
         // Editor zoom controls.
         var btnZoomOut = MakeSmallButton("−");
         btnZoomOut.Margin = new Thickness(14, 0, 0, 0);
         btnZoomOut.ToolTip = "Zoom Out";
         btnZoomOut.Click += (_, __) => SetZoom(_zoomScale - 0.1);
-        sp.Children.Add(btnZoomOut);
-        sp.Children.Add(_zoomLabel);
+        toolbar.Children.Add(btnZoomOut);
+        toolbar.Children.Add(_zoomLabel);
         var btnZoomIn = MakeSmallButton("+");
         btnZoomIn.ToolTip = "Zoom In";
         btnZoomIn.Click += (_, __) => SetZoom(_zoomScale + 0.1);
-        sp.Children.Add(btnZoomIn);
+        toolbar.Children.Add(btnZoomIn);
         var btnFit = MakeSmallButton("Fit");
         btnFit.Margin = new Thickness(4, 0, 0, 0);
         btnFit.ToolTip = "Fit panel to viewport";
         btnFit.Click += (_, __) => ZoomToFit();
-        sp.Children.Add(btnFit);
+        toolbar.Children.Add(btnFit);
 
         // Wire up change events.
         _txtName.TextChanged += (_, __) =>
@@ -394,7 +394,7 @@ public partial class TouchPanelConfigView
             TouchPanelRuntime.Instance.SetLocalWindowBar(_config.Id, false);
         };
 
-        border.Child = sp;
+        border.Child = toolbar;
         return border;
     }
 
