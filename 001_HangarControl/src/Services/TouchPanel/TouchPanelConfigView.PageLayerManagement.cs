@@ -408,7 +408,7 @@ public partial class TouchPanelConfigView
         };
         // The right-docked button panel must be added before the tab bar. The DockPanel's last
         // child fills the rest, so the tab bar takes the leftover width.
-        var sp = new DockPanel();
+        var dock = new DockPanel();
 
         // Page buttons on right side
         var btnPanel = new StackPanel
@@ -438,10 +438,10 @@ public partial class TouchPanelConfigView
         btnPanel.Children.Add(btnCopy);
         btnPanel.Children.Add(_pageLabel);
 
-        sp.Children.Add(btnPanel);
-        sp.Children.Add(_pageTabBar);
+        dock.Children.Add(btnPanel);
+        dock.Children.Add(_pageTabBar);
 
-        border.Child = sp;
+        border.Child = dock;
         return border;
     }
 
