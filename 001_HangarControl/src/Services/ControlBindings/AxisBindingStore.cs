@@ -687,9 +687,9 @@ public sealed class AxisBindingStore
             }
             return axisBinding;
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1702", $"Failed to load axis binding for device '{deviceId}' axis {sourceIndex}: {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1702", $"Failed to load axis binding for device '{deviceId}' axis {sourceIndex}: {ex.Message}");
             return null;
         }
     }
@@ -707,10 +707,10 @@ public sealed class AxisBindingStore
             {
                 Root root = Read();
                 // Only the first entry with the same device and axis is replaced.
-                int num = root.Items.FindIndex((AxisBinding i) => i.DeviceId == b.DeviceId && i.SourceIndex == b.SourceIndex);
-                if (num >= 0)
+                int index = root.Items.FindIndex((AxisBinding i) => i.DeviceId == b.DeviceId && i.SourceIndex == b.SourceIndex);
+                if (index >= 0)
                 {
-                    root.Items[num] = b;
+                    root.Items[index] = b;
                     App.Logger?.LogVerbose("ControlBindings", "CB-1703", $"Axis binding updated for device '{b.DeviceId}' axis {b.SourceIndex}");
                 }
                 else
@@ -721,9 +721,9 @@ public sealed class AxisBindingStore
                 Write(root);
             }
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1705", $"Failed to save axis binding for device '{b.DeviceId}' axis {b.SourceIndex}: {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1705", $"Failed to save axis binding for device '{b.DeviceId}' axis {b.SourceIndex}: {ex.Message}");
         }
     }
 
@@ -748,9 +748,9 @@ public sealed class AxisBindingStore
             }
             App.Logger?.LogVerbose("ControlBindings", "CB-1707", $"Axis binding tombstoned for device '{deviceId}' axis {sourceIndex}");
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1708", $"Failed to tombstone axis binding for device '{deviceId}' axis {sourceIndex}: {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1708", $"Failed to tombstone axis binding for device '{deviceId}' axis {sourceIndex}: {ex.Message}");
         }
     }
 
@@ -769,9 +769,9 @@ public sealed class AxisBindingStore
                 }
             }
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1707", $"Failed to clear axis binding for device '{deviceId}' axis {sourceIndex}: {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1707", $"Failed to clear axis binding for device '{deviceId}' axis {sourceIndex}: {ex.Message}");
         }
     }
 
@@ -782,17 +782,17 @@ public sealed class AxisBindingStore
             lock (_itemsLock)
             {
                 Root root = Read();
-                int num = root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId);
-                if (num > 0)
+                int removed = root.Items.RemoveAll((AxisBinding i) => i.DeviceId == deviceId);
+                if (removed > 0)
                 {
                     Write(root);
-                    App.Logger?.LogVerbose("ControlBindings", "CB-1708", $"Removed {num} axis binding(s) for device '{deviceId}'");
+                    App.Logger?.LogVerbose("ControlBindings", "CB-1708", $"Removed {removed} axis binding(s) for device '{deviceId}'");
                 }
             }
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1709", $"Failed to remove axis bindings for device '{deviceId}': {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1709", $"Failed to remove axis bindings for device '{deviceId}': {ex.Message}");
         }
     }
 
@@ -816,9 +816,9 @@ public sealed class AxisBindingStore
                 }
             }
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            App.Logger?.LogError("ControlBindings", "CB-1711", $"Failed to load axis bindings for device '{deviceId}': {arg.Message}");
+            App.Logger?.LogError("ControlBindings", "CB-1711", $"Failed to load axis bindings for device '{deviceId}': {ex.Message}");
         }
         return list;
     }
