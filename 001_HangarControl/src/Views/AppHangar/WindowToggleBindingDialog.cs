@@ -175,7 +175,8 @@ public partial class WindowToggleBindingDialog : Window
         // Cancelling the trigger choice leaves this dialog open to pick another button.
         if (triggerDialog.ShowDialog() == true)
         {
-            Result = new LaunchableApp.WindowToggleBinding
+            // Clear in the trigger dialog also returns true; it closes as this dialog's Clear does.
+            Result = triggerDialog.Tag as string == "CLEAR" ? null : new LaunchableApp.WindowToggleBinding
             {
                 DeviceId = deviceItem.Id,
                 ButtonIndex = buttonIndex,
