@@ -825,7 +825,7 @@ namespace HangarControl.Views.ControlBindings
         {
             try
             {
-                var dialog = new Views.XPlane.XPlaneCommandPickerDialog()
+                var dialog = new Views.XPlane.XPlaneCommandPickerDialog("DREF")
                 {
                     Owner = this
                 };
