@@ -867,7 +867,7 @@ namespace HangarControl.Views.ControlBindings
         {
             try
             {
-                var dialog = new Views.XPlane.XPlaneCommandPickerDialog()
+                var dialog = new Views.XPlane.XPlaneCommandPickerDialog("DREF")
                 {
                     Owner = this
                 };
