@@ -96,7 +96,7 @@ namespace HangarControl.Services.TouchPanel
 
         private void BrowseXPlaneDataRef()
         {
-            var dlg = new XPlaneCommandPickerDialog("dataref") { Owner = Window.GetWindow(this) };
+            var dlg = new XPlaneCommandPickerDialog("DREF") { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.SelectedCommand))
                 _txtXPlaneDataRef.Text = dlg.SelectedCommand;
         }

@@ -251,7 +251,7 @@ namespace HangarControl.Views.DedicatedEncoders
 
         private void BtnBrowseXPlaneDataRef_Click(object sender, RoutedEventArgs e)
         {
-            var picker = new XPlaneCommandPickerDialog("dataref") { Owner = this };
+            var picker = new XPlaneCommandPickerDialog("DREF") { Owner = this };
             if (picker.ShowDialog() == true && !string.IsNullOrEmpty(picker.SelectedCommand))
                 TxtXPlaneDataRef.Text = picker.SelectedCommand;
         }

@@ -312,7 +312,7 @@ namespace HangarControl.Views.Knobster
 
         private void BtnBrowseXPlaneDataRef_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new XPlane.XPlaneCommandPickerDialog { Owner = this };
+            var dialog = new XPlane.XPlaneCommandPickerDialog("DREF") { Owner = this };
             if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.SelectedCommand))
             {
                 TxtXPlaneDataRef.Text = dialog.SelectedCommand;

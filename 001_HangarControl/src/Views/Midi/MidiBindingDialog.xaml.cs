@@ -362,7 +362,7 @@ namespace HangarControl.Views.Midi
 
         private void BtnBrowseXPlaneDataRef_Click(object sender, RoutedEventArgs e)
         {
-            var picker = new XPlaneCommandPickerDialog { Owner = this };
+            var picker = new XPlaneCommandPickerDialog("DREF") { Owner = this };
             if (picker.ShowDialog() == true && !string.IsNullOrWhiteSpace(picker.SelectedCommand))
                 TxtXPlaneDataRef.Text = picker.SelectedCommand;
         }
