@@ -1,4 +1,6 @@
 using System.Reflection;
+using HangarControl.Services;
+using HangarControl.Services.ControlBindings;
 using HangarControl.Services.Voice;
 using Suite.Tests.HangarControl.Core;
 using Xunit;
@@ -83,6 +85,35 @@ public class VoiceTests
 
         // A starter variant for a phrase with a number slot must hold the slot too.
         Assert.Equal(new[] { "kurs #" }, VoiceLanguage.UsableStarter("heading #", new[] { "kurs #", "kurs", " Kurs # " }));
+    }
+
+    [Fact]
+    public void CopyingAProfileLeadsALinkToTheCopyOfTheCommandItNamed()
+    {
+        CoreHome.Create();
+        VoiceCommandStore.InvalidateCache();
+        var device = VoiceRuntime.DeviceGuid;
+        Guid source = Guid.NewGuid(), target = Guid.NewGuid();
+        var sourceScope = ScopedIds.ForDevice(source, device);
+        int link = VoiceCommandStore.AllocateIndex(source, device), gear = link + 1;
+        VoiceCommandStore.Upsert(sourceScope, new VoiceCommandStore.VoiceCommand
+        {
+            Index = link, Phrase = "wheels",
+            Link = new VoiceCommandStore.VoiceLink { ScopeId = sourceScope, ButtonIndex = gear, Slot = VoiceLinks.Short },
+        });
+        VoiceCommandStore.Upsert(sourceScope, new VoiceCommandStore.VoiceCommand { Index = gear, Phrase = "gear up" });
+        new ButtonBindingStore().Save(sourceScope, new ButtonBindingStore.ButtonBinding
+        {
+            ButtonIndex = gear,
+            Short = new ButtonBindingStore.ActionSpec { Kind = ButtonBindingStore.ActionKind.Keyboard, KeyboardChord = "G" },
+        });
+
+        Assert.Equal(new VoiceCommandTransfer.Result(2, 0, 0), VoiceCommandTransfer.CopyFromProfile(source, target));
+        var copied = VoiceCommandStore.ResolveEffective(target, device);
+        var copiedLink = copied.Single(c => c.Phrase == "wheels").Link!;
+        Assert.Equal(copied.Single(c => c.Phrase == "gear up").Index, copiedLink.ButtonIndex);
+        Assert.Equal(ScopedIds.ForDevice(target, device), copiedLink.ScopeId);
+        Assert.Equal("G", new ButtonBindingStore().Load(copiedLink.ScopeId, copiedLink.ButtonIndex)!.Short!.KeyboardChord);
     }
 
     [Fact]

@@ -85,6 +85,10 @@ public static class VoiceCommandTransfer
         // counted separately.
         var existing = Words(targetProfileId);
         int added = 0, skipped = 0, broken = 0;
+        // Copied commands get fresh indices: the source index of each maps to its new one, and a
+        // link at another voice command waits until that command has been copied.
+        var copiedIndex = new Dictionary<int, int>();
+        var voiceLinks = new List<VoiceCommandStore.VoiceCommand>();
 
         foreach (var src in VoiceCommandStore.ResolveEffective(sourceProfileId, device))
         {
@@ -98,6 +102,7 @@ public static class VoiceCommandTransfer
                 var owner = origin.TryGetValue(src.Index, out var own) ? own : sourceProfileId;
                 if (!link.Global)
                     link.ScopeId = HangarControl.Services.ScopedIds.Rebase(link.ScopeId, owner, targetProfileId);
+                if (link.ScopeId == targetScope) { Mark(existing, cmd.Phrase, cmd.Aliases); voiceLinks.Add(cmd); continue; }
                 // Broken links count toward Result.Linked, not Skipped.
                 if (VoiceLinks.IsBroken(link)) { broken++; continue; }   // pointing at something that's gone - don't fake it
             }
@@ -111,6 +116,17 @@ public static class VoiceCommandTransfer
             // Add marks the new phrase in existing. A later source command with the same words is
             // then skipped rather than added twice.
             Add(store, targetProfileId, targetScope, cmd, binding, existing);
+            copiedIndex[src.Index] = cmd.Index;
+            added++;
+        }
+
+        // A link at a voice command that was not copied reaches nothing in the target.
+        foreach (var cmd in voiceLinks)
+        {
+            if (!copiedIndex.TryGetValue(cmd.Link!.ButtonIndex, out var index)) { broken++; continue; }
+            cmd.Link.ButtonIndex = index;
+            if (VoiceLinks.IsBroken(cmd.Link)) { broken++; continue; }
+            Add(store, targetProfileId, targetScope, cmd, null, existing);
             added++;
         }
 
