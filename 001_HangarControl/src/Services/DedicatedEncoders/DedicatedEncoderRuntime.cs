@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Models;
 using HangarControl.Diagnostics.Services;
@@ -29,11 +30,15 @@ public sealed class DedicatedEncoderRuntime : IDisposable
     /// All maps ignore case, so "CW" and "cw" in a stored binding resolve to the same key.
     /// </summary>
     private Dictionary<string, DedicatedEncoderBindingsStore.EncoderBinding> _bindings = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, System.Timers.Timer> _longPressTimers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, bool> _pushState = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, bool> _longFired = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// The push, long-press and step maps are written from each device's HID thread and from the
+    /// long-press timers' pool threads, so they are concurrent dictionaries.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, System.Timers.Timer> _longPressTimers = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, bool> _pushState = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, bool> _longFired = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, DedicatedEncoderBindingsStore.EncoderDeviceSettings> _deviceSettings = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, int> _stepAccumulators = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, int> _stepAccumulators = new(StringComparer.OrdinalIgnoreCase);
 
     public static DedicatedEncoderRuntime Instance { get; } = new();
 
