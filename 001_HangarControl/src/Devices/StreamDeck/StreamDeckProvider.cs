@@ -14,6 +14,12 @@ public sealed class StreamDeckProvider : IDeviceProvider
     /// </summary>
     private static readonly ILogService _log = App.Logger;
 
+    /// <summary>
+    /// The keypads found by the last Enumerate, by descriptor id. OpenDuplex opens these handles,
+    /// so a descriptor keeps naming the keypad it was made for.
+    /// </summary>
+    private readonly Dictionary<string, IStreamDeckRefHandle> _handles = new(StringComparer.OrdinalIgnoreCase);
+
     public string ProviderName => "StreamDeck";
 
     public bool IsAvailable
@@ -42,15 +48,17 @@ public sealed class StreamDeckProvider : IDeviceProvider
         {
             _log?.LogVerbose(MODULE_ID, "SDPV-010", "Starting StreamDeck device enumeration");
 
+            _handles.Clear();
             var streamDeckDevices = StreamDeckSharp.StreamDeck.EnumerateDevices(Array.Empty<IUsbHidHardware>());
             var index = 0;
 
             foreach (var device in streamDeckDevices)
             {
                 var displayName = device.DeviceName ?? "Stream Deck";
-                // The id carries only the position in this enumeration, e.g. the third keypad
-                // found becomes "streamdeck:2". OpenDuplex parses that number back.
+                // The id carries the position in this enumeration, e.g. the third keypad found
+                // becomes "streamdeck:2". OpenDuplex opens the handle kept here under that id.
                 var id = $"streamdeck:{index}";
+                _handles[id] = device;
 
                 var descriptor = new DeviceDescriptor(
                     provider: ProviderName,
@@ -107,16 +115,21 @@ public sealed class StreamDeckProvider : IDeviceProvider
 
             _log?.LogVerbose(MODULE_ID, "SDPV-023", $"Opening StreamDeck device: {descriptor.DisplayName} (index: {deviceIndex})");
 
-            // Enumeration is repeated here, so the index picks whichever keypad is now at that
-            // position. It matches the enumerated one only while the attached set is unchanged.
-            var devices = StreamDeckSharp.StreamDeck.EnumerateDevices(Array.Empty<IUsbHidHardware>()).ToList();
-            if (deviceIndex < 0 || deviceIndex >= devices.Count)
+            // The handle Enumerate found under this id is opened, so a keypad plugged in or removed
+            // since then can't shift the choice. Only a descriptor this provider never enumerated
+            // falls back to whichever keypad is now at that position.
+            if (!_handles.TryGetValue(descriptor.Id, out var handle))
             {
-                _log?.LogWarning(MODULE_ID, "SDPV-024", $"Device index out of range: {deviceIndex} (available: {devices.Count})");
-                return null;
+                var devices = StreamDeckSharp.StreamDeck.EnumerateDevices(Array.Empty<IUsbHidHardware>()).ToList();
+                if (deviceIndex < 0 || deviceIndex >= devices.Count)
+                {
+                    _log?.LogWarning(MODULE_ID, "SDPV-024", $"Device index out of range: {deviceIndex} (available: {devices.Count})");
+                    return null;
+                }
+                handle = devices[deviceIndex];
             }
 
-            var board = devices[deviceIndex].Open();
+            var board = handle.Open();
             _log?.LogVerbose(MODULE_ID, "SDPV-025", $"Successfully opened StreamDeck device: {descriptor.DisplayName}");
 
             return new StreamDeckDevice(descriptor, board);
