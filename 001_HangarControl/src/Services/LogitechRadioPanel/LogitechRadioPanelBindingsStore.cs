@@ -39,9 +39,9 @@ public sealed class LogitechRadioPanelBindingsStore
             state = state with { ModeBindings = bindings };
 
             // The migrated state is written back straight away, so later loads don't repeat the
-            // migration.
+            // migration. If that write fails, the migrated state is still returned.
             if (MigrateOldDeviceIds(state))
-                Save(profileId, state);
+                try { Save(profileId, state); } catch { }
 
             return state;
         }

@@ -126,9 +126,9 @@ namespace HangarControl.Services.LogitechSwitchPanel
                     state.LedBindings ?? new Dictionary<string, LedBinding>(), StringComparer.OrdinalIgnoreCase);
 
                 // The migrated ids are written back at once, so later loads find the numbered form
-                // and skip this step.
+                // and skip this step. If that write fails, the migrated state is still returned.
                 if (MigrateOldDeviceIds(state))
-                    Save(profileId, state);
+                    try { Save(profileId, state); } catch { }
 
                 return state;
             }
