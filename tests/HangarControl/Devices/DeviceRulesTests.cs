@@ -142,4 +142,30 @@ public class DeviceRulesTests
         Assert.Equal(1, LogitechFipStore.PanelsFor(new[] { "SERIAL2" })["SERIAL2"].Number);
         Assert.Equal("{\"SERIAL1\": {\"number\": 2,", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void A_switch_panel_file_that_cannot_be_read_is_not_overwritten_by_a_binding()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid();
+        var store = new global::HangarControl.Services.LogitechSwitchPanel.LogitechSwitchPanelBindingsStore();
+        store.SetSwitchBinding(profile, "logitech:switchpanel:0", "Switch_BAT_On", new() { ActionType = 1, EventName = "MASTER_BATTERY_ON" });
+        string file = Path.Combine(global::HangarControl.Services.StoragePaths.GetProfileFolder(profile), "logitech_switch_panel.json");
+        string saved = File.ReadAllText(file);
+
+        // Locked while a setter reads it, free again when the setter writes.
+        global::HangarControl.Services.LogitechSwitchPanel.LogitechSwitchPanelBindingsStore.State state;
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            state = store.Load(profile);
+        state.SwitchBindings!["logitech:switchpanel:0|Gear_UP"] = new() { ActionType = 1, EventName = "GEAR_UP" };
+        Assert.ThrowsAny<Exception>(() => store.Save(profile, state));
+        Assert.Equal(saved, File.ReadAllText(file));
+
+        // An unparsable file is set aside, and the next binding is saved.
+        File.WriteAllText(file, "{\"enabledDevices\": [");
+        store.SetSwitchBinding(profile, "logitech:switchpanel:0", "Gear_UP", new() { ActionType = 1, EventName = "GEAR_UP" });
+        Assert.Equal("{\"enabledDevices\": [", File.ReadAllText(file + ".corrupt.bak"));
+        Assert.Equal("GEAR_UP", store.GetSwitchBinding(profile, "logitech:switchpanel:0", "Gear_UP")!.EventName);
+    }
+
 }

@@ -47,6 +47,10 @@ namespace HangarControl.Services.LogitechSwitchPanel
 
             // Per-LED sim variable bindings keyed by device_id|LED|led_name
             public Dictionary<string, LedBinding>? LedBindings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+            // Set when Load could not read the file; such a state is never written back.
+            [JsonIgnore]
+            internal bool ReadFailed { get; set; }
         }
 
         public class SwitchBinding
@@ -106,7 +110,9 @@ namespace HangarControl.Services.LogitechSwitchPanel
         public State Load(Guid profileId)
         {
             // Load never throws. If the file is missing, holds JSON null, or fails to read or
-            // parse, it returns a new empty state.
+            // parse, it returns a new empty state. An unparsable file is set aside and replaced by
+            // the next save. After a read error the state is marked so Save will not write it over
+            // the existing file.
             try
             {
                 var path = FilePath(profileId);
@@ -132,9 +138,16 @@ namespace HangarControl.Services.LogitechSwitchPanel
 
                 return state;
             }
-            catch
+            catch (Exception ex)
             {
-                return CreateDefaultState();
+                if (ex is JsonException)
+                {
+                    try { File.Copy(FilePath(profileId), FilePath(profileId) + ".corrupt.bak", true); } catch { }
+                    return CreateDefaultState();
+                }
+                var failed = CreateDefaultState();
+                failed.ReadFailed = true;
+                return failed;
             }
         }
 
@@ -211,6 +224,8 @@ namespace HangarControl.Services.LogitechSwitchPanel
         {
             try
             {
+                if (state.ReadFailed)
+                    throw new IOException("The existing bindings file could not be read, so it was left unchanged.");
                 Directory.CreateDirectory(ProfileDir(profileId));
                 var path = FilePath(profileId);
                 var bytes = JsonSerializer.SerializeToUtf8Bytes(state, Json);
