@@ -168,4 +168,17 @@ public class DeviceRulesTests
         Assert.Equal("GEAR_UP", store.GetSwitchBinding(profile, "logitech:switchpanel:0", "Gear_UP")!.EventName);
     }
 
+    [Fact]
+    public void An_unparsable_radio_panel_file_is_set_aside_and_a_mode_can_be_bound_again()
+    {
+        CoreHome.Create();
+        Guid profile = Guid.NewGuid();
+        string file = Path.Combine(global::HangarControl.Services.StoragePaths.GetProfileFolder(profile), "logitech_radio_panel.json");
+        File.WriteAllText(file, "{\"enabledDevices\": [");
+
+        var store = new global::HangarControl.Services.LogitechRadioPanel.LogitechRadioPanelBindingsStore();
+        store.SetModeConfig(profile, "logitech:radiopanel:0", 1, "COM1", new() { SwapEvent = "COM_STBY_RADIO_SWAP" });
+        Assert.Equal("{\"enabledDevices\": [", File.ReadAllText(file + ".corrupt.bak"));
+        Assert.Equal("COM_STBY_RADIO_SWAP", store.GetModeConfig(profile, "logitech:radiopanel:0", 1, "COM1").SwapEvent);
+    }
 }

@@ -28,8 +28,8 @@ public sealed class LogitechRadioPanelBindingsStore
         {
             var path = FilePath(profileId);
             // A missing file, a JSON "null", or any read or parse error yields a fresh empty
-            // state. After a read or parse error it is marked so Save will not write it over the
-            // existing file.
+            // state. An unparsable file is set aside and replaced by the next save. After a read
+            // error the state is marked so Save will not write it over the existing file.
             if (!File.Exists(path)) return CreateDefaultState();
             var json = File.ReadAllBytes(path);
             var state = JsonSerializer.Deserialize<State>(json, Json);
@@ -45,8 +45,13 @@ public sealed class LogitechRadioPanelBindingsStore
 
             return state;
         }
-        catch
+        catch (Exception ex)
         {
+            if (ex is JsonException)
+            {
+                try { File.Copy(FilePath(profileId), FilePath(profileId) + ".corrupt.bak", true); } catch { }
+                return CreateDefaultState();
+            }
             return CreateDefaultState() with { ReadFailed = true };
         }
     }
