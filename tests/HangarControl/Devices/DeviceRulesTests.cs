@@ -169,7 +169,7 @@ public class DeviceRulesTests
     }
 
     [Fact]
-    public void An_unparsable_radio_panel_file_is_set_aside_and_a_mode_can_be_bound_again()
+    public void An_unparsable_radio_or_multi_panel_file_is_set_aside_and_a_binding_can_be_saved_again()
     {
         CoreHome.Create();
         Guid profile = Guid.NewGuid();
@@ -180,5 +180,12 @@ public class DeviceRulesTests
         store.SetModeConfig(profile, "logitech:radiopanel:0", 1, "COM1", new() { SwapEvent = "COM_STBY_RADIO_SWAP" });
         Assert.Equal("{\"enabledDevices\": [", File.ReadAllText(file + ".corrupt.bak"));
         Assert.Equal("COM_STBY_RADIO_SWAP", store.GetModeConfig(profile, "logitech:radiopanel:0", 1, "COM1").SwapEvent);
+
+        file = Path.Combine(global::HangarControl.Services.StoragePaths.GetProfileFolder(profile), "logitech_multi_panel.json");
+        File.WriteAllText(file, "{\"enabledDevices\": [");
+        var multi = new global::HangarControl.Services.LogitechMultiPanel.LogitechMultiPanelBindingsStore();
+        multi.SetButtonBinding(profile, "logitech:multipanel:0", "AP", new() { EventName = "AP_MASTER" });
+        Assert.Equal("{\"enabledDevices\": [", File.ReadAllText(file + ".corrupt.bak"));
+        Assert.Equal("AP_MASTER", multi.GetButtonBinding(profile, "logitech:multipanel:0", "AP")!.EventName);
     }
 }

@@ -52,18 +52,23 @@ public sealed class LogitechMultiPanelBindingsStore
                 if (MigrateOldDeviceIds(state))
                 {
                     // Loading can write: when migration changed anything, the rewritten state is
-                    // saved at once, and a failure of that save lands in the catch below.
-                    Save(profileId, state);
+                    // saved at once. If that save fails, the migrated state is still returned.
+                    try { Save(profileId, state); } catch { }
                 }
             }
 
             return state ?? CreateDefaultState();
         }
-        catch
+        catch (Exception ex)
         {
-            // Any exception, including malformed JSON or a failed migration save, yields an empty
-            // default state instead of propagating. That state is marked so Save will not write it
-            // over the existing file.
+            // Any exception yields an empty default state instead of propagating. An unparsable
+            // file is set aside and replaced by the next save; after a read error the state is
+            // marked so Save will not write it over the existing file.
+            if (ex is JsonException)
+            {
+                try { File.Copy(FilePath(profileId), FilePath(profileId) + ".corrupt.bak", true); } catch { }
+                return CreateDefaultState();
+            }
             var failed = CreateDefaultState();
             failed.ReadFailed = true;
             return failed;
