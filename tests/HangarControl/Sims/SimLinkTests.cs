@@ -171,4 +171,42 @@ public class SimLinkTests
             ServiceGate.SetOverride(false);
         }
     }
+
+    [Fact]
+    public async Task APluginPortHeldByAnotherProgramIsTakenOnceItIsFree()
+    {
+        CoreHome.Create();
+        using var xplane = new UdpClient(new IPEndPoint(IPAddress.Loopback, 49000));
+        // Another program holds the plugin port when the link starts (no earlier case of this
+        // run has started the link: this one comes first of them).
+        var other = new UdpClient(new IPEndPoint(IPAddress.Any, 49001));
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("xplane");
+        var service = XPlaneService.Instance;
+        XPlaneService.AircraftIdentity? identity = null;
+        EventHandler<XPlaneService.AircraftIdentity> onIdentity = (_, a) => identity = a;
+        service.AircraftIdentityReceived += onIdentity;
+        try
+        {
+            service.EnsureStarted();
+            Assert.True(service.IsConnected);
+            other.Dispose();
+            // The receive thread of the failed start ends meanwhile.
+            await Task.Delay(200);
+
+            // The next subscription listens on the port again, so the plugin's packets arrive
+            // (until then the link names the aircraft from X-Plane's files).
+            Assert.True(service.SubscribeDataRef("sim/flightmodel/position/groundspeed", 1) >= 0);
+            var hcac = Encoding.ASCII.GetBytes("HCAC|Cessna 172 SP|C172|");
+            xplane.Send(hcac, hcac.Length, new IPEndPoint(IPAddress.Loopback, 49001));
+            await Until(() => identity?.Title == "Cessna 172 SP");
+        }
+        finally
+        {
+            other.Dispose();
+            service.AircraftIdentityReceived -= onIdentity;
+            ServiceGate.SetSimulatorTypeOverride("msfs");
+            ServiceGate.SetOverride(false);
+        }
+    }
 }

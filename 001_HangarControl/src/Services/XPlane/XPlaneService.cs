@@ -262,6 +262,10 @@ namespace HangarControl.Services.XPlane
                         {
                             _logger?.LogError(MODULE_ID, "XPLN-E600", $"Failed to bind port 49001: {ex.Message}", ex);
                             HcLog.Trace(MODULE_ID, $"[XPlane] ERROR: Failed to bind port 49001 - {ex.Message}");
+                            // The unbound client is dropped, so the receive thread ends at once
+                            // and the next start or subscription binds the port again.
+                            _receiveUdp?.Close();
+                            _receiveUdp = null;
                         }
                     }
                     
