@@ -209,4 +209,30 @@ public class SimLinkTests
             ServiceGate.SetOverride(false);
         }
     }
+
+    [Fact]
+    public void XPlaneThrottleOverrideIsSetOnTheDatarefItIsClearedOn()
+    {
+        CoreHome.Create();
+        using var xplane = new UdpClient(new IPEndPoint(IPAddress.Loopback, 49000));
+        xplane.Client.ReceiveTimeout = 5000;
+        var store = new SettingsStore();
+        var ui = store.LoadUiSettings();
+        ui.XPlaneOverrideFlightControls = true;
+        store.SaveUiSettings(ui);
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("xplane");
+        try
+        {
+            // The throttle override is set on the dataref that turning the override off clears.
+            XPlaneService.ApplyOverrideSetting();
+            var dref = Next(xplane, "DREF", "sim/operation/override/override_throttles", 9, out _);
+            Assert.Equal(1f, BitConverter.ToSingle(dref, 5));
+        }
+        finally
+        {
+            ServiceGate.SetSimulatorTypeOverride("msfs");
+            ServiceGate.SetOverride(false);
+        }
+    }
 }

@@ -1515,7 +1515,7 @@ namespace HangarControl.Services.XPlane
                     Instance.SendDataRefInstance("sim/joystick/override_joystick_pitch", 1.0f);
                     Instance.SendDataRefInstance("sim/joystick/override_joystick_roll", 1.0f);
                     Instance.SendDataRefInstance("sim/joystick/override_joystick_heading", 1.0f);
-                    Instance.SendDataRefInstance("sim/joystick/override_throttles", 1.0f);
+                    Instance.SendDataRefInstance("sim/operation/override/override_throttles", 1.0f);
                     
                     // Use dataref only (not applied cmdref) for artificial brakes
                     Instance.SendDataRefInstance("sim/operation/override/override_toe_brakes", 1.0f);
