@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using HangarControl.Diagnostics.Interfaces;
 using HangarControl.Diagnostics.Services;
+using HangarControl.Services.ControlBindings;
 using HangarControl.Services.SimConnect;
 using HangarControl.Services.XPlane;
 
@@ -204,12 +205,15 @@ namespace HangarControl.Services
                         if (data != null && Math.Abs(data.Value) > 50)
                         {
                             var axisData = data.Value;
-                            // Values with magnitude above 50 count as axis input. Signed input
-                            // maps -16383..0 onto 0.0..0.5 and unsigned input maps 0..16383 onto
-                            // 0.0..1.0. For example, -16383 gives 0.0, -8192 gives about 0.25 and
-                            // 8192 gives about 0.5. The two scales do not meet at the same point:
-                            // -51 gives about 0.498, while 51 gives about 0.003.
-                            var payload = axisData < 0
+                            // Values with magnitude above 50 count as axis input. Negative input,
+                            // and any input for a name whose axis policy ScaleForSimEvent sends
+                            // as ±16383, maps -16383..16383 onto 0.0..1.0; other input maps
+                            // 0..16383 onto 0.0..1.0. For example, -16383 gives 0.0 and -8192
+                            // gives about 0.25; 8192 gives about 0.75 on a signed axis and about
+                            // 0.5 on an unsigned one.
+                            var axisPolicy = GetAxisPolicyForEvent(cleanName);
+                            var payload = axisData < 0 || axisPolicy == AxisPolicy.Centered ||
+                                          axisPolicy == AxisPolicy.BrakeToe || axisPolicy == AxisPolicy.CombinedBrake
                                 ? (axisData + 16383.0) / 32766.0
                                 : axisData / 16383.0;
                             // Input beyond the scale is pinned, so 20000 gives 1.0 and -20000

@@ -235,4 +235,43 @@ public class SimLinkTests
             ServiceGate.SetOverride(false);
         }
     }
+
+    [Fact]
+    public async Task A_signed_B_axis_goes_on_past_its_middle_without_a_jump()
+    {
+        CoreHome.Create();
+        ServiceGate.SetOverride(true);
+        ServiceGate.SetSimulatorTypeOverride("msfs");
+        var sent = new List<double>();
+        Action<string, byte[]> module = (area, cmd) =>
+        {
+            // Bridge command frame: op (4), correlation (4), value (8), type (4), name (120).
+            if (area == "HC_BRIDGE_CMD" && BitConverter.ToUInt32(cmd, 0) == 5
+                && Encoding.ASCII.GetString(cmd, 20, 120).TrimEnd('\0') == "HANDLING_ELEVATOR_TRIM")
+                lock (sent) sent.Add(BitConverter.ToDouble(cmd, 8));
+        };
+        Simulator.ClientDataWritten += module;
+        try
+        {
+            SimConnectService.WarmUp();
+            await Until(() => SimConnectService.Instance.IsConnected);
+
+            // An elevator trim axis is sent as -16383..16383; just below and above its middle
+            // the B: value stays near 0.5, and three quarters of its travel stays three quarters.
+            foreach (var position in new[] { 0.45, 0.55, 0.75 })
+                ActionExecutor.SendAxisValue("B:HANDLING_ELEVATOR_TRIM", position);
+            await Until(() => { lock (sent) return sent.Count == 3; });
+            lock (sent)
+            {
+                Assert.InRange(sent[0], 0.40, 0.50);
+                Assert.InRange(sent[1], 0.50, 0.60);
+                Assert.InRange(sent[2], 0.70, 0.80);
+            }
+        }
+        finally
+        {
+            Simulator.ClientDataWritten -= module;
+            ServiceGate.SetOverride(false);
+        }
+    }
 }
