@@ -27,4 +27,18 @@ public class WinWingFrameTests
         Assert.Equal(6, leds.Count);                      // all six go out, the unset ones off
         Assert.Equal(new[] { ((byte)5, (byte)1) }, leds.Where(l => l.Item2 == 1));   // AP1
     }
+
+    [Fact]
+    public void An_fcu_vs_encoder_index_finds_the_vs_slot_turning_the_right_way()
+    {
+        var hid = new LoopbackHid();
+        var descriptor = new DeviceDescriptor("WinWing", "winwing:fcu:test", "WinWing FCU", DeviceCapabilities.Output);
+        using var bridge = new WinWingFrontpanelBridge(new WinWingDevice(descriptor, hid, hid), descriptor);
+
+        var cw = bridge.GetControlSlot("vs_enc_cw")!;
+        var ccw = bridge.GetControlSlot("vs_enc_ccw")!;
+        Assert.Equal("vs_enc_cw", bridge.GetControlByButtonIndex(cw.ButtonIndex)?.Key);
+        Assert.Equal("vs_enc_ccw", bridge.GetControlByButtonIndex(ccw.ButtonIndex)?.Key);
+        Assert.True(cw.ButtonIndex > ccw.ButtonIndex);    // CW is the higher index, as on the other encoders
+    }
 }

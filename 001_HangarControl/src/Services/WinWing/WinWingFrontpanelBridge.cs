@@ -261,13 +261,13 @@ namespace HangarControl.Services.WinWing
 
             AddControl("alt_inner_cw", "ALT Inner CW", ControlSlotKind.EncoderCw, buttonIndex: 18);
             AddControl("alt_inner_ccw", "ALT Inner CCW", ControlSlotKind.EncoderCcw, buttonIndex: 17);
-            AddControl("alt_outer_cw", "ALT Outer CW", ControlSlotKind.EncoderCw, buttonIndex: 22);
-            AddControl("alt_outer_ccw", "ALT Outer CCW", ControlSlotKind.EncoderCcw, buttonIndex: 21);
+            AddControl("alt_outer_cw", "ALT Outer CW", ControlSlotKind.EncoderCw, buttonIndex: 20);
+            AddControl("alt_outer_ccw", "ALT Outer CCW", ControlSlotKind.EncoderCcw, buttonIndex: 19);
             AddControl("alt_push", "ALT Push", ControlSlotKind.Button, buttonIndex: 12);
             AddControl("alt_pull", "ALT Pull", ControlSlotKind.Button, buttonIndex: 11);
 
-            AddControl("vs_enc_cw", "V/S Encoder CW", ControlSlotKind.EncoderCw, buttonIndex: 21);
-            AddControl("vs_enc_ccw", "V/S Encoder CCW", ControlSlotKind.EncoderCcw, buttonIndex: 22);
+            AddControl("vs_enc_cw", "V/S Encoder CW", ControlSlotKind.EncoderCw, buttonIndex: 22);
+            AddControl("vs_enc_ccw", "V/S Encoder CCW", ControlSlotKind.EncoderCcw, buttonIndex: 21);
             AddControl("vs_push", "V/S Push", ControlSlotKind.Button, buttonIndex: 16);
             AddControl("vs_pull", "V/S Pull", ControlSlotKind.Button, buttonIndex: 15);
 
