@@ -820,7 +820,8 @@ namespace HangarControl.Services.WinWing
 
             try
             {
-                if (!SimConnectService.Instance.IsConnected)
+                // A tick that finds the sim just gone goes on, so the disconnect below is seen.
+                if (!SimConnectService.Instance.IsConnected && !_wasConnected)
                 {
                     return;
                 }
@@ -852,8 +853,8 @@ namespace HangarControl.Services.WinWing
 
                 _wasConnected = isConnected;
 
-                // Skip operations while still stabilizing
-                if (isConnected && DateTime.UtcNow < _connectionStableAfter)
+                // Skip operations while disconnected or still stabilizing
+                if (!isConnected || DateTime.UtcNow < _connectionStableAfter)
                 {
                     return;
                 }
