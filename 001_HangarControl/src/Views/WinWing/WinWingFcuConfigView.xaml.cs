@@ -933,15 +933,17 @@ namespace HangarControl.Views.WinWing
                 {
                     dialog.Result.TargetKey = targetKey;
                     _bindingsStore.SetBrightnessBinding(_profileId, dialog.Result);
+                    (_state.BrightnessBindings ??= new(StringComparer.OrdinalIgnoreCase))[targetKey] = dialog.Result;
                     HangarControl.Diagnostics.Services.HcLog.Trace("WinWingFcuConfigView", $"[WinWingFcuConfig] Saved brightness binding: {targetKey} = {dialog.Result.BindingType}");
                 }
                 else
                 {
                     _bindingsStore.ClearBrightnessBinding(_profileId, targetKey);
+                    _state.BrightnessBindings?.Remove(targetKey);
                     HangarControl.Diagnostics.Services.HcLog.Trace("WinWingFcuConfigView", $"[WinWingFcuConfig] Cleared brightness binding: {targetKey}");
                 }
-                // Reload state so subsequent saves don't clobber brightness bindings
-                _state = _bindingsStore.Load(_profileId);
+                // The change is also made in _state in place, so a later save keeps it and the
+                // window's unsaved edits are not replaced by the stored state.
                 _isDirty = true;
                 UpdateBrightnessBindingSummary();
                 // Pushes the changed brightness binding to the running device without waiting for
